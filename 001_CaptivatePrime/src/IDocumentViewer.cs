@@ -1,0 +1,10 @@
+namespace CaptivatePrime
+{
+    /// <summary>
+    /// Platform hook that opens a local document file.
+    /// </summary>
+    public interface IDocumentViewer
+    {
+        void ShowDocumentFile(string filepath);
+    }
+}

@@ -1,0 +1,17 @@
+using Xamarin.Forms;
+using CaptivatePrime.Mobile.Common.Pages;
+using ReactiveUI;
+
+
+namespace CaptivatePrime
+{
+	public partial class LoadingPage :CustomBrandingPage
+	{
+		public LoadingPage()
+		{
+			InitializeComponent ();
+            Loading.IsVisible = true;
+            Loading.IsRunning = true;
+        }
+    }
+}

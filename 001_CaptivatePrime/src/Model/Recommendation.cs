@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using CaptivatePrime.Services.Api;
+using ReactiveUI;
+
+namespace CaptivatePrime.Model
+{
+    /// <summary>
+    /// Recommended learning object together with its reason lines.
+    /// </summary>
+    public class Recommendation : PrimeJsonApiResponseBase
+    {
+        private IList<string> _reason;
+
+        private LearningObject _lO;
+
+        [DataMember]
+        public IList<string> Reason
+        {
+            get => _reason;
+            set => this.RaiseAndSetIfChanged(ref _reason, value);
+        }
+
+        [DataMember]
+        [JsApiRel("learningObject")]
+        public LearningObject LO
+        {
+            get => _lO;
+            set
+            {
+                this.RaiseAndSetIfChanged(ref _lO, value);
+                if (value != null)
+                {
+                    // Forwards PropChanged on the learning object as a change of LO so bindings
+                    // refresh. The subscription is never disposed, so replacing LO keeps the old
+                    // one firing.
+                    value.WhenAnyValue(e => e.PropChanged).Subscribe(e => { this.RaisePropertyChanged("LO"); });
+                }
+            }
+
+        }
+
+        public bool IsJobAid
+        {
+            get
+            {
+                // Throws if LO is null.
+                return LO.LoType == LearningObjectType.jobAid;
+            }
+        }
+
+    }
+}

@@ -1,0 +1,34 @@
+namespace CaptivatePrime
+{
+	internal enum PrimeResponseType
+	{
+		accountInfo,
+		account,
+		locales,
+		userBadge,
+		badge,
+		BCVideoModel,
+		catalog,
+		l1Feedback,
+		feedbackInfo,
+		questions,
+		learningObject,
+		learningObjectInstance,
+		learningObjectInstanceEnrollment,
+		learningObjectResource,
+		learningObjectSkill,
+		skill,
+		skillLevel,
+		loResourceGrade,
+		moduleResources,
+		notes,
+		pushNotificationData,
+		recommendation,
+		resource,
+		searchObject,
+		skillsTags,
+		skillsTagsAPIResponse,
+		user,
+		data
+	}
+}

@@ -1,0 +1,12 @@
+namespace CaptivatePrime.ViewModels
+{
+    public class CustomScanPageViewModel : BaseViewModel
+    {
+        /// <summary>
+        /// Carries no state; only the base view model's behaviour applies.
+        /// </summary>
+        public CustomScanPageViewModel()
+        {
+        }
+    }
+}

@@ -1,0 +1,196 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Android.Util;
+using AndroidX.Work;
+using AndroidX.Concurrent.Futures;
+using CaptivatePrime.Services;
+using CaptivatePrime.Services.Api;
+using CaptivatePrime.Utils;
+using Splat;
+using Xamarin.Forms;
+using FormsApp = Xamarin.Forms.Forms;
+using Android.OS;
+using System.Collections.Generic;
+using Java.Interop;
+
+namespace CaptivatePrime.Droid
+{
+    /// <summary>
+    /// Declared as a job service bound only by the system scheduler; the work itself runs through
+    /// WorkManager.
+    /// </summary>
+    [Service(Exported = true, Permission = "android.permission.BIND_JOB_SERVICE")]
+    public class DataSyncService : ListenableWorker, CallbackToFutureAdapter.IResolver
+    {
+        /// <summary>
+        /// Workers can start without the app UI, so Forms and the API services are set up here
+        /// before any DataStore call.
+        /// </summary>
+        public DataSyncService(Context appContext, WorkerParameters @params) : base(appContext, @params)
+        {
+            FormsApp.Init(appContext, new Bundle());
+
+            Locator.CurrentMutable.RegisterLazySingleton(() => new PrimeApiService<IAuthPrimeApi>(),
+              typeof(IPrimeApiService<IAuthPrimeApi>));
+            Locator.CurrentMutable.RegisterLazySingleton(() => new JsonApiConverter(), typeof(IJsonApiConverter));
+
+        }
+
+        public override Google.Common.Util.Concurrent.IListenableFuture StartWork()
+        {
+            return CallbackToFutureAdapter.GetFuture(this);
+        }
+
+        /// <summary>
+        /// The completer is set right away with success, so WorkManager treats the work as done
+        /// before the upload task finishes; the later Set calls from the task then have no effect.
+        /// </summary>
+        public Java.Lang.Object AttachCompleter(CallbackToFutureAdapter.Completer p0)
+        {
+            bool success = true;
+            Task.Run(async () =>
+            {
+                try
+                {
+                    // Uploads queued records first, then refreshes offline status after a one
+                    // second pause, then re-enables deep links.
+                    await DelayActionAsync(0).ConfigureAwait(false);
+                    await updateOfflineStatus(1000).ConfigureAwait(false);
+                    DependencyService.Get<IPlatformServices>().EnableDeepLink();
+
+                    return p0.Set(ListenableWorker.Result.InvokeSuccess());
+                }
+                catch (Exception)
+                {
+                    success = false;
+                    return p0.Set(ListenableWorker.Result.InvokeFailure());
+                }
+
+            });
+
+            return p0.Set(ListenableWorker.Result.InvokeSuccess());
+        }
+
+        public override void OnStopped()
+        {
+        }
+
+        public async Task<int> updateOfflineStatus(int delay)
+        {
+            await Task.Delay(delay);
+            return await DataStore.Instance.updateOfflineStatus(false);
+        }
+
+        /// <summary>
+        /// Each queued tuple is (url, file path of the body, content type, HTTP method). Returns 0
+        /// in every case.
+        /// </summary>
+        public async Task<int> DelayActionAsync(int delay)
+        {
+            await Task.Delay(delay);
+
+            try
+            {
+                List<Tuple<string, string, string, string>> uploads = await DataStore.Instance.GetLRSPostAsync();
+                if (uploads == null)
+                {
+                   return 0;
+                }
+
+                foreach (var upload in uploads)
+                {
+                    string url = upload.Item1;
+
+                    // An offline note marker and everything after it is removed from the URL
+                    // before sending, and the trimmed URL is also the cache key.
+                    if (url.Contains("offlineNoteID:"))
+                    {
+                        url = Regex.Replace(url, "/offlineNoteID.*", "");
+                    }
+
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+                    httpWebRequest.Method = upload.Item4;
+                    httpWebRequest.ContentType = upload.Item3;
+
+                    string resourcePath = upload.Item2;
+                    // Entries whose body file is missing are skipped without a request.
+                    if (File.Exists(resourcePath))
+                    {
+                        var auth = Authorize.Instance.getAuthForHeader();
+                        httpWebRequest.Headers.Add("Authorization", auth);
+                        byte[] data = File.ReadAllBytes(resourcePath);
+
+                        if (!httpWebRequest.Method.Equals("GET"))
+                        {
+                            httpWebRequest.ContentLength = data.Length;
+
+
+                            Stream requestStream = httpWebRequest.GetRequestStream();
+
+                            requestStream.Write(data, 0, data.Length);
+                            requestStream.Flush();
+                            requestStream.Close();
+                        }
+
+                        try
+                        {
+                            using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse())
+                            {
+                                String responseString = "";
+
+                                // Throws if the server sends no or an unknown charset; the inner
+                                // catch then drops the response but the file is still deleted.
+                                Encoding encoding = Encoding.GetEncoding(response.CharacterSet);
+                                using (Stream streamResponse = response.GetResponseStream())
+                                using (StreamReader streamReader = new StreamReader(streamResponse, encoding))
+                                {
+                                    responseString = streamReader.ReadToEnd();
+                                }
+
+                                if (responseString.Length > 0)
+                                {
+                                    DataStore.Instance.SaveAsCache(url, responseString);
+                                }
+                                else
+                                {
+
+                                    // An empty response caches the sent body instead, read as
+                                    // UTF-8.
+                                    DataStore.Instance.SaveAsCache(url, Encoding.UTF8.GetString(data));
+
+                                }
+                            }
+                        }
+                        catch (Exception e)
+                        {
+
+                        }
+
+
+
+                        // The file is removed whether or not the request succeeded, so a failed
+                        // upload is not retried.
+                        File.Delete(resourcePath);
+                    }
+
+                }
+                // The whole queue is cleared after one pass, including skipped entries; an
+                // exception earlier leaves it intact.
+                DataStore.Instance.ClearLRSPost();
+            }
+            catch (Exception e)
+            {
+
+            }
+
+
+            return 0;
+        }
+    }
+}
