@@ -8,7 +8,6 @@ using FFImageLoading.Forms;
 using FFImageLoading.Svg.Forms;
 using FFImageLoading.Transformations;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,5 +1,4 @@
 using CaptivatePrime.Helpers;
-using ReactiveUI.XamForms;
 using CaptivatePrime.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using ReactiveUI.XamForms;
 using CaptivatePrime.ViewModels;
 using System;
 using System.Linq;

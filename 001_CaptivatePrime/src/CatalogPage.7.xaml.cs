@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ReactiveUI.XamForms;
 using ReactiveUI;
 using CaptivatePrime.ViewModels;
 using System.Reactive.Linq;

@@ -1,7 +1,6 @@
 using CaptivatePrime.ViewModels;
 using FFImageLoading.Forms;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Slider = Xamarin.Forms.Slider;

@@ -2,7 +2,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using XamForms.Controls;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using System;
 using CaptivatePrime.Services;
 using CaptivatePrime.ViewModels;

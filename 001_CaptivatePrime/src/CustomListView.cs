@@ -7,7 +7,6 @@ using System.Net.Http;
 using Xamarin.Forms;
 using FFImageLoading.Forms;
 using System.Reactive.Disposables;
-using ReactiveUI.XamForms;
 using ReactiveUI;
 
 namespace CaptivatePrime

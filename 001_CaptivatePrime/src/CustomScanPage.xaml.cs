@@ -5,7 +5,6 @@ using CaptivatePrime.ViewModels;
 using Newtonsoft.Json.Linq;
 using Refit;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using CaptivatePrime.Utils;
 using Xamarin.Forms.Xaml;

@@ -13,7 +13,6 @@ using CaptivatePrime.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;

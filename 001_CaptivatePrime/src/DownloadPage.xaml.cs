@@ -6,7 +6,6 @@ using CaptivatePrime.ViewModels;
 using FFImageLoading;
 using FFImageLoading.Transformations;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -6,7 +6,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using CaptivatePrime.ViewModels;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using CaptivatePrime.Utils;

@@ -4,7 +4,6 @@
  * the typed and untyped IViewFor members.
  */
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using CaptivatePrime.ViewModels;

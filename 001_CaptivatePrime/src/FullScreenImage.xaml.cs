@@ -4,7 +4,6 @@
  * through the untyped IViewFor member.
  */
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using CaptivatePrime.ViewModels;

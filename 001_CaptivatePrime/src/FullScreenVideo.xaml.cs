@@ -4,7 +4,6 @@
  * untyped IViewFor member, which casts to the typed one.
  */
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using CaptivatePrime.ViewModels;

@@ -10,7 +10,6 @@ namespace CaptivatePrime
 {
     using System;
     using ReactiveUI;
-    using ReactiveUI.XamForms;
     using System.Reactive.Linq;
     using CaptivatePrime.Services;
     using Xamarin.Forms;

@@ -10,7 +10,6 @@ using CaptivatePrime.ViewModels;
 using OxyPlot;
 using PanCardView;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

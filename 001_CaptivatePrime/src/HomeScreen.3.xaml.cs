@@ -1,7 +1,6 @@
 using CaptivatePrime.ViewModels;
 using Newtonsoft.Json;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

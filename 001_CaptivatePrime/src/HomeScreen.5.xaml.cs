@@ -8,7 +8,6 @@ using Refit;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Microsoft.AppCenter.Crashes;
 
 

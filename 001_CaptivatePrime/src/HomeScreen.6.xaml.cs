@@ -10,7 +10,6 @@ namespace CaptivatePrime
 	using CaptivatePrime.Helpers;
     using CaptivatePrime.Resources;
     using Xamarin.Forms.Xaml;
-    using XamlAnimatedGradient;
 	using System.Reactive.Linq;
 	using System.Reactive.Disposables;
     using ReactiveUI;

@@ -11,7 +11,6 @@ using CaptivatePrime.ViewModels;
 using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using CaptivatePrime.Pages.MyLibrary;
-using CarouselView.FormsPlugin.Abstractions;
 using FFImageLoading.Forms;
 using CaptivatePrime.CustomRenderers;
 using CaptivatePrime.Pages.Explore;

@@ -2,7 +2,6 @@ using System.Reactive.Linq;
 using CaptivatePrime.ViewModels;
 using FFImageLoading.Forms;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

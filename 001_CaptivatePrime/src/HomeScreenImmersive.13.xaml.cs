@@ -7,7 +7,6 @@ using CaptivatePrime.ViewModels;
 using FFImageLoading.Transformations;
 using Plugin.Connectivity;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

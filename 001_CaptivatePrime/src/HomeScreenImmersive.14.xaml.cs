@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ReactiveUI.XamForms;
 using ReactiveUI;
 using ReactiveUI.Legacy;
 using CaptivatePrime.Model;

@@ -1,6 +1,5 @@
 using CaptivatePrime.Util;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using CaptivatePrime.ViewModels;
 using Splat;
 using CaptivatePrime.Api;

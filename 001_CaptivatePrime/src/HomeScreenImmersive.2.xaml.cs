@@ -11,7 +11,6 @@ using CaptivatePrime.ViewModels;
 using OxyPlot;
 using OxyPlot.Series;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using CaptivatePrime.Customs;

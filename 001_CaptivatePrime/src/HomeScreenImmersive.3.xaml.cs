@@ -3,7 +3,6 @@ using CaptivatePrime.Resources;
 using FFImageLoading.Forms;
 using FFImageLoading.Transformations;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using CaptivatePrime.ViewModels;

@@ -1,7 +1,6 @@
 using System;
 using System.Reactive.Disposables;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using FFImageLoading.Forms;

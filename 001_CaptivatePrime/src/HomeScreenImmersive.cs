@@ -6,7 +6,6 @@ using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using XamForms.Controls;
 using PanCardView;
 using XamForms.Controls.Calendar;

@@ -9,7 +9,6 @@ using CaptivatePrime.Resources.Strings;
 using CaptivatePrime.Services;
 using CaptivatePrime.Utils;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using XamForms.Controls;
 using CaptivatePrime.Model;
 using Xamarin.Forms.Xaml;

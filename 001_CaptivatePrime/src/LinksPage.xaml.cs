@@ -7,7 +7,6 @@ using Xamarin.Forms;
 
 using System.Reactive.Subjects;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using System.Reactive.Linq;
 
 

@@ -11,7 +11,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using CaptivatePrime.ViewModels;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using CaptivatePrime.Utils;

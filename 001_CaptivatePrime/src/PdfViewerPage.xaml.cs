@@ -7,7 +7,6 @@ namespace CaptivatePrime
 {
     using System;
     using ReactiveUI;
-    using ReactiveUI.XamForms;
     using System.Reactive.Disposables;
     using System.Reactive.Linq;
     using Xamarin.Forms;

@@ -2,7 +2,6 @@ using System;
 using System.Reactive.Linq;
 using CaptivatePrime.ViewModels;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 namespace CaptivatePrime

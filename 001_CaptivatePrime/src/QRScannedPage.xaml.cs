@@ -2,7 +2,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using CaptivatePrime.Views;
 using CaptivatePrime.ViewModels;
 using CaptivatePrime.Utils;

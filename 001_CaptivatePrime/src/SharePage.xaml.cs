@@ -8,7 +8,6 @@ using System;
 using System.Linq;
 using System.Reactive.Linq;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -4,7 +4,6 @@
  */
 using Microsoft.AppCenter.Analytics;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

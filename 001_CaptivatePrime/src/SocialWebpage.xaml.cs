@@ -2,7 +2,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.Linq.Expressions;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Splat;
 using Xamarin.Forms;
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using CaptivatePrime.Model;
 using CaptivatePrime.Utils;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

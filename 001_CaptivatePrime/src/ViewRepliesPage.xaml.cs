@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using System.Reactive.Linq;
 using CaptivatePrime.Utils;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using System.Threading.Tasks;
 namespace CaptivatePrime

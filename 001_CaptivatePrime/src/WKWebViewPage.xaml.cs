@@ -7,7 +7,6 @@ using System;
 using CaptivatePrime.Core;
 using CaptivatePrime.CustomViews.TapGestureLabel;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

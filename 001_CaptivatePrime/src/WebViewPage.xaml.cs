@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms.Xaml;
 using CaptivatePrime.ViewModels;
 using CaptivatePrime.Services;

@@ -8,7 +8,6 @@ using CaptivatePrime.Services.Api;
 using CaptivatePrime.Utils;
 using Newtonsoft.Json;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 
 namespace CaptivatePrime.Model

@@ -9,7 +9,6 @@ using CaptivatePrime.Utils;
 using CaptivatePrime.Views;
 using Microsoft.AppCenter.Crashes;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Xamarin.Forms;
 
 namespace CaptivatePrime.ViewModels

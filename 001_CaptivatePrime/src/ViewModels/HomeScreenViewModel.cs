@@ -28,7 +28,6 @@ using Xamarin.Forms;
 using System.ComponentModel;
 using OxyPlot.Xamarin.Forms;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 
 namespace CaptivatePrime.ViewModels
 {

@@ -12,7 +12,6 @@ using System.Reactive.Linq;
 
 using Xamarin.Forms;
 
-using ReactiveUI.XamForms;
 using ReactiveUI;
 using CaptivatePrime.Services;
 using CaptivatePrime.Utils;

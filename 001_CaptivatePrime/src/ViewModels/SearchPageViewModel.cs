@@ -34,7 +34,6 @@ using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using System.Linq.Expressions;
 using System.Reactive;
-using ReactiveUI.XamForms;
 using System.Reactive.Concurrency;
 using System.Reactive.Subjects;
 
