@@ -8,7 +8,6 @@ using System.Reactive.Disposables;
 using ReactiveUI;
 using CaptivatePrime.Helpers;
 using Xamarin.Forms.Xaml;
-using FFImageLoading.Forms.Transformations;
 using FFImageLoading.Forms;
 using CaptivatePrime.Views.Common;
 using FFImageLoading;

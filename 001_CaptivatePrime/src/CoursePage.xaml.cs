@@ -11,7 +11,6 @@ using FFImageLoading.Forms;
 using Microsoft.AppCenter.Analytics;
 using ModernHttpClient;
 using PanCardView;
-using PanCardView.Enums;
 using ReactiveUI;
 using Refit;
 using System;

@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using CaptivatePrime.Views;
-using FFImageLoading.Extensions;
 using CaptivatePrime.API;
 using CaptivatePrime.Helpers;
 using CaptivatePrime.Models.Home;

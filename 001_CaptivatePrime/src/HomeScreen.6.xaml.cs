@@ -6,7 +6,6 @@ namespace CaptivatePrime
 	using HttpRequests; 
 	using Xamarin.Forms;
 	using PanCardView;
-	using PanCardView.Processors;
 	using CaptivatePrime.Helpers;
     using CaptivatePrime.Resources;
     using Xamarin.Forms.Xaml;

@@ -21,7 +21,6 @@ using CaptivatePrime.Resources;
 using System.Reactive.Concurrency;
 using CaptivatePrime.Checks;
 using FFImageLoading.Forms;
-using PanCardView.Extensions;
 using CaptivatePrime.Services.Ui;
 
 using DownloadManager.Abstractions;

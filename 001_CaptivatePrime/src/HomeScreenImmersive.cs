@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 using ReactiveUI;
 using XamForms.Controls;
 using PanCardView;
-using XamForms.Controls.Calendar;
 using OxyPlot.Series;
 using OxyPlot;
 using OxyPlot.Axes;
@@ -40,10 +39,8 @@ using CaptivatePrime.Views;
 using Microsoft.AppCenter;
 using CaptivatePrime.PresentationHelpers;
 using OxyPlot.Xamarin.Forms;
-using FFImageLoading.Forms.Platform;
 using FFImageLoading.Transformations;
 using CaptivatePrime.ViewModels.Calendar;
-using XamForms.Controls.Calendar.Events;
 using static CaptivatePrime.ViewModels.SettingsViewModel;
 
 namespace CaptivatePrime

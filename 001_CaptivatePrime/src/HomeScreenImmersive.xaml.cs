@@ -5,7 +5,6 @@ using CaptivatePrime.ViewModels;
 using Newtonsoft.Json.Linq;
 using Splat;
 using Xamarin.Forms;
-using CaptivatePrime.Resources.Strings;
 using CaptivatePrime.Services;
 using CaptivatePrime.Utils;
 using ReactiveUI;

@@ -1,6 +1,5 @@
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using CaptivatePrime.ResourceStrings;
 using CaptivatePrime.ViewModels;
 using Plugin.Connectivity;
 using ReactiveUI;

@@ -15,6 +15,32 @@ using Akavache.Sqlite3;
 using SQLite;
 using ReactiveUI;
 using Splat;
+using System.Reactive.Linq;
+using Newtonsoft.Json;
+using Plugin.Connectivity;
+using Xamarin.Forms;
+using Refit;
+using FFImageLoading.Cache;
+using FFImageLoading;
+using System.Net.Http.Headers;
+using System.Reactive.Disposables;
+using System.Reactive.Subjects;
+using System.Reactive.Threading.Tasks;
+using System.Runtime.CompilerServices;
+using CaptivatePrime.Utils;
+using Microsoft.AppCenter.Crashes;
+using CaptivatePrime.Helpers;
+using CaptivatePrime.Models;
+using CaptivatePrime.API;
+using CaptivatePrime.Repos;
+using CaptivatePrime;
+using System.Text;
+using System.Collections.Concurrent;
+using System.Text.RegularExpressions;
+using CaptivatePrime.Views;
+using CaptivatePrime.Models.Content;
+using CaptivatePrime.Models.DataStore;
+using FFImageLoading.Svg.Forms;
 
 namespace CaptivatePrime.Utils
 {
@@ -628,6 +654,1613 @@ namespace CaptivatePrime.Utils
             // The same id list is always returned; the caller gets the results through the cache
             // keys, not through this value.
             return ids;
+        }
+
+        public async Task GetCompleteLOsWithIds(string key, string ids, CancellationTokenSource tokenSource)
+        {
+            // A null or already cancelled token source skips the request, so nothing is written
+            // under the key.
+            if (tokenSource == null || tokenSource.IsCancellationRequested)
+            {
+                return;
+            }
+
+            try
+            {
+                var response = await apiService.UserInitiated.GetCompleteLOsWithIds(ids, Authorize.Instance.getAuthForHeader(false), tokenSource.Token);
+                // The converted list is stored under the given key; any failure in the request or
+                // conversion is swallowed, leaving whatever was cached before.
+                await jsonApiConverter.ConvertList<LearningObject>(response, key, tokenSource, true);
+            }
+            catch (Exception e) { }
+        }
+
+        public async Task<string> GetResponseForPlayerFromServer(Func<Task<System.Net.Http.HttpResponseMessage>> fetchFunc)
+        {
+            var response = await fetchFunc();
+            if (response != null)
+            {
+                try
+                {
+                    // Any non-success status, or a failure reading the body, yields an empty
+                    // string rather than an exception, so callers cannot tell an error from an
+                    // empty body.
+                    response.EnsureSuccessStatusCode();
+                    return await response.Content.ReadAsStringAsync();
+                }
+                catch (Exception e)
+                {
+                    return string.Empty;
+                }
+            }
+
+            return string.Empty;
+        }
+
+        public async Task GetCompleteLOs<V>(string key, string param, CancellationTokenSource tokenSource)
+            where V : PrimeJsonApiResponseBase
+        {
+            if (tokenSource == null || tokenSource.IsCancellationRequested)
+            {
+                return;
+            }
+
+            // Only LearningObject content is fetched here; any other type returns without a
+            // request, so the Recommendation exception below never takes effect once this check
+            // passes.
+            if (typeof(V) != typeof(LearningObject))
+            {
+                return;
+            }
+
+            // An empty param is rejected before any request, so a missing filter never reaches the
+            // server.
+            if (string.IsNullOrEmpty(param) && typeof(V) != typeof(Recommendation))
+            {
+                return;
+            }
+
+            try
+            {
+                var response = await apiService.UserInitiated.GetCompleteLOs(param, Authorize.Instance.getAuthForHeader(false), tokenSource.Token);
+                await jsonApiConverter.ConvertPaginatedObject<V>(response, key, tokenSource, true);
+            }
+            catch (Exception e) { }
+        }
+
+        /// <summary>
+        /// Loads the offline learning stored for the key.
+        /// </summary>
+        /// <returns>The offline learning, or null if it is not found.</returns>
+        /// <param name="key">The key into the cache.</param>
+        /// <param name="offlineKey">The offline key.</param>
+        /// <typeparam name="V">Object type.</typeparam>
+        private async Task<PaginatedObject<V>> FetchOfflineLearning<V>(string key, string offlineKey)
+            where V : PrimeJsonApiResponseBase
+        {
+            try
+            {
+                return await this.LoadOfflineLearning<V>(key, offlineKey);
+            }
+            catch (KeyNotFoundException)
+            {
+                return default;
+            }
+        }
+
+        /// <summary>
+        /// Checks the system response status code. IF 401, unauth call made.
+        /// </summary>
+        /// <param name="fetchFunc">API Call.</param>
+        /// <returns></returns>
+        public async Task CheckSystemStatus(Func<Task<System.Net.Http.HttpResponseMessage>> fetchFunc)
+        {
+            var response = await fetchFunc();
+            try
+            {
+                if (response != null)
+                {
+                    response.EnsureSuccessStatusCode();
+                }
+            }
+            catch
+            {
+                // Only a 401 is acted on; other failing status codes are swallowed and the method
+                // returns normally. The request runs before the try, so a thrown fetch is not
+                // caught here.
+                if (response.StatusCode.Equals(System.Net.HttpStatusCode.Unauthorized))
+                {
+                    var responseJson = await jsonApiConverter.ExtractJsonContent(response);
+                    // An invalid user state signs the user out before the security error is
+                    // raised, so callers see the exception after the session is already cleared.
+                    if (responseJson.SelectToken("$.code").ToString().Equals("USER_STATE_INVALID"))
+                    {
+                        Helper.Instance.Signout();
+                    }
+                    throw new SecurityException("SecurityError"); ;
+                }
+            }
+        }
+
+        /// <summary>
+        /// GET the Iframely detail data for the passed URL.
+        /// </summary>
+        /// <returns>The iframely data.</returns>
+        /// <param name="url">URL.</param>
+        public async Task<JToken> GetIframelyData(string url, Func<Task<System.Net.Http.HttpResponseMessage>> fetchFunc)
+        {
+            var response = await fetchFunc();
+            var responseJson = await jsonApiConverter.ExtractJsonContent(response);
+
+            // The JSON is kept in the in-memory object store under the URL itself, so a later
+            // lookup by the same URL reads it from there.
+            Helper.Instance.SetObjectInStore(url, responseJson);
+            return responseJson;
+        }
+
+        private async Task<string> GetStringResponse(Func<Task<System.Net.Http.HttpResponseMessage>> fetchFunc)
+        {
+            var response = await fetchFunc();
+            return await jsonApiConverter.ExtractJsonAsString(response);
+        }
+
+        public async Task<string> GetDataForKey(string key, Func<Task<System.Net.Http.HttpResponseMessage>> fetchFunc, bool force)
+        {
+            // The key and force flag are not used; every call goes to the server.
+            return await GetStringResponse(fetchFunc);
+        }
+
+        public void ClearLRSPost()
+        {
+            try
+            {
+                // Removes the queued learning records; a missing entry is not an error.
+                BlobCache.UserAccount.InvalidateObject<List<Tuple<string, string, string, string>>>("LRSPost");
+            }
+            catch (KeyNotFoundException) { }
+        }
+
+        /// <summary>
+        /// Gets the cached mapping path for a content or content structure key.
+        /// </summary>
+        /// <returns>The mapping path.</returns>
+        /// <param name="key">Key.</param>
+        public async Task<string> getMappingPath(string key)
+        {
+            string basePath = null;
+            string mappingKey = null;
+            // For "base/content/x/y" the mapping is stored under "base/content"; for
+            // "base/contentStructureInfo.json" it is stored under "base". Any other key leaves
+            // mappingKey null.
+            if (key.Contains("/content/"))
+            {
+                basePath = key.Split(new string[] { "/content/" }, StringSplitOptions.None)[0];
+                mappingKey = basePath + "/content";
+            }
+            else if (key.Contains("/contentStructureInfo.json"))
+            {
+                basePath = key.Split(new string[] { "/contentStructureInfo.json" }, StringSplitOptions.None)[0];
+                mappingKey = basePath;
+            }
+
+            // The empty string is passed as the value to fall back on when the mapping is not
+            // cached.
+            return await GetFromCache(mappingKey, "");
+        }
+
+        public bool IfExistsOffline(string key)
+        {
+            // Content counts as offline only when its "_downloaded" count is above zero. Running
+            // on the thread pool and waiting blocks the caller until the cache read finishes.
+            var task = Task.Run(async () => await GetDownloadCount(key + "_downloaded") > 0);
+            task.Wait();
+            return task.Result;
+        }
+
+        public void invalidateData()
+        {
+            try
+            {
+                // User and in-memory caches and the object store are all cleared; an exception
+                // part way through leaves the remaining ones intact.
+                BlobCache.UserAccount.InvalidateAll();
+                BlobCache.InMemory.InvalidateAll();
+                Helper.Instance.InvalidateStore();
+            }
+            catch (Exception e) { }
+        }
+
+        private async Task<bool> checkIfLOEntryExistsInMyLearning(string loid)
+        {
+            var downloadedList = await getListOfDownloadedLO();
+            return downloadedList.Contains(loid);
+        }
+
+        public void ClearCacheEntry(string key)
+        {
+            BlobCache.UserAccount.Invalidate(key);
+        }
+
+        /// <summary>
+        /// Inserts the object into the user cache and flushes the cache.
+        /// </summary>
+        /// <returns>Unit.</returns>
+        /// <param name="key">The key into the cache.</param>
+        /// <param name="x">The object to store.</param>
+        private async Task<Unit> UpdateASync<T>(string key, T x)
+        {
+            await BlobCache.UserAccount.InsertObject(key, x);
+            // Flushing right after the insert writes the entry to disk before returning.
+            await BlobCache.UserAccount.Flush();
+
+            return Unit.Default;
+        }
+
+        private async Task<AccountInfo> GetAccountInfoFromCache()
+        {
+            try
+            {
+                string previousSubDomain = "previousSubDomain";
+                // The in-memory object store is checked first so the persistent cache is read only
+                // when it has no entry; any failure returns null.
+                if (Helper.Instance.objectStore.ContainsKey(previousSubDomain))
+                {
+                    return Helper.Instance.GetObjectFromStore<AccountInfo>(previousSubDomain);
+                }
+
+                return await BlobCache.UserAccount.GetObject<AccountInfo>(previousSubDomain);
+            }
+            catch (Exception e) { }
+            return null;
+        }
+
+        /// <summary>
+        /// Gets the user info by ID from the local cache.
+        /// </summary>
+        /// <returns>The user info by I.</returns>
+        public async Task<UserInfo> GetUserInfoByID()
+        {
+            try
+            {
+                // User info is cached per user under the user ID followed by "_user"; a missing
+                // entry returns null.
+                var userobject = await BlobCache.UserAccount.GetObject<UserInfo>(Authorize.Instance.getUserID() + "_user");
+                return userobject;
+            }
+            catch (Exception e)
+            {
+
+            }
+            return null;
+        }
+
+        public async Task<Tuple<bool, bool, bool, bool>> GetEnabledModulesList()
+        {
+            try
+            {
+                string tenantConfig = "tenant_config";
+                // The in-memory tenant config takes precedence over the cached copy.
+                if (Helper.Instance.objectStore.ContainsKey(tenantConfig))
+                {
+                    var cfg = Helper.Instance.GetObjectFromStore<Config>(tenantConfig);
+                    return getEnabledStatus(cfg);
+                }
+
+                var configObjects = await BlobCache.UserAccount.GetObject<Config>(tenantConfig);
+                return getEnabledStatus(configObjects);
+            }
+            catch (Exception e) { }
+
+            // With no readable config every module is reported as disabled.
+            return new Tuple<bool, bool, bool, bool>(false, false, false, false);
+        }
+
+        public async Task<Tuple<bool, bool, bool, bool>> GetImmersiveViewListDetails()
+
+        {
+
+            try
+
+            {
+                // Any failure to read the cached tuple, a missing key included, is swallowed and
+                // ends as null, so callers must treat null as "no saved preference".
+                var retVal = await BlobCache.UserAccount.GetObject<Tuple<bool, bool, bool, bool>> ("ImmersiveListDetails");
+                return retVal;
+            }
+            catch(Exception )
+            {
+
+            }
+
+            return null;
+        }
+        /// <summary>
+        /// Flushes right after the insert so the preference is written to the persistent store
+        /// before the method completes.
+        /// </summary>
+        public async Task SetImmersiveViewListDetails(Tuple<bool, bool, bool, bool> immersiveListDetails)
+        {
+            await BlobCache.UserAccount.InsertObject<Tuple<bool, bool, bool, bool>>("ImmersiveListDetails", immersiveListDetails);
+            await BlobCache.UserAccount.Flush();
+        }
+        public async Task<AccountInfo> GetAccountInfo()
+        {
+
+            try
+            {
+                var retVal = await BlobCache.UserAccount.GetObject<AccountInfo>("accountInfo");
+                return retVal;
+            }
+            catch (Exception ex)
+            {
+
+            }
+
+            return null;
+        }
+        public async Task SetAccountLogo(byte[] bytes)
+        {
+            // Unlike the other setters this one does not flush, so the logo may stay unwritten
+            // until the cache flushes on its own.
+            await BlobCache.UserAccount.Insert("accountLogoImage", bytes);
+        }
+        public async Task<Unit> SetObjectDb<T>(string key, T data)
+        {
+            // A failed insert is swallowed, yet the flush below still runs and Unit is returned,
+            // so callers cannot tell that the write failed.
+            try
+            {
+                await BlobCache.UserAccount.InsertObject<T>(key, data);
+            }
+            catch (Exception e )
+            {
+
+            }
+            await BlobCache.UserAccount.Flush();
+            return Unit.Default;
+        }
+
+        public async Task<byte[]> GetAccountLogo()
+        {
+            try
+            {
+                var retVal = await BlobCache.UserAccount.Get("accountLogoImage");
+                return retVal;
+            }
+            catch (KeyNotFoundException)
+            {
+            }
+
+            return null;
+        }
+      
+        public async Task<PaginatedObject<LearningObject>> GetOfflineCourses(string key)
+        {
+            try
+            {
+                var data = await BlobCache.UserAccount.GetObject<PaginatedObject<LearningObject>>(key);
+                return data;
+            }
+            catch (Exception)
+            {
+            }
+
+            return null;
+        }
+        
+        public async Task<PaginatedObject<V>> GetOfflineList<V>(string offlineKey, string key) where V : PrimeJsonApiResponseBase
+
+        {
+            try
+            {
+                var retVal = await BlobCache.UserAccount.GetObject<PaginatedObject<V>>(offlineKey);
+                // Refills the shared list object in place instead of returning a new one, so
+                // anything already bound to "{key}_list" sees the offline items.
+                var offlineList = Helper.Instance.GetObjectFromStore<ReactiveList<V>>($"{key}_list");
+                offlineList.Clear();
+                foreach(var item in retVal.Data)
+                {
+                    // Each item goes through the object store by its key, and the list keeps what
+                    // that call returns rather than the raw cached item.
+                    offlineList.Add(Helper.Instance.CopyToObjectStore(item.Key, item));
+                }
+                // Only Data is carried over; the other fields of the cached page are dropped.
+                return new PaginatedObject<V> { Data = offlineList };
+            }
+
+            catch(Exception ex)
+            {
+
+            }
+
+            return null;
+        }
+        public async Task DeleteObject(string key)
+        {
+            await BlobCache.InMemory.Invalidate(key);
+        }
+
+        public async Task DeleteVariantObject(string key)
+        {
+            await BlobCache.InMemory.Invalidate(key);
+        }
+     
+        public async Task DeleteModules(string key)
+        {
+            await BlobCache.InMemory.Invalidate($"{key}_modules");
+        }
+
+        public async Task<V> GetObjectDb<V>(string key, bool toCopy)
+        {
+            try
+            {
+                // Only a missing key is caught here; other read failures reach the caller, and a
+                // missing key gives default(V).
+                var retVal = await BlobCache.UserAccount.GetObject<V>(key);
+                if (toCopy && retVal != null)
+                {
+                    Helper.Instance.CopyToObjectStore(key, retVal);
+                }
+                return retVal;
+            }
+            catch (KeyNotFoundException)
+            {
+            }
+
+            return default(V);
+        }
+
+        /// <summary>
+        /// Picks the cache key from the type: job aids go to "MyOfflineJobAid" and everything else
+        /// to "MyOfflineLearning". The in-memory store is checked before the Akavache cache.
+        /// </summary>
+        public async Task<Unit> StoreOfflineJobAidMetadata(string loid, LearningObjectType lotype)
+        {
+            PaginatedObject<LearningObject> myJobAidList = null;
+            string userJobAidKey = "";
+            if(lotype == LearningObjectType.jobAid)
+            {
+                userJobAidKey = "MyOfflineJobAid"; 
+            }
+            else
+            {
+                userJobAidKey = "MyOfflineLearning";
+            }
+            
+            try
+            {
+                if(Helper.Instance.objectStore.ContainsKey(userJobAidKey))
+                {
+                    myJobAidList = Helper.Instance.GetObjectFromStore<PaginatedObject<LearningObject>>(userJobAidKey);
+                }
+                else
+                {
+                    // Akavache raises KeyNotFoundException for a key it has never stored. The
+                    // catch below treats that as having nothing to trim.
+                    var pulledObject = await Akavache.BlobCache.UserAccount.GetObject<PaginatedObject<LearningObject>>(userJobAidKey).FirstOrDefaultAsync();
+                    if (pulledObject != null && pulledObject.Data != null)
+                    {
+                        // A list read from disk with non-null Data is copied into the in-memory
+                        // store, so later calls find it there without another disk read.
+                        myJobAidList = CopyOfflineLearningToStore(userJobAidKey, pulledObject);
+                    }
+                    else
+                    {
+                        myJobAidList = pulledObject;
+                    }
+                }
+
+                if(myJobAidList != null)
+                {
+                    // Only entries whose Key equals loid are kept. The three branches below depend
+                    // on how many matched.
+                    List<LearningObject> newJobAidsToUpdate = myJobAidList.Data.Where((arg) => arg.Key == loid).ToList();
+                    int updatedJobAidsCount = newJobAidsToUpdate.Count;
+                    // When every entry matches loid, the list would come out unchanged, so nothing
+                    // is written.
+                    if (myJobAidList.Data.ToList().Count == updatedJobAidsCount)
+                    {
+                        return await Task.Run(() => { return Unit.Default; });
+                    }
+                    else
+                    {
+                        // When no entry matches, the key is dropped from both the in-memory store
+                        // and the Akavache cache, rather than storing an empty list.
+                        if(updatedJobAidsCount == 0)
+                        {
+                            Helper.Instance.RemoveKeyFromStore(userJobAidKey);
+                            await Akavache.BlobCache.UserAccount.Invalidate(userJobAidKey);
+                            return await Task.Run(() => { return Unit.Default; });
+                        }
+                        // Otherwise the stored list is replaced by the matching entries only and
+                        // written back under the same key.
+                        myJobAidList.Data = new ReactiveList<LearningObject>(newJobAidsToUpdate);
+                        await FlushObject(userJobAidKey, myJobAidList);
+                    }
+                }
+            }
+            catch (KeyNotFoundException)
+            {
+
+            }
+
+            return await Task.Run(() => { return Unit.Default; });
+        }
+
+        public async Task<Unit> StoreMyLearningMetaInformation(LearningObject loObject)
+        {
+            // An entry whose Id is already listed is updated in place, so the same Id is never
+            // appended twice.
+            if(await checkIfLOEntryExistsInMyLearning(loObject.Id))
+            {
+                return await UpdateMyLearningObject(loObject);
+            }
+            ReactiveList<LearningObject> myLearningList = new ReactiveList<LearningObject>();
+            myLearningList.Add(loObject);
+            PaginatedObject<LearningObject> pulledObject = null;
+            string userAssignmentKey = "MyOfflineLearning";
+            try
+            {
+                if (Helper.Instance.objectStore.ContainsKey(userAssignmentKey))
+                {
+                    pulledObject = Helper.Instance.GetObjectFromStore<PaginatedObject<LearningObject>>(userAssignmentKey);
+                }
+                else
+                {
+                    var dataPresent = await Akavache.BlobCache.UserAccount.GetObject<PaginatedObject<LearningObject>>(userAssignmentKey).FirstOrDefaultAsync();
+                    if (dataPresent != null && dataPresent.Data != null)
+                    {
+                        pulledObject = CopyOfflineLearningToStore(userAssignmentKey, dataPresent);
+                    }
+                    else
+                    {
+                        pulledObject = dataPresent;
+                    }
+                
+                }
+                
+                // With no list in memory or on disk, a new single-item list is created. Next is
+                // null because the local list has no further page.
+                if (pulledObject == null)
+                {
+                    pulledObject = new PaginatedObject<LearningObject>();
+                    pulledObject.Data = myLearningList;
+                    pulledObject.Next = null;
+                }
+                else
+                {
+                    
+                    // Appends the new item to the list already in memory or on disk. That list
+                    // object is then flushed as a whole.
+                    pulledObject.Data.AddRange(myLearningList);
+                }
+                await FlushObject(userAssignmentKey, pulledObject);
+            }
+            catch (KeyNotFoundException)
+            {
+                // A missing cache key starts the list fresh with only this item.
+                PaginatedObject<LearningObject> newObj = new PaginatedObject<LearningObject>();
+                newObj.Data = myLearningList;
+                newObj.Next = null;
+                Helper.Instance.SetObjectInStore(userAssignmentKey, newObj);
+                await FlushObject(userAssignmentKey, newObj);
+            }
+
+            return await Task.Run(() => { return Unit.Default; });
+        }
+
+        public async Task<Unit> StoreOfflineLearningMetaInformation(LearningObject loObject)
+        {
+            // A null item leaves the cache untouched.
+            if (loObject == null)
+            {
+                return await Task.Run(() => { return Unit.Default; });
+            }
+            
+            ReactiveList<LearningObject> myLearningList = new ReactiveList<LearningObject>();
+            myLearningList.Add(loObject);
+            PaginatedObject<LearningObject> pulledObject = null;
+            string userAssignmentKey = "MyOfflineLearning";
+            try
+            {
+                if (Helper.Instance.objectStore.ContainsKey(userAssignmentKey))
+                {
+                    pulledObject = Helper.Instance.GetObjectFromStore<PaginatedObject<LearningObject>>(userAssignmentKey);
+                }
+                else
+                {
+                    var dataPresent = await Akavache.BlobCache.UserAccount.GetObject<PaginatedObject<LearningObject>>(userAssignmentKey).FirstOrDefaultAsync();
+                    if (dataPresent != null && dataPresent.Data != null)
+                    {
+                        pulledObject = CopyOfflineLearningToStore(userAssignmentKey, dataPresent);
+                    }
+                    else
+                    {
+                        pulledObject = dataPresent;
+                    }
+
+                }
+
+                if (pulledObject == null)
+                {
+                    pulledObject = new PaginatedObject<LearningObject>();
+                    pulledObject.Data = myLearningList;
+                    pulledObject.Next = null;
+                    Helper.Instance.SetObjectInStore(userAssignmentKey, pulledObject);
+                }
+                else
+                {
+                    // For an existing list, the item is not added to Data. It is copied into the
+                    // object store under its own Key, and the list is flushed as it was found.
+                    Helper.Instance.CopyToObjectStore(loObject.Key, loObject);
+                }
+                await FlushObject(userAssignmentKey, pulledObject);
+            }
+            catch (KeyNotFoundException)
+            {
+                PaginatedObject<LearningObject> newObj = new PaginatedObject<LearningObject>();
+                newObj.Data = myLearningList;
+                newObj.Next = null;
+                Helper.Instance.SetObjectInStore(userAssignmentKey, newObj);
+                await FlushObject(userAssignmentKey, newObj);
+            }
+            catch (Exception)
+            {
+                // Any other failure replaces the stored list with a list that holds only this
+                // item. Entries that were there before are not carried over.
+                pulledObject = new PaginatedObject<LearningObject>();
+                pulledObject.Data = myLearningList;
+                pulledObject.Next = null;
+                Helper.Instance.SetObjectInStore(userAssignmentKey, pulledObject);
+                await FlushObject(userAssignmentKey, pulledObject);
+            }
+
+            return await Task.Run(() => { return Unit.Default; });
+        }
+
+		public async Task<Unit> SaveToDBOffline (LearningObject loObject)
+		{
+            var userdata = new ReactiveList<LearningObject> { loObject };
+            string keyid = "MyOfflineJobAid";
+            try
+            {
+                // The in-memory store is checked first; the cache lookup only runs when the key is
+                // not held in memory, and a missing cache key throws KeyNotFoundException rather
+                // than returning null.
+                var jobsinfo = Helper.Instance.objectStore.ContainsKey(keyid) ? Helper.Instance.GetObjectFromStore<PaginatedObject<LearningObject>>(keyid) : await BlobCache.UserAccount.GetObject<PaginatedObject<LearningObject>>(keyid).FirstOrDefaultAsync();
+                // Only a list with non-null Data is passed through CopyOfflineLearningToStore; a
+                // list whose Data is null is kept as is, and a null list falls through to creating
+                // a new one below.
+                var jobs = jobsinfo != null && jobsinfo.Data != null ? CopyOfflineLearningToStore(keyid, jobsinfo) : jobsinfo;
+                if (jobs == null)
+                {
+                    jobs = new PaginatedObject<LearningObject>();
+                    jobs.Data = userdata;
+                    jobs.Next = null;
+                }
+                else
+                {
+                    // Appending does not check for an item already saved, so saving the same
+                    // learning object twice stores it twice.
+                    jobs.Data.AddRange(userdata);
+                }
+                await FlushObject(keyid, jobs);
+            }
+            catch (KeyNotFoundException ex)
+            {
+                // Store this for sync purposes
+                var newjobs = new PaginatedObject<LearningObject>();
+                // A first save on this key ends here: the new single-item list is put in the
+                // in-memory store as well as flushed, so later saves find it there.
+                newjobs.Data = userdata;
+                newjobs.Next = null;
+                Helper.Instance.SetObjectInStore(keyid, newjobs);
+                await FlushObject(keyid, newjobs);
+            }
+			return await Task.Run(() => Unit.Default); // background
+		}
+
+        public async Task MigrateUserOfflineData()
+        {
+            bool keyupdated = false;
+            try
+            {
+                // A missing flag means migration has never run, so the exception is swallowed and
+                // keyupdated stays false.
+                keyupdated = await BlobCache.UserAccount.GetObject<bool>("UpdatedKeys");
+            }
+            catch (KeyNotFoundException ex) { }
+            if (!keyupdated)
+            {
+                var migrater = new KeymappingForOffline();
+                migrater.courseKey = "MyLOPageDetails_";
+                migrater.lpCertKey = "MySubLOPageDetails_";
+                migrater.notesKey = "MyLOPageNotesDetails_";
+                // The key list is read once, up front; keys written during migration are not in
+                // it.
+                migrater.allKeys = await BlobCache.UserAccount.GetAllKeys();
+                if (migrater.allKeys.Contains("MyOfflineLearning"))
+                {
+                    var myLearning = await BlobCache.UserAccount.GetObject<PaginatedObject<LearningObject>>("MyOfflineLearning");
+                    if (myLearning != null)
+                    {
+                        await migrater.updateUserKeys(myLearning);
+                    }
+                }
+
+                if (migrater.allKeys.Contains("MyOfflineJobAid"))
+                {
+                    var myJobAids = await BlobCache.UserAccount.GetObject<PaginatedObject<LearningObject>>("MyOfflineJobAid");
+                    if (myJobAids != null)
+                    {
+                        await migrater.updateUserKeys(myJobAids);
+                    }
+                }
+
+                if (migrater.allKeys.Contains(Authorize.Instance.getUserID() + "_user"))
+                {
+                    var userInfo = await BlobCache.UserAccount.GetObject<UserInfo>(Authorize.Instance.getUserID() + "_user");
+                    // The profile is rewritten under its own Key before the old user-id key is
+                    // removed, so a failure between the two leaves a copy rather than none.
+                    await BlobCache.UserAccount.InsertObject(userInfo.Key, userInfo);
+                    await BlobCache.UserAccount.InvalidateObject<UserInfo>(Authorize.Instance.getUserID() + "_user");
+                }
+                // Set last, so an exception earlier in migration leaves the flag unset and
+                // migration runs again on the next call.
+                await BlobCache.UserAccount.InsertObject("UpdatedKeys", true);
+            }
+        }
+
+        sealed class KeymappingForOffline
+        {
+            public string courseKey;
+            public string lpCertKey;
+            public IEnumerable<string> allKeys;
+            public string notesKey;
+                   
+            internal async Task updateUserKeys (PaginatedObject<LearningObject> pobject)
+            {
+                foreach (var lo in pobject.Data)
+                {
+                    try
+                    {                        
+                        // Courses and job aids were cached under courseKey; every other type under
+                        // lpCertKey.
+                        var key = lo.LoType.Equals(LearningObjectType.course) || lo.LoType.Equals(LearningObjectType.jobAid) ? courseKey : lpCertKey;
+                        if (allKeys.Contains(key + lo.Id))
+                        {
+                            var newLO = await BlobCache.UserAccount.GetObject<LearningObject>(key + lo.Id);
+                            await BlobCache.UserAccount.InsertObject(lo.Key, newLO);
+                            await BlobCache.UserAccount.InvalidateObject<LearningObject>(key + lo.Id);
+                        }
+                        // Job aids carry no notes, so only other types have notes moved to the
+                        // "<Id>_notes" key.
+                        if (!lo.LoType.Equals(LearningObjectType.jobAid) && allKeys.Contains(notesKey + lo.Id))
+                        {
+                            var newNotes = await BlobCache.UserAccount.GetObject<IEnumerable<Notes>>(notesKey + lo.Id);
+                            await BlobCache.UserAccount.InsertObject(lo.Id + "_notes", newNotes);
+                            await BlobCache.UserAccount.InvalidateObject<IEnumerable<Notes>>(notesKey + lo.Id);
+                        }
+                    }
+                    catch (KeyNotFoundException ex)
+                    {
+
+                    }
+                }
+            }
+        }
+
+		async Task<Unit> FlushToDisk ()
+		{
+			return await BlobCache.UserAccount.Flush();
+		}
+
+        public async Task<Unit> SaveLearningObject(LearningObject loObject)
+        {
+            await BlobCache.UserAccount.InsertObject(loObject.Key, loObject);
+            Helper.Instance.SetObjectInStore(loObject.Key, loObject);
+            return await BlobCache.UserAccount.Flush();
+        }
+
+        public async Task<Unit> InsertLearningObject(LearningObject loObject)
+        {
+            return await BlobCache.UserAccount.InsertObject(loObject.Key, loObject);
+        }
+
+        public async Task<Unit> DownloadNotesActivity(string loid)
+        {
+            var key = loid + "_notes";
+            var networkReply = await apiService.UserInitiated.GetNotes(loid, Authorize.Instance.getAuthForHeader());
+            var _ = await jsonApiConverter.ConvertList<Notes>(networkReply, key, Helper.Instance.TokenSource);
+
+            await Task.Delay(2000);
+            var notes = Helper.Instance.GetObjectFromStore<ReactiveList<Notes>>(key);
+            ReactiveList<Notes> newNotes;
+            lock (notes)
+            {
+                newNotes = new ReactiveList<Notes>(notes);
+            }
+
+            await BlobCache.UserAccount.InsertObject(key, newNotes);
+            await BlobCache.UserAccount.Flush();
+            return Unit.Default;
+        }
+
+        public async Task<Unit> InsertDictionary(string key, Dictionary<string, string> val)
+        {
+            await BlobCache.UserAccount.InsertObject(key, val);
+            return await BlobCache.UserAccount.Flush();
+        }
+
+        public async Task<int> DownloadLoLActivity(bool lolIsEnabled)
+        {
+            var tokenList = await this.getListOfDownloadedLO();
+            var alldownloadedKeysAndOthers = await Observable.GetAwaiter(BlobCache.UserAccount.GetAllKeys());
+            if (lolIsEnabled)
+            {
+				var listofLoLCandidates = await this.getListOfLOLCandidates(tokenList);
+				Device.BeginInvokeOnMainThread
+				(
+					() =>
+					{
+						DependencyService.Get<IPlatformServices>();
+						if (listofLoLCandidates.Count > 0)
+						{
+							Device.BeginInvokeOnMainThread
+							(
+								() =>
+								{
+									Locator.CurrentMutable.GetService<INavigationService>().PushAsync(new ViewModels.LoLPageViewModel(listofLoLCandidates));
+								}
+							);
+						}
+						else
+						{
+							Helper.Instance.SetIsAlreadyCheckngForLOL(false);
+						}
+					}
+				);
+				if (Device.RuntimePlatform == "Android")
+				{
+					return 0;
+				}
+			}
+
+            List<string> downloadedStringCourses
+                = alldownloadedKeysAndOthers.Where(x => x.Contains("_downloaded")).ToList()
+                                            .Where(x => x.StartsWith("course:")).ToList();
+            var courseKeys = new List<string>();
+            downloadedStringCourses.All(x => { courseKeys.Add(x.Replace("_downloaded", "")); return true; });
+            foreach (string key in courseKeys)
+            {
+                bool isDownloaded = tokenList.Contains(key);
+                await Helper.Instance.updateOfflineCourseStatus(key, isDownloaded);
+            }
+
+            List<string> downloadedStringLOs
+                = alldownloadedKeysAndOthers.Where(x => x.Contains("_downloaded")).ToList()
+                                                     .Where(x => !(x.StartsWith("course:"))).ToList();
+            var loKeys = new List<string>();
+            downloadedStringLOs.All(x => { loKeys.Add(x.Replace("_downloaded", "")); return true; });
+            foreach (string key in loKeys)
+            {
+                bool isDonwloaded = tokenList.Contains(key);
+                await Helper.Instance.updateOfflineLOStatus(key, isDonwloaded);
+            }
+            await BlobCache.UserAccount.Flush();
+
+            return 0;
+        }
+
+        async Task<List<LoLEntry>> getListOfLOLCandidates(List<string>loList)
+        {
+            var allKeysTask = Observable.GetAwaiter(BlobCache.UserAccount.GetAllKeys());
+            var alreadyChanged = await allKeysTask;
+            var alreadyChangedLoL = alreadyChanged.Where(x => x.Contains("_downloaded") && (!x.StartsWith("course:"))).ToList();
+            var loKeys = new List<string>();
+            alreadyChangedLoL.All(x => { loKeys.Add(x.Replace("_downloaded", "")); return true; });
+
+            var newloList = new List<LoLEntry>();
+            foreach (var fileID in loList)
+            {
+                var loList_fileID = fileID.Replace("_downloaded", "");
+                if (!loKeys.Contains(loList_fileID))
+                {
+                    var dummyLoLEntry = await this.apiService.UserInitiated.DummyMethodForLoList(loList_fileID);
+                    newloList.Add(dummyLoLEntry);
+                }
+            }
+            return newloList;
+        }
+
+        /// <summary>
+        /// Checks if there is any change to LO since its downloaded.
+        /// </summary>
+        /// <returns>list of LO that are updated since they are downloaded.</returns>
+        /// <param name="loList">LO List</param>
+        public async Task<List<LoLEntry>> CheckForLatestLOs(System.Collections.Generic.List<string> loList)
+        {
+            
+            var lolist = new List<LoLEntry>();
+            var keys = await BlobCache.UserAccount.GetAllKeys();
+            // Only cache keys that contain the "_downloaded" marker count as downloaded items.
+            // Entries in loList are compared with these full keys, so each entry must include the
+            // type prefix and the marker.
+            var downloadedKeys = keys.Where(x => x.Contains("_downloaded")).ToList();
+            var jaKeys = downloadedKeys.Where(x => x.StartsWith("jobAid:")).ToList();
+            List<string> jobAidios;
+            jobAidios = new List<string>();
+            // All is used here only as a loop. Its predicate always returns true, so every key is
+            // copied.
+            jaKeys.All(x => { jobAidios.Add(x); return true; });
+            foreach (var item in jobAidios)
+            {
+                if (loList.Contains(item))
+                {
+                    LoLEntry lol = await Helper.Instance.checkIfLOUpdated(item, LearningObjectType.jobAid);
+                    // A null result means the item has not changed since it was downloaded.
+                    if (lol != null)
+                    {
+                        lolist.Add(lol);
+                    }
+                }
+            }
+            var courseKeys = downloadedKeys.Where(x => x.StartsWith("course:")).ToList();
+
+            List<String> courseIds;
+            courseIds = new List<string>();
+            courseKeys.All(x => { courseIds.Add(x); return true; });
+
+
+            foreach (var item in courseIds)
+            {
+                if (loList.Contains(item))
+                {
+                    LoLEntry lol = await Helper.Instance.checkIfLOUpdated(item, LearningObjectType.course);
+                    if (lol != null)
+                    {
+                        lolist.Add(lol);
+                    }
+                }
+            }
+            // Any downloaded key without the course or job aid prefix is checked as a learning
+            // program.
+            var loKeys = downloadedKeys.Where(x => !x.StartsWith("course:") && !x.StartsWith("jobAid:")).ToList();
+
+            List<string> loIds;
+            loIds = new List<string>();
+            loKeys.All(x => { loIds.Add(x); return true; });
+
+
+            foreach (var item in loIds)
+            {
+                if (loList.Contains(item))
+                {
+                    LoLEntry lol = await Helper.Instance.checkIfLOUpdated(item, LearningObjectType.learningProgram);
+                    if (lol != null)
+                    {
+                        lolist.Add(lol);
+                    }
+                }
+            }
+
+            return lolist;
+
+
+        }
+        /// <summary>
+        /// Geting the Key from Blob storage return the Value or make a Service call.
+        /// </summary>
+        /// <returns>(Task<string>)If data is present in Blob Storage, data is returned. 
+        ///         If data is not present in Blob Storage, Service call is made and data from Service is returned.
+        /// </returns>
+        /// <param name="key">Key. when searched in Blob Storage, return Value of the key</param>
+        /// <param name="fetchFunc">when force=False, <parmref name="fetchFunc"/>Service Call</paramref></param>
+        /// <param name="force">If force = true, <parmref name="fetchFunc"/>Service Call</paramref> is made and data is returned. 
+        ///                     If force = false, <parmref name="key"/>key</paramref> is searched and corresponding Value is returned.
+        /// </param>
+        public async Task<string> GetContents(string key, Func<Task<HttpResponseMessage>> fetchFunc, bool force = false)
+        {
+            try
+            {
+                // Forcing a refresh jumps straight to the catch block, so the fetch runs and its
+                // result overwrites the cached value. Any failure while reading the cache or
+                // fetching through it also ends up on that path.
+                if (force) throw new Exception();
+
+                var contentResponse = await BlobCache.UserAccount.GetOrFetchObject(
+                key,
+                async () =>
+                {
+                    return await GetStringResponse(fetchFunc);
+                });
+
+                return contentResponse;
+            }
+            catch (Exception)
+            {
+                var contentResponse = await GetStringResponse(fetchFunc);
+
+                await BlobCache.UserAccount.InsertObject(key, contentResponse);
+
+                return contentResponse;
+            }
+        }
+
+
+
+        public async Task<string> GetStringResponse(Func<Task<HttpResponseMessage>> fetchFunc)
+        {
+            // The body is read whatever the HTTP status is, so an error page is returned and
+            // cached like any other content. If fetchFunc itself faults, fetchTask.Result rethrows
+            // the failure wrapped in an AggregateException.
+            return await fetchFunc.Invoke().ContinueWith(fetchTask =>
+              {
+                  return fetchTask.Result.Content.ReadAsStringAsync();
+              }).Unwrap();
+        }
+
+        /// <summary>
+        /// Saves a string value in Blob storage under the given key.
+        /// </summary>
+        /// <param name="key">Key.</param>
+        /// <param name="val">Value.</param>
+        public async Task<Unit> SaveStringData(string key, string val)
+        {
+            return await BlobCache.UserAccount.InsertObject(key, val);
+        }
+
+        /// <summary>
+        /// Queues the LRS call and schedules the sync job.
+        /// </summary>
+        /// <param name="lrspost">Item1:URL </param>
+        /// <param name="lrspost">Item2:Data </param>
+        /// <param name="lrspost">Item3:Token </param>
+        /// <param name="lrspost">Item4:Method Type (Post,Put,Patch).</param>
+        public async void InjectLRSCall(Tuple<string, string, string, string> lrspost)
+        {
+            IPlatformServices platformservices = DependencyService.Get<IPlatformServices>();
+            bool hasItem = false;
+            try
+            {
+                // Akavache throws KeyNotFoundException when "LRSPost" has never been written. That
+                // case is handled below by starting a new queue that holds only this call.
+                var alllrsPost = BlobCache.UserAccount.GetObject<List<Tuple<string, string, string, string>>>("LRSPost").GetAwaiter().GetResult();
+                // Calls on offline notes are merged into the queue instead of being appended
+                // blindly, so that a note created offline is sent once with its latest content.
+                if (lrspost.Item1.Contains("/note") && lrspost.Item1.Contains("offlineNoteID"))
+                {
+                    if (lrspost.Item4.Equals("PATCH"))
+                    {
+                        // Only the first queued entry with the same URL is changed. It keeps its
+                        // original method and token, and only its data is swapped for the new one.
+                        for (int i = 0; i < alllrsPost.Count; i++)
+                        {
+                            if (alllrsPost[i].Item1.Equals(lrspost.Item1))
+                            {
+                                // The old Item2 of the queued entry is handed to DeleteFile before
+                                // it is replaced.
+                                platformservices.DeleteFile(alllrsPost[i].Item2);
+                                alllrsPost[i] = Tuple.Create(alllrsPost[i].Item1, lrspost.Item2, alllrsPost[i].Item3, alllrsPost[i].Item4);
+                                break;
+                            }
+                        }
+                    }
+                    else if (lrspost.Item4.Equals("DELETE")) {
+                        // A DELETE on an offline note drops every queued call for that URL and
+                        // does not queue the DELETE itself.
+                        alllrsPost.RemoveAll(x => x.Item1.Equals(lrspost.Item1));
+                    }
+                    else {
+                        alllrsPost.Add(lrspost);
+                    }
+                }
+                else {
+                    alllrsPost.Add(lrspost);
+                }
+
+                await BlobCache.UserAccount.InsertObject("LRSPost", alllrsPost);
+                platformservices.ScheduleJob();
+            }
+            catch (KeyNotFoundException)
+            {
+                // The call cannot be added here because the queue does not exist yet; the block
+                // below creates it.
+                hasItem = true;
+            }
+            if (hasItem)
+            {
+                var alluserLRS = new List<Tuple<string, string, string, string>>();
+                alluserLRS.Add(lrspost);
+                await BlobCache.UserAccount.InsertObject("LRSPost", alluserLRS);
+            }
+            // Flush writes pending cache changes to storage, so that the queue is kept if the app
+            // is closed before the sync job runs.
+            await BlobCache.UserAccount.Flush();
+        }
+
+        /// <summary>
+        /// Update Local Note from offline to Server
+        /// </summary>
+        /// <returns>The local note offline to server.</returns>
+        /// <param name="courseId">Course identifier.</param>
+        /// <param name="keyurl">Key has Course SEQID as Prefix.</param>
+        /// <note> Update Local Note from offline to Server</note>
+        public async Task UpdateLocalNoteOfflineToServer(string courseId, string keyurl)
+        {
+            var t = await BlobCache.UserAccount.GetObject<Dictionary<string, string>>(courseId);
+            // The note entry is cleared to an empty string rather than removed, so the key stays
+            // in the course's dictionary.
+            if (t != null && t.ContainsKey(keyurl))
+            {
+                t[keyurl] = "";
+                await SaveLODataForPlayer(courseId, t);
+            }
+        }
+        /// <summary>
+        /// Gets the course data for player.
+        /// </summary>
+        /// <returns>The L object data for player.</returns>
+        /// <param name="courseId">Course identifier.</param>
+        public async Task<Dictionary<string,string>> GetCourseDataForPlayer(string courseId) {
+            // Akavache throws KeyNotFoundException for a course with no stored data; it does not
+            // return null.
+            var t = await BlobCache.UserAccount.GetObject<Dictionary<string, string>>(courseId);
+            return t;
+        }
+
+        /// <summary>
+        /// Creates the course data for player.
+        /// </summary>
+        /// <returns>The L object data for player.</returns>
+        /// <param name="courseId">Course identifier.</param>
+        /// <param name="noteKey">Note.</param>
+        /// <param name="data">Data.</param>
+        /// <param name="currentNoteId">Current note identifier.</param>
+        public async Task CreateLOObjectDataForPayer(string courseId, string noteKey, string data, string currentNoteId)
+        {
+            var t = await BlobCache.UserAccount.GetObject<Dictionary<string, string>>(courseId);
+            // A note is added only when an entry for noteKey already exists. Parse or cast
+            // failures are swallowed, and nothing is saved when they happen.
+            if (t != null && t.ContainsKey(noteKey))
+            {
+                try
+                {
+                    var outerJson = JObject.Parse(t[noteKey]);
+                    var dataArray = (JArray)outerJson["data"];
+                    var json1 = JObject.Parse(data);
+                    // The id inside the incoming payload is replaced with currentNoteId, so later
+                    // updates and deletes can find the note by that id. The payload's "data" must
+                    // be a JSON object.
+                    json1["data"]["id"] = currentNoteId;
+                    dataArray.Add(json1["data"]);
+                    outerJson["data"] = dataArray;
+                    t[noteKey] = JsonConvert.SerializeObject(outerJson);
+                    await SaveLODataForPlayer(courseId, t);
+                }
+                catch (Exception) {
+                }
+            }
+         }
+
+        /// <summary>
+        /// Updates the course data for player.
+        /// </summary>
+        /// <returns>The L object data for player.</returns>
+        /// <param name="courseId">Course identifier.</param>
+        /// <param name="noteKey">Note key.</param>
+        /// <param name="data">Data.</param>
+        /// <param name="currentNoteId">Current note identifier.</param>
+        public async Task UpdateLOObjectDataForPlayer(string courseId, string noteKey, string data, string currentNoteId)
+        {
+            var courseData = await BlobCache.UserAccount.GetObject<Dictionary<string, string>>(courseId);
+
+            if (courseData != null && courseData.ContainsKey(noteKey))
+            {
+                try
+                {
+                    var outerJson = JObject.Parse(courseData[noteKey]);
+                    var dataArray = (JArray)outerJson["data"];
+                    // The note is matched on its id field compared with a quoted string. If no
+                    // note matches, IndexOf returns -1, the indexer below throws, and the catch
+                    // leaves the stored data unchanged.
+                    var jobject = dataArray.SelectToken($"$.[?(@.id == '{currentNoteId}')]");
+                    var json1 = JObject.Parse(data);
+                    var updateIndex = dataArray.IndexOf(jobject);
+                    dataArray[updateIndex] = json1["data"];
+                    outerJson["data"] = dataArray;
+                    courseData[noteKey] = JsonConvert.SerializeObject(outerJson);
+                    await SaveLODataForPlayer(courseId, courseData);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Deletes the course data for player.
+        /// </summary>
+        /// <returns>The course data for player.</returns>
+        /// <param name="courseId">Course identifier.</param>
+        /// <param name="noteKey">Note identifier.</param>
+        /// <param name="currentNoteId">Current note identifier.</param>
+        /// <param name="note">Note.</param>
+        /// <param name="notesList">Notes list.</param>
+        public async Task DeleteOfflineObjectDataForPlayer(string courseId, string noteKey, string currentNoteId, Notes note,List<Notes> notesList)
+        {
+            var courseData = await BlobCache.UserAccount.GetObject<Dictionary<string, string>>(courseId);
+            if (courseData != null && courseData.ContainsKey(noteKey))
+            {
+                // currentNoteId must contain an underscore. A second segment of "offline" marks a
+                // note that was created offline.
+                if (currentNoteId.Split('_')[1].Equals("offline"))
+                {
+                    // Offline notes are removed from the list by reference, while other notes are
+                    // removed by the first entry whose Node matches the id.
+                    notesList.Remove(note);
+                    var outerJson = JObject.Parse(courseData[noteKey]);
+                    var dataArray = (JArray)outerJson["data"];
+                    var jobject = dataArray.SelectToken($"$.[?(@.id == '{currentNoteId}')]");
+                    var updateIndex = dataArray.IndexOf(jobject);
+                    dataArray.RemoveAt(updateIndex);
+                    outerJson["data"] = dataArray;
+                    courseData[noteKey] = JsonConvert.SerializeObject(outerJson);
+                }
+                else
+                {
+                    notesList.Remove(notesList.FirstOrDefault(e => e.Node.Equals(currentNoteId)));
+                    var outerJson = JObject.Parse(courseData[noteKey]);
+                    var dataArray = (JArray)outerJson["data"];
+                    var jobject = dataArray.SelectToken($"$.[?(@.id == '{currentNoteId}')]");
+                    dataArray.Remove(jobject);
+                    outerJson["data"] = dataArray;
+                    courseData[noteKey] = JsonConvert.SerializeObject(outerJson);
+                }
+                // Both branches change only the in-memory dictionary; this single save writes the
+                // result back under the course id.
+                await SaveLODataForPlayer(courseId, courseData);
+            }
+        }
+
+        /// <summary>
+        /// Saves the data from player.
+        /// </summary>
+        /// <returns>The LO data for player.</returns>
+        /// <param name="courseId">Course identifier.</param>
+        /// <param name="LoData">Lo data.</param>
+        public async Task<Unit> SaveLODataForPlayer(string courseId, Dictionary<string,string> LoData) {
+            // The whole dictionary for the course replaces whatever is stored under courseId.
+            return await BlobCache.UserAccount.InsertObject(courseId, LoData);
+        }
+
+        public async Task SaveResponseOffline(string key, string data, string httpmethod)
+        {
+            string courseId = Helper.Instance.getCurrentRunningOfflineLOId();
+
+            // An empty offline course id means no course is playing offline, so nothing is stored.
+            if (Enumerable.Count(courseId).Equals(0))
+                return;
+
+            int lastIndexOf = key.IndexOf(':') + 3;
+            string prefix = key.Substring(0, lastIndexOf);
+            string suffix = key.Substring(lastIndexOf);
+            suffix = suffix.Replace("//", "/");
+            key = prefix + suffix;
+
+            if (key.Contains("note"))
+            {
+                Dictionary<string, string> courseData = await BlobCache.UserAccount.GetObject<Dictionary<string, string>>(courseId);
+                // The last path segment is taken as the note id and removed from the key, so the
+                // key then names the note collection that is looked up in the course data.
+                string currentNoteId = key.Substring(key.LastIndexOf('/') + 1);
+                key = key.Replace("/" + currentNoteId, "");
+                Notes note = null;
+
+                void RemoveNoteFromCourseData(string noteKey)
+                {
+                    if (courseData.ContainsKey(noteKey))
+                    {
+                        try
+                        {
+                            JObject json = JObject.Parse(courseData[noteKey]);
+                            JArray jsonData = (JArray)json["data"];
+                            // Finds the note by id with a JSONPath filter. If no note matches,
+                            // IndexOf returns -1 and RemoveAt throws; the catch then leaves this
+                            // entry unchanged.
+                            JToken JTokenTodelete = ((JToken)jsonData).SelectToken("$.[?(@.id == '" + currentNoteId + "')]");
+                            jsonData.RemoveAt(jsonData.IndexOf(JTokenTodelete));
+                            json["data"] = jsonData;
+                            courseData[noteKey] = JsonConvert.SerializeObject(json);
+                        }
+                        catch (Exception) { }
+                    }
+                }
+
+                async Task RemoveNoteFromNotesList()
+                {
+                    try
+                    {
+                        List<Notes> notesList = await BlobCache.UserAccount.GetObject<List<Notes>>(courseId + "_notes");
+                        int index = notesList.FindIndex(x => x.Id == currentNoteId);
+                        notesList.RemoveAt(index);
+                        // An emptied list is invalidated rather than stored as empty, so a later
+                        // read of the notes key finds no entry at all.
+                        if (notesList.Count.Equals(0))
+                            await BlobCache.UserAccount.InvalidateObject<List<Notes>>(courseId + "_notes");
+                        else
+                            await BlobCache.UserAccount.InsertObject(courseId + "_notes", notesList);
+                        object nullObject;
+                        // Drops the in-memory copy of the notes list so the next read loads the
+                        // updated cached version.
+                        Helper.Instance.objectStore.TryRemove(courseId + "_notes", out nullObject);
+                    }
+                    catch (Exception) { }
+                }
+
+                void UpdateNoteInCourseData(string noteKey)
+                {
+                    try
+                    {
+                        JObject noteInDatastore = JObject.Parse(courseData[noteKey]);
+                        // Only the text attribute is copied from the request body; the other
+                        // fields of the cached note stay as they are.
+                        noteInDatastore["data"]["attributes"]["text"] = JObject.Parse(data)["data"]["attributes"]["text"];
+                        courseData[noteKey] = JsonConvert.SerializeObject(noteInDatastore);
+                    }
+                    catch (Exception) { }
+                }
+
+                async Task UpdateNoteInNotesList()
+                {
+                    try
+                    {
+                        JObject json = JObject.Parse(data);
+                        List<Notes> notesList = await BlobCache.UserAccount.GetObject<List<Notes>>(courseId + "_notes");
+                        int index = notesList.FindIndex(x => x.Id == currentNoteId);
+                        notesList[index].Text = json["data"]["attributes"]["text"].ToString();
+                        await BlobCache.UserAccount.InsertObject(courseId + "_notes", notesList);
+                        object nullObject;
+                        Helper.Instance.objectStore.TryRemove(courseId + "_notes", out nullObject);
+                    }
+                    catch (Exception) { }
+                }
+
+                void AddNoteToCourseData(string noteKey)
+                {
+                    if (courseData.ContainsKey(noteKey))
+                    {
+                        try
+                        {
+                            JObject json = JObject.Parse(courseData[noteKey]);
+                            JArray jsonData = (JArray)json["data"];
+                            JObject newNote = (JObject)JObject.Parse(data)["data"];
+                            // The id from the URL replaces any id in the posted body, so the
+                            // course data and the notes list share one id.
+                            newNote["id"] = currentNoteId;
+                            jsonData.Add(newNote);
+                            json["data"] = jsonData;
+                            courseData[noteKey] = JsonConvert.SerializeObject(json);
+                        }
+                        catch (Exception) { }
+                    }
+                }
+
+                async Task AddNoteToNotesList()
+                {
+                    HttpResponseMessage mockResponse = new HttpResponseMessage();
+                    mockResponse.Content = new StringContent(data);
+                    List<Notes> notesList = new List<Notes>();
+                    // If conversion or the cache read fails, the list stays empty; when conversion
+                    // failed, note is still null, and a null entry is then stored.
+                    try
+                    {
+                        note = await jsonApiConverter.Convert<Notes>(mockResponse, null);
+                        note.Id = currentNoteId;
+                        notesList = await BlobCache.UserAccount.GetObject<List<Notes>>(courseId + "_notes");
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    // Runs even after a failed read, so a missing notes list is created holding
+                    // just this note.
+                    notesList.Add(note);
+                    await BlobCache.UserAccount.InsertObject(courseId + "_notes", notesList);
+                    object nullObject;
+                    Helper.Instance.objectStore.TryRemove(courseId + "_notes", out nullObject);
+                }
+
+                // DELETE and PATCH go ahead only if the collection key is already cached. Any
+                // other method is handled as an add, with no such check.
+                if (httpmethod.Equals("DELETE"))
+                {
+                    if (courseData.ContainsKey(key))
+                    {
+                        // The notes list is updated before the course data. The course data is
+                        // written back only once, after both of its key variants are edited.
+                        await RemoveNoteFromNotesList();
+                        RemoveNoteFromCourseData(key);
+                        // Also edits the same collection under the key with its "resources/.../"
+                        // segment removed, because the course data can hold both forms. The
+                        // pattern is greedy, so it removes everything from the first "resources/"
+                        // up to the last slash.
+                        RemoveNoteFromCourseData(Regex.Replace(key, "resources/.*/", ""));
+
+                        await SaveLODataForPlayer(courseId, courseData);
+                    }
+
+                }
+                else if (httpmethod.Equals("PATCH"))
+                {
+                    if (courseData.ContainsKey(key))
+                    {
+                        await UpdateNoteInNotesList();
+                        UpdateNoteInCourseData(key);
+                        UpdateNoteInCourseData(Regex.Replace(key, "resources/.*/", ""));
+
+                        await SaveLODataForPlayer(courseId, courseData);
+                    }
+                }
+                else
+                {
+                    await AddNoteToNotesList();
+                    AddNoteToCourseData(key);
+                    AddNoteToCourseData(Regex.Replace(key, "resources/.*/", ""));
+
+                    await SaveLODataForPlayer(courseId, courseData);
+                }
+
+            }
+            else if (key.Contains("State"))
+            {
+                Dictionary<string, string> courseData = await BlobCache.UserAccount.GetObject<Dictionary<string, string>>(courseId);
+
+                // A state update only overwrites a key that already exists. Unknown state keys are
+                // dropped, not added.
+                if (courseData.ContainsKey(key))
+                {
+                    courseData[key] = data;
+                    await SaveLODataForPlayer(courseId, courseData);
+                }
+            }
+        }
+
+
+        public async Task<Dictionary<string, string>> getLODataForPlayer(string loid)
+        {
+            try
+            {
+                Dictionary<string, string> loData = await BlobCache.UserAccount.GetObject<Dictionary<string, string>>(loid);
+
+                return loData;
+            }
+            catch (Exception e)
+            {
+                // Any read failure, including a missing entry, gives an empty dictionary instead
+                // of an exception.
+                return new Dictionary<string, string>();
+            }
+        }
+
+        public async Task<List<Tuple<string, string, string, string>>> getLRSObject()
+        {
+            try
+            {
+                List<Tuple<string, string, string, string>> loData = await BlobCache.UserAccount.GetObject<List<Tuple<string, string, string, string>>>("LRSPost");
+                return loData;
+            }
+            catch (KeyNotFoundException e)
+            {
+                return null;
+            }
+            catch (Exception e)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Looks up a cached string by key, then falls back to the course's key-to-value dictionary
+        /// stored under courseId. Returns null when neither holds the key or any read fails.
+        /// </summary>
+        public async Task<string> GetObject(string key, string courseId = "")
+        {
+            // The access token is stripped so the same resource maps to one cache key whatever
+            // token was used.
+            key = Helper.Instance.RemoveAccessToken(key);
+            try
+            {
+                return await BlobCache.UserAccount.GetObject<string>(key);
+            }
+            catch (Exception)
+            {
+                try
+                {
+                    // An empty courseId means no per-course table, so the fallback is skipped.
+                    if (courseId != "")
+                    {
+                        var data = await BlobCache.UserAccount.GetObject<Dictionary<string, string>>(courseId);
+                        return data[key];
+                    }
+                    return await Task.FromResult<string>(null);
+                }
+                catch (Exception)
+                {
+                    return await Task.FromResult<string>(null);
+                }
+            }
+        }
+      
+        public async Task<Unit> Invalidate(string key)
+        {
+            try
+            {
+                await BlobCache.UserAccount.Invalidate(key);
+                return await BlobCache.UserAccount.Flush();
+            }
+            catch (Exception)
+            {
+                return await Task.Run(()=> { return Unit.Default; });
+            }
+        }
+
+        public async Task<Unit> AddToDownload(string key)
+        {
+            try
+            {
+                // A missing key reads as 0, so the first download stores 1.
+                var count = await GetDownloadCount(key);
+			    await BlobCache.UserAccount.InsertObject<int>(key, count + 1);
+                return await BlobCache.UserAccount.Flush();
+            }
+            catch(Exception)
+            {
+                // Any failure here restarts the count at 1 rather than losing this download.
+                await BlobCache.UserAccount.InsertObject<int>(key, 1);
+                return await BlobCache.UserAccount.Flush();
+            }
+        }
+
+        public async Task<int> RemoveFromDownload(string key)
+        {
+            try
+            {
+                int count = await DataStore.Instance.GetDownloadCount(key);
+                // Only the last remaining download (count 1, or 0 when missing) deletes the
+                // folder, e.g. 3 becomes 2 but 1 becomes 0 and removes files.
+                if (count > 1)
+                {
+                    await BlobCache.UserAccount.InsertObject<int>(key, count-1);
+                    await BlobCache.UserAccount.Flush();
+                    return count-1;
+                }
+                else
+                {
+                    // The key must hold an underscore; the part before it names the course folder.
+                    // Without one, Substring throws and the catch only invalidates the key,
+                    // leaving the folder.
+                    DependencyService.Get<IPlatformServices>().removeCourseFolder(key.Substring(0, key.IndexOf("_")));
+                    await BlobCache.UserAccount.Invalidate(key);
+                    return 0;
+                }
+            }
+            catch(Exception)
+            {
+                await BlobCache.UserAccount.Invalidate(key);
+                return 0;
+            }
+        }
+
+        public async Task<int> GetDownloadCount(string key)
+        {
+            try
+            {
+                return await BlobCache.UserAccount.GetObject<int>(key);
+            }
+            catch(Exception)
+            {
+                return await Task.FromResult(0);
+            }
         }
     }
 }

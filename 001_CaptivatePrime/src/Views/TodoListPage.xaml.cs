@@ -1,4 +1,3 @@
-using PanCardView.Extensions;
 using Xamarin.Forms;
 using CaptivatePrime.Helpers;
 using Xamarin.Forms.Xaml;
@@ -15,7 +14,6 @@ using CaptivatePrime.Views.Annoucement;
 using CaptivatePrime.Views.Course;
 using DLToolkit.Forms.Controls;
 using FFImageLoading.Forms;
-using PanCardView.Processors;
 using CaptivatePrime.Views.ILT;
 using CaptivatePrime.Views.Events;
 using static System.Net.Mime.MediaTypeNames;

@@ -25,7 +25,7 @@ namespace CaptivatePrime.Services.Api
             // Client is read only when a call runs, not captured here, so each request uses the
             // HttpClient that Client holds at that moment. A subclass can replace it through the
             // protected setter.
-            methodImpls = requestBuilder.InterfaceHttpMethods.ToDictionary(k => k, v => requestBuilder.BuildRestResultFuncForMethod(v));
+            methodImpls = typeof(IPreLoginPrimeApi).GetMethods().Select(m => m.Name).ToDictionary(k => k, v => requestBuilder.BuildRestResultFuncForMethod(v));
             Client = client;
         }
 
