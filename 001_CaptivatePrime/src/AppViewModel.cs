@@ -1,15 +1,18 @@
 /*
  * The application's binding context (App.xaml): the tab bar of HeaderFooterTemplate binds to it
  * through Parent.BindingContext, and deep links run its commands. Each tab command shows its page
- * on the drawer's detail navigation (home is the root of that stack; catalogue, my learning and
- * social are cached top pages) and marks the tab as selected, which switches its image and the
- * red bar under it. Pages that leave or reach a tab some other way say so with the messages
- * "UpdateButton" (my learning), "UpdateCatalogButton" (catalogue), "UpdateFooter" (a page outside
- * the tabs, or the boards page from the immersive home) and "UpdateHomeButton" (back on home),
- * which move the selection here.
+ * (home through Helper.PushHomePage; catalogue, my learning and social as cached top pages of the
+ * detail navigation, the first two with their filters cleared) and marks the tab as selected,
+ * which switches its image and the red bar under it. Pages that leave or reach a tab some other
+ * way say so with the messages "UpdateButton" (my learning), "UpdateCatalogButton" (catalogue),
+ * "UpdateFooter" (a page outside the tabs, or the boards page from the immersive home) and
+ * "UpdateHomeButton" (back on home), which move the selection here.
  */
+using System;
 using System.Reactive;
 
+using CaptivatePrime.Services;
+using CaptivatePrime.Utils;
 using CaptivatePrime.ViewModels;
 using ReactiveUI;
 using Xamarin.Forms;
@@ -22,26 +25,28 @@ namespace CaptivatePrime
 
         public AppViewModel()
         {
-            HomeButton = ReactiveCommand.Create(() =>
+            // Deep links run these from worker threads, so each goes to the main thread first.
+            HomeButton = ReactiveCommand.Create(() => Device.BeginInvokeOnMainThread(() =>
             {
-                _navService.PopToRootAsync(false);
+                Helper.Instance.PushHomePage();
                 SelectedPage = enumAppPage.Dashboard;
-            });
-            CatalogButton = ReactiveCommand.Create(() =>
+            }));
+            LearningButton = ReactiveCommand.Create(() => Device.BeginInvokeOnMainThread(() =>
             {
-                _navService.PushCachedTopPageAsync(typeof(CatalogPageViewModel));
-                SelectedPage = enumAppPage.Catalog;
-            });
-            LearningButton = ReactiveCommand.Create(() =>
-            {
-                _navService.PushCachedTopPageAsync(typeof(LearnerPageViewModel));
+                OpenTopPage(typeof(LearnerPageViewModel), "LearnerFilter", "LearnerCatalogFilter");
                 SelectedPage = enumAppPage.MyLearning;
-            });
-            SocialButton = ReactiveCommand.Create(() =>
+            }));
+            CatalogButton = ReactiveCommand.Create(() => Device.BeginInvokeOnMainThread(() =>
             {
+                OpenTopPage(typeof(CatalogPageViewModel), "CatalogFilter", "CatalogCatalogFilter");
+                SelectedPage = enumAppPage.Catalog;
+            }));
+            SocialButton = ReactiveCommand.Create(() => Device.BeginInvokeOnMainThread(() =>
+            {
+                DependencyService.Get<IPlatformServices>()?.trackState1("SocialPageVisited", null);
                 _navService.PushCachedTopPageAsync(typeof(MyBoardsViewModel));
                 SelectedPage = enumAppPage.Social;
-            });
+            }));
 
             MessagingCenter.Subscribe<HomeScreenViewModel>(this, "UpdateButton", _ => SelectedPage = enumAppPage.MyLearning);
             MessagingCenter.Subscribe<HomeScreenImmersiveViewModel>(this, "UpdateButton", _ => SelectedPage = enumAppPage.MyLearning);
@@ -121,6 +126,16 @@ namespace CaptivatePrime
         public FileImageSource SocialImage
         {
             get { return TabImage("social", SocialButtonVisible); }
+        }
+
+        /// <summary>
+        /// Shows the cached page of a tab and clears the filters left on it, so it opens unfiltered.
+        /// </summary>
+        void OpenTopPage(Type viewModelType, string filter, string catalogFilter)
+        {
+            _navService.PushCachedTopPageAsync(viewModelType);
+            Helper.Instance.ResetFilterPages(filter, catalogFilter,
+                Helper.Instance.GetCachedPages(viewModelType.ToString()) as Page);
         }
 
         // Named like the home icon the home screen already uses, "home_page_normal.png".

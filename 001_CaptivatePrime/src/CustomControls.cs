@@ -1,8 +1,7 @@
 /*
- * The pages, cell, behavior, web view and application view model that the XAML names with the
- * local: prefix and no other file defines: the two page bases most pages derive from, the
- * recycling cell base of the home lists, the behavior that turns a list event into a command, the
- * player's web view and the application's binding context whose commands the deep links invoke.
+ * The page, cell, behavior and web view that the XAML names with the local: prefix and no other
+ * file defines: the content page base many pages derive from, the recycling cell base of the home
+ * lists, the behavior that turns a list event into a command, and the player's web view.
  */
 using System;
 using System.Globalization;
@@ -52,14 +51,6 @@ namespace CaptivatePrime
                 AttachUiEvents();
             }
         }
-    }
-
-    /// <summary>
-    /// Page base of the branded top-level pages (home, catalogue, learning, menu), which carry the
-    /// header and footer template; their bar is branded by the platform.
-    /// </summary>
-    public class CustomBrandingPage : ContentPage
-    {
     }
 
     /// <summary>
@@ -230,39 +221,6 @@ namespace CaptivatePrime
             {
                 command.Execute(parameter);
             }
-        }
-    }
-
-    /// <summary>
-    /// The application's binding context. Its commands open the three main tabs, as the footer
-    /// buttons do; deep links invoke them from a worker thread, so they navigate on the main one.
-    /// </summary>
-    public class AppViewModel : ReactiveObject
-    {
-        public AppViewModel()
-        {
-            HomeButton = ReactiveCommand.Create(() =>
-                Device.BeginInvokeOnMainThread(() => Helper.Instance.PushHomePage()));
-            LearningButton = ReactiveCommand.Create(() =>
-                Device.BeginInvokeOnMainThread(() => OpenTopPage(typeof(LearnerPageViewModel), "LearnerFilter", "LearnerCatalogFilter")));
-            CatalogButton = ReactiveCommand.Create(() =>
-                Device.BeginInvokeOnMainThread(() => OpenTopPage(typeof(CatalogPageViewModel), "CatalogFilter", "CatalogCatalogFilter")));
-        }
-
-        public ReactiveCommand<Unit, Unit> HomeButton { get; }
-
-        public ReactiveCommand<Unit, Unit> LearningButton { get; }
-
-        public ReactiveCommand<Unit, Unit> CatalogButton { get; }
-
-        /// <summary>
-        /// Shows the cached page of a tab and clears the filters left on it, so it opens unfiltered.
-        /// </summary>
-        static void OpenTopPage(Type viewModelType, string filter, string catalogFilter)
-        {
-            Locator.Current.GetService<INavigationService>().PushCachedTopPageAsync(viewModelType);
-            Helper.Instance.ResetFilterPages(filter, catalogFilter,
-                Helper.Instance.GetCachedPages(viewModelType.ToString()) as Page);
         }
     }
 }

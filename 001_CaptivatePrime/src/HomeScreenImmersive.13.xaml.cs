@@ -2,7 +2,6 @@ using CaptivatePrime.Helpers;
 using CaptivatePrime.Model;
 using CaptivatePrime.OfflineDatabase;
 using CaptivatePrime.Resources;
-using CaptivatePrime.UserDialogs;
 using CaptivatePrime.ViewModels;
 using FFImageLoading.Transformations;
 using Plugin.Connectivity;

@@ -20,7 +20,7 @@ namespace Microsoft.AppCenter
 
         public static void Start(string appSecret, params Type[] services)
         {
-            var platform = (Device.RuntimePlatform ?? string.Empty).ToLowerInvariant();
+            var platform = Platform();
             var parts = appSecret.Split(';', StringSplitOptions.RemoveEmptyEntries);
             var mine = parts.Select(p => p.Split('=', 2))
                 .FirstOrDefault(p => p.Length == 2 && p[0].Trim().ToLowerInvariant() == platform);
@@ -41,6 +41,19 @@ namespace Microsoft.AppCenter
                     continue;
                 }
                 AppCenterLog.Info("AppCenter", service.Name + " started for app " + AppSecret + ".");
+            }
+        }
+
+        private static string Platform()
+        {
+            try
+            {
+                return (Device.RuntimePlatform ?? string.Empty).ToLowerInvariant();
+            }
+            catch (InvalidOperationException)
+            {
+                // Forms is not initialised, so no platform is known.
+                return string.Empty;
             }
         }
 

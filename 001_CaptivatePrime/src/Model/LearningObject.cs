@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using CaptivatePrime.Services.Api;
@@ -174,7 +175,7 @@ namespace CaptivatePrime.Model
                     else
                         return "tile_background_" + tileImages[Index] + ".png";
                 })
-                .ToProperty(this, x => x.ImageSource, null);
+                .ToProperty(this, x => x.ImageSource, initialValue: null);
 
 
               // Index runs from 0 to 11, so the icon numbers run from 1 to 12.
@@ -186,7 +187,7 @@ namespace CaptivatePrime.Model
                     else
                         return "LearningIcon" + (Index + 1).ToString() + ".png";
                 })
-                .ToProperty(this, x => x.EmptyTileIcon, null);
+                .ToProperty(this, x => x.EmptyTileIcon, initialValue: null);
 
             // The job aid icon offers "add" until an enrollment exists, and "remove" after that.
             _jobAidIcon = this.WhenAnyValue(x => x.EnrolledLO)
@@ -198,7 +199,7 @@ namespace CaptivatePrime.Model
                     else
                         return "removeJobAid.png";
                 })
-                .ToProperty(this, x => x.JobAidIcon, null);
+                .ToProperty(this, x => x.JobAidIcon, initialValue: null);
 
 
 
@@ -214,7 +215,7 @@ namespace CaptivatePrime.Model
                     else
                         return "downloadGreen.png";
                 })
-                .ToProperty(this, x => x.DownloadIcon, null);
+                .ToProperty(this, x => x.DownloadIcon, initialValue: null);
 
             // The progress indicator shows only while the item is not yet offline, a progress
             // stream has been set and some progress has been reported; at 0 percent it stays
@@ -228,7 +229,7 @@ namespace CaptivatePrime.Model
                         return true;
                     else return false;
                 })
-                .ToProperty(this, x => x.DownloadIndicatorVisible, false);
+                .ToProperty(this, x => x.DownloadIndicatorVisible, initialValue: false);
 
             // The download icon stands in for the progress indicator and appears only while
             // offline use is enabled in Helper.
@@ -241,7 +242,7 @@ namespace CaptivatePrime.Model
                     return (!x && isVisible) ? true : false;
 
                 })
-                .ToProperty(this, x => x.DownloadIconVisible, false);
+                .ToProperty(this, x => x.DownloadIconVisible, initialValue: false);
            
 
             
@@ -270,7 +271,7 @@ namespace CaptivatePrime.Model
                 // A non-course item takes the sum of its sub-items' times, with null sub-items
                 // counted as nothing. A course takes the time of the enrolled instance, then of
                 // the first listed instance, and falls back to 0 when neither exists.
-                if (LoType != LearningObjectType.Course)
+                if (LoType != LearningObjectType.course)
                 {
                     LOTime = SubLOs?.Sum(p => p?.LOTime) ?? 0;
                 }

@@ -38,6 +38,7 @@ using CaptivatePrime.Resources;
 using CaptivatePrime.Views;
 using FFImageLoading.Forms;
 using Akavache;
+using Acr.UserDialogs;
 using CaptivatePrime.Services.Plarform;
 using CaptivatePrime.Services.Api;
 using Splat;

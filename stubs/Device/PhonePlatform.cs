@@ -1,0 +1,223 @@
+/*
+ * Stand-in for the phone's Xamarin.Forms platform: one main thread that runs, in order, what
+ * BeginInvokeOnMainThread posts; timers whose callbacks run on it; named font sizes; the runtime
+ * platform "Android"; and the system resources that a new Application needs. No renderer runs:
+ * pages stay Xamarin.Forms elements, which the device shows as text.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace Device
+{
+    public sealed class PhonePlatform : IPlatformServices
+    {
+        static readonly HttpClient http = new HttpClient();
+        readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        readonly Thread mainThread;
+
+        /// <summary>
+        /// Set by the first Init; every later one keeps it.
+        /// </summary>
+        public static PhonePlatform Current { get; private set; }
+
+        /// <summary>
+        /// What the app's code threw on the main thread, kept for whoever drives the phone.
+        /// </summary>
+        public ConcurrentQueue<Exception> Errors { get; } = new ConcurrentQueue<Exception>();
+
+        PhonePlatform()
+        {
+            mainThread = new Thread(Loop) { IsBackground = true, Name = "main" };
+            mainThread.Start();
+        }
+
+        /// <summary>
+        /// Makes the phone's platform the one Xamarin.Forms runs on, as Forms.Init does on a phone.
+        /// </summary>
+        public static PhonePlatform Init()
+        {
+            if (Current != null) return Current;
+            Current = new PhonePlatform();
+            Xamarin.Forms.Device.PlatformServices = Current;
+            Xamarin.Forms.Device.SetIdiom(TargetIdiom.Phone);
+            DependencyService.Register<SystemResources>();
+            Xamarin.Forms.Device.SetFlags(new string[0]);
+            return Current;
+        }
+
+        void Loop()
+        {
+            foreach (var action in queue.GetConsumingEnumerable())
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception e)
+                {
+                    Errors.Enqueue(e);
+                    Console.Error.WriteLine("main thread: " + e);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs a function on the main thread and waits for it, with what it throws.
+        /// </summary>
+        public T Run<T>(Func<T> function)
+        {
+            if (!IsInvokeRequired) return function();
+            var done = new TaskCompletionSource<T>();
+            queue.Add(() =>
+            {
+                try { done.SetResult(function()); }
+                catch (Exception e) { done.SetException(e); }
+            });
+            return done.Task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// Waits until the main thread has run everything posted before this call.
+        /// </summary>
+        public void Settle()
+        {
+            Run(() => true);
+        }
+
+        public bool IsInvokeRequired => Thread.CurrentThread != mainThread;
+
+        public string RuntimePlatform => Xamarin.Forms.Device.Android;
+
+        public OSAppTheme RequestedTheme => OSAppTheme.Light;
+
+        public void BeginInvokeOnMainThread(Action action)
+        {
+            queue.Add(action);
+        }
+
+        public Ticker CreateTicker()
+        {
+            return new PhoneTicker(this);
+        }
+
+        public Assembly[] GetAssemblies()
+        {
+            return AppDomain.CurrentDomain.GetAssemblies();
+        }
+
+        public string GetHash(string input)
+        {
+            return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(input)));
+        }
+
+        public string GetMD5Hash(string input)
+        {
+            return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(input))).ToLowerInvariant();
+        }
+
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes)
+        {
+            switch (size)
+            {
+                case NamedSize.Micro: return 10;
+                case NamedSize.Small: return 14;
+                case NamedSize.Medium: return 17;
+                case NamedSize.Large: return 22;
+                case NamedSize.Body: return 16;
+                case NamedSize.Caption: return 12;
+                case NamedSize.Header: return 96;
+                case NamedSize.Subtitle: return 16;
+                case NamedSize.Title: return 24;
+                default: return 14;
+            }
+        }
+
+        public Color GetNamedColor(string name)
+        {
+            return Color.Default;
+        }
+
+        public async Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken)
+        {
+            return await http.GetStreamAsync(uri, cancellationToken);
+        }
+
+        public IIsolatedStorageFile GetUserStoreForApplication()
+        {
+            throw new NotSupportedException("The phone keeps no isolated storage; the app's files go through its own services.");
+        }
+
+        public void OpenUriAction(Uri uri)
+        {
+            Console.WriteLine("open " + uri);
+        }
+
+        public void StartTimer(TimeSpan interval, Func<bool> callback)
+        {
+            Timer timer = null;
+            timer = new Timer(_ => BeginInvokeOnMainThread(() =>
+            {
+                if (callback()) timer.Change(interval, Timeout.InfiniteTimeSpan);
+                else timer.Dispose();
+            }), null, interval, Timeout.InfiniteTimeSpan);
+        }
+
+        public void QuitApplication()
+        {
+            queue.CompleteAdding();
+        }
+
+        /// <summary>
+        /// No view is drawn: an element asks for the size it was given.
+        /// </summary>
+        public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)
+        {
+            return new SizeRequest(new Size(Math.Min(widthConstraint, 360), Math.Min(heightConstraint, 40)));
+        }
+
+        sealed class PhoneTicker : Ticker
+        {
+            readonly PhonePlatform platform;
+            Timer timer;
+
+            public PhoneTicker(PhonePlatform platform)
+            {
+                this.platform = platform;
+            }
+
+            protected override void EnableTimer()
+            {
+                timer = new Timer(_ => platform.BeginInvokeOnMainThread(() => SendSignals()), null, 16, 16);
+            }
+
+            protected override void DisableTimer()
+            {
+                timer?.Dispose();
+                timer = null;
+            }
+        }
+
+        /// <summary>
+        /// The platform's own styles that Application looks up; the phone has none beyond the
+        /// empty dictionary.
+        /// </summary>
+        sealed class SystemResources : ISystemResourcesProvider
+        {
+            public IResourceDictionary GetSystemResources()
+            {
+                return new ResourceDictionary();
+            }
+        }
+    }
+}
