@@ -109,6 +109,15 @@ namespace CaptivatePrime
             }
         }
 
+        /// <summary>
+        /// Loads again what the page shows; view models with data of their own override it. The
+        /// base reads the network state again.
+        /// </summary>
+        public virtual void Refresh()
+        {
+            IsOnline = CrossConnectivity.Current.IsConnected;
+        }
+
         static void OnConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
         {
             var alive = new List<BaseViewModel>();

@@ -2262,5 +2262,594 @@ namespace CaptivatePrime.Utils
                 return await Task.FromResult(0);
             }
         }
+
+        /// <summary>
+        /// The network state as the connectivity plugin reports it.
+        /// </summary>
+        public Plugin.Connectivity.Abstractions.IConnectivity Connectivity
+        {
+            get { return CrossConnectivity.Current; }
+        }
+
+        /// <summary>
+        /// Writes the object to the user cache under the key and flushes it to disk.
+        /// </summary>
+        public async Task<Unit> FlushObject<T>(string key, T obj)
+        {
+            return await UpdateASync(key, obj);
+        }
+
+        /// <summary>
+        /// Flushes the user cache to disk.
+        /// </summary>
+        public async Task<Unit> flush()
+        {
+            return await FlushToDisk();
+        }
+
+        /// <summary>
+        /// Reads what was saved under the key in the user cache; default when nothing readable is
+        /// stored. With toStore the value is also copied into the object store under the key.
+        /// </summary>
+        public async Task<T> FetchFromOfflineStore<T>(string key, bool toStore)
+        {
+            try
+            {
+                var value = await BlobCache.UserAccount.GetObject<T>(key);
+                if (toStore && value != null)
+                {
+                    return Helper.Instance.CopyToObjectStore(key, value);
+                }
+                return value;
+            }
+            catch (Exception)
+            {
+                return default(T);
+            }
+        }
+
+        /// <summary>
+        /// Saves a home screen section so that FetchFromOfflineStore finds it on the next start.
+        /// </summary>
+        public async Task<Unit> SaveHomeScreenData<T>(string key, T data)
+        {
+            if (data == null)
+            {
+                return Unit.Default;
+            }
+            try
+            {
+                await BlobCache.UserAccount.InsertObject(key, data);
+                return await BlobCache.UserAccount.Flush();
+            }
+            catch (Exception)
+            {
+                // A list changed while it was being written is saved again on its next update.
+                return Unit.Default;
+            }
+        }
+
+        /// <summary>
+        /// Keeps a string in the user cache under the key.
+        /// </summary>
+        public async Task<Unit> SaveAsCache(string key, string value)
+        {
+            await BlobCache.UserAccount.InsertObject(key, value);
+            return await BlobCache.UserAccount.Flush();
+        }
+
+        /// <summary>
+        /// Keeps the response text of fetchFunc in the user cache under the key and returns it.
+        /// Without force an entry already cached is kept and returned; a failed fetch throws.
+        /// </summary>
+        public async Task<string> SaveAsCache(string key, Func<Task<HttpResponseMessage>> fetchFunc, bool force)
+        {
+            var content = await GetContents(key, fetchFunc, force);
+            await BlobCache.UserAccount.Flush();
+            return content;
+        }
+
+        /// <summary>
+        /// The value cached under the key. When the key is not cached on its own and the second
+        /// argument is the id of a course whose player data (SaveLODataForPlayer) holds the key,
+        /// that entry is returned; otherwise the second argument is returned.
+        /// </summary>
+        public async Task<T> GetFromCache<T>(string key, T defaultValue)
+        {
+            if (key != null)
+            {
+                try
+                {
+                    return await BlobCache.UserAccount.GetObject<T>(key);
+                }
+                catch (Exception)
+                {
+                }
+                var courseId = defaultValue as string;
+                if (!string.IsNullOrEmpty(courseId))
+                {
+                    var courseData = await getLODataForPlayer(courseId);
+                    string value;
+                    if (courseData.TryGetValue(key, out value))
+                    {
+                        return (T)(object)value;
+                    }
+                }
+            }
+            return defaultValue;
+        }
+
+        /// <summary>
+        /// Drops the key from the object store and from the user cache.
+        /// </summary>
+        public async Task<Unit> RemoveFromCache(string key)
+        {
+            Helper.Instance.RemoveKeyFromStore(key);
+            return await Invalidate(key);
+        }
+
+        public async Task<Unit> AddOrIncreaseDownoadCount(string key)
+        {
+            return await AddToDownload(key);
+        }
+
+        /// <summary>
+        /// Lowers the download count; at zero the count and the course folder are removed.
+        /// </summary>
+        public async Task<int> ReduceOrRemoveDownloadCount(string key)
+        {
+            return await RemoveFromDownload(key);
+        }
+
+        /// <summary>
+        /// Saves the learning object under its key, in the user cache and the object store.
+        /// </summary>
+        public async Task<Unit> SaveLOObject(LearningObject loObject)
+        {
+            if (loObject == null)
+            {
+                return Unit.Default;
+            }
+            return await SaveLearningObject(loObject);
+        }
+
+        /// <summary>
+        /// Saves a learning program or certification, and each of its sub-items that has no copy
+        /// of its own yet, so its page can be shown offline.
+        /// </summary>
+        public async Task<Unit> SaveSubLOObject(LearningObject loObject)
+        {
+            if (loObject == null)
+            {
+                return Unit.Default;
+            }
+            var keys = (await BlobCache.UserAccount.GetAllKeys()).ToList();
+            if (loObject.SubLOs != null)
+            {
+                List<LearningObject> subLos;
+                lock (loObject.SubLOs)
+                {
+                    subLos = loObject.SubLOs.ToList();
+                }
+                foreach (var subLo in subLos)
+                {
+                    if (subLo?.Id != null && subLo.Type != null && !keys.Contains(subLo.Key))
+                    {
+                        await InsertLearningObject(subLo);
+                    }
+                }
+            }
+            return await SaveLearningObject(loObject);
+        }
+
+        /// <summary>
+        /// Adds the item to the downloaded learning list, or updates its entry there.
+        /// </summary>
+        public async Task<Unit> SaveMyLearningObject(LearningObject loObject)
+        {
+            return await StoreMyLearningMetaInformation(loObject);
+        }
+
+        /// <summary>
+        /// Adds the job aid to the downloaded job aid list, or updates its entry there.
+        /// </summary>
+        public async Task<Unit> SaveMyJobAid(LearningObject loObject)
+        {
+            if (await checkIfLOEntryExistsInMyLearning(loObject.Id))
+            {
+                return await UpdateMyLearningObject(loObject);
+            }
+            return await SaveToDBOffline(loObject);
+        }
+
+        /// <summary>
+        /// Replaces the entry with the same id in the downloaded lists (MyOfflineLearning,
+        /// MyOfflineJobAid) and writes the changed list back. An item not listed is not added.
+        /// </summary>
+        public async Task<Unit> UpdateMyLearningObject(LearningObject loObject)
+        {
+            if (loObject?.Id == null)
+            {
+                return Unit.Default;
+            }
+            foreach (var listKey in new[] { "MyOfflineLearning", "MyOfflineJobAid" })
+            {
+                var list = await getLOIfExists(listKey);
+                if (list?.Data == null)
+                {
+                    continue;
+                }
+                bool changed = false;
+                lock (list.Data)
+                {
+                    for (int i = 0; i < list.Data.Count; i++)
+                    {
+                        if (list.Data[i]?.Id == loObject.Id)
+                        {
+                            loObject.IsAvailableOffline = true;
+                            list.Data[i] = loObject;
+                            changed = true;
+                        }
+                    }
+                }
+                if (changed)
+                {
+                    await FlushObject(listKey, list);
+                }
+            }
+            return Unit.Default;
+        }
+
+        /// <summary>
+        /// Removes the item from its downloaded list (job aids from MyOfflineJobAid, the rest
+        /// from MyOfflineLearning) and drops its saved copy; an emptied list is removed.
+        /// </summary>
+        public async Task<Unit> RemoveFromMyLearningObject(string loid, LearningObjectType lotype)
+        {
+            string listKey = lotype == LearningObjectType.jobAid ? "MyOfflineJobAid" : "MyOfflineLearning";
+            var list = await getLOIfExists(listKey);
+            if (list?.Data != null)
+            {
+                int left;
+                lock (list.Data)
+                {
+                    foreach (var item in list.Data.Where(x => x?.Id == loid).ToList())
+                    {
+                        list.Data.Remove(item);
+                    }
+                    left = list.Data.Count;
+                }
+                if (left == 0)
+                {
+                    Helper.Instance.RemoveKeyFromStore(listKey);
+                    await BlobCache.UserAccount.Invalidate(listKey);
+                }
+                else
+                {
+                    await FlushObject(listKey, list);
+                }
+            }
+
+            string loKey = Helper.Instance.CreateKey(loid);
+            if (Helper.Instance.objectStore.ContainsKey(loKey))
+            {
+                var lo = Helper.Instance.GetObjectFromStore<LearningObject>(loKey);
+                if (lo != null)
+                {
+                    lo.IsAvailableOffline = false;
+                }
+            }
+            return await Invalidate(loKey);
+        }
+
+        /// <summary>
+        /// Fetches the notes of the item and saves them under "{loid}_notes".
+        /// </summary>
+        public async Task<Unit> SaveLONotes(string loid)
+        {
+            return await DownloadNotesActivity(loid);
+        }
+
+        /// <summary>
+        /// The player data saved for the course (SaveLODataForPlayer); empty when none.
+        /// </summary>
+        public async Task<Dictionary<string, string>> GetCourseMetaData(string loid)
+        {
+            return await getLODataForPlayer(loid);
+        }
+
+        /// <summary>
+        /// The saved player responses of the course, keyed by request URL; empty when none.
+        /// </summary>
+        public async Task<Dictionary<string, string>> GetCourseData(string loid)
+        {
+            return await getLODataForPlayer(loid);
+        }
+
+        /// <summary>
+        /// Drops the saved player state of a reset module from the course's player data, so the
+        /// player starts it afresh offline.
+        /// </summary>
+        public async Task clearLOStateOnReset(string loid, string urlToSave)
+        {
+            var courseData = await getLODataForPlayer(loid);
+            bool removed = courseData.Remove(urlToSave);
+            removed = courseData.Remove(Helper.Instance.RemoveAccessToken(urlToSave)) || removed;
+            if (removed)
+            {
+                await SaveLODataForPlayer(loid, courseData);
+                await BlobCache.UserAccount.Flush();
+            }
+        }
+
+        /// <summary>
+        /// Refreshes the offline state of downloaded items and, with lolIsEnabled, offers the
+        /// ones changed on the server for update.
+        /// </summary>
+        public async Task<int> updateOfflineStatus(bool lolIsEnabled)
+        {
+            return await DownloadLoLActivity(lolIsEnabled);
+        }
+
+        /// <summary>
+        /// Moves offline data saved under the old key scheme to the current keys (once).
+        /// </summary>
+        public async Task UpdateOfflineKeys()
+        {
+            await MigrateUserOfflineData();
+        }
+
+        /// <summary>
+        /// Drops a catalog list and its later pages ("..._1", "..._2", ...) from the caches, so the
+        /// next load asks the server.
+        /// </summary>
+        public async Task removeCatalogFromCache(string key)
+        {
+            await removePagedListFromCache(key);
+        }
+
+        public async Task removeMyJobAidFromCache(string key)
+        {
+            await removePagedListFromCache(key);
+        }
+
+        /// <summary>
+        /// Drops the in-memory copy of the course and its modules, so the next load fetches them.
+        /// </summary>
+        public async Task removeModuleFromCache(string loid)
+        {
+            string key = Helper.Instance.CreateKey(loid);
+            Helper.Instance.RemoveKeyFromStore(key);
+            await DeleteModules(key);
+        }
+
+        private async Task removePagedListFromCache(string key)
+        {
+            int cut = key.LastIndexOf('_');
+            string prefix = cut >= 0 ? key.Substring(0, cut + 1) : key + "_";
+            var keys = Helper.Instance.objectStore.Keys
+                .Where(k => k == key || (k.Length > prefix.Length && k.StartsWith(prefix, StringComparison.Ordinal) && k.Substring(prefix.Length).All(char.IsDigit)))
+                .ToList();
+            foreach (var k in keys)
+            {
+                Helper.Instance.RemoveKeyFromStore(k);
+                await BlobCache.InMemory.Invalidate(k);
+            }
+        }
+
+        /// <summary>
+        /// The catalogue filter list: the saved copy goes into the object store, then, online, the
+        /// server's list replaces it and is saved.
+        /// </summary>
+        public async Task<PaginatedObject<Catalog>> getFilterOptionsFromDB()
+        {
+            const string key = "catalogFilters";
+            var stored = await FetchFromOfflineStore<PaginatedObject<Catalog>>(key, !Helper.Instance.objectStore.ContainsKey(key));
+            var platformService = DependencyService.Get<IPlatformServices>();
+            if (platformService == null || !platformService.CheckNetworkConnection())
+            {
+                return stored;
+            }
+            var fresh = await GetPaginatedObjectFromServer<Catalog>(key, string.Empty, FetchFunctions.GetCatalogFilters, null, Helper.Instance.TokenSource, false);
+            if (fresh?.Data == null)
+            {
+                return stored;
+            }
+            await FlushObject(key, fresh);
+            return fresh;
+        }
+
+        /// <summary>
+        /// The downloaded items saved under offlineKey, copied into the object store under key.
+        /// Throws KeyNotFoundException when nothing is saved.
+        /// </summary>
+        private async Task<PaginatedObject<V>> LoadOfflineLearning<V>(string key, string offlineKey) where V : PrimeJsonApiResponseBase
+        {
+            var stored = await BlobCache.UserAccount.GetObject<PaginatedObject<V>>(offlineKey);
+            if (stored?.Data == null)
+            {
+                throw new KeyNotFoundException(offlineKey);
+            }
+            return CopyOfflineLearningToStore(key, stored);
+        }
+
+        /// <summary>
+        /// The downloaded list under the key: the object store's copy, else the saved one (then
+        /// copied into the store); null when there is none.
+        /// </summary>
+        private async Task<PaginatedObject<LearningObject>> getLOIfExists(string key)
+        {
+            if (Helper.Instance.objectStore.ContainsKey(key))
+            {
+                var inStore = Helper.Instance.GetObjectFromStore<PaginatedObject<LearningObject>>(key);
+                if (inStore?.Data != null)
+                {
+                    return inStore;
+                }
+            }
+            try
+            {
+                var stored = await BlobCache.UserAccount.GetObject<PaginatedObject<LearningObject>>(key);
+                return stored?.Data != null ? CopyOfflineLearningToStore(key, stored) : null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private async Task<UserInfo> getUserInfoIfExists()
+        {
+            string key = Authorize.Instance.getUserID() + "_user";
+            if (Helper.Instance.objectStore.ContainsKey(key))
+            {
+                return Helper.Instance.GetObjectFromStore<UserInfo>(key);
+            }
+            return await GetUserInfoByID();
+        }
+
+        private async Task<AccountInfo> getAccountInfoIfExists()
+        {
+            if (Helper.Instance.objectStore.ContainsKey("accountInfo"))
+            {
+                return Helper.Instance.GetObjectFromStore<AccountInfo>("accountInfo");
+            }
+            return await GetAccountInfo() ?? await GetAccountInfoFromCache();
+        }
+
+        private async Task<Tuple<bool, bool, bool, bool>> getImmersiveListsDetailsIfAvailable()
+        {
+            return await GetImmersiveViewListDetails();
+        }
+
+        public async Task<List<Tuple<string, string, string, string>>> GetLRSPostAsync()
+        {
+            return await getLRSObject();
+        }
+
+        /// <summary>
+        /// Queues a player call (URL, body file, content type, method) for the sync job.
+        /// </summary>
+        public void SaveLRSPost(Tuple<string, string, string, string> lrspost)
+        {
+            InjectLRSCall(lrspost);
+        }
+
+        /// <summary>
+        /// Applies a player call made offline to the saved player data of the running course.
+        /// </summary>
+        public async Task UpdateOfflineData(string url, string data, string httpMethod)
+        {
+            await SaveResponseOffline(url, data, httpMethod);
+        }
+
+        /// <summary>
+        /// The home screen catalogue list: the saved copy is handed to onData first (with
+        /// useCache), then the server's list; isPersistent saves the server's list.
+        /// </summary>
+        public async Task<ReactiveList<Catalog>> GetCatalogActivitiesAndUpdate(Func<ReactiveList<Catalog>, Task> onData, Func<Catalog, bool> filter, bool useCache = true, bool isPersistent = false)
+        {
+            const string savedKey = "homescreen_catalog";
+            if (useCache)
+            {
+                var saved = await FetchFromOfflineStore<ReactiveList<Catalog>>(savedKey, false);
+                if (saved != null && saved.Count > 0)
+                {
+                    await onData(FilterList(saved, filter));
+                }
+            }
+            var fresh = await GetObjectListFromServer<Catalog>("catalogList", FetchFunctions.GetCatalogList, Helper.Instance.TokenSource);
+            if (fresh == null)
+            {
+                return null;
+            }
+            var list = FilterList(fresh, filter);
+            if (isPersistent)
+            {
+                await SaveHomeScreenData(savedKey, list);
+            }
+            await onData(list);
+            return list;
+        }
+
+        /// <summary>
+        /// The learner's bookmarked items that no recommendation list in the object store already
+        /// shows: the saved copy first, then the server's.
+        /// </summary>
+        public async Task<ReactiveList<LearningObject>> GetBookmarksNotInRecoAndUpdate(Func<ReactiveList<LearningObject>, Task> onData, Func<LearningObject, bool> filter)
+        {
+            const string savedKey = "homescreen_bookmarks";
+            const string param = "filter.bookmarks=true&sort=-date&filter.ignoreEnhancedLP=false";
+            var saved = await FetchFromOfflineStore<ReactiveList<LearningObject>>(savedKey, false);
+            if (saved != null && saved.Count > 0)
+            {
+                await onData(FilterList(saved, x => NotInReco(x) && (filter == null || filter(x))));
+            }
+            var tokenSource = Helper.Instance.TokenSource;
+            var fresh = await GetPaginatedObjectFromServer<LearningObject>("bookmarks_0", param, () => FetchFunctions.GetHomeLearning(param, tokenSource.Token), null, tokenSource, false);
+            if (fresh?.Data == null)
+            {
+                return null;
+            }
+            var list = FilterList(fresh.Data, x => NotInReco(x) && (filter == null || filter(x)));
+            await SaveHomeScreenData(savedKey, list);
+            await onData(list);
+            return list;
+        }
+
+        /// <summary>
+        /// One page of announcements: the copy kept from the last fetch goes to onCached, and the
+        /// running server fetch to onFetched; the fetched page is saved for the next start.
+        /// </summary>
+        public async Task<PaginatedObject<Announcement>> GetAnnouncementsAndUpdate(int page, Func<PaginatedObject<Announcement>, Task> onCached, Func<Task<PaginatedObject<Announcement>>, Task> onFetched)
+        {
+            string key = "homescreen_announcements_" + page;
+            var tokenSource = Helper.Instance.TokenSource;
+            var cached = Helper.Instance.objectStore.ContainsKey(key)
+                ? Helper.Instance.GetObjectFromStore<PaginatedObject<Announcement>>(key)
+                : await FetchFromOfflineStore<PaginatedObject<Announcement>>(key, true);
+            if (cached?.Data != null)
+            {
+                await onCached(cached);
+            }
+
+            async Task<PaginatedObject<Announcement>> FetchAndSave()
+            {
+                var fresh = await GetPaginatedObjectFromServer<Announcement>(key, string.Empty, () => FetchFunctions.GetAnnouncements(tokenSource.Token), null, tokenSource, false);
+                if (fresh?.Data != null)
+                {
+                    await FlushObject(key, fresh);
+                }
+                return fresh;
+            }
+
+            var fetch = FetchAndSave();
+            await onFetched(fetch);
+            return await fetch;
+        }
+
+        private static ReactiveList<T> FilterList<T>(ReactiveList<T> source, Func<T, bool> filter)
+        {
+            lock (source)
+            {
+                return new ReactiveList<T>(source.Where(x => x != null && (filter == null || filter(x))).ToList());
+            }
+        }
+
+        /// <summary>
+        /// True when no recommendation page in the object store holds the item.
+        /// </summary>
+        private static bool NotInReco(LearningObject lo)
+        {
+            foreach (var value in Helper.Instance.objectStore.Values.ToList())
+            {
+                var page = value as PaginatedObject<Recommendation>;
+                if (page?.Data != null && page.Data.ToList().Any(r => r?.LO?.Id != null && r.LO.Id == lo.Id))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
     }
 }

@@ -17,6 +17,16 @@ namespace CaptivatePrime.Utils
         public static string ContentServerHostName = "";
 
         /// <summary>
+        /// A server named by the CAPTIVATEPRIME_SERVER setting takes the place of every fixed host
+        /// below, so that the app can be pointed at a server of its own.
+        /// </summary>
+        static string Server(string fixedHost)
+        {
+            var server = Environment.GetEnvironmentVariable("CAPTIVATEPRIME_SERVER");
+            return string.IsNullOrEmpty(server) ? fixedHost : server.TrimEnd('/');
+        }
+
+        /// <summary>
         /// Login calls always go to the fixed sign-in host; every other call uses the host of the
         /// server the user signed in to.
         /// </summary>
@@ -31,12 +41,12 @@ namespace CaptivatePrime.Utils
 
         public static string getBLServerHostNameForLogin()
         {            
-            return "https://signin.learning.example";
+            return Server("https://signin.learning.example");
         }
 
         public static string  getBLServerForAzure()
         {
-            return "https://cloud.learning.example";
+            return Server("https://cloud.learning.example");
         }
 
         public static string  getBLServerHostNameForOther()
@@ -52,12 +62,12 @@ namespace CaptivatePrime.Utils
 
         public static string getDefaultBLServer()
         {
-            return "https://portal.learning.example";
+            return Server("https://portal.learning.example");
         }
 
         public static string getBLServerForEU()
         {
-            return "https://portal-eu.learning.example";
+            return Server("https://portal-eu.learning.example");
         }
 
         public static string getBLServerForROW()
@@ -79,7 +89,7 @@ namespace CaptivatePrime.Utils
 
         public static string getBackupContentServerHostName()
         {
-            return "https://media.learning.example"; 
+            return Server("https://media.learning.example"); 
         }
 
         public static string getOnlinePlayerDirectory()

@@ -1,0 +1,125 @@
+/*
+ * Stand-in for Android.Database of Mono.Android: a cursor over rows held in memory, which is
+ * what the download manager and the content resolver answer with.
+ */
+using System;
+using System.Collections.Generic;
+
+namespace Android.Database
+{
+    public interface ICursor : Android.Runtime.IJavaObject
+    {
+        int Count { get; }
+        int Position { get; }
+        string[] GetColumnNames();
+        int GetColumnIndex(string columnName);
+        int GetColumnIndexOrThrow(string columnName);
+        bool MoveToFirst();
+        bool MoveToNext();
+        bool MoveToPosition(int position);
+        string GetString(int columnIndex);
+        int GetInt(int columnIndex);
+        long GetLong(int columnIndex);
+        bool IsNull(int columnIndex);
+        void Close();
+        bool IsClosed { get; }
+    }
+
+    /// <summary>A cursor over rows added to it, before the first row until moved.</summary>
+    public class MatrixCursor : Java.Lang.Object, ICursor
+    {
+        readonly string[] columns;
+        readonly List<object[]> rows = new List<object[]>();
+
+        public MatrixCursor(string[] columnNames)
+        {
+            columns = columnNames;
+        }
+
+        public void AddRow(object[] columnValues)
+        {
+            rows.Add(columnValues);
+        }
+
+        public int Count => rows.Count;
+
+        public int Position { get; private set; } = -1;
+
+        public bool IsClosed { get; private set; }
+
+        public string[] GetColumnNames()
+        {
+            return (string[])columns.Clone();
+        }
+
+        public int GetColumnIndex(string columnName)
+        {
+            return Array.IndexOf(columns, columnName);
+        }
+
+        public int GetColumnIndexOrThrow(string columnName)
+        {
+            var index = GetColumnIndex(columnName);
+            if (index < 0)
+            {
+                throw new ArgumentException("column '" + columnName + "' does not exist");
+            }
+            return index;
+        }
+
+        public bool MoveToPosition(int position)
+        {
+            Position = Math.Max(-1, Math.Min(position, rows.Count));
+            return Position >= 0 && Position < rows.Count;
+        }
+
+        public bool MoveToFirst()
+        {
+            return MoveToPosition(0);
+        }
+
+        public bool MoveToNext()
+        {
+            return MoveToPosition(Position + 1);
+        }
+
+        object Value(int columnIndex)
+        {
+            if (Position < 0 || Position >= rows.Count)
+            {
+                throw new IndexOutOfRangeException("Index " + Position + " requested, with a size of " + rows.Count);
+            }
+            return rows[Position][columnIndex];
+        }
+
+        public string GetString(int columnIndex)
+        {
+            return Value(columnIndex)?.ToString();
+        }
+
+        public int GetInt(int columnIndex)
+        {
+            return Convert.ToInt32(Value(columnIndex) ?? 0);
+        }
+
+        public long GetLong(int columnIndex)
+        {
+            return Convert.ToInt64(Value(columnIndex) ?? 0L);
+        }
+
+        public bool IsNull(int columnIndex)
+        {
+            return Value(columnIndex) == null;
+        }
+
+        public void Close()
+        {
+            IsClosed = true;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            Close();
+        }
+    }
+}
