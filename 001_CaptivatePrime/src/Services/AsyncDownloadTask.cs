@@ -148,8 +148,8 @@ namespace CaptivatePrime.Services
 
         void trackAction(string key1, string value1);
 
-        void trackState1(string statename, System.Collections.Generic.Dictionary<string, string> cData);
-        void trackAction1(string actionname, System.Collections.Generic.Dictionary<string, string> cData);
+        void trackState1(string statename, System.Collections.Generic.Dictionary<string, string> cData = null);
+        void trackAction1(string actionname, System.Collections.Generic.Dictionary<string, string> cData = null);
         void ShowToast(string message);
 
         /// <summary>

@@ -29,17 +29,11 @@ using System.Reactive.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using CaptivatePrime.Utils;
 using Microsoft.AppCenter.Crashes;
-using CaptivatePrime.Helpers;
-using CaptivatePrime.Models;
-using CaptivatePrime.API;
-using CaptivatePrime.Repos;
 using CaptivatePrime;
 using System.Text;
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 using CaptivatePrime.Views;
-using CaptivatePrime.Models.Content;
-using CaptivatePrime.Models.DataStore;
 using FFImageLoading.Svg.Forms;
 
 namespace CaptivatePrime.Utils
@@ -548,7 +542,7 @@ namespace CaptivatePrime.Utils
             return null;
         }
 
-        public async Task<PaginatedObject<V>> GetPaginatedObjectAndUpdate<V>(string key, string param, Func<Task<HttpResponseMessage>> fetchFunc, CancellationTokenSource tokenSource, string offlineKey, Boolean useCache = true) where V : PrimeJsonApiResponseBase
+        public async Task<PaginatedObject<V>> GetPaginatedObjectAndUpdate<V>(string key, string param, Func<Task<HttpResponseMessage>> fetchFunc, CancellationTokenSource tokenSource, string offlineKey = null, Boolean useCache = true) where V : PrimeJsonApiResponseBase
         {
             if (tokenSource != null && !tokenSource.IsCancellationRequested)
             {
@@ -798,13 +792,7 @@ namespace CaptivatePrime.Utils
             return responseJson;
         }
 
-        private async Task<string> GetStringResponse(Func<Task<System.Net.Http.HttpResponseMessage>> fetchFunc)
-        {
-            var response = await fetchFunc();
-            return await jsonApiConverter.ExtractJsonAsString(response);
-        }
-
-        public async Task<string> GetDataForKey(string key, Func<Task<System.Net.Http.HttpResponseMessage>> fetchFunc, bool force)
+        public async Task<string> GetDataForKey(string key, Func<Task<System.Net.Http.HttpResponseMessage>> fetchFunc, bool force = false)
         {
             // The key and force flag are not used; every call goes to the server.
             return await GetStringResponse(fetchFunc);
@@ -2431,11 +2419,18 @@ namespace CaptivatePrime.Utils
                 {
                     subLos = loObject.SubLOs.ToList();
                 }
-                foreach (var subLo in subLos)
+                foreach (var subLo in subLos.Where(x => x?.Id != null && x.Type != null))
                 {
-                    if (subLo?.Id != null && subLo.Type != null && !keys.Contains(subLo.Key))
+                    try
                     {
-                        await InsertLearningObject(subLo);
+                        if (!keys.Contains(subLo.Key))
+                        {
+                            await InsertLearningObject(subLo);
+                        }
+                    }
+                    catch (ArgumentException)
+                    {
+                        // A sub-item of an unknown type has no key to be saved under.
                     }
                 }
             }
@@ -2586,7 +2581,7 @@ namespace CaptivatePrime.Utils
         /// Refreshes the offline state of downloaded items and, with lolIsEnabled, offers the
         /// ones changed on the server for update.
         /// </summary>
-        public async Task<int> updateOfflineStatus(bool lolIsEnabled)
+        public async Task<int> updateOfflineStatus(bool lolIsEnabled = false)
         {
             return await DownloadLoLActivity(lolIsEnabled);
         }
@@ -2844,9 +2839,16 @@ namespace CaptivatePrime.Utils
             foreach (var value in Helper.Instance.objectStore.Values.ToList())
             {
                 var page = value as PaginatedObject<Recommendation>;
-                if (page?.Data != null && page.Data.ToList().Any(r => r?.LO?.Id != null && r.LO.Id == lo.Id))
+                if (page?.Data == null)
                 {
-                    return false;
+                    continue;
+                }
+                lock (page.Data)
+                {
+                    if (page.Data.Any(r => r?.LO?.Id != null && r.LO.Id == lo.Id))
+                    {
+                        return false;
+                    }
                 }
             }
             return true;

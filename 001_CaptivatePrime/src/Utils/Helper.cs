@@ -10,7 +10,6 @@ using ReactiveUI;
 using Newtonsoft.Json;
 using CaptivatePrime.Model;
 using CaptivatePrime.Services;
-using CaptivatePrime.Commands;
 using System.Threading;
 using System.Collections.Generic;
 using Splat;
@@ -20,11 +19,6 @@ using Plugin.Connectivity;
 using System.Collections.Concurrent;
 using CaptivatePrime.Services.Api;
 using CaptivatePrime.Views;
-using CaptivatePrime.Views.LearningActivity;
-using CaptivatePrime.Views.Users;
-using CaptivatePrime.Views.Feedback;
-using CaptivatePrime.Views.LearningActivity.DiscussionBoard;
-using CaptivatePrime.Views.LearningActivity.ProgressBoard;
 using Microsoft.AppCenter.Crashes;
 using System.Reactive.Concurrency;
 using FFImageLoading.Svg.Forms;
@@ -47,29 +41,14 @@ using ApiFuncType = System.Func<string, System.Collections.Generic.Dictionary<st
 using System.Linq.Expressions;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using CaptivatePrime.Utils.OfflineContent;
-using CaptivatePrime.Utils.Exceptions;
-using CaptivatePrime.Helpers;
 using System.Reflection;
-using CaptivatePrime.Services.Notifications;
 using MvvmHelpers;
 using Refit;
-using CaptivatePrime.Services.Dependencies;
-using CaptivatePrime.CustomViews.Utils;
 using Xamarin.Forms.Xaml;
 using Plugin.DownloadManager.Abstractions;
-using CaptivatePrime.Repositories;
 using HtmlAgilityPack;
-using CaptivatePrime.Views.Main;
 using NavigationPage = CaptivatePrime.Views.NavigationPage;
 using View = Xamarin.Forms.View;
-using DBCatalog = CaptivatePrime.Services.SQLite.SQLiteData.DBCatalog;
-using DBCategory = CaptivatePrime.Services.SQLite.SQLiteData.DBCategory;
-using DBCertificate = CaptivatePrime.Services.SQLite.SQLiteData.DBCertificate;
-using DBLearningObject = CaptivatePrime.Services.SQLite.SQLiteData.DBLearningObject;
-using DBPlaylist = CaptivatePrime.Services.SQLite.SQLiteData.DBPlaylist;
-using CaptivatePrime.Views.MyLibrary;
-using CaptivatePrime.Services.SQLite;
 
 namespace CaptivatePrime.Utils
 {
@@ -674,6 +653,24 @@ namespace CaptivatePrime.Utils
         public void SaveDeviceLanguage(String devicelang)
         {
             langPrefrences[0] = devicelang;
+        }
+
+        /// <summary>
+        /// The language the app is shown in: the user's UI locale, else the account's, else the
+        /// device language, else the current UI culture; empty when none is known.
+        /// </summary>
+        public String GetPreferredLanguage()
+        {
+            // Reading slot 1 refreshes slots 1 to 3, so the others are read as they now stand.
+            var lang = GetPreferredLanguage(1);
+            foreach (int slot in new[] { 3, 0, 2 })
+            {
+                if (string.IsNullOrEmpty(lang))
+                {
+                    lang = langPrefrences[slot];
+                }
+            }
+            return lang ?? "";
         }
 
         /// <summary>
@@ -1298,8 +1295,7 @@ namespace CaptivatePrime.Utils
                         {
                             try
                             {
-                                ai = await DataStore.Instance.GetObjectAndUpdate<AccountInfo>("accountInfo", FetchFunctions.GetAccountInfo, 
-                                    forceDownload: false, allowUserInitiated: true);
+                                ai = await DataStore.Instance.GetObjectAndUpdate<AccountInfo>("accountInfo", FetchFunctions.GetAccountInfo, true);
                             }
                             catch (Exception)
                             {
@@ -4629,6 +4625,144 @@ bool copySubDirs)
                         Helper.Instance.SetIsAnnouncementPageOpened(false);
                     }
                 });
+        }
+
+        /// <summary>
+        /// The courses and job aids an item needs offline: a course or job aid is its own, and a
+        /// learning program or certification needs every course and job aid under it, nested
+        /// programs included, each once.
+        /// </summary>
+        public async Task<List<LearningObject>> GetAllDependentCourses(LearningObject lo)
+        {
+            var courses = new List<LearningObject>();
+            await AddDependentCourses(lo, courses, new HashSet<string>());
+            return courses;
+        }
+
+        private async Task AddDependentCourses(LearningObject lo, List<LearningObject> courses, HashSet<string> seen)
+        {
+            if (lo?.Id == null || !seen.Add(lo.Id))
+            {
+                return;
+            }
+            if (lo.LoType == LearningObjectType.course || lo.LoType == LearningObjectType.jobAid)
+            {
+                courses.Add(lo);
+                return;
+            }
+            List<LearningObject> subLos;
+            if (lo.SubLOs == null)
+            {
+                return;
+            }
+            lock (lo.SubLOs)
+            {
+                subLos = lo.SubLOs.ToList();
+            }
+            bool online = DependencyService.Get<IPlatformServices>()?.CheckNetworkConnection() ?? false;
+            foreach (var sub in subLos)
+            {
+                if (sub?.Id == null)
+                {
+                    continue;
+                }
+                if (sub.LoType == LearningObjectType.course || sub.LoType == LearningObjectType.jobAid || sub.SubLOs != null)
+                {
+                    await AddDependentCourses(sub, courses, seen);
+                    continue;
+                }
+                // A nested program listed without its own items is loaded first.
+                string subId = sub.Id;
+                var full = await DataStore.Instance.GetObjectAndUpdate<LearningObject>(CreateKey(subId), () => FetchFunctions.GetSubLo(subId), !online);
+                await AddDependentCourses(full?.SubLOs != null ? full : sub, courses, seen);
+            }
+        }
+
+        /// <summary>
+        /// Looks for unread announcements and shows them (showDialog asks first); skipped when
+        /// signed out or offline.
+        /// </summary>
+        public async Task CheckForUnreadAnnouncements(bool showDialog)
+        {
+            if (!Authorize.Instance.isAuthorized() || !(DependencyService.Get<IPlatformServices>()?.CheckNetworkConnection() ?? false))
+            {
+                return;
+            }
+            try
+            {
+                await GetUnreadAnnouncementsOnHomeScreenAppear(showDialog);
+            }
+            catch (Exception)
+            {
+                // A failed check must not keep later checks from opening the page.
+                SetIsAnnouncementPageOpened(false);
+            }
+        }
+
+        /// <summary>
+        /// Keeps a home screen recommendation category: the three with their own slot go there,
+        /// any other is saved under "homescreen_reco_" and its name.
+        /// </summary>
+        public void SetCategoryData(string category, PaginatedObject<Recommendation> data)
+        {
+            switch (category)
+            {
+                case "peer_based":
+                    SetRecoPeerData(data);
+                    break;
+                case "admin_generated":
+                    SetRecoAdminData(data);
+                    break;
+                case "skill_based":
+                    SetRecoSkillData(data);
+                    break;
+                default:
+                    Task.Run(async () => await DataStore.Instance.SaveHomeScreenData<PaginatedObject<Recommendation>>("homescreen_reco_" + category, data));
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Keeps the recently viewed list in the object store and saves it for the next start.
+        /// </summary>
+        public void SetRecentlyViewedData(ReactiveList<LearningObject> data)
+        {
+            SetObjectInStore("homescreen_recentlyViewed", data);
+            Task.Run(async () => await DataStore.Instance.SaveHomeScreenData<ReactiveList<LearningObject>>("homescreen_recentlyViewed", data));
+        }
+
+        /// <summary>
+        /// True when the learning server answers within five seconds, whatever the status.
+        /// </summary>
+        public async Task<bool> CheckInternetConnectionTest()
+        {
+            try
+            {
+                using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) })
+                using (var request = new HttpRequestMessage(HttpMethod.Head, Paths.getBLServerHostName()))
+                using (await client.SendAsync(request))
+                {
+                    return true;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Where a module's offline content is and how big it is: (address, size, isZip,
+        /// isBoxContent), or null when it cannot be found.
+        /// </summary>
+        public async Task<Tuple<string, long, bool, bool>> GetOfflineResourceAndSize(Resource res)
+        {
+            return await GetAudioVideoURL(res);
+        }
+
+        private async Task<Tuple<string, long, bool, bool>> getOfflineResourceAndSize(Resource res)
+        {
+            return await GetAudioVideoURL(res) ?? Tuple.Create<string, long, bool, bool>(null, 0L, false, false);
         }
     }
 }

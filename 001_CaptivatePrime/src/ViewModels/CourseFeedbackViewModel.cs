@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using CaptivatePrime.Helpers;
 using CaptivatePrime.Model;
 using CaptivatePrime.Resources;
 using CaptivatePrime.Services.Api;

@@ -146,7 +146,7 @@ namespace CaptivatePrime.ViewModels
             });
 
             //Setting IsLoading as per the status of the GetCourseInstances ReactiveCommand 
-            GetCourseInstances.IsExecuting.ToProperty(this, e => e.IsLoading, out _isLoading, false);
+            GetCourseInstances.IsExecuting.ToProperty(this, e => e.IsLoading, out _isLoading, initialValue: false);
         }
     }
 }

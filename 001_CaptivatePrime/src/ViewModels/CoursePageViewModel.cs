@@ -11,24 +11,16 @@ using ReactiveUI;
 using Splat;
 using Xamarin.Forms;
 using HttpResponse = System.Net.Http.HttpResponseMessage;
-using CaptivatePrime.BusinessLogic.Player;
 using CaptivatePrime.Resources;
-using CaptivatePrime.Vendor.LinkedInLearning;
 using CaptivatePrime.Services;
 using CaptivatePrime.Services.Api;
 using CaptivatePrime.Utils;
-using CaptivatePrime.Views.Main.Learner;
-using CaptivatePrime.Views.Details;
 using CaptivatePrime.Model;
-using CaptivatePrime.Views.Main;
-using CaptivatePrime.Utils.Player;
 using FFImageLoading.Forms;
 using Microsoft.AppCenter.Analytics;
 using SQLite;
-using CaptivatePrime.Views.QRPage;
 using FFImageLoading;
 using CaptivatePrime.Utils;
-using CaptivatePrime.Game;
 namespace CaptivatePrime.ViewModels
 {
     public class CoursePageViewModel : BaseViewModel

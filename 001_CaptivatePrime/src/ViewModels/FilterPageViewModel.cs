@@ -15,7 +15,6 @@ using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using CaptivatePrime.Views;
 using CaptivatePrime.Resources;
-using CaptivatePrime.Helpers;
 
 namespace CaptivatePrime.ViewModels
 {

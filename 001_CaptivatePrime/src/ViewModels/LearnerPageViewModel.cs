@@ -26,6 +26,7 @@ using ReactiveUI;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using IPlatformServices = CaptivatePrime.Services.IPlatformServices;
 
 namespace CaptivatePrime.ViewModels
 {

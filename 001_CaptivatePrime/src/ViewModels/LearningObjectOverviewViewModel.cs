@@ -544,13 +544,13 @@ namespace CaptivatePrime.ViewModels
              _downloadLoading = this.WhenAnyValue(x => x.LearningObjectInfo.DownloadProgress, x => x.LearningObjectInfo.DownloadPercentageProgress, x => x.LearningObjectInfo.IsAvailableOffline)
                             .Select(item => item.Item1 != null && item.Item2 == 0 && item.Item3 == false)
                     .Merge(RemoveCourse.IsExecuting)
-                    .ToProperty(this, x => x.DownloadLoading, false);
+                    .ToProperty(this, x => x.DownloadLoading, initialValue: false);
 
 			// The download control shows only when nothing is loading, the per-LO indicator is
 			// hidden, and offline use is enabled for the account.
 			_downloadVisible = this.WhenAnyValue(x => x.DownloadLoading, y => y.LearningObjectInfo.DownloadIndicatorVisible, z => z.EnableOffline,
                                                  (x, y, z) => (x == false && y == false) && z == true)
-                                    .ToProperty(this, x => x.DownloadVisible, false);            
+                                    .ToProperty(this, x => x.DownloadVisible, initialValue: false);            
 
 			// The button text is recomputed when the enrollment or its state changes, and again
 			// whenever a new non-null LO is assigned. RefreshData and the sub-LO row check compare
@@ -803,7 +803,7 @@ namespace CaptivatePrime.ViewModels
 			// property, whichever changed last.
 			_contentButtonEnabled = EnrollCommand.IsExecuting
 												 .Merge(enrollObservable)
-												 .ToProperty(this, x => x.ContentButtonEnabled, false);
+												 .ToProperty(this, x => x.ContentButtonEnabled, initialValue: false);
 
 			ContentCommand = ReactiveCommand.CreateFromTask(async () =>
 			{

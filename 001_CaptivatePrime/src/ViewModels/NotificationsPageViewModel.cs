@@ -372,7 +372,7 @@ namespace CaptivatePrime.ViewModels
 
             });
 
-            _isRefreshing = RefreshCommand.IsExecuting.ToProperty(this, x => x.IsRefreshing, false);
+            _isRefreshing = RefreshCommand.IsExecuting.ToProperty(this, x => x.IsRefreshing, initialValue: false);
 
             BackButton = ReactiveCommand.Create(() =>
             {

@@ -6,7 +6,6 @@ using System.Reactive;
 using Akavache;
 using CaptivatePrime.Model;
 using System.Net.Http;
-using CaptivatePrime.AppService;
 using ReactiveUI;
 using CaptivatePrime.Utils;
 using CaptivatePrime.Resources;
@@ -55,7 +54,7 @@ namespace CaptivatePrime.ViewModels
 				ErrorHandling = true;
 			});
 
-			_isLoading = GetModules.IsExecuting.ToProperty(this, e => e.IsLoading, false);
+			_isLoading = GetModules.IsExecuting.ToProperty(this, e => e.IsLoading, initialValue: false);
 
 
 

@@ -17,7 +17,6 @@ using Xamarin.Forms;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using CaptivatePrime.Utils;
-using CaptivatePrime.AppService;
 
 namespace CaptivatePrime.ViewModels
 {

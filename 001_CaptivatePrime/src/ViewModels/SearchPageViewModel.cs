@@ -644,7 +644,7 @@ namespace CaptivatePrime.ViewModels
             // spinner stop as soon as the command ends.
             _isRefreshing =
                RefreshCommand.IsExecuting
-               .ToProperty(this, x => x.IsRefreshing, false);
+               .ToProperty(this, x => x.IsRefreshing, initialValue: false);
 
             // Switches to the formal tab and restores its result banner. The "No results" text
             // keeps the banner hidden.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CaptivatePrime.Helpers.Commands;
 using CaptivatePrime.Resources;
 using CaptivatePrime.Services;
 using ReactiveUI;

@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
-using CaptivatePrime.Helpers.FrequentlyUsedResources;
 using CaptivatePrime.Model;
 using CaptivatePrime.Utils;
 using ReactiveUI;
