@@ -922,6 +922,14 @@ namespace CaptivatePrime.Utils
             return null;
         }
 
+        /// <summary>
+        /// The four module switches in the order gamification, social, offline, module reset.
+        /// </summary>
+        static Tuple<bool, bool, bool, bool> getEnabledStatus(Config config)
+        {
+            return Tuple.Create(config.GamificationEnabled, config.EnableSocialLearning, config.EnableOffline, config.ModuleResetEnabled);
+        }
+
         public async Task<Tuple<bool, bool, bool, bool>> GetEnabledModulesList()
         {
             try
@@ -1885,7 +1893,7 @@ namespace CaptivatePrime.Utils
                 if (currentNoteId.Split('_')[1].Equals("offline"))
                 {
                     // Offline notes are removed from the list by reference, while other notes are
-                    // removed by the first entry whose Node matches the id.
+                    // removed by the first entry whose Id matches the id.
                     notesList.Remove(note);
                     var outerJson = JObject.Parse(courseData[noteKey]);
                     var dataArray = (JArray)outerJson["data"];
@@ -1897,7 +1905,7 @@ namespace CaptivatePrime.Utils
                 }
                 else
                 {
-                    notesList.Remove(notesList.FirstOrDefault(e => e.Node.Equals(currentNoteId)));
+                    notesList.Remove(notesList.FirstOrDefault(e => e.Id.Equals(currentNoteId)));
                     var outerJson = JObject.Parse(courseData[noteKey]);
                     var dataArray = (JArray)outerJson["data"];
                     var jobject = dataArray.SelectToken($"$.[?(@.id == '{currentNoteId}')]");

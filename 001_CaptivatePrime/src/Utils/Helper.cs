@@ -47,7 +47,6 @@ using Refit;
 using Xamarin.Forms.Xaml;
 using Plugin.DownloadManager.Abstractions;
 using HtmlAgilityPack;
-using NavigationPage = CaptivatePrime.Views.NavigationPage;
 using View = Xamarin.Forms.View;
 
 namespace CaptivatePrime.Utils

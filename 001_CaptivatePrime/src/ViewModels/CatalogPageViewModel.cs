@@ -489,7 +489,7 @@ namespace CaptivatePrime.ViewModels
                     var catalogparam = _catalogFilterParam.Equals("") ? (openCatalogId.Equals("")? _catalogFilterParam : "&filter.catalogIds=" + openCatalogId) : _catalogFilterParam;
                     // getKey(..., false) always ends in "_0", the first-page key. The load ends
                     // early if the page is navigated away from or catalogcancel fires.
-                    return Observable.StartAsync(() => DataStore.Instance.GetPaginatedObjectAndUpdate(getKey("catalog", false), _FilterParam+ catalogparam, FuncExtensions.Partial<string, CancellationToken, Task<HttpResponseMessage>>(FetchFunctions.GetCatalogObjects, _FilterParam + catalogparam, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource, null, true)).TakeUntil(_navService.CancelSubscrption.Merge(catalogcancel));
+                    return Observable.StartAsync(() => DataStore.Instance.GetPaginatedObjectAndUpdate<Model.LearningObject>(getKey("catalog", false), _FilterParam+ catalogparam, FuncExtensions.Partial<string, CancellationToken, Task<HttpResponseMessage>>(FetchFunctions.GetCatalogObjects, _FilterParam + catalogparam, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource, null, true)).TakeUntil(_navService.CancelSubscrption.Merge(catalogcancel));
                 }
                 return Observable.Empty<Model.PaginatedObject<Model.LearningObject>>();
             });
@@ -565,7 +565,7 @@ namespace CaptivatePrime.ViewModels
                 else
                 {
                     IsLoading = true;
-                    return Observable.StartAsync(() => DataStore.Instance.GetPaginatedObjectAndUpdate(getRecommendationKey("recommendation", false), string.Empty, FuncExtensions.Partial<string, CancellationToken, Task<HttpResponseMessage>>(FetchFunctions.GetRecommendations, _catalogFilterParam, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource, null, true)).TakeUntil(_navService.CancelSubscrption.Merge(recocancel));
+                    return Observable.StartAsync(() => DataStore.Instance.GetPaginatedObjectAndUpdate<Model.Recommendation>(getRecommendationKey("recommendation", false), string.Empty, FuncExtensions.Partial<string, CancellationToken, Task<HttpResponseMessage>>(FetchFunctions.GetRecommendations, _catalogFilterParam, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource, null, true)).TakeUntil(_navService.CancelSubscrption.Merge(recocancel));
                 }
                 
                 return Observable.Empty<Model.PaginatedObject<Model.Recommendation>>();
