@@ -124,7 +124,7 @@ namespace CaptivatePrime.ViewModels
                     {
                         // Courses are removed with DeleteCourse and every other type with
                         // DeleteLO; job aids further down always go through DeleteCourse.
-                        if (LOInfo.LoType == LOType.Course)
+                        if (LOInfo.LoType == LearningObjectType.course)
                         {
                             await CrossPlatformDownloader.Instance
                                   .DeleteCourse(LOInfo.Id, LOInfo.LoType);

@@ -25,7 +25,6 @@ using Unit = System.Reactive.Unit;
 using System.Linq;
 using System.IO;
 using System.Net.Http;
-using CaptivatePrime.BusinessLogic;
 using CaptivatePrime.Utils;
 using System.Globalization;
 using System.Threading.Tasks;
@@ -39,18 +38,17 @@ using CaptivatePrime.Views;
 using FFImageLoading.Forms;
 using Akavache;
 using Acr.UserDialogs;
-using CaptivatePrime.Services.Plarform;
 using CaptivatePrime.Services.Api;
 using Splat;
-using CaptivatePrime.Helpers;
 using System.Windows.Input;
 using Plugin.Connectivity;
 using System.Threading;
-using CaptivatePrime.Utils.Rest;
 using System.Reactive.Disposables;
 using Xamarin.Forms.Internals;
-using CaptivatePrime.Resx;
 using Microsoft.AppCenter.Crashes;
+using IPlatformServices = CaptivatePrime.Services.IPlatformServices;
+using AppResources = CaptivatePrime.Resources.Strings;
+using logger = CaptivatePrime.Logger;
 
 namespace CaptivatePrime.ViewModels
 {
@@ -604,6 +602,211 @@ namespace CaptivatePrime.ViewModels
 
         #endregion
 
+        #region Members the pieces share
+        /// <summary>
+        /// Kept across page instances: where the skills carousel was scrolled to, so the page can
+        /// return there, and whether the user filtered the recommendation rows.
+        /// </summary>
+        public static bool is_filter_applied;
+        public static double xScrollPositionOfSkillsCarousel;
+        public static double yScrollPositionOfSkillsCarousel;
+
+        /// <summary>
+        /// Other names the pieces use for this view model, its data layer and its shared helpers.
+        /// </summary>
+        HomeScreenImmersiveViewModel fmw => this;
+        DataStore webapi => DataStore.Instance;
+        Helper Helper => Helper.Instance;
+        AccountInfo AccountInfo => DataStore.Instance.getAccountInfoIfExistsSync();
+        public ReactiveList<LearningObject> RecentlyViewedItemSource => RecentlyVisitedItemSource;
+
+        bool _leaderboardVisible;
+        public bool LeaderboardVisible { get { return _leaderboardVisible; } set { this.RaiseAndSetIfChanged(ref _leaderboardVisible, value); } }
+        public Model.PaginatedObject<UserInfo> Leaderboards { get; set; }
+        bool fetchLeaderboardCount;
+        Command _getPoints;
+        /// <summary>
+        /// Recomputes the gamification level text from the user's points.
+        /// </summary>
+        public Command GetPoints => _getPoints ?? (_getPoints = new Command(UpdateGamificationPoints));
+        public DateTime sociallastRefreshTime;
+        bool shouldRefreshSocial;
+
+        /// <summary>
+        /// What the learning list page opens on when a "see all" of this page is tapped.
+        /// </summary>
+        public Content_Source Lo_Sources { get; set; }
+        public Content_Type Tab_Type { get; set; }
+        public bool IsLoadmore { get; set; }
+        public bool CanLoadMore { get; set; } = true;
+        public string GridToken { get; set; }
+        string _recoSkillTitle;
+        public string recommendationBasedOnSkillTitle { get { return _recoSkillTitle; } set { this.RaiseAndSetIfChanged(ref _recoSkillTitle, value); } }
+        string _recoPeersTitle;
+        public string recommendationBasedOnPeersTitle { get { return _recoPeersTitle; } set { this.RaiseAndSetIfChanged(ref _recoPeersTitle, value); } }
+        bool _isFilterView;
+        public bool IsFilterView { get { return _isFilterView; } set { this.RaiseAndSetIfChanged(ref _isFilterView, value); } }
+        List<string> _tabList;
+        public List<string> TabList { get { return _tabList; } set { this.RaiseAndSetIfChanged(ref _tabList, value); } }
+
+        /// <summary>
+        /// The client's catalog page, read for the catalog tiles, and the view that shows it.
+        /// </summary>
+        public string clientCatalogUrl { get; set; }
+        public WebView mycourses { get; } = new WebView();
+
+        /// <summary>
+        /// The mixed list of the home rows (recommendation block, loading row) and the category of
+        /// recommendations that block shows.
+        /// </summary>
+        public ReactiveList<object> ItemSource { get; } = new ReactiveList<object>();
+        public ReactiveList<Recommendation> RecommendationSource { get; } = new ReactiveList<Recommendation>();
+        public IObservable<Model.PaginatedObject<Recommendation>> RecoDataSource;
+        public string catView = "skill_based";
+        public string lastFetchedRecoCategory;
+        public bool isRecoFilterLoading;
+        public bool testCancelLoad;
+        public int maxRecords = 10;
+        public IDisposable recviewlodisp;
+        public bool RecentlyViewedEmptyList { get; set; }
+        public bool PopularRecommendationEmptyList { get; set; }
+        public bool AdminRecommendationEmptyList { get; set; }
+        public bool PeerRecommendationEmptyList { get; set; }
+        public bool InterestRecommendationEmptyList { get; set; }
+        bool _isRecommendationLoading;
+        public bool IsRecommendationLoading { get { return _isRecommendationLoading; } set { this.RaiseAndSetIfChanged(ref _isRecommendationLoading, value); } }
+        Task<ReactiveList<Catalog>> CatalogDataSource;
+        Task<ReactiveList<LearningObject>> RecentlyViewedDataSource;
+        Task<Model.PaginatedObject<Announcement>> AnnouncementsDataSource;
+        IDisposable RecoSkillDataSource;
+        IDisposable RecoPeerDataSource;
+        IDisposable RecoAdminDataSource;
+
+        public ReactiveList<Announcement> Announcements { get; } = new ReactiveList<Announcement>();
+        public int CurrentAnnouncementsCount { get; set; }
+        bool _isAnnouncementLoading;
+        public bool IsAnnouncementLoading { get { return _isAnnouncementLoading; } set { this.RaiseAndSetIfChanged(ref _isAnnouncementLoading, value); } }
+        bool _isAnnouncementEmpty;
+        public bool IsAnnouncementEmpty { get { return _isAnnouncementEmpty; } set { this.RaiseAndSetIfChanged(ref _isAnnouncementEmpty, value); } }
+        public bool IsAnnouncementRead { get; set; }
+        public bool IsFirstTimeLoad { get; set; } = true;
+        /// <summary>
+        /// Milliseconds since the device started, taken when announcements are applied.
+        /// </summary>
+        public ulong RollTotalTimestamp => (ulong)Environment.TickCount64;
+
+        /// <summary>
+        /// The first page of the user's enrolled and started learning, from the server when noCache
+        /// is set, from offset on, with limit items a page (10 when limit is 0).
+        /// </summary>
+        IObservable<Model.PaginatedObject<LearningObject>> GetPendingLOListDetails(bool noCache, int offset, int limit)
+        {
+            var param = noCache ? immersiveRV_param_withoutcache : immersiveRV_param;
+            if (limit > 0)
+                param = param.Replace("page%5Blimit%5D=10", "page%5Blimit%5D=" + limit);
+            if (offset > 0)
+                param += "&page%5Boffset%5D=" + offset;
+            return FetchMoreLO(param);
+        }
+
+        /// <summary>
+        /// Once the user's learning is in, asks for the recommendations built on the user's skills
+        /// unless that list already holds some.
+        /// </summary>
+        void RecommendationBasedOnSkills(Model.PaginatedObject<LearningObject> items)
+        {
+            if (items?.Data?.Count > 0 && RecoItemSource.Count == 0)
+                Observable.Return(GridToken).InvokeCommand(GetHomeRecommendations);
+        }
+
+        void RefreshImmersive() => PerformActionOnRefresh();
+
+        /// <summary>
+        /// Drops the sections kept in Helper, so the next load of each goes to the server.
+        /// </summary>
+        void ClearModels() => Helper.Instance.ClearHomePageCache();
+
+        void RefreshAppData()
+        {
+            ClearModels();
+            RefreshImmersive();
+        }
+
+        void GetCatalogResults(ReactiveList<Catalog> catalogs) => OnCatalogListLoaded(catalogs);
+
+        void AddToModelRanks(ReactiveList<UserInfo> users) => UpdateRankCount(users);
+
+        void AddToModelRanksNew(ReactiveList<UserInfo> users) => UpdateRankCountNew(users);
+
+        /// <summary>
+        /// The leaderboard row of the signed-in user at the rank the server gave.
+        /// </summary>
+        static Leaderboard RankEntry(UserInfo user) => new Leaderboard { AvatarUrl = user.AvatarUrl, Ranking = user.currentRank + ". ", UserName = user.Name, Points = user.PointsEarned, IsCurrentUser = true };
+
+        /// <summary>
+        /// The next page of the recommendation list that details is in, at most count items.
+        /// </summary>
+        IObservable<ReactiveList<Recommendation>> fetchdetails_loadReco(int count, Recommendation details)
+        {
+            string list = RecoPeerItemSource.Contains(details) ? Content_List_Type.com_Peer_Reco
+                : RecoAdminItemSource.Contains(details) ? Content_List_Type.com_Admin_Reco : (string)Content_List_Type.com_Recommended;
+            return NextRecoPage(list, details, count);
+        }
+
+        IObservable<ReactiveList<Recommendation>> GetMoreRecoData(Recommendation value, Pagination paging) => NextRecoPage(value.listType, value, paging.take);
+
+        IObservable<ReactiveList<Recommendation>> NextRecoPage(string list, Recommendation last, int max)
+        {
+            var page = list == Content_List_Type.com_Peer_Reco ? FetchMoreRecoBasedOnPeer(last)
+                : list == Content_List_Type.com_Admin_Reco ? FetchMoreRecoByAdmin(last) : FetchMoreRecoBasedOnSkill(last);
+            return page.Select(x => x != null && max > 0 && x.Count > max ? new ReactiveList<Recommendation>(x.Take(max)) : x);
+        }
+
+        /// <summary>
+        /// Number of cards in the list of that type.
+        /// </summary>
+        int GetCount(string listType)
+        {
+            if (listType == Content_List_Type.com_Peer_Reco)
+                return RecoPeerItemSource.Count;
+            if (listType == Content_List_Type.com_Admin_Reco)
+                return RecoAdminItemSource.Count;
+            if (listType == Content_List_Type.com_Recently_Visited)
+                return RecentlyVisitedItemSource.Count;
+            return RecoItemSource.Count;
+        }
+
+        /// <summary>
+        /// Appends a page of recommendations to the list of their type (admin when untyped),
+        /// skipping cards already shown.
+        /// </summary>
+        void AddToModel(ReactiveList<Recommendation> items)
+        {
+            string list = items.FirstOrDefault()?.listType;
+            var target = list == Content_List_Type.com_Peer_Reco ? RecoPeerItemSource
+                : list == Content_List_Type.com_Recommended ? RecoItemSource : RecoAdminItemSource;
+            target.AddRange(items.Where(x => !target.Contains(x)).ToList());
+        }
+
+        /// <summary>
+        /// When the recommendation block now shows another category than it last fetched, empties
+        /// it and fetches that category.
+        /// </summary>
+        void CheckCategoryToUpdateAndRefetch()
+        {
+            if (catView != null && catView != lastFetchedRecoCategory)
+            {
+                RecommendationSource.Clear();
+                RecoDataGetter();
+            }
+        }
+
+        /// <summary>
+        /// Inserts a row into the home rows.
+        /// </summary>
+        public void Insert(int index, object item) => ItemSource.Insert(index, item);
+        #endregion
+
         public HomeScreenImmersiveViewModel(bool showSkeleton = false)
         {
             RecentlyVisitedItemSource = new ReactiveList<LearningObject>();
@@ -621,7 +824,7 @@ namespace CaptivatePrime.ViewModels
             ItemThresholdRecoPeer = 2;
             ItemTresholdRecoSkill = 2;
 
-            MyCommand = new Command(() => RefreshCommand.Execute(null));
+            MyCommand = new Command(() => ((ICommand)RefreshCommand).Execute(null));
 
             _platfromServices = DependencyService.Get<IPlatformServices>();
 
@@ -799,7 +1002,7 @@ namespace CaptivatePrime.ViewModels
                                         if (currentUser != null && Leaderboards.items.Count < 3)
                                         {
                                             currentUser.currentRank = 1;
-                                            _userRankEntry.Add(currentUser);
+                                            _userRankEntry.Add(RankEntry(currentUser));
                                         }
                                     }
                                     LeaderboardVisible = true;
@@ -972,7 +1175,7 @@ namespace CaptivatePrime.ViewModels
                         {
                             currentUser.currentRank = 1;
                         }
-                        _userRankEntry.Add(currentUser);
+                        _userRankEntry.Add(RankEntry(currentUser));
                         alreadyCountedUsers++;
                     }
                     fetchLeaderboardCount = true;
@@ -1887,7 +2090,7 @@ namespace CaptivatePrime.ViewModels
                 AdminRecoLabel = _accountInfo?.Name ?? Resources.Strings.Admin;
             }
 
-            GetUserInfo.ThrownExceptions.Merge().Subscribe(async ex =>
+            GetUserInfo.ThrownExceptions.Subscribe(async ex =>
             {
                 await UserDialogs.Instance.AlertAsync(ex.Message);
             });
@@ -3455,7 +3658,7 @@ namespace CaptivatePrime.ViewModels
                 _navService.PushCachedTopPageAsync(typeof(LearnerPageViewModel));
                 // Resets the learner filters on the cached page so it opens without filters left
                 // over from its last use.
-                Helper.Instance.ResetFilterPages("LearnerFilter", "LearnerCatalogFilter", Helper.Instance.GetCachedPages(typeof(LearnerPageViewModel).ToString()));
+                Helper.Instance.ResetFilterPages("LearnerFilter", "LearnerCatalogFilter", Helper.Instance.GetCachedPages(typeof(LearnerPageViewModel).ToString()) as Page);
                 MessagingCenter.Send(this, "UpdateButton");
             }
         }
@@ -3465,7 +3668,7 @@ namespace CaptivatePrime.ViewModels
             _platfromServices.trackState1("BrowseToCatalogClicked");
             _navService.PushCachedTopPageAsync(typeof(CatalogPageViewModel));
             // Resets the catalog filters on the cached page so a browse always starts unfiltered.
-            Helper.Instance.ResetFilterPages("CatalogFilter", "CatalogCatalogFilter", Helper.Instance.GetCachedPages(typeof(CatalogPageViewModel).ToString()));
+            Helper.Instance.ResetFilterPages("CatalogFilter", "CatalogCatalogFilter", Helper.Instance.GetCachedPages(typeof(CatalogPageViewModel).ToString()) as Page);
             MessagingCenter.Send(this, "UpdateCatalogButton");
 
         }
@@ -3796,7 +3999,7 @@ namespace CaptivatePrime.ViewModels
                 DisableView = true;
                 Helper.Instance.SetBrowseByCatalogId(catalog.Id);
                 _navService.PushCachedTopPageAsync(typeof(CatalogPageViewModel));
-                Helper.Instance.ResetFilterPages("CatalogFilter", "CatalogCatalogFilter", Helper.Instance.GetCachedPages(typeof(CatalogPageViewModel).ToString()));
+                Helper.Instance.ResetFilterPages("CatalogFilter", "CatalogCatalogFilter", Helper.Instance.GetCachedPages(typeof(CatalogPageViewModel).ToString()) as Page);
                 MessagingCenter.Send(this, "UpdateCatalogButton");
 
             }
@@ -4537,7 +4740,7 @@ namespace CaptivatePrime.ViewModels
 			// recommendation type is cached apart.
 			var key = fmw.getRecommendationKey("myReco_" + "skill_based");
 			var category = "skill_based";
-            RecoSkillDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate(key, category, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, category, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource ,null,true,3).Subscribe(async x =>
+            RecoSkillDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate<Recommendation>(key, category, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, category, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource ,null,true,3).Subscribe(async x =>
             {
                 if (!alreadyReset)
                 {
@@ -4577,7 +4780,7 @@ namespace CaptivatePrime.ViewModels
 
 			var key = fmw.getRecommendationKey("myReco_" + "peer_based");
 			var category = "peer_based";
-            RecoPeerDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate(key, category, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, category, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource,null,true,3).Subscribe(async x =>
+            RecoPeerDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate<Recommendation>(key, category, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, category, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource,null,true,3).Subscribe(async x =>
             {
                 if (!alreadyReset)
                 {
@@ -4611,7 +4814,7 @@ namespace CaptivatePrime.ViewModels
 
 			var key = fmw.getRecommendationKey("myReco_" + "admin_generated");
 			var category = "admin_generated";
-            RecoAdminDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate(key, category, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, category, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource,false,true,3).Subscribe(async x =>
+            RecoAdminDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate<Recommendation>(key, category, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, category, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource,false,true,3).Subscribe(async x =>
             {
                 if (!alreadyReset)
                 {
