@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 using System.Linq;
 using System.Reactive.Linq;
 using CaptivatePrime.ViewModels;
-using CaptivatePrime.Logging;
 using CaptivatePrime.Model;
 using CaptivatePrime.Helpers;
 using System.Reactive.Disposables;

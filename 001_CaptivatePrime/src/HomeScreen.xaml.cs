@@ -5,7 +5,6 @@ using System;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 using Splat;
-using ti = CaptivatePrime.Helpers.TinCanHelper;
 using Acr.UserDialogs;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
@@ -14,6 +13,11 @@ using HtmlAgilityPack;
 using System.Web;
 using ModernHttpClient;
 using CaptivatePrime.Resources;
+using CaptivatePrime.Utils;
+using AppResources = CaptivatePrime.Resources.Strings;
+using ResourceFile = CaptivatePrime.Resources.Strings;
+using Plugin.DownloadManager;
+using Plugin.DownloadManager.Abstractions;
 using CaptivatePrime.Model;
 using FFImageLoading.Forms;
 using FFImageLoading.Transformations;
@@ -68,22 +72,23 @@ namespace CaptivatePrime
             // The template is set in code because it needs the page's resources and the list as a
             // binding source.
             immersiveList_SkillReco.ItemTemplate = CreateSkillRecommendationTemplate();
+            donutview.ItemTemplate = LoadDataTemplate();
             lblHeader2.IsVisible = false;
-            Title = Helpers.Settings.UserProfile?.FirstName;
+            Title = Helper.Instance.GetUserName().Trim().Split(' ')[0];
 
             this.WhenActivated(disposable =>
             {
                 // Bindings with DisposeWith are released on deactivation; the others are not tied
                 // to the activation lifetime.
                 this.BindCommand(ViewModel, vm => vm.ViewAllCommand, v => v.ViewAll).DisposeWith(disposable);
-                lblHeader1.Text = ResourceFile.ImmersiveCatalog;
+                lblHeader1.Text = ResourceFile.Catalog;
                 TintedBackgroundLayout.BackgroundColor = Constants.ImmersiveCatalogBackgroundColor;
                 Grid.SetRow(loImmersiveCatalog, 0);
                 this.BindCommand(ViewModel, vm => vm.ListFilterCommand, v => v.ToggleSearchFilter);
-                this.BindCommand(ViewModel, vm => vm.RecommendationButtonCommand);
-                this.BindCommand(ViewModel, vm => vm.LearningNavigateCommand);
-                this.BindCommand(ViewModel, vm => vm.ProfileNavigateCommand);
-                this.BindCommand(ViewModel, vm => vm.AssessmentNavigateCommand);
+                this.BindCommand(ViewModel, vm => vm.RecommendationButtonCommand, v => v.btnRecommendation);
+                this.BindCommand(ViewModel, vm => vm.LearningNavigateCommand, v => v.mylearningV);
+                this.BindCommand(ViewModel, vm => vm.ProfileNavigateCommand, v => v.btnProfile);
+                this.BindCommand(ViewModel, vm => vm.AssessmentNavigateCommand, v => v.btnAssessment);
                 this.OneWayBind(ViewModel, vm => vm.ImmersiveLos, v => v.ImmersiveList.ItemsSource);
                 this.OneWayBind(ViewModel, vm => vm.RecommendedSkills, v => v.SkillRecommendSource.ItemsSource);
                 this.OneWayBind(ViewModel, vm => vm.UserPic, v => v.userImage.Source);
@@ -97,7 +102,7 @@ namespace CaptivatePrime
                 this.BindCommand(ViewModel, vm => vm.SkillClearCommand, v => v.SkillFilterClearButton).DisposeWith(disposable);
                 this.BindCommand(ViewModel, vm => vm.ExpandToggleCommand, v => v.SearchArea).DisposeWith(disposable);
                 this.BindCommand(ViewModel, vm => vm.ExpandToggleCommand, v => v.searchFilterButton).DisposeWith(disposable);
-                this.BindCommand(ViewModel, vm => vm.SearchCommand, v => v.searchbar, nameof(searchbar.SearchCommand)).DisposeWith(disposable);
+                this.BindCommand(ViewModel, vm => vm.SearchCommand, v => v.searchbar, nameof(searchbar.SearchButtonPressed)).DisposeWith(disposable);
                 this.BindCommand(ViewModel, vm => vm.SortClearCommand, v => v.clearSortButton).DisposeWith(disposable);
                 this.BindCommand(ViewModel, vm => vm.FilterClearCommand, v => v.clearFilterButton).DisposeWith(disposable);
 
@@ -109,16 +114,16 @@ namespace CaptivatePrime
                   .Subscribe(x => resetSearchButton.IsVisible = searchbar.Text?.Length > 0)
                   .DisposeWith(disposable);
                 this.WhenAnyValue(x => x.ViewModel.SortText)
-                  .Subscribe(x => clearSortButton.IsVisible = !cboSort.SelectedItem0.Equals((object)txtAll))
+                  .Subscribe(x => clearSortButton.IsVisible = !cboSort.SelectedItem.Equals((object)txtAll))
                   .DisposeWith(disposable);
                 this.WhenAnyValue(x => x.ViewModel.FilterText)
-                  .Subscribe(x => clearFilterButton.IsVisible = !cboFilter.SelectedItem0.Equals((object)txtAll))
+                  .Subscribe(x => clearFilterButton.IsVisible = !cboFilter.SelectedItem.Equals((object)txtAll))
                   .DisposeWith(disposable);
                 // The red dot shows when either combo box is off its default or search text is
                 // present; this compares against the literal "ALL" while the clear buttons compare
                 // against txtAll.
                 this.WhenAnyValue(x => x.ViewModel.FilterText, x => x.ViewModel.SortText, (SV, SS) =>
-                (!cboFilter.SelectedItem0.Equals((object)"ALL") || !cboSort.SelectedItem0.Equals((object)"ALL") || searchbar.Text?.Length > 0))
+                (!cboFilter.SelectedItem.Equals((object)"ALL") || !cboSort.SelectedItem.Equals((object)"ALL") || searchbar.Text?.Length > 0))
                 .Subscribe(x => searchFilterButton_red_dot.IsVisible = x)
                 .DisposeWith(disposable);
 
@@ -130,7 +135,7 @@ namespace CaptivatePrime
                 {
                     if (cboSort.ItemsSource != null)
                     {
-                        cboSort.SelectedItem0 = cboSort.ItemsSource[0];
+                        cboSort.SelectedItem = cboSort.ItemsSource[0];
                     }
                 })
                 .DisposeWith(disposable);
@@ -143,7 +148,7 @@ namespace CaptivatePrime
                 {
                     if (cboFilter.ItemsSource != null)
                     {
-                        cboFilter.SelectedItem0 = cboFilter.ItemsSource[0];
+                        cboFilter.SelectedItem = cboFilter.ItemsSource[0];
                     }
                 })
                 .DisposeWith(disposable);
@@ -153,8 +158,8 @@ namespace CaptivatePrime
                 this.OneWayBind(ViewModel, vm => vm.SearchTermVisiblity, v => v.IlToResetList.IsVisible).DisposeWith(disposable);
                 // The converters map between the view model's sort value and the combo box item in
                 // each direction; both must agree or the selection will not round-trip.
-                this.Bind(ViewModel, vm => vm.SelectedSortBy, v => v.cboSort.SelectedItem0, vmToViewConverterOverride: new SortConverter(), viewToVmConverterOverride: new ReverseSortConverter()).DisposeWith(disposable);
-                this.Bind(ViewModel, vm => vm.SelectedFilteredBy, v => v.cboFilter.SelectedItem0, vmToViewConverterOverride: new FilterConverter(), viewToVmConverterOverride: new ReverseFilterConverter()).DisposeWith(disposable);
+                this.Bind(ViewModel, vm => vm.SelectedSortBy, v => v.cboSort.SelectedItem, vmToViewConverterOverride: new SortConverter(), viewToVmConverterOverride: new ReverseSortConverter()).DisposeWith(disposable);
+                this.Bind(ViewModel, vm => vm.SelectedFilteredBy, v => v.cboFilter.SelectedItem, vmToViewConverterOverride: new FilterConverter(), viewToVmConverterOverride: new ReverseFilterConverter()).DisposeWith(disposable);
                 this.Bind(ViewModel, vm => vm.SkillFilter, v => v.skillsNameEntry.Text).DisposeWith(disposable);
 
             });
@@ -176,13 +181,13 @@ namespace CaptivatePrime
             if (loCourses.IsVisible)
             {
                 loCourses.IsVisible = false;
-                lblHeader1.Text = ResourceFile.ImmersiveCatalog;
+                lblHeader1.Text = ResourceFile.Catalog;
                 TintedBackgroundLayout.BackgroundColor = Constants.ImmersiveCatalogBackgroundColor;
                 NavigationPage.SetHasBackButton(this, false);
                 btnBacktoCatalog.IsVisible = false;
                 btnCloseSearch.IsVisible = false;
                 Grid.SetRow(loImmersiveCatalog, 0);
-                ImmersiveList.FlowColumnExpression = "Span=4";
+                ImmersiveList.ItemsLayout = new GridItemsLayout(4, ItemsLayoutOrientation.Vertical);
             }
 
             if(loAssessments.IsVisible)
@@ -300,12 +305,12 @@ namespace CaptivatePrime
                 if ((sender as SwipeCardView_RecommendedSkill)?.BindingContext is RecommendedSkill)
                 {
                     var selectedSkill = (RecommendedSkill)(sender as SwipeCardView_RecommendedSkill).BindingContext;
-                    var op = ti.GetLatestInCompleteLearningOpportunity(selectedSkill.Name);
+                    var op = ViewModel.LatestIncompleteLearningObject(selectedSkill.Name);
                     // The desired activity id falls back to Guid.Empty when no incomplete
                     // opportunity exists, so the query string always carries a value; the skill
                     // name is URL-encoded because it is free text that may hold spaces or
                     // ampersands.
-                    string recurl = Constants.ActivateLORecommendations + Helpers.Settings.UserProfile.Id + "&desiredactivityid=" + ((object)op?.Id ?? Guid.Empty) + "&discardactivityid=0&extraparam=" + HttpUtility.UrlEncode(selectedSkill?.Name) + "&extraurl=LRN_CUR";
+                    string recurl = Constants.ActivateLORecommendations + Authorize.Instance.getUserID() + "&desiredactivityid=" + ((object)op?.Id ?? Guid.Empty) + "&discardactivityid=0&extraparam=" + HttpUtility.UrlEncode(selectedSkill?.Name) + "&extraurl=LRN_CUR";
                     var nextpage = await URLHelpers.ParseURLandcreatePage(recurl, true);
 
                     if (nextpage != null)
@@ -320,23 +325,12 @@ namespace CaptivatePrime
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                var result = await UserDialogs.Instance.ConfirmAsync(ResourceFile.LogoutConfirmation, null, ResourceFile.YesLabel, ResourceFile.NoLabel);
+                var result = await UserDialogs.Instance.ConfirmAsync(ResourceFile.SignoutMessage, null, ResourceFile.Yes, ResourceFile.No);
                 if (result)
                 {
-                    // Logout order: announce the logout, drop the LRS client, remove the cached
-                    // access token, reset settings while keeping the current build number, clear
-                    // the shared learning cache, then return to the root page.
-                    MessagingCenter.Send("login", "logout");
-                    ti.ResetLrsClient();
-                    BlobCache.LocalMachine.InvalidateObject<string>(CacheKeys.AccessToken);
-                    // The build number survives the reset so version tracking is kept across
-                    // logins.
-                    var BuildNumber = VersionTracking.CurrentBuild;
-                    Helpers.Settings.ResetSettings(BuildNumber);
-                    // The learning data is held in a static field, so it would outlive the session
-                    // and show the previous user's data unless cleared.
-                    Immersive_MyLearningViewModel._myLearning = null;
-                    await Navigation.PopToRootAsync(true);
+                    // The app's sign-out revokes the tokens, clears the user's cached data and
+                    // returns to the first page.
+                    Helper.Instance.Signout();
                 }
             });
         }
@@ -488,6 +482,71 @@ namespace CaptivatePrime
 
         #region Internal Classes
 
+        /// <summary>
+        /// The view model's sort order as the sort list's label, and back.
+        /// </summary>
+        public class SortConverter : IBindingTypeConverter
+        {
+            public int GetAffinityForObjects(Type fromType, Type toType)
+            {
+                return fromType == typeof(HomeScreenViewModel.SortBy) ? 100 : 0;
+            }
+
+            public bool TryConvert(object from, Type toType, object conversionHint, out object result)
+            {
+                result = HomeScreenViewModel.SortLabel((HomeScreenViewModel.SortBy)from);
+                return true;
+            }
+        }
+
+        public class ReverseSortConverter : IBindingTypeConverter
+        {
+            public int GetAffinityForObjects(Type fromType, Type toType)
+            {
+                return toType == typeof(HomeScreenViewModel.SortBy) ? 100 : 0;
+            }
+
+            public bool TryConvert(object from, Type toType, object conversionHint, out object result)
+            {
+                var sorts = Enum.GetValues(typeof(HomeScreenViewModel.SortBy)).Cast<HomeScreenViewModel.SortBy>();
+                result = sorts.FirstOrDefault(x => HomeScreenViewModel.SortLabel(x).Equals(from));
+                return from != null;
+            }
+        }
+
+        /// <summary>
+        /// The view model's learning object type (none for all) as the type list's label, and
+        /// back.
+        /// </summary>
+        public class FilterConverter : IBindingTypeConverter
+        {
+            public int GetAffinityForObjects(Type fromType, Type toType)
+            {
+                return fromType == typeof(LearningObjectType) ? 100 : 0;
+            }
+
+            public bool TryConvert(object from, Type toType, object conversionHint, out object result)
+            {
+                result = HomeScreenViewModel.FilterLabel((LearningObjectType)from);
+                return true;
+            }
+        }
+
+        public class ReverseFilterConverter : IBindingTypeConverter
+        {
+            public int GetAffinityForObjects(Type fromType, Type toType)
+            {
+                return toType == typeof(LearningObjectType) ? 100 : 0;
+            }
+
+            public bool TryConvert(object from, Type toType, object conversionHint, out object result)
+            {
+                var types = Enum.GetValues(typeof(LearningObjectType)).Cast<LearningObjectType>();
+                result = types.Where(x => HomeScreenViewModel.FilterLabel(x).Equals(from)).DefaultIfEmpty(LearningObjectType.none).First();
+                return from != null;
+            }
+        }
+
         // Converter class
         public class AvgToAvgBoolConverter : IValueConverter
         {
@@ -580,7 +639,7 @@ namespace CaptivatePrime
                 this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo.PointsEarned, v => v.PointsEarned.Text);
                 // Formats the greeting from the first name; this converter runs with whatever
                 // UserObjInfo holds, including null.
-                this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo, v => v.WelcomeLabel.Text, x => String.Format(AppResources.Hi, x.FirstName)).DisposeWith(disposable);
+                this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo, v => v.WelcomeLabel.Text, x => String.Format(AppResources.Hi, x?.FirstName)).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo.PointsEarned, v => v.PointsEarned.Text).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.ListDoughnut, v => v.donutview.ItemsSource).DisposeWith(disposable);
                 this.Bind(this.ViewModel, vm => vm.DoughnutSelectedItem, v => v.donutview.SelectedItem);
@@ -617,7 +676,7 @@ namespace CaptivatePrime
         /// </summary>
         /// <param name="sender">Sender.</param>
         /// <param name="e">Event arguments.</param>
-        void lblNewUserTapped(object sender, TappedEventArgs e)
+        void lblNewUserTapped(object sender, EventArgs e)
         {
             this.CarouselView.Position = 0;
         }
@@ -627,7 +686,7 @@ namespace CaptivatePrime
         /// </summary>
         /// <param name="sender">Sender.</param>
         /// <param name="e">Event arguments.</param>
-        void lblCompltedTapped(object sender, TappedEventArgs e)
+        void lblCompltedTapped(object sender, EventArgs e)
         {
             // Switching to position 1 is done only while the carousel is visible, so it does
             // nothing while the empty state is shown.
@@ -641,26 +700,27 @@ namespace CaptivatePrime
 
         View indicator;
 
-        DownloadManager downloadManager;
+        /// <summary>
+        /// The default entry of the sort and type lists.
+        /// </summary>
+        readonly string txtAll = HomeScreenViewModel.AllLabel;
 
-        SQLiteDatabase db;
+        IDownloadManager downloadManager;
 
         private void InitDownloads()
         {
             indicator = indicatorView;
 
-            // Returns null when the stored object is absent or not a DownloadManager, since "as"
-            // does not throw; a missing "downloadManager" key throws KeyNotFoundException from the
-            // Properties indexer.
-            downloadManager = Application.Current.Properties["downloadManager"] as DownloadManager;
+            // The app's download manager (Plugin.DownloadManager).
+            downloadManager = CrossDownloadManager.Current;
 
             // Bindings are made on each activation and disposed on deactivation, so commands stay
             // attached only while the page is shown.
             this.WhenActivated(disposables =>
             {
-                this.BindCommand(this.ViewModel, x => x.GetLearningObjects).DisposeWith(disposables);
-                this.BindCommand(this.ViewModel, x => x.OpenCourse, x => x.CourseButton.Command).DisposeWith(disposables);
-                this.BindCommand(this.ViewModel, x => x.WhatsNewCommand, x => x.WhatsNewButton.Command).DisposeWith(disposables);
+                this.BindCommand(this.ViewModel, x => x.GetLearningObjects, x => x.btnRefreshCatalog).DisposeWith(disposables);
+                this.BindCommand(this.ViewModel, x => x.OpenCourse, x => x.CourseButton).DisposeWith(disposables);
+                this.BindCommand(this.ViewModel, x => x.WhatsNewCommand, x => x.WhatsNewButton).DisposeWith(disposables);
             });
         }
 

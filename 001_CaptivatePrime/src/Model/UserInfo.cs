@@ -95,6 +95,15 @@ namespace CaptivatePrime.Model
             }
         }
 
+        /// <summary>
+        /// The first word of Name, for greetings; not stored.
+        /// </summary>
+        [JsonIgnore]
+        public string FirstName
+        {
+            get { return Name?.Trim().Split(' ')[0]; }
+        }
+
         [DataMember]
         public string Profile
         {

@@ -7,8 +7,11 @@
  * only that slice's items via GetDueLOs. Clearing the selection restores the cached first page.
  * While a slice is selected, paging and late cache updates leave the list alone. Every fetch stops
  * when _navService.CancelSubscrption emits, and Refresh starts all five loads together.
+ * The catalogue panel has its own list (ImmersiveLos), loaded by GetLearningObjects and narrowed
+ * by search, type, skill and sort; the quick-link commands navigate through _navService.
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
@@ -724,6 +727,450 @@ namespace CaptivatePrime.ViewModels
             }
         }
 
+        #region Catalogue, search and quick links
+
+        /// <summary>
+        /// The sort orders of the catalogue list; All keeps the server's order (by due date).
+        /// </summary>
+        public enum SortBy
+        {
+            All,
+            AtoZ,
+            ZtoA,
+            DueDate,
+            DatePublished
+        }
+
+        /// <summary>
+        /// The label a sort or filter list shows for its default entry.
+        /// </summary>
+        public const string AllLabel = "ALL";
+
+        List<LearningObject> _allLos = new List<LearningObject>();
+        ReactiveList<LearningObject> _immersiveLos = new ReactiveList<LearningObject>();
+        ReactiveList<RecommendedSkill> _recommendedSkills = new ReactiveList<RecommendedSkill>();
+        string _immersiveLosCount, _coursesCount, _assessmentsCount, _searchText, _appliedSearch;
+        string _sortText, _filterText, _skillFilter;
+        ImageSource _recommendedSkillModuleUrl;
+        bool _searchTermVisiblity, _isSearchExpanded, _isFilterVisible;
+        IList _selectedSort, _selectedFilter;
+        SortBy _selectedSortBy;
+        LearningObjectType _selectedFilteredBy = LearningObjectType.none;
+        ImageSource _userPic;
+
+        /// <summary>
+        /// The learning objects of the catalogue list after search, type, skill and sort.
+        /// </summary>
+        public ReactiveList<LearningObject> ImmersiveLos
+        {
+            get { return _immersiveLos; }
+            set { this.RaiseAndSetIfChanged(ref _immersiveLos, value); }
+        }
+
+        public string ImmersiveLosCount
+        {
+            get { return _immersiveLosCount; }
+            set { this.RaiseAndSetIfChanged(ref _immersiveLosCount, value); }
+        }
+
+        /// <summary>
+        /// How many of the loaded learning objects are courses.
+        /// </summary>
+        public string CoursesCount
+        {
+            get { return _coursesCount; }
+            set { this.RaiseAndSetIfChanged(ref _coursesCount, value); }
+        }
+
+        /// <summary>
+        /// How many of the loaded learning objects are certifications, the assessed kind.
+        /// </summary>
+        public string AssessmentsCount
+        {
+            get { return _assessmentsCount; }
+            set { this.RaiseAndSetIfChanged(ref _assessmentsCount, value); }
+        }
+
+        public string SearchText
+        {
+            get { return _searchText; }
+            set { this.RaiseAndSetIfChanged(ref _searchText, value); }
+        }
+
+        /// <summary>
+        /// True while the list is narrowed by a search term, so the reset link shows.
+        /// </summary>
+        public bool SearchTermVisiblity
+        {
+            get { return _searchTermVisiblity; }
+            set { this.RaiseAndSetIfChanged(ref _searchTermVisiblity, value); }
+        }
+
+        public bool IsSearchExpanded
+        {
+            get { return _isSearchExpanded; }
+            set { this.RaiseAndSetIfChanged(ref _isSearchExpanded, value); }
+        }
+
+        public bool IsFilterVisible
+        {
+            get { return _isFilterVisible; }
+            set { this.RaiseAndSetIfChanged(ref _isFilterVisible, value); }
+        }
+
+        /// <summary>
+        /// The labels of the sort choices, "ALL" first.
+        /// </summary>
+        public IList SelectedSort
+        {
+            get { return _selectedSort; }
+            set { this.RaiseAndSetIfChanged(ref _selectedSort, value); }
+        }
+
+        /// <summary>
+        /// The labels of the type choices, "ALL" first.
+        /// </summary>
+        public IList SelectedFilter
+        {
+            get { return _selectedFilter; }
+            set { this.RaiseAndSetIfChanged(ref _selectedFilter, value); }
+        }
+
+        public SortBy SelectedSortBy
+        {
+            get { return _selectedSortBy; }
+            set { this.RaiseAndSetIfChanged(ref _selectedSortBy, value); }
+        }
+
+        /// <summary>
+        /// The learning object type the list is narrowed to; none means all types.
+        /// </summary>
+        public LearningObjectType SelectedFilteredBy
+        {
+            get { return _selectedFilteredBy; }
+            set { this.RaiseAndSetIfChanged(ref _selectedFilteredBy, value); }
+        }
+
+        public string SortText
+        {
+            get { return _sortText; }
+            set { this.RaiseAndSetIfChanged(ref _sortText, value); }
+        }
+
+        public string FilterText
+        {
+            get { return _filterText; }
+            set { this.RaiseAndSetIfChanged(ref _filterText, value); }
+        }
+
+        /// <summary>
+        /// Part of a skill name; the list keeps the learning objects with a skill that contains it.
+        /// </summary>
+        public string SkillFilter
+        {
+            get { return _skillFilter; }
+            set { this.RaiseAndSetIfChanged(ref _skillFilter, value); }
+        }
+
+        /// <summary>
+        /// The skills of the learner's unfinished learning, to pick up again.
+        /// </summary>
+        public ReactiveList<RecommendedSkill> RecommendedSkills
+        {
+            get { return _recommendedSkills; }
+            set { this.RaiseAndSetIfChanged(ref _recommendedSkills, value); }
+        }
+
+        /// <summary>
+        /// The picture of the learning object that comes first for the first recommended skill.
+        /// </summary>
+        public ImageSource RecommendedSkillModuleUrl
+        {
+            get { return _recommendedSkillModuleUrl; }
+            set { this.RaiseAndSetIfChanged(ref _recommendedSkillModuleUrl, value); }
+        }
+
+        public ImageSource UserPic
+        {
+            get { return _userPic; }
+            set { this.RaiseAndSetIfChanged(ref _userPic, value); }
+        }
+
+        public ReactiveCommand<Unit, PaginatedObject<LearningObject>> GetLearningObjects { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> SearchCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> ExpandToggleCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> ListFilterCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> SortClearCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> FilterClearCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> SkillClearCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> ViewAllCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> LearningNavigateCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> ProfileNavigateCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> AssessmentNavigateCommand { get; protected set; }
+
+        public ReactiveCommand<Unit, Unit> WhatsNewCommand { get; protected set; }
+
+        public ReactiveCommand<string, Unit> RecommendationButtonCommand { get; protected set; }
+
+        public ReactiveCommand<LearningObject, Unit> OpenCourse { get; protected set; }
+
+        public static string SortLabel(SortBy sort)
+        {
+            switch (sort)
+            {
+                case SortBy.AtoZ:
+                    return Strings.AtoZButton;
+                case SortBy.ZtoA:
+                    return Strings.ZtoAButton;
+                case SortBy.DueDate:
+                    return Strings.DueDateButton;
+                case SortBy.DatePublished:
+                    return Strings.DatePubButton;
+                default:
+                    return AllLabel;
+            }
+        }
+
+        public static string FilterLabel(LearningObjectType type)
+        {
+            return type == LearningObjectType.none ? AllLabel : ConverterHelpers.TypeName(type);
+        }
+
+        /// <summary>
+        /// Sets up the catalogue part: the choice lists, the commands and the re-filtering of
+        /// ImmersiveLos whenever a choice changes.
+        /// </summary>
+        void InitCatalog()
+        {
+            SelectedSort = Enum.GetValues(typeof(SortBy)).Cast<SortBy>().Select(SortLabel).ToList();
+            var types = new[] { LearningObjectType.none, LearningObjectType.course, LearningObjectType.learningProgram, LearningObjectType.certification, LearningObjectType.jobAid };
+            SelectedFilter = types.Select(FilterLabel).ToList();
+            SortText = SortLabel(SelectedSortBy);
+            FilterText = FilterLabel(SelectedFilteredBy);
+            SkillFilter = string.Empty;
+            SearchText = string.Empty;
+
+            UserPic = Helper.Instance.GetAvatarUrl();
+            this.WhenAnyValue(x => x.UserObjInfo)
+                .Where(x => x != null)
+                .Subscribe(x =>
+                {
+                    Helper.Instance.SetAvatarUrl(x);
+                    UserPic = Helper.Instance.GetAvatarUrl();
+                });
+
+            this.WhenAnyValue(x => x.SelectedSortBy, x => x.SelectedFilteredBy, x => x.SkillFilter)
+                .Subscribe(x =>
+                {
+                    SortText = SortLabel(x.Item1);
+                    FilterText = FilterLabel(x.Item2);
+                    ApplyCatalogFilters();
+                });
+
+            var key = "immersivelos" + FilterParam + "_0";
+            GetLearningObjects = ReactiveCommand.CreateFromObservable(() =>
+            {
+                IsLoading = true;
+                return Observable.StartAsync(() => DataStore.Instance.GetPaginatedObjectAndUpdate<LearningObject>(key, FilterParam, FuncExtensions.Partial<string, CancellationToken, Task<HttpResponseMessage>>(FetchFunctions.GetHomeLearning, FilterParam, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource, null, true))
+                    .TakeUntil(Observable.Merge(_navService.CancelSubscrption));
+            });
+            GetLearningObjects.Subscribe(x =>
+            {
+                IsLoading = false;
+                if (x?.Data == null)
+                {
+                    return;
+                }
+                SetCatalogSource(x.Data);
+                // The cached page comes first; the fresh one replaces it when it arrives.
+                x.Data.ShouldReset.Take(1).TakeUntil(_navService.CancelSubscrption).Subscribe(y => SetCatalogSource(x.Data));
+            });
+            GetLearningObjects.ThrownExceptions.Subscribe(ex =>
+            {
+                IsLoading = false;
+                ErrorHandling = true;
+            });
+
+            SearchCommand = ReactiveCommand.Create(() =>
+            {
+                _appliedSearch = SearchText?.Trim();
+                ApplyCatalogFilters();
+            });
+            // Emptying the search box (the reset button) drops the search at once.
+            this.WhenAnyValue(x => x.SearchText)
+                .Where(x => string.IsNullOrEmpty(x) && !string.IsNullOrEmpty(_appliedSearch))
+                .Subscribe(x =>
+                {
+                    _appliedSearch = null;
+                    ApplyCatalogFilters();
+                });
+
+            // Opening the catalogue panel loads its list the first time.
+            ExpandToggleCommand = ReactiveCommand.Create(() =>
+            {
+                IsSearchExpanded = !IsSearchExpanded;
+                if (IsSearchExpanded && _allLos.Count == 0)
+                {
+                    Observable.Return(Unit.Default).InvokeCommand(GetLearningObjects);
+                }
+            });
+            ListFilterCommand = ReactiveCommand.Create(() =>
+            {
+                IsFilterVisible = !IsFilterVisible;
+            });
+            SortClearCommand = ReactiveCommand.Create(() =>
+            {
+                SelectedSortBy = SortBy.All;
+            });
+            FilterClearCommand = ReactiveCommand.Create(() =>
+            {
+                SelectedFilteredBy = LearningObjectType.none;
+            });
+            SkillClearCommand = ReactiveCommand.Create(() =>
+            {
+                SkillFilter = string.Empty;
+            });
+            ViewAllCommand = SeeAllLearningCommand;
+            LearningNavigateCommand = ReactiveCommand.Create(() =>
+            {
+                _platfromServices.trackState1("MyLearningClicked");
+                _navService.PushCachedTopPageAsync(typeof(LearnerPageViewModel));
+                MessagingCenter.Send(this, "UpdateButton");
+            });
+            ProfileNavigateCommand = ReactiveCommand.Create(() =>
+            {
+                DisableView = true;
+                _platfromServices.trackState1("ProfilePageVisited");
+                _navService.PushAsync(new ProfilePageViewModel("", "HomeScreen"));
+                MessagingCenter.Send(this, "UpdateFooter");
+            });
+            // Assessments are the certifications: the catalogue list opens narrowed to them.
+            AssessmentNavigateCommand = ReactiveCommand.Create(() =>
+            {
+                SelectedFilteredBy = LearningObjectType.certification;
+                if (!IsSearchExpanded)
+                {
+                    Observable.Return(Unit.Default).InvokeCommand(ExpandToggleCommand);
+                }
+            });
+            WhatsNewCommand = ReactiveCommand.Create(() =>
+            {
+                _platfromServices.trackState1("AnnouncementsPageVisited");
+                _navService.PushModalAsync(new AnnouncementPageViewModel(null, "HomeScreen"));
+            });
+            RecommendationButtonCommand = ReactiveCommand.Create<string>(RecommendationButton);
+            OpenCourse = ReactiveCommand.Create<LearningObject>(lo =>
+            {
+                // Without a learning object the button continues the latest unfinished one.
+                lo = lo ?? _allLos.FirstOrDefault(IsIncomplete);
+                if (lo?.Id == null || !shouldOpen(lo.Id))
+                {
+                    return;
+                }
+                DisableView = true;
+                Helper.Instance.NavigateToPage(lo.Id, lo);
+            });
+        }
+
+        /// <summary>
+        /// Opens a recommendation's address: the page the address names, pushed modally.
+        /// </summary>
+        public async void RecommendationButton(string url)
+        {
+            if (string.IsNullOrEmpty(url))
+            {
+                return;
+            }
+            _platfromServices.trackAction1("RecommendationClicked", new Dictionary<string, string> { { "url", url } });
+            var page = await URLHelpers.ParseURLandcreatePage(url, true);
+            if (page != null)
+            {
+                await Application.Current.MainPage.Navigation.PushModalAsync(page);
+            }
+        }
+
+        /// <summary>
+        /// The first loaded learning object (they come by due date) that teaches the skill and is
+        /// not completed, or null.
+        /// </summary>
+        public LearningObject LatestIncompleteLearningObject(string skillName)
+        {
+            return _allLos.FirstOrDefault(lo => IsIncomplete(lo) && SkillNamesOf(lo).Contains(skillName));
+        }
+
+        static bool IsIncomplete(LearningObject lo)
+        {
+            return lo.EnrolledLO == null || lo.EnrolledLO.State != "COMPLETED";
+        }
+
+        static IList<string> SkillNamesOf(LearningObject lo)
+        {
+            return ConverterHelpers.SkillNames(lo.LearningObjSkills) ?? new List<string>();
+        }
+
+        void SetCatalogSource(IEnumerable<LearningObject> los)
+        {
+            _allLos = los.Where(lo => lo != null && lo.LoType != LearningObjectType.none).ToList();
+            CoursesCount = _allLos.Count(lo => lo.LoType == LearningObjectType.course).ToString();
+            AssessmentsCount = _allLos.Count(lo => lo.LoType == LearningObjectType.certification).ToString();
+            var skills = _allLos.Where(IsIncomplete).SelectMany(SkillNamesOf).Distinct().ToList();
+            RecommendedSkills = new ReactiveList<RecommendedSkill>(skills.Select(s => new RecommendedSkill { Name = s }));
+            var moduleUrl = skills.Count > 0 ? LatestIncompleteLearningObject(skills[0])?.ImageUrl : null;
+            RecommendedSkillModuleUrl = moduleUrl == null ? null : (ImageSource)moduleUrl;
+            ApplyCatalogFilters();
+        }
+
+        /// <summary>
+        /// Rebuilds ImmersiveLos from the loaded learning objects: the applied search term in the
+        /// name, the chosen type, the skill filter, then the chosen order.
+        /// </summary>
+        void ApplyCatalogFilters()
+        {
+            IEnumerable<LearningObject> los = _allLos;
+            if (!string.IsNullOrEmpty(_appliedSearch))
+            {
+                los = los.Where(lo => lo.Name != null && lo.Name.IndexOf(_appliedSearch, StringComparison.CurrentCultureIgnoreCase) >= 0);
+            }
+            if (SelectedFilteredBy != LearningObjectType.none)
+            {
+                los = los.Where(lo => lo.LoType == SelectedFilteredBy);
+            }
+            if (!string.IsNullOrWhiteSpace(SkillFilter))
+            {
+                los = los.Where(lo => SkillNamesOf(lo).Any(s => s.IndexOf(SkillFilter.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0));
+            }
+            switch (SelectedSortBy)
+            {
+                case SortBy.AtoZ:
+                    los = los.OrderBy(lo => lo.Name, StringComparer.CurrentCultureIgnoreCase);
+                    break;
+                case SortBy.ZtoA:
+                    los = los.OrderByDescending(lo => lo.Name, StringComparer.CurrentCultureIgnoreCase);
+                    break;
+                case SortBy.DueDate:
+                    los = los.OrderBy(lo => ConverterHelpers.ParseDate(lo.DueDate) ?? DateTime.MaxValue);
+                    break;
+                case SortBy.DatePublished:
+                    los = los.OrderByDescending(lo => ConverterHelpers.ParseDate(lo.DatePublished) ?? DateTime.MinValue);
+                    break;
+            }
+            ImmersiveLos = new ReactiveList<LearningObject>(los);
+            ImmersiveLosCount = ImmersiveLos.Count.ToString();
+            SearchTermVisiblity = !string.IsNullOrEmpty(_appliedSearch);
+        }
+
+        #endregion
+
         public HomeScreenViewModel(bool showSkeleton = false)
         {
 
@@ -1260,6 +1707,8 @@ namespace CaptivatePrime.ViewModels
                 }
                 Helper.isAppLaunchedFromDeepLink = false;
             });
+
+            InitCatalog();
         }
 
         /// <summary>
