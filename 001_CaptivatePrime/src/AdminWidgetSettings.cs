@@ -149,5 +149,14 @@ namespace CaptivatePrime
 
         #endregion
 
+        /// <summary>
+        /// Cards a recommendation strip loads at first (skills, popular, for you) and on each "more".
+        /// </summary>
+        public int SkillsItem { get; set; } = 10;
+        public int PopularItem { get; set; } = 10;
+        public int ForYouItem { get; set; } = 10;
+        public int MoreInterestsItem { get; set; } = 10;
+        public int MorePopularItem { get; set; } = 10;
+        public int MoreForYouItem { get; set; } = 10;
     }
 }

@@ -327,5 +327,37 @@ namespace CaptivatePrime
         {
             return _isAppInForeground;
         }
+
+        /// <summary>
+        /// MessagingCenter message names sent by the immersive home.
+        /// </summary>
+        public const string OPEN_LEARNING_LIST = "OPEN_LEARNING_LIST";
+        public const string REVIEW_PAGE = "REVIEW_PAGE";
+        public const string OPEN_LO_DETAIL_PAGE = "OPEN_LO_DETAIL_PAGE";
+        public const string GO_TO_CATALOGDETAILS = "GO_TO_CATALOGDETAILS";
+        public const string GO_TO_SOCIALPOST = "GO_TO_SOCIALPOST";
+        public const string GO_TO_SOCIALSCREEN = "GO_TO_SOCIALSCREEN";
+        public const string OPEN_CATALOG_SCREEN = "OPEN_CATALOG_SCREEN";
+        public const string TAPPED_ON_MASTHEAD_ANNOUNCEMENT = "TAPPED_ON_MASTHEAD_ANNOUNCEMENT";
+        public const string TAPPED_ON_MASTHEAD_ANNOUNCEMENT_PLAINTEXT = "TAPPED_ON_MASTHEAD_ANNOUNCEMENT_PLAINTEXT";
+        public const string RESET_MASTHEAD_TIMER = "RESET_MASTHEAD_TIMER";
+        public const string RELOAD_PATHWAYS = "RELOAD_PATHWAYS";
+        public const string RELOAD_CATALOGDETAILS = "RELOAD_CATALOGDETAILS";
+        public const string OPEN_ENROLL_ALERT = "OPEN_ENROLL_ALERT";
+        public const string OPEN_CUSTOM_PLANS = "OPEN_CUSTOM_PLANS";
+
+        /// <summary>
+        /// The local key/value store.
+        /// </summary>
+        public static CacheDatabase Database => CacheDatabase.Instance;
+
+        /// <summary>
+        /// Settings the app fixes for itself: URLPages opens a masthead's link in a web page
+        /// (its target is the announcement's action link) rather than as a catalogue id.
+        /// </summary>
+        public static class AppDefinedSettings
+        {
+            public static bool URLPages { get; set; } = true;
+        }
 	}
 }

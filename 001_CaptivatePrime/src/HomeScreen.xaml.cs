@@ -158,8 +158,8 @@ namespace CaptivatePrime
                 this.OneWayBind(ViewModel, vm => vm.SearchTermVisiblity, v => v.IlToResetList.IsVisible).DisposeWith(disposable);
                 // The converters map between the view model's sort value and the combo box item in
                 // each direction; both must agree or the selection will not round-trip.
-                this.Bind(ViewModel, vm => vm.SelectedSortBy, v => v.cboSort.SelectedItem, vmToViewConverterOverride: new SortConverter(), viewToVmConverterOverride: new ReverseSortConverter()).DisposeWith(disposable);
-                this.Bind(ViewModel, vm => vm.SelectedFilteredBy, v => v.cboFilter.SelectedItem, vmToViewConverterOverride: new FilterConverter(), viewToVmConverterOverride: new ReverseFilterConverter()).DisposeWith(disposable);
+                this.Bind(ViewModel, vm => vm.SelectedSortBy, v => v.cboSort.SelectedItem, vmToViewConverterOverride: new SortConverter(), viewToVMConverterOverride: new ReverseSortConverter()).DisposeWith(disposable);
+                this.Bind(ViewModel, vm => vm.SelectedFilteredBy, v => v.cboFilter.SelectedItem, vmToViewConverterOverride: new FilterConverter(), viewToVMConverterOverride: new ReverseFilterConverter()).DisposeWith(disposable);
                 this.Bind(ViewModel, vm => vm.SkillFilter, v => v.skillsNameEntry.Text).DisposeWith(disposable);
 
             });
@@ -648,8 +648,8 @@ namespace CaptivatePrime
                 this.OneWayBind(this.ViewModel, vm => vm.BrowseToCatalogCommand, v => v.glBrowseToCatalog.Command);
                 // A missing badge image falls back to the placeholder, and the same rule applies
                 // to both badge image views.
-                this.OneWayBind(this.ViewModel, vm => vm.RecentBadgeImage, v => v.imgBlocker.Source, x => x == null ? AppResources.BadgeProxyImage : x).DisposeWith(disposable);
-                this.OneWayBind(this.ViewModel, vm => vm.RecentBadgeImage, v => v.imgBlocker2.Source, x => x == null ? AppResources.BadgeProxyImage : x).DisposeWith(disposable);
+                this.OneWayBind(this.ViewModel, vm => vm.RecentBadgeImage, v => v.imgBlocker.Source, x => (ImageSource)(x ?? AppResources.BadgeProxyImage)).DisposeWith(disposable);
+                this.OneWayBind(this.ViewModel, vm => vm.RecentBadgeImage, v => v.imgBlocker2.Source, x => (ImageSource)(x ?? AppResources.BadgeProxyImage)).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.RecentBadgeName, v => v.RecentBadgeLabel.Text).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.BadgeLabel, v => v.BadgeLowLabel.Text).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.ScrollInProfilePage, v => v.glProfile.Command).DisposeWith(disposable);
@@ -660,8 +660,8 @@ namespace CaptivatePrime
                 // appear together.
                 this.OneWayBind(this.ViewModel, vm => vm.IsEmptyStateForNewUser, v => v.CarouselView.IsVisible,x=>!x).DisposeWith(disposable);
                 // A missing skill image falls back to the same placeholder used for badges.
-                this.OneWayBind(this.ViewModel, vm => vm.RecentSkillImage, v => v.imgSkillBlocker.Source, x => x == null ? AppResources.BadgeProxyImage : x).DisposeWith(disposable);
-                this.OneWayBind(this.ViewModel, vm => vm.RecentSkillImage, v => v.imgSkillBlocker2.Source, x => x == null ? AppResources.BadgeProxyImage : x).DisposeWith(disposable);
+                this.OneWayBind(this.ViewModel, vm => vm.RecentSkillImage, v => v.imgSkillBlocker.Source, x => (ImageSource)(x ?? AppResources.BadgeProxyImage)).DisposeWith(disposable);
+                this.OneWayBind(this.ViewModel, vm => vm.RecentSkillImage, v => v.imgSkillBlocker2.Source, x => (ImageSource)(x ?? AppResources.BadgeProxyImage)).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.RecentSkillName, v => v.RecentSkillLabel.Text).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.SkillLabel, v => v.SkillsLowLabel.Text).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.ScrollInProfilePage, v => v.gdSkillsTap.Command).DisposeWith(disposable);

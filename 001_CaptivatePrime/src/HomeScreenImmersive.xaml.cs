@@ -46,6 +46,8 @@ using System.Runtime.CompilerServices;
 using ReactiveUI.Legacy;
 using static CaptivatePrime.ViewModels.HomeScreenImmersiveViewModel;
 using System.ComponentModel;
+using System.Collections.Generic;
+using CaptivatePrime.Services.Api;
 using IPlatformServices = CaptivatePrime.Services.IPlatformServices;
 
 namespace CaptivatePrime
@@ -280,7 +282,6 @@ namespace CaptivatePrime
             // deactivates, and made again on the next activation. Handlers added with += are not
             // covered by d.
             this.WhenActivated (d => {
-                this.OneWayBind (ViewModel, vm => vm.collapsedCardCount, v => v.CardView.CollapsedCardCount).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.cardPositions, v => v.cardpositions.ItemsSource).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.statementList, v => v.cardhistory.ItemsSource).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.tileData, v => v.flowItems.ItemsSource).DisposeWith (d);
@@ -293,10 +294,9 @@ namespace CaptivatePrime
                 this.OneWayBind (ViewModel, vm => vm.recommendations.IsItemsLoaded, v => v.homeructframe.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.courseGoals, v => v.course_goals.ItemsSource).DisposeWith (d);
 
-                this.OneWayBind (ViewModel, vm => vm.graphPlot, v => v.barchart.Model).DisposeWith (d);
-                this.OneWayBind (ViewModel, vm => vm.cardSkills, v => v.skillItemOverview.ItemsSource).DisposeWith (d);
-                this.OneWayBind (ViewModel, vm => vm.calendarItems, v => v.calendar.Events).DisposeWith (d);
-                this.OneWayBind (ViewModel, vm => vm.calendarItems, v => v.mobileMonthYearCalendar.Events).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.SoftSkillsItems, v => v.skillItemOverview.ItemsSource).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.Attendances, v => v.calendar.SpecialDates).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.Attendances, v => v.mobileMonthYearCalendar.SpecialDates).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.barSeries, v => v.stackedBarSeries.ItemsSource).DisposeWith (d);
 
                 this.OneWayBind (ViewModel, vm => vm.kpiEnrolledCount, v => v.kpiEnrolledCount.Text).DisposeWith (d);
@@ -341,7 +341,7 @@ namespace CaptivatePrime
                 this.OneWayBind (ViewModel, vm => vm.openAllTasks, v => v.viewAllTasksArea.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.homeScreenFilter.DropdownOptions, v => v.ContentListView.ItemsSource).DisposeWith (d);
 
-                this.OneWayBind (ViewModel, vm => vm.NotificationItems, v => v.NotificationLstView.ItemsSource).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.Announcements, v => v.NotificationLstView.ItemsSource).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.loggedInUserName, v => v.UserNameLabel.Text).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.loggedInUserRole, v => v.UserTypeLabel.Text).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.loggedInUserName, v => v.UserNameLable.Text).DisposeWith (d);
@@ -364,15 +364,15 @@ namespace CaptivatePrime
                 this.OneWayBind (ViewModel, vm => vm.openAllTasks, v => v.statemenrView.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.openAllTasks, v => v.statemenrViewPrimary.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.UserEnrollments, v => v.UserEnrollLstView.ItemsSource).DisposeWith (d);
-                this.OneWayBind (ViewModel, vm => vm.RecommendationText, v => v.recommendationText.Text).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.recommendationBasedOnSkillTitle, v => v.recommendationText.Text).DisposeWith (d);
 
-                this.OneWayBind (ViewModel, vm => vm.isLoading, v => v.academyLoadingOverlay1.IsVisible).DisposeWith (d);
-                this.OneWayBind (ViewModel, vm => vm.isLoading, v => v.ActivityIndicatorRecommendations.IsVisible).DisposeWith (d);
-                this.OneWayBind (ViewModel, vm => vm.isLoading, v => v.ActivityIndicatorRecommendations.IsRunning).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.IsRecommendationLoading, v => v.academyLoadingOverlay1.IsVisible).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.IsRecommendationLoading, v => v.ActivityIndicatorRecommendations.IsVisible).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.IsRecommendationLoading, v => v.ActivityIndicatorRecommendations.IsRunning).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.isLoading1, v => v.kpiLoading.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.isLoading1, v => v.kpiLoading1.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.isLoading1, v => v.kpiLoading2.IsVisible).DisposeWith (d);
-                this.OneWayBind (ViewModel, vm => vm.SoftSkillsLoading, v => v.SoftSkillsLoading.IsVisible).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.IsLoading, v => v.SoftSkillsLoading.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.UserEnrollmentsInProgress, v => v.iProgressLstView.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.UserEnrollments1InProgress, v => v.iProgressLstView1.IsVisible).DisposeWith (d);
                 // An ItemsSource stays bound to the collection it was given. Count-based
@@ -381,8 +381,8 @@ namespace CaptivatePrime
                 this.OneWayBind (ViewModel, vm => vm.UserEnrollments, v => v.iRecentActivitiesListView.IsVisible, x => x.Count > 0).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.SoftSkillsItems, v => v.SoftSkillsListView.IsVisible, x => x.Count > 0).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.UserEnrollments1, v => v.iRecentActivitiesListView1.IsVisible, x => x.Count > 0).DisposeWith (d);
-                this.OneWayBind (ViewModel, vm => vm.isLoading2, v => v.NotificationProgressBar.IsVisible).DisposeWith (d);
-                this.OneWayBind (ViewModel, vm => vm.isLoading3, v => v.RecommendationsFullLoading.IsVisible).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.IsAnnouncementLoading, v => v.NotificationProgressBar.IsVisible).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.IsRecommendationLoading, v => v.RecommendationsFullLoading.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.ShowActivities, v => v.taskbutton.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.ShowActivities, v => v.taskbutton1.IsVisible).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.ShowActivities1, v => v.dashboardbutton.IsVisible).DisposeWith (d);
@@ -401,15 +401,15 @@ namespace CaptivatePrime
                 // The selector also reads the page's SoftSkillsItems, but it is evaluated only
                 // when UserEnrollments changes. A later change to the soft skills alone does not
                 // update this label.
-                this.OneWayBind (ViewModel, vm => vm.UserEnrollments, v => v.addsomesoftskillinlabel.IsVisible, x => x.Count==0 && SoftSkillsItems.Count<2).DisposeWith (d);
+                this.OneWayBind (ViewModel, vm => vm.UserEnrollments, v => v.addsomesoftskillinlabel.IsVisible, x => x.Count==0 && ViewModel.SoftSkillsItems.Count<2).DisposeWith (d);
                 // Because this is outside the disposable d, each activation adds another handler.
                 // After n activations, one OpenAllView event runs HandleClick n times.
                 this.ViewRecommendationsMobile.OpenAllView += HandleClick;
                 // The next page is awaited before the full list opens, so the dialog opens with
                 // that page already in place. If LoadNextPage fails, the list is not opened.
-                this.viewRecommendationBtn.Subscribe (async _ => {
+                Observable.FromEventPattern (viewRecommendationBtn, nameof (Button.Clicked)).Subscribe (async _ => {
                     await ViewModel.recommendations.LoadNextPage.Execute ();
-                    await ViewModel.openAllRecommendations.Execute ();
+                    await ViewModel.OpenSkillReco.Execute ();
                 }).DisposeWith (d);
                 this.OneWayBind (ViewModel, vm => vm.NoOfDaysLeftforSubscriptionText, v => v.NoOfDaysLeftforSubscriptionText.Text).DisposeWith (d);
                 // Under this setting the three logos are hidden on every activation. Nothing in
@@ -422,8 +422,8 @@ namespace CaptivatePrime
                 }
             });
 
-            // The chart is built here, after InitializeComponent, so that barchart exists. Once a
-            // view model is active, the graphPlot binding replaces this model.
+            // The chart is built here, after InitializeComponent, so that barchart exists. Its bars
+            // are the view model's barSeries, bound to stackedBarSeries above.
             var activitiesBarChartModel = new PlotModel ();
             barchart.Model = activitiesBarChartModel;
             barchart.BackgroundColor = Color.FromHex (Constants.LINECHARTCOLOR);
@@ -441,6 +441,7 @@ namespace CaptivatePrime
 
             var categoryAxis = new CategoryAxis { Position = AxisPosition.Bottom, FontSize = 12,StringFormat="3"} ;
             activitiesBarChartModel.Axes.Add (categoryAxis);
+            activitiesBarChartModel.Series.Add (stackedBarSeries);
         }
         /// <summary>
         /// The filter options are handled entirely in the view model. The page only forwards the
@@ -462,7 +463,8 @@ namespace CaptivatePrime
             // The list is cleared before the dialog is flagged open, so the dialog never shows
             // results left over from an earlier opening.
             ViewModel.recommendations.RecommendationAllData.Clear ();
-            ((ViewAllRecommendationDialog) this.Children[Children.Count - 1]).IsAllRecommendationOpen = true;
+            var root = (Grid) Content;
+            ((ViewAllRecommendationDialog) root.Children[root.Children.Count - 1]).IsAllRecommendationOpen = true;
         }
 
         /// <summary>
@@ -636,7 +638,7 @@ namespace CaptivatePrime
         {
             this.WhenActivated(disposable =>
             {
-                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value.ContentMetaData[0].ContentUrl, v => v.BannerData.Command)
+                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value.ContentMetaData[0].ContentUrl, v => v.BannerData.Source, url => (ImageSource) url)
                     .DisposeWith(disposable);
 
                 // The image and the video are shown only for the first content entry, and only
@@ -647,7 +649,7 @@ namespace CaptivatePrime
                 this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value, v => v.PageVideo.IsVisible, data => data != null && data.ContentMetaData != null && data.ContentMetaData[0] != null && (data.ContentMetaData[0].IsVideoVisible == true))
                     .DisposeWith(disposable);
 
-                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value.ContentMetaData[0].ThumbnailUrl, v => v.PageVideo.Thumbnail)
+                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value.ContentMetaData[0].ThumbnailUrl, v => v.PageVideo.Source, url => (ImageSource) url)
                     .DisposeWith(disposable);
 
                 // Without an action the banner gets no tap handling and full opacity, so it does
@@ -710,12 +712,6 @@ namespace CaptivatePrime
                 .DisposeWith(disposable);
             });
 
-            // Deferred loading runs fire-and-forget, and any exception is logged instead of
-            // reaching the constructor.
-            BannerData.Deferred().SafeFireAndForget(ex => ex.LogException());
-            SociallyHelpPictId.Deferred().SafeFireAndForget(ex => ex.LogException());
-            KnowledgePictId.Deferred().SafeFireAndForget(ex => ex.LogException());
-
             AdjustListViewHeights(ListViewHelpful);
             // With no print-agent teams, the teams tab, its list and its label are all hidden, and
             // their heights are not set.
@@ -767,7 +763,7 @@ namespace CaptivatePrime
 
             // Checks for an app update after the page is built, without blocking it, and logs any
             // failure.
-            CheckForAppUpdate().Deferred().SafeFireAndForget(ex => ex.LogException());
+            CheckForAppUpdate().SafeFireAndForget(ex => ex.LogException());
         }
 
         protected override bool OnBackButtonPressed()
@@ -1000,7 +996,7 @@ namespace CaptivatePrime
                     // moment to fill it; an empty list at this point skips the scroll and the tab
                     // indicator message.
                     await Task.Delay(100);
-                    if (!ViewModel.learningObjectSet.IsEmpty())
+                    if (!ViewModel.learningObjectSet.IsEmpty)
                     {
                         // A further wait of about 2.2 seconds, 2.3 in total, before scrolling; the
                         // list is checked again with null guards because it may have changed or
@@ -1514,7 +1510,7 @@ namespace CaptivatePrime
                                 }
                                 .Bind(Label.TextProperty, "Item.Reason",converter:ConcatRecoListConverter,
                                 converterParameter:"LocalisedReason")
-                                .Bind(VisualElement.IsVisibleProperty, "Item.Reason",converter:IsNotNullConverter,converterParameter:ConverterParameter),
+                                .Bind(VisualElement.IsVisibleProperty, "Item.Reason",converter:IsNotNullConverter),
                             }
                         },
                         new StackLayout
@@ -1841,6 +1837,83 @@ namespace CaptivatePrime
             if (Resources != null && Resources.TryGetValue(key, out var resource))
                 return resource as IValueConverter;
             return Application.Current.Resources[key] as IValueConverter;
+        }
+
+        /// <summary>
+        /// The converters of the card template in BindDataTemplateViewModels, one instance each.
+        /// LORecoButtonStringConverter passes the value on to the application converter whose key is
+        /// the binding's parameter.
+        /// </summary>
+        readonly IsNotNullConverter IsNotNullConverter = new IsNotNullConverter();
+        readonly MinutesConverter MinutesConverter = new MinutesConverter();
+        readonly IValueConverter SkillConverter = new RecSkillName();
+        readonly IValueConverter AuthorConverter = new AuthorList();
+        readonly IValueConverter ConcatRecoListConverter = new LocalisedReason();
+        readonly IValueConverter LORecoButtonConverter = new RecoButtonName();
+        readonly IValueConverter LORecoButtonStringConverter = new ResourceKeyConverter();
+
+        /// <summary>
+        /// The start button of the last card built by that template.
+        /// </summary>
+        Button ContinueButton;
+
+        /// <summary>
+        /// The learner's print-agent teams; nothing in the app provides them, so the teams list,
+        /// its tab and its label stay hidden.
+        /// </summary>
+        readonly List<Slots> _printAgentTeams = new List<Slots>();
+
+        /// <summary>
+        /// The bars of the activity chart: the view model's counts.
+        /// </summary>
+        readonly BarSeries stackedBarSeries = new BarSeries { IsStacked = true };
+
+        /// <summary>
+        /// White page under the background picture that the view model chose (the masthead image or
+        /// the bundled default).
+        /// </summary>
+        void SetBackgroundColor()
+        {
+            BackgroundColor = Color.White;
+            BackgroundImageSource = ViewModel.BackgroundImagePath;
+        }
+
+        /// <summary>
+        /// Enables or disables the page's action buttons, e.g. again when the page reappears.
+        /// </summary>
+        void ButtonEnabled(bool enabled)
+        {
+            foreach (var button in new[] { immersiveexit, Chat, filteroptions, clearFilters, browsecoursedummybutton, viewRecommendationBtn })
+            {
+                button.IsEnabled = enabled;
+            }
+        }
+
+        /// <summary>
+        /// The clear-filters button shows only while a type filter is applied.
+        /// </summary>
+        void FilterDirectories()
+        {
+            clearFilters.IsVisible = HomeScreenImmersiveViewModel.is_filter_applied;
+        }
+
+        /// <summary>
+        /// Asks the server for the oldest supported app version and tells the learner to update when
+        /// this app is older.
+        /// </summary>
+        async Task CheckForAppUpdate()
+        {
+            var platform = DependencyService.Get<IPlatformServices>();
+            var api = Locator.Current.GetService<IPrimeApiService<INonAuthPrimeApi>>();
+            if (platform == null || api == null)
+            {
+                return;
+            }
+            var minVersion = await api.UserInitiated.CheckMinSupportedVersion();
+            if (string.Compare(platform.GetAppVersion(), minVersion) < 0)
+            {
+                await platform.ShowAlert(Strings.NewUpdateTitle, Strings.NewUpdateMessage, Strings.Ok);
+            }
         }
 
         /// <summary>
@@ -2467,7 +2540,6 @@ namespace CaptivatePrime
         protected override void OnAppearing()
         {
             SetBackgroundColor();
-            SkillsCarousel.Activate();
             changeViewCommand();
             ButtonEnabled(true);
             FilterDirectories();
@@ -2599,7 +2671,7 @@ namespace CaptivatePrime
                 //load categories to be displayed
                 foreach (var obj in ViewModel.filterCategories)
                 {
-                    var obj2 = ViewModel.GetTypes().Where(t => t.UID == obj.TypeUID).FirstOrDefault();
+                    var obj2 = ViewModel.GetTypes().Where(t => t.LoType == obj.TypeUID).FirstOrDefault();
                     if (obj2 != null)
                     {
                         var rec = new Recommendation() { LO = obj2, Type = StringConstants.TYPES };

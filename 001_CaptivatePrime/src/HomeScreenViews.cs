@@ -5,7 +5,6 @@
  */
 using System;
 using CaptivatePrime.Resources;
-using PanCardView;
 using Xamarin.Forms;
 
 namespace CaptivatePrime
@@ -43,7 +42,7 @@ namespace CaptivatePrime
     /// <summary>
     /// A PanCardView carousel that reports each new position to PositionSelected.
     /// </summary>
-    public class HomeCardCarousel : CarouselView
+    public class HomeCardCarousel : PanCardView.CarouselView
     {
         public Action<object> PositionSelected { get; set; }
 

@@ -192,6 +192,11 @@ namespace CaptivatePrime.Model
             get { return _learnerLayout; }
             set { this.RaiseAndSetIfChanged(ref _learnerLayout, value, nameof(LearnerLayout)); }
         }
+
+        /// <summary>
+        /// Whether the home shows the learner's points (with the leaderboard).
+        /// </summary>
+        public bool showPointsOnHomePage { get; set; }
     }
     
     /// <summary>

@@ -178,5 +178,10 @@ namespace CaptivatePrime.Model
                 this.RaiseAndSetIfChanged(ref _isSwipeNotEligible, value, nameof(IsSwipeNotEligible));
             }
         }
+
+        /// <summary>
+        /// The description as an HTML page, made by the home when first shown.
+        /// </summary>
+        public string HtmlDescription { get; set; }
     }
 }

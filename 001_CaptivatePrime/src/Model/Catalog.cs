@@ -62,5 +62,22 @@ namespace CaptivatePrime.Model
         /// </summary>
         [JsonIgnore]
         public Color TileColor => _tileColor.Value;
+
+        /// <summary>
+        /// Names the immersive home's catalogue cards use; image, name and id are the properties
+        /// above under other names.
+        /// </summary>
+        public string image { get => ImageUrl; set => ImageUrl = value; }
+        public string name { get => Name; set => Name = value; }
+        public string id { get => Id; set => Id = value; }
+        public string categoryName { get; set; }
+        public string itemCount { get; set; }
+        public string description { get; set; }
+        public string openCount { get; set; }
+        public string heading { get; set; }
+        public string previewPermission { get; set; }
+        public bool isChannel { get; set; }
+        public bool isMandatory { get; set; }
+        public LearningObjectType LoType { get; set; }
     }
 }

@@ -55,5 +55,10 @@ namespace CaptivatePrime.Model
             get => _isCurrentUser;
             set => this.RaiseAndSetIfChanged(ref _isCurrentUser, value);
         }
+
+        /// <summary>
+        /// Social counts of the leaderboard tracker.
+        /// </summary>
+        public LeaderboardSocial social { get; set; } = new LeaderboardSocial();
     }
 }

@@ -740,5 +740,22 @@ namespace CaptivatePrime.Model
                 this.RaiseAndSetIfChanged(ref _lotype, value);
             }
         }
+
+        /// <summary>
+        /// The home's names for Id, Name and LoType (loType also takes the server's "loType" text),
+        /// and what a card adds: preview permission, target, content source, mandatory flag and
+        /// list; learningObject is the item itself.
+        /// </summary>
+        public string id => Id;
+        public string title => Name;
+        public string loType { get => LoType.ToString(); set => LoType = (LearningObjectType)Enum.Parse(typeof(LearningObjectType), value, true); }
+        public string previewPermission { get; set; }
+        public string targetId { get; set; }
+        [JsonIgnore]
+        public Content_Source contentSource { get; set; }
+        public bool IsMandatory { get; set; }
+        public string listType { get; set; }
+        [JsonIgnore]
+        public LearningObject learningObject => this;
     }
 }

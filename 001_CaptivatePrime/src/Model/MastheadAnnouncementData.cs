@@ -83,6 +83,13 @@ namespace CaptivatePrime.Model
             get => _contentMetaData;
             set => this.RaiseAndSetIfChanged(ref _contentMetaData, value);
         }
+
+        /// <summary>
+        /// Where "learn more" goes (the action link) and the announcement's text.
+        /// </summary>
+        public string targetId => ActionUrl;
+        [Newtonsoft.Json.JsonProperty("description")]
+        public string plainTextBody { get; set; }
     }
 
     /// <summary>

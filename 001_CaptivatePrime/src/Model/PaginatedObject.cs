@@ -72,5 +72,14 @@ namespace CaptivatePrime.Model
                 return null;
             }
         }
+
+        /// <summary>
+        /// The home's names: items is Data; pageInfo and includedData are filled by the loads that
+        /// describe the page.
+        /// </summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public ReactiveList<T> items => Data;
+        public PageInfo pageInfo { get; set; }
+        public IncludedData includedData { get; set; }
     }
 }

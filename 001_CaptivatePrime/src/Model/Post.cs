@@ -166,6 +166,14 @@ namespace CaptivatePrime.Model
             get => _parent;
             set => this.RaiseAndSetIfChanged(ref _parent, value);
         }
+
+        /// <summary>
+        /// The activity names of the post: its author, its id, its kind and the board it is on.
+        /// </summary>
+        public UserInfo author => CreatedBy;
+        public string objectId => Id;
+        public string verb => PostingType;
+        public PostTarget target => new PostTarget { targetId = Parent?.Id, targetType = Parent?.Type };
     }
 
     /// <summary>

@@ -50,5 +50,18 @@ namespace CaptivatePrime.Model
             }
         }
 
+
+        /// <summary>
+        /// The home's names for a card: LO under another name, the list it came from, the cards of
+        /// a list to open, whether that list checks its page size, where the card came from and
+        /// the pathway it enrols in.
+        /// </summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public LearningObject learningObject { get => LO; set => LO = value; }
+        public string listType { get; set; }
+        public List<Recommendation> items { get; set; }
+        public bool checkPageSize { get; set; }
+        public string @ref { get; set; }
+        public PathwayPlan pathwayPlan { get; set; }
     }
 }

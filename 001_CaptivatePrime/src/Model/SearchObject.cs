@@ -24,7 +24,8 @@ namespace CaptivatePrime.Model
         learningProgram,
         certification,
         jobAid,
-        none
+        none,
+        sp // a kind the home's recently viewed strip leaves out, as it does jobAid and none
     }
 
     /// <summary>

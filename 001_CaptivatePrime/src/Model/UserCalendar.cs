@@ -85,5 +85,12 @@ namespace CaptivatePrime.Model
                 this.RaiseAndSetIfChanged(ref _course, value);
             }
         }
+
+        /// <summary>
+        /// DateStart read as a local time (MinValue when it does not parse), and the end time in
+        /// ticks when known.
+        /// </summary>
+        public System.DateTime dueDate => System.DateTime.TryParse(DateStart, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? d : System.DateTime.MinValue;
+        public long? endTime { get; set; }
     }
 }

@@ -192,5 +192,13 @@ namespace CaptivatePrime.Model
             return profile;
         }
 
+        /// <summary>
+        /// The home's names: id and userId are Id; acl holds the leaderboard rights and
+        /// currentRank the rank the leaderboard gave.
+        /// </summary>
+        public string id => Id;
+        public string userId => Id;
+        public UserAcl acl { get; set; }
+        public int currentRank { get; set; }
     }
 }

@@ -2861,5 +2861,287 @@ namespace CaptivatePrime.Utils
             }
             return true;
         }
+
+        /// <summary>
+        /// The server address of a path under the API; the immersive home keys its sections by it.
+        /// </summary>
+        public string GetAbsoluteUrl(string path)
+        {
+            return Paths.getBLServerHostName().TrimEnd('/') + "/primeapi/v2/" + path.TrimStart('/');
+        }
+
+        /// <summary>
+        /// The signed-in user from the server (saved under the key), or the copy saved last time.
+        /// </summary>
+        public IObservable<UserInfo> GetMeUserInfoAsync(Pagination paging, string key)
+        {
+            return Observable.FromAsync(async () => await GetObjectAndUpdate<UserInfo>(key, FetchFunctions.GetUserInfo, false, true)
+                ?? await FetchFromOfflineStore<UserInfo>(key, false));
+        }
+
+        /// <summary>
+        /// The first page of the points leaderboard, each user with the rank of their place. The
+        /// learning-object restriction of leaderboard entries is not sent: the endpoint takes none.
+        /// </summary>
+        public IObservable<PaginatedObject<UserInfo>> GetLeaderboardAsync(Pagination paging, DateTime starttime = default, string Absurl = null)
+        {
+            var key = Absurl ?? GetAbsoluteUrl("users?filter=gamificationAll&list=" + paging.Type);
+            return FetchPage<UserInfo>(key, paging, _ => FetchFunctions.GetLeaderboard()).Do(page =>
+            {
+                for (int i = 0; i < (page?.Data?.Count ?? 0); i++)
+                {
+                    page.Data[i].currentRank = i + 1;
+                }
+                if (starttime != default)
+                {
+                    Logger.WriteLine("LEADERBOARD_LOAD", paging.Type.ToString(), starttime.ToString(), (DateTime.Now - starttime).TotalSeconds.ToString());
+                }
+            });
+        }
+
+        /// <summary>
+        /// The leaderboard widget's policy, read from the account's additional settings
+        /// (useAdvancedPolicy, loRestriction); both stay unset when the account has none.
+        /// </summary>
+        public IObservable<LeaderboardTabWidget> GetLeaderboardConfigAsync(PaginationType type)
+        {
+            return Observable.FromAsync(async () =>
+            {
+                var resp = await apiService.UserInitiated.GetBrightCoveMetaData(Authorize.Instance.getAuthForHeader(false));
+                var settings = resp.IsSuccessStatusCode ? JObject.Parse(await resp.Content.ReadAsStringAsync()) : new JObject();
+                return settings.ToObject<LeaderboardTabWidget>();
+            });
+        }
+
+        public IObservable<PaginatedObject<Post>> GetPostsAsync(Pagination paging, string key)
+        {
+            return FetchPage<Post>(key, paging, _ => FetchFunctions.GetHomeSocialPosts());
+        }
+
+        public IObservable<PaginatedObject<UserCalendar>> GetCalendarEventsAsync(Pagination paging, string key)
+        {
+            return FetchPage<UserCalendar>(key, paging, _ => FetchFunctions.GetCalendarEvents());
+        }
+
+        public IObservable<PaginatedObject<MastheadAnnouncementData>> GetMastheadAnnouncementsAsync(Pagination paging, string key)
+        {
+            return FetchPage<MastheadAnnouncementData>(key, paging, FetchFunctions.GetMastheadAnnouncements);
+        }
+
+        public IObservable<PaginatedObject<Recommendation>> GetHomeRecommendationsAsync(Pagination paging, string key)
+        {
+            return FetchRecommendations(paging, key, "skill_based", Content_List_Type.com_Recommended);
+        }
+
+        public IObservable<PaginatedObject<Recommendation>> GetHomePeerRecommendationsAsync(Pagination paging, string key)
+        {
+            return FetchRecommendations(paging, key, "peer_based", Content_List_Type.com_Peer_Reco);
+        }
+
+        public IObservable<PaginatedObject<Recommendation>> GetHomeAdminRecommendationsAsync(Pagination paging, string key)
+        {
+            return FetchRecommendations(paging, key, "admin_generated", Content_List_Type.com_Admin_Reco);
+        }
+
+        /// <summary>
+        /// The first page of the admin's recommendations, at most paging.take of them.
+        /// </summary>
+        public IObservable<ReactiveList<Recommendation>> GetMoreRecosFromAdminAsync(Pagination paging, string key)
+        {
+            return FetchRecommendations(paging, key, "admin_generated", Content_List_Type.com_Admin_Reco)
+                .Select(page => page?.Data == null ? null : new ReactiveList<Recommendation>(page.Data.Take(paging.take)));
+        }
+
+        /// <summary>
+        /// The learner's enrolled and started learning from the offset in paging.stringToken,
+        /// paging.take at a time, newest enrolment first, without the item it follows.
+        /// </summary>
+        public IObservable<ReactiveList<LearningObject>> GetHomeErollmentsLoAsync(Pagination paging, LearningObject after)
+        {
+            var offset = PageOffset(paging);
+            var param = "filter.loTypes=course%2ClearningProgram%2Ccertification%2CjobAid&include=enrollment%2Cskills.skillLevel.skill"
+                + "&filter.learnerState=enrolled%2Cstarted&sort=-dateEnrolled&omitDeprecated=true&showLoContentSource=true&filter.ignoreEnhancedLP=false"
+                + "&page%5Blimit%5D=" + paging.take + "&page%5Boffset%5D=" + offset;
+            var tokenSource = Helper.Instance.TokenSource;
+            return Observable.FromAsync(async () =>
+            {
+                var page = await GetPaginatedObjectFromServer<LearningObject>("mylearning_home_offset_" + offset, param, () => FetchFunctions.GetHomeLearning(param, tokenSource.Token), null, tokenSource, false);
+                return page?.Data == null ? null : new ReactiveList<LearningObject>(page.Data.Where(x => after == null || x.Id != after.Id));
+            });
+        }
+
+        /// <summary>
+        /// The leaderboard's next page (from its next link, paging.take entries), ranked on from the
+        /// entries it has; its pageInfo counts them in.
+        /// </summary>
+        public IObservable<ReactiveList<UserInfo>> GetRankEntries(Pagination paging, PaginatedObject<UserInfo> board)
+        {
+            return Observable.FromAsync(async () =>
+            {
+                var ranked = board.pageInfo?.transactionCount ?? board.Data?.Count ?? 0;
+                if (board.Next != null && paging.take > 0)
+                {
+                    board.Next = Regex.Replace(board.Next, @"(page(\[|%5B)limit(\]|%5D)=)\d+", "${1}" + paging.take);
+                }
+                var entries = await getNextData(board, GetAbsoluteUrl("users?filter=gamificationAll&from=" + ranked), Helper.Instance.TokenSource, false);
+                for (int i = 0; i < entries.Count; i++)
+                {
+                    entries[i].currentRank = ranked + i + 1;
+                }
+                if (board.pageInfo != null)
+                {
+                    board.pageInfo.transactionCount = ranked + entries.Count;
+                }
+                return entries;
+            });
+        }
+
+        /// <summary>
+        /// The learner's learning counts (the pending-count statistics).
+        /// </summary>
+        public IObservable<ReactiveList<Count>> GetLearningObjectCountsAsync(string key)
+        {
+            return Observable.FromAsync(() => GetObjectListFromServer<Count>(key, FetchFunctions.GetPendingLOCount, Helper.Instance.TokenSource));
+        }
+
+        /// <summary>
+        /// Enrols in every learning path of the plan; the plan when all succeeded, else null.
+        /// </summary>
+        public async Task<PathwayPlan> EnrollObject(PathwayPlan plan)
+        {
+            foreach (var id in plan.learningPaths)
+            {
+                if (!await EnrollInFirstInstance(id))
+                {
+                    return null;
+                }
+            }
+            return plan;
+        }
+
+        /// <summary>
+        /// Enrols in each learning object of llist and in solo (the one enrolled on its own);
+        /// true when all succeeded. isCat (picked from a catalogue) also drops the kept catalogue
+        /// lists, so they show the new enrolment.
+        /// </summary>
+        public async Task<bool> EnrollCatalogLO(List<string> llist, bool isCat, string solo)
+        {
+            var ids = (llist ?? new List<string>()).Append(solo).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
+            var enrolled = ids.Count > 0;
+            foreach (var id in ids)
+            {
+                enrolled &= await EnrollInFirstInstance(id);
+            }
+            if (isCat)
+            {
+                foreach (var key in Helper.Instance.objectStore.Keys.Where(k => k.StartsWith("catalog", StringComparison.Ordinal)).ToList())
+                {
+                    Helper.Instance.RemoveKeyFromStore(key);
+                }
+            }
+            return enrolled;
+        }
+
+        /// <summary>
+        /// A page of recommendations that fetch loads, kept and then handed out as each new value:
+        /// with useCache the kept copy first; then the server's page, asked up to attempts times,
+        /// or null when none came. The page is saved for the next start when isPersistent (null:
+        /// as useCache).
+        /// </summary>
+        public IObservable<PaginatedObject<V>> GetPaginatedObjectAndUpdate<V>(string key, string param, Func<Task<HttpResponseMessage>> fetchFunc, CancellationTokenSource tokenSource, bool? isPersistent, bool useCache, int attempts) where V : PrimeJsonApiResponseBase
+        {
+            var cached = !useCache ? Observable.Empty<PaginatedObject<V>>() : Observable.FromAsync(async () => Helper.Instance.objectStore.ContainsKey(key)
+                ? Helper.Instance.GetObjectFromStore<PaginatedObject<V>>(key) : await FetchFromOfflineStore<PaginatedObject<V>>(key, true)).Where(x => x?.Data != null);
+            var fresh = Observable.FromAsync(() => GetPaginatedObjectFromServer<V>(key, param, fetchFunc, null, tokenSource, false))
+                .SelectMany(x => x == null ? Observable.Throw<PaginatedObject<V>>(new HttpRequestException("No page for " + key)) : Observable.Return(x))
+                .Retry(Math.Max(1, attempts))
+                .Catch(Observable.Return<PaginatedObject<V>>(null))
+                .SelectMany(async x =>
+                {
+                    if (x != null && (isPersistent ?? useCache))
+                    {
+                        await SaveHomeScreenData(key, x);
+                    }
+                    return x;
+                });
+            return cached.Concat(fresh);
+        }
+
+        /// <summary>
+        /// One page of a home section: the server's page (saved under the key for the next start)
+        /// or, when the server gives none, the page saved last time; pageInfo holds the page size
+        /// asked for and the entries received.
+        /// </summary>
+        IObservable<PaginatedObject<V>> FetchPage<V>(string key, Pagination paging, Func<CancellationToken, Task<HttpResponseMessage>> fetch) where V : PrimeJsonApiResponseBase
+        {
+            var tokenSource = Helper.Instance.TokenSource;
+            return Observable.FromAsync(async () =>
+            {
+                var page = await GetPaginatedObjectFromServer<V>(key, string.Empty, () => fetch(tokenSource.Token), null, tokenSource, false);
+                if (page?.Data != null)
+                {
+                    await SaveHomeScreenData(key, page);
+                }
+                else
+                {
+                    page = await FetchFromOfflineStore<PaginatedObject<V>>(key, false);
+                }
+                if (page?.Data != null)
+                {
+                    page.pageInfo = new PageInfo { take = paging?.take ?? page.Data.Count, transactionCount = page.Data.Count };
+                }
+                return page;
+            });
+        }
+
+        /// <summary>
+        /// The first page of one kind of recommendation (recType), each card marked with its list;
+        /// includedData names the skills of the recommended items.
+        /// </summary>
+        IObservable<PaginatedObject<Recommendation>> FetchRecommendations(Pagination paging, string key, string recType, string listType)
+        {
+            return FetchPage<Recommendation>(key, paging, ct => FetchFunctions.GetHomeRecommendations(recType, ct)).Do(page =>
+            {
+                if (page?.Data == null)
+                {
+                    return;
+                }
+                foreach (var reco in page.Data)
+                {
+                    reco.listType = listType;
+                }
+                var skills = page.Data.Where(r => r.LO?.LearningObjSkills != null).SelectMany(r => r.LO.LearningObjSkills)
+                    .Select(s => s.skillLevel?.Skills?.Name).Where(n => !string.IsNullOrEmpty(n)).Distinct()
+                    .Select(n => new NamedReference { name = n }).ToList();
+                page.includedData = new IncludedData { references = new IncludedReferences { skills = skills.Count > 0 ? skills : null } };
+            });
+        }
+
+        /// <summary>
+        /// Enrols in the learning object's first instance; true when the server took it.
+        /// </summary>
+        async Task<bool> EnrollInFirstInstance(string loId)
+        {
+            var auth = Authorize.Instance.getAuthForHeader(false);
+            var lo = await jsonApiConverter.Convert<LearningObject>(await apiService.UserInitiated.GetJobAidForEnrollment(loId, auth));
+            var instance = lo?.LearningObjInstance?.FirstOrDefault()?.Id;
+            if (instance == null)
+            {
+                return false;
+            }
+            var resp = await apiService.UserInitiated.PostEnroll(loId, instance, null, auth);
+            return resp.IsSuccessStatusCode;
+        }
+
+        /// <summary>
+        /// The offset at the end of paging.stringToken ("&amp;page%5Boffset%5D=20" gives 20); 0 when
+        /// it has none.
+        /// </summary>
+        static int PageOffset(Pagination paging)
+        {
+            var token = paging?.stringToken ?? string.Empty;
+            int.TryParse(token.Substring(token.LastIndexOf('=') + 1), out var offset);
+            return offset;
+        }
     }
 }

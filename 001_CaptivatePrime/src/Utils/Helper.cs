@@ -4763,5 +4763,10 @@ bool copySubDirs)
         {
             return await GetAudioVideoURL(res) ?? Tuple.Create<string, long, bool, bool>(null, 0L, false, false);
         }
+
+        /// <summary>
+        /// The home masthead's state, kept for the app's run.
+        /// </summary>
+        public HomeScreenMasthead homeScreenMasthead { get; } = new HomeScreenMasthead();
     }
 }

@@ -49,6 +49,7 @@ using Microsoft.AppCenter.Crashes;
 using IPlatformServices = CaptivatePrime.Services.IPlatformServices;
 using AppResources = CaptivatePrime.Resources.Strings;
 using logger = CaptivatePrime.Logger;
+using BarItem = OxyPlot.Series.BarItem;
 
 namespace CaptivatePrime.ViewModels
 {
@@ -2098,6 +2099,7 @@ namespace CaptivatePrime.ViewModels
             // Filter options are loaded in the background and are not awaited, so the constructor
             // does not block.
             Task.Run(async () => await DataStore.Instance.getFilterOptionsFromDB());
+            InitImmersivePageState();
 
         }
         /// <summary>
@@ -2151,6 +2153,7 @@ namespace CaptivatePrime.ViewModels
                 // cancellation token, so pending loads can be tracked and cancelled together.
                 Helper.Instance.taskList.Add(Task.Run(() => { Observable.Return(Unit.Default).InvokeCommand(GetUserInfo); }, Helper.Instance.TokenSource.Token));
             }
+            Observable.Return(Unit.Default).InvokeCommand(GetPendingLOCount);
 
             if (AdminWidgetSettingsModel?.HasCalendar ?? false)
             {
@@ -5179,5 +5182,239 @@ namespace CaptivatePrime.ViewModels
 			});
         }
 		#endregion
+
+        #region Immersive page state
+        // What HomeScreenImmersive binds besides the widget lists: the header and side menu, the
+        // counts, the type filter and the recommendation pager. The lists whose data nothing in the
+        // app provides (card positions, statements, tiles, goals, favourites, subscription days) stay empty.
+        string _loggedInUserName, _loggedInUserRole, _altText, _heading, _searchMenuIcon, _backgroundImage, _noRecordmessage, _noOfDaysLeftforSubscriptionText;
+        string _backgroundImagePath = "DefaultBackground.png";
+        ImageSource _userImageUrl;
+        bool _isSideBarPaneOpen, _isNavigationIconShown, _isNavigationIconShownMobile, _showClosingPanel, _showSearchBar = true, _showCalender, _isScanQR;
+        bool _mastheadHasAction, _openAllTasks, _isLoading1 = true, _showActivities, _showActivities1, _showRecentActivity, _userEnrollmentsInProgress;
+        int _kpiEnrolledCount, _assignedCount, _enrolledCount, _kpiIncompleteCount, _kpiIncompleteCount1, _kpiIncompleteCount12, _kpiPendingApprovalCount, _kpiTotalCount, _kpiUnreadCount;
+        ReactiveList<AnnouncementCard> _acknowledgement = new ReactiveList<AnnouncementCard>();
+        ReactiveList<string> _softSkillsItems = new ReactiveList<string>();
+        ReactiveList<BarItem> _barSeries = new ReactiveList<BarItem>();
+        HashSet<string> assignedIds = new HashSet<string>();
+
+        public string loggedInUserName { get => _loggedInUserName; set => this.RaiseAndSetIfChanged(ref _loggedInUserName, value); }
+        public string loggedInUserRole { get => _loggedInUserRole; set => this.RaiseAndSetIfChanged(ref _loggedInUserRole, value); }
+        public ImageSource UserImageUrl { get => _userImageUrl; set { this.RaiseAndSetIfChanged(ref _userImageUrl, value); this.RaisePropertyChanged(nameof(UserImageUrlMobile)); } }
+        public ImageSource UserImageUrlMobile => UserImageUrl;
+        public string AltText { get => _altText; set => this.RaiseAndSetIfChanged(ref _altText, value); }
+        public string Heading { get => _heading; set => this.RaiseAndSetIfChanged(ref _heading, value); }
+        public string SearchMenuIcon { get => _searchMenuIcon; set => this.RaiseAndSetIfChanged(ref _searchMenuIcon, value); }
+        public string BackgroundImage { get => _backgroundImage; set => this.RaiseAndSetIfChanged(ref _backgroundImage, value); }
+        public string BackgroundImagePath { get => _backgroundImagePath; set => this.RaiseAndSetIfChanged(ref _backgroundImagePath, value); }
+        public bool IsFirstImageAttributeAvailable => BackgroundImage != null;
+        public ImageAttribute FirstImageAttribute { get; } = new ImageAttribute { SelectedCardStatus = Device.Idiom == TargetIdiom.Phone };
+        public bool IsSideBarPaneOpen { get => _isSideBarPaneOpen; set => this.RaiseAndSetIfChanged(ref _isSideBarPaneOpen, value); }
+        public bool IsNavigationIconShown { get => _isNavigationIconShown; set => this.RaiseAndSetIfChanged(ref _isNavigationIconShown, value); }
+        public bool IsNavigationIconShownMobile { get => _isNavigationIconShownMobile; set => this.RaiseAndSetIfChanged(ref _isNavigationIconShownMobile, value); }
+        public bool ShowClosingPanel { get => _showClosingPanel; set => this.RaiseAndSetIfChanged(ref _showClosingPanel, value); }
+        public bool ShowSearchBar { get => _showSearchBar; set => this.RaiseAndSetIfChanged(ref _showSearchBar, value); }
+        public bool ShowCalender { get => _showCalender; set => this.RaiseAndSetIfChanged(ref _showCalender, value); }
+        public bool IsScanQR { get => _isScanQR; set => this.RaiseAndSetIfChanged(ref _isScanQR, value); }
+
+        public MastheadSelection MastheadAnnouncementData { get; } = new MastheadSelection();
+        public bool MastheadHasAction { get => _mastheadHasAction; set => this.RaiseAndSetIfChanged(ref _mastheadHasAction, value); }
+        public ReactiveList<AnnouncementCard> Acknowledgement { get => _acknowledgement; set => this.RaiseAndSetIfChanged(ref _acknowledgement, value); }
+
+        public int kpiEnrolledCount { get => _kpiEnrolledCount; set => this.RaiseAndSetIfChanged(ref _kpiEnrolledCount, value); }
+        public int assignedCount { get => _assignedCount; set => this.RaiseAndSetIfChanged(ref _assignedCount, value); }
+        public int enrolledCount { get => _enrolledCount; set => this.RaiseAndSetIfChanged(ref _enrolledCount, value); }
+        public int kpiIncompleteCount { get => _kpiIncompleteCount; set => this.RaiseAndSetIfChanged(ref _kpiIncompleteCount, value); }
+        public int kpiIncompleteCount1 { get => _kpiIncompleteCount1; set => this.RaiseAndSetIfChanged(ref _kpiIncompleteCount1, value); }
+        public int kpiIncompleteCount12 { get => _kpiIncompleteCount12; set => this.RaiseAndSetIfChanged(ref _kpiIncompleteCount12, value); }
+        public int kpiPendingApprovalCount { get => _kpiPendingApprovalCount; set => this.RaiseAndSetIfChanged(ref _kpiPendingApprovalCount, value); }
+        public int kpiTotalCount { get => _kpiTotalCount; set => this.RaiseAndSetIfChanged(ref _kpiTotalCount, value); }
+        public int kpiUnreadCount { get => _kpiUnreadCount; set => this.RaiseAndSetIfChanged(ref _kpiUnreadCount, value); }
+        public bool isLoading1 { get => _isLoading1; set => this.RaiseAndSetIfChanged(ref _isLoading1, value); }
+        public ReactiveList<BarItem> barSeries { get => _barSeries; set => this.RaiseAndSetIfChanged(ref _barSeries, value); }
+
+        public ReactiveList<LearningObject> UserEnrollments => RecentlyVisitedItemSource;
+        public ReactiveList<LearningObject> UserEnrollments1 => UserEnrollments;
+        public ReactiveList<LearningObject> learningObjectSet => UserEnrollments;
+        public bool UserEnrollmentsInProgress { get => _userEnrollmentsInProgress; set { this.RaiseAndSetIfChanged(ref _userEnrollmentsInProgress, value); this.RaisePropertyChanged(nameof(UserEnrollments1InProgress)); } }
+        public bool UserEnrollments1InProgress => UserEnrollmentsInProgress;
+        public ReactiveList<string> SoftSkillsItems { get => _softSkillsItems; set => this.RaiseAndSetIfChanged(ref _softSkillsItems, value); }
+        public bool openAllTasks { get => _openAllTasks; set => this.RaiseAndSetIfChanged(ref _openAllTasks, value); }
+        public bool ShowActivities { get => _showActivities; set => this.RaiseAndSetIfChanged(ref _showActivities, value); }
+        public bool ShowActivities1 { get => _showActivities1; set => this.RaiseAndSetIfChanged(ref _showActivities1, value); }
+        public bool ShowRecentActivity { get => _showRecentActivity; set => this.RaiseAndSetIfChanged(ref _showRecentActivity, value); }
+        public string noRecordmessage { get => _noRecordmessage; set => this.RaiseAndSetIfChanged(ref _noRecordmessage, value); }
+        public string NoOfDaysLeftforSubscriptionText { get => _noOfDaysLeftforSubscriptionText; set => this.RaiseAndSetIfChanged(ref _noOfDaysLeftforSubscriptionText, value); }
+
+        public ReactiveList<object> cardPositions { get; } = new ReactiveList<object>();
+        public ReactiveList<object> statementList { get; } = new ReactiveList<object>();
+        public ReactiveList<object> tileData { get; } = new ReactiveList<object>();
+        public ReactiveList<object> courseGoals { get; } = new ReactiveList<object>();
+        public ReactiveList<object> favoritesItems { get; } = new ReactiveList<object>();
+
+        public HomeScreenLanguage language { get; } = new HomeScreenLanguage();
+        public HomeScreenFilter homeScreenFilter { get; private set; }
+        public ReactiveList<FilterCategory> filterCategories { get; } = new ReactiveList<FilterCategory>();
+        public RecommendationsPager recommendations { get; private set; }
+        public RecommendationCarouselViewModel CarouselViewModel { get; } = new RecommendationCarouselViewModel();
+        public ReactiveList<Recommendation> RecommendationsLO => RecoItemSource;
+        public bool ShowPopularLoCarousel => RecoPeerItemSource.Count > 0;
+        public bool IsCatalogLOCarousel => CatalogItemSource.Count > 0;
+        public LearningObject LearningPathCategoryobj => GetLearningPaths().FirstOrDefault();
+
+        /// <summary>
+        /// Leaves the immersive layout for the classic home screen.
+        /// </summary>
+        public ReactiveCommand<Unit, Unit> ImmersiveExit { get; private set; }
+
+        void InitImmersivePageState()
+        {
+            homeScreenFilter = new HomeScreenFilter { DropdownOptions = filterCategories };
+            recommendations = new RecommendationsPager { RecommendationData = RecoItemSource };
+            recommendations.LoadNextPage = ReactiveCommand.CreateFromTask(LoadNextRecommendations);
+            ImmersiveExit = ReactiveCommand.Create(() =>
+            {
+                if (Application.Current.MainPage is MasterDetailPage master)
+                {
+                    master.Detail = new BrandingNavigationPage(new HomeScreen(true));
+                }
+            });
+            this.WhenAnyValue(x => x.UserObjInfo).Where(u => u != null).Subscribe(u =>
+            {
+                loggedInUserName = u.Name;
+                loggedInUserRole = u.Profile;
+                UserImageUrl = string.IsNullOrEmpty(u.AvatarUrl) ? null : ImageSource.FromUri(new Uri(u.AvatarUrl));
+            });
+            RecentlyVisitedItemSource.Changed.Subscribe(_ => UpdateEnrollmentState());
+            RecoItemSource.Changed.Subscribe(_ => recommendations.IsItemsLoaded = RecoItemSource.Count > 0);
+            this.WhenAnyValue(x => x.RecoInterestEmptyList).Subscribe(empty => noRecordmessage = !empty ? string.Empty : IsOnline ? Strings.NoResults : Strings.RecommendationOffline);
+            this.WhenAnyValue(x => x.MyLearningEmptyList).Subscribe(empty => openAllTasks = !empty);
+            Announcements.Changed.Subscribe(_ => Acknowledgement = new ReactiveList<AnnouncementCard>(Announcements.Select(a => new AnnouncementCard(a))));
+            this.WhenAnyValue(x => x.MastheadItemSource).Select(list => list.Changed.Select(_ => Unit.Default).StartWith(Unit.Default)).Switch()
+                .Merge(this.WhenAnyValue(x => x.SelectedMastHeadItem).Select(_ => Unit.Default))
+                .Subscribe(_ => UpdateMasthead());
+            GetPendingLOCount.Subscribe(UpdateCounts);
+            GetPendingLOCount.ThrownExceptions.Subscribe(_ => isLoading1 = false);
+        }
+
+        /// <summary>
+        /// The banner shows the selected masthead announcement, else the first; the first image
+        /// among the announcements is the page's background picture.
+        /// </summary>
+        void UpdateMasthead()
+        {
+            var shown = SelectedMastHeadItem ?? MastheadItemSource.FirstOrDefault();
+            MastheadAnnouncementData.Value = shown;
+            MastheadHasAction = shown?.HasActionUrl == true;
+            BackgroundImage = MastheadItemSource.Select(m => m.ContentMetaData?.FirstOrDefault()).FirstOrDefault(c => c?.IsImageVisible == true)?.ContentUrl;
+        }
+
+        /// <summary>
+        /// The learner's mandatory learning by deadline state, from the pending counts: completed,
+        /// assigned (all of it), incomplete (due, safe or overdue) and overdue.
+        /// </summary>
+        void UpdateCounts(ReactiveList<Count> counts)
+        {
+            IEnumerable<string> Ids(Func<Count, ReactiveList<string>> pick) => counts.Where(c => pick(c) != null).SelectMany(pick).Distinct();
+            var completed = Ids(c => c.Completed).Count();
+            var overdue = Ids(c => c.Overdue).Count();
+            var open = Ids(c => c.Due).Union(Ids(c => c.Safe)).Union(Ids(c => c.Overdue)).Count();
+            assignedIds = new HashSet<string>(Ids(c => c.Completed).Concat(Ids(c => c.Due)).Concat(Ids(c => c.Safe)).Concat(Ids(c => c.Overdue)));
+            kpiEnrolledCount = completed;
+            assignedCount = assignedIds.Count;
+            kpiIncompleteCount = open;
+            kpiIncompleteCount12 = overdue;
+            kpiUnreadCount = Helper.Instance.getUnreadAnnouncementCount();
+            barSeries = new ReactiveList<BarItem> { new BarItem(completed), new BarItem(open - overdue), new BarItem(overdue) };
+            isLoading1 = false;
+            UpdateEnrollmentState();
+        }
+
+        /// <summary>
+        /// Counts and flags over the learner's enrolled learning: enrolled, incomplete, pending
+        /// approval, in progress, the skills it teaches, and the total with the assigned learning.
+        /// </summary>
+        void UpdateEnrollmentState()
+        {
+            var enrolled = UserEnrollments.Where(lo => lo.EnrolledLO != null).ToList();
+            enrolledCount = enrolled.Count;
+            kpiIncompleteCount1 = enrolled.Count(lo => lo.EnrolledLO.ProgressPercent < 100);
+            kpiPendingApprovalCount = enrolled.Count(lo => lo.EnrolledLO.State == "PENDING_APPROVAL");
+            kpiTotalCount = assignedIds.Union(enrolled.Select(lo => lo.Id)).Count();
+            UserEnrollmentsInProgress = enrolled.Any(lo => lo.EnrolledLO.ProgressPercent > 0 && lo.EnrolledLO.ProgressPercent < 100);
+            SoftSkillsItems = new ReactiveList<string>(ConverterHelpers.SkillNames(UserEnrollments.Where(lo => lo.LearningObjSkills != null).SelectMany(lo => lo.LearningObjSkills)).Distinct());
+            ShowActivities = assignedCount > 0;
+            ShowActivities1 = !isLoading1;
+            ShowRecentActivity = UserEnrollments.Count > 0;
+            this.RaisePropertyChanged(nameof(UserEnrollments));
+            this.RaisePropertyChanged(nameof(UserEnrollments1));
+        }
+
+        /// <summary>
+        /// Fills the full recommendation list with what is loaded, then adds the next page.
+        /// </summary>
+        async Task LoadNextRecommendations()
+        {
+            if (recommendations.RecommendationAllData.Count == 0)
+            {
+                recommendations.RecommendationAllData.AddRange(RecoItemSource);
+            }
+            var last = RecoItemSource.LastOrDefault();
+            if (last != null)
+            {
+                var page = await MoreRecoBasedonSkill.Execute(last).DefaultIfEmpty();
+                if (page != null)
+                {
+                    recommendations.RecommendationAllData.AddRange(page);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs on each activation of the page: a closing panel left open is closed.
+        /// </summary>
+        public void AlertClose()
+        {
+            ShowClosingPanel = false;
+        }
+
+        /// <summary>
+        /// One learning object of each type among the learner's learning and recommendations.
+        /// </summary>
+        public IEnumerable<LearningObject> GetTypes()
+        {
+            return UserEnrollments.Concat(RecoItemSource.Select(r => r.LO)).Where(lo => lo != null).GroupBy(lo => lo.LoType).Select(g => g.First());
+        }
+
+        public IEnumerable<LearningObject> GetLearningPaths()
+        {
+            return UserEnrollments.Where(lo => lo.LoType == LearningObjectType.learningProgram);
+        }
+
+        /// <summary>
+        /// Filters the home rows by type: one category for each type the learner has.
+        /// </summary>
+        public void filterOptions()
+        {
+            filterCategories.Clear();
+            filterCategories.AddRange(GetTypes().Select(lo => new FilterCategory { TypeUID = lo.LoType }));
+            is_filter_applied = filterCategories.Count > 0;
+        }
+
+        public void clearFilters()
+        {
+            filterCategories.Clear();
+            is_filter_applied = false;
+        }
+
+        /// <summary>
+        /// The carousel rows become the skill-based recommendations.
+        /// </summary>
+        public void InitializeCarouselViewModel()
+        {
+            CarouselViewModel.RecommendationsLO.Clear();
+            CarouselViewModel.RecommendationsLO.AddRange(RecommendationsLO);
+        }
+        #endregion
     }
 }

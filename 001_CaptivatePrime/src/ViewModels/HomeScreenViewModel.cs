@@ -436,9 +436,13 @@ namespace CaptivatePrime.ViewModels
             get => isEmptyStateForPendingList.Value;
         }
 
+        /// <summary>
+        /// Setting it sets IsListVisibleForNewUser to the opposite, which this follows.
+        /// </summary>
         public bool IsEmptyStateForNewUser
         {
             get => isEmptyStateForNewUser.Value;
+            set => IsListVisibleForNewUser = !value;
         }
 
         public bool IsListVisible
