@@ -23,7 +23,6 @@ using System.Threading.Tasks;
 
 namespace CaptivatePrime
 {
-    [XamlFilePath("Pages/MasterPage.xaml")]
     [XamlCompilation(XamlCompilationOptions.Compile)]
 
     public partial class MasterPage : MasterDetailPage
