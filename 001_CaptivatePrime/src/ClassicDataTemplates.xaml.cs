@@ -7,28 +7,6 @@ namespace CaptivatePrime
 {
 	using Xamarin.Forms;
 	using Xamarin.Forms.Xaml;
-	using CaptivatePrime.ViewModels;
-	using CaptivatePrime.Views;
-	using CaptivatePrime.Views.Annoucement;
-	using CaptivatePrime.Views.Assessment;
-	using CaptivatePrime.views.Badge;
-	using CaptivatePrime.Views.Catalog;
-	using CaptivatePrime.Views.Certification;
-	using CaptivatePrime.Views.Course;
-	using CaptivatePrime.Views.Dashboard;
-	using CaptivatePrime.Views.Events;
-	using CaptivatePrime.Views.ILT;
-	using CaptivatePrime.Views.Leaderboard;
-	using CaptivatePrime.Views.Learningpath;
-	using CaptivatePrime.Views.Leaderboard;
-	using CaptivatePrime.Views.MyLearning;
-	using CaptivatePrime.Views.TaskList;
-	using CaptivatePrime.Views.Onboarding;
-	using CaptivatePrime.Views.Profile;
-	using CaptivatePrime.Views.Search;
-	using CaptivatePrime.Views.Webinar;
-	using CaptivatePrime.Model;
-	using CaptivatePrime.Views.Curriculum;
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ClassicDataTemplates : ResourceDictionary
 	{
@@ -36,7 +14,7 @@ namespace CaptivatePrime
 		{
 			// Fills the dictionary from the compiled XAML; none of its entries can be looked up
 			// until this has run.
-			InitializeComponent();			
+			InitializeComponent();
 		}
 	}
 }

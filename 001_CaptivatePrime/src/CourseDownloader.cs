@@ -8,8 +8,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using CaptivatePrime.Model;
-using CaptivatePrime.Properties;
-using CaptivatePrime.ServiceModel;
 using CaptivatePrime.Services;
 using CaptivatePrime.Services.Api;
 using CaptivatePrime.Utils;
@@ -376,7 +374,7 @@ namespace CaptivatePrime
 				saveThemeData();
 				await saveLO(userDetails, lo, BaseUri, prefetchAPIService, true);
 				await Task.WhenAll(metaDataTasks);
-				if (lo.LoType == SearchContentType.LO)
+				if (lo.LoType != LearningObjectType.jobAid)
 				{
 					await saveLONotes(lo.Id);
 				}
@@ -474,7 +472,7 @@ namespace CaptivatePrime
 			if (shouldShow)
 			{
 				lo.IsAvailableOffline = true;
-				if (lo.LoType == SearchContentType.LO)
+				if (lo.LoType != LearningObjectType.jobAid)
 				{
 					return await DataStore.Instance.SaveMyLearningObject(lo);
 				}

@@ -252,9 +252,9 @@ namespace CaptivatePrime.ViewModels
 
 		public ReactiveCommand<Model.LearningObject, ReactiveList<Model.LearningObject>> FetchMoreTiles { get; protected set; }
 
-		public ReactiveCommand<Model.Recommendation, ReactiveList<Model.Recommendation>> FetchMoreReco { get; protected set; }
+		public ReactiveCommand<Model.Recommendation, ReactiveList<Model.Recommendation>> FetchMoreReco { get; set; }
 
-		public ReactiveCommand<Model.Recommendation, ReactiveList<Model.Recommendation>> FetchMoreRecoTiles { get; protected set; }
+		public ReactiveCommand<Model.Recommendation, ReactiveList<Model.Recommendation>> FetchMoreRecoTiles { get; set; }
 
 		public ReactiveCommand<Model.LearningObject, Model.LearningObjectInstanceEnrollment> EnrollJobAid { get; protected set; }
 
@@ -262,11 +262,11 @@ namespace CaptivatePrime.ViewModels
 
 		public ReactiveCommand<Model.LearningObject, Unit> JobAidAddRemove { get; protected set; }
 
-		public ReactiveCommand<Unit, Unit> RefreshCommand { get; protected set; }
+		public ReactiveCommand<Unit, Unit> RefreshCommand { get; set; }
 
 		public ReactiveCommand<Model.LearningObject, Unit> ItemTappedCommand { get; protected set; }
 
-		public ReactiveCommand<Model.Recommendation, Unit> RecItemTappedCommand { get; protected set; }
+		public ReactiveCommand<Model.Recommendation, Unit> RecItemTappedCommand { get; set; }
 
 		public ReactiveCommand<Unit, Unit> SwitchToRecommendationTabWithoutNetworkCall { get; protected set; }
 
@@ -1001,7 +1001,217 @@ namespace CaptivatePrime.ViewModels
                 ErrorHandling = true;
 				IsLoading = false;
 			});
+
+            InitCatalogViews();
 		}
+
+        /// <summary>
+        /// Wires what the catalogue page's other views use: the search-filtered tile list, the
+        /// recommendation cards, the learning paths, the in-page filter panel and the positions to
+        /// scroll back to.
+        /// </summary>
+        void InitCatalogViews()
+        {
+            AppearingCommand = ReactiveCommand.Create(() =>
+            {
+                if (IsOnline && ListItemSource.Count == 0 && CatalogBarVisible)
+                    Refresh();
+            });
+            RefreshCatalog = ReactiveCommand.CreateFromObservable<object, Unit>(_ => SwitchToCatalogTab.Execute().Select(_ => Unit.Default));
+            PerformSearch = ReactiveCommand.CreateFromObservable<object, Unit>(_ => RefreshCatalog.Execute(null));
+            OpenFilter = ReactiveCommand.Create<object>(_ => ShowFilterPanel = !ShowFilterPanel);
+            RefreshFilters = ReactiveCommand.Create<object>(_ =>
+            {
+                foreach (var value in FiltersList.SelectMany(f => f.Values))
+                    value.IsSelected = false;
+                RefreshPage("", typeof(CatalogFilterPageViewModel), false);
+                Refresh();
+            });
+            FiltersSelectedCommand = ReactiveCommand.Create<object>(item => ApplyCatalog(item is SelectedItemChangedEventArgs e ? e.SelectedItem : item));
+            CatalogItemSelected = ReactiveCommand.Create<object>(item => ApplyCatalog(item is BindableObject b ? b.BindingContext : item));
+
+            this.WhenAnyValue(x => x.ListItemSource, x => x.SearchText, (list, text) => list.Where(lo => string.IsNullOrEmpty(text) || (lo.Name ?? "").IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0))
+                .Subscribe(items => FFlist = new ReactiveList<Model.LearningObject>(items));
+            this.WhenAnyValue(x => x.ListItemSource)
+                .Subscribe(list => LearningPaths = new ReactiveList<Model.LearningObject>(list.Where(lo => lo.LoType == Model.LearningObjectType.learningProgram)));
+            this.WhenAnyValue(x => x.RecListItemSource)
+                .Subscribe(list => Recommendations = new ReactiveList<Model.CatalogRecommendation>(list.Where(r => r.LO != null).Select(r => new Model.CatalogRecommendation(r))));
+            this.WhenAnyValue(x => x.LoSelectedItem).Where(x => x != null).Subscribe(x => IndexToAutoScroll = ListItemSource.IndexOf(x));
+            this.WhenAnyValue(x => x.RecSelectedItem).Where(x => x != null).Subscribe(x => IndexToAutoScrollRecommendation = RecListItemSource.IndexOf(x));
+        }
+
+        /// <summary>
+        /// Narrows the catalogue to one catalog chosen in the category list and reloads it.
+        /// </summary>
+        void ApplyCatalog(object item)
+        {
+            if (item is Model.Catalog catalog)
+            {
+                RefreshPage("&filter.catalogIds=" + catalog.Id, typeof(CatalogFilterPageViewModel), false);
+                Refresh();
+            }
+        }
+
+        /// <summary>
+        /// Reads the catalogs (stored copy, then the server's when online) into the category list and
+        /// the filter panel.
+        /// </summary>
+        public async Task FetchLocalCatalogObjects()
+        {
+            var catalogs = await DataStore.Instance.getFilterOptionsFromDB();
+            var data = catalogs?.Data ?? new ReactiveList<Model.Catalog>();
+            CatugeryTitles = data;
+            FiltersList = new ReactiveList<Model.CatalogFilters>
+            {
+                new Model.CatalogFilters
+                {
+                    DisplayName = Strings.Catalog,
+                    DropDown = true,
+                    Values = data.Select(c => new Model.CatalogFilterValues { Id = c.Id, Name = c.Name }).ToList()
+                }
+            };
+        }
+
+        /// <summary>
+        /// Reloads the catalogue tab.
+        /// </summary>
+        public void RefreshList()
+        {
+            SwitchToCatalogTab.InvokeCommand(Observable.Return(Unit.Default));
+        }
+
+        /// <summary>
+        /// Shows the recommendations whose learning object's name holds the text (all of them for
+        /// an empty text).
+        /// </summary>
+        public void RefreshRecommendations(string text)
+        {
+            Recommendations = new ReactiveList<Model.CatalogRecommendation>(RecListItemSource
+                .Where(r => r.LO != null && (string.IsNullOrEmpty(text) || (r.LO.Name ?? "").IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0))
+                .Select(r => new Model.CatalogRecommendation(r)));
+        }
+
+        public void RejectLORecommendation(Model.CatalogRecommendation rec)
+        {
+            rec.Decision = Model.Decision.Rejected;
+            this.RaisePropertyChanged(nameof(Recommendations));
+        }
+
+        public void FavoriteLORecommendation(Model.CatalogRecommendation rec)
+        {
+            rec.Decision = Model.Decision.Accepted;
+            this.RaisePropertyChanged(nameof(Recommendations));
+        }
+
+        /// <summary>
+        /// Closes the filter modal flags and the in-page filter panel when the page shows again.
+        /// </summary>
+        public void ResetFilterState()
+        {
+            IsFilterVisible = false;
+            IsCatalogFilterVisible = false;
+            ShowFilterPanel = false;
+        }
+
+        /// <summary>
+        /// Remembers the chosen layout and shows the lists (LIST) or the tiles (TILE).
+        /// </summary>
+        public void SetCatalogType(CatalogType type)
+        {
+            PreviousButtonType = type;
+            ListViewVisible = type == CatalogType.LIST;
+            RecListViewVisible = ListViewVisible;
+        }
+
+        public System.Windows.Input.ICommand AppearingCommand { get; private set; }
+        public ReactiveCommand<object, Unit> RefreshCatalog { get; private set; }
+        public ReactiveCommand<object, Unit> PerformSearch { get; private set; }
+        public ReactiveCommand<object, Unit> OpenFilter { get; private set; }
+        public ReactiveCommand<object, Unit> RefreshFilters { get; private set; }
+        public ReactiveCommand<object, Unit> FiltersSelectedCommand { get; private set; }
+        public ReactiveCommand<object, Unit> CatalogItemSelected { get; private set; }
+
+        public CatalogType PreviousButtonType { get; set; } = CatalogType.LIST;
+        public bool PreviousSelectedTabType { get; set; } = true;
+        public bool IsCatalogTabActive => CatalogBarVisible;
+        public int IndexToAutoScroll { get; set; } = -1;
+        public int IndexToAutoScrollRecommendation { get; set; } = -1;
+        public bool HasLoaded { get; set; }
+
+        public bool IsEmptyTextVisible
+        {
+            get => !IsListVisible;
+            set => IsListVisible = !value;
+        }
+
+        private bool _recListViewVisible;
+        public bool RecListViewVisible
+        {
+            get => _recListViewVisible;
+            set => this.RaiseAndSetIfChanged(ref _recListViewVisible, value);
+        }
+
+        private bool _refreshRequested;
+        /// <summary>
+        /// Set true to have the page scroll its tiles back and reload the catalogue.
+        /// </summary>
+        public bool RefreshRequested
+        {
+            get => _refreshRequested;
+            set => this.RaiseAndSetIfChanged(ref _refreshRequested, value);
+        }
+
+        private string _searchText;
+        public string SearchText
+        {
+            get => _searchText;
+            set => this.RaiseAndSetIfChanged(ref _searchText, value);
+        }
+
+        private bool _showFilterPanel;
+        public bool ShowFilterPanel
+        {
+            get => _showFilterPanel;
+            set => this.RaiseAndSetIfChanged(ref _showFilterPanel, value);
+        }
+
+        private ReactiveList<Model.LearningObject> _fflist;
+        /// <summary>
+        /// The catalogue's learning objects that match SearchText, for the tile strip.
+        /// </summary>
+        public ReactiveList<Model.LearningObject> FFlist
+        {
+            get => _fflist;
+            set => this.RaiseAndSetIfChanged(ref _fflist, value);
+        }
+
+        private ReactiveList<Model.LearningObject> _learningPaths = new ReactiveList<Model.LearningObject>();
+        public ReactiveList<Model.LearningObject> LearningPaths
+        {
+            get => _learningPaths;
+            set => this.RaiseAndSetIfChanged(ref _learningPaths, value);
+        }
+
+        private ReactiveList<Model.CatalogRecommendation> _recommendations = new ReactiveList<Model.CatalogRecommendation>();
+        public ReactiveList<Model.CatalogRecommendation> Recommendations
+        {
+            get => _recommendations;
+            set => this.RaiseAndSetIfChanged(ref _recommendations, value);
+        }
+
+        private ReactiveList<Model.Catalog> _catugeryTitles = new ReactiveList<Model.Catalog>();
+        public ReactiveList<Model.Catalog> CatugeryTitles
+        {
+            get => _catugeryTitles;
+            set => this.RaiseAndSetIfChanged(ref _catugeryTitles, value);
+        }
+
+        private ReactiveList<Model.CatalogFilters> _filtersList = new ReactiveList<Model.CatalogFilters>();
+        public ReactiveList<Model.CatalogFilters> FiltersList
+        {
+            get => _filtersList;
+            set => this.RaiseAndSetIfChanged(ref _filtersList, value);
+        }
 
         /// <summary>
         /// An empty value means no browse-by catalog restriction in queries or cache keys.
@@ -1033,7 +1243,11 @@ namespace CaptivatePrime.ViewModels
         public bool IsListVisible
 		{
             get => _isListVisible;
-            set => this.RaiseAndSetIfChanged(ref _isListVisible, value);
+            set
+            {
+                this.RaiseAndSetIfChanged(ref _isListVisible, value);
+                this.RaisePropertyChanged(nameof(IsEmptyTextVisible));
+            }
 		}
 
 		public string BlankStateMessage
@@ -1284,4 +1498,13 @@ namespace CaptivatePrime.ViewModels
             return true;
         }
 	}
+
+    /// <summary>
+    /// How the catalogue shows its items: rows or tiles.
+    /// </summary>
+    public enum CatalogType
+    {
+        LIST,
+        TILE
+    }
 }

@@ -1,10 +1,8 @@
 /*
- * Builds reusable list cells, chooses a template for each list item, and adds small label and
- * frame subclasses. Each DataTemplate factory builds a new cell every time the list asks for one,
- * so tap handlers and bindings are attached per cell. Each selector checks the item's type or
- * state when the row is shown and returns one of its template properties, so those properties must
- * be set before the list renders. HyperlinkLabel.GetText turns [text](link) markup into plain text
- * and records where each link text starts.
+ * Template selectors and small controls that the pages' XAML and code name: each selector checks
+ * the item's type or state when the row is shown and returns one of its template properties, so
+ * those properties must be set before the list renders. HyperlinkLabel.GetText turns [text](link)
+ * markup into plain text and records where each link text starts.
  */
 using Xamarin.Forms;
 using CaptivatePrime.Model;
@@ -14,71 +12,6 @@ using System.Collections.Generic;
 
 namespace CaptivatePrime
 {
-    public partial class GlobalDataTemplates : ResourceDictionary
-    {
-        internal DataTemplate CreateHomeFastCellTemplate()
-        {
-            // The lambda runs once per created cell, so each HomeFastCell gets its own Tapped
-            // subscription to OnViewCellTapped.
-            return new DataTemplate(() =>
-            {
-                var cell = new HomeFastCell();
-                cell.Tapped += OnViewCellTapped;
-                return cell;
-            });
-        }
-
-        internal DataTemplate CreateAnnouncementTemplate()
-        {
-            // The two announcement templates differ only in grey shade (235 here, 242 in the
-            // alternate), so rows can alternate between them.
-            return new DataTemplate(() => BuildAnnouncementCell(Color.FromRgb(235, 235, 235)));
-        }
-
-        internal DataTemplate CreateAlternateAnnouncementTemplate()
-        {
-            return new DataTemplate(() => BuildAnnouncementCell(Color.FromRgb(242, 242, 242)));
-        }
-
-        private ViewCell BuildAnnouncementCell(Color backgroundColor)
-        {
-            var layout = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                HorizontalOptions = LayoutOptions.FillAndExpand,
-                VerticalOptions = LayoutOptions.FillAndExpand,
-                Padding = new Thickness(20, 10, 20, 10),
-                Spacing = 15,
-                BackgroundColor = backgroundColor
-            };
-
-            var icon = new Image
-            {
-                HeightRequest = 45,
-                WidthRequest = 40
-            };
-            // Binding paths are resolved against the row's item, so the item must expose
-            // Announcement with Icon and Description.
-            icon.SetBinding(Image.SourceProperty, "Announcement.Icon");
-            layout.Children.Add(icon);
-
-            var description = new HtmlLabel();
-            description.SetBinding(Label.TextProperty, "Announcement.Description");
-            // The style is looked up in this dictionary each time a cell is built, so the
-            // labelRegular16 key must be available then.
-            description.Style = (Style)this["labelRegular16"];
-            description.TextColor = Color.Black;
-            description.LineBreakMode = LineBreakMode.TailTruncation;
-            // Two lines with tail truncation fit inside the fixed 50-unit height requested below.
-            description.MaxLines = 2;
-            description.VerticalTextAlignment = TextAlignment.Center;
-            description.HeightRequest = 50;
-            layout.Children.Add(description);
-
-            return new ViewCell { View = layout };
-        }
-    }
-
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public class SkillTagsTemplateSelector : DataTemplateSelector
     {
@@ -230,10 +163,5 @@ namespace CaptivatePrime
         public string Link { get; }
 
         public int Start { get; }
-    }
-
-    public class HtmlLabel : Label
-    {
-
     }
 }
