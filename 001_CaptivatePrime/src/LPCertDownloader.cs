@@ -191,7 +191,7 @@ namespace CaptivatePrime
     /// </summary>
     private async Task<Unit> saveLoObject(LearningObject lo, bool shouldshow = true)
     {
-      var primeApi = DependencyResolverMixins.GetService<IPrimeApiService<IAuthPrimeApi>>(Splat.Locator.CurrentMutable);
+      var primeApi = Splat.Locator.CurrentMutable.GetService<IPrimeApiService<IAuthPrimeApi>>();
       var baseAPIURL = Paths.getBLServerHostName();
       var userId = Authorize.Instance.getUserID();
 

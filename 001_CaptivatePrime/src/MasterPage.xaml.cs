@@ -20,6 +20,7 @@ using Xamarin.Forms.Xaml;
 using CaptivatePrime.Services;
 using CaptivatePrime.ViewModels;
 using System.Threading.Tasks;
+using CaptivatePrime.Resources;
 
 namespace CaptivatePrime
 {
@@ -46,14 +47,14 @@ namespace CaptivatePrime
             // Each id must match a case in Handle_ItemTapped, or a tap on the row only runs the
             // common tail. Icon is an image file name bound only in the upper list's template; the
             // lower template shows Title alone.
-            Model.MasterPageItem profileMenu = new Model.MasterPageItem { id = 1, Title = Resources.Strings.Profile, Icon = "user.png" };
-            Model.MasterPageItem notificationMenu = new Model.MasterPageItem { id = 2, Title = Resources.Strings.Notifications, Icon = "notifications.png" };
+            Model.MasterPageItem profileMenu = new Model.MasterPageItem { id = 1, Title = Strings.Profile, Icon = "user.png" };
+            Model.MasterPageItem notificationMenu = new Model.MasterPageItem { id = 2, Title = Strings.Notifications, Icon = "notifications.png" };
             Model.MasterPageItem announcementMenu = new Model.MasterPageItem { id = 3, Title = Helper.Instance.AnnouncementMenuString(), Icon = "announcement_gray.png" };
-            Model.MasterPageItem settingsMenu = new Model.MasterPageItem { id = 4, Title= Resources.Strings.Settings, Icon = "settings.png"};
-            Model.MasterPageItem helpMenu = new Model.MasterPageItem { id = 5, Title = Resources.Strings.Help, Icon = "help_icon.png" };
-            Model.MasterPageItem scanQrMenu = new Model.MasterPageItem { id = 6, Title = Resources.Strings.ScanQR, Icon = "" };
-            Model.MasterPageItem legalMenu = new Model.MasterPageItem { id = 7, Title = Resources.Strings.Legal, Icon = "" };
-            Model.MasterPageItem signoutMenu = new Model.MasterPageItem { id = 8, Title = Resources.Strings.SignOut, Icon = "" };
+            Model.MasterPageItem settingsMenu = new Model.MasterPageItem { id = 4, Title= Strings.Settings, Icon = "settings.png"};
+            Model.MasterPageItem helpMenu = new Model.MasterPageItem { id = 5, Title = Strings.Help, Icon = "help_icon.png" };
+            Model.MasterPageItem scanQrMenu = new Model.MasterPageItem { id = 6, Title = Strings.ScanQR, Icon = "" };
+            Model.MasterPageItem legalMenu = new Model.MasterPageItem { id = 7, Title = Strings.Legal, Icon = "" };
+            Model.MasterPageItem signoutMenu = new Model.MasterPageItem { id = 8, Title = Strings.SignOut, Icon = "" };
             // In immersive mode the profile row is left out, because the avatar header handled by
             // OnProfileTapped takes its place.
             if (!Helper.Instance.IsImmersive)
@@ -93,7 +94,7 @@ namespace CaptivatePrime
             };
             // App_Version1_0_0 is used as a composite format string, and the version from Helper
             // fills its placeholder.
-            AppVersion.Text = string.Format(Resources.Strings.App_Version1_0_0, Helper.Instance.getAppVersion());
+            AppVersion.Text = string.Format(Strings.App_Version1_0_0, Helper.Instance.getAppVersion());
         }
         /// <summary>
         /// Field initializers run before the constructor body, so INavigationService must be
@@ -167,7 +168,7 @@ namespace CaptivatePrime
                             {
                                 // DisplayAlert returns true when the user picks the accept button,
                                 // here the one that opens the app settings.
-                                if (await DisplayAlert(Resources.Strings.NoPermissionTitle, Resources.Strings.NoPermissionMessage, Resources.Strings.OpenAppSettings, Resources.Strings.Cancel))
+                                if (await DisplayAlert(Strings.NoPermissionTitle, Strings.NoPermissionMessage, Strings.OpenAppSettings, Strings.Cancel))
                                 {
                                     platfromServices.OpenAppSettings();
                                 }
@@ -188,7 +189,7 @@ namespace CaptivatePrime
                     // The sign-out action is tracked when the row is tapped, before the user
                     // confirms.
                     platfromServices.trackAction1("SignedOut", null);
-                    bool answer = await DisplayAlert(CaptivatePrime.Resources.Strings.SignOut, Resources.Strings.SignoutMessage, Resources.Strings.Yes, Resources.Strings.No);
+                    bool answer = await DisplayAlert(Strings.SignOut, Strings.SignoutMessage, Strings.Yes, Strings.No);
                     // The page is re-enabled before the answer is acted on, so it is usable again
                     // after both Yes and No.
                     IsEnabled = true;
@@ -270,14 +271,14 @@ namespace CaptivatePrime
             // below, which makes each ListView redraw.
             menuList = new List<Model.MasterPageItem>();
             menuList2 = new List<Model.MasterPageItem>();
-            Model.MasterPageItem profileMenu = new Model.MasterPageItem { id = 1, Title = Resources.Strings.Profile, Icon = "user.png" };
-            Model.MasterPageItem notificationMenu = new Model.MasterPageItem { id = 2, Title = Resources.Strings.Notifications, Icon = "notifications.png" };
+            Model.MasterPageItem profileMenu = new Model.MasterPageItem { id = 1, Title = Strings.Profile, Icon = "user.png" };
+            Model.MasterPageItem notificationMenu = new Model.MasterPageItem { id = 2, Title = Strings.Notifications, Icon = "notifications.png" };
             Model.MasterPageItem announcementMenu = new Model.MasterPageItem { id = 3, Title = Helper.Instance.AnnouncementMenuString(), Icon = "announcement_gray.png" };
-            Model.MasterPageItem settingsMenu = new Model.MasterPageItem { id = 4, Title = Resources.Strings.Settings, Icon = "settings.png" };
-            Model.MasterPageItem helpMenu = new Model.MasterPageItem { id = 5, Title = Resources.Strings.Help, Icon = "help_icon.png" };
-            Model.MasterPageItem scanQrMenu = new Model.MasterPageItem { id = 6, Title = Resources.Strings.ScanQR, Icon = "" };
-            Model.MasterPageItem legalMenu = new Model.MasterPageItem { id = 7, Title = Resources.Strings.Legal, Icon = "" };
-            Model.MasterPageItem signoutMenu = new Model.MasterPageItem { id = 8, Title = Resources.Strings.SignOut, Icon = "" };
+            Model.MasterPageItem settingsMenu = new Model.MasterPageItem { id = 4, Title = Strings.Settings, Icon = "settings.png" };
+            Model.MasterPageItem helpMenu = new Model.MasterPageItem { id = 5, Title = Strings.Help, Icon = "help_icon.png" };
+            Model.MasterPageItem scanQrMenu = new Model.MasterPageItem { id = 6, Title = Strings.ScanQR, Icon = "" };
+            Model.MasterPageItem legalMenu = new Model.MasterPageItem { id = 7, Title = Strings.Legal, Icon = "" };
+            Model.MasterPageItem signoutMenu = new Model.MasterPageItem { id = 8, Title = Strings.SignOut, Icon = "" };
             // Id 9 matches no case, so tapping this blank padding row only runs the common tail.
             Model.MasterPageItem blankMenu = new Model.MasterPageItem { id = 9, Title = "", Icon = "" };
             if (!Helper.Instance.IsImmersive)
@@ -313,7 +314,7 @@ namespace CaptivatePrime
             navigationDrawerList.ItemsSource = menuList;
             navigationDrawerList2.ItemsSource = menuList2;
             // The version label is refreshed on every open.
-            AppVersion.Text = string.Format(Resources.Strings.App_Version1_0_0, Helper.Instance.getAppVersion());
+            AppVersion.Text = string.Format(Strings.App_Version1_0_0, Helper.Instance.getAppVersion());
         }
 
         /// <summary>

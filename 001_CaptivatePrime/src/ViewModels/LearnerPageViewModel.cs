@@ -16,6 +16,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using CaptivatePrime.Model;
 using CaptivatePrime.Services;
 using CaptivatePrime.Services.Api;
@@ -199,15 +200,15 @@ namespace CaptivatePrime.ViewModels
         public ReactiveCommand<string, LearningObject> GetCompleteLO { get; protected set; }
         public ReactiveCommand<string, SkillLevel> GetSkillLevel { get; protected set; }
         public ReactiveCommand<Unit, PaginatedObject<LearningObject>> SwitchToJobAidsTab { get; protected set; }
-        public ReactiveCommand<Unit, Unit> FilterCommand { get; protected set; }
-        public ReactiveCommand<Unit, Unit> CatalogFilterCommand { get; protected set; }
-        public ReactiveCommand<LearningObject, ReactiveList<LearningObject>> FetchMoreData { get; protected set; }
-        public ReactiveCommand<LearningObject, ReactiveList<LearningObject>> FetchMoreTiles { get; protected set; }
+        public ReactiveCommand<Unit, Unit> FilterCommand { get; set; }
+        public ReactiveCommand<Unit, Unit> CatalogFilterCommand { get; set; }
+        public ReactiveCommand<LearningObject, ReactiveList<LearningObject>> FetchMoreData { get; set; }
+        public ReactiveCommand<LearningObject, ReactiveList<LearningObject>> FetchMoreTiles { get; set; }
         public ReactiveCommand<LearningObject, ReactiveList<LearningObject>> FetchMoreJobAids { get; protected set; }
         public ReactiveCommand<LearningObject, ReactiveList<LearningObject>> FetchMoreJobAidTiles { get; protected set; }
 
-        public ReactiveCommand<LearningObject, Unit> ItemTappedCommand { get; protected set; }
-        public ReactiveCommand<Unit, Unit> RefreshCommand { get; protected set; }
+        public ReactiveCommand<LearningObject, Unit> ItemTappedCommand { get; set; }
+        public ReactiveCommand<Unit, Unit> RefreshCommand { get; set; }
         public bool IsListVisible
         {
             get => _isListVisible;
@@ -353,9 +354,102 @@ namespace CaptivatePrime.ViewModels
         
         public ReactiveCommand<Unit, ReactiveList<Count>> GetPendingLOCount { get; protected set; }
 
-        public ReactiveCommand<Unit, Unit> SwitchToJobAidsTabWithoutNetworkCall { get; protected set; }
-        public ReactiveCommand<Unit, Unit> SwitchToLearnerTabWithoutNetworkCall { get; protected set; }
+        public ReactiveCommand<Unit, Unit> SwitchToJobAidsTabWithoutNetworkCall { get; set; }
+        public ReactiveCommand<Unit, Unit> SwitchToLearnerTabWithoutNetworkCall { get; set; }
         public bool IsDeviceTablet => Device.Idiom == TargetIdiom.Tablet;
+
+        private bool _isGridViewSelected;
+        private string _emptyImageIcon = "blankstate.png";
+
+        /// <summary>
+        /// Tile view chosen (true) or list view; the page saves it as the learner's choice.
+        /// </summary>
+        public bool IsGridViewSelected
+        {
+            get => _isGridViewSelected;
+            set { this.RaiseAndSetIfChanged(ref _isGridViewSelected, value); }
+        }
+
+        /// <summary>
+        /// Show the items as a list, or as tiles.
+        /// </summary>
+        public ICommand ListViewSelectedCommand { get; }
+        public ICommand TileViewSelectedCommand { get; }
+
+        /// <summary>
+        /// Subscriptions made for the page (set) and for its filters (FilterSet); Flush disposes
+        /// them.
+        /// </summary>
+        public ReactiveList<IDisposable> set { get; } = new ReactiveList<IDisposable>();
+        public ReactiveList<IDisposable> FilterSet { get; } = new ReactiveList<IDisposable>();
+
+        /// <summary>
+        /// The parts of the applied learner filter, as RefreshPage last stored it; the page's
+        /// filter icon turns blue while one is selected. The hard copy is what the page saves.
+        /// </summary>
+        public ReactiveList<FilterItem> PageFilterItems { get; } = new ReactiveList<FilterItem> { ChangeTrackingEnabled = true };
+        public List<FilterItem> PageFilterItemsHardCopy { get; set; }
+        public bool FilterHasBeenApplied { get; set; }
+
+        /// <summary>
+        /// Names of the parts of the applied filter, e.g. "filter.loTypes".
+        /// </summary>
+        public ReactiveList<string> FilterSubjects { get; } = new ReactiveList<string>();
+
+        /// <summary>
+        /// Loads counts and the active tab again (InitializeData).
+        /// </summary>
+        public ReactiveCommand<Unit, Unit> SyncDataCalls { get; }
+
+        /// <summary>
+        /// A subscription that refreshes tiles, disposed with the page.
+        /// </summary>
+        public IDisposable TilesToBeRefreshed { get; set; }
+
+        public int FlowColumnCount => TileColCount;
+
+        /// <summary>
+        /// Failures of the job aid load; the page retries with RefreshCommand.
+        /// </summary>
+        public IObservable<Exception> JobAidsError => SwitchToJobAidsTab.ThrownExceptions;
+
+        /// <summary>
+        /// Raised when a job aid has been saved for offline use.
+        /// </summary>
+        public event EventHandler VideoDownloaded;
+
+        /// <summary>
+        /// A job aid page has loaded, so the job aid rows are built again; a job aid was saved,
+        /// so the rows are built again and refreshed.
+        /// </summary>
+        public IObservable<Unit> PerformDataTemplateLoad => SwitchToJobAidsTab.Select(_ => Unit.Default);
+        public IObservable<Unit> DataTemplateReload =>
+            Observable.FromEventPattern(h => VideoDownloaded += h, h => VideoDownloaded -= h).Select(_ => Unit.Default);
+
+        /// <summary>
+        /// Thumbnail sides of medium and small tiles, in pixels, as the page last sized them.
+        /// </summary>
+        public double MediumThumbImageWidthHeight { get; set; }
+        public double SmallThumbImageWidthHeight { get; set; }
+
+        public string EmptyImageIcon
+        {
+            get => _emptyImageIcon;
+            set { this.RaiseAndSetIfChanged(ref _emptyImageIcon, value); }
+        }
+
+        public LearnerPagePresenterModel PresenterModel { get; } = new LearnerPagePresenterModel(Strings.Learning, Strings.JobAids);
+
+        /// <summary>
+        /// The page puts a subject here while it shows; a value scrolls it to the top. A new
+        /// load with InitializeData sends one.
+        /// </summary>
+        public Subject<bool> ScrollToTop { get; set; }
+
+        /// <summary>
+        /// Open the search page as soon as the page shows.
+        /// </summary>
+        public bool LaunchSearch { get; set; }
 
         /// <summary>
         /// Starts on the learning tab with the pending-items caption; the default query asks for
@@ -372,7 +466,18 @@ namespace CaptivatePrime.ViewModels
             IsListVisible = true;
             IsNewUserVisible = true;
             IsPendingListVisible = true;
+            _listViewVisible = true;
             isfilterapplied = false;
+            ListViewSelectedCommand = new Command(() =>
+            {
+                ListViewVisible = true;
+                IsGridViewSelected = false;
+            });
+            TileViewSelectedCommand = new Command(() =>
+            {
+                ListViewVisible = false;
+                IsGridViewSelected = true;
+            });
             pendingloFlag = false;
             newuserFlag = false;
             // IsEmptyState follows IsListVisible, so any code that hides the list also turns on
@@ -1042,6 +1147,7 @@ namespace CaptivatePrime.ViewModels
                 }, () =>
                 {
                     JobAidParam.IsAvailableOffline = true;
+                    VideoDownloaded?.Invoke(this, EventArgs.Empty);
                 });
                 
             });
@@ -1129,6 +1235,8 @@ namespace CaptivatePrime.ViewModels
 
             // Either overview or course pages can request a learning reload through "RefreshData";
             // the reload runs only when online.
+            SyncDataCalls = ReactiveCommand.CreateFromTask(InitializeData);
+
             MessagingCenter.Subscribe<LearningObjectOverviewViewModel>(this, "RefreshData", (sender) =>
             {
                 if (IsOnline)
@@ -1260,6 +1368,7 @@ namespace CaptivatePrime.ViewModels
                     isfilterapplied = filterapplied;
                     _learnerFilterParam = filterParam + "&filter.ignoreEnhancedLP=false";
                     ShowingLearner = Strings.ShowingFilter;
+                    SetFilterItems(filterParam, filterapplied);
                 }
             }
             else if (viewType.Equals(typeof(CatalogFilterPageViewModel)))
@@ -1319,6 +1428,92 @@ namespace CaptivatePrime.ViewModels
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Keeps the parts of an applied filter ("a=b&amp;c=d" gives a=b and c=d), selected when
+        /// the filter counts as applied.
+        /// </summary>
+        private void SetFilterItems(string filterParam, bool filterapplied)
+        {
+            var items = filterParam.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(part => part.Split(new[] { '=' }, 2))
+                .Select(kv => new FilterItem { Name = kv[0], Value = kv.Length > 1 ? kv[1] : "", IsSelected = filterapplied })
+                .ToList();
+            FilterHasBeenApplied = filterapplied;
+            PageFilterItemsHardCopy = new List<FilterItem>(items);
+            FilterSubjects.Clear();
+            FilterSubjects.AddRange(items.Select(x => x.Name));
+            PageFilterItems.Clear();
+            PageFilterItems.AddRange(items);
+        }
+
+        /// <summary>
+        /// Loads the pending counts, then the active tab, and waits for both; a failure goes to
+        /// the commands' ThrownExceptions (the error state) and ends the wait. The list then goes
+        /// back to the top.
+        /// </summary>
+        public async Task InitializeData()
+        {
+            await GetPendingLOCount.Execute().Catch(Observable.Return<ReactiveList<Count>>(null)).DefaultIfEmpty();
+            if (LearningBarVisible)
+                await SwitchToLearnerTab.Execute().Catch(Observable.Return<PaginatedObject<LearningObject>>(null)).DefaultIfEmpty();
+            else
+                await SwitchToJobAidsTab.Execute().Catch(Observable.Return<PaginatedObject<LearningObject>>(null)).DefaultIfEmpty();
+            ScrollToTop?.OnNext(true);
+        }
+
+        /// <summary>
+        /// The page's layout values are read again (after a size or idiom change).
+        /// </summary>
+        public void LoadUi()
+        {
+            this.RaisePropertyChanged(nameof(IsDeviceTablet));
+            this.RaisePropertyChanged(nameof(TileColCount));
+            this.RaisePropertyChanged(nameof(FlowColumnCount));
+        }
+
+        /// <summary>
+        /// Opens an item as a tap does: the selection routes it.
+        /// </summary>
+        public Task Navigate(LearningObject lo)
+        {
+            LoSelectedItem = lo;
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Stops the loads under way and drops the subscriptions kept for the page.
+        /// </summary>
+        public void Flush()
+        {
+            learnercancel.OnNext(Unit.Default);
+            jobaidcancel.OnNext(Unit.Default);
+            learnerdisp?.Dispose();
+            jobaiddisp?.Dispose();
+            countdisp?.Dispose();
+            foreach (var d in set.Concat(FilterSet).ToList())
+                d?.Dispose();
+            set.Clear();
+            FilterSet.Clear();
+        }
+
+        public Task PushToNotificationsListPage()
+        {
+            return _navService.PushAsyncTemp(new NotificationsPageViewModel());
+        }
+
+        /// <summary>
+        /// Achievements are the badges tab of the profile; the skills matrix is its skills tab.
+        /// </summary>
+        public Task PushToAchievementsListPage()
+        {
+            return _navService.PushAsyncTemp(new ProfilePageViewModel("badges", "LearnerPage"));
+        }
+
+        public Task PushToSkillsMatrixPage()
+        {
+            return _navService.PushAsyncTemp(new ProfilePageViewModel("skills", "LearnerPage"));
         }
     }
 }
