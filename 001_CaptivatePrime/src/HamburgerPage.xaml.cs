@@ -15,7 +15,6 @@ namespace CaptivatePrime
     using Xamarin.Forms;
     using CaptivatePrime.ViewModels;
     using Xamarin.Forms.Xaml;
-    using CaptivatePrime.Models;
     using System.Reactive.Subjects;
     using CaptivatePrime.Utils;
 
@@ -40,7 +39,7 @@ namespace CaptivatePrime
         /// Gets or sets the view model.
         /// </summary>
         /// <value>The view model.</value>
-        public new HamburgerViewModel ViewModel
+        public HamburgerViewModel ViewModel
         {
             get
             {
@@ -88,7 +87,7 @@ namespace CaptivatePrime
                    .Subscribe(e =>
                    {
                        ViewModel.ErrorHandling = false;
-                       this.DisplayAlert(Resources.Strings.NoInternetConnection, Resources.Strings.InternetTryAgain, Resources.Strings.Ok);
+                       this.DisplayAlert(CaptivatePrime.Resources.Strings.NoInternetConnection, CaptivatePrime.Resources.Strings.InternetTryAgain, CaptivatePrime.Resources.Strings.Ok);
                    });
 
             // The null check stops Equals being called on null before any item is selected, and
@@ -100,7 +99,7 @@ namespace CaptivatePrime
                                 {
                                     // If the user answers No, Navigate is not called and the
                                     // selection is left as it is.
-                                    if (await this.DisplayAlert(Resources.Strings.SignOut, Resources.Strings.SignoutMessage, Resources.Strings.Yes, Resources.Strings.No))
+                                    if (await this.DisplayAlert(CaptivatePrime.Resources.Strings.SignOut, CaptivatePrime.Resources.Strings.SignoutMessage, CaptivatePrime.Resources.Strings.Yes, CaptivatePrime.Resources.Strings.No))
                                     {
                                         ViewModel.Navigate(x);
                                     }
@@ -114,7 +113,7 @@ namespace CaptivatePrime
                            // raise the popup again.
                            ViewModel.OpenSettingsPopup = false;
 
-                           if (await this.DisplayAlert(Resources.Strings.NoPermissionTitle, Resources.Strings.NoPermissionMessage, Resources.Strings.OpenAppSettings, Resources.Strings.Cancel))
+                           if (await this.DisplayAlert(CaptivatePrime.Resources.Strings.NoPermissionTitle, CaptivatePrime.Resources.Strings.NoPermissionMessage, CaptivatePrime.Resources.Strings.OpenAppSettings, CaptivatePrime.Resources.Strings.Cancel))
                            {
                                // The call goes to whichever IPlatformServices implementation
                                // DependencyService resolves.

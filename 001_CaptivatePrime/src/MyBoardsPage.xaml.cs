@@ -17,7 +17,6 @@ using CaptivatePrime.Utils;
 
 namespace CaptivatePrime
 {
-    [Xamarin.Forms.Xaml.XamlFilePathAttribute("Pages/MyBoardsPage.xaml")]
     public partial class MyBoardsPage : CustomBrandingPage, IViewFor<MyBoardsViewModel>
     {
         public event EventHandler ShowMyPosts;

@@ -148,6 +148,23 @@ namespace CaptivatePrime.ViewModels
             set { this.RaiseAndSetIfChanged(ref _cornerRadiusOnBadgeDownload, value); }
         }
 
+        // Set by the page's Init (career-centre code): the logout command, the catch-up path
+        // progress and the combined score read before InitialLoad.
+        public System.Windows.Input.ICommand GoBackCommand { get; set; }
+        public double _pathProgress;
+        public int CombinedScore { get; set; }
+
+        bool _hasChallenge;
+
+        /// <summary>
+        /// Whether the career challenge section is shown; the page follows it.
+        /// </summary>
+        public bool HasChallenge
+        {
+            get { return _hasChallenge; }
+            set { this.RaiseAndSetIfChanged(ref _hasChallenge, value); }
+        }
+
         public ReactiveCommand<Unit, (UserInfo User, SkillsTagsAPIResponse Skills, PaginatedObject<UserBadge> Badges)> LoadProfile { get; protected set; }
         public ReactiveCommand<Unit, Unit> RefreshCommand { get; protected set; }
         public ReactiveCommand<UserBadge, ReactiveList<UserBadge>> FetchMoreBadges { get; protected set; }
@@ -255,6 +272,17 @@ namespace CaptivatePrime.ViewModels
             _lastBadgeId = null;
             IsLoading = true;
             Observable.Return(Unit.Default).InvokeCommand(LoadProfile);
+        }
+
+        /// <summary>
+        /// First load after Init: loads the profile unless a load is already running.
+        /// </summary>
+        public void InitialLoad()
+        {
+            if (!IsLoading)
+            {
+                Refresh();
+            }
         }
 
         /// <summary>
