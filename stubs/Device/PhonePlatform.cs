@@ -153,9 +153,15 @@ namespace Device
             return await http.GetStreamAsync(uri, cancellationToken);
         }
 
+        /// <summary>
+        /// The app's own store: a folder "isolated" under its data folder (CAPTIVATEPRIME_DATA, else
+        /// the user's local application data).
+        /// </summary>
         public IIsolatedStorageFile GetUserStoreForApplication()
         {
-            throw new NotSupportedException("The phone keeps no isolated storage; the app's files go through its own services.");
+            var data = Environment.GetEnvironmentVariable("CAPTIVATEPRIME_DATA");
+            if (string.IsNullOrEmpty(data)) data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaptivatePrime");
+            return new AppStore(Path.Combine(data, "isolated"));
         }
 
         public void OpenUriAction(Uri uri)
@@ -184,6 +190,53 @@ namespace Device
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)
         {
             return new SizeRequest(new Size(Math.Min(widthConstraint, 360), Math.Min(heightConstraint, 40)));
+        }
+
+        sealed class AppStore : IIsolatedStorageFile
+        {
+            readonly string root;
+
+            public AppStore(string root)
+            {
+                this.root = root;
+                Directory.CreateDirectory(root);
+            }
+
+            string Full(string path)
+            {
+                return Path.Combine(root, path);
+            }
+
+            public Task CreateDirectoryAsync(string path)
+            {
+                Directory.CreateDirectory(Full(path));
+                return Task.CompletedTask;
+            }
+
+            public Task<bool> GetDirectoryExistsAsync(string path)
+            {
+                return Task.FromResult(Directory.Exists(Full(path)));
+            }
+
+            public Task<bool> GetFileExistsAsync(string path)
+            {
+                return Task.FromResult(File.Exists(Full(path)));
+            }
+
+            public Task<DateTimeOffset> GetLastWriteTimeAsync(string path)
+            {
+                return Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+            }
+
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access)
+            {
+                return Task.FromResult<Stream>(new FileStream(Full(path), mode, access));
+            }
+
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+            {
+                return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
+            }
         }
 
         sealed class PhoneTicker : Ticker
