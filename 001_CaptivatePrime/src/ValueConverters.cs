@@ -933,19 +933,8 @@ namespace CaptivatePrime
     /// Instructor names, comma separated; the label given as parameter is hidden when there are
     /// none.
     /// </summary>
-    public class InstructorNameConverter : IValueConverter
+    public class InstructorNameConverter : AuthorList
     {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            var text = ConverterHelpers.Join(value as IEnumerable<string>);
-            ConverterHelpers.SetVisible(parameter, text.Length > 0);
-            return text;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value;
-        }
     }
 
     /// <summary>
