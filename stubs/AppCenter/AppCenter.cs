@@ -14,9 +14,9 @@ namespace Microsoft.AppCenter
     {
         private static readonly object gate = new object();
 
-        public static string AppSecret { get; private set; }
+        internal static string AppSecret { get; private set; }
 
-        public static string UserId { get; private set; }
+        internal static string UserId { get; private set; }
 
         public static void Start(string appSecret, params Type[] services)
         {

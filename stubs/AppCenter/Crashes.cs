@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Microsoft.AppCenter.Crashes package. Handled errors are written to the trace
- * log and kept in Reports. Once started, an unhandled exception becomes a pending crash report;
+ * log. Once started, an unhandled exception becomes a pending crash report;
  * pending reports go through ShouldProcessErrorReport and, unless the user chose AlwaysSend
  * before, wait for NotifyUserConfirmation when ShouldAwaitUserConfirmation returns true. A sent
  * report is written to the log; a report the user declines is dropped.
@@ -36,7 +36,6 @@ namespace Microsoft.AppCenter.Crashes
     public static class Crashes
     {
         private static readonly object gate = new object();
-        private static readonly List<ErrorReport> reports = new List<ErrorReport>();
         private static readonly List<ErrorReport> pending = new List<ErrorReport>();
         private static bool started;
         private static bool alwaysSend;
@@ -45,27 +44,9 @@ namespace Microsoft.AppCenter.Crashes
 
         public static Func<ErrorReport, bool> ShouldProcessErrorReport { get; set; }
 
-        /// <summary>
-        /// Every handled error and every crash report that was sent, oldest first.
-        /// </summary>
-        public static IReadOnlyList<ErrorReport> Reports
-        {
-            get
-            {
-                lock (gate)
-                {
-                    return reports.ToList();
-                }
-            }
-        }
-
         public static void TrackError(Exception exception, IDictionary<string, string> properties = null)
         {
             var report = NewReport(exception, false, properties);
-            lock (gate)
-            {
-                reports.Add(report);
-            }
             AppCenter.Write("[AppCenter] Error " + report.Id + " user=" + AppCenter.UserId + " " + exception);
         }
 
@@ -148,10 +129,6 @@ namespace Microsoft.AppCenter.Crashes
 
         private static void Send(ErrorReport report)
         {
-            lock (gate)
-            {
-                reports.Add(report);
-            }
             AppCenter.Write("[AppCenter] Crash " + report.Id + " sent, user=" + AppCenter.UserId + " " + report.StackTrace);
         }
 
