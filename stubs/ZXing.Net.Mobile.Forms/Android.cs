@@ -39,13 +39,5 @@ namespace ZXing.Net.Mobile.Android
                 }
             }
         }
-
-        public static bool IsGranted(string permission)
-        {
-            lock (granted)
-            {
-                return granted.TryGetValue(permission, out var value) && value;
-            }
-        }
     }
 }
