@@ -12,10 +12,8 @@ using Android.Text;
 using Android.Util;
 
 using Xamarin.Forms.Platform.Android;
-using XLabs.Forms.Controls;
 using Xamarin.Forms;
 
-using XLabs.Ioc;
 
 namespace CaptivatePrime.Droid
 {

@@ -11,7 +11,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using XColor = Xamarin.Forms.Color;
 using CaptivatePrime.Utils;
-using static CaptivatePrime.Models.Constants;
  
 using CaptivatePrime.Model;
 using System.Diagnostics;

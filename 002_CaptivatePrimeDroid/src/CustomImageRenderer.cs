@@ -1,7 +1,6 @@
 using System;
 using Android.Content;
 using CaptivatePrime.Droid;
-using XLabs.Platform.Device;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android.FastRenderers;
 

@@ -5,7 +5,6 @@ using Android.Content;
 using Android.Graphics;
 using Android.Views;
 using Android.Widget;
-using CaptivatePrime.Caching;
 using CaptivatePrime.Model;
 using CaptivatePrime.Utils;
 using Newtonsoft.Json.Linq;

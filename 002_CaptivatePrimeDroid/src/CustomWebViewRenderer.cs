@@ -11,7 +11,6 @@ using Android.Runtime;
 using Android.Webkit;
 using CaptivatePrime.Utils;
 using CaptivatePrime.Services;
-using CaptivatePrime.DroidServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using CaptivatePrime.Droid;
@@ -26,7 +25,6 @@ using ModernHttpClient;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Org.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 

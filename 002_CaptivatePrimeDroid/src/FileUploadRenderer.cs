@@ -7,7 +7,6 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using CaptivatePrime.Model;
-using CaptivatePrime.Pages;
 using CaptivatePrime.Resources;
 using CaptivatePrime.Services;
 using CaptivatePrime.Services.Api;

@@ -8,7 +8,6 @@ using Android.Content;
 using Android.Views;
 using Android.Widget;
 using CaptivatePrime.Droid;
-using CaptivatePrime.View;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;

@@ -15,7 +15,6 @@ using Android.Net;
 using Android.Views;
 using Android.Widget;
 using CaptivatePrime.Droid;
-using CaptivatePrime.View;
 using CaptivatePrime.ViewModels;
 using Splat;
 using Xamarin.Forms;

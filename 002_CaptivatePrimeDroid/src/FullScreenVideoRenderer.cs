@@ -9,7 +9,6 @@ using Android.Content;
 using Android.Views;
 using Android.Widget;
 using CaptivatePrime.Droid;
-using CaptivatePrime.View;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;

@@ -24,13 +24,11 @@ using System.IO;
 using Firebase.Messaging;
 using Plugin.DownloadManager.Abstractions;
 using System.Net.Http.Headers;
-using XLabs.Platform.Services;
 
 using FFImageLoading;
 using Splat;
 using CaptivatePrime.Utils;
 using Newtonsoft.Json;
-using XLabs.Ioc;
 using System.Reflection;
 using System.Runtime;
 using Android.Gms.Common;
@@ -45,7 +43,6 @@ using FFImageLoading.Helpers;
 using Android.Preferences;
 using AndroidX.AppCompat.Widget;
 using CaptivatePrime.Services.Api;
-using AndroidX.AppCompat.Content.Res;
 using CaptivatePrime.Model;
 
 namespace CaptivatePrime.Droid {

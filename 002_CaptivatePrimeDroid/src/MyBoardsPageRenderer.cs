@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Android.Runtime;
 using Android.Media;
 using Android.OS;
-using Org.Json;
 using System.Linq;
 using System.Threading.Tasks;
 using CaptivatePrime.Model;
@@ -38,7 +37,6 @@ using Android.Graphics.Drawables;
 using Android.Graphics;
 using System.Reactive.Linq;
 using System.Reactive;
-using Android.Graphics.Drawables.Shapes;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 

@@ -44,7 +44,6 @@ using static CaptivatePrime.Droid.AndroidUtils;
 namespace CaptivatePrime.Droid
 {
     using Xamarin.Essentials;
-using AndroidX.AppCompat.App;
     
 public class PostCreationHelper
     {

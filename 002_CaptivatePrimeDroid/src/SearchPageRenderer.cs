@@ -15,7 +15,6 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Core.View;
 using AndroidX.Work;
-using CaptivatePrime.CustomViews;
 using CaptivatePrime.Model;
 using CaptivatePrime.Utils;
 using CaptivatePrime.ViewModels;

@@ -26,6 +26,7 @@ namespace Xamarin.Forms
         public static void Init(Context activity, Bundle bundle)
         {
             Context = activity;
+            Internals.Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
             IsInitialized = true;
         }
 
@@ -271,6 +272,16 @@ namespace Xamarin.Forms.Platform.Android
                 ?? new VisualElementRenderer<VisualElement>(context);
             renderer.SetElement(element);
             return renderer;
+        }
+    }
+
+    public static class ResourceManager
+    {
+        /// <summary>The drawable of the app's resources named by a file name (its extension left off), or null.</summary>
+        public static global::Android.Graphics.Drawables.Drawable GetDrawable(Context context, string name)
+        {
+            int id = context.Resources.GetIdentifier(System.IO.Path.GetFileNameWithoutExtension(name), "drawable", context.PackageName);
+            return id == 0 ? null : AndroidX.Core.Content.ContextCompat.GetDrawable(context, id);
         }
     }
 

@@ -720,7 +720,7 @@ namespace Android.Widget
         public ArrayAdapter(Context context, int resource, IList<T> objects)
         {
             Context = context;
-            Resource = resource;
+            this.resource = resource;
             items = new List<T>(objects);
         }
 
@@ -730,7 +730,7 @@ namespace Android.Widget
 
         public Context Context { get; }
 
-        public int Resource { get; }
+        readonly int resource;
 
         public override int Count => items.Count;
 

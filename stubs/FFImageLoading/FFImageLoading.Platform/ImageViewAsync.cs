@@ -1,0 +1,39 @@
+/* Stand-in for FFImageLoading.Views.ImageViewAsync, the Android ImageView that image loads are
+   shown in, and for the Into extension that runs a load into it. */
+using System.Threading.Tasks;
+using Android.Content;
+using Android.Graphics;
+using Android.Widget;
+using FFImageLoading.Views;
+using FFImageLoading.Work;
+
+namespace FFImageLoading.Views
+{
+    public class ImageViewAsync : ImageView
+    {
+        public ImageViewAsync(Context context) : base(context)
+        {
+        }
+    }
+}
+
+namespace FFImageLoading
+{
+    public static class TaskParameterPlatformExtensions
+    {
+        /// <summary>Loads the image and shows it in the view once its bytes are read.</summary>
+        public static Task Into(this TaskParameter parameters, ImageViewAsync imageView)
+        {
+            return IntoAsync(parameters, imageView);
+        }
+
+        static async Task IntoAsync(TaskParameter parameters, ImageViewAsync imageView)
+        {
+            using (var stream = await parameters.AsPNGStreamAsync())
+            {
+                var bitmap = await BitmapFactory.DecodeStreamAsync(stream);
+                imageView.Post(() => imageView.SetImageBitmap(bitmap));
+            }
+        }
+    }
+}
