@@ -42,7 +42,7 @@ namespace CaptivatePrime.Droid
             prefs.Edit().PutString("/primeapi/v2/appNotifications", refreshedToken).Apply();
             try
             {
-                Task<Newtonsoft.Json.Linq.JObject> response = authService.UserInitiated.AddPushNotification(pushNotification, Utils.Authorize.Instance.getAuthForHeader());
+                Task response = authService.UserInitiated.AddPushNotification(pushNotification, Utils.Authorize.Instance.getAuthForHeader());
                 // Blocks the calling thread until the server replies; any failure is swallowed and
                 // registration is not retried here.
                 response.Wait();
@@ -67,7 +67,7 @@ namespace CaptivatePrime.Droid
             };
             try
             {
-                Task<Newtonsoft.Json.Linq.JObject> response = authService.UserInitiated.DeletePushNotification(pushNotification, Utils.Authorize.Instance.getAuthForHeader());
+                Task response = authService.UserInitiated.DeletePushNotification(pushNotification, Utils.Authorize.Instance.getAuthForHeader());
                 response.Wait();
             }
             catch (Exception e)

@@ -10,6 +10,8 @@ using Environment = Android.OS.Environment;
 using Path = System.IO.Path;
 using CaptivatePrime.Utils;
 using Android.Net;
+[assembly: Xamarin.Forms.Dependency(typeof(CaptivatePrime.Droid.AndroidDocumentViewer))]
+
 namespace CaptivatePrime.Droid
 {
 

@@ -11,6 +11,8 @@ using Uri = Android.Net;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CaptivatePrime.Droid.AndroidDownloadManager))]
+
 namespace CaptivatePrime.Droid
 {
     public class AndroidDownloadManager : IPlatformDownloadManager

@@ -33,6 +33,7 @@ using AndroidX.Core.Content;
 using System.Linq;
 using CaptivatePrime.Resources;
 using Com.Adobe.Mobile;
+using Config = Com.Adobe.Mobile.Config;
 
 [assembly: Dependency(typeof(AndroidPlatfromServices))]
 namespace CaptivatePrime.Droid
@@ -127,10 +128,9 @@ namespace CaptivatePrime.Droid
             System.Net.DownloadProgressChangedEventHandler downprogress = null;
             if (ProgressChanged != null)
             {
-                // Turns the WebClient progress into the app's own progress type, tagged with the
-                // URL so one handler can follow several downloads.
+                // Turns the WebClient progress into the app's own progress type.
                 downprogress = delegate (object sender, System.Net.DownloadProgressChangedEventArgs e) {
-                    DownloadBytesProgress d = new DownloadBytesProgress(urlToDownload, e.BytesReceived, e.TotalBytesToReceive);
+                    DownloadBytesProgress d = new DownloadBytesProgress(e.TotalBytesToReceive, e.BytesReceived, e.ProgressPercentage);
                     ProgressChanged?.Invoke(sender, d);
                 };
                 Client.DownloadProgressChanged += downprogress;

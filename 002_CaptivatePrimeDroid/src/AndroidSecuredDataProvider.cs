@@ -4,6 +4,8 @@ using Android.App;
 using Android.Runtime;
 using Xamarin.Auth;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CaptivatePrime.Droid.AndroidSecuredDataProvider))]
+
 namespace CaptivatePrime.Droid
 {
     [Preserve(AllMembers = true)]

@@ -17,6 +17,8 @@ using Xamarin.Forms;
 using CaptivatePrime.ViewModels;
 using CaptivatePrime.Utils;
 using CaptivatePrime.Services;
+using Application = Android.App.Application;
+using Splat;
 
 namespace CaptivatePrime.Droid
 {

@@ -13,6 +13,8 @@ using System.IO;
 using Xamarin.Forms;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(CaptivatePrime.Droid.CheckHardware))]
+
 namespace CaptivatePrime.Droid
 {
     public class CheckHardware : IHardwareSecurity

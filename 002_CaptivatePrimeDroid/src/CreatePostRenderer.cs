@@ -42,6 +42,7 @@ using Button = Android.Widget.Button;
 using ProgressBar = Android.Widget.ProgressBar;
 using RelativeLayout = Android.Widget.RelativeLayout;
 using Path = System.IO.Path;
+using TextChangedEventArgs = Android.Text.TextChangedEventArgs;
 
 namespace CaptivatePrime.Droid
 {

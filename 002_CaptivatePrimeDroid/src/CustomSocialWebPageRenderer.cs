@@ -190,7 +190,7 @@ namespace CaptivatePrime.Droid
 
 
                     // Each logo styling decides whether the title, the logo, or both are shown.
-                    if (accountInfo.LogoStyling == LogoStylingType.AccountNameOnly)
+                    if (accountInfo.LogoStyling == LogoStylingType.LOGO_NAME)
                     {
                         // Set Title and Text Styling
                         title.Text = accountInfo.Name;
@@ -198,13 +198,13 @@ namespace CaptivatePrime.Droid
                         Bitmap bitmap = await AndroidUtils.GetImageBitmap(accountInfo.LogoUrl, true);
                         logo.SetImageBitmap(bitmap);
                     }
-                    else if (accountInfo.LogoStyling == LogoStylingType.LogoissueplusAccountNameOptional)
+                    else if (accountInfo.LogoStyling == LogoStylingType.LOGO_ONLY)
                     {
                         title.Visibility = ViewStates.Gone;
                         Bitmap bitmap = await AndroidUtils.GetImageBitmap(accountInfo.LogoUrl, true);
                         logo.SetImageBitmap(bitmap);
                     }
-                    else if (accountInfo.LogoStyling == LogoStylingType.AccountnameissueLogoOptional)
+                    else if (accountInfo.LogoStyling == LogoStylingType.NAME_ONLY)
                     {
                         // Set Title
                         title.Text = accountInfo.Name;

@@ -35,6 +35,7 @@ using RelativeLayout = Android.Widget.RelativeLayout;
 using Color = Android.Graphics.Color;
 using Path = System.IO.Path;
 using Uri = Android.Net.Uri;
+using Activity = Android.App.Activity;
 
 namespace CaptivatePrime.Droid
 {
@@ -192,7 +193,7 @@ namespace CaptivatePrime.Droid
             }
             else if (LOInfo?.LoType != null)
             {
-                if (LOInfo.LoType.Equals(LearningObjectType.ExternalCert))
+                if (LOInfo.LoType.Equals(LearningObjectType.certification))
                 {
                     description1.Text = Strings.ExtCertSubmissionLabel;
                 }
@@ -417,7 +418,7 @@ namespace CaptivatePrime.Droid
                 {
                     // The extension rule applies only to external certificates. Classroom and
                     // activity resources accept any file type.
-                    if (LOInfo.LoType.Equals(LearningObjectType.ExternalCert) && !Helper.Instance.IsMediaSupportedForSubmission(Path.GetExtension(attachedFile.FileName)))
+                    if (LOInfo.LoType.Equals(LearningObjectType.certification) && !Helper.Instance.IsMediaSupportedForSubmission(Path.GetExtension(attachedFile.FileName)))
                     {
                         AndroidUtils.DisplayToast(Strings.FileNotSupported);
                         ToggleMenuOption(MenuItems.None);
@@ -550,7 +551,7 @@ namespace CaptivatePrime.Droid
 
                 // External certificates are patched by enrollment id. Every other case patches the
                 // resource under its learning object.
-                if (LOInfo?.LoType != null && LOInfo.LoType.Equals(LearningObjectType.ExternalCert))
+                if (LOInfo?.LoType != null && LOInfo.LoType.Equals(LearningObjectType.certification))
                 {
                     var data = Helper.Instance.GenerateExtCertParams(LOInfo?.EnrolledLO?.Id, AWSPostData);
                     response = await certificateApi.UserInitiated.PatchExternalCertificate(LOInfo?.EnrolledLO?.Id, data, Authorize.Instance.getAuthForHeader());
@@ -598,7 +599,7 @@ namespace CaptivatePrime.Droid
             // The attachment is cleared and the page popped after both success and failure, so the
             // learner never stays on a submitted page.
             DisposeAttachedObjects();
-            _navService.PopAsync(animate: true);
+            _navService.PopAsync(animated: true);
 
         }
 

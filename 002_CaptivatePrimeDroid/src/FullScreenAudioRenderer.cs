@@ -11,6 +11,7 @@ using CaptivatePrime.Droid;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using View = Android.Views.View;
 
 [assembly: ExportRenderer(typeof(FullScreenAudio), typeof(FullScreenAudioRenderer))]
 namespace CaptivatePrime.Droid

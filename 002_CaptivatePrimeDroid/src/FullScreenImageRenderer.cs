@@ -19,6 +19,7 @@ using CaptivatePrime.ViewModels;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using View = Android.Views.View;
 using static Android.Views.View;
 
 [assembly: ExportRenderer(typeof(FullScreenImage), typeof(FullScreenImageRenderer))]

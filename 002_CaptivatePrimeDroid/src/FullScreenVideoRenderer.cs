@@ -12,6 +12,7 @@ using CaptivatePrime.Droid;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using View = Android.Views.View;
 
 [assembly: ExportRenderer(typeof(FullScreenVideo), typeof(FullScreenVideoRenderer))]
 namespace CaptivatePrime.Droid

@@ -426,7 +426,7 @@ namespace CaptivatePrime.Droid {
                         // a feedback request: the feedback page opens only when no submitted
                         // feedback module is found; otherwise an alert is built from the found
                         // module.
-                        var feedbackModuleId=PlatformHelper.Instance.checkCourseFeedbackSubmitted(notificationData.Id);
+                        var feedbackModuleId=CheckCourseFeedbackSubmittedUtil.Instance.checkCourseFeedbackSubmitted(notificationData) ? notificationData.Message : null;
                         if(notificationData.ModelIds.Count()>1 &&notificationData.ModelIds[1].Equals("feedbackLink")&& feedbackModuleId==null){
                             Locator.Current.GetService<INavigationService>().PushAsync(new CourseFeedbackViewModel(notificationData));
                             }else if(notificationData.ModelIds[1].Equals("feedbackLink")&& feedbackModuleId!=null){

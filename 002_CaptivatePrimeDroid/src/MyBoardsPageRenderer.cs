@@ -572,7 +572,7 @@ namespace CaptivatePrime.Droid
                 ColorDrawable actionBarColor = new ColorDrawable(getThemeColor(result.ThemeData));
                 ((Activity)context).ActionBar.SetBackgroundDrawable(actionBarColor);
 
-                if (result.LogoStyling.Equals(LogoStylingType.Logo_with_lable))
+                if (result.LogoStyling.Equals(LogoStylingType.LOGO_NAME))
                 {
                     titleTextView.Text = result.Name;
                     titleTextView.SetTextColor(SetTitleColor(result.ThemeData));
@@ -580,13 +580,13 @@ namespace CaptivatePrime.Droid
                     logo.SetImageBitmap(bm2);
 
                 }
-                else if (result.LogoStyling.Equals(LogoStylingType.Logo_without_lable))
+                else if (result.LogoStyling.Equals(LogoStylingType.LOGO_ONLY))
                 {
                     titleTextView.Visibility = ViewStates.Gone;
                     var bm2 = await AndroidUtils.GetImageBitmap(result.LogoUrl, true);
                     logo.SetImageBitmap(bm2);
                 }
-                else if (result.LogoStyling.Equals(LogoStylingType.Lable_without_logo))
+                else if (result.LogoStyling.Equals(LogoStylingType.NAME_ONLY))
                 {
                     titleTextView.Text = result.Name;
                     titleTextView.SetTextColor(SetTitleColor(result.ThemeData));
@@ -631,7 +631,7 @@ namespace CaptivatePrime.Droid
                     annouIcon.SetImageDrawable(ResourceManager.GetDrawable(context, annIcon));
                     annouIcon.Clickable = true;
                     annouIcon.SetOnClickListener(new MyAnnListener());
-                    annouIcon.SetValue(AutomationProperties.NameProperty, "announcementbar");
+                    annouIcon.ContentDescription = "announcementbar";
                 }
             }
         }

@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using Android.Preferences;
 using Android.App;
+using Android.Content;
+using Application = Android.App.Application;
 
 using AndroidNotification = Android.App.Notification;
 using Xamarin.Forms;

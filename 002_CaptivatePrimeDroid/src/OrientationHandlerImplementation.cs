@@ -3,6 +3,8 @@ using Android.App;
 using Android.Content.PM;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CaptivatePrime.Droid.OrientationHandlerImplementation))]
+
 namespace CaptivatePrime.Droid
 {
     [Android.Runtime.Preserve(AllMembers = true)]

@@ -19,6 +19,9 @@ using CaptivatePrime.ViewModels;
 using Splat;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using View = Android.Views.View;
+using ProgressBar = Android.Widget.ProgressBar;
+using ListView = Android.Widget.ListView;
 
 [assembly: ExportRenderer(typeof(SearchBoardPage), typeof(SearchBoardRenderer))]
 namespace CaptivatePrime.Droid

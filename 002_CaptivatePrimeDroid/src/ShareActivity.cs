@@ -13,6 +13,7 @@ using CaptivatePrime.Utils;
 using CaptivatePrime.Services;
 using Plugin.DownloadManager;
 using AndroidX.Core.Content;
+using Splat;
 
 namespace CaptivatePrime.Droid
 {

@@ -11,6 +11,7 @@ using Xamarin.Forms;
 using Android.Content;
 using Android.Webkit;
 using System.Threading.Tasks;
+using WebView = Xamarin.Forms.WebView;
 using CaptivatePrime.Utils;
 
 [assembly: ExportRenderer(typeof(SocialWebview), typeof(SocialWebViewRenderer))]

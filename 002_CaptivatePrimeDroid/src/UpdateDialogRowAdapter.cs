@@ -69,7 +69,7 @@ namespace CaptivatePrime.Droid
         /// </summary>
         void addToUpdateArray(Model.LearningObjectType type, String id)
         {
-            if (type == Model.LearningObjectType.COURSE && !updateCourseIDs.Contains(id))
+            if (type == Model.LearningObjectType.course && !updateCourseIDs.Contains(id))
             {
                 updateCourseIDs.Add(id);
                 if (deleteCourseIDs.Contains(id))
@@ -77,7 +77,7 @@ namespace CaptivatePrime.Droid
                     deleteCourseIDs.Remove(id);
                 }
             }
-            else if (type == Model.LearningObjectType.LP && !updateLPIDs.Contains(id))
+            else if (type == Model.LearningObjectType.learningProgram && !updateLPIDs.Contains(id))
             {
                 updateLPIDs.Add(id);
                 if (deleteLPIDs.Contains(id))
@@ -85,7 +85,7 @@ namespace CaptivatePrime.Droid
                     deleteLPIDs.Remove(id);
                 }
             }
-            else if (type == Model.LearningObjectType.CERTIFICATION && !updateCertificationIDs.Contains(id))
+            else if (type == Model.LearningObjectType.certification && !updateCertificationIDs.Contains(id))
             {
                 updateCertificationIDs.Add(id);
                 if (deleteCertificationIDs.Contains(id))
@@ -101,17 +101,17 @@ namespace CaptivatePrime.Droid
         /// </summary>
         void addToDeleteArray(Model.LearningObjectType type, String id)
         {
-            if (type == Model.LearningObjectType.COURSE)
+            if (type == Model.LearningObjectType.course)
             {
                 updateCourseIDs.Remove(id);
                 deleteCourseIDs.Add(id);
             }
-            else if (type == Model.LearningObjectType.LP)
+            else if (type == Model.LearningObjectType.learningProgram)
             {
                 updateLPIDs.Remove(id);
                 deleteLPIDs.Add(id);
             }
-            else if (type == Model.LearningObjectType.CERTIFICATION)
+            else if (type == Model.LearningObjectType.certification)
             {
                 updateCertificationIDs.Remove(id);
                 deleteCertificationIDs.Add(id);
@@ -139,7 +139,7 @@ namespace CaptivatePrime.Droid
                 String id = entry.Id;
                 // Type is always COURSE here, so learning program and certification ids are never
                 // collected through this view.
-                Model.LearningObjectType type = Model.LearningObjectType.COURSE;
+                Model.LearningObjectType type = Model.LearningObjectType.course;
                 
                 RadioGroup radioGroup = (RadioGroup)view.FindViewById(Resource.Id.radioGroup);
                 // Clearing before subscribing means the following Checked = true fires the

@@ -865,18 +865,18 @@ namespace CaptivatePrime.Droid
             // unset.
             if (editReplyFile != null)
             {
-                bodyParams = Helper.Instance.GeneratePostBodyParams("FILE", richMediaComment.Text, uploadedFile, postCategory: "DEFAULT",
+                bodyParams = Helper.Instance.GeneratePostBodyParams("FILE", richMediaComment.Text, uploadedFile, postingType: "DEFAULT",
                                                                 null, AndroidUtils.REPLY, editReply?.Id, true);
             }
             else if (uploadedFile != null)
             {
-                bodyParams = Helper.Instance.GeneratePostBodyParams("FILE", richMediaComment.Text, uploadedFile, postCategory: "DEFAULT",
+                bodyParams = Helper.Instance.GeneratePostBodyParams("FILE", richMediaComment.Text, uploadedFile, postingType: "DEFAULT",
                                                                 null, AndroidUtils.REPLY, editReply?.Id, false);
             }
             else
             {
                 commentType = "Text";
-                bodyParams = Helper.Instance.GeneratePostBodyParams("TEXT", textComment.Text, textComment.Text, postCategory: "DEFAULT",
+                bodyParams = Helper.Instance.GeneratePostBodyParams("TEXT", textComment.Text, textComment.Text, postingType: "DEFAULT",
                                                                 null, AndroidUtils.REPLY, editReply?.Id);
             }
 

@@ -177,6 +177,11 @@ namespace AndroidX.Core.App
         {
             manager.Cancel(id);
         }
+
+        public void CancelAll()
+        {
+            manager.CancelAll();
+        }
     }
 }
 

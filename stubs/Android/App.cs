@@ -77,7 +77,7 @@ namespace Android.App
     /// An activity. The device calls Perform* in Android's order; they call the On* methods that
     /// the app overrides.
     /// </summary>
-    public class Activity : ContextThemeWrapper
+    public partial class Activity : ContextThemeWrapper
     {
         Window window;
         ActionBar actionBar;
@@ -625,7 +625,7 @@ namespace Android.App
     }
 
     /// <summary>The bar at the top of an activity: what is set on it is kept.</summary>
-    public class ActionBar : Java.Lang.Object
+    public partial class ActionBar : Java.Lang.Object
     {
         public Android.Graphics.Drawables.Drawable BackgroundDrawable { get; private set; }
         public bool DisplayShowCustomEnabled { get; private set; }
@@ -796,12 +796,27 @@ namespace Android.App
         }
     }
 
-    /// <summary>What the memory of the machine holds, for ActivityManager.GetMemoryInfo.</summary>
+    /// <summary>What the memory of the machine holds, for ActivityManager.GetMemoryInfo; the app's own process.</summary>
     public class ActivityManager : Java.Lang.Object
     {
+        Context context;
+
         public static ActivityManager FromContext(Context context)
         {
-            return (ActivityManager)context.GetSystemService(Android.Content.Context.ActivityService);
+            var manager = (ActivityManager)context.GetSystemService(Android.Content.Context.ActivityService);
+            manager.context = context;
+            return manager;
+        }
+
+        /// <summary>The processes an app may see of the running ones: its own.</summary>
+        public IList<RunningAppProcessInfo> RunningAppProcesses => new List<RunningAppProcessInfo>
+        {
+            new RunningAppProcessInfo { ProcessName = context.PackageName }
+        };
+
+        public class RunningAppProcessInfo : Java.Lang.Object
+        {
+            public string ProcessName { get; set; }
         }
 
         public void GetMemoryInfo(MemoryInfo outInfo)

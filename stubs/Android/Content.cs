@@ -274,7 +274,7 @@ namespace Android.Content
     /// What to start: an action, data, a component class, a type and extras. The device reads
     /// these to find the activity that takes the intent.
     /// </summary>
-    public class Intent : Java.Lang.Object, IParcelable
+    public partial class Intent : Java.Lang.Object, IParcelable
     {
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionSend = "android.intent.action.SEND";

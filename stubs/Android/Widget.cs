@@ -709,7 +709,7 @@ namespace Android.Widget
     }
 
     /// <summary>An adapter over a list of items, each shown as its text in a TextView.</summary>
-    public class ArrayAdapter<T> : BaseAdapter<T>
+    public partial class ArrayAdapter<T> : BaseAdapter<T>
     {
         readonly List<T> items;
 
