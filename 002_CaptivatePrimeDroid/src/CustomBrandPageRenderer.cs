@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using XColor = Xamarin.Forms.Color;
+using RelativeLayout = Android.Widget.RelativeLayout;
 using CaptivatePrime.Utils;
  
 using CaptivatePrime.Model;
@@ -22,7 +23,7 @@ using static Android.Views.ViewGroup;
 using Splat; 
 using CaptivatePrime.ViewModels;
   
-[assembly: ExportRenderer(typeof(CaptivatePrime.CustomBrandPage), typeof(CustomBrandPageRenderer))]
+[assembly: ExportRenderer(typeof(CaptivatePrime.CustomBrandingPage), typeof(CustomBrandPageRenderer))]
 namespace CaptivatePrime.Droid
 {
     /// <summary>
@@ -218,21 +219,21 @@ namespace CaptivatePrime.Droid
 
                     // Three logo styles decide which of title and logo show; an unknown style
                     // leaves both unchanged.
-                    if (accountInfo.LogoStyling.Equals(LogoStylingType.LogoAndCompanyName))
+                    if (accountInfo.LogoStyling.Equals(LogoStylingType.LOGO_NAME))
                     {
                         actionBartitle.Text = accountInfo.Name;
                         actionBartitle.SetTextColor(SetTitleColor(accountInfo.ThemeData));
                         Android.Graphics.Bitmap bitmap = await AndroidUtils.GetImageBitmap(accountInfo.LogoUrl);
                         logo.SetImageBitmap(bitmap);
                     }
-                    else if (accountInfo.LogoStyling.Equals(LogoStylingType.Logo))
+                    else if (accountInfo.LogoStyling.Equals(LogoStylingType.LOGO_ONLY))
                     {
                         actionBartitle.Visibility = ViewStates.Gone;
 
                         Android.Graphics.Bitmap bitmap = await AndroidUtils.GetImageBitmap(accountInfo.LogoUrl);
                         logo.SetImageBitmap(bitmap);
                     }
-                    else if (accountInfo.LogoStyling.Equals(LogoStylingType.CompanyName))
+                    else if (accountInfo.LogoStyling.Equals(LogoStylingType.NAME_ONLY))
                     {
                         actionBartitle.Text = accountInfo.Name;
                         actionBartitle.SetTextColor(SetTitleColor(accountInfo.ThemeData));
@@ -288,9 +289,9 @@ namespace CaptivatePrime.Droid
                 if (_showAnnButton)
                 {
                     ImageView ann = (ImageView)((Android.App.Activity)actvity).FindViewById(Resource.Id.annIcon);
-                    // SetValue runs before the null check, so a missing icon throws here and the
+                    // The name is set before the null check, so a missing icon throws here and the
                     // catch skips the rest.
-                    ann.SetValue(Xamarin.Forms.AutomationProperties.NameProperty, "announcementbar");
+                    ann.ContentDescription = "announcementbar";
                     if (ann != null)
                     {
 

@@ -13,7 +13,7 @@ using Xamarin.Forms;
 
 [assembly: Dependency(typeof(CaptivatePrime.Droid.Localize))]
 [assembly: Dependency(typeof(CaptivatePrime.Droid.ScreenResolutionService))]
-[assembly: Dependency(typeof(CaptivatePrime.Droid.DeviceInfo))]
+[assembly: Dependency(typeof(CaptivatePrime.Droid.DeviceInfoService))]
 [assembly: Dependency(typeof(CaptivatePrime.Droid.DeviceOrientationService))]
 [assembly: Dependency(typeof(CaptivatePrime.Droid.CloseApplicationService))]
 
@@ -65,7 +65,7 @@ namespace CaptivatePrime.Droid
         }
     }
 
-    public class DeviceInfo : IDeviceInfo
+    public class DeviceInfoService : IDeviceInfo
     {
         public string Model => Build.Model;
 

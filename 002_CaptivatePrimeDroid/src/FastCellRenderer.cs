@@ -95,5 +95,21 @@ namespace CaptivatePrime.Droid
                 _lastSize = size;
             }
         }
+
+        /// <summary>
+        /// Nested Forms layouts keep the child positions of their last pass; each one is made to
+        /// lay its children out again within the bounds that it has now.
+        /// </summary>
+        void FixChildLayouts(Xamarin.Forms.Layout<Xamarin.Forms.View> layout)
+        {
+            foreach (var child in layout.Children)
+            {
+                if (child is Xamarin.Forms.Layout<Xamarin.Forms.View> childLayout)
+                {
+                    childLayout.ForceLayout();
+                    FixChildLayouts(childLayout);
+                }
+            }
+        }
     }
 }

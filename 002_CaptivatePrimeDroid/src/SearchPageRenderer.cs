@@ -625,6 +625,43 @@ namespace CaptivatePrime.Droid
             return false;
         }
 
+        /// <summary>
+        /// Puts a search field into the action bar, with the page's current text and the search
+        /// icon; it is made again each time because other pages replace the action bar's view.
+        /// </summary>
+        private void AddSearchToToolBar()
+        {
+            var actionBar = ((Activity) Context).ActionBar;
+            if (_searchView != null)
+            {
+                _searchView.QueryTextChange -= searchView_QueryTextChange;
+                _searchView.QueryTextSubmit -= searchView_QueryTextSubmit;
+                _searchView.Close -= searchView_Close;
+            }
+
+            searchView = new SearchView(Context);
+            _searchView = searchView;
+            searchView.SetIconifiedByDefault(false);
+            searchView.SetQueryHint(CaptivatePrime.Resources.Strings.Search);
+            if (!string.IsNullOrEmpty(viewModel?.SearchText))
+            {
+                searchView.SetQuery(viewModel.SearchText, false);
+            }
+            int iconId = Resources.GetIdentifier("android:id/search_mag_icon", null, null);
+            searchView.FindViewById<ImageView>(iconId)?.SetImageResource(searchIcon);
+
+            searchView.QueryTextChange += searchView_QueryTextChange;
+            searchView.QueryTextSubmit += searchView_QueryTextSubmit;
+            searchView.Close += searchView_Close;
+            searchView.SetOnQueryTextFocusChangeListener(this);
+            updateSearchView();
+
+            actionBar.SetCustomView(searchView, new ActionBar.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
+            actionBar.SetDisplayShowCustomEnabled(true);
+            actionBar.SetDisplayShowTitleEnabled(false);
+            Device.StartTimer(TimeSpan.FromMilliseconds(200), RequestSearchFocus);
+        }
+
         private async void searchView_Close(object sender, SearchView.CloseEventArgs e)
         {
             var page = Element as SearchPage;
