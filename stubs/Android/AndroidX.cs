@@ -116,12 +116,6 @@ namespace AndroidX.Core.App
                 return this;
             }
 
-            public Builder SetContentTitle(string title)
-            {
-                notification.ContentTitle = title;
-                return this;
-            }
-
             public Builder SetContentText(string text)
             {
                 notification.ContentText = text;
@@ -173,11 +167,6 @@ namespace AndroidX.Core.App
             manager.Notify(id, notification);
         }
 
-        public void Cancel(int id)
-        {
-            manager.Cancel(id);
-        }
-
         public void CancelAll()
         {
             manager.CancelAll();
@@ -204,8 +193,6 @@ namespace AndroidX.AppCompat.Widget
         public Toolbar(Context context) : base(context)
         {
         }
-
-        public string Title { get; set; }
     }
 }
 
@@ -240,16 +227,6 @@ namespace AndroidX.SwipeRefreshLayout.Widget
     }
 }
 
-namespace AndroidX.RecyclerView.Widget
-{
-    public class RecyclerView : Android.Views.ViewGroup
-    {
-        public RecyclerView(Context context) : base(context)
-        {
-        }
-    }
-}
-
 namespace AndroidX.Collection
 {
     public class LruCache : Android.Util.LruCache
@@ -264,7 +241,6 @@ namespace Google.Common.Util.Concurrent
 {
     public interface IListenableFuture : Android.Runtime.IJavaObject
     {
-        bool IsDone { get; }
         Java.Lang.Object Get();
     }
 }
@@ -301,8 +277,6 @@ namespace AndroidX.Concurrent.Futures
         {
             readonly TaskCompletionSource<Java.Lang.Object> source = new TaskCompletionSource<Java.Lang.Object>();
 
-            public bool IsDone => source.Task.IsCompleted;
-
             public bool TrySet(Java.Lang.Object value)
             {
                 return source.TrySetResult(value);
@@ -320,9 +294,7 @@ namespace AndroidX.Work
 {
     public enum ExistingWorkPolicy
     {
-        Replace,
-        Keep,
-        Append
+        Keep = 1
     }
 
     public sealed class WorkerParameters : Java.Lang.Object
@@ -351,20 +323,10 @@ namespace AndroidX.Work
 
         WorkerParameters Parameters { get; }
 
-        public Guid Id => Parameters.Id;
-
-        public bool IsStopped { get; private set; }
-
         public abstract Google.Common.Util.Concurrent.IListenableFuture StartWork();
 
         public virtual void OnStopped()
         {
-        }
-
-        internal void Stop()
-        {
-            IsStopped = true;
-            OnStopped();
         }
 
         public class Result : Java.Lang.Object
@@ -382,11 +344,6 @@ namespace AndroidX.Work
             }
 
             public static Result InvokeFailure()
-            {
-                return new Result(false);
-            }
-
-            public static Result InvokeRetry()
             {
                 return new Result(false);
             }
@@ -476,15 +433,6 @@ namespace AndroidX.Work
         public static WorkManager GetInstance(Context context)
         {
             return instance ?? (instance = new WorkManager(context.ApplicationContext ?? context));
-        }
-
-        /// <summary>The work of that name still running, for whoever waits for it.</summary>
-        public Task Running(string uniqueWorkName)
-        {
-            lock (running)
-            {
-                return running.TryGetValue(uniqueWorkName, out var task) ? task : Task.CompletedTask;
-            }
         }
 
         public WorkContinuation BeginUniqueWork(string uniqueWorkName, ExistingWorkPolicy existingWorkPolicy, OneTimeWorkRequest work)

@@ -36,10 +36,6 @@ namespace Android.App
             }
         }
 
-        public Application(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : this()
-        {
-        }
-
         public static Android.Content.Context Context
         {
             get
@@ -60,17 +56,12 @@ namespace Android.App
 
         /// <summary>Told when an activity calls Finish (set by the device).</summary>
         public static Action<Activity> ActivityFinished { get; set; }
-
-        public virtual void OnCreate()
-        {
-        }
     }
 
     public enum Result
     {
         Canceled = 0,
-        Ok = -1,
-        FirstUser = 1
+        Ok = -1
     }
 
     /// <summary>
@@ -86,13 +77,7 @@ namespace Android.App
         {
         }
 
-        public Activity(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
         public virtual Intent Intent { get; set; } = new Intent();
-
-        public Android.App.Application Application => (Android.App.Application)Android.App.Application.Context;
 
         public bool IsFinishing { get; private set; }
 
@@ -113,14 +98,8 @@ namespace Android.App
 
         public LayoutInflater LayoutInflater => (LayoutInflater)GetSystemService(LayoutInflaterService);
 
-        public IWindowManager WindowManager { get; } = new WindowManagerImpl();
-
         /// <summary>The view set by SetContentView.</summary>
         public View ContentView { get; private set; }
-
-        public View CurrentFocus { get; set; }
-
-        public FragmentManager FragmentManager { get; } = new FragmentManager();
 
         public virtual void SetContentView(int layoutResId)
         {
@@ -145,17 +124,6 @@ namespace Android.App
         public View FindViewById(int id)
         {
             return Window.DecorView.FindViewById(id);
-        }
-
-        public void SetResult(Result resultCode)
-        {
-            ResultCode = resultCode;
-        }
-
-        public void SetResult(Result resultCode, Intent data)
-        {
-            ResultCode = resultCode;
-            ResultData = data;
         }
 
         public virtual void Finish()
@@ -304,16 +272,6 @@ namespace Android.App
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
         }
-
-        public virtual bool OnCreateOptionsMenu(IMenu menu)
-        {
-            return true;
-        }
-
-        public virtual bool OnOptionsItemSelected(IMenuItem item)
-        {
-            return false;
-        }
     }
 
     /// <summary>Runs work on Xamarin.Forms' main thread once the platform is up; inline before that.</summary>
@@ -341,56 +299,11 @@ namespace Android.App
         }
     }
 
-    public class FragmentManager : Java.Lang.Object
-    {
-    }
-
     public class Service : ContextWrapper
     {
         public Service()
         {
         }
-
-        public Service(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
-        public virtual void OnCreate()
-        {
-        }
-
-        public virtual void OnDestroy()
-        {
-        }
-
-        public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
-        {
-            return StartCommandResult.Sticky;
-        }
-
-        public virtual IBinder OnBind(Intent intent)
-        {
-            return null;
-        }
-
-        public void StopSelf()
-        {
-            OnDestroy();
-        }
-    }
-
-    public enum StartCommandResult
-    {
-        NotSticky = 2,
-        Sticky = 1,
-        RedeliverIntent = 3
-    }
-
-    [Flags]
-    public enum StartCommandFlags
-    {
-        Redelivery = 1,
-        Retry = 2
     }
 
     public class Dialog : Java.Lang.Object, IDialogInterface
@@ -419,11 +332,6 @@ namespace Android.App
         public void SetContentView(int layoutResId)
         {
             ContentView = LayoutInflater.From(Context).Inflate(layoutResId, null);
-        }
-
-        public void SetContentView(View view)
-        {
-            ContentView = view;
         }
 
         public T FindViewById<T>(int id) where T : View
@@ -470,11 +378,6 @@ namespace Android.App
         {
             Dismiss();
         }
-
-        public void Hide()
-        {
-            Dismiss();
-        }
     }
 
     public enum DialogButtonType
@@ -496,16 +399,9 @@ namespace Android.App
 
         public string Message { get; set; }
 
-        public View View { get; set; }
-
         public void SetMessage(string message)
         {
             Message = message;
-        }
-
-        public void SetView(View view)
-        {
-            View = view;
         }
 
         public void SetButton(string text, EventHandler<DialogClickEventArgs> handler)
@@ -575,21 +471,9 @@ namespace Android.App
                 return this;
             }
 
-            public Builder SetView(View view)
-            {
-                dialog.SetView(view);
-                return this;
-            }
-
             public Builder SetItems(Java.Lang.ICharSequence[] items, EventHandler<DialogClickEventArgs> handler)
             {
                 dialog.SetItems(Array.ConvertAll(items, item => item?.ToString()), handler);
-                return this;
-            }
-
-            public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler)
-            {
-                dialog.SetItems(items, handler);
                 return this;
             }
 
@@ -635,8 +519,6 @@ namespace Android.App
         public int HomeAsUpIndicator { get; private set; }
         public int Icon { get; private set; }
         public float Elevation { get; set; }
-        public string Title { get; set; }
-        public bool IsShowing { get; private set; } = true;
 
         public void SetBackgroundDrawable(Android.Graphics.Drawables.Drawable drawable)
         {
@@ -658,11 +540,6 @@ namespace Android.App
             DisplayShowTitleEnabled = enabled;
         }
 
-        public void SetCustomView(View view)
-        {
-            CustomView = view;
-        }
-
         public void SetCustomView(View view, LayoutParams layoutParams)
         {
             CustomView = view;
@@ -682,16 +559,6 @@ namespace Android.App
             Icon = resId;
         }
 
-        public void Hide()
-        {
-            IsShowing = false;
-        }
-
-        public void Show()
-        {
-            IsShowing = true;
-        }
-
         public class LayoutParams : ViewGroup.MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height)
@@ -702,12 +569,7 @@ namespace Android.App
 
     public enum NotificationImportance
     {
-        None = 0,
-        Min = 1,
-        Low = 2,
-        Default = 3,
-        High = 4,
-        Max = 5
+        Default = 3
     }
 
     public class NotificationChannel : Java.Lang.Object
@@ -728,7 +590,6 @@ namespace Android.App
     public class Notification : Java.Lang.Object
     {
         public string ChannelId { get; set; }
-        public string ContentTitle { get; set; }
         public string ContentText { get; set; }
         public PendingIntent ContentIntent { get; set; }
         public bool AutoCancel { get; set; }
@@ -751,11 +612,6 @@ namespace Android.App
             Posted[id] = notification;
         }
 
-        public void Cancel(int id)
-        {
-            Posted.Remove(id);
-        }
-
         public void CancelAll()
         {
             Posted.Clear();
@@ -765,14 +621,10 @@ namespace Android.App
     [Flags]
     public enum PendingIntentFlags
     {
-        OneShot = 1073741824,
-        NoCreate = 536870912,
-        CancelCurrent = 268435456,
-        UpdateCurrent = 134217728,
-        Immutable = 67108864
+        OneShot = 1073741824
     }
 
-    /// <summary>An intent to start later: Send starts it.</summary>
+    /// <summary>An intent to start later, with the context it was made in.</summary>
     public class PendingIntent : Java.Lang.Object
     {
         PendingIntent(Context context, Intent intent)
@@ -788,11 +640,6 @@ namespace Android.App
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
         {
             return new PendingIntent(context, intent);
-        }
-
-        public void Send()
-        {
-            Context.StartActivity(Intent);
         }
     }
 
@@ -841,7 +688,6 @@ namespace Android.App
     {
         Pending = 1,
         Running = 2,
-        Paused = 4,
         Successful = 8,
         Failed = 16
     }
@@ -855,10 +701,7 @@ namespace Android.App
 
     public enum DownloadVisibility
     {
-        Visible = 0,
-        VisibleNotifyCompleted = 1,
-        Hidden = 2,
-        VisibleNotifyOnlyCompletion = 3
+        Hidden = 2
     }
 
     /// <summary>
@@ -873,7 +716,6 @@ namespace Android.App
         public const string ColumnTotalSizeBytes = "total_size";
         public const string ColumnLocalUri = "local_uri";
         public const string ColumnUri = "uri";
-        public const string ColumnReason = "reason";
 
         static readonly HttpClient http = new HttpClient();
         readonly Dictionary<long, Entry> entries = new Dictionary<long, Entry>();
@@ -950,14 +792,6 @@ namespace Android.App
             return cursor;
         }
 
-        public int Remove(params long[] ids)
-        {
-            lock (entries)
-            {
-                return ids.Count(id => entries.Remove(id));
-            }
-        }
-
         public class Request : Java.Lang.Object
         {
             public Request(Android.Net.Uri uri)
@@ -1003,12 +837,6 @@ namespace Android.App
                 DestinationPath = System.IO.Path.Combine(context.GetExternalFilesDir(dirType).Path, subPath ?? "");
                 return this;
             }
-
-            public Request SetDestinationUri(Android.Net.Uri uri)
-            {
-                DestinationPath = uri.Path;
-                return this;
-            }
         }
 
         public class Query : Java.Lang.Object
@@ -1032,11 +860,9 @@ namespace Android.App
         public string Name { get; set; }
         public bool MainLauncher { get; set; }
         public bool NoHistory { get; set; }
-        public bool Exported { get; set; }
         public ConfigChanges ConfigurationChanges { get; set; }
         public LaunchMode LaunchMode { get; set; }
         public ScreenOrientation ScreenOrientation { get; set; }
-        public SoftInput WindowSoftInputMode { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -1058,7 +884,6 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ServiceAttribute : Attribute
     {
-        public string Name { get; set; }
         public bool Exported { get; set; }
         public string Permission { get; set; }
     }

@@ -17,8 +17,7 @@ namespace Android.Content
 {
     public enum FileCreationMode
     {
-        Private = 0,
-        Append = 32768
+        Private = 0
     }
 
     /// <summary>
@@ -33,17 +32,11 @@ namespace Android.Content
         public const string InputMethodService = "input_method";
         public const string ActivityService = "activity";
         public const string LayoutInflaterService = "layout_inflater";
-        public const string WindowService = "window";
         public const string ClipboardService = "clipboard";
-        public const string TelephonyService = "phone";
 
         static readonly Dictionary<string, object> services = new Dictionary<string, object>();
 
         public Context()
-        {
-        }
-
-        public Context(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
 
@@ -73,21 +66,10 @@ namespace Android.Content
 
         public virtual Context ApplicationContext => Android.App.Application.Context;
 
-        public virtual Java.IO.File FilesDir => new Java.IO.File(DataFolder("files"));
-
-        public virtual Java.IO.File CacheDir => new Java.IO.File(DataFolder("cache"));
-
-        public virtual Java.IO.File ExternalCacheDir => new Java.IO.File(DataFolder(Path.Combine("external", "cache")));
-
         public virtual Java.IO.File GetExternalFilesDir(string type)
         {
             var name = Path.Combine("external", "files");
             return new Java.IO.File(DataFolder(type == null ? name : Path.Combine(name, type)));
-        }
-
-        public virtual Java.IO.File GetDir(string name, FileCreationMode mode)
-        {
-            return new Java.IO.File(DataFolder("app_" + name));
         }
 
         public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
@@ -113,11 +95,6 @@ namespace Android.Content
                 throw new ActivityNotFoundException("No activity found to handle " + intent);
             }
             Android.App.Application.ActivityStarter(intent);
-        }
-
-        public virtual void StartActivity(Intent intent, Bundle options)
-        {
-            StartActivity(intent);
         }
 
         /// <summary>One object per service name, shared by every context.</summary>
@@ -169,14 +146,6 @@ namespace Android.Content
             return null;
         }
 
-        public virtual void UnregisterReceiver(BroadcastReceiver receiver)
-        {
-            lock (receivers)
-            {
-                receivers.RemoveAll(pair => pair.Key == receiver);
-            }
-        }
-
         public virtual void SendBroadcast(Intent intent)
         {
             List<BroadcastReceiver> targets;
@@ -202,11 +171,6 @@ namespace Android.Content
         {
             ContentResolver.Grant(toPackage, uri);
         }
-
-        public string GetString(int resId)
-        {
-            return Resources.GetString(resId);
-        }
     }
 
     public class ContextWrapper : Context
@@ -214,25 +178,10 @@ namespace Android.Content
         public ContextWrapper()
         {
         }
-
-        public ContextWrapper(Context baseContext)
-        {
-            BaseContext = baseContext;
-        }
-
-        public ContextWrapper(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
-        public Context BaseContext { get; private set; }
     }
 
     public class ActivityNotFoundException : Exception
     {
-        public ActivityNotFoundException()
-        {
-        }
-
         public ActivityNotFoundException(string message) : base(message)
         {
         }
@@ -241,33 +190,18 @@ namespace Android.Content
     public enum TrimMemory
     {
         Complete = 80,
-        Moderate = 60,
-        Background = 40,
         UiHidden = 20,
-        RunningCritical = 15,
-        RunningLow = 10,
-        RunningModerate = 5
+        RunningCritical = 15
     }
 
     [Flags]
     public enum ActivityFlags
     {
         GrantReadUriPermission = 1,
-        GrantWriteUriPermission = 2,
         NoHistory = 1073741824,
-        SingleTop = 536870912,
         NewTask = 268435456,
-        MultipleTask = 134217728,
         ClearTop = 67108864,
-        ForwardResult = 33554432,
-        PreviousIsTop = 16777216,
-        ExcludeFromRecents = 8388608,
-        BroughtToFront = 4194304,
-        ClearWhenTaskReset = 524288,
-        NewDocument = 524288,
-        NoAnimation = 65536,
-        ReorderToFront = 131072,
-        ClearTask = 32768
+        ClearWhenTaskReset = 524288
     }
 
     /// <summary>
@@ -278,24 +212,17 @@ namespace Android.Content
     {
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionSend = "android.intent.action.SEND";
-        public const string ActionSendMultiple = "android.intent.action.SEND_MULTIPLE";
         public const string ActionPick = "android.intent.action.PICK";
         public const string ActionGetContent = "android.intent.action.GET_CONTENT";
-        public const string ActionOpenDocument = "android.intent.action.OPEN_DOCUMENT";
         public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionChooser = "android.intent.action.CHOOSER";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
         public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
         public const string CategoryLauncher = "android.intent.category.LAUNCHER";
-        public const string CategoryOpenable = "android.intent.category.OPENABLE";
         public const string ExtraText = "android.intent.extra.TEXT";
-        public const string ExtraStream = "android.intent.extra.STREAM";
-        public const string ExtraSubject = "android.intent.extra.SUBJECT";
         public const string ExtraIntent = "android.intent.extra.INTENT";
         public const string ExtraTitle = "android.intent.extra.TITLE";
         public const string ExtraInitialIntents = "android.intent.extra.INITIAL_INTENTS";
-        public const string ExtraAllowMultiple = "android.intent.extra.ALLOW_MULTIPLE";
-        public const string ExtraMimeTypes = "android.intent.extra.MIME_TYPES";
 
         Bundle extras;
 
@@ -319,27 +246,11 @@ namespace Android.Content
             Component = new ComponentName(packageContext, type);
         }
 
-        public Intent(Intent other)
-        {
-            Action = other.Action;
-            Data = other.Data;
-            Type = other.Type;
-            Component = other.Component;
-            Flags = other.Flags;
-            Package = other.Package;
-            if (other.extras != null)
-            {
-                extras = new Bundle(other.extras);
-            }
-        }
-
         public string Action { get; set; }
 
         public Android.Net.Uri Data { get; set; }
 
         public string DataString => Data?.ToString();
-
-        public string Scheme => Data?.Scheme;
 
         public string Type { get; set; }
 
@@ -385,24 +296,6 @@ namespace Android.Content
             return this;
         }
 
-        public Intent SetPackage(string packageName)
-        {
-            Package = packageName;
-            return this;
-        }
-
-        public Intent SetClass(Context packageContext, Type type)
-        {
-            Component = new ComponentName(packageContext, type);
-            return this;
-        }
-
-        public Intent SetComponent(ComponentName component)
-        {
-            Component = component;
-            return this;
-        }
-
         public Intent SetFlags(ActivityFlags flags)
         {
             Flags = flags;
@@ -412,12 +305,6 @@ namespace Android.Content
         public Intent AddFlags(ActivityFlags flags)
         {
             Flags |= flags;
-            return this;
-        }
-
-        public Intent AddCategory(string category)
-        {
-            Categories.Add(category);
             return this;
         }
 
@@ -439,24 +326,6 @@ namespace Android.Content
             return this;
         }
 
-        public Intent PutExtra(string name, long value)
-        {
-            Own.PutLong(name, value);
-            return this;
-        }
-
-        public Intent PutExtra(string name, double value)
-        {
-            Own.PutDouble(name, value);
-            return this;
-        }
-
-        public Intent PutExtra(string name, string[] value)
-        {
-            Own.PutStringArray(name, value);
-            return this;
-        }
-
         public Intent PutExtra(string name, Java.Lang.Object value)
         {
             Own.Put(name, value);
@@ -469,17 +338,6 @@ namespace Android.Content
             return this;
         }
 
-        public Intent PutExtras(Bundle values)
-        {
-            Own.PutAll(values);
-            return this;
-        }
-
-        public bool HasExtra(string name)
-        {
-            return extras != null && extras.ContainsKey(name);
-        }
-
         public string GetStringExtra(string name)
         {
             return extras?.GetString(name);
@@ -490,24 +348,9 @@ namespace Android.Content
             return extras == null ? defaultValue : extras.GetBoolean(name, defaultValue);
         }
 
-        public int GetIntExtra(string name, int defaultValue)
-        {
-            return extras == null ? defaultValue : extras.GetInt(name, defaultValue);
-        }
-
-        public long GetLongExtra(string name, long defaultValue)
-        {
-            return extras == null ? defaultValue : extras.GetLong(name, defaultValue);
-        }
-
         public Java.Lang.Object GetParcelableExtra(string name)
         {
             return extras?.Get(name) as Java.Lang.Object;
-        }
-
-        public Android.Content.PM.ResolveInfo ResolveActivity(PackageManager packageManager)
-        {
-            return packageManager.ResolveActivity(this, 0);
         }
 
         /// <summary>A chooser that wraps the target: the device opens the target itself.</summary>
@@ -531,12 +374,6 @@ namespace Android.Content
 
     public class ComponentName : Java.Lang.Object
     {
-        public ComponentName(string packageName, string className)
-        {
-            PackageName = packageName;
-            ClassName = className;
-        }
-
         public ComponentName(Context context, string className)
         {
             PackageName = context?.PackageName;
@@ -565,21 +402,12 @@ namespace Android.Content
 
     public class IntentFilter : Java.Lang.Object
     {
-        public IntentFilter()
-        {
-        }
-
         public IntentFilter(string action)
         {
             Actions.Add(action);
         }
 
         public IList<string> Actions { get; } = new List<string>();
-
-        public void AddAction(string action)
-        {
-            Actions.Add(action);
-        }
 
         public bool Matches(Intent intent)
         {
@@ -590,8 +418,6 @@ namespace Android.Content
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BroadcastReceiverAttribute : Attribute
     {
-        public bool Enabled { get; set; } = true;
-        public bool Exported { get; set; }
     }
 
     public abstract class BroadcastReceiver : Java.Lang.Object
@@ -603,58 +429,23 @@ namespace Android.Content
     {
         readonly List<Item> items = new List<Item>();
 
-        public ClipData(string label, Item item)
-        {
-            Label = label;
-            items.Add(item);
-        }
-
-        public string Label { get; }
-
-        public int ItemCount => items.Count;
-
         public Item GetItemAt(int index)
         {
             return items[index];
         }
 
-        public void AddItem(Item item)
-        {
-            items.Add(item);
-        }
-
-        public static ClipData NewPlainText(string label, string text)
-        {
-            return new ClipData(label, new Item(text));
-        }
-
         public class Item : Java.Lang.Object
         {
-            public Item(string text)
-            {
-                Text = text;
-            }
-
-            public Item(Android.Net.Uri uri)
-            {
-                Uri = uri;
-            }
-
-            public string Text { get; }
-
             public Android.Net.Uri Uri { get; }
         }
     }
 
     public class ClipboardManager : Java.Lang.Object
     {
-        public ClipData PrimaryClip { get; set; }
     }
 
     public interface IDialogInterface : Android.Runtime.IJavaObject
     {
-        void Dismiss();
-        void Cancel();
     }
 
     public class DialogClickEventArgs : EventArgs
@@ -676,11 +467,6 @@ namespace Android.Content
         bool Contains(string key);
         string GetString(string key, string defValue);
         int GetInt(string key, int defValue);
-        long GetLong(string key, long defValue);
-        bool GetBoolean(string key, bool defValue);
-        float GetFloat(string key, float defValue);
-        ICollection<string> GetStringSet(string key, ICollection<string> defValues);
-        IDictionary<string, object> All { get; }
         ISharedPreferencesEditor Edit();
     }
 
@@ -688,12 +474,8 @@ namespace Android.Content
     {
         ISharedPreferencesEditor PutString(string key, string value);
         ISharedPreferencesEditor PutInt(string key, int value);
-        ISharedPreferencesEditor PutLong(string key, long value);
         ISharedPreferencesEditor PutBoolean(string key, bool value);
-        ISharedPreferencesEditor PutFloat(string key, float value);
-        ISharedPreferencesEditor PutStringSet(string key, ICollection<string> values);
         ISharedPreferencesEditor Remove(string key);
-        ISharedPreferencesEditor Clear();
         bool Commit();
         void Apply();
     }
@@ -778,50 +560,15 @@ namespace Android.Content
             return Get(key, defValue, value => Convert.ToInt32(value));
         }
 
-        public long GetLong(string key, long defValue)
-        {
-            return Get(key, defValue, value => Convert.ToInt64(value));
-        }
-
-        public bool GetBoolean(string key, bool defValue)
-        {
-            return Get(key, defValue, value => Convert.ToBoolean(value));
-        }
-
-        public float GetFloat(string key, float defValue)
-        {
-            return Get(key, defValue, value => Convert.ToSingle(value));
-        }
-
-        public ICollection<string> GetStringSet(string key, ICollection<string> defValues)
-        {
-            return Get(key, defValues, value => new HashSet<string>((IEnumerable<string>)value));
-        }
-
-        public IDictionary<string, object> All
-        {
-            get
-            {
-                lock (values)
-                {
-                    return new Dictionary<string, object>(values);
-                }
-            }
-        }
-
         public ISharedPreferencesEditor Edit()
         {
             return new Editor(this);
         }
 
-        void Save(Dictionary<string, object> changes, HashSet<string> removed, bool clear)
+        void Save(Dictionary<string, object> changes, HashSet<string> removed)
         {
             lock (values)
             {
-                if (clear)
-                {
-                    values.Clear();
-                }
                 foreach (var key in removed)
                 {
                     values.Remove(key);
@@ -839,7 +586,6 @@ namespace Android.Content
             readonly SharedPreferences owner;
             readonly Dictionary<string, object> changes = new Dictionary<string, object>();
             readonly HashSet<string> removed = new HashSet<string>();
-            bool clear;
 
             public Editor(SharedPreferences owner)
             {
@@ -870,24 +616,9 @@ namespace Android.Content
                 return Put(key, (long)value);
             }
 
-            public ISharedPreferencesEditor PutLong(string key, long value)
-            {
-                return Put(key, value);
-            }
-
             public ISharedPreferencesEditor PutBoolean(string key, bool value)
             {
                 return Put(key, value);
-            }
-
-            public ISharedPreferencesEditor PutFloat(string key, float value)
-            {
-                return Put(key, (double)value);
-            }
-
-            public ISharedPreferencesEditor PutStringSet(string key, ICollection<string> values)
-            {
-                return Put(key, values == null ? null : new HashSet<string>(values));
             }
 
             public ISharedPreferencesEditor Remove(string key)
@@ -897,15 +628,9 @@ namespace Android.Content
                 return this;
             }
 
-            public ISharedPreferencesEditor Clear()
-            {
-                clear = true;
-                return this;
-            }
-
             public bool Commit()
             {
-                owner.Save(changes, removed, clear);
+                owner.Save(changes, removed);
                 return true;
             }
 

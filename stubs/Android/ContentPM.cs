@@ -21,19 +21,8 @@ namespace Android.Content.PM
     [Flags]
     public enum ConfigChanges
     {
-        Mcc = 1,
-        Mnc = 2,
-        Locale = 4,
-        Touchscreen = 8,
-        Keyboard = 16,
-        KeyboardHidden = 32,
-        Navigation = 64,
         Orientation = 128,
-        ScreenLayout = 256,
-        UiMode = 512,
-        ScreenSize = 1024,
-        SmallestScreenSize = 2048,
-        FontScale = 1073741824
+        ScreenSize = 1024
     }
 
     public enum LaunchMode
@@ -48,19 +37,11 @@ namespace Android.Content.PM
     {
         Unspecified = -1,
         Landscape = 0,
-        Portrait = 1,
-        User = 2,
-        Behind = 3,
-        Sensor = 4,
-        Nosensor = 5,
-        SensorLandscape = 6,
-        SensorPortrait = 7,
-        FullSensor = 10
+        Portrait = 1
     }
 
     public enum ComponentEnabledState
     {
-        Default = 0,
         Enabled = 1,
         Disabled = 2
     }
@@ -74,7 +55,6 @@ namespace Android.Content.PM
     [Flags]
     public enum PackageInfoFlags
     {
-        Activities = 1,
         MetaData = 128
     }
 
@@ -140,11 +120,6 @@ namespace Android.Content.PM
             componentStates[componentName.ClassName] = newState;
         }
 
-        public ComponentEnabledState GetComponentEnabledSetting(ComponentName componentName)
-        {
-            return componentStates.TryGetValue(componentName.ClassName, out var state) ? state : ComponentEnabledState.Default;
-        }
-
         public IList<ResolveInfo> QueryIntentActivities(Intent intent, PackageInfoFlags flags)
         {
             var found = new List<ResolveInfo>();
@@ -172,11 +147,6 @@ namespace Android.Content.PM
                 ActivityInfo = new ActivityInfo { PackageName = intent.Component?.PackageName ?? intent.Package ?? "device", Name = intent.Component?.ClassName ?? intent.Action }
             };
         }
-
-        public ResolveInfo ResolveActivity(Intent intent, int flags)
-        {
-            return ResolveActivity(intent, (PackageInfoFlags)flags);
-        }
     }
 }
 
@@ -184,7 +154,6 @@ namespace Android.Content.Res
 {
     public enum Orientation
     {
-        Undefined = 0,
         Portrait = 1,
         Landscape = 2
     }
@@ -221,11 +190,6 @@ namespace Android.Content.Res
             return value;
         }
 
-        public string GetString(int id)
-        {
-            return Value(id);
-        }
-
         /// <summary>A dimension in pixels: dp and sp are scaled by the density.</summary>
         public float GetDimension(int id)
         {
@@ -242,16 +206,6 @@ namespace Android.Content.Res
                 default:
                     return value;
             }
-        }
-
-        public int GetDimensionPixelSize(int id)
-        {
-            return (int)Math.Round(GetDimension(id));
-        }
-
-        public Android.Graphics.Color GetColor(int id)
-        {
-            return Android.Graphics.Color.ParseColor(Value(id));
         }
 
         public int GetIdentifier(string name, string defType, string defPackage)
@@ -303,21 +257,6 @@ namespace Android.Content.Res
         {
             return File.OpenRead(Path.Combine(Root, fileName));
         }
-
-        public string[] List(string path)
-        {
-            var folder = Path.Combine(Root, path);
-            if (!Directory.Exists(folder))
-            {
-                return new string[0];
-            }
-            var entries = Directory.GetFileSystemEntries(folder);
-            for (int i = 0; i < entries.Length; i++)
-            {
-                entries[i] = Path.GetFileName(entries[i]);
-            }
-            return entries;
-        }
     }
 }
 
@@ -354,12 +293,6 @@ namespace Android.Content
                 throw new Java.IO.FileNotFoundException("No content provider: " + uri);
             }
             return File.OpenRead(path);
-        }
-
-        public Stream OpenOutputStream(Android.Net.Uri uri)
-        {
-            var path = PathOf(uri) ?? throw new Java.IO.FileNotFoundException("No content provider: " + uri);
-            return File.Create(path);
         }
 
         public string GetType(Android.Net.Uri uri)

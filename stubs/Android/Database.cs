@@ -9,20 +9,11 @@ namespace Android.Database
 {
     public interface ICursor : Android.Runtime.IJavaObject
     {
-        int Count { get; }
-        int Position { get; }
-        string[] GetColumnNames();
         int GetColumnIndex(string columnName);
-        int GetColumnIndexOrThrow(string columnName);
         bool MoveToFirst();
-        bool MoveToNext();
-        bool MoveToPosition(int position);
         string GetString(int columnIndex);
         int GetInt(int columnIndex);
-        long GetLong(int columnIndex);
-        bool IsNull(int columnIndex);
         void Close();
-        bool IsClosed { get; }
     }
 
     /// <summary>A cursor over rows added to it, before the first row until moved.</summary>
@@ -41,30 +32,13 @@ namespace Android.Database
             rows.Add(columnValues);
         }
 
-        public int Count => rows.Count;
-
         public int Position { get; private set; } = -1;
 
         public bool IsClosed { get; private set; }
 
-        public string[] GetColumnNames()
-        {
-            return (string[])columns.Clone();
-        }
-
         public int GetColumnIndex(string columnName)
         {
             return Array.IndexOf(columns, columnName);
-        }
-
-        public int GetColumnIndexOrThrow(string columnName)
-        {
-            var index = GetColumnIndex(columnName);
-            if (index < 0)
-            {
-                throw new ArgumentException("column '" + columnName + "' does not exist");
-            }
-            return index;
         }
 
         public bool MoveToPosition(int position)
@@ -76,11 +50,6 @@ namespace Android.Database
         public bool MoveToFirst()
         {
             return MoveToPosition(0);
-        }
-
-        public bool MoveToNext()
-        {
-            return MoveToPosition(Position + 1);
         }
 
         object Value(int columnIndex)
@@ -100,16 +69,6 @@ namespace Android.Database
         public int GetInt(int columnIndex)
         {
             return Convert.ToInt32(Value(columnIndex) ?? 0);
-        }
-
-        public long GetLong(int columnIndex)
-        {
-            return Convert.ToInt64(Value(columnIndex) ?? 0L);
-        }
-
-        public bool IsNull(int columnIndex)
-        {
-            return Value(columnIndex) == null;
         }
 
         public void Close()

@@ -62,7 +62,6 @@ namespace Xamarin.Forms.Platform.Android
 
     public interface IVisualElementRenderer : IJavaObject, IRegisterable
     {
-        VisualElement Element { get; }
         global::Android.Views.View View { get; }
         void SetElement(VisualElement element);
     }
@@ -82,8 +81,6 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         public TElement Element { get; private set; }
-
-        VisualElement IVisualElementRenderer.Element => Element;
 
         public global::Android.Views.View View => this;
 
@@ -220,10 +217,6 @@ namespace Xamarin.Forms.Platform.Android
         public ScrollViewRenderer()
         {
         }
-
-        public ScrollViewRenderer(Context context) : base(context)
-        {
-        }
     }
 
     public class ProgressBarRenderer : ViewRenderer<ProgressBar, global::Android.Widget.ProgressBar>
@@ -250,12 +243,6 @@ namespace Xamarin.Forms.Platform.Android
         protected virtual global::Android.Views.View GetCellCore(Cell item, global::Android.Views.View convertView, global::Android.Views.ViewGroup parent, Context context)
         {
             return convertView ?? new global::Android.Widget.LinearLayout(context);
-        }
-
-        /// <summary>The row view for a cell, as a list asks for it.</summary>
-        public global::Android.Views.View GetCell(Cell item, global::Android.Views.View convertView, global::Android.Views.ViewGroup parent, Context context)
-        {
-            return GetCellCore(item, convertView, parent, context);
         }
     }
 
@@ -311,10 +298,6 @@ namespace Xamarin.Forms.Platform.Android
         /// <summary>Told when an activity loads its application (set by the device).</summary>
         public static Action<Application> Loaded { get; set; }
     }
-
-    public class FormsAppCompatActivity : FormsApplicationActivity
-    {
-    }
 }
 
 namespace Xamarin.Forms.Platform.Android.FastRenderers
@@ -335,10 +318,6 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
 {
     public class FrameRenderer : ViewRenderer<Frame, global::Android.Widget.FrameLayout>
     {
-        public FrameRenderer()
-        {
-        }
-
         public FrameRenderer(Context context) : base(context)
         {
         }

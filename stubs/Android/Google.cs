@@ -10,7 +10,6 @@ namespace Android.Gms.Common
     public static class ConnectionResult
     {
         public const int Success = 0;
-        public const int ServiceMissing = 1;
     }
 
     public class GoogleApiAvailability : Java.Lang.Object

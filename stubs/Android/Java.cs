@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Java.* and Org.Json namespaces of Mono.Android: the Java base object, files
+ * Stand-in for the Java.* namespaces of Mono.Android: the Java base object, files
  * (Java.IO.File over System.IO), URLs (over HttpClient) and the few java.lang types the head names.
  */
 using System;
@@ -34,8 +34,6 @@ namespace Java.Lang
         /// <summary>A boxed .NET value that this object wraps (strings, numbers).</summary>
         internal object Value { get; set; }
 
-        public Class Class => Class.FromType(GetType());
-
         public void Dispose()
         {
             Dispose(true);
@@ -56,22 +54,7 @@ namespace Java.Lang
             return value == null ? null : new Object { Value = value };
         }
 
-        public static implicit operator Object(int value)
-        {
-            return new Object { Value = value };
-        }
-
-        public static implicit operator Object(long value)
-        {
-            return new Object { Value = value };
-        }
-
         public static implicit operator Object(bool value)
-        {
-            return new Object { Value = value };
-        }
-
-        public static implicit operator Object(double value)
         {
             return new Object { Value = value };
         }
@@ -91,10 +74,6 @@ namespace Java.Lang
 
         public Type Type { get; }
 
-        public string Name => Type.FullName;
-
-        public string SimpleName => Type.Name;
-
         public static Class FromType(Type type)
         {
             return new Class(type);
@@ -113,7 +92,6 @@ namespace Java.Lang
 
     public interface ICharSequence : IEnumerable<char>
     {
-        char CharAt(int index);
         int Length();
         string ToString();
     }
@@ -127,11 +105,6 @@ namespace Java.Lang
         {
             this.text = text ?? "";
             Value = this.text;
-        }
-
-        public char CharAt(int index)
-        {
-            return text[index];
         }
 
         public int Length()
@@ -160,33 +133,9 @@ namespace Java.Lang
         void Run();
     }
 
-    /// <summary>A runnable made from a .NET action.</summary>
-    public sealed class Runnable : Object, IRunnable
-    {
-        readonly Action action;
-
-        public Runnable(Action action)
-        {
-            this.action = action;
-        }
-
-        public void Run()
-        {
-            action?.Invoke();
-        }
-    }
-
     public class Throwable : System.Exception
     {
-        public Throwable()
-        {
-        }
-
         public Throwable(string message) : base(message)
-        {
-        }
-
-        public Throwable(string message, System.Exception inner) : base(message, inner)
         {
         }
     }
@@ -198,25 +147,13 @@ namespace Java.Lang
             Console.Error.WriteLine(ToString());
         }
 
-        public Exception()
-        {
-        }
-
         public Exception(string message) : base(message)
-        {
-        }
-
-        public Exception(string message, System.Exception inner) : base(message, inner)
         {
         }
     }
 
     public class RuntimeException : Exception
     {
-        public RuntimeException()
-        {
-        }
-
         public RuntimeException(string message) : base(message)
         {
         }
@@ -224,20 +161,8 @@ namespace Java.Lang
 
     public class IllegalStateException : RuntimeException
     {
-        public IllegalStateException()
-        {
-        }
-
         public IllegalStateException(string message) : base(message)
         {
-        }
-    }
-
-    public static class JavaSystem
-    {
-        public static long CurrentTimeMillis()
-        {
-            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
     }
 }
@@ -254,11 +179,6 @@ namespace Java.IO
             Path = path ?? "";
         }
 
-        public File(File parent, string child)
-        {
-            Path = System.IO.Path.Combine(parent?.Path ?? "", child ?? "");
-        }
-
         public File(string parent, string child)
         {
             Path = System.IO.Path.Combine(parent ?? "", child ?? "");
@@ -268,13 +188,7 @@ namespace Java.IO
 
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
 
-        public string CanonicalPath => System.IO.Path.GetFullPath(Path);
-
         public string Name => System.IO.Path.GetFileName(Path.TrimEnd('/'));
-
-        public string Parent => System.IO.Path.GetDirectoryName(AbsolutePath);
-
-        public File ParentFile => Parent == null ? null : new File(Parent);
 
         public bool IsDirectory => Directory.Exists(Path);
 
@@ -283,26 +197,6 @@ namespace Java.IO
         public long Length()
         {
             return IsFile ? new FileInfo(Path).Length : 0;
-        }
-
-        public bool Exists()
-        {
-            return IsFile || IsDirectory;
-        }
-
-        public bool Mkdirs()
-        {
-            if (IsDirectory)
-            {
-                return false;
-            }
-            Directory.CreateDirectory(Path);
-            return true;
-        }
-
-        public bool Mkdir()
-        {
-            return Mkdirs();
         }
 
         public bool Delete()
@@ -318,45 +212,6 @@ namespace Java.IO
                 return true;
             }
             return false;
-        }
-
-        public bool CreateNewFile()
-        {
-            if (Exists())
-            {
-                return false;
-            }
-            System.IO.File.WriteAllBytes(Path, new byte[0]);
-            return true;
-        }
-
-        public File[] ListFiles()
-        {
-            if (!IsDirectory)
-            {
-                return null;
-            }
-            var entries = Directory.GetFileSystemEntries(Path);
-            var files = new File[entries.Length];
-            for (int i = 0; i < entries.Length; i++)
-            {
-                files[i] = new File(entries[i]);
-            }
-            return files;
-        }
-
-        public string[] List()
-        {
-            if (!IsDirectory)
-            {
-                return null;
-            }
-            var entries = Directory.GetFileSystemEntries(Path);
-            for (int i = 0; i < entries.Length; i++)
-            {
-                entries[i] = System.IO.Path.GetFileName(entries[i]);
-            }
-            return entries;
         }
 
         static readonly List<string> deleteOnExit = new List<string>();
@@ -378,21 +233,6 @@ namespace Java.IO
                 }
                 deleteOnExit.Add(Path);
             }
-        }
-
-        public bool RenameTo(File dest)
-        {
-            if (IsFile)
-            {
-                System.IO.File.Move(Path, dest.Path, true);
-                return true;
-            }
-            if (IsDirectory)
-            {
-                Directory.Move(Path, dest.Path);
-                return true;
-            }
-            return false;
         }
 
         /// <summary>Makes an empty file with a fresh name in the app's cache folder.</summary>
@@ -419,10 +259,6 @@ namespace Java.IO
 
     public class IOException : Java.Lang.Exception
     {
-        public IOException()
-        {
-        }
-
         public IOException(string message) : base(message)
         {
         }
@@ -430,10 +266,6 @@ namespace Java.IO
 
     public class FileNotFoundException : IOException
     {
-        public FileNotFoundException()
-        {
-        }
-
         public FileNotFoundException(string message) : base(message)
         {
         }
@@ -453,14 +285,6 @@ namespace Java.Net
         }
 
         internal Uri Uri { get; }
-
-        public string Host => Uri.Host;
-
-        public string Path => Uri.AbsolutePath;
-
-        public string Query => Uri.Query.TrimStart('?');
-
-        public string Protocol => Uri.Scheme;
 
         public Stream OpenStream()
         {
@@ -514,21 +338,6 @@ namespace Java.Interop
     {
         public ExportAttribute()
         {
-        }
-
-        public ExportAttribute(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-    }
-
-    public static class JavaObjectExtensions
-    {
-        public static T JavaCast<T>(this Android.Runtime.IJavaObject instance) where T : class
-        {
-            return instance as T;
         }
     }
 }

@@ -9,7 +9,6 @@ namespace Android.Media
 {
     public enum Orientation
     {
-        Undefined = 0,
         Normal = 1,
         Rotate180 = 3,
         Rotate90 = 6,
@@ -18,35 +17,26 @@ namespace Android.Media
 
     public enum MediaError
     {
-        Unknown = 1,
-        ServerDied = 100
     }
 
     public enum AudioSource
     {
-        Default = 0,
         Mic = 1
     }
 
     public enum OutputFormat
     {
-        Default = 0,
-        ThreeGpp = 1,
         Mpeg4 = 2
     }
 
     public enum AudioEncoder
     {
-        Default = 0,
-        AmrNb = 1,
-        Aac = 3
+        AmrNb = 1
     }
 
     /// <summary>A player: its source, whether it plays and where. Completion is raised by Stop at the end.</summary>
     public class MediaPlayer : Java.Lang.Object
     {
-        IOnPreparedListener preparedListener;
-
         public string DataSource { get; private set; }
 
         public bool IsPlaying { get; private set; }
@@ -62,27 +52,9 @@ namespace Android.Media
             DataSource = path;
         }
 
-        public void SetDataSource(Android.Content.Context context, Android.Net.Uri uri)
-        {
-            DataSource = uri.ToString();
-        }
-
-        public void SetOnPreparedListener(IOnPreparedListener listener)
-        {
-            preparedListener = listener;
-        }
-
-        public IOnErrorListener ErrorListener { get; private set; }
-
-        public void SetOnErrorListener(IOnErrorListener listener)
-        {
-            ErrorListener = listener;
-        }
-
         public void Prepare()
         {
             IsPrepared = true;
-            preparedListener?.OnPrepared(this);
         }
 
         public void Start()
@@ -105,11 +77,6 @@ namespace Android.Media
             {
                 Completion?.Invoke(this, EventArgs.Empty);
             }
-        }
-
-        public void SeekTo(int msec)
-        {
-            CurrentPosition = msec;
         }
 
         public void Reset()
@@ -204,19 +171,9 @@ namespace Android.Media
             DataSource = path;
         }
 
-        public void SetDataSource(string path)
-        {
-            DataSource = path;
-        }
-
         public Android.Graphics.Bitmap GetFrameAtTime(long timeUs)
         {
             return null;
-        }
-
-        public void Release()
-        {
-            DataSource = null;
         }
     }
 

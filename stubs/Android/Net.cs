@@ -29,11 +29,6 @@ namespace Android.Net
             return new Uri("file://" + file.AbsolutePath);
         }
 
-        public static string Encode(string s)
-        {
-            return System.Uri.EscapeDataString(s ?? "");
-        }
-
         /// <summary>Escapes all but the allowed characters.</summary>
         public static string Encode(string s, string allow)
         {
@@ -43,11 +38,6 @@ namespace Android.Net
                 result.Append(allow != null && allow.IndexOf(c) >= 0 ? c.ToString() : System.Uri.EscapeDataString(c.ToString()));
             }
             return result.ToString();
-        }
-
-        public static string Decode(string s)
-        {
-            return System.Uri.UnescapeDataString(s ?? "");
         }
 
         System.Uri Parsed => System.Uri.TryCreate(text, UriKind.Absolute, out var parsed) ? parsed : null;
@@ -64,10 +54,6 @@ namespace Android.Net
 
         public string Host => Parsed?.Host;
 
-        public string Authority => Parsed?.Authority;
-
-        public int Port => Parsed?.IsDefaultPort == false ? Parsed.Port : -1;
-
         /// <summary>The decoded path (for file: URIs, the file's path).</summary>
         public string Path
         {
@@ -80,36 +66,6 @@ namespace Android.Net
                 }
                 return parsed.IsFile ? parsed.LocalPath : System.Uri.UnescapeDataString(parsed.AbsolutePath);
             }
-        }
-
-        public string EncodedPath => Parsed?.AbsolutePath;
-
-        public string Query => Parsed == null || Parsed.Query.Length == 0 ? null : System.Uri.UnescapeDataString(Parsed.Query.Substring(1));
-
-        public string Fragment => Parsed == null || Parsed.Fragment.Length == 0 ? null : Parsed.Fragment.Substring(1);
-
-        public string LastPathSegment => PathSegments.LastOrDefault();
-
-        public System.Collections.Generic.IList<string> PathSegments =>
-            (Path ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries).ToList();
-
-        public string GetQueryParameter(string key)
-        {
-            var query = Parsed?.Query;
-            if (string.IsNullOrEmpty(query))
-            {
-                return null;
-            }
-            foreach (var pair in query.Substring(1).Split('&'))
-            {
-                var equals = pair.IndexOf('=');
-                var name = System.Uri.UnescapeDataString(equals < 0 ? pair : pair.Substring(0, equals));
-                if (name == key)
-                {
-                    return equals < 0 ? "" : System.Uri.UnescapeDataString(pair.Substring(equals + 1).Replace('+', ' '));
-                }
-            }
-            return null;
         }
 
         public override string ToString()
@@ -126,13 +82,6 @@ namespace Android.Net
         {
             return text.GetHashCode();
         }
-    }
-
-    public enum ConnectivityType
-    {
-        Mobile = 0,
-        Wifi = 1,
-        Ethernet = 9
     }
 
     /// <summary>The machine's network, as Android reports a phone's.</summary>
@@ -169,11 +118,5 @@ namespace Android.Net
         public bool IsConnected => networkInterface.OperationalStatus == OperationalStatus.Up;
 
         public bool IsConnectedOrConnecting => IsConnected;
-
-        public bool IsAvailable => IsConnected;
-
-        public ConnectivityType Type => networkInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? ConnectivityType.Wifi : ConnectivityType.Ethernet;
-
-        public string TypeName => Type == ConnectivityType.Wifi ? "WIFI" : "ETHERNET";
     }
 }

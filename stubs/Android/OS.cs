@@ -11,18 +11,8 @@ namespace Android.OS
 {
     public enum BuildVersionCodes
     {
-        Lollipop = 21,
-        LollipopMr1 = 22,
         M = 23,
-        N = 24,
-        NMr1 = 25,
-        O = 26,
         OMr1 = 27,
-        P = 28,
-        Q = 29,
-        R = 30,
-        S = 31,
-        SV2 = 32,
         Tiramisu = 33
     }
 
@@ -62,23 +52,6 @@ namespace Android.OS
             PutAll(other);
         }
 
-        public ICollection<string> KeySet()
-        {
-            return new List<string>(values.Keys);
-        }
-
-        public bool ContainsKey(string key)
-        {
-            return values.ContainsKey(key);
-        }
-
-        public bool IsEmpty => values.Count == 0;
-
-        public int Size()
-        {
-            return values.Count;
-        }
-
         public object Get(string key)
         {
             return values.TryGetValue(key, out var value) ? value : null;
@@ -101,11 +74,6 @@ namespace Android.OS
             }
         }
 
-        public void Remove(string key)
-        {
-            values.Remove(key);
-        }
-
         public void PutString(string key, string value)
         {
             values[key] = value;
@@ -117,21 +85,6 @@ namespace Android.OS
         }
 
         public void PutInt(string key, int value)
-        {
-            values[key] = value;
-        }
-
-        public void PutLong(string key, long value)
-        {
-            values[key] = value;
-        }
-
-        public void PutDouble(string key, double value)
-        {
-            values[key] = value;
-        }
-
-        public void PutStringArray(string key, string[] value)
         {
             values[key] = value;
         }
@@ -160,47 +113,14 @@ namespace Android.OS
         {
             return Get(key, defaultValue);
         }
-
-        public int GetInt(string key)
-        {
-            return Get(key, 0);
-        }
-
-        public int GetInt(string key, int defaultValue)
-        {
-            return Get(key, defaultValue);
-        }
-
-        public long GetLong(string key)
-        {
-            return Get(key, 0L);
-        }
-
-        public long GetLong(string key, long defaultValue)
-        {
-            return Get(key, defaultValue);
-        }
-
-        public string[] GetStringArray(string key)
-        {
-            return Get<string[]>(key, null);
-        }
     }
 
     /// <summary>The shared storage: folders under the data folder's "external".</summary>
     public static class Environment
     {
-        public const string MediaMounted = "mounted";
         public static readonly string DirectoryDownloads = "Download";
-        public static readonly string DirectoryPictures = "Pictures";
-        public static readonly string DirectoryMovies = "Movies";
-        public static readonly string DirectoryMusic = "Music";
-        public static readonly string DirectoryDocuments = "Documents";
-        public static readonly string DirectoryDcim = "DCIM";
 
         public static Java.IO.File ExternalStorageDirectory => new Java.IO.File(Android.Content.Context.DataFolder("external"));
-
-        public static string ExternalStorageState => MediaMounted;
 
         public static Java.IO.File GetExternalStoragePublicDirectory(string type)
         {
@@ -221,10 +141,6 @@ namespace Android.OS
         public long BlockSizeLong => 4096;
 
         public long AvailableBlocksLong => drive.AvailableFreeSpace / BlockSizeLong;
-    }
-
-    public interface IBinder : Android.Runtime.IJavaObject
-    {
     }
 
     public static class Debug
@@ -282,15 +198,10 @@ namespace Android.OS
         }
     }
 
-    /// <summary>A parcel: values written and read back in order.</summary>
+    /// <summary>A parcel: its values, read back in order.</summary>
     public sealed class Parcel : Java.Lang.Object
     {
         readonly Queue<object> values = new Queue<object>();
-
-        public void WriteString(string value)
-        {
-            values.Enqueue(value);
-        }
 
         public string ReadString()
         {

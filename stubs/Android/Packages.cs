@@ -15,10 +15,6 @@ namespace Xamarin.Auth
 {
     public class Account
     {
-        public Account()
-        {
-        }
-
         public Account(string username, IDictionary<string, string> properties)
         {
             Username = username;
@@ -117,19 +113,6 @@ namespace Plugin.FilePicker.Abstractions
         public string FilePath { get; set; }
 
         public string FileName { get; set; }
-
-        public byte[] DataArray
-        {
-            get
-            {
-                using (var stream = GetStream())
-                using (var copy = new MemoryStream())
-                {
-                    stream.CopyTo(copy);
-                    return copy.ToArray();
-                }
-            }
-        }
 
         /// <summary>The content: a file path, or a content: or file: URI, as the picker gives it.</summary>
         public Stream GetStream()

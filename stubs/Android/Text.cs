@@ -17,41 +17,29 @@ namespace Android.Text
     [Flags]
     public enum SpanTypes
     {
-        InclusiveExclusive = 17,
-        InclusiveInclusive = 18,
-        ExclusiveExclusive = 33,
-        ExclusiveInclusive = 34
+        ExclusiveExclusive = 33
     }
 
     [Flags]
     public enum InputTypes
     {
         Null = 0,
-        ClassText = 1,
-        ClassNumber = 2,
-        TextVariationUri = 16,
-        TextVariationEmailAddress = 32,
-        TextVariationPassword = 128,
-        TextFlagMultiLine = 131072
+        ClassText = 1
     }
 
     public enum FromHtmlOptions
     {
-        ModeLegacy = 0,
-        ModeCompact = 63
+        ModeLegacy = 0
     }
 
     public interface ISpanned : Java.Lang.ICharSequence
     {
         Java.Lang.Object[] GetSpans(int start, int end, Java.Lang.Class type);
-        int GetSpanStart(Java.Lang.Object tag);
-        int GetSpanEnd(Java.Lang.Object tag);
     }
 
     public interface ISpannable : ISpanned
     {
         void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags);
-        void RemoveSpan(Java.Lang.Object what);
     }
 
     /// <summary>Text with marks (spans) over ranges of it.</summary>
@@ -63,20 +51,6 @@ namespace Android.Text
         public SpannableString(string text)
         {
             this.text = text ?? "";
-        }
-
-        public SpannableString(Java.Lang.ICharSequence source)
-        {
-            text = source?.ToString() ?? "";
-            if (source is SpannableString other)
-            {
-                spans.AddRange(other.spans);
-            }
-        }
-
-        public char CharAt(int index)
-        {
-            return text[index];
         }
 
         public int Length()
@@ -172,17 +146,9 @@ namespace Android.Text
 
     public static class TextUtils
     {
-        public static bool IsEmpty(string text)
-        {
-            return string.IsNullOrEmpty(text);
-        }
-
         public enum TruncateAt
         {
-            Start,
-            Middle,
-            End,
-            Marquee
+            End = 2
         }
     }
 
@@ -340,16 +306,6 @@ namespace Android.Text.Style
 
         public Android.Graphics.Color ForegroundColor { get; }
     }
-
-    public class StyleSpan : CharacterStyle
-    {
-        public StyleSpan(Android.Graphics.TypefaceStyle style)
-        {
-            Style = style;
-        }
-
-        public Android.Graphics.TypefaceStyle Style { get; }
-    }
 }
 
 namespace Android.Text.Method
@@ -362,11 +318,6 @@ namespace Android.Text.Method
     public class LinkMovementMethod : Java.Lang.Object, IMovementMethod
     {
         public static LinkMovementMethod Instance { get; } = new LinkMovementMethod();
-
-        public static IMovementMethod GetInstance()
-        {
-            return Instance;
-        }
 
         /// <summary>A tap (up) runs the first clickable span of the text; no layout exists to place it more finely.</summary>
         public virtual bool OnTouchEvent(TextView widget, ISpannable buffer, MotionEvent e)
@@ -391,10 +342,7 @@ namespace Android.Text.Util
     [Flags]
     public enum MatchOptions
     {
-        WebUrls = 1,
-        EmailAddresses = 2,
-        PhoneNumbers = 4,
-        All = 15
+        WebUrls = 1
     }
 
     /// <summary>Finds web URLs in text and marks each with a URLSpan, as Android's Linkify does.</summary>
@@ -417,19 +365,6 @@ namespace Android.Text.Util
                 var url = Regex.IsMatch(value, @"^(https?|rtsp)://", RegexOptions.IgnoreCase) ? value : "http://" + value;
                 text.SetSpan(new Android.Text.Style.URLSpan(url), match.Index, match.Index + value.Length, SpanTypes.ExclusiveExclusive);
                 found = true;
-            }
-            return found;
-        }
-
-        /// <summary>Links the text of a text view, keeping the spans on its text.</summary>
-        public static bool AddLinks(TextView text, MatchOptions mask)
-        {
-            var spannable = text.TextFormatted as ISpannable ?? new SpannableString(text.TextFormatted);
-            var found = AddLinks(spannable, mask);
-            if (found)
-            {
-                text.TextFormatted = spannable;
-                text.MovementMethod = Android.Text.Method.LinkMovementMethod.Instance;
             }
             return found;
         }

@@ -1,50 +1,23 @@
 /*
- * Stand-in for Android.Util of Mono.Android: the screen metrics of the phone played, unit
- * conversion, the log (to standard error) and a least-recently-used cache.
+ * Stand-in for Android.Util of Mono.Android: the screen metrics of the phone played, the unit
+ * types, the log (to standard error) and a least-recently-used cache.
  */
 using System;
 using System.Collections.Generic;
 
 namespace Android.Util
 {
-    public interface IAttributeSet : Android.Runtime.IJavaObject
-    {
-    }
-
     /// <summary>A 1080 by 2400 screen at 420 dpi, unless set otherwise.</summary>
     public class DisplayMetrics : Java.Lang.Object
     {
         public int WidthPixels { get; set; } = 1080;
         public int HeightPixels { get; set; } = 2400;
         public float Density { get; set; } = 2.625f;
-        public int DensityDpi { get; set; } = 420;
-        public float ScaledDensity { get; set; } = 2.625f;
     }
 
     public enum ComplexUnitType
     {
-        Px = 0,
-        Dip = 1,
-        Sp = 2,
-        Pt = 3
-    }
-
-    public static class TypedValue
-    {
-        public static float ApplyDimension(ComplexUnitType unit, float value, DisplayMetrics metrics)
-        {
-            switch (unit)
-            {
-                case ComplexUnitType.Dip:
-                    return value * metrics.Density;
-                case ComplexUnitType.Sp:
-                    return value * metrics.ScaledDensity;
-                case ComplexUnitType.Pt:
-                    return value * metrics.DensityDpi / 72f;
-                default:
-                    return value;
-            }
-        }
+        Dip = 1
     }
 
     public static class Log
@@ -52,12 +25,6 @@ namespace Android.Util
         public static int Debug(string tag, string msg)
         {
             Console.Error.WriteLine("D/" + tag + ": " + msg);
-            return 0;
-        }
-
-        public static int Error(string tag, string msg)
-        {
-            Console.Error.WriteLine("E/" + tag + ": " + msg);
             return 0;
         }
     }
@@ -130,32 +97,6 @@ namespace Android.Util
                     EntryRemoved(true, last.Value.Key, last.Value.Value, null);
                 }
                 return previous;
-            }
-        }
-
-        public Java.Lang.Object Remove(Java.Lang.Object key)
-        {
-            lock (map)
-            {
-                if (!map.TryGetValue(KeyOf(key), out var node))
-                {
-                    return null;
-                }
-                map.Remove(KeyOf(key));
-                order.Remove(node);
-                Size -= SizeOf(node.Value.Key, node.Value.Value);
-                EntryRemoved(false, key, node.Value.Value, null);
-                return node.Value.Value;
-            }
-        }
-
-        public void EvictAll()
-        {
-            lock (map)
-            {
-                map.Clear();
-                order.Clear();
-                Size = 0;
             }
         }
     }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Android.Views of Mono.Android: views and view groups that keep what is set on
- * them (no drawing), the window, menus, measure specs, and the layout inflater, which builds
+ * them (no drawing), the window, menu items, measure specs, and the layout inflater, which builds
  * views from a layout file's XML through the hooks LayoutInflater.LayoutLoader and
  * LayoutInflater.IdResolver.
  */
@@ -11,9 +11,7 @@ using System.Xml.Linq;
 using Android.Content;
 using Android.Content.Res;
 using Android.Graphics.Drawables;
-using Android.OS;
 using Android.Runtime;
-using Android.Util;
 
 namespace Android.Views
 {
@@ -27,44 +25,23 @@ namespace Android.Views
     [Flags]
     public enum GravityFlags
     {
-        NoGravity = 0,
-        CenterHorizontal = 1,
-        Left = 3,
-        Right = 5,
         CenterVertical = 16,
-        Top = 48,
-        Bottom = 80,
         Center = 17,
-        FillHorizontal = 7,
-        FillVertical = 112,
-        Fill = 119,
-        Start = 8388611,
         End = 8388613
     }
 
     public enum TextAlignment
     {
-        Inherit = 0,
-        Gravity = 1,
-        TextStart = 2,
-        TextEnd = 3,
-        Center = 4,
-        ViewStart = 5,
-        ViewEnd = 6
+        Center = 4
     }
 
     public interface IViewParent : IJavaObject
     {
-        IViewParent Parent { get; }
     }
 
     public class ContextThemeWrapper : ContextWrapper
     {
         public ContextThemeWrapper()
-        {
-        }
-
-        public ContextThemeWrapper(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
     }
@@ -80,15 +57,6 @@ namespace Android.Views
             Context = context;
         }
 
-        public View(Context context, IAttributeSet attrs) : this(context)
-        {
-        }
-
-        public View(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
-        {
-            Context = Android.App.Application.Context;
-        }
-
         public Context Context { get; protected set; }
 
         public int Id { get; set; } = NoId;
@@ -99,21 +67,9 @@ namespace Android.Views
 
         public bool Clickable { get; set; }
 
-        public bool Focusable { get; set; }
-
-        public bool FocusableInTouchMode { get; set; }
-
-        public bool Selected { get; set; }
-
-        public bool Activated { get; set; }
-
-        public float Alpha { get; set; } = 1;
-
         public float Elevation { get; set; }
 
         public float TranslationZ { get; set; }
-
-        public float Z => Elevation + TranslationZ;
 
         public void SetZ(float z)
         {
@@ -182,8 +138,6 @@ namespace Android.Views
 
         public bool HasFocus { get; private set; }
 
-        public bool IsFocused => HasFocus;
-
         public ViewTreeObserver ViewTreeObserver { get; } = new ViewTreeObserver();
 
         public View RootView
@@ -200,10 +154,6 @@ namespace Android.Views
         }
 
         public event EventHandler Click;
-
-        public event EventHandler<LongClickEventArgs> LongClick;
-
-        public event EventHandler<TouchEventArgs> Touch;
 
         public event EventHandler<FocusChangeEventArgs> FocusChange;
 
@@ -231,42 +181,10 @@ namespace Android.Views
             return true;
         }
 
-        public bool PerformLongClick()
-        {
-            if (LongClick == null)
-            {
-                return false;
-            }
-            var args = new LongClickEventArgs(true);
-            LongClick(this, args);
-            return args.Handled;
-        }
-
-        public bool DispatchTouchEvent(MotionEvent e)
-        {
-            if (Touch == null)
-            {
-                return OnTouchEvent(e);
-            }
-            var args = new TouchEventArgs(true, e);
-            Touch(this, args);
-            return args.Handled;
-        }
-
-        public virtual bool OnTouchEvent(MotionEvent e)
-        {
-            return false;
-        }
-
         public bool RequestFocus()
         {
             SetFocus(true);
             return true;
-        }
-
-        public void ClearFocus()
-        {
-            SetFocus(false);
         }
 
         void SetFocus(bool focus)
@@ -289,11 +207,6 @@ namespace Android.Views
             return Id == id ? this : null;
         }
 
-        public View FindViewWithTag(Java.Lang.Object tag)
-        {
-            return Find(view => Equals(view.Tag?.ToString(), tag?.ToString()));
-        }
-
         internal virtual View Find(Func<View, bool> match)
         {
             return match(this) ? this : null;
@@ -302,16 +215,6 @@ namespace Android.Views
         public void SetBackgroundColor(Android.Graphics.Color color)
         {
             Background = new ColorDrawable(color);
-        }
-
-        public void SetBackgroundResource(int resId)
-        {
-            Background = new ResourceDrawable(resId);
-        }
-
-        public void SetBackgroundDrawable(Drawable drawable)
-        {
-            Background = drawable;
         }
 
         public void SetPadding(int left, int top, int right, int bottom)
@@ -360,25 +263,10 @@ namespace Android.Views
 
         public bool IsLayoutRequested { get; private set; }
 
-        public void Invalidate()
-        {
-            IsLayoutRequested = true;
-        }
-
         public bool Post(Action action)
         {
             Android.App.MainThread.Run(action);
             return true;
-        }
-
-        public bool PostDelayed(Action action, long delayMillis)
-        {
-            System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(delayMillis)).ContinueWith(_ => Android.App.MainThread.Run(action));
-            return true;
-        }
-
-        protected virtual void OnAttachedToWindow()
-        {
         }
 
         protected virtual void OnDetachedFromWindow()
@@ -394,10 +282,6 @@ namespace Android.Views
         }
 
         protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh)
-        {
-        }
-
-        protected virtual void OnDraw(Android.Graphics.Canvas canvas)
         {
         }
 
@@ -427,40 +311,6 @@ namespace Android.Views
 
             public bool HasFocus { get; }
         }
-
-        public class LongClickEventArgs : EventArgs
-        {
-            public LongClickEventArgs(bool handled)
-            {
-                Handled = handled;
-            }
-
-            public bool Handled { get; set; }
-        }
-
-        public class TouchEventArgs : EventArgs
-        {
-            public TouchEventArgs(bool handled, MotionEvent e)
-            {
-                Handled = handled;
-                Event = e;
-            }
-
-            public bool Handled { get; set; }
-
-            public MotionEvent Event { get; }
-        }
-    }
-
-    /// <summary>A drawable named by its resource id, for SetBackgroundResource.</summary>
-    internal sealed class ResourceDrawable : Drawable
-    {
-        public ResourceDrawable(int resId)
-        {
-            ResourceId = resId;
-        }
-
-        public int ResourceId { get; }
     }
 
     public class ViewGroup : View
@@ -471,24 +321,11 @@ namespace Android.Views
         {
         }
 
-        public ViewGroup(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public ViewGroup(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
         public int ChildCount => children.Count;
 
         public View GetChildAt(int index)
         {
             return index >= 0 && index < children.Count ? children[index] : null;
-        }
-
-        public int IndexOfChild(View child)
-        {
-            return children.IndexOf(child);
         }
 
         public virtual void AddView(View child)
@@ -513,34 +350,12 @@ namespace Android.Views
             }
         }
 
-        public virtual void AddView(View child, LayoutParams parameters)
-        {
-            child.LayoutParameters = parameters;
-            AddView(child);
-        }
-
-        public virtual void AddView(View child, int index, LayoutParams parameters)
-        {
-            child.LayoutParameters = parameters;
-            AddView(child, index);
-        }
-
-        public virtual void AddView(View child, int width, int height)
-        {
-            AddView(child, new LayoutParams(width, height));
-        }
-
         public virtual void RemoveView(View child)
         {
             if (children.Remove(child))
             {
                 child.Parent = null;
             }
-        }
-
-        public void RemoveViewAt(int index)
-        {
-            RemoveView(children[index]);
         }
 
         public virtual void RemoveAllViews()
@@ -576,19 +391,12 @@ namespace Android.Views
         public class LayoutParams : Java.Lang.Object
         {
             public const int MatchParent = -1;
-            public const int FillParent = -1;
             public const int WrapContent = -2;
 
             public LayoutParams(int width, int height)
             {
                 Width = width;
                 Height = height;
-            }
-
-            public LayoutParams(LayoutParams source)
-            {
-                Width = source.Width;
-                Height = source.Height;
             }
 
             public int Width { get; set; }
@@ -602,30 +410,13 @@ namespace Android.Views
             {
             }
 
-            public MarginLayoutParams(LayoutParams source) : base(source)
-            {
-            }
-
-            public int LeftMargin { get; set; }
-            public int TopMargin { get; set; }
             public int RightMargin { get; set; }
-            public int BottomMargin { get; set; }
-
-            public void SetMargins(int left, int top, int right, int bottom)
-            {
-                LeftMargin = left;
-                TopMargin = top;
-                RightMargin = right;
-                BottomMargin = bottom;
-            }
         }
     }
 
     public enum MeasureSpecMode
     {
-        Unspecified = 0,
-        Exactly = 1073741824,
-        AtMost = -2147483648
+        Exactly = 1073741824
     }
 
     /// <summary>A size and a mode packed in one int, as Android packs them.</summary>
@@ -641,11 +432,6 @@ namespace Android.Views
         public static int GetSize(int measureSpec)
         {
             return measureSpec & ~ModeMask;
-        }
-
-        public static MeasureSpecMode GetMode(int measureSpec)
-        {
-            return (MeasureSpecMode)(measureSpec & ModeMask);
         }
     }
 
@@ -663,52 +449,27 @@ namespace Android.Views
     [Flags]
     public enum StatusBarVisibility
     {
-        Visible = 0,
-        Hidden = 1
     }
 
     [Flags]
     public enum SystemUiFlags
     {
         Visible = 0,
-        LowProfile = 1,
         HideNavigation = 2,
-        Fullscreen = 4,
-        LayoutStable = 256,
-        LayoutHideNavigation = 512,
-        LayoutFullscreen = 1024,
-        Immersive = 2048,
-        ImmersiveSticky = 4096,
-        LightStatusBar = 8192
+        ImmersiveSticky = 4096
     }
 
     [Flags]
     public enum WindowManagerFlags
     {
-        KeepScreenOn = 128,
         Fullscreen = 1024,
         ForceNotFullscreen = 2048,
-        Secure = 8192,
-        TranslucentStatus = 67108864,
         DrawsSystemBarBackgrounds = unchecked((int)0x80000000)
-    }
-
-    [Flags]
-    public enum SoftInput
-    {
-        StateUnspecified = 0,
-        StateHidden = 2,
-        StateAlwaysHidden = 3,
-        AdjustUnspecified = 0,
-        AdjustResize = 16,
-        AdjustPan = 32,
-        AdjustNothing = 48
     }
 
     public enum WindowFeatures
     {
-        NoTitle = 1,
-        ActionBar = 8
+        NoTitle = 1
     }
 
     public class WindowManagerLayoutParams : ViewGroup.LayoutParams
@@ -718,10 +479,6 @@ namespace Android.Views
         }
 
         public WindowManagerFlags Flags { get; set; }
-
-        public SoftInput SoftInputMode { get; set; }
-
-        public float ScreenBrightness { get; set; } = -1;
     }
 
     /// <summary>An activity's window: its flags, status bar colour and the root of its views.</summary>
@@ -741,8 +498,6 @@ namespace Android.Views
 
         public Android.Graphics.Color StatusBarColor { get; private set; }
 
-        public HashSet<WindowFeatures> Features { get; } = new HashSet<WindowFeatures>();
-
         public void AddFlags(WindowManagerFlags flags)
         {
             Attributes.Flags |= flags;
@@ -753,169 +508,35 @@ namespace Android.Views
             Attributes.Flags &= ~flags;
         }
 
-        public void SetFlags(WindowManagerFlags flags, WindowManagerFlags mask)
-        {
-            Attributes.Flags = (Attributes.Flags & ~mask) | (flags & mask);
-        }
-
         public void SetStatusBarColor(Android.Graphics.Color color)
         {
             StatusBarColor = color;
-        }
-
-        public void SetSoftInputMode(SoftInput mode)
-        {
-            Attributes.SoftInputMode = mode;
-        }
-
-        public bool RequestFeature(WindowFeatures feature)
-        {
-            return Features.Add(feature);
-        }
-    }
-
-    public interface IWindowManager : IJavaObject
-    {
-        Display DefaultDisplay { get; }
-    }
-
-    internal sealed class WindowManagerImpl : Java.Lang.Object, IWindowManager
-    {
-        public Display DefaultDisplay { get; } = new Display();
-    }
-
-    /// <summary>The screen of the phone played: 1080 by 2400 pixels at 420 dpi.</summary>
-    public class Display : Java.Lang.Object
-    {
-        public void GetMetrics(DisplayMetrics outMetrics)
-        {
-            var metrics = Resources.System.DisplayMetrics;
-            outMetrics.WidthPixels = metrics.WidthPixels;
-            outMetrics.HeightPixels = metrics.HeightPixels;
-            outMetrics.Density = metrics.Density;
-            outMetrics.DensityDpi = metrics.DensityDpi;
         }
     }
 
     public enum MotionEventActions
     {
-        Down = 0,
         Up = 1,
-        Move = 2,
-        Cancel = 3
+        Move = 2
     }
 
     public class MotionEvent : Java.Lang.Object
     {
-        public MotionEvent(MotionEventActions action, float x, float y)
-        {
-            Action = action;
-            X = x;
-            Y = y;
-        }
-
         public MotionEventActions Action { get; }
-
-        public float X { get; }
-
-        public float Y { get; }
-
-        public float GetX()
-        {
-            return X;
-        }
-
-        public float GetY()
-        {
-            return Y;
-        }
     }
 
-    /// <summary>Turns gestures into calls on a listener: a tap is a single tap.</summary>
+    /// <summary>The gesture detector, which the head only names.</summary>
     public class GestureDetector : Java.Lang.Object
     {
-        readonly IOnGestureListener listener;
-
-        public GestureDetector(Context context, IOnGestureListener listener)
-        {
-            this.listener = listener;
-        }
-
-        public bool OnTouchEvent(MotionEvent e)
-        {
-            switch (e.Action)
-            {
-                case MotionEventActions.Down:
-                    return listener.OnDown(e);
-                case MotionEventActions.Up:
-                    return listener.OnSingleTapUp(e);
-                default:
-                    return false;
-            }
-        }
-
-        public interface IOnGestureListener : IJavaObject
-        {
-            bool OnDown(MotionEvent e);
-            bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY);
-            void OnLongPress(MotionEvent e);
-            bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY);
-            void OnShowPress(MotionEvent e);
-            bool OnSingleTapUp(MotionEvent e);
-        }
-
-        public class SimpleOnGestureListener : Java.Lang.Object, IOnGestureListener
-        {
-            public virtual bool OnDown(MotionEvent e)
-            {
-                return false;
-            }
-
-            public virtual bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY)
-            {
-                return false;
-            }
-
-            public virtual void OnLongPress(MotionEvent e)
-            {
-            }
-
-            public virtual bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY)
-            {
-                return false;
-            }
-
-            public virtual void OnShowPress(MotionEvent e)
-            {
-            }
-
-            public virtual bool OnSingleTapUp(MotionEvent e)
-            {
-                return false;
-            }
-        }
     }
 
     public interface IMenuItem : IJavaObject
     {
-        int ItemId { get; }
-        string TitleFormatted { get; }
-        bool IsVisible { get; }
-        IMenuItem SetVisible(bool visible);
-        IMenuItem SetEnabled(bool enabled);
-        View ActionView { get; }
     }
 
     public interface IMenuItemOnMenuItemClickListener : IJavaObject
     {
         bool OnMenuItemClick(IMenuItem item);
-    }
-
-    public interface IMenu : IJavaObject
-    {
-        IMenuItem FindItem(int id);
-        int Size();
-        IMenuItem GetItem(int index);
     }
 
     /// <summary>
@@ -948,22 +569,17 @@ namespace Android.Views
             ["EditText"] = context => new Android.Widget.EditText(context),
             ["Button"] = context => new Android.Widget.Button(context),
             ["ImageView"] = context => new Android.Widget.ImageView(context),
-            ["ImageButton"] = context => new Android.Widget.ImageButton(context),
             ["LinearLayout"] = context => new Android.Widget.LinearLayout(context),
             ["RelativeLayout"] = context => new Android.Widget.RelativeLayout(context),
-            ["FrameLayout"] = context => new Android.Widget.FrameLayout(context),
-            ["ScrollView"] = context => new Android.Widget.ScrollView(context),
             ["ListView"] = context => new Android.Widget.ListView(context),
             ["ProgressBar"] = context => new Android.Widget.ProgressBar(context),
             ["RadioButton"] = context => new Android.Widget.RadioButton(context),
             ["RadioGroup"] = context => new Android.Widget.RadioGroup(context),
-            ["CheckBox"] = context => new Android.Widget.CheckBox(context),
             ["SearchView"] = context => new Android.Widget.SearchView(context),
             ["VideoView"] = context => new Android.Widget.VideoView(context),
             ["WebView"] = context => new Android.Webkit.WebView(context),
             ["Toolbar"] = context => new AndroidX.AppCompat.Widget.Toolbar(context),
             ["AppCompatEditText"] = context => new AndroidX.AppCompat.Widget.AppCompatEditText(context),
-            ["RecyclerView"] = context => new AndroidX.RecyclerView.Widget.RecyclerView(context),
             ["SwipeRefreshLayout"] = context => new AndroidX.SwipeRefreshLayout.Widget.SwipeRefreshLayout(context),
         };
 
@@ -1047,41 +663,22 @@ namespace Android.Views.InputMethods
 {
     public enum ShowFlags
     {
-        Implicit = 1,
         Forced = 2
     }
 
     public enum HideSoftInputFlags
     {
-        None = 0,
-        ImplicitOnly = 1
+        None = 0
     }
 
-    /// <summary>The soft keyboard: whether it is showing, and for which view.</summary>
+    /// <summary>The soft keyboard: whether it is showing.</summary>
     public class InputMethodManager : Java.Lang.Object
     {
         public bool IsActive { get; private set; }
 
-        public View ServedView { get; private set; }
-
-        public bool ShowSoftInput(View view, ShowFlags flags)
-        {
-            IsActive = true;
-            ServedView = view;
-            return true;
-        }
-
         public void ToggleSoftInput(ShowFlags showFlags, HideSoftInputFlags hideFlags)
         {
             IsActive = !IsActive;
-        }
-
-        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags)
-        {
-            var was = IsActive;
-            IsActive = false;
-            ServedView = null;
-            return was;
         }
     }
 }

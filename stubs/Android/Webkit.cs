@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Android.Content;
-using Android.Graphics;
 using Android.Views;
 
 namespace Android.Webkit
@@ -42,8 +41,7 @@ namespace Android.Webkit
         public enum PluginState
         {
             On,
-            OnDemand,
-            Off
+            Off = 2
         }
     }
 
@@ -99,26 +97,12 @@ namespace Android.Webkit
         {
             CacheCleared = true;
         }
-
-        public void EvaluateJavascript(string script, IValueCallback resultCallback)
-        {
-            LastScript = script;
-        }
-
-        public string LastScript { get; private set; }
-    }
-
-    public interface IValueCallback : Android.Runtime.IJavaObject
-    {
-        void OnReceiveValue(Java.Lang.Object value);
     }
 
     public interface IWebResourceRequest : Android.Runtime.IJavaObject
     {
         Android.Net.Uri Url { get; }
         string Method { get; }
-        bool IsForMainFrame { get; }
-        IDictionary<string, string> RequestHeaders { get; }
     }
 
     /// <summary>A request a page makes, for the client's callbacks.</summary>
@@ -134,7 +118,6 @@ namespace Android.Webkit
         public Android.Net.Uri Url { get; }
         public string Method { get; }
         public bool IsForMainFrame { get; }
-        public IDictionary<string, string> RequestHeaders { get; } = new Dictionary<string, string>();
     }
 
     public class WebResourceResponse : Java.Lang.Object
@@ -164,11 +147,7 @@ namespace Android.Webkit
 
     public enum ClientError
     {
-        Unknown = -1,
-        HostLookup = -2,
-        Connect = -6,
-        Timeout = -8,
-        BadUrl = -12
+        Timeout = -8
     }
 
     public class WebResourceError : Java.Lang.Object
@@ -189,15 +168,6 @@ namespace Android.Webkit
         public virtual bool ShouldOverrideUrlLoading(WebView view, IWebResourceRequest request)
         {
             return false;
-        }
-
-        public virtual bool ShouldOverrideUrlLoading(WebView view, string url)
-        {
-            return false;
-        }
-
-        public virtual void OnPageStarted(WebView view, string url, Bitmap favicon)
-        {
         }
 
         public virtual void OnPageFinished(WebView view, string url)
@@ -224,28 +194,10 @@ namespace Android.Webkit
 
     public class JsResult : Java.Lang.Object
     {
-        public bool? Confirmed { get; private set; }
-
-        public void Confirm()
-        {
-            Confirmed = true;
-        }
-
-        public void Cancel()
-        {
-            Confirmed = false;
-        }
     }
 
     public class JsPromptResult : JsResult
     {
-        public string Result { get; private set; }
-
-        public void Confirm(string result)
-        {
-            Result = result;
-            Confirm();
-        }
     }
 
     public class ConsoleMessage : Java.Lang.Object
@@ -260,11 +212,6 @@ namespace Android.Webkit
         public string Text { get; }
         public string SourceId { get; }
         public int LineNumber { get; }
-
-        public string Message()
-        {
-            return Text;
-        }
     }
 
     public static class GeolocationPermissions
@@ -348,25 +295,12 @@ namespace Android.Webkit
             }
         }
 
-        public string GetCookie(string url)
-        {
-            lock (cookies)
-            {
-                return cookies.TryGetValue(HostOf(url), out var set) ? string.Join("; ", set.Values) : null;
-            }
-        }
-
         public void RemoveAllCookie()
         {
             lock (cookies)
             {
                 cookies.Clear();
             }
-        }
-
-        public void RemoveAllCookies(IValueCallback callback)
-        {
-            RemoveAllCookie();
         }
 
         /// <summary>Cookies are kept in memory only: there is nothing to write.</summary>

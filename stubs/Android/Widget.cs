@@ -26,14 +26,6 @@ namespace Android.Widget
         {
         }
 
-        public TextView(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public TextView(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
         public virtual string Text
         {
             get => text;
@@ -71,8 +63,6 @@ namespace Android.Widget
 
         public TextUtils.TruncateAt Ellipsize { get; set; }
 
-        public GravityFlags Gravity { get; set; }
-
         public Typeface Typeface { get; private set; }
 
         public TypefaceStyle TypefaceStyle { get; private set; }
@@ -84,10 +74,6 @@ namespace Android.Widget
         public Color LinkTextColor { get; private set; }
 
         public IMovementMethod MovementMethod { get; set; }
-
-        public InputTypes InputType { get; set; }
-
-        public bool LinksClickable { get; set; } = true;
 
         public event EventHandler<TextChangedEventArgs> TextChanged;
 
@@ -101,11 +87,6 @@ namespace Android.Widget
         public void SetText(Java.Lang.ICharSequence value, BufferType type)
         {
             TextFormatted = value;
-        }
-
-        public void SetText(int resId)
-        {
-            Text = Context.Resources.GetString(resId);
         }
 
         public void SetTextColor(Color color)
@@ -144,26 +125,9 @@ namespace Android.Widget
             MaxLines = singleLine ? 1 : int.MaxValue;
         }
 
-        public void SetLines(int lines)
-        {
-            MaxLines = lines;
-        }
-
-        public void SetGravity(GravityFlags gravity)
-        {
-            Gravity = gravity;
-        }
-
-        public void SetInputType(InputTypes type)
-        {
-            InputType = type;
-        }
-
         public enum BufferType
         {
-            Normal = 0,
-            Spannable = 1,
-            Editable = 2
+            Spannable = 1
         }
     }
 
@@ -172,30 +136,11 @@ namespace Android.Widget
         public EditText(Context context) : base(context)
         {
         }
-
-        public EditText(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public void SetSelection(int index)
-        {
-            SelectionStart = index;
-        }
-
-        public int SelectionStart { get; private set; }
     }
 
     public class Button : TextView
     {
         public Button(Context context) : base(context)
-        {
-        }
-
-        public Button(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public Button(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
     }
@@ -250,13 +195,6 @@ namespace Android.Widget
         }
     }
 
-    public class CheckBox : CompoundButton
-    {
-        public CheckBox(Context context) : base(context)
-        {
-        }
-    }
-
     public class RadioButton : CompoundButton
     {
         public RadioButton(Context context) : base(context)
@@ -279,40 +217,12 @@ namespace Android.Widget
         {
         }
 
-        public LinearLayout(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public Orientation Orientation { get; set; }
-
         public GravityFlags Gravity { get; private set; }
 
         public void SetGravity(GravityFlags gravity)
         {
             Gravity = gravity;
         }
-
-        public new class LayoutParams : MarginLayoutParams
-        {
-            public LayoutParams(int width, int height) : base(width, height)
-            {
-            }
-
-            public LayoutParams(int width, int height, float weight) : base(width, height)
-            {
-                Weight = weight;
-            }
-
-            public float Weight { get; set; }
-
-            public GravityFlags Gravity { get; set; }
-        }
-    }
-
-    public enum Orientation
-    {
-        Horizontal = 0,
-        Vertical = 1
     }
 
     /// <summary>The only child is kept checked: checking one unchecks the others.</summary>
@@ -372,37 +282,12 @@ namespace Android.Widget
         {
         }
 
-        public FrameLayout(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public FrameLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
         public new class LayoutParams : MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height)
             {
             }
-
-            public GravityFlags Gravity { get; set; }
         }
-    }
-
-    public enum LayoutRules
-    {
-        LeftOf = 0,
-        RightOf = 1,
-        Above = 2,
-        Below = 3,
-        AlignParentLeft = 9,
-        AlignParentTop = 10,
-        AlignParentRight = 11,
-        AlignParentBottom = 12,
-        CenterInParent = 13,
-        CenterHorizontal = 14,
-        CenterVertical = 15
     }
 
     public class RelativeLayout : ViewGroup
@@ -411,67 +296,17 @@ namespace Android.Widget
         {
         }
 
-        public RelativeLayout(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
         public new class LayoutParams : MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height)
             {
             }
-
-            public Dictionary<LayoutRules, int> Rules { get; } = new Dictionary<LayoutRules, int>();
-
-            public void AddRule(LayoutRules verb)
-            {
-                Rules[verb] = -1;
-            }
-
-            public void AddRule(LayoutRules verb, int subject)
-            {
-                Rules[verb] = subject;
-            }
         }
-    }
-
-    public class ScrollView : FrameLayout
-    {
-        public ScrollView(Context context) : base(context)
-        {
-        }
-
-        public int ScrollY { get; private set; }
-
-        public void ScrollTo(int x, int y)
-        {
-            ScrollY = y;
-        }
-
-        public bool FullScroll(FocusSearchDirection direction)
-        {
-            ScrollY = direction == FocusSearchDirection.Down ? int.MaxValue : 0;
-            return true;
-        }
-    }
-
-    public enum FocusSearchDirection
-    {
-        Up = 33,
-        Down = 130
     }
 
     public class ImageView : View
     {
         public ImageView(Context context) : base(context)
-        {
-        }
-
-        public ImageView(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public ImageView(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
 
@@ -481,8 +316,6 @@ namespace Android.Widget
         public int ImageResource { get; private set; }
 
         public Android.Net.Uri ImageUri { get; private set; }
-
-        public ScaleType ScaleType { get; set; }
 
         public void SetImageDrawable(Drawable drawable)
         {
@@ -513,11 +346,6 @@ namespace Android.Widget
             ForegroundGravity = gravity;
         }
 
-        public void SetScaleType(ScaleType scaleType)
-        {
-            ScaleType = scaleType;
-        }
-
         sealed class ResourceImage : Drawable
         {
             public ResourceImage(int resId)
@@ -529,51 +357,19 @@ namespace Android.Widget
         }
     }
 
-    public enum ScaleType
-    {
-        Matrix,
-        FitXy,
-        FitStart,
-        FitCenter,
-        FitEnd,
-        Center,
-        CenterCrop,
-        CenterInside
-    }
-
-    public class ImageButton : ImageView
-    {
-        public ImageButton(Context context) : base(context)
-        {
-        }
-    }
-
     public class ProgressBar : View
     {
         public ProgressBar(Context context) : base(context)
         {
         }
 
-        public ProgressBar(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs)
-        {
-        }
-
         public int Progress { get; set; }
 
-        public int Max { get; set; } = 100;
-
-        public bool Indeterminate { get; set; }
-
         public ColorStateList ProgressTintList { get; set; }
-
-        public Drawable ProgressDrawable { get; set; }
-
-        public Drawable IndeterminateDrawable { get; set; }
     }
 
     public enum ToastLength
     {
-        Short = 0,
         Long = 1
     }
 
@@ -600,11 +396,6 @@ namespace Android.Widget
             return new Toast(context, text, duration);
         }
 
-        public static Toast MakeText(Context context, Java.Lang.ICharSequence text, ToastLength duration)
-        {
-            return new Toast(context, text?.ToString(), duration);
-        }
-
         public GravityFlags Gravity { get; private set; }
 
         public void SetGravity(GravityFlags gravity, int xOffset, int yOffset)
@@ -624,14 +415,11 @@ namespace Android.Widget
     public interface IAdapter : IJavaObject
     {
         int Count { get; }
-        Java.Lang.Object GetItem(int position);
-        long GetItemId(int position);
         View GetView(int position, View convertView, ViewGroup parent);
     }
 
     public interface IListAdapter : IAdapter
     {
-        bool IsEnabled(int position);
     }
 
     /// <summary>A list adapter. Observers are told of changes by NotifyDataSetChanged.</summary>
@@ -640,10 +428,6 @@ namespace Android.Widget
         internal event EventHandler Changed;
 
         protected BaseAdapter()
-        {
-        }
-
-        protected BaseAdapter(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
 
@@ -659,17 +443,6 @@ namespace Android.Widget
         {
             return true;
         }
-
-        public virtual bool HasStableIds => false;
-
-        public virtual int ViewTypeCount => 1;
-
-        public virtual int GetItemViewType(int position)
-        {
-            return 0;
-        }
-
-        public bool IsEmpty => Count == 0;
 
         public virtual void NotifyDataSetChanged()
         {
@@ -713,19 +486,11 @@ namespace Android.Widget
     {
         readonly List<T> items;
 
-        public ArrayAdapter(Context context, int resource) : this(context, resource, new List<T>())
-        {
-        }
-
         public ArrayAdapter(Context context, int resource, IList<T> objects)
         {
             Context = context;
             this.resource = resource;
             items = new List<T>(objects);
-        }
-
-        public ArrayAdapter(Context context, int resource, T[] objects) : this(context, resource, (IList<T>)objects)
-        {
         }
 
         public Context Context { get; }
@@ -746,12 +511,6 @@ namespace Android.Widget
             return items[position];
         }
 
-        public void Add(T item)
-        {
-            items.Add(item);
-            NotifyDataSetChanged();
-        }
-
         public void AddAll(ICollection<T> collection)
         {
             items.AddRange(collection);
@@ -762,11 +521,6 @@ namespace Android.Widget
         {
             items.Clear();
             NotifyDataSetChanged();
-        }
-
-        public int GetPosition(T item)
-        {
-            return items.IndexOf(item);
         }
 
         public override View GetView(int position, View convertView, ViewGroup parent)
@@ -782,37 +536,20 @@ namespace Android.Widget
         Filter Filter { get; }
     }
 
-    /// <summary>Filters an adapter's items: InvokeFilter runs PerformFiltering then PublishResults.</summary>
+    /// <summary>Filters an adapter's items: PerformFiltering, then PublishResults.</summary>
     public abstract class Filter : Java.Lang.Object
     {
         protected abstract FilterResults PerformFiltering(Java.Lang.ICharSequence constraint);
 
         protected abstract void PublishResults(Java.Lang.ICharSequence constraint, FilterResults results);
 
-        public void InvokeFilter(string constraint)
-        {
-            var text = constraint == null ? null : new Java.Lang.String(constraint);
-            PublishResults(text, PerformFiltering(text));
-        }
-
-        public void InvokeFilter(Java.Lang.ICharSequence constraint)
-        {
-            PublishResults(constraint, PerformFiltering(constraint));
-        }
-
         public class FilterResults : Java.Lang.Object
         {
-            public int Count { get; set; }
-
-            public Java.Lang.Object Values { get; set; }
         }
     }
 
     public enum ScrollState
     {
-        Idle = 0,
-        TouchScroll = 1,
-        Fling = 2
     }
 
     public abstract class AdapterView : ViewGroup
@@ -869,10 +606,6 @@ namespace Android.Widget
 
         public IRecyclerListener RecyclerListener { get; private set; }
 
-        public int FirstVisiblePosition { get; private set; }
-
-        public int LastVisiblePosition => (adapter?.Count ?? 0) - 1;
-
         public int Count => adapter?.Count ?? 0;
 
         public void SetOnScrollListener(IOnScrollListener listener)
@@ -899,20 +632,6 @@ namespace Android.Widget
             }
         }
 
-        /// <summary>Scrolls so that position is the first row; the scroll listener hears of it.</summary>
-        public void SetSelection(int position)
-        {
-            FirstVisiblePosition = Math.Max(0, Math.Min(position, Count - 1));
-            scrollListener?.OnScrollStateChanged(this, ScrollState.TouchScroll);
-            scrollListener?.OnScroll(this, FirstVisiblePosition, Count - FirstVisiblePosition, Count);
-            scrollListener?.OnScrollStateChanged(this, ScrollState.Idle);
-        }
-
-        public void SmoothScrollToPosition(int position)
-        {
-            SetSelection(position);
-        }
-
         public interface IOnScrollListener : IJavaObject
         {
             void OnScroll(AbsListView view, int firstVisibleItem, int visibleItemCount, int totalItemCount);
@@ -927,43 +646,8 @@ namespace Android.Widget
 
     public class ListView : AbsListView
     {
-        readonly List<View> headers = new List<View>();
-        readonly List<View> footers = new List<View>();
-
         public ListView(Context context) : base(context)
         {
-        }
-
-        public ListView(Context context, IAttributeSet attrs) : base(context)
-        {
-        }
-
-        public Drawable Divider { get; set; }
-
-        public int DividerHeight { get; set; }
-
-        public int HeaderViewsCount => headers.Count;
-
-        public int FooterViewsCount => footers.Count;
-
-        public void AddHeaderView(View view)
-        {
-            headers.Add(view);
-        }
-
-        public void AddFooterView(View view)
-        {
-            footers.Add(view);
-        }
-
-        public bool RemoveHeaderView(View view)
-        {
-            return headers.Remove(view);
-        }
-
-        public bool RemoveFooterView(View view)
-        {
-            return footers.Remove(view);
         }
     }
 
@@ -1083,11 +767,6 @@ namespace Android.Widget
             preparedListener?.OnPrepared(new Android.Media.MediaPlayer());
         }
 
-        public void SetVideoPath(string path)
-        {
-            SetVideoURI(Android.Net.Uri.Parse(path));
-        }
-
         public void SetMediaController(MediaController controller)
         {
             MediaController = controller;
@@ -1148,19 +827,9 @@ namespace Android.Widget
             AnchorView = view;
         }
 
-        public void Show()
-        {
-            IsShowing = true;
-        }
-
         public void Show(int timeout)
         {
             IsShowing = true;
-        }
-
-        public void Hide()
-        {
-            IsShowing = false;
         }
     }
 
