@@ -15,6 +15,11 @@ namespace Xamarin.Auth
 {
     public class Account
     {
+        /// <summary>For the account store, which reads accounts back from its file.</summary>
+        public Account()
+        {
+        }
+
         public Account(string username, IDictionary<string, string> properties)
         {
             Username = username;

@@ -1,8 +1,9 @@
 /*
  * Stand-in for the phone's Xamarin.Forms platform: one main thread that runs, in order, what
  * BeginInvokeOnMainThread posts; timers whose callbacks run on it; named font sizes; the runtime
- * platform "Android"; and the system resources that a new Application needs. No renderer runs:
- * pages stay Xamarin.Forms elements, which the device shows as text.
+ * platform "Android"; the system resources that a new Application needs; and a synchronization
+ * context, so that the app's awaits come back to the main thread as on the phone. No renderer
+ * runs: pages stay Xamarin.Forms elements, which the device shows as text.
  */
 using System;
 using System.Collections.Concurrent;
@@ -56,8 +57,14 @@ namespace Device
             return Current;
         }
 
+        /// <summary>
+        /// Takes what Device.OpenUri opens (set by the phone); printed when unset.
+        /// </summary>
+        public static Action<Uri> UriOpener { get; set; }
+
         void Loop()
         {
+            SynchronizationContext.SetSynchronizationContext(new MainContext(this));
             foreach (var action in queue.GetConsumingEnumerable())
             {
                 try
@@ -66,10 +73,18 @@ namespace Device
                 }
                 catch (Exception e)
                 {
-                    Errors.Enqueue(e);
-                    Console.Error.WriteLine("main thread: " + e);
+                    Report(e);
                 }
             }
+        }
+
+        /// <summary>
+        /// Keeps and prints an error that the app's code threw on the main thread.
+        /// </summary>
+        public void Report(Exception e)
+        {
+            Errors.Enqueue(e);
+            Console.Error.WriteLine("main thread: " + e);
         }
 
         /// <summary>
@@ -93,6 +108,18 @@ namespace Device
         public void Settle()
         {
             Run(() => true);
+        }
+
+        /// <summary>
+        /// Waits, at most the timeout, until the main thread has run everything posted before
+        /// this call; false when it did not get there.
+        /// </summary>
+        public bool Settle(TimeSpan timeout)
+        {
+            if (!IsInvokeRequired) return true;
+            var done = new ManualResetEventSlim();
+            queue.Add(done.Set);
+            return done.Wait(timeout);
         }
 
         public bool IsInvokeRequired => Thread.CurrentThread != mainThread;
@@ -166,7 +193,8 @@ namespace Device
 
         public void OpenUriAction(Uri uri)
         {
-            Console.WriteLine("open " + uri);
+            if (UriOpener != null) UriOpener(uri);
+            else Console.WriteLine("open " + uri);
         }
 
         public void StartTimer(TimeSpan interval, Func<bool> callback)
@@ -190,6 +218,34 @@ namespace Device
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)
         {
             return new SizeRequest(new Size(Math.Min(widthConstraint, 360), Math.Min(heightConstraint, 40)));
+        }
+
+        /// <summary>
+        /// The main thread's context: what an await posts back runs on the main thread.
+        /// </summary>
+        sealed class MainContext : SynchronizationContext
+        {
+            readonly PhonePlatform platform;
+
+            public MainContext(PhonePlatform platform)
+            {
+                this.platform = platform;
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                platform.BeginInvokeOnMainThread(() => d(state));
+            }
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                platform.Run(() => { d(state); return true; });
+            }
+
+            public override SynchronizationContext CreateCopy()
+            {
+                return this;
+            }
         }
 
         sealed class AppStore : IIsolatedStorageFile

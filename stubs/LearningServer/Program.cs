@@ -58,6 +58,7 @@ namespace LearningServer
             SignIn.Map(app, state);
             AppStart.Map(app, state);
             LearningObjects.Map(app, state);
+            Home.Map(app, state);
             app.MapFallback((HttpContext c) =>
             {
                 Console.Error.WriteLine("LearningServer: not served: " + c.Request.Method + " " + c.Request.Path + c.Request.QueryString);

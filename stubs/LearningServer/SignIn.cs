@@ -22,7 +22,7 @@ namespace LearningServer
             app.MapGet("/primeapi/v2/users/{email}/accounts", (HttpContext c, string email) =>
                 Locked(state, () => Accounts(c, state, email, false, true)));
             app.MapGet("/login-app/accounts", (HttpContext c) => Locked(state, () =>
-                Accounts(c, state, Web.Query(c, "email"), Web.Query(c, "onlyActive") == "true", Web.Query(c, "socialEnabledAccounts") != "false")));
+                Accounts(c, state, Web.Query(c, "email"), Web.Query(c, "onlyActive") == "true", Web.Query(c, "socialEnabledAccounts") != "false", true)));
             app.MapGet("/oauth/o/authorize", (HttpContext c) => Locked(state, () => Authorize(c, state)));
             app.MapPost("/oauth/token", async (HttpContext c) =>
             {
@@ -56,7 +56,7 @@ namespace LearningServer
         /// account picker shows; onlyActive drops inactive accounts and users, social=false drops
         /// the accounts that sign in through a social network.
         /// </summary>
-        static IResult Accounts(HttpContext c, LearningState state, string email, bool onlyActive, bool social)
+        static IResult Accounts(HttpContext c, LearningState state, string email, bool onlyActive, bool social, bool domains = false)
         {
             email = (email ?? "").Trim();
             var users = state.All("user").Where(u => string.Equals(LearningState.Str(u["email"]), email, StringComparison.OrdinalIgnoreCase))
@@ -73,9 +73,17 @@ namespace LearningServer
                 {
                     if (account["attributes"]?[field] is JsonNode value) attributes[field] = value.DeepClone();
                 }
-                data.Add(new JsonObject { ["id"] = LearningState.Str(account["id"]), ["type"] = "account", ["attributes"] = attributes });
+                data.Add(domains
+                    ? new JsonObject
+                    {
+                        ["id"] = LearningState.Str(account["id"]), ["name"] = attributes["name"]?.DeepClone(), ["host"] = attributes["host"]?.DeepClone(),
+                        ["login"] = attributes["loginUrl"]?.DeepClone(), ["logo"] = attributes["logoUrl"]?.DeepClone(),
+                        ["loginInBrowser"] = attributes["loginInBrowser"]?.DeepClone(), ["disabledApps"] = attributes["disabledApps"]?.DeepClone()
+                    }
+                    : new JsonObject { ["id"] = LearningState.Str(account["id"]), ["type"] = "account", ["attributes"] = attributes });
             }
-            return Web.Json(c, new JsonObject { ["data"] = data });
+            // The sign-in host's common form is a plain array of domain records.
+            return domains ? Web.Json(c, data) : Web.Json(c, new JsonObject { ["data"] = data });
         }
 
         /// <summary>

@@ -27,6 +27,7 @@ namespace CaptivatePrime.Model
                 .Select(x => x.Item3 == null ? Color.LightGray : Helper.Instance.GetRandomTileColor(x.Item1, x.Item2.ToString(), x.Item3)).ToProperty(this, x => x.TileColor);
         }
         [DataMember]
+        [JsonProperty("name")]
         public string Name
         {
             get { return _name; }

@@ -59,7 +59,7 @@ namespace CaptivatePrime.Utils
 
         public string getUserID()
         {
-            return Read("userId");
+            return Read("userId") ?? "";
         }
 
         public string getAccountId()
