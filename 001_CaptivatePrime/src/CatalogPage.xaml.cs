@@ -715,9 +715,6 @@ namespace CaptivatePrime
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
-            // Setting this page as the app's root page on every binding-context change replaces
-            // the whole navigation stack, so any pages pushed above it are dropped.
-            Xamarin.Forms.Application.Current.MainPage = this;
             catalogList.ItemsSource = LearnerViewModel?.ListItemSource;
 
             recommList.ItemsSource = LearnerViewModel?.RecListItemSource;
