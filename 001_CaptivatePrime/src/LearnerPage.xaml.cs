@@ -241,12 +241,6 @@ namespace CaptivatePrime
 
         }
 
-        ~LearnerPage()
-        {
-            if (!isDisposed)
-                Dispose();
-        }
-
         ReactiveList<IDisposable> Set { get; } = new ReactiveList<IDisposable>() { ChangeTrackingEnabled = true };
 
         ReactiveList<IDisposable> FilterSet { get; } = new ReactiveList<IDisposable>() { ChangeTrackingEnabled = true };

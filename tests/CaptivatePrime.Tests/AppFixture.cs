@@ -1,15 +1,17 @@
 /*
- * What the tests share: the learning server stand-in on a free loopback port, the phone's
- * Xamarin.Forms platform, a data folder of their own, and the app's secure storage.
+ * What the tests share: the learning server stand-in on a free loopback port, a data folder of
+ * their own, and the app started on the phone stand-in as its launcher starts it.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 using CaptivatePrime.Services;
+using Device;
 using Xamarin.Forms;
 using Xunit;
 
@@ -19,7 +21,9 @@ namespace CaptivatePrime.Tests
     {
         public LearningServer.LearningServerHost Server { get; }
 
-        public SecuredData SecuredData { get; } = new SecuredData();
+        public string DataFolder { get; }
+
+        public Phone Phone { get; private set; }
 
         /// <summary>
         /// Follows no redirect, as the phone's browser hands the app's own scheme to the app.
@@ -30,16 +34,39 @@ namespace CaptivatePrime.Tests
         {
             Server = LearningServer.LearningServerHost.Start();
             Environment.SetEnvironmentVariable("CAPTIVATEPRIME_SERVER", Server.BaseUrl);
-            var data = Path.Combine(Path.GetTempPath(), "captivateprime-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(data);
-            Environment.SetEnvironmentVariable("CAPTIVATEPRIME_DATA", data);
-            global::Device.PhonePlatform.Init();
-            DependencyService.RegisterSingleton<ISecuredDataProvider>(SecuredData);
+            DataFolder = Path.Combine(Path.GetTempPath(), "captivateprime-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DataFolder);
+            Environment.SetEnvironmentVariable("CAPTIVATEPRIME_DATA", DataFolder);
+            Phone = Phone.Start();
         }
+
+        /// <summary>Closes the app and launches it again.</summary>
+        public Phone Restart()
+        {
+            Phone.Dispose();
+            return Phone = Phone.Start();
+        }
+
+        /// <summary>The number the screen gives the item that shows the text.</summary>
+        public static int Number(string screen, string text)
+        {
+            return Regex.Matches(screen, @"\[(\d+)\] ([^\[\n·]*)").Where(m => m.Groups[2].Value.Contains(text))
+                .Select(m => int.Parse(m.Groups[1].Value)).First();
+        }
+
+        public static ISecuredDataProvider SecuredData => DependencyService.Get<ISecuredDataProvider>();
 
         public void SignOut()
         {
             SecuredData.Clear("captivatePrimeMobile");
+        }
+
+        /// <summary>Moves the stored access token past its expiry, as time passing would.</summary>
+        public static void Expire()
+        {
+            var auth = SecuredData.Retreive("captivatePrimeMobile", "AuthDetails");
+            auth["expiresAt"] = DateTimeOffset.UtcNow.AddMinutes(-1).ToString("o");
+            SecuredData.Store("AuthDetails", "captivatePrimeMobile", auth);
         }
 
         public Task<HttpResponseMessage> Get(string path, string authorization)
@@ -51,6 +78,7 @@ namespace CaptivatePrime.Tests
 
         public void Dispose()
         {
+            Phone.Dispose();
             Server.Dispose();
         }
     }
@@ -58,47 +86,5 @@ namespace CaptivatePrime.Tests
     [CollectionDefinition("app")]
     public class AppCollection : ICollectionFixture<AppFixture>
     {
-    }
-
-    /// <summary>
-    /// Secure storage as the phone keeps it, in memory; Expire moves the stored access token past
-    /// its expiry, as time passing would.
-    /// </summary>
-    public sealed class SecuredData : ISecuredDataProvider
-    {
-        readonly Dictionary<string, Dictionary<string, string>> records = new Dictionary<string, Dictionary<string, string>>();
-
-        public Dictionary<string, string> Retreive(string providerName, string userId)
-        {
-            lock (records)
-                return records.TryGetValue(providerName + "/" + userId, out var record) ? new Dictionary<string, string>(record) : new Dictionary<string, string>();
-        }
-
-        public void Store(string userId, string providerName, IDictionary<string, string> data)
-        {
-            lock (records) records[providerName + "/" + userId] = new Dictionary<string, string>(data);
-        }
-
-        public void Clear(string providerName, string accountKey = null)
-        {
-            lock (records) records.Keys.Where(k => k.StartsWith(providerName + "/") && (accountKey == null || k == providerName + "/" + accountKey)).ToList().ForEach(k => records.Remove(k));
-        }
-
-        public void StoreRecord(string tokenName, string tokenValue)
-        {
-            Store(tokenName, "records", new Dictionary<string, string> { { "value", tokenValue } });
-        }
-
-        public string RetrieveRecord(string tokenName)
-        {
-            return Retreive("records", tokenName).TryGetValue("value", out var value) ? value : null;
-        }
-
-        public void Expire()
-        {
-            var auth = Retreive("captivatePrimeMobile", "AuthDetails");
-            auth["expiresAt"] = DateTimeOffset.UtcNow.AddMinutes(-1).ToString("o");
-            Store("AuthDetails", "captivatePrimeMobile", auth);
-        }
     }
 }

@@ -40,7 +40,7 @@ namespace CaptivatePrime.Tests
             var first = authorize.getAuthForHeader();
             Assert.Equal(HttpStatusCode.OK, (await app.Get("/primeapi/v2/user", first)).StatusCode);
 
-            app.SecuredData.Expire();
+            AppFixture.Expire();
             var refreshed = authorize.getAuthForHeader(false);
 
             Assert.NotEqual(first, refreshed);

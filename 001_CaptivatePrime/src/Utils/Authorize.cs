@@ -34,6 +34,8 @@ namespace CaptivatePrime.Utils
 
         Authorize()
         {
+            // The drawer's sign-out reads the tokens to revoke, then tells "UserSignOut".
+            MessagingCenter.Subscribe<string>(this, "UserSignOut", _ => ClearAndInvalidateData());
         }
 
         ISecuredDataProvider Provider => DependencyService.Get<ISecuredDataProvider>();
@@ -189,7 +191,7 @@ namespace CaptivatePrime.Utils
         }
 
         /// <summary>
-        /// Revokes the user's tokens on the server; the local sign-in data is cleared by the caller.
+        /// Revokes the user's tokens on the server; the local sign-in data is cleared on "UserSignOut".
         /// </summary>
         public async Task signOutAsync(string accessToken, string refreshToken)
         {
