@@ -48,6 +48,7 @@ namespace CaptivatePrime.Tests
         {
             app.SignOut();
             var phone = app.Restart();
+            Assert.Contains("[1] entry (Email address)", phone.Screen());
             phone.Tap(AppFixture.Number(phone.Screen(), "Continue"));
             Assert.Contains("Enter a valid email address.", phone.Screen());
             phone.Tap(1);
