@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 
 using CaptivatePrime.Services;
@@ -45,6 +46,23 @@ namespace CaptivatePrime.Tests
         {
             Phone.Dispose();
             return Phone = Phone.Start();
+        }
+
+        /// <summary>
+        /// Signs in from a fresh start through the app's pages, picking the account when the address
+        /// has several; returns once the home screen shows.
+        /// </summary>
+        public Phone SignIn(string email, string account = null)
+        {
+            SignOut();
+            var phone = Restart();
+            phone.Type(1, email);
+            if (account != null)
+            {
+                phone.Tap(Number(phone.WaitFor(account), account));
+            }
+            Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen || phone.CurrentPage is HomeScreenImmersive, 30000), phone.Screen());
+            return phone;
         }
 
         /// <summary>The number the screen gives the item that shows the text.</summary>
