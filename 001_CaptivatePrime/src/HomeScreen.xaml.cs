@@ -170,6 +170,9 @@ namespace CaptivatePrime
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            // The view model loads its data (user, badge, skill, counts, first page of the list)
+            // on every appearance; the skeleton shows until the first results arrive.
+            ViewModel.Refresh();
             // When neither the tinted catalogue layout nor the search area is showing, the search
             // state is reset before the page reappears.
             if (!TintedBackgroundLayout.IsVisible && !SearchArea.IsVisible)
@@ -637,9 +640,9 @@ namespace CaptivatePrime
             this.WhenActivated(disposable =>
             {
                 this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo.PointsEarned, v => v.PointsEarned.Text);
-                // Formats the greeting from the first name; this converter runs with whatever
-                // UserObjInfo holds, including null.
-                this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo, v => v.WelcomeLabel.Text, x => String.Format(AppResources.Hi, x?.FirstName)).DisposeWith(disposable);
+                // Formats the greeting from the first name; it follows the user's Name, which the
+                // server's answer fills in after the cached user is shown.
+                this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo.Name, v => v.WelcomeLabel.Text, x => String.Format(AppResources.Hi, ViewModel.UserObjInfo?.FirstName)).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo.PointsEarned, v => v.PointsEarned.Text).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.ListDoughnut, v => v.donutview.ItemsSource).DisposeWith(disposable);
                 this.Bind(this.ViewModel, vm => vm.DoughnutSelectedItem, v => v.donutview.SelectedItem);

@@ -269,6 +269,12 @@ namespace CaptivatePrime
             InitScrollToFirstCard();
             InitAnnouncementCards();
             InitAppearedFlag();
+            // The account's page setting names the widgets that the page loads and shows.
+            var account = DataStore.Instance.getAccountInfoIfExistsSync();
+            if (!string.IsNullOrEmpty(account?.PageSetting))
+            {
+                parsePageSetting(account.PageSetting);
+            }
             // Each list takes the card template that binds its commands through that list.
             masthead_ann.ItemTemplate = new DataTemplate(LoadMastheadAnnouncementTemplate);
             RecentlyVisitedList_rv.ItemTemplate = LoadRecentlyVisitedTemplate();
@@ -2546,6 +2552,8 @@ namespace CaptivatePrime
             BindDataTemplateViewModels();
 
             base.OnAppearing();
+            // The view model loads the widgets' data on every appearance, as the classic home does.
+            ViewModel.Refresh();
             // The view model is sent on every appearance, not just the first.
             MessagingCenter.Send(this.ViewModel, Constants.ChangeBackground);
 

@@ -147,11 +147,13 @@ namespace CaptivatePrime
     /// <summary>
     /// The empty state of a learner with no learning yet: the new-user message and a link to the
     /// catalogue (the page's BrowseToCatalogCommand, reached through the inherited binding context).
+    /// It shows only while the page's IsEmptyStateForNewUser is true.
     /// </summary>
     public class NewUserView : ContentView
     {
         public NewUserView()
         {
+            this.SetBinding(IsVisibleProperty, "IsEmptyStateForNewUser");
             var browse = new Button { Text = Strings.Explore };
             browse.SetBinding(Button.CommandProperty, "BrowseToCatalogCommand");
             Content = new StackLayout

@@ -3,7 +3,8 @@
  * labels, buttons, entries, switches, pickers, web views, list rows made from their templates,
  * table cells, anything with a tap gesture, toolbar items), or a dialog, the browser or the home
  * screen. Each thing that can be tapped or typed into gets a number, which the commands use.
- * Showing a page also raises its Appearing (and the one it replaced, Disappearing), as a phone does.
+ * Showing a page also raises its Appearing (and the one it replaced, Disappearing), as a phone does,
+ * and a list row its ItemAppearing the first time the row is shown.
  */
 using System;
 using System.Collections;
@@ -513,7 +514,8 @@ namespace Device
         void Row(Cell cell, Action tap, ListView list, ref int count, string mark)
         {
             count++;
-            if (list != null && count <= 10 && appeared.Add(cell))
+            // The text screen shows every row, so each row appears once, when it is first shown.
+            if (list != null && appeared.Add(cell))
             {
                 ((IListViewController)list).SendCellAppearing(cell);
             }

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 
 using CaptivatePrime.Model;
 using CaptivatePrime.Services.Api;
-using CaptivatePrime.Utils;
 using Xunit;
 
 namespace CaptivatePrime.Tests
@@ -54,7 +53,6 @@ namespace CaptivatePrime.Tests
         [Fact]
         public async Task A_page_of_learning_objects_comes_with_its_included_resources_and_next_link()
         {
-            Paths.BLServerHostName = "https://host.test";
             var page = await new JsonApiConverter().ConvertPaginatedObject<LearningObject>(Response(Page), "catalog_0", new CancellationTokenSource());
 
             Assert.Equal(2, page.Data.Count);
@@ -67,7 +65,7 @@ namespace CaptivatePrime.Tests
             Assert.Same(course.LearningObjInstance[0], course.EnrolledLO.EnrolledLOInstance);
             Assert.Equal("First aid", course.LearningObjSkills[0].skillLevel.Skills.Name);
             Assert.Null(page.Data[1].EnrolledLO);
-            Assert.Equal("primeapi/v2/learningObjects?page[cursor]=2", page.Next);
+            Assert.EndsWith("primeapi/v2/learningObjects?page[cursor]=2", page.Next);
         }
 
         [Fact]

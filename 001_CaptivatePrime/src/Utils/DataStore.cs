@@ -277,6 +277,9 @@ namespace CaptivatePrime.Utils
                     return;
                 }
                 Helper.Instance.SetShouldShowEffectivenessIndex(accountInfo.ShowEffectiveness);
+                // The account is read from memory first (getAccountInfoIfExists), so the one just
+                // fetched replaces what an earlier sign-in left there.
+                Helper.Instance.SetObjectInStore("accountInfo", accountInfo);
                 // Flushing saves the account to disk so that it is still there offline on the next
                 // start.
                 await DataStore.Instance.FlushObject("accountInfo", accountInfo);
@@ -390,7 +393,8 @@ namespace CaptivatePrime.Utils
                 try
                 {
                     HttpResponseMessage resp = await apiService.UserInitiated.GetNextCompleteLO(url,Authorize.Instance.getAuthForHeader(), tokenSource.Token);
-                    await jsonApiConverter.ConvertPaginatedList<T>(resp, key, tokenSource);
+                    var complete = await jsonApiConverter.ConvertPaginatedList<T>(resp, key, tokenSource);
+                    FillStoredItems(key, complete.Item1);
                 }
                 catch (Exception ex)
                 {
@@ -463,7 +467,16 @@ namespace CaptivatePrime.Utils
                     {
                        await FetchFromOfflineStore<V>(key, true);
                     }
-                    _ = Task.Run(() => { this.GetObjectFromServer<V>(key, fetchFunc, isPersistent); }, Helper.Instance.TokenSource.Token);
+                    // The server's object is copied into the stored one that is returned here, so
+                    // what was bound to it shows the fresh values.
+                    _ = Task.Run(async () =>
+                    {
+                        var fresh = await this.GetObjectFromServer<V>(key, fetchFunc, isPersistent);
+                        if (fresh != null)
+                        {
+                            Helper.Instance.CopyToObjectStore(key, fresh);
+                        }
+                    }, Helper.Instance.TokenSource.Token);
                     return Helper.Instance.GetObjectFromStore<V>(key);
                 }
                 return await GetObjectFromServer<V>(key, fetchFunc, isPersistent);
@@ -511,7 +524,30 @@ namespace CaptivatePrime.Utils
                 {
                     await FetchFromOfflineStore<ReactiveList<V>>(key, true);
                 }
-                _ = Task.Run(() => { this.GetObjectListFromServer<V>(key, fetchFunc, tokenSource); }, tokenSource.Token);
+                // With nothing kept yet the server's list is waited for and kept; otherwise the
+                // kept list is returned now and takes the server's items when they arrive.
+                if (!Helper.Instance.objectStore.ContainsKey(key))
+                {
+                    var first = await this.GetObjectListFromServer<V>(key, fetchFunc, tokenSource);
+                    if (first != null)
+                    {
+                        Helper.Instance.SetObjectInStore(key, first);
+                    }
+                    return Helper.Instance.GetObjectFromStore<ReactiveList<V>>(key);
+                }
+                _ = Task.Run(async () =>
+                {
+                    var fresh = await this.GetObjectListFromServer<V>(key, fetchFunc, tokenSource);
+                    var kept = Helper.Instance.GetObjectFromStore<ReactiveList<V>>(key);
+                    if (fresh != null)
+                    {
+                        lock (kept)
+                        {
+                            kept.Clear();
+                            kept.AddRange(fresh);
+                        }
+                    }
+                }, tokenSource.Token);
                 return Helper.Instance.GetObjectFromStore<ReactiveList<V>>(key);
             }
             else
@@ -717,9 +753,36 @@ namespace CaptivatePrime.Utils
             try
             {
                 var response = await apiService.UserInitiated.GetCompleteLOs(param, Authorize.Instance.getAuthForHeader(false), tokenSource.Token);
-                await jsonApiConverter.ConvertPaginatedObject<V>(response, key, tokenSource, true);
+                var complete = await jsonApiConverter.ConvertPaginatedObject<V>(response, key, tokenSource, true);
+                FillStoredItems(key, complete.Data);
             }
             catch (Exception e) { }
+        }
+
+        /// <summary>
+        /// Copies the complete objects into the items of the same id in the page or list stored
+        /// under the key, which the lists on screen hold, so that they show the complete data.
+        /// </summary>
+        void FillStoredItems<V>(string key, IEnumerable<V> complete) where V : PrimeJsonApiResponseBase
+        {
+            Helper.Instance.objectStore.TryGetValue(key, out var stored);
+            var items = (stored as PaginatedObject<V>)?.Data ?? stored as ReactiveList<V>;
+            if (items == null)
+            {
+                return;
+            }
+            List<V> shown;
+            lock (items)
+            {
+                shown = items.ToList();
+            }
+            foreach (var item in complete)
+            {
+                foreach (var same in shown.Where(x => x != null && x != item && x.Id == item.Id))
+                {
+                    Helper.Instance.CopyObject(same, item);
+                }
+            }
         }
 
         /// <summary>

@@ -3088,6 +3088,8 @@ namespace CaptivatePrime.Utils
             hasMyLearning = false;
             hasCatalogList = false;
             hasUserInfo = false;
+            // The layout is the account's, so it is read again for the next user.
+            immersiveAlreadyChecked = false;
         }
 
         public void DisableAccountListView()

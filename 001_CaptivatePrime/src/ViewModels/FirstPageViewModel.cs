@@ -210,7 +210,9 @@ namespace CaptivatePrime.ViewModels
         {
             Task.Run(async () =>
             {
-                await DataStore.Instance.UpdateAccountInfo(false);
+                await DataStore.Instance.UpdateAccountInfo(true);
+                // Nothing of an earlier user's home (sections, layout) is kept for this one.
+                Helper.Instance.ClearHomePageCache();
                 new AccountListViewModel().navigateToHome();
                 if (DependencyService.Get<IPlatformServices>().CheckNetworkConnection())
                 {

@@ -1315,6 +1315,9 @@ namespace CaptivatePrime.ViewModels
                 }
             });
 
+            // The my-learning spinner that FetchMoreLO starts stops when the page arrives.
+            GetPendingLOList.Subscribe(PerformActionOnReceivingDataLO);
+
             RefreshCommand = ReactiveCommand.Create(() =>
             {
                 logger.Info("HomeScreenImmersiveViewModel." + "RefreshCommand Executed");
@@ -2250,7 +2253,7 @@ namespace CaptivatePrime.ViewModels
                         WaitBeforeMakingNetworkCall(extraWait, 3000);
                         if (!FilledRecoSkillFromDataStore().GetAwaiter().GetResult())
                         {
-                            Helper.Instance.taskList.Add(Task.Run(() => { Observable.Return(Unit.Default).InvokeCommand(OpenSkillReco); }, Helper.Instance.TokenSource.Token));
+                            Helper.Instance.taskList.Add(Task.Run(() => { Observable.Return("skill_interest").InvokeCommand(GetHomeRecommendations); }, Helper.Instance.TokenSource.Token));
                         }
                     });
                 }
@@ -2282,7 +2285,7 @@ namespace CaptivatePrime.ViewModels
                             // here.
                             if (forceFetchPeerReco || canFetchPeerReco && !FilledRecoPeerFromDataStore().GetAwaiter().GetResult())
                             {
-                                Helper.Instance.taskList.Add(Task.Run(() => { Observable.Return(Unit.Default).InvokeCommand(OpenPeerReco); }, Helper.Instance.TokenSource.Token));
+                                Helper.Instance.taskList.Add(Task.Run(() => { Observable.Return("peer_group").InvokeCommand(GetHomePeerRecommendations); }, Helper.Instance.TokenSource.Token));
                             }
                         });
                     }
@@ -2307,7 +2310,7 @@ namespace CaptivatePrime.ViewModels
                             // recommendations here.
                             if (forceFetchAdminReco || Device.Idiom == TargetIdiom.Tablet && !FilledRecoAdminFromDataStore().GetAwaiter().GetResult())
                             {
-                                Helper.Instance.taskList.Add(Task.Run(() => { Observable.Return(Unit.Default).InvokeCommand(OpenAdminReco); }, Helper.Instance.TokenSource.Token));
+                                Helper.Instance.taskList.Add(Task.Run(() => { Observable.Return("announcement").InvokeCommand(GetHomeAdminRecommendations); }, Helper.Instance.TokenSource.Token));
                             }
                         });
                     }
