@@ -4,18 +4,13 @@ using Xamarin.Forms.Xaml;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using CaptivatePrime.Views;
-using CaptivatePrime.API;
 using CaptivatePrime.Helpers;
-using CaptivatePrime.Models.Home;
-using CaptivatePrime.MVVM.ViewModels;
-using CaptivatePrime.MVVM.Views;
 using FFImageLoading.Forms;
 using FFImageLoading.Transformations;
 using FFImageLoading.Work;
 using Microsoft.AppCenter.Crashes;
 using CaptivatePrime.Model;
 using Microsoft.AppCenter.Analytics;
-using CaptivatePrime.DataBase;
 using System.Reactive;
 
 namespace CaptivatePrime
