@@ -719,9 +719,8 @@ namespace CaptivatePrime
 
             recommList.ItemsSource = LearnerViewModel?.RecListItemSource;
 
-            // This replaces the selector assigned in InitializeComponent with a fresh one whose
-            // LearningObjectTemplate and JobAidsTemplate are not set here.
-            catalogList.ItemTemplate = new LearnerPageDataTemplateSelector();
+            // The page's selector, with its learning-object and job-aid templates.
+            catalogList.ItemTemplate = (DataTemplate)Resources["LearnerPageDataTemplateSelector"];
             catalogList.HasUnevenRows = true;
 
             // Unlike the neighbouring lines, this dereferences LearnerViewModel without a null

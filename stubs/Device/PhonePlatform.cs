@@ -2,8 +2,9 @@
  * Stand-in for the phone's Xamarin.Forms platform: one main thread that runs, in order, what
  * BeginInvokeOnMainThread posts; timers whose callbacks run on it; named font sizes; the runtime
  * platform "Android"; the system resources that a new Application needs; and a synchronization
- * context, so that the app's awaits come back to the main thread as on the phone. No renderer
- * runs: pages stay Xamarin.Forms elements, which the device shows as text.
+ * context (also ReactiveUI's main-thread scheduler), so that the app's awaits come back to the
+ * main thread as on the phone. No renderer runs: pages stay Xamarin.Forms elements, which the
+ * device shows as text.
  */
 using System;
 using System.Collections.Concurrent;
@@ -54,6 +55,8 @@ namespace Device
             Xamarin.Forms.Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<SystemResources>();
             Xamarin.Forms.Device.SetFlags(new string[0]);
+            // As ReactiveUI's Android registration does: its main-thread scheduler is the main thread.
+            ReactiveUI.RxApp.MainThreadScheduler = new System.Reactive.Concurrency.SynchronizationContextScheduler(new MainContext(Current), false);
             return Current;
         }
 

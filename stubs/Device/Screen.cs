@@ -305,7 +305,8 @@ namespace Device
             if (tap != null)
             {
                 var view = (View)element;
-                var opened = Begin(Number(() => tap.SendTapped(view)));
+                // As Android does, a tap reaches every tap recognizer of the view.
+                var opened = Begin(Number(() => view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList().ForEach(t => t.SendTapped(view))));
                 var start = line.Length;
                 WalkInner(element);
                 if (line.Length == start)

@@ -1,8 +1,8 @@
 /*
- * Reads of learning objects: the list (ids, filter.loTypes, filter.learnerState,
- * filter.catalogIds, filter.skillName, filter.tagName, omitDeprecated, sort, paging, include) and
- * one learning object by id with its include paths. Only the caller's account's objects are seen;
- * the "enrollment" relationship is the caller's own.
+ * Reads of learning objects: the list (retired ones only to their learners; ids,
+ * filter.loTypes, filter.learnerState, filter.catalogIds, filter.skillName, filter.tagName,
+ * omitDeprecated, sort, paging, include) and one learning object by id with its include paths.
+ * Only the caller's account's objects are seen; the "enrollment" relationship is the caller's own.
  */
 using System;
 using System.Collections.Generic;
@@ -47,11 +47,13 @@ namespace LearningServer
             return LearningState.Str(record?["attributes"]?[name]);
         }
 
-        static IEnumerable<JsonObject> Filter(HttpContext c, LearningState state, Session who)
+        internal static IEnumerable<JsonObject> Filter(HttpContext c, LearningState state, Session who)
         {
             var los = state.All("learningObject").Where(lo => Web.InAccount(lo, who));
             var ids = Web.Query(c, "ids")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             if (ids != null) los = ids.Select(id => state.Find("learningObject", id)).Where(lo => lo != null && Web.InAccount(lo, who));
+            // A retired object is listed only to those enrolled in it (or asked for by id).
+            else los = los.Where(lo => Attr(lo, "state") != "Retired" || JsonApi.Enrollment(state, LearningState.Str(lo["id"]), who.UserId) != null);
             var types = Set(c, "filter.loTypes");
             if (types != null) los = los.Where(lo => types.Contains(Attr(lo, "loType") ?? ""));
             var learnerStates = Set(c, "filter.learnerState");
@@ -82,7 +84,7 @@ namespace LearningServer
             return wanted.Contains(state) || (wanted.Contains("pending") && (state.StartsWith("pending") || state == "waiting"));
         }
 
-        static IEnumerable<string> SkillNames(LearningState state, JsonObject lo)
+        internal static IEnumerable<string> SkillNames(LearningState state, JsonObject lo)
         {
             foreach (var id in (lo["relationships"]?["skills"] as JsonArray ?? new JsonArray()).Select(LearningState.Str))
             {

@@ -58,6 +58,7 @@ namespace LearningServer
             SignIn.Map(app, state);
             AppStart.Map(app, state);
             LearningObjects.Map(app, state);
+            Catalog.Map(app, state);
             Home.Map(app, state);
             app.MapFallback((HttpContext c) =>
             {

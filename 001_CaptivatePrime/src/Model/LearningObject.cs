@@ -748,6 +748,7 @@ namespace CaptivatePrime.Model
         /// </summary>
         public string id => Id;
         public string title => Name;
+        [DataMember]
         public string loType { get => LoType.ToString(); set => LoType = (LearningObjectType)Enum.Parse(typeof(LearningObjectType), value, true); }
         public string previewPermission { get; set; }
         public string targetId { get; set; }

@@ -1095,6 +1095,15 @@ namespace CaptivatePrime.Utils
 
         public void SaveRecentSearches(String newSearchString)
         {
+            // Newest first, each text once, at most five, in the same comma-separated record that
+            // GetRecentSearches reads.
+            var text = newSearchString?.Trim();
+            if (String.IsNullOrEmpty(text))
+            {
+                return;
+            }
+            var searches = GetRecentSearches().Where(s => s != text && s.Length > 0).Prepend(text).Take(5);
+            DependencyService.Get<ISecuredDataProvider>().Store(SEARCH_RESULTS, PROVIDER_NAME, new Dictionary<string, string> { { "search_result", String.Join(",", searches) } });
         }
 
         /// <summary>

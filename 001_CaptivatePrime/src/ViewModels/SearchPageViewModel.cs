@@ -509,7 +509,8 @@ namespace CaptivatePrime.ViewModels
             GetSearchResults.Subscribe(x =>
             {
                 PaginatedLO = x;
-                PopulateList(x?.Data);
+                // The server's answer is final: an empty one is no results (nothing fills it later).
+                PopulateList(x?.Data?.Count > 0 ? x.Data : null);
                 int totalSearchResults = x?.Data?.ToList()?.Count ?? 0;
                 Dictionary<string, string> dic = new Dictionary<string, string>()
                 {
