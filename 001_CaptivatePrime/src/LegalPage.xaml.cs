@@ -9,7 +9,6 @@ using CaptivatePrime.ViewModels;
 using ReactiveUI;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using CaptivatePrime.HelperClasses;
 namespace CaptivatePrime
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]

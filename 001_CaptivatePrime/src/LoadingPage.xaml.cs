@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using CaptivatePrime.Mobile.Common.Pages;
 using ReactiveUI;
 
 

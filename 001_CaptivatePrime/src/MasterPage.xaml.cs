@@ -62,6 +62,7 @@ namespace CaptivatePrime
                 menuList.Add(profileMenu);
             }
             menuList.Add(notificationMenu);
+            menuList.Add(announcementMenu);
             menuList.Add(settingsMenu);
             menuList.Add(helpMenu);
             menuList2.Add(scanQrMenu);
@@ -298,6 +299,7 @@ namespace CaptivatePrime
                 }
             }
             menuList.Add(notificationMenu);
+            menuList.Add(announcementMenu);
             menuList.Add(settingsMenu);
             menuList.Add(helpMenu);
             if (Helper.Instance.IsImmersive)

@@ -10,7 +10,7 @@ namespace CaptivatePrime
     public partial class PrivacyAgreementPage : ContentPage, IViewFor<PrivacyAgreementPageViewModel>
     {
         public static readonly BindableProperty ViewModelProperty =
-          BindableProperty.Create(nameof(ViewModel), typeof(PrivacyAgreementPageViewModel), typeof(SettingsListPage), null, BindingMode.OneWay);
+          BindableProperty.Create(nameof(ViewModel), typeof(PrivacyAgreementPageViewModel), typeof(PrivacyAgreementPage), null, BindingMode.OneWay);
 
         private IPlatformServices platformServices;
         private Boolean canUpdatePermissions;

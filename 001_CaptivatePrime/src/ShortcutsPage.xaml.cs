@@ -7,7 +7,6 @@ using ReactiveUI;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using CaptivatePrime.Models;
 using CaptivatePrime.Helpers;
 using CaptivatePrime.ViewModels;
 

@@ -32,6 +32,7 @@ namespace LearningServer
             Get(app, state, "/primeapi/v2/users", (c, who) =>
                 Web.Json(c, JsonApi.Page(c, state, "user", Leaderboard(c, state, who), Web.Query(c, "include"), who)));
             MapFeeds(app, state);
+            MapDrawer(app, state);
         }
 
         /// <summary>

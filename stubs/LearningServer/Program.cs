@@ -60,6 +60,7 @@ namespace LearningServer
             LearningObjects.Map(app, state);
             Catalog.Map(app, state);
             Home.Map(app, state);
+            Course.Map(app, state);
             app.MapFallback((HttpContext c) =>
             {
                 Console.Error.WriteLine("LearningServer: not served: " + c.Request.Method + " " + c.Request.Path + c.Request.QueryString);

@@ -2,7 +2,8 @@
  * What the app asks at start and after sign-in: the signed-in user and other users of the account,
  * the account's settings (layout, theme, terms, locales, help links) and its additional settings
  * (video keys, a flat object of strings), the session check (ping), the lowest supported app
- * version, and the player: its download URL and the zip served there.
+ * version, and the player: its download URL and the zip served there; without s_qp_folder the
+ * player's address sends on to the player page of the current version (Course.cs).
  */
 using System.IO;
 using System.IO.Compression;
@@ -55,8 +56,10 @@ namespace LearningServer
             }));
             app.MapGet("/primeapi/v2/mobileApp/minSupportedVersion", (HttpContext c) => SignIn.Locked(state, () =>
                 Web.Text(c, state.SettingText("minSupportedVersion") ?? "0")));
-            app.MapGet("/app/player", (HttpContext c) => SignIn.Locked(state, () =>
-                Web.Text(c, "{server}/public/player/player-" + (state.SettingText("playerVersion") ?? "1") + ".zip")));
+            app.MapGet("/app/player", (HttpContext c) => SignIn.Locked(state, () => Web.Query(c, "s_qp_folder") == "true"
+                ? Web.Text(c, "{server}/public/player/player-" + (state.SettingText("playerVersion") ?? "1") + ".zip")
+                : Results.Redirect(Web.Server(c) + "/public/player/" + (state.SettingText("playerVersion") ?? "1") + "/index.html?app=mobile"
+                    + c.Request.QueryString.Value.Replace('?', '&'))));
             app.MapGet("/public/player/{file}", (HttpContext c, string file) => SignIn.Locked(state, () =>
             {
                 var expected = "player-" + (state.SettingText("playerVersion") ?? "1") + ".zip";

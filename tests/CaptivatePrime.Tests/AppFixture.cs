@@ -50,18 +50,22 @@ namespace CaptivatePrime.Tests
 
         /// <summary>
         /// Signs in from a fresh start through the app's pages, picking the account when the address
-        /// has several; returns once the home screen shows.
+        /// has several; returns once the home screen shows. Unread announcements open over the home
+        /// by themselves, and closing them at once stops the home's loads: unless asked for, that
+        /// page counts as open already (the app's helper outlives a restart in this process).
         /// </summary>
-        public Phone SignIn(string email, string account = null)
+        public Phone SignIn(string email, string account = null, bool announcements = false)
         {
             SignOut();
+            Utils.Helper.Instance.SetIsAnnouncementPageOpened(!announcements);
             var phone = Restart();
             phone.Type(1, email);
             if (account != null)
             {
                 phone.Tap(Number(phone.WaitFor(account), account));
             }
-            Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen || phone.CurrentPage is HomeScreenImmersive, 30000), phone.Screen());
+            Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen || phone.CurrentPage is HomeScreenImmersive
+                || phone.CurrentPage is AnnouncementPage, 30000), phone.Screen());
             return phone;
         }
 

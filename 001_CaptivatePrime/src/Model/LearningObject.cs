@@ -282,11 +282,11 @@ namespace CaptivatePrime.Model
                 }
             });
             // The job aid image follows the first resource of the first instance; any missing link
-            // in that chain yields null.
+            // in that chain yields null (an empty list ends the chain with an error: no image).
             this.WhenAnyValue(e => e.LearningObjInstance[0].LOResources[0].ModuleImage).Subscribe(x =>
             {
                 this.JobAidImage = this.LearningObjInstance?[0]?.LOResources?[0]?.ModuleImage;
-            });
+            }, error => this.JobAidImage = null);
         }
 
         [DataMember]

@@ -601,8 +601,19 @@ namespace CaptivatePrime.Utils
                 // the server.
                 if (Helper.Instance.objectStore.ContainsKey(key) && useCache)
                 {
-                    Helper.Instance.taskList.Add(Task.Run(() => { this.GetPaginatedObjectFromServer<V>(key, param, fetchFunc, offlineKey, tokenSource); }, tokenSource.Token));
-                    return Helper.Instance.GetObjectFromStore<PaginatedObject<V>>(key);
+                    // Paging moved the stored page's next link on: the server's page gives it back,
+                    // and the stored page, which the lists hold, stays the one kept under the key.
+                    var kept = Helper.Instance.GetObjectFromStore<PaginatedObject<V>>(key);
+                    Helper.Instance.taskList.Add(Task.Run(async () =>
+                    {
+                        var fresh = await this.GetPaginatedObjectFromServer<V>(key, param, fetchFunc, offlineKey, tokenSource);
+                        if (fresh != null && kept != null)
+                        {
+                            kept.Next = fresh.Next;
+                            Helper.Instance.SetObjectInStore(key, kept);
+                        }
+                    }, tokenSource.Token));
+                    return kept;
                 }
                 return await this.GetPaginatedObjectFromServer<V>(key, param, fetchFunc, offlineKey, tokenSource);
             }

@@ -445,7 +445,11 @@ namespace CaptivatePrime.ViewModels
         private bool _removeCoursePopup;
         private bool _needToRefresh;
 
-        public LearningObjectOverviewViewModel(string loid, int loiIndex=0)
+        /// <summary>
+        /// isPartOfLO is taken as the navigation service passes it to every cached page; an
+        /// overview does not use it.
+        /// </summary>
+        public LearningObjectOverviewViewModel(string loid, int loiIndex=0, bool isPartOfLO = false)
         {
             ShowSkeleton = true;
             

@@ -1,0 +1,125 @@
+/*
+ * The drawer of the classic home screen and the pages its rows open: the profile (skills, badges,
+ * points), the notifications (one shown unread is marked read and stays so), the announcements
+ * (one swiped away is acknowledged on the server), the settings (privacy agreement), the help
+ * links of the account and the legal page.
+ */
+using System;
+using System.Linq;
+using System.Threading;
+
+using CaptivatePrime.ViewModels;
+using Device;
+using Xunit;
+
+namespace CaptivatePrime.Tests
+{
+    [Collection("app")]
+    public class DrawerTests
+    {
+        readonly AppFixture app;
+
+        public DrawerTests(AppFixture app)
+        {
+            this.app = app;
+        }
+
+        /// <summary>Sets a notification read or unread on the server, as another device would.</summary>
+        void SetRead(string id, bool read)
+        {
+            lock (app.Server.State.Gate)
+            {
+                app.Server.State.Find("pushNotificationData", id)["attributes"]["read"] = read;
+            }
+        }
+
+        bool Read(string id)
+        {
+            lock (app.Server.State.Gate)
+            {
+                return app.Server.State.Find("pushNotificationData", id)["attributes"]["read"].GetValue<bool>();
+            }
+        }
+
+        /// <summary>
+        /// Signs in to the classic account and closes the announcements that the home screen opens
+        /// by itself while some are unread.
+        /// </summary>
+        Phone SignIn()
+        {
+            var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning", true);
+            if (SpinWait.SpinUntil(() => phone.CurrentPage is AnnouncementPage, 10000))
+            {
+                phone.Tap(AppFixture.Number(phone.WaitFor("cross.png"), "cross.png"));
+                Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen, 10000), phone.Screen());
+            }
+            return phone;
+        }
+
+        /// <summary>Opens the drawer and taps its row; returns the screen once the text shows.</summary>
+        static string Open(Phone phone, string row, string shown)
+        {
+            phone.Menu();
+            phone.Tap(AppFixture.Number(phone.WaitFor(row), row));
+            return phone.WaitFor(shown, 30);
+        }
+
+        [Fact]
+        public void Each_drawer_row_opens_its_page_with_the_learners_data()
+        {
+            var phone = SignIn();
+
+            var screen = Open(phone, "Profile", "My Skills (3)");
+            Assert.Contains("Data Privacy", screen);
+            Assert.Contains("Workplace Safety", screen);
+            Assert.Contains("Safety Star", screen);
+            Assert.Contains("Privacy Pro", screen);
+            Assert.Contains("1800", screen);
+
+            screen = Open(phone, "Settings", "Privacy Agreement");
+            Assert.Contains("Usage Analytics", screen);
+
+            screen = Open(phone, "Help", "Contact support");
+            Assert.Contains("FAQ", screen);
+
+            screen = Open(phone, "Legal", "Terms of Use");
+            Assert.Contains("Privacy Policy", screen);
+            Assert.Contains("Third-Party Notices", screen);
+        }
+
+        [Fact]
+        public void A_notification_shown_unread_is_marked_read_and_stays_read()
+        {
+            SetRead("note:1", false);
+            var phone = SignIn();
+            var screen = Open(phone, "Notifications", "You have been enrolled in New Manager Program.");
+            Assert.Contains("Sam Lee commented on your post.", screen);
+            Assert.True(SpinWait.SpinUntil(() => Read("note:1"), 10000));
+
+            phone.Back();
+            Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen, 10000), phone.Screen());
+            Open(phone, "Notifications", "You have been enrolled in New Manager Program.");
+            var shown = Assert.IsType<NotificationsPage>(phone.CurrentPage).ViewModel.NotificationsList;
+            Assert.True(shown.Single(n => n.Id == "note:1").Read);
+        }
+
+        [Fact]
+        public void An_announcement_swiped_away_is_acknowledged_and_leaves_the_count()
+        {
+            SetRead("note:2", false);
+            var phone = SignIn();
+            Open(phone, "Announcements (1)", "The new feedback course is live.");
+            var page = Assert.IsType<AnnouncementPage>(phone.CurrentPage);
+            var cards = (SwipeCardView.SwipeCardView)page.FindByName("AnnouncementCardView");
+            Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => cards.Swipe(SwipeCardView.Core.SwipeCardDirection.Left)).Wait();
+
+            Assert.True(SpinWait.SpinUntil(() => Read("note:2"), 10000));
+            Assert.Equal(0, page.ViewModel.UnreadAnnouncementsCount);
+            phone.Tap(AppFixture.Number(phone.WaitFor("cross.png"), "cross.png"));
+            Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen, 10000), phone.Screen());
+            phone.Menu();
+            var screen = phone.WaitFor("Notifications");
+            Assert.DoesNotContain("Announcements (1)", screen);
+        }
+    }
+}
