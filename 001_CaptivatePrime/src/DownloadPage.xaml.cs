@@ -25,6 +25,15 @@ namespace CaptivatePrime
 				HorizontalOptions = LayoutOptions.CenterAndExpand,
 				IsRunning = false
 			};
+			// A row opens its item; offline, NavigateToPage reads the downloaded copy.
+			downloadList.ItemTapped += (s, e) =>
+			{
+				downloadList.SelectedItem = null;
+				if (e.Item is Model.LearningObject lo)
+				{
+					_ = Utils.Helper.Instance.NavigateToPage(lo.Id);
+				}
+			};
 			this.WhenAnyValue(e => e.ViewModel.ErrorHandling).Where(e => e).ObserveOn(RxApp.MainThreadScheduler).Subscribe(e =>
 			{
 				ViewModel.ErrorHandling = false;
@@ -37,17 +46,19 @@ namespace CaptivatePrime
 				ViewModel.RemoveContent = false;
 				if(text) Observable.Return(Unit.Default).InvokeCommand(ViewModel.DeleteContent);
 			});
-			this.WhenAnyValue(e => e.ViewModel.IsLoading).Where(e => e).ObserveOn(RxApp.MainThreadScheduler).Subscribe(busy =>
+			// One subscription for both states, so that busy and done are shown in the order they came.
+			this.WhenAnyValue(e => e.ViewModel.IsLoading).ObserveOn(RxApp.MainThreadScheduler).Subscribe(busy =>
 			{
 				downloadList.IsVisible = !busy;
-				parent.Children.Add(Loading);
+				if (!busy)
+				{
+					parent.Children.Remove(Loading);
+				}
+				else if (Loading.Parent == null)
+				{
+					parent.Children.Add(Loading);
+				}
 				Loading.IsRunning = busy;
-			});
-
-			this.WhenAnyValue(e => e.ViewModel.IsLoading).Where(e => !e).ObserveOn(RxApp.MainThreadScheduler).Subscribe(busy =>
-			{
-				parent.Children.Remove(Loading);
-				downloadList.IsVisible = !busy;
 			});
 		}
 		public static readonly BindableProperty ViewModelProperty = BindableProperty.Create(nameof(ViewModel), typeof(DownloadPageViewModel), typeof(DownloadPage), null, BindingMode.OneWay);

@@ -556,6 +556,22 @@ namespace CaptivatePrime
 		}
 
 		/// <summary>
+		/// The skill levels the current user has achieved.
+		/// </summary>
+		public static async Task<HttpResponseMessage> GetUserSkills()
+		{
+			try
+			{
+				var response = await apiService.UserInitiated.GetUserSkills(Authorize.Instance.getUserID(), Authorize.Instance.getAuthForHeader(false));
+				return response;
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+		}
+
+		/// <summary>
 		/// Recent-skill request for the current user id.
 		/// </summary>
 		public static async Task<HttpResponseMessage> GetRecentUserSkill()

@@ -57,6 +57,21 @@ namespace CaptivatePrime.Droid
         public event EventHandler NetworkStatusChanged;
 
         /// <summary>
+        /// The network watch starts with the service; back online, the offline sync job runs.
+        /// </summary>
+        public AndroidPlatfromServices()
+        {
+            Start();
+            NetworkStatusChanged += (sender, e) =>
+            {
+                if (IsConnected)
+                {
+                    ScheduleJob();
+                }
+            };
+        }
+
+        /// <summary>
         /// Start monitoring to network connectivity status.
         /// </summary>
         public void Start()
@@ -296,6 +311,8 @@ namespace CaptivatePrime.Droid
 
         public void handleSignIn()
         {
+            // The device's push token goes to the server for the user now signed in.
+            Task.Run(() => AndroidAuthorize.Register());
         }
 
         public string[] GetDirectoryListing(string path, string pattern)
@@ -321,7 +338,15 @@ namespace CaptivatePrime.Droid
 
         public Stream getFromAssetFolder(string path)
         {
-            return Android.App.Application.Context.Assets.Open(path);
+            // A missing asset gives null: the callers then go without it.
+            try
+            {
+                return Android.App.Application.Context.Assets.Open(path);
+            }
+            catch (IOException)
+            {
+                return null;
+            }
         }
 
         public string getPathFromAssetFolder(string path)

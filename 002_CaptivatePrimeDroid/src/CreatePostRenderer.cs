@@ -44,6 +44,7 @@ using RelativeLayout = Android.Widget.RelativeLayout;
 using Path = System.IO.Path;
 using TextChangedEventArgs = Android.Text.TextChangedEventArgs;
 
+[assembly: ExportRenderer(typeof(CreatePostPage), typeof(CaptivatePrime.Droid.CreatePostRenderer))]
 namespace CaptivatePrime.Droid
 {
     /// <summary>

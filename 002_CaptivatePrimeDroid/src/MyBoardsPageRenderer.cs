@@ -40,6 +40,7 @@ using System.Reactive;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 
+[assembly: ExportRenderer(typeof(MyBoardsPage), typeof(CaptivatePrime.Droid.MyBoardsPageRenderer))]
 namespace CaptivatePrime.Droid
 {
     public class MyBoardsPageRenderer: PageRenderer, AbsListView.IRecyclerListener

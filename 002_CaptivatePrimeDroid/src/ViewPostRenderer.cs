@@ -30,6 +30,7 @@ using View = Android.Views.View;
 using ListView = Android.Widget.ListView;
 using ProgressBar = Android.Widget.ProgressBar;
 
+[assembly: ExportRenderer(typeof(ViewPostPage), typeof(CaptivatePrime.Droid.ViewPostRenderer))]
 namespace CaptivatePrime.Droid
 {
     public class ViewPostRenderer : PageRenderer, AbsListView.IRecyclerListener

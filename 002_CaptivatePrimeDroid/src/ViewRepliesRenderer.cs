@@ -36,6 +36,7 @@ using System.Collections.Generic;
 using CaptivatePrime.Services.Api;
 using Splat;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(ViewRepliesPage), typeof(CaptivatePrime.Droid.ViewRepliesRenderer))]
 namespace CaptivatePrime.Droid
 {
     public class ViewRepliesRenderer : PageRenderer, AbsListView.IRecyclerListener

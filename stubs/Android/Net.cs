@@ -89,11 +89,18 @@ namespace Android.Net
     {
         public const string ConnectivityAction = "android.net.conn.CONNECTIVITY_CHANGE";
 
+        /// <summary>Set by the device: the network state it forces (false: off), null for the machine's.</summary>
+        public static Func<bool?> Forced { get; set; }
+
         /// <summary>The first interface that is up and is not loopback, or null when none is.</summary>
         public NetworkInfo ActiveNetworkInfo
         {
             get
             {
+                if (Forced?.Invoke() == false)
+                {
+                    return null;
+                }
                 var up = NetworkInterface.GetAllNetworkInterfaces()
                     .FirstOrDefault(ni => ni.OperationalStatus == OperationalStatus.Up && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback);
                 if (up == null)

@@ -423,7 +423,7 @@ namespace Android.Widget
     }
 
     /// <summary>A list adapter. Observers are told of changes by NotifyDataSetChanged.</summary>
-    public abstract class BaseAdapter : Java.Lang.Object, IListAdapter
+    public abstract partial class BaseAdapter : Java.Lang.Object, IListAdapter
     {
         internal event EventHandler Changed;
 
@@ -552,7 +552,7 @@ namespace Android.Widget
     {
     }
 
-    public abstract class AdapterView : ViewGroup
+    public abstract partial class AdapterView : ViewGroup
     {
         protected AdapterView(Context context) : base(context)
         {

@@ -20,7 +20,7 @@ using FormsApplication = Xamarin.Forms.Application;
 
 namespace Device
 {
-    public sealed class Phone : IDisposable
+    public sealed partial class Phone : IDisposable
     {
         readonly PhonePlatform platform;
         readonly List<Activity> stack = new List<Activity>();
@@ -122,6 +122,7 @@ namespace Device
                     Thread.Sleep(50);
                 }
                 phone.WaitStable(10000);
+                phone.StartAndroidServices();
                 return phone;
             }
             catch
@@ -241,8 +242,13 @@ namespace Device
                 case "resume":
                     Resume();
                     return true;
+                case "scan" when parts.Length >= 2:
+                    Scan(string.Join(" ", parts.Skip(1)));
+                    return true;
                 case "screen":
                     return true;
+                case "push" or "notifications" or "notification" or "link" or "network":
+                    return AndroidCommand(parts[0].ToLowerInvariant(), string.Join(" ", parts.Skip(1)));
                 default:
                     return false;
             }

@@ -169,7 +169,10 @@ namespace Device
                 }
                 End();
             }
-            Walk(page);
+            if (!NativeScreen.Render(this, page, ref busy))
+            {
+                Walk(page);
+            }
             var toolbar = display.SelectMany(p => p.ToolbarItems).Distinct().ToList();
             if (toolbar.Count > 0)
             {

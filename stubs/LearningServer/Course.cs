@@ -3,7 +3,8 @@
  * enrollments, answered with the enrolment and its include paths) and its end (DELETE
  * enrollments/{id}); the player's launch (the address the app opens is sent on to the player page
  * of the current version, whose answer names the learning object and module and records that the
- * learner started them); the learner's notes of a learning object; the L1 feedback questions of an
+ * learner started them); the learner's notes of a learning object (listed, and added, edited and
+ * deleted on a module as the player does); the L1 feedback questions of an
  * enrolment and the answers sent to it. Changes stay in the state until the server stops.
  */
 using System;
@@ -48,6 +49,60 @@ namespace LearningServer
                     && LearningState.Str(n["relationships"]?["learningObject"]) == loId).ToList();
                 return Web.Json(c, JsonApi.Page(c, state, "note", notes, Web.Query(c, "include"), who));
             }));
+            app.MapGet("/primeapi/v2/learningObjects/{loId}/resources/{moduleId}/note", (HttpContext c, string loId, string moduleId) => SignIn.Locked(state, () =>
+            {
+                var who = Web.Auth(c, state, out var error);
+                if (who == null) return error;
+                var notes = NotesOf(state, who, loId).Where(n => LearningState.Str(n["relationships"]["loResource"]["id"]) == moduleId).ToList();
+                return Web.Json(c, JsonApi.Page(c, state, "note", notes, Web.Query(c, "include"), who));
+            }));
+            app.MapPost("/primeapi/v2/learningObjects/{loId}/resources/{moduleId}/note", (HttpContext c, string loId, string moduleId) => SignIn.Locked(state, () =>
+            {
+                var who = Web.Auth(c, state, out var error);
+                if (who == null) return error;
+                if (JsonApi.Enrollment(state, loId, who.UserId) == null || state.Find("learningObjectResource", moduleId) == null)
+                {
+                    return Web.Error(c, 404, "NOT_FOUND", "No enrolled module " + moduleId + " of " + loId + ".");
+                }
+                var attributes = Body(c)?["data"]?["attributes"];
+                var note = new JsonObject
+                {
+                    ["id"] = "note:" + LearningState.NewSecret().Substring(0, 10),
+                    ["user"] = who.UserId,
+                    ["attributes"] = new JsonObject
+                    {
+                        ["text"] = LearningState.Str(attributes?["text"]) ?? "",
+                        ["marker"] = LearningState.Str(attributes?["marker"]) ?? "",
+                        ["dateCreated"] = Now()
+                    },
+                    ["relationships"] = new JsonObject
+                    {
+                        ["learningObject"] = loId,
+                        ["loResource"] = new JsonObject { ["type"] = "learningObjectResource", ["id"] = moduleId }
+                    }
+                };
+                Table(state, "note").Add(note);
+                return Web.Json(c, JsonApi.One(state, "note", note, Web.Query(c, "include"), who), 201);
+            }));
+            app.MapMethods("/primeapi/v2/learningObjects/{loId}/resources/{moduleId}/note/{noteId}", new[] { "PATCH", "DELETE" },
+                (HttpContext c, string loId, string moduleId, string noteId) => SignIn.Locked(state, () =>
+            {
+                var who = Web.Auth(c, state, out var error);
+                if (who == null) return error;
+                var note = NotesOf(state, who, loId).FirstOrDefault(n => LearningState.Str(n["id"]) == noteId);
+                if (note == null) return Web.Error(c, 404, "NOT_FOUND", "No note " + noteId + ".");
+                if (c.Request.Method == "DELETE")
+                {
+                    Table(state, "note").Remove(note);
+                    return Results.NoContent();
+                }
+                var attributes = Body(c)?["data"]?["attributes"];
+                foreach (var name in new[] { "text", "marker" })
+                {
+                    if (attributes?[name] != null) note["attributes"][name] = LearningState.Str(attributes[name]);
+                }
+                return Web.Json(c, JsonApi.One(state, "note", note, Web.Query(c, "include"), who));
+            }));
             app.MapPost("/primeapi/v2/enrollments/{enrollmentId}/l1Feedback", (HttpContext c, string enrollmentId) => SignIn.Locked(state, () =>
             {
                 var who = Web.Auth(c, state, out var error);
@@ -62,6 +117,13 @@ namespace LearningServer
                 ((JsonObject)enrollment["attributes"])["l1Feedback"] = answers?.DeepClone() ?? new JsonObject();
                 return Results.NoContent();
             }));
+        }
+
+        /// <summary>The caller's notes on a learning object.</summary>
+        static System.Collections.Generic.IEnumerable<JsonObject> NotesOf(LearningState state, Session who, string loId)
+        {
+            return state.All("note").Where(n => LearningState.Str(n["user"]) == who.UserId
+                && LearningState.Str(n["relationships"]?["learningObject"]) == loId);
         }
 
         static JsonArray Table(LearningState state, string type)

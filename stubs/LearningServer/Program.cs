@@ -59,6 +59,10 @@ namespace LearningServer
             AppStart.Map(app, state);
             LearningObjects.Map(app, state);
             Catalog.Map(app, state);
+            Social.Map(app, state);
+            Push.Map(app, state);
+            Offline.Map(app, state);
+            Qr.Map(app, state);
             Home.Map(app, state);
             Course.Map(app, state);
             app.MapFallback((HttpContext c) =>

@@ -50,7 +50,7 @@ namespace ZXing.Net.Mobile.Forms
         }
 
         /// <summary>
-        /// Decodes the PNG or JPEG at path as one camera frame. Returns the decoded code, or null
+        /// Decodes the PNG, JPEG or BMP at path as one camera frame. Returns the decoded code, or null
         /// when the picture holds none; OnScanResult is raised only while scanning and analysing.
         /// </summary>
         public Result ScanImageFile(string path)

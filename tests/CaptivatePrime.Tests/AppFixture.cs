@@ -69,6 +69,23 @@ namespace CaptivatePrime.Tests
             return phone;
         }
 
+        /// <summary>
+        /// Signs out through the drawer whoever is signed in, as a user would before another
+        /// signs in, so that nothing the app keeps of them is shown to the next user.
+        /// </summary>
+        public void SignOutThroughTheApp()
+        {
+            var phone = Restart();
+            if (!SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen || phone.CurrentPage is HomeScreenImmersive, 15000))
+            {
+                return;
+            }
+            phone.Menu();
+            phone.Tap(Number(phone.Screen(), "Sign Out"));
+            phone.Tap(Number(phone.Screen(), "Yes"));
+            phone.WaitFor("=== FirstPage ===");
+        }
+
         /// <summary>The number the screen gives the item that shows the text.</summary>
         public static int Number(string screen, string text)
         {

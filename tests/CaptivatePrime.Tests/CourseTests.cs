@@ -3,10 +3,13 @@
  * the player on the launch address the server gives.
  */
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
 using CaptivatePrime.Resources;
+using CaptivatePrime.Utils;
 using CaptivatePrime.ViewModels;
 using Xunit;
 

@@ -1,11 +1,13 @@
 /*
- * The drawer of the classic home screen and the pages its rows open: the profile (skills, badges,
- * points), the notifications (one shown unread is marked read and stays so), the announcements
- * (one swiped away is acknowledged on the server), the settings (privacy agreement), the help
- * links of the account and the legal page.
+ * The drawer of the classic home screen and the pages its rows open: the profile (skills with the
+ * levels achieved, badges, points), the notifications (one shown unread is marked read and stays
+ * so), the announcements (one swiped away is acknowledged on the server), the settings (the
+ * analytics choice, changed and kept), the help links of the account, the legal page and the
+ * sign-out, which asks first.
  */
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading;
 
 using CaptivatePrime.ViewModels;
@@ -70,8 +72,9 @@ namespace CaptivatePrime.Tests
             var phone = SignIn();
 
             var screen = Open(phone, "Profile", "My Skills (3)");
-            Assert.Contains("Data Privacy", screen);
-            Assert.Contains("Workplace Safety", screen);
+            Assert.Contains("Data Privacy · Level 1", screen);
+            Assert.Contains("Workplace Safety · Level 1", screen);
+            Assert.Matches(@"\] Leadership\n", screen);
             Assert.Contains("Safety Star", screen);
             Assert.Contains("Privacy Pro", screen);
             Assert.Contains("1800", screen);
@@ -85,6 +88,39 @@ namespace CaptivatePrime.Tests
             screen = Open(phone, "Legal", "Terms of Use");
             Assert.Contains("Privacy Policy", screen);
             Assert.Contains("Third-Party Notices", screen);
+        }
+
+        [Fact]
+        public void The_analytics_choice_changed_in_settings_is_kept_after_a_restart()
+        {
+            var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
+            var screen = Open(phone, "Settings", "Usage Analytics");
+            var was = screen.Contains("switch on");
+            phone.Tap(AppFixture.Number(screen, "switch"));
+            phone.WaitFor(was ? "switch off" : "switch on");
+
+            phone = app.Restart();
+            Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen, 30000), phone.Screen());
+            screen = Open(phone, "Settings", "Usage Analytics");
+            Assert.Contains(was ? "switch off" : "switch on", screen);
+        }
+
+        [Fact]
+        public void Sign_out_asks_first_and_signs_out_only_on_yes()
+        {
+            var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
+            phone.Menu();
+            phone.Tap(AppFixture.Number(phone.WaitFor("Sign Out"), "Sign Out"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("Do you want to sign out?"), "No"));
+            Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen, 10000), phone.Screen());
+            var token = "oauth " + AppFixture.SecuredData.Retreive("captivatePrimeMobile", "AuthDetails")["accessToken"];
+
+            phone.Menu();
+            phone.Tap(AppFixture.Number(phone.WaitFor("Sign Out"), "Sign Out"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("Do you want to sign out?"), "Yes"));
+            phone.WaitFor("=== FirstPage ===");
+            Assert.Empty(AppFixture.SecuredData.Retreive("captivatePrimeMobile", "AuthDetails"));
+            Assert.True(SpinWait.SpinUntil(() => app.Get("/primeapi/v2/user", token).Result.StatusCode == HttpStatusCode.Unauthorized, 10000));
         }
 
         [Fact]

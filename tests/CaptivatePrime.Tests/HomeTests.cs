@@ -21,27 +21,10 @@ namespace CaptivatePrime.Tests
             this.app = app;
         }
 
-        /// <summary>
-        /// Signs out through the drawer whoever is signed in, as a user would before another
-        /// signs in, so that nothing the app keeps of them is shown to the next user.
-        /// </summary>
-        void SignOutThroughTheApp()
-        {
-            var phone = app.Restart();
-            if (!SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen || phone.CurrentPage is HomeScreenImmersive, 15000))
-            {
-                return;
-            }
-            phone.Menu();
-            phone.Tap(AppFixture.Number(phone.Screen(), "Sign Out"));
-            phone.Tap(AppFixture.Number(phone.Screen(), "Yes"));
-            phone.WaitFor("=== FirstPage ===");
-        }
-
         [Fact]
         public void The_classic_home_greets_the_user_and_lists_their_learning_page_by_page()
         {
-            SignOutThroughTheApp();
+            app.SignOutThroughTheApp();
             var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
             phone.WaitFor("Hi Alex");
             // Eleven enrolments at ten a page: the last row of the first page loads the second.
@@ -61,7 +44,7 @@ namespace CaptivatePrime.Tests
         [Fact]
         public void A_learner_with_nothing_enrolled_sees_the_new_user_empty_state()
         {
-            SignOutThroughTheApp();
+            app.SignOutThroughTheApp();
             var phone = app.SignIn("new.starter@example.com");
             var screen = phone.WaitFor(Strings.NewUserLearner);
             Assert.Contains("Hi Jordan", phone.WaitFor("Hi Jordan"));

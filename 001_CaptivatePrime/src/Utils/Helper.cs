@@ -1369,6 +1369,7 @@ namespace CaptivatePrime.Utils
                 {
                     // A missing layout counts as not immersive.
                     IsImmersive = ai.LearnerLayout?.Contains("IMMERSIVE") ?? false; 
+                    Instance.setIsSocialEnabled(ai.EnableSocialLearning);
                     readorder += ".. ai was not null, for info";
                     immersiveAlreadyChecked = true;
                 }
@@ -3053,10 +3054,9 @@ namespace CaptivatePrime.Utils
             // is cleared in the steps after it.
             var accToken = Authorize.Instance.GetAuthToken(true);
             var refToken = Authorize.Instance.GetAuthToken(false);
-            System.Threading.Tasks.Task.Run(async () =>
-            {
-                await Authorize.Instance.signOutAsync(accToken, refToken);
-            });
+            // Started here, not on a pool thread, so that its client is made while the server is
+            // still known: "UserSignOut" below forgets it.
+            var revoke = Authorize.Instance.signOutAsync(accToken, refToken);
             // Listeners to "UserSignOut" are notified before the first page is pushed and the
             // stack is trimmed.
             MessagingCenter.Send<string>("", "UserSignOut");

@@ -145,6 +145,7 @@ namespace CaptivatePrime.ViewModels
             {
                	Application.Current.MainPage = new MasterPage();
             });
+            DependencyService.Get<IPlatformServices>().handleSignIn();
         }
 
         /// <summary>

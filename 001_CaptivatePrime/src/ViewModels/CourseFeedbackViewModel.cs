@@ -136,6 +136,8 @@ namespace CaptivatePrime.ViewModels
             get { return _provideFeedback; }
             set { this.RaiseAndSetIfChanged(ref _provideFeedback, value); }
         }
+        /// <summary>The page's layout that shows the question being answered.</summary>
+        public View CurrentPage { get; set; }
         private double _sliderValue;
         public double SliderValue
         {

@@ -259,10 +259,6 @@ namespace CaptivatePrime.ViewModels
             // clears it.
             GetDownloadList.ThrownExceptions.Subscribe(ex => ErrorHandling = true);
 
-            // The command runs once at construction, so the list loads as soon as the view model
-            // exists.
-            GetDownloadList.InvokeCommand(Observable.Return(Unit.Default));
-
             // TotalSize is added to here and never reset first, so running this again counts sizes
             // twice.
             GetDownloadList.Subscribe(list => {
@@ -297,6 +293,10 @@ namespace CaptivatePrime.ViewModels
                 DownloadList = list;
                 IsLoading = false;
             });
+
+            // The command runs once at construction, so the list loads as soon as the view model
+            // exists; it starts after the subscription above, which would miss a list made at once.
+            GetDownloadList.InvokeCommand(Observable.Return(Unit.Default));
 
         }
 

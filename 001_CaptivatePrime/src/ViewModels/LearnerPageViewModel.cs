@@ -355,6 +355,9 @@ namespace CaptivatePrime.ViewModels
         public ReactiveCommand<Unit, ReactiveList<Count>> GetPendingLOCount { get; protected set; }
 
         public ReactiveCommand<Unit, Unit> SwitchToJobAidsTabWithoutNetworkCall { get; set; }
+
+        /// <summary>Opens the downloads page (the toolbar item of the page).</summary>
+        public ReactiveCommand<Unit, Unit> OpenDownloads { get; protected set; }
         public ReactiveCommand<Unit, Unit> SwitchToLearnerTabWithoutNetworkCall { get; set; }
         public bool IsDeviceTablet => Device.Idiom == TargetIdiom.Tablet;
 
@@ -1232,6 +1235,8 @@ namespace CaptivatePrime.ViewModels
                     _lastjobaidtile = "";
                 }
             });
+
+            OpenDownloads = ReactiveCommand.CreateFromTask(() => _navService.PushAsyncTemp(new DownloadPageViewModel()));
 
             // Either overview or course pages can request a learning reload through "RefreshData";
             // the reload runs only when online.

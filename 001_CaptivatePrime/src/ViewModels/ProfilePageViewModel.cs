@@ -1,8 +1,9 @@
 /*
  * The view model of the profile page: the user's record (avatar, name, role, bio, points), the
- * skills of the user's enrolments, and the badges, a page at a time. A badge that has been earned
- * can be saved to the device as its picture or as a one-page PDF; a toast tells how the download
- * went. Param names the list to scroll to ("skills" or "badges"), Source the page it came from.
+ * skills of the user's enrolments with the levels achieved, and the badges, a page at a time. A
+ * badge that has been earned can be saved to the device as its picture or as a one-page PDF; a
+ * toast tells how the download went. Param names the list to scroll to ("skills" or "badges"),
+ * Source the page it came from.
  */
 using System;
 using System.Collections.Generic;
@@ -29,6 +30,7 @@ namespace CaptivatePrime.ViewModels
     {
         const string BadgesKey = "userBadges";
         const string SkillsKey = "userSkills";
+        const string LevelsKey = "userSkillLevels";
         const float ShortToastRadius = 17f;
         const float LongToastRadius = 29f;
 
@@ -71,7 +73,8 @@ namespace CaptivatePrime.ViewModels
         }
 
         /// <summary>
-        /// Skill names; each row shows the name itself.
+        /// Skill names; each row shows the name itself, followed by the highest level achieved
+        /// in it ("Workplace Safety · Level 1").
         /// </summary>
         public ReactiveList<string> SkillListItemSource
         {
@@ -165,7 +168,7 @@ namespace CaptivatePrime.ViewModels
             set { this.RaiseAndSetIfChanged(ref _hasChallenge, value); }
         }
 
-        public ReactiveCommand<Unit, (UserInfo User, SkillsTagsAPIResponse Skills, PaginatedObject<UserBadge> Badges)> LoadProfile { get; protected set; }
+        public ReactiveCommand<Unit, (UserInfo User, SkillsTagsAPIResponse Skills, PaginatedObject<UserSkill> Levels, PaginatedObject<UserBadge> Badges)> LoadProfile { get; protected set; }
         public ReactiveCommand<Unit, Unit> RefreshCommand { get; protected set; }
         public ReactiveCommand<UserBadge, ReactiveList<UserBadge>> FetchMoreBadges { get; protected set; }
         public ReactiveCommand<UserBadge, Unit> downloadbadge { get; protected set; }
@@ -178,14 +181,15 @@ namespace CaptivatePrime.ViewModels
             Source = source ?? string.Empty;
             _platformServices = DependencyService.Get<IPlatformServices>();
 
-            // The three loads run together and wait for the server, so what is shown is current.
+            // The four loads run together and wait for the server, so what is shown is current.
             LoadProfile = ReactiveCommand.CreateFromTask(async () =>
             {
                 var user = DataStore.Instance.GetObjectAndUpdate<UserInfo>(Authorize.Instance.getUserID() + "_user", FetchFunctions.GetUserInfo, false, true);
                 var skills = DataStore.Instance.GetObjectAndUpdate<SkillsTagsAPIResponse>(SkillsKey, FetchFunctions.GetUserSkillList, false);
+                var levels = DataStore.Instance.GetPaginatedObjectAndUpdate<UserSkill>(LevelsKey, string.Empty, FetchFunctions.GetUserSkills, Helper.Instance.TokenSource, null, false);
                 var badges = DataStore.Instance.GetPaginatedObjectAndUpdate<UserBadge>(BadgesKey, string.Empty, FetchFunctions.GetUserBadges, Helper.Instance.TokenSource, null, false);
-                await Task.WhenAll(user, skills, badges);
-                return (user.Result, skills.Result, badges.Result);
+                await Task.WhenAll(user, skills, levels, badges);
+                return (user.Result, skills.Result, levels.Result, badges.Result);
             });
 
             LoadProfile.Subscribe(x =>
@@ -195,7 +199,7 @@ namespace CaptivatePrime.ViewModels
                 {
                     UserObjInfo = x.User;
                 }
-                SkillListItemSource = new ReactiveList<string>(x.Skills?.Names ?? Enumerable.Empty<string>());
+                SkillListItemSource = new ReactiveList<string>((x.Skills?.Names ?? Enumerable.Empty<string>()).Select(n => WithLevel(n, x.Levels?.Data)));
                 if (x.Badges?.Data != null)
                 {
                     _paginatedBadges = x.Badges;
@@ -203,7 +207,7 @@ namespace CaptivatePrime.ViewModels
                     HasNoBadges = BadgeListItemSource.Count == 0;
                 }
                 // The fetch functions answer null when the server cannot be reached.
-                if (x.User == null || x.Skills == null || x.Badges == null)
+                if (x.User == null || x.Skills == null || x.Levels == null || x.Badges == null)
                 {
                     ErrorHandling = true;
                 }
@@ -260,6 +264,19 @@ namespace CaptivatePrime.ViewModels
             {
                 ShowToast(Strings.DownloadFailureMessage, true);
             });
+        }
+
+        /// <summary>
+        /// The skill's name with the highest level achieved in it, or the name alone.
+        /// </summary>
+        static string WithLevel(string name, IEnumerable<UserSkill> achieved)
+        {
+            var level = (achieved ?? Enumerable.Empty<UserSkill>())
+                .Select(s => s?.SkillLevelObj)
+                .Where(l => l?.Skills?.Name == name && !string.IsNullOrEmpty(l.Name))
+                .OrderByDescending(l => int.TryParse(l.Level, out var n) ? n : 0)
+                .FirstOrDefault();
+            return level == null ? name : name + " · " + level.Name;
         }
 
         /// <summary>

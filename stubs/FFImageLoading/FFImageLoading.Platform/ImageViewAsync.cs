@@ -21,7 +21,10 @@ namespace FFImageLoading
 {
     public static class TaskParameterPlatformExtensions
     {
-        /// <summary>Loads the image and shows it in the view once its bytes are read.</summary>
+        /// <summary>
+        /// Loads the image and shows it in the view once its bytes are read; an image that cannot
+        /// be loaded leaves the view as it is (the task does not fail, as callers do not await it).
+        /// </summary>
         public static Task Into(this TaskParameter parameters, ImageViewAsync imageView)
         {
             return IntoAsync(parameters, imageView);
@@ -29,10 +32,16 @@ namespace FFImageLoading
 
         static async Task IntoAsync(TaskParameter parameters, ImageViewAsync imageView)
         {
-            using (var stream = await parameters.AsPNGStreamAsync())
+            try
             {
-                var bitmap = await BitmapFactory.DecodeStreamAsync(stream);
-                imageView.Post(() => imageView.SetImageBitmap(bitmap));
+                using (var stream = await parameters.AsPNGStreamAsync())
+                {
+                    var bitmap = await BitmapFactory.DecodeStreamAsync(stream);
+                    imageView.Post(() => imageView.SetImageBitmap(bitmap));
+                }
+            }
+            catch (System.Net.Http.HttpRequestException)
+            {
             }
         }
     }

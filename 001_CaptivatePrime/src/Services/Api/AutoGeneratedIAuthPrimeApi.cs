@@ -300,6 +300,12 @@ namespace CaptivatePrime.Services.Api
             var arguments = new List<object>{ userid, authorization};
               return (Task<HttpResponseMessage>) methodImpls["GetRecentUserSkill"](Client, arguments.ToArray());
         }
+
+        public virtual Task<HttpResponseMessage> GetUserSkills(string userid, string authorization)
+        {
+            var arguments = new List<object>{ userid, authorization};
+              return (Task<HttpResponseMessage>) methodImpls["GetUserSkills"](Client, arguments.ToArray());
+        }
         
         
         

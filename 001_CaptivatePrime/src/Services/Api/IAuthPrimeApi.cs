@@ -197,6 +197,12 @@ namespace CaptivatePrime.Services.Api
         [Get("/primeapi/v2/users/{userid}/userSkills?include=skillLevel.skill&page[limit]=1&sort=-dateAchieved")]
         Task<HttpResponseMessage> GetRecentUserSkill(string userid, [Header("Authorization")] string authorization);
 
+        /// <summary>
+        /// The skill levels the user has achieved, newest first, each with its skill.
+        /// </summary>
+        [Get("/primeapi/v2/users/{userid}/userSkills?include=skillLevel.skill&sort=-dateAchieved")]
+        Task<HttpResponseMessage> GetUserSkills(string userid, [Header("Authorization")] string authorization);
+
         [Get("/primeapi/v2/account?filter.displayType=MOBILE_HOME_PG")]
         Task<HttpResponseMessage> GetAccountInfo([Header("Authorization")] string authorization);
 

@@ -1,0 +1,56 @@
+/*
+ * My learning: the home's "Learning · All Courses" card opens the learner page, which lists the
+ * user's enrolled courses and, on its other tab, the enrolled job aids.
+ */
+using System.Text.RegularExpressions;
+using System.Threading;
+
+using Xunit;
+
+namespace CaptivatePrime.Tests
+{
+    [Collection("app")]
+    public class LearnerTests
+    {
+        readonly AppFixture app;
+
+        public LearnerTests(AppFixture app)
+        {
+            this.app = app;
+        }
+
+        /// <summary>Signs Alex in to the classic account and opens My learning from the home.</summary>
+        public static Device.Phone OpenMyLearning(AppFixture app)
+        {
+            var phone = app.Restart();
+            if (SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen || phone.CurrentPage is HomeScreenImmersive, 15000))
+            {
+                phone.Menu();
+                phone.Tap(AppFixture.Number(phone.Screen(), "Sign Out"));
+                phone.Tap(AppFixture.Number(phone.Screen(), "Yes"));
+                phone.WaitFor("=== FirstPage ===");
+            }
+            phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
+            var home = phone.WaitFor("] Learning · All Courses", 30);
+            phone.Tap(int.Parse(Regex.Match(home, @"\[(\d+)\] Learning · All Courses").Groups[1].Value));
+            phone.WaitFor("Writing Clear Emails · Short, friendly and to the point.", 30);
+            Assert.IsType<LearnerPage>(phone.CurrentPage);
+            return phone;
+        }
+
+        [Fact]
+        public void My_learning_lists_the_enrolled_courses_and_job_aids()
+        {
+            var phone = OpenMyLearning(app);
+            var screen = phone.Screen();
+            Assert.Contains("Workplace Safety Basics · Hazards, reporting and first steps.", screen);
+            Assert.Contains("Presentation Skills", screen);
+            Assert.DoesNotContain("Incident Report Checklist", screen);
+
+            phone.Tap(AppFixture.Number(screen, "Job Aid"));
+            screen = phone.WaitFor("Incident Report Checklist", 30);
+            Assert.DoesNotContain("Workplace Safety Basics", screen);
+            Assert.DoesNotContain("One-on-One Meeting Template", screen);
+        }
+    }
+}
