@@ -3,14 +3,9 @@
  * the player on the launch address the server gives.
  */
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 using CaptivatePrime.Resources;
-using CaptivatePrime.Utils;
-using CaptivatePrime.ViewModels;
 using Xunit;
 
 namespace CaptivatePrime.Tests
@@ -27,15 +22,8 @@ namespace CaptivatePrime.Tests
 
         Device.Phone SignInAlex()
         {
-            var phone = app.Restart();
-            if (SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen || phone.CurrentPage is HomeScreenImmersive, 15000))
-            {
-                phone.Menu();
-                phone.Tap(AppFixture.Number(phone.Screen(), "Sign Out"));
-                phone.Tap(AppFixture.Number(phone.Screen(), "Yes"));
-                phone.WaitFor("=== FirstPage ===");
-            }
-            phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
+            app.SignOutThroughTheApp();
+            var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
             phone.WaitFor("Writing Clear Emails · 90% Completed", 30);
             return phone;
         }

@@ -3,7 +3,6 @@
  * user's enrolled courses and, on its other tab, the enrolled job aids.
  */
 using System.Text.RegularExpressions;
-using System.Threading;
 
 using Xunit;
 
@@ -22,15 +21,8 @@ namespace CaptivatePrime.Tests
         /// <summary>Signs Alex in to the classic account and opens My learning from the home.</summary>
         public static Device.Phone OpenMyLearning(AppFixture app)
         {
-            var phone = app.Restart();
-            if (SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen || phone.CurrentPage is HomeScreenImmersive, 15000))
-            {
-                phone.Menu();
-                phone.Tap(AppFixture.Number(phone.Screen(), "Sign Out"));
-                phone.Tap(AppFixture.Number(phone.Screen(), "Yes"));
-                phone.WaitFor("=== FirstPage ===");
-            }
-            phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
+            app.SignOutThroughTheApp();
+            var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
             var home = phone.WaitFor("] Learning · All Courses", 30);
             phone.Tap(int.Parse(Regex.Match(home, @"\[(\d+)\] Learning · All Courses").Groups[1].Value));
             phone.WaitFor("Writing Clear Emails · Short, friendly and to the point.", 30);

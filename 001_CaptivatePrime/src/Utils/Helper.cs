@@ -3056,7 +3056,7 @@ namespace CaptivatePrime.Utils
             var refToken = Authorize.Instance.GetAuthToken(false);
             // Started here, not on a pool thread, so that its client is made while the server is
             // still known: "UserSignOut" below forgets it.
-            var revoke = Authorize.Instance.signOutAsync(accToken, refToken);
+            _ = Authorize.Instance.signOutAsync(accToken, refToken);
             // Listeners to "UserSignOut" are notified before the first page is pushed and the
             // stack is trimmed.
             MessagingCenter.Send<string>("", "UserSignOut");
