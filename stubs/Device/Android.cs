@@ -90,7 +90,7 @@ namespace Device
         /// Fetches the messages sent to this phone's token and hands each to the app's messaging
         /// service on a background thread, as Firebase does; the number delivered.
         /// </summary>
-        public int ReceivePushes()
+        int ReceivePushes()
         {
             var inbox = pushService.GetStringAsync(ServerUrl() + "/push/inbox/" + Uri.EscapeDataString(PushToken ?? "")).GetAwaiter().GetResult();
             var messages = JsonNode.Parse(inbox).AsArray().OfType<JsonObject>().ToList();

@@ -54,12 +54,6 @@ namespace Device
             return true;
         }
 
-        /// <summary>The renderer of a page now shown through it, if any.</summary>
-        public static IVisualElementRenderer RendererOf(Page page)
-        {
-            return page != null && renderers.TryGetValue(page, out var renderer) ? renderer : null;
-        }
-
         /// <summary>The page renderers that 002 exports, by the page type they draw.</summary>
         static Dictionary<Type, Type> Exported()
         {
