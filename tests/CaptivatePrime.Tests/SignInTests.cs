@@ -23,6 +23,7 @@ namespace CaptivatePrime.Tests
         [Fact]
         public void A_user_signs_in_with_one_of_two_accounts_stays_signed_in_and_signs_out()
         {
+            app.SignOut();
             var phone = app.Restart();
             Assert.Contains("=== FirstPage ===", phone.Screen());
             phone.Type(1, "alex.morgan@example.com");
