@@ -7,7 +7,7 @@ using Xamarin.Forms;
 
 namespace CaptivatePrime
 {
-    public class SocialWebpage : SocialWebContentPage, IViewFor<SocialWebpageViewModel>, IViewFor, IActivatable
+    public partial class SocialWebpage : SocialWebContentPage, IViewFor<SocialWebpageViewModel>, IViewFor, IActivatable
     {
         public SocialWebpage()
         {
@@ -43,12 +43,6 @@ namespace CaptivatePrime
             {
                 ViewModel = (SocialWebpageViewModel)value;
             }
-        }
-
-        [GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private void InitializeComponent()
-        {
-            global::Xamarin.Forms.Xaml.Extensions.LoadFromXaml<SocialWebpage>(this, typeof(SocialWebpage));
         }
     }
 }

@@ -4,15 +4,12 @@
  * ReactiveUI assign the view model through the same setter.
  */
 using System;
-using CaptivatePrime.Core;
-using CaptivatePrime.CustomViews.TapGestureLabel;
 using ReactiveUI;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace CaptivatePrime
 {
-    [XamlFilePath("Pages/WKWebViewPage.xaml")]
     public partial class WKWebViewPage : ContentPage, IViewFor<WKWebPageViewModel>, IActivatable
     {
         /// <summary>

@@ -1,10 +1,11 @@
 /*
  * A page that the Android head draws itself: when 002 exports a page renderer for the page's own
  * type ([assembly: ExportRenderer(typeof(Page), typeof(Renderer))]), the phone makes that renderer
- * once per page (with the app's activity as its context), gives it the page (OnElementChanged)
- * and shows the Android views it built instead of the page's Xamarin.Forms views: texts, entries
- * to type into, views with click listeners to tap, and a list's rows as its adapter makes them
- * (a row is tapped as a whole when the list takes item clicks); a loader shown keeps the screen busy.
+ * once per page as the page is pushed (with the app's activity as its context), gives it the page
+ * (OnElementChanged) and shows the Android views it built instead of the page's Xamarin.Forms
+ * views: texts, entries and search views to type into, views with click listeners to tap, and a
+ * list's rows as its adapter makes them (a row is tapped as a whole when the list takes item
+ * clicks); a loader shown keeps the screen busy.
  */
 using System;
 using System.Collections.Generic;
@@ -38,9 +39,30 @@ namespace Device
         /// <summary>Shows the page through its renderer's views; false when no renderer of 002 draws it.</summary>
         public static bool Render(Screen screen, Page page, ref bool busy)
         {
-            if (!Exported().TryGetValue(page.GetType(), out var type))
+            var renderer = Renderer(page);
+            if (renderer == null)
             {
                 return false;
+            }
+            loading = false;
+            Walk(screen, renderer.View, null);
+            busy |= loading;
+            return true;
+        }
+
+        /// <summary>Makes each page's renderer as the page is pushed, as Android does, so it hears the page's first events.</summary>
+        public static void Watch(Xamarin.Forms.Application app)
+        {
+            app.DescendantAdded += (s, e) => Renderer(e.Element as Page);
+            app.ModalPushed += (s, e) => Renderer(e.Modal);
+        }
+
+        /// <summary>The page's renderer, made (with the app's activity) and given the page once; null when 002 exports none.</summary>
+        static IVisualElementRenderer Renderer(Page page)
+        {
+            if (page == null || !Exported().TryGetValue(page.GetType(), out var type))
+            {
+                return null;
             }
             if (!renderers.TryGetValue(page, out var renderer))
             {
@@ -48,10 +70,7 @@ namespace Device
                 renderers.Add(page, renderer);
                 renderer.SetElement(page);
             }
-            loading = false;
-            Walk(screen, renderer.View, null);
-            busy |= loading;
-            return true;
+            return renderer;
         }
 
         /// <summary>The page renderers that 002 exports, by the page type they draw.</summary>
@@ -114,6 +133,10 @@ namespace Device
                 case EditText edit:
                     Put(screen.Number(() => edit.RequestFocus(), value => edit.Text = value) + " entry "
                         + (string.IsNullOrEmpty(edit.Text) ? "(" + edit.Hint + ")" : "\"" + Screen.Clean(edit.Text) + "\"") + Disabled(edit));
+                    return;
+                case SearchView search:
+                    Put(screen.Number(() => search.RequestFocus(), value => search.SetQuery(value, false)) + " search "
+                        + (string.IsNullOrEmpty(search.Query) ? "(" + search.QueryHint + ")" : "\"" + Screen.Clean(search.Query) + "\""));
                     return;
                 case CompoundButton box:
                     Put(screen.Number(() => box.PerformClick()) + (box.Checked ? " [x] " : " [ ] ") + Screen.Clean(box.Text));

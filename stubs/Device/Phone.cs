@@ -656,6 +656,7 @@ namespace Device
             appAsleep = false;
             FormsApplication.Current = application;
             application.PropertyChanged += MainPageChanged;
+            NativeScreen.Watch(application);
             if (activity == null || started.Contains(activity))
             {
                 StartApp();

@@ -29,9 +29,10 @@ namespace CaptivatePrime.Tests
             var vm = page.ViewModel;
 
             // The admin's and the peers' recommendations are the last sections to load.
-            var screen = phone.WaitFor("Recommended for the European office", 30);
+            phone.WaitFor("Recommended for the European office", 30);
+            var screen = phone.WaitFor("1 of your peers is taking this", 30);
+            Assert.Contains("Recommended for the European office", screen);
             Assert.Contains("GDPR in Practice", screen);
-            Assert.Contains("1 of your peers is taking this", screen);
             Assert.Contains("Data Privacy", screen);
             Assert.DoesNotContain("(loading…)", screen);
 
