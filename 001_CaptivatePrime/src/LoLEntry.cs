@@ -39,7 +39,7 @@ namespace CaptivatePrime
         }
 
         /// <summary>
-        /// Read-only and recomputed on each access. none maps to the Course term, jobAid to JobAids
+        /// Read-only and recomputed on each access. course and none map to the Course term, jobAid to JobAids
         /// and certification to Certificaion, and every other type falls to the default branch and
         /// yields the LP term; each label is passed through Helper.Instance.GetTerminology.
         /// </summary>
@@ -49,6 +49,7 @@ namespace CaptivatePrime
             {
                 switch (_type)
                 {
+                    case LearningObjectType.course:
                     case LearningObjectType.none:
                         return Helper.Instance.GetTerminology(CaptivatePrime.Resources.Strings.Course);                        
                     case LearningObjectType.jobAid:
