@@ -12,7 +12,7 @@ using Xamarin.Forms.Xaml;
 
 namespace CaptivatePrime
 {
-    public class ViewPostPage : ContentPage, IViewFor<ViewPostViewModel>, IViewFor, IActivatable
+    public partial class ViewPostPage : ContentPage, IViewFor<ViewPostViewModel>, IViewFor, IActivatable
     {
         public ViewPostPage()
         {
@@ -143,12 +143,6 @@ namespace CaptivatePrime
             {
                 ViewModel = (ViewPostViewModel)value;
             }
-        }
-
-        [GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private void InitializeComponent()
-        {
-            global::Xamarin.Forms.Xaml.Extensions.LoadFromXaml<ViewPostPage>(this, typeof(ViewPostPage));
         }
     }
 }

@@ -8,7 +8,7 @@ using Xamarin.Forms;
 using System.Threading.Tasks;
 namespace CaptivatePrime
 {
-    public class ViewRepliesPage : ContentPage, IViewFor<ViewRepliesViewModel>, IViewFor, IActivatable
+    public partial class ViewRepliesPage : ContentPage, IViewFor<ViewRepliesViewModel>, IViewFor, IActivatable
     {
         public ViewRepliesPage()
         {
@@ -130,12 +130,6 @@ namespace CaptivatePrime
             {
                 ViewModel = (ViewRepliesViewModel)value;
             }
-        }
-
-        [GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private void InitializeComponent()
-        {
-            global::Xamarin.Forms.Xaml.Extensions.LoadFromXaml<ViewRepliesPage>(this, typeof(ViewRepliesPage));
         }
         public event EventHandler ShowCommentReplies;
         public event EventHandler ShowEmptyMessage;

@@ -36,6 +36,7 @@ namespace LearningServer
             { "userBadge.learner", "user" },
             { "userSkill.learner", "user" },
             { "board.createdBy", "user" },
+            { "board.skills", "skill" },
             { "post.createdBy", "user" },
             { "post.parent", "board" },
             { "comment.createdBy", "user" },

@@ -59,6 +59,7 @@ namespace LearningServer
             AppStart.Map(app, state);
             LearningObjects.Map(app, state);
             Catalog.Map(app, state);
+            SocialSearch.Map(app, state);
             Social.Map(app, state);
             Push.Map(app, state);
             Offline.Map(app, state);

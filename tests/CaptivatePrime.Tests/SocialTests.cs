@@ -1,9 +1,15 @@
 /*
  * Social learning through the screens that the Android head draws itself (the device shows the
  * renderers' views): My boards lists the posts of the boards the user created, grouped under each
- * board, and a board opened from there shows its description and its posts.
+ * board, and a board opened from there shows its description and its posts; a post opened from a
+ * board shows its comments and takes a new one, a comment's replies take a new reply; the board
+ * picker of a new post finds the account's boards by name.
  */
+using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading;
+
+using Device;
 
 using Xunit;
 
@@ -41,6 +47,84 @@ namespace CaptivatePrime.Tests
             Assert.IsType<BoardPage>(phone.CurrentPage);
             Assert.Contains("Remember to keep fire exits clear!", screen);
             Assert.DoesNotContain("How do you run your first one-on-one?", screen);
+        }
+
+        [Fact]
+        public void A_post_from_a_board_takes_a_comment_and_its_comment_a_reply()
+        {
+            var phone = MyBoards();
+            phone.Tap(AppFixture.Number(phone.Screen(), "Safety Corner"));
+            var screen = phone.WaitFor("Remember to keep fire exits clear!", 30);
+            phone.Tap(AppFixture.Number(Line(screen, "Remember to keep fire exits clear!"), "View Comments"));
+
+            screen = phone.WaitFor("Also check the extinguishers.", 30);
+            Assert.IsType<ViewPostPage>(phone.CurrentPage);
+            Assert.Contains("Good reminder, thanks.", screen);
+            phone.Type(AppFixture.Number(screen, "(Type a comment)"), "Exits are marked in green.");
+            phone.Tap(AppFixture.Number(phone.Screen(), "(commentShare)"));
+            screen = phone.WaitFor("· Exits are marked in green.", 30);
+            var post = Record("post", "Remember to keep fire exits clear!");
+            var comment = Record("comment", "Exits are marked in green.");
+            Assert.Equal(post["id"].ToString(), comment["relationships"]["parent"].ToString());
+
+            phone.Tap(AppFixture.Number(Line(screen, "Good reminder, thanks."), "View Replies"));
+            screen = phone.WaitFor("Will do!", 30);
+            Assert.IsType<ViewRepliesPage>(phone.CurrentPage);
+            Assert.DoesNotContain("Also check the extinguishers.", screen);
+            phone.Type(AppFixture.Number(screen, "(Type a reply)"), "Done for floor two.");
+            phone.Tap(AppFixture.Number(phone.Screen(), "(commentShare)"));
+            phone.WaitFor("· Done for floor two.", 30);
+            var reply = Record("reply", "Done for floor two.");
+            Assert.Equal(Record("comment", "Good reminder, thanks.")["id"].ToString(), reply["relationships"]["parent"].ToString());
+        }
+
+        [Fact]
+        public void The_board_picker_of_a_new_post_finds_the_accounts_boards_by_name()
+        {
+            var phone = MyBoards();
+            phone.Tap(AppFixture.Number(phone.Screen(), "(createNewPost)"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("(selectBoardLayout)", 30), "(selectBoardLayout)"));
+            var screen = phone.WaitFor("search (Search boards)", 30);
+            Assert.IsType<SearchBoardPage>(phone.CurrentPage);
+
+            phone.Type(AppFixture.Number(screen, "search "), "safety");
+            screen = phone.WaitFor("Workplace Safety", 30);
+            Assert.Contains("Safety Corner", screen);
+            Assert.DoesNotContain("Managers' Lounge", screen);
+
+            phone.Type(AppFixture.Number(screen, "search "), "lounge");
+            screen = phone.WaitFor("Managers' Lounge", 30);
+            Assert.DoesNotContain("Safety Corner", screen);
+
+            // Board 3 is another account's.
+            phone.Type(AppFixture.Number(screen, "search "), "privacy");
+            screen = phone.WaitFor("No boards found", 30);
+            Assert.DoesNotContain("Privacy Questions", screen);
+        }
+
+        /// <summary>Signs Sam in afresh and opens My boards from the profile.</summary>
+        Phone MyBoards()
+        {
+            app.SignOutThroughTheApp();
+            var phone = app.SignIn("sam.lee@example.com");
+            phone.Tap(AppFixture.Number(phone.WaitFor("Hi Sam"), "Profile"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("social_page_normal.png"), "social_page_normal.png"));
+            phone.WaitFor("Managers' Lounge", 30);
+            return phone;
+        }
+
+        static string Line(string screen, string text)
+        {
+            return screen.Split('\n').First(l => l.Contains(text));
+        }
+
+        /// <summary>The server's record of the type whose text is the one given.</summary>
+        JsonObject Record(string type, string text)
+        {
+            lock (app.Server.State.Gate)
+            {
+                return app.Server.State.All(type).Single(r => r["attributes"]?["text"]?.ToString() == text);
+            }
         }
     }
 }
