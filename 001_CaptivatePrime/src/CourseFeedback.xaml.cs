@@ -638,7 +638,8 @@ namespace CaptivatePrime
             slider.Children.Add(sliderCaptions);
             slider1 = new Slider { HeightRequest = 50 };
             slider1.SetBinding(Slider.ValueProperty, "SliderValue");
-            slider1.ValueChanged += HandleValueChanged;
+            // The 0-1 slider's handler (tenths shown as 1-10), not the whole-number rounding one.
+            slider1.ValueChanged += (sender, e) => HandleValueChanged(sender, (EventArgs)e);
             slider.Children.Add(slider1);
             sliderLabel = new Label
             {

@@ -1,11 +1,15 @@
 /*
  * The course page: a course opened from the classic home shows its name and modules and starts
- * the player on the launch address the server gives.
+ * the player on the launch address the server gives; a course picked by instance from the catalog
+ * is enrolled in that instance and lists the notes kept on its module.
  */
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Text.RegularExpressions;
 
 using CaptivatePrime.Resources;
+using CaptivatePrime.Utils;
 using Xunit;
 
 namespace CaptivatePrime.Tests
@@ -56,6 +60,45 @@ namespace CaptivatePrime.Tests
             phone.Back();
             phone.WaitFor("Spotting hazards", 30);
             Assert.IsType<CoursePage>(phone.CurrentPage);
+        }
+
+        [Fact]
+        public void A_course_is_enrolled_in_the_instance_chosen_and_its_notes_are_listed()
+        {
+            app.SignOutThroughTheApp();
+            var phone = app.SignIn("new.starter@example.com");
+            phone.Tap(AppFixture.Number(phone.WaitFor("Catalog · Explore", 30), "Catalog"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("Giving Effective Feedback", 30), "Giving Effective Feedback"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("Autumn cohort", 30), "Autumn cohort"));
+            var screen = phone.WaitFor("[1] " + Strings.EnrollButton, 30);
+            Assert.IsType<CoursePage>(phone.CurrentPage);
+            Assert.Contains("Feedback conversations that work.", screen);
+            Assert.Contains("\n1h", screen);
+            Assert.Contains("\nLeadership", screen);
+            Assert.Contains("Why feedback matters", screen);
+            Assert.DoesNotContain("Notes", screen);
+
+            phone.Tap(1);
+            screen = phone.WaitFor("[1] " + Strings.StartButton, 30);
+            var enrollment = app.Server.State.All("learningObjectInstanceEnrollment").Single(e => (string)e["user"] == "2004");
+            Assert.Equal("course:102_2", (string)enrollment["relationships"]["loInstance"]);
+
+            phone.Tap(AppFixture.Number(screen, "Why feedback matters"));
+            phone.WaitFor("Player: Giving Effective Feedback - Why feedback matters", 30);
+            Assert.Contains("module_id=course%3A102_2_1", phone.Screen());
+
+            // The player keeps a note on the module it plays, as the web player does.
+            var request = new HttpRequestMessage(HttpMethod.Post, app.Server.BaseUrl + "/primeapi/v2/learningObjects/course:102/resources/course:102_2_1/note")
+            {
+                Content = new StringContent("{\"data\":{\"type\":\"note\",\"attributes\":{\"text\":\"Ask before advising\",\"marker\":\"12\"}}}", Encoding.UTF8, "application/json")
+            };
+            request.Headers.TryAddWithoutValidation("Authorization", Authorize.Instance.getAuthForHeader(false));
+            Assert.True(app.Browser.SendAsync(request).Result.IsSuccessStatusCode);
+            phone.Back();
+            phone.Tap(AppFixture.Number(phone.WaitFor("Notes", 30), "Notes"));
+            screen = phone.WaitFor("Ask before advising", 30);
+            Assert.IsType<NotesPage>(phone.CurrentPage);
+            Assert.Contains("Why feedback matters", screen);
         }
     }
 }

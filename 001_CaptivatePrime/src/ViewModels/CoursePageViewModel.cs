@@ -774,11 +774,11 @@ namespace CaptivatePrime.ViewModels
             ExpandButtonVisible = true;
            
             // The button text is recomputed when the enrollment or its state changes, and again
-            // when the whole object is replaced. The loIindex passed in decides which instance the
-            // state refers to.
+            // when the whole object is replaced or the server's instances are copied into it. The
+            // loIindex passed in decides which instance the state refers to.
             _contentButtonText = Observable.Merge<string>(this.WhenAnyValue(x => x.LearningObjectInfo.EnrolledLO, x => x.LearningObjectInfo.EnrolledLO.State)
                 .Select(item => Helper.Instance.GetContentButtonState(LearningObjectInfo, loIindex)),
-                this.WhenAnyValue(x => x.LearningObjectInfo).Where(x=>x!=null)
+                this.WhenAnyValue(x => x.LearningObjectInfo, x => x.LearningObjectInfo.LearningObjInstance).Where(x => x.Item1 != null)
                 .Select(item => Helper.Instance.GetContentButtonState(LearningObjectInfo, loIindex)))
                 .ToProperty(this, x => x.ContentButtonText);
 
