@@ -113,10 +113,12 @@ namespace CaptivatePrime
             {
                 return;
             }
-            Task.Run(() =>
+            // Started after the main thread's work in hand, so a modal closing over the board just
+            // after asking for this (its pop cancels the loads under way) does not cut it short.
+            Device.BeginInvokeOnMainThread(() => Task.Run(() =>
             {
                 Observable.Return(System.Reactive.Unit.Default).InvokeCommand(ViewModel.GetBoardPosts);
-            }, Helper.Instance.TokenSource.Token);
+            }, Helper.Instance.TokenSource.Token));
         }
 
         void showBoard()

@@ -36,6 +36,7 @@ using RelativeLayout = Android.Widget.RelativeLayout;
 using ProgressBar = Android.Widget.ProgressBar;
 using Path = System.IO.Path;
 
+[assembly: ExportRenderer(typeof(CaptivatePrime.SharePage), typeof(CaptivatePrime.Droid.SharePageRenderer))]
 namespace CaptivatePrime.Droid
 {
     public class SharePageRenderer : PageRenderer

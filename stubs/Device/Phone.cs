@@ -245,6 +245,15 @@ namespace Device
                 case "scan" when parts.Length >= 2:
                     Scan(string.Join(" ", parts.Skip(1)));
                     return true;
+                case "share" when parts.Length >= 2:
+                    Share(string.Join(" ", parts.Skip(1)));
+                    return true;
+                case "photo" when parts.Length >= 2:
+                    Photo(string.Join(" ", parts.Skip(1)));
+                    return true;
+                case "pick" when parts.Length >= 2:
+                    Pick(string.Join(" ", parts.Skip(1)));
+                    return true;
                 case "screen":
                     return true;
                 case "push" or "notifications" or "notification" or "link" or "network":
@@ -433,6 +442,7 @@ namespace Device
             {
                 throw new ActivityNotFoundException("No activity found to handle " + Describe(intent));
             }
+            AskOtherApp(intent, caller, code);
             Note("other app: " + Describe(intent));
         }
 

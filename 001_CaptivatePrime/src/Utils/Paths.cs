@@ -87,6 +87,12 @@ namespace CaptivatePrime.Utils
                 return getBackupContentServerHostName();
         }
 
+        /// <summary>The file store's host for an upload bucket.</summary>
+        public static string getUploadHostName(string bucket)
+        {
+            return Server("https://" + bucket + ".s3.amazonaws.com");
+        }
+
         public static string getBackupContentServerHostName()
         {
             return Server("https://media.learning.example"); 

@@ -116,7 +116,7 @@ namespace CaptivatePrime.Utils{
 
                 // Same path and escaping rule as the signed requests, except that fname is not
                 // escaped here.
-                return "https://" + bucket + ".s3.amazonaws.com/" + key + "/" + fname + "?uploadId=" + uploadId;
+                return Paths.getUploadHostName(bucket) + "/" + key + "/" + fname + "?uploadId=" + uploadId;
             } catch(System.Net.WebException wex) {
                 using(var response = wex.Response as System.Net.HttpWebResponse) {
                     if(response != null) {
@@ -142,7 +142,7 @@ namespace CaptivatePrime.Utils{
             // The back end computes the signature, so the secret key never reaches this class;
             // only awsKey goes into the Credential field.
             string signature = await DataStore.Instance.SignUpload(stringToSign, DateString(dt));
-            string url = "https://" + bucket + ".s3.amazonaws.com/" + key + "/" + Uri.EscapeDataString(filename) + "?uploads";
+            string url = Paths.getUploadHostName(bucket) + "/" + key + "/" + Uri.EscapeDataString(filename) + "?uploads";
             using(var client = new HttpClient(new NativeMessageHandler())) {
                 client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", "AWS4-HMAC-SHA256 Credential=" + awsKey + "/" + dt.ToString("yyyyMMdd") + "/" + region + "/s3/aws4_request, SignedHeaders=host;x-amz-date, Signature=" + signature);
                 client.DefaultRequestHeaders.Add("x-amz-content-sha256", encodedPayload);
@@ -170,7 +170,7 @@ namespace CaptivatePrime.Utils{
             string canonicalRequestWithDigest = CanonicalRequestWithDigest(encodedPayload, digest, partNumber, uploadId, bucket, key, Uri.EscapeDataString(filename), dt);
             string stringToSign = StringToSign(canonicalRequestWithDigest, region, dt);
             string signature = await DataStore.Instance.SignUpload(stringToSign, DateString(dt));
-            string url = "https://" + bucket + ".s3.amazonaws.com/" + key + "/" + Uri.EscapeDataString(filename) + "?partNumber=" + partNumber.ToString() + "&uploadId=" + uploadId;
+            string url = Paths.getUploadHostName(bucket) + "/" + key + "/" + Uri.EscapeDataString(filename) + "?partNumber=" + partNumber.ToString() + "&uploadId=" + uploadId;
             NativeMessageHandler messageHandler = new NativeMessageHandler();
             // Progress is tracked in whole percents, so the callback fires at most once for each
             // percent step.
@@ -241,7 +241,7 @@ namespace CaptivatePrime.Utils{
             string canonicalRequestForComplete = CanonicalRequestForComplete(encodedPayload, uploadId, bucket, key, Uri.EscapeDataString(filename), dt);
             string stringToSign = StringToSign(canonicalRequestForComplete, region, dt);
             string signature = await DataStore.Instance.SignUpload(stringToSign, DateString(dt));
-            string url = "https://" + bucket + ".s3.amazonaws.com/" + key + "/" + Uri.EscapeDataString(filename) + "?uploadId=" + uploadId;
+            string url = Paths.getUploadHostName(bucket) + "/" + key + "/" + Uri.EscapeDataString(filename) + "?uploadId=" + uploadId;
             var req = System.Net.WebRequest.Create(url) as System.Net.HttpWebRequest;
             req.Method = "POST";
             req.Headers["Authorization"] = "AWS4-HMAC-SHA256 Credential=" + awsKey + "/" + dt.ToString("yyyyMMdd") + "/" + region + "/s3/aws4_request, SignedHeaders=content-type;host;x-amz-date, Signature=" + signature;

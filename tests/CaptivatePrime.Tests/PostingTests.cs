@@ -1,0 +1,132 @@
+/*
+ * Writing social posts through the screens that the Android head draws itself: a text post from a
+ * board's create-post screen, which the board then shows first and the server keeps; an empty one,
+ * which the screen does not let through; a picture from the camera, which goes up through the
+ * signed upload and is kept by the server with the post; a text shared from another app, posted
+ * on the board picked for it.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+using Xunit;
+
+namespace CaptivatePrime.Tests
+{
+    [Collection("app")]
+    public class PostingTests
+    {
+        readonly AppFixture app;
+
+        public PostingTests(AppFixture app)
+        {
+            this.app = app;
+        }
+
+        /// <summary>Signs Sam in and opens the Safety Corner board from My boards.</summary>
+        Device.Phone OpenBoard()
+        {
+            app.SignOutThroughTheApp();
+            var phone = app.SignIn("sam.lee@example.com");
+            phone.Tap(AppFixture.Number(phone.WaitFor("Hi Sam"), "Profile"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("social_page_normal.png"), "social_page_normal.png"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("Safety Corner", 30), "Safety Corner"));
+            phone.WaitFor("Which safety topic next?", 30);
+            Assert.IsType<BoardPage>(phone.CurrentPage);
+            return phone;
+        }
+
+        /// <summary>The number of the publish button, "Post" alone on its line.</summary>
+        static int Publish(string screen)
+        {
+            var button = Regex.Match(screen, @"^\[(\d+)\] Post\r?$", RegexOptions.Multiline);
+            Assert.True(button.Success, screen);
+            return int.Parse(button.Groups[1].Value);
+        }
+
+        [Fact]
+        public void A_text_post_written_on_a_board_is_on_the_server_and_first_on_the_board()
+        {
+            var phone = OpenBoard();
+            phone.Tap(AppFixture.Number(phone.Screen(), "(createPost)"));
+            var screen = phone.WaitFor("Safety Corner");
+            Assert.IsType<CreatePostPage>(phone.CurrentPage);
+
+            var text = "Check the extinguisher tags " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            phone.Type(AppFixture.Number(screen, "entry"), text);
+            phone.Tap(Publish(phone.Screen()));
+
+            screen = phone.WaitFor(text, 30);
+            Assert.IsType<BoardPage>(phone.CurrentPage);
+            Assert.True(screen.IndexOf(text) < screen.IndexOf("Which safety topic next?"), screen);
+            var post = app.Server.State.All("post").Single(p => (string)p["attributes"]["text"] == text);
+            Assert.Equal("DEFAULT", (string)post["attributes"]["postingType"]);
+        }
+
+        [Fact]
+        public void An_empty_post_cannot_be_published()
+        {
+            var phone = OpenBoard();
+            var before = app.Server.State.All("post").Count();
+            phone.Tap(AppFixture.Number(phone.Screen(), "(createPost)"));
+            var screen = phone.WaitFor("Safety Corner");
+            phone.Type(AppFixture.Number(screen, "entry"), "   ");
+
+            // Blank text leaves the publish button disabled: it shows but takes no tap.
+            screen = phone.Screen();
+            Assert.Contains("Post", screen);
+            Assert.DoesNotMatch(new Regex(@"^\[\d+\] Post\r?$", RegexOptions.Multiline), screen);
+            Assert.IsType<CreatePostPage>(phone.CurrentPage);
+            Assert.Equal(before, app.Server.State.All("post").Count());
+        }
+
+        [Fact]
+        public void A_picture_from_the_camera_goes_up_with_the_post_and_the_server_keeps_it()
+        {
+            var picture = Path.Combine(app.DataFolder, "extinguisher.jpg");
+            var bytes = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0, 16, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 0, 0, 1, 0, 1, 0, 0 }
+                .Concat(Enumerable.Range(0, 3000).Select(i => (byte)(i * 7))).Concat(new byte[] { 0xFF, 0xD9 }).ToArray();
+            File.WriteAllBytes(picture, bytes);
+            var phone = OpenBoard();
+            phone.Tap(AppFixture.Number(phone.Screen(), "(createPost)"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("Safety Corner"), "(createPostMenuImage)"));
+            phone.Photo(picture);
+
+            var screen = phone.WaitFor("Remove", 30);
+            Assert.IsType<CreatePostPage>(phone.CurrentPage);
+            var text = "The new extinguisher " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            phone.Type(AppFixture.Number(screen, "entry"), text);
+            phone.Tap(Publish(phone.Screen()));
+
+            phone.WaitFor(text, 30);
+            var post = app.Server.State.All("post").Single(p => (string)p["attributes"]["text"] == text);
+            var data = (string)post["attributes"]["resource"]["data"];
+            var upload = app.Server.State.All("upload").Single(u => data.Contains((string)u["id"]));
+            Assert.Equal(bytes, Convert.FromBase64String((string)upload["attributes"]["data"]));
+        }
+
+        [Fact]
+        public void A_text_shared_from_another_app_is_posted_on_the_board_picked()
+        {
+            app.SignOutThroughTheApp();
+            var phone = app.SignIn("sam.lee@example.com");
+            phone.WaitFor("Hi Sam");
+            var text = "Test the alarms monthly " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            phone.Share(text);
+
+            var screen = phone.WaitFor("Posting to", 30);
+            Assert.IsType<SharePage>(phone.CurrentPage);
+            Assert.Contains(text, screen);
+            Assert.DoesNotMatch(new Regex(@"^\[\d+\] Post\r?$", RegexOptions.Multiline), screen);
+            phone.Tap(AppFixture.Number(screen, "Posting to"));
+            phone.Type(AppFixture.Number(phone.WaitFor("search (Search boards)", 30), "search "), "safety");
+            phone.Tap(AppFixture.Number(phone.WaitFor("Safety Corner", 30), "Safety Corner"));
+            phone.Tap(Publish(phone.WaitFor("(deleteSelectedBoard)", 30)));
+
+            phone.WaitFor("Posted.", 30);
+            var post = app.Server.State.All("post").Single(p => (string)p["attributes"]["text"] == text);
+            Assert.Equal("board:1", (string)post["relationships"]["parent"]);
+        }
+    }
+}
