@@ -991,9 +991,9 @@ public class PostCreationHelper
                     data.Add("PlayedSocialContentType", "poll");
                     platfromServices.trackAction1("SocialContentConsumed", data);
 
-                    // The post is fetched again so the results come from the server's vote counts,
-                    // not a local guess.
-                    Post pollResponse = await DataStore.Instance.GetObjectAndUpdate<Post>("/posts/" + post.Id, new Func<string, System.Threading.CancellationToken, Task<HttpResponseMessage>>(FetchFunctions.GetPost).Partial(post.Id, Helper.Instance.TokenSource.Token));
+                    // The post is fetched again, from the server and not the cache, so the results
+                    // come from the server's vote counts, not a local guess.
+                    Post pollResponse = await DataStore.Instance.GetObjectAndUpdate<Post>("/posts/" + post.Id, new Func<string, System.Threading.CancellationToken, Task<HttpResponseMessage>>(FetchFunctions.GetPost).Partial(post.Id, Helper.Instance.TokenSource.Token), false);
 
                     // This runs after an await. It relies on the continuation resuming on the UI
                     // thread that started the tap handler, because it changes views.

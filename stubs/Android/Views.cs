@@ -623,6 +623,7 @@ namespace Android.Views
             {
                 view = element.HasElements ? new Android.Widget.FrameLayout(Context) : new View(Context);
             }
+            view.LayoutParameters = new ViewGroup.LayoutParams(Size(element, "layout_width"), Size(element, "layout_height"));
             var id = (string)element.Attribute(XName.Get("id", AndroidNs));
             if (id != null && IdResolver != null)
             {
@@ -655,6 +656,18 @@ namespace Android.Views
                 }
             }
             return view;
+        }
+
+        /// <summary>A layout size as the layout gives it: match_parent, wrap_content or a number (dp, px).</summary>
+        static int Size(XElement element, string name)
+        {
+            var value = (string)element.Attribute(XName.Get(name, AndroidNs)) ?? "wrap_content";
+            if (value == "match_parent" || value == "fill_parent")
+            {
+                return ViewGroup.LayoutParams.MatchParent;
+            }
+            var digits = new string(value.TakeWhile(char.IsDigit).ToArray());
+            return digits.Length > 0 ? int.Parse(digits) : ViewGroup.LayoutParams.WrapContent;
         }
     }
 }

@@ -1,7 +1,7 @@
 /*
  * The social boards beyond the home screen's post lists (HomeFeeds.cs answers /posts): one board,
  * a board's posts, one post, a post's comments, a comment's replies, and what the caller writes
- * there (a post on a board, a comment, a reply) and votes; what is written stays in memory.
+ * there (a post on a board, a comment, a reply) votes and poll choices; what is written stays in memory.
  */
 using System;
 using System.Collections.Generic;
@@ -28,10 +28,10 @@ namespace LearningServer
                 if (error != null) return error;
                 var states = Web.Query(c, "filter.state")?.Split(',');
                 var posts = state.All("post").Where(p => Rel(p, "parent") == Id(board) && (states == null || states.Contains(Attr(p, "state"))));
-                return Posts(c, JsonApi.Page(c, state, "post", Newest(posts), Web.Query(c, "include"), who));
+                return Posts(c, state, who, JsonApi.Page(c, state, "post", Newest(posts), Web.Query(c, "include"), who));
             });
             Get(app, state, "/primeapi/v2/posts/{id}", (c, who) =>
-                Find(c, state, who, "post", out var post) ?? Posts(c, JsonApi.One(state, "post", post, "createdBy,parent", who)));
+                Find(c, state, who, "post", out var post) ?? Posts(c, state, who, JsonApi.One(state, "post", post, "createdBy,parent", who)));
             Get(app, state, "/primeapi/v2/comments/{id}", (c, who) =>
                 Find(c, state, who, "comment", out var comment) ?? Web.Json(c, JsonApi.One(state, "comment", comment, "createdBy", who)));
             Get(app, state, "/primeapi/v2/posts/{id}/comments", (c, who) =>
@@ -51,6 +51,12 @@ namespace LearningServer
                     return Find(c, state, who, kind, out var record) ?? Vote(c, state, who, kind, record);
                 }));
             }
+            app.MapPost("/primeapi/v2/posts/{id}/pollvote", (HttpContext c) => SignIn.Locked(state, () =>
+            {
+                var who = Web.Auth(c, state, out var error);
+                if (who == null) return error;
+                return Find(c, state, who, "post", out var post) ?? PollVote(c, state, who, post);
+            }));
         }
 
         static void Get(WebApplication app, LearningState state, string pattern, Func<HttpContext, Session, IResult> answer)
@@ -146,7 +152,7 @@ namespace LearningServer
                         parent["attributes"]["dateUpdated"] = now;
                     }
                     var document = JsonApi.One(state, type, record, "createdBy", who);
-                    return type == "post" ? Posts(c, document, 201) : Web.Json(c, document, 201);
+                    return type == "post" ? Posts(c, state, who, document, 201) : Web.Json(c, document, 201);
                 });
             });
         }
@@ -173,6 +179,28 @@ namespace LearningServer
             }
             record["attributes"]["myVoteStatus"] = c.Request.Method == "POST" ? action.ToUpperInvariant() : "";
             return Web.Json(c, JsonApi.One(state, type, record, null, who));
+        }
+
+        /// <summary>
+        /// optionId (1-based, as the poll's options are) is the caller's choice; a choice made
+        /// before moves from its option's count to the new one's.
+        /// </summary>
+        static IResult PollVote(HttpContext c, LearningState state, Session who, JsonObject post)
+        {
+            var options = post["attributes"]["otherData"] as JsonArray;
+            if (Attr(post, "postingType") != "POLL" || !int.TryParse(Web.Query(c, "optionId"), out var option) || option < 1 || option > (options?.Count ?? 0))
+            {
+                return Web.Error(c, 400, "BAD_REQUEST", "optionId is one of the poll's options.");
+            }
+            var polls = post["polls"] as JsonObject;
+            if (polls == null) post["polls"] = polls = new JsonObject();
+            var stats = post["attributes"]["pollStats"] as JsonObject;
+            if (stats == null) post["attributes"]["pollStats"] = stats = new JsonObject();
+            void Tally(string key, int by) => stats[key] = Math.Max(0, (int.TryParse(LearningState.Str(stats[key]), out var n) ? n : 0) + by).ToString();
+            if (polls[who.UserId] is JsonObject before) Tally(LearningState.Str(before["optionId"]), -1);
+            polls[who.UserId] = new JsonObject { ["optionId"] = option, ["dateCreated"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") };
+            Tally(option.ToString(), +1);
+            return Posts(c, state, who, JsonApi.One(state, "post", post, "createdBy,parent", who));
         }
 
         static void Count(JsonObject record, string action, int by)
@@ -209,12 +237,16 @@ namespace LearningServer
             return posts.OrderByDescending(p => Attr(p, "dateUpdated"), StringComparer.Ordinal).ToList();
         }
 
-        /// <summary>A document with posts, their poll options and counts given as text, as the app reads them.</summary>
-        static IResult Posts(HttpContext c, JsonObject document, int status = 200)
+        /// <summary>
+        /// A document with posts, their poll options and counts given as text, as the app reads
+        /// them, and the caller's own poll choice.
+        /// </summary>
+        static IResult Posts(HttpContext c, LearningState state, Session who, JsonObject document, int status = 200)
         {
             var data = document["data"] is JsonArray list ? list.OfType<JsonObject>() : new[] { document["data"] as JsonObject };
             foreach (var resource in data.Where(r => r != null && LearningState.Str(r["type"]) == "post"))
             {
+                if (state.Find("post", Id(resource))?["polls"]?[who.UserId] is JsonObject mine) resource["attributes"]["myPoll"] = mine.DeepClone();
                 foreach (var name in PostJsonText)
                 {
                     if (resource["attributes"]?[name] is JsonNode value && value is not JsonValue) resource["attributes"][name] = value.ToJsonString();

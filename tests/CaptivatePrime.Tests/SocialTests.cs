@@ -7,8 +7,10 @@
  */
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading;
 
+using CaptivatePrime.Resources;
 using Device;
 
 using Xunit;
@@ -76,6 +78,22 @@ namespace CaptivatePrime.Tests
             phone.WaitFor("· Done for floor two.", 30);
             var reply = Record("reply", "Done for floor two.");
             Assert.Equal(Record("comment", "Good reminder, thanks.")["id"].ToString(), reply["relationships"]["parent"].ToString());
+        }
+
+        [Fact]
+        public void A_poll_choice_is_counted_on_the_server_and_the_poll_shows_its_results()
+        {
+            var phone = MyBoards();
+            phone.Tap(AppFixture.Number(phone.Screen(), "Safety Corner"));
+            // The options show on one line, each as its row and its radio button.
+            phone.Tap(int.Parse(Regex.Match(phone.WaitFor("Fire drills", 30), @"\[(\d+)\] \[ \] Fire drills").Groups[1].Value));
+            phone.Tap(AppFixture.Number(phone.WaitFor(Strings.SubmitChoice, 30), Strings.SubmitChoice));
+
+            var screen = phone.WaitFor(Strings.SubmittedChoice, 30);
+            Assert.Contains("Fire drills · 50%", screen);
+            var poll = Record("post", "Which safety topic next?");
+            Assert.Equal("2", poll["attributes"]["pollStats"]["2"].ToString());
+            Assert.Equal("2", poll["polls"]["2002"]["optionId"].ToString());
         }
 
         [Fact]
