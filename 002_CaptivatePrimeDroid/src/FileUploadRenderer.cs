@@ -37,6 +37,7 @@ using Path = System.IO.Path;
 using Uri = Android.Net.Uri;
 using Activity = Android.App.Activity;
 
+[assembly: ExportRenderer(typeof(CaptivatePrime.FileUploadPage), typeof(CaptivatePrime.Droid.FileUploadRenderer))]
 namespace CaptivatePrime.Droid
 {
     /// <summary>

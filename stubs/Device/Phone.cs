@@ -251,6 +251,9 @@ namespace Device
                 case "photo" when parts.Length >= 2:
                     Photo(string.Join(" ", parts.Skip(1)));
                     return true;
+                case "pick" when parts.Length >= 2:
+                    Pick(string.Join(" ", parts.Skip(1)));
+                    return true;
                 case "screen":
                     return true;
                 case "push" or "notifications" or "notification" or "link" or "network":

@@ -103,6 +103,7 @@ namespace LearningServer
             {
                 if (JsonText.Contains(name) && attributes[name] is JsonObject inner) attributes[name] = inner.ToJsonString();
             }
+            if (type == "learningObjectResource") Submission.Show(state, attributes, LearningState.Str(record["id"]), who);
             var relationships = new JsonObject();
             foreach (var rel in RelationshipNames(type, record))
             {

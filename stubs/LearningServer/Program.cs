@@ -59,6 +59,7 @@ namespace LearningServer
             AppStart.Map(app, state);
             LearningObjects.Map(app, state);
             Catalog.Map(app, state);
+            Submission.Map(app, state);
             SocialSearch.Map(app, state);
             Posting.Map(app, state);
             Social.Map(app, state);
