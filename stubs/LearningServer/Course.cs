@@ -8,7 +8,6 @@
  * enrolment and the answers sent to it. Changes stay in the state until the server stops.
  */
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -37,7 +36,7 @@ namespace LearningServer
                 {
                     return Web.Error(c, 404, "NOT_FOUND", "No enrollment " + enrollmentId + ".");
                 }
-                Table(state, "learningObjectInstanceEnrollment").Remove(enrollment);
+                state.Table("learningObjectInstanceEnrollment").Remove(enrollment);
                 return Results.NoContent();
             }));
             app.MapGet("/public/player/{version}/index.html", (HttpContext c, string version) => SignIn.Locked(state, () => Launch(c, state, version)));
@@ -64,7 +63,7 @@ namespace LearningServer
                 {
                     return Web.Error(c, 404, "NOT_FOUND", "No enrolled module " + moduleId + " of " + loId + ".");
                 }
-                var attributes = Body(c)?["data"]?["attributes"];
+                var attributes = Web.Body(c)?["data"]?["attributes"];
                 var note = new JsonObject
                 {
                     ["id"] = "note:" + LearningState.NewSecret().Substring(0, 10),
@@ -73,7 +72,7 @@ namespace LearningServer
                     {
                         ["text"] = LearningState.Str(attributes?["text"]) ?? "",
                         ["marker"] = LearningState.Str(attributes?["marker"]) ?? "",
-                        ["dateCreated"] = Now()
+                        ["dateCreated"] = LearningState.Now()
                     },
                     ["relationships"] = new JsonObject
                     {
@@ -81,7 +80,7 @@ namespace LearningServer
                         ["loResource"] = new JsonObject { ["type"] = "learningObjectResource", ["id"] = moduleId }
                     }
                 };
-                Table(state, "note").Add(note);
+                state.Table("note").Add(note);
                 return Web.Json(c, JsonApi.One(state, "note", note, Web.Query(c, "include"), who), 201);
             }));
             app.MapMethods("/primeapi/v2/learningObjects/{loId}/resources/{moduleId}/note/{noteId}", new[] { "PATCH", "DELETE" },
@@ -93,10 +92,10 @@ namespace LearningServer
                 if (note == null) return Web.Error(c, 404, "NOT_FOUND", "No note " + noteId + ".");
                 if (c.Request.Method == "DELETE")
                 {
-                    Table(state, "note").Remove(note);
+                    state.Table("note").Remove(note);
                     return Results.NoContent();
                 }
-                var attributes = Body(c)?["data"]?["attributes"];
+                var attributes = Web.Body(c)?["data"]?["attributes"];
                 foreach (var name in new[] { "text", "marker" })
                 {
                     if (attributes?[name] != null) note["attributes"][name] = LearningState.Str(attributes[name]);
@@ -112,7 +111,7 @@ namespace LearningServer
                 {
                     return Web.Error(c, 404, "NOT_FOUND", "No enrollment " + enrollmentId + ".");
                 }
-                var body = Body(c);
+                var body = Web.Body(c);
                 var answers = body?["data"]?["attributes"] ?? body;
                 ((JsonObject)enrollment["attributes"])["l1Feedback"] = answers?.DeepClone() ?? new JsonObject();
                 return Results.NoContent();
@@ -124,36 +123,6 @@ namespace LearningServer
         {
             return state.All("note").Where(n => LearningState.Str(n["user"]) == who.UserId
                 && LearningState.Str(n["relationships"]?["learningObject"]) == loId);
-        }
-
-        static JsonArray Table(LearningState state, string type)
-        {
-            var resources = (JsonObject)state.Data["resources"];
-            if (!(resources[type] is JsonArray table))
-            {
-                table = new JsonArray();
-                resources[type] = table;
-            }
-            return table;
-        }
-
-        static JsonNode Body(HttpContext c)
-        {
-            using var reader = new System.IO.StreamReader(c.Request.Body, Encoding.UTF8);
-            var text = reader.ReadToEndAsync().GetAwaiter().GetResult();
-            try
-            {
-                return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
-            }
-            catch (System.Text.Json.JsonException)
-            {
-                return null;
-            }
-        }
-
-        static string Now()
-        {
-            return DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -186,7 +155,7 @@ namespace LearningServer
                     {
                         ["state"] = "ENROLLED",
                         ["progressPercent"] = 0,
-                        ["dateEnrolled"] = Now(),
+                        ["dateEnrolled"] = LearningState.Now(),
                         ["dateCompleted"] = null
                     },
                     ["relationships"] = new JsonObject
@@ -197,7 +166,7 @@ namespace LearningServer
                         ["loResourceGrades"] = new JsonArray()
                     }
                 };
-                Table(state, "learningObjectInstanceEnrollment").Add(enrollment);
+                state.Table("learningObjectInstanceEnrollment").Add(enrollment);
             }
             return Web.Json(c, JsonApi.One(state, "learningObjectInstanceEnrollment", enrollment, Web.Query(c, "include"), who));
         }
@@ -249,12 +218,12 @@ namespace LearningServer
             if (moduleId != null && GradeOf(moduleId) == null)
             {
                 var gradeId = "grade:" + LearningState.Str(enrollment["id"]).Substring(4) + "_" + moduleId;
-                Table(state, "loResourceGrade").Add(new JsonObject
+                state.Table("loResourceGrade").Add(new JsonObject
                 {
                     ["id"] = gradeId,
                     ["attributes"] = new JsonObject
                     {
-                        ["dateStarted"] = Now(),
+                        ["dateStarted"] = LearningState.Now(),
                         ["dateCompleted"] = null,
                         ["dateSuccess"] = null,
                         ["hasPassed"] = false,

@@ -56,8 +56,7 @@ namespace LearningServer
                         return Web.Error(c, 400, "BAD_REQUEST", "The state is not JSON.");
                     }
                     var key = Key(c, kind, who.UserId);
-                    var table = (state.Data["resources"]["playerState"] as JsonArray) ?? new JsonArray();
-                    state.Data["resources"]["playerState"] = table;
+                    var table = state.Table("playerState");
                     var record = state.Find("playerState", key);
                     if (record == null)
                     {

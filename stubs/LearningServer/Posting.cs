@@ -123,12 +123,7 @@ namespace LearningServer
             }
             Started.TryRemove(uploadId, out _);
             var file = parts.Values.SelectMany(p => p).ToArray();
-            var table = state.Data["resources"]["upload"] as JsonArray;
-            if (table == null)
-            {
-                state.Data["resources"]["upload"] = table = new JsonArray();
-            }
-            table.Add(new JsonObject
+            state.Table("upload").Add(new JsonObject
             {
                 ["id"] = key,
                 ["attributes"] = new JsonObject { ["name"] = Path.GetFileName(key), ["size"] = file.Length, ["uploadId"] = uploadId, ["data"] = Convert.ToBase64String(file) }

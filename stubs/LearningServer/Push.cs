@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -38,7 +37,7 @@ namespace LearningServer
                         return Web.Error(c, 400, "MISSING_FIELD", "appName and registrationId are required.");
                     }
                     // A token belongs to the one user last signed in on that device.
-                    var table = Table(state);
+                    var table = state.Table("appNotification");
                     foreach (var old in table.OfType<JsonObject>().Where(r => LearningState.Str(r["id"]) == token).ToList()) table.Remove(old);
                     table.Add(new JsonObject
                     {
@@ -63,7 +62,7 @@ namespace LearningServer
                     var who = Web.Auth(c, state, out var error);
                     if (who == null) return error;
                     var token = body.GetValueOrDefault("registrationId");
-                    var table = Table(state);
+                    var table = state.Table("appNotification");
                     var registration = table.OfType<JsonObject>().FirstOrDefault(r => LearningState.Str(r["id"]) == token && LearningState.Str(r["user"]) == who.UserId);
                     if (registration == null) return Web.Error(c, 404, "NOT_FOUND", "No registration " + token + " of this user.");
                     table.Remove(registration);
@@ -90,7 +89,7 @@ namespace LearningServer
         /// </summary>
         static IResult Send(HttpContext c, LearningState state, JsonObject body)
         {
-            var registrations = Table(state).OfType<JsonObject>().Where(r => body["registrationId"] != null
+            var registrations = state.Table("appNotification").OfType<JsonObject>().Where(r => body["registrationId"] != null
                 ? LearningState.Str(r["id"]) == LearningState.Str(body["registrationId"])
                 : LearningState.Str(r["user"]) == LearningState.Str(body["user"])).ToList();
             JsonObject notification;
@@ -104,7 +103,7 @@ namespace LearningServer
             {
                 var attributes = new JsonObject
                 {
-                    ["dateCreated"] = DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
+                    ["dateCreated"] = LearningState.Now(),
                     ["read"] = false,
                     ["actionTaken"] = false
                 };
@@ -130,17 +129,6 @@ namespace LearningServer
                 queue.Add(new JsonObject { ["message"] = document.ToJsonString() });
             }
             return Web.Json(c, new JsonObject { ["sent"] = registrations.Count }, 200, "application/json");
-        }
-
-        static JsonArray Table(LearningState state)
-        {
-            var resources = (JsonObject)state.Data["resources"];
-            if (!(resources["appNotification"] is JsonArray table))
-            {
-                table = new JsonArray();
-                resources["appNotification"] = table;
-            }
-            return table;
         }
 
         /// <summary>The request's fields: a form, or a JSON object of strings.</summary>

@@ -8,7 +8,6 @@
  * and completes that module. A refusal carries the learner's message in "userMsg".
  */
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 
@@ -73,7 +72,7 @@ namespace LearningServer
                 {
                     ["id"] = "enr:" + who.UserId + "_" + loId.Substring(loId.IndexOf(':') + 1) + "_" + LearningState.NewSecret().Substring(0, 6),
                     ["user"] = who.UserId,
-                    ["attributes"] = new JsonObject { ["state"] = "ENROLLED", ["progressPercent"] = 0, ["dateEnrolled"] = Now(), ["dateCompleted"] = null },
+                    ["attributes"] = new JsonObject { ["state"] = "ENROLLED", ["progressPercent"] = 0, ["dateEnrolled"] = LearningState.Now(), ["dateCompleted"] = null },
                     ["relationships"] = new JsonObject
                     {
                         ["learningObject"] = loId,
@@ -82,7 +81,7 @@ namespace LearningServer
                         ["loResourceGrades"] = new JsonArray()
                     }
                 };
-                Table(state, "learningObjectInstanceEnrollment").Add(enrollment);
+                state.Table("learningObjectInstanceEnrollment").Add(enrollment);
             }
             if (!InInstance(enrollment, instanceId))
             {
@@ -94,7 +93,7 @@ namespace LearningServer
                 var attributes = (JsonObject)enrollment["attributes"];
                 attributes["state"] = "COMPLETED";
                 attributes["progressPercent"] = 100;
-                attributes["dateCompleted"] ??= Now();
+                attributes["dateCompleted"] ??= LearningState.Now();
             }
             return Results.NoContent();
         }
@@ -121,33 +120,17 @@ namespace LearningServer
                 grade = new JsonObject
                 {
                     ["id"] = gradeId,
-                    ["attributes"] = new JsonObject { ["dateStarted"] = Now(), ["score"] = 0 },
+                    ["attributes"] = new JsonObject { ["dateStarted"] = LearningState.Now(), ["score"] = 0 },
                     ["relationships"] = new JsonObject { ["loResource"] = module }
                 };
-                Table(state, "loResourceGrade").Add(grade);
+                state.Table("loResourceGrade").Add(grade);
                 grades.Add(gradeId);
             }
             var attributes = (JsonObject)grade["attributes"];
-            attributes["dateCompleted"] ??= Now();
+            attributes["dateCompleted"] ??= LearningState.Now();
             attributes["dateSuccess"] ??= attributes["dateCompleted"].DeepClone();
             attributes["hasPassed"] = true;
             attributes["progressPercent"] = 100;
-        }
-
-        static JsonArray Table(LearningState state, string type)
-        {
-            var resources = (JsonObject)state.Data["resources"];
-            if (!(resources[type] is JsonArray table))
-            {
-                table = new JsonArray();
-                resources[type] = table;
-            }
-            return table;
-        }
-
-        static string Now()
-        {
-            return DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         }
 
         static IResult Refuse(HttpContext c, int status, string message)

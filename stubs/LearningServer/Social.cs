@@ -100,7 +100,7 @@ namespace LearningServer
                     {
                         return Web.Error(c, 403, "FORBIDDEN", "Posting is not allowed on this board.");
                     }
-                    var now = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+                    var now = LearningState.Now();
                     var attributes = new JsonObject
                     {
                         ["text"] = text ?? "",
@@ -125,11 +125,7 @@ namespace LearningServer
                     {
                         attributes["replyCount"] = 0;
                     }
-                    var table = state.Data["resources"][type] as JsonArray;
-                    if (table == null)
-                    {
-                        state.Data["resources"][type] = table = new JsonArray();
-                    }
+                    var table = state.Table(type);
                     var record = new JsonObject
                     {
                         ["id"] = type + ":" + (table.Count + 1),
@@ -198,7 +194,7 @@ namespace LearningServer
             if (stats == null) post["attributes"]["pollStats"] = stats = new JsonObject();
             void Tally(string key, int by) => stats[key] = Math.Max(0, (int.TryParse(LearningState.Str(stats[key]), out var n) ? n : 0) + by).ToString();
             if (polls[who.UserId] is JsonObject before) Tally(LearningState.Str(before["optionId"]), -1);
-            polls[who.UserId] = new JsonObject { ["optionId"] = option, ["dateCreated"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") };
+            polls[who.UserId] = new JsonObject { ["optionId"] = option, ["dateCreated"] = LearningState.Now() };
             Tally(option.ToString(), +1);
             return Posts(c, state, who, JsonApi.One(state, "post", post, "createdBy,parent", who));
         }

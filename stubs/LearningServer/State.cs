@@ -62,6 +62,18 @@ namespace LearningServer
             return id == null ? null : All(type).FirstOrDefault(r => Str(r["id"]) == id);
         }
 
+        /// <summary>The resources of a type, a list made when the first one is written.</summary>
+        public JsonArray Table(string type)
+        {
+            var resources = (JsonObject)Data["resources"];
+            if (!(resources[type] is JsonArray table))
+            {
+                table = new JsonArray();
+                resources[type] = table;
+            }
+            return table;
+        }
+
         public JsonObject Client(string clientId)
         {
             return (Data["clients"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(c => Str(c["id"]) == clientId);
@@ -81,6 +93,12 @@ namespace LearningServer
         {
             if (node == null) return null;
             return node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node.ToJsonString();
+        }
+
+        /// <summary>Now, as the data's dates are written.</summary>
+        public static string Now()
+        {
+            return DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public static string NewSecret()

@@ -6,9 +6,7 @@
  * on that module (submissionState, submissionUrl) to that learner only.
  */
 using System;
-using System.Globalization;
 using System.Linq;
-using System.Text;
 using System.Text.Json.Nodes;
 
 using Microsoft.AspNetCore.Builder;
@@ -31,7 +29,7 @@ namespace LearningServer
                 var module = modules.Contains(loResourceId) ? state.Find("learningObjectResource", loResourceId) : null;
                 if (module == null) return Refused(c, 404, "No enrolled module " + loResourceId + " of " + loId + ".");
                 if (module["attributes"]?["submissionEnabled"]?.GetValue<bool>() != true) return Refused(c, 400, "This module takes no submission.");
-                var url = LearningState.Str(Body(c)?["data"]?["attributes"]?["submissionUrl"]);
+                var url = LearningState.Str(Web.Body(c)?["data"]?["attributes"]?["submissionUrl"]);
                 if (!Uploaded(state, who, url)) return Refused(c, 400, "The submission names no uploaded file.");
                 var submission = Of(state, loResourceId, who.UserId);
                 if (submission == null)
@@ -42,15 +40,13 @@ namespace LearningServer
                         ["user"] = who.UserId,
                         ["relationships"] = new JsonObject { ["learningObject"] = loId, ["loResource"] = loResourceId, ["enrollment"] = LearningState.Str(enrollment["id"]) }
                     };
-                    var resources = (JsonObject)state.Data["resources"];
-                    if (!(resources["submission"] is JsonArray table)) resources["submission"] = table = new JsonArray();
-                    table.Add(submission);
+                    state.Table("submission").Add(submission);
                 }
                 submission["attributes"] = new JsonObject
                 {
                     ["submissionUrl"] = url,
                     ["submissionState"] = "PENDING_APPROVAL",
-                    ["dateSubmitted"] = DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)
+                    ["dateSubmitted"] = LearningState.Now()
                 };
                 return Web.Json(c, JsonApi.One(state, "learningObjectResource", module, Web.Query(c, "include"), who));
             }));
@@ -86,20 +82,6 @@ namespace LearningServer
         static IResult Refused(HttpContext c, int status, string info)
         {
             return Web.Json(c, new JsonObject { ["status"] = status, ["title"] = status == 404 ? "NOT_FOUND" : "BAD_REQUEST", ["detail"] = info, ["source"] = new JsonObject { ["info"] = info } }, status);
-        }
-
-        static JsonNode Body(HttpContext c)
-        {
-            using var reader = new System.IO.StreamReader(c.Request.Body, Encoding.UTF8);
-            var text = reader.ReadToEndAsync().GetAwaiter().GetResult();
-            try
-            {
-                return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
-            }
-            catch (System.Text.Json.JsonException)
-            {
-                return null;
-            }
         }
     }
 }

@@ -43,6 +43,21 @@ namespace LearningServer
             return Results.Text(text, contentType, Encoding.UTF8, status);
         }
 
+        /// <summary>The request's JSON body; null when it is empty or not JSON.</summary>
+        public static JsonNode Body(HttpContext c)
+        {
+            using var reader = new System.IO.StreamReader(c.Request.Body, Encoding.UTF8);
+            var text = reader.ReadToEndAsync().GetAwaiter().GetResult();
+            try
+            {
+                return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
         public static IResult Text(HttpContext c, string text)
         {
             return Results.Text(text.Replace("{server}", Server(c)), "text/plain", Encoding.UTF8, 200);
