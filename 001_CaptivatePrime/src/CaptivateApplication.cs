@@ -1,5 +1,5 @@
 /*
- * Stands in for the app-wide holder of the HTML wrappers that HtmlLabel.Html puts around its text:
+ * The app-wide holder of the HTML wrappers that HtmlLabel.Html puts around its text:
  * the opening wrapper sets the text direction and alignment of the current UI language (mirrored
  * for right-to-left languages), and the closing one ends it.
  */

@@ -1,6 +1,6 @@
 /*
  * Holds the page's one-way bindable view model property and a timed reset of the showingErrorMsg
- * flag.
+ * flag; asks before the course is saved for offline use or removed.
  */
 using CaptivatePrime.Model;
 using CaptivatePrime.Services;
@@ -13,6 +13,7 @@ using PanCardView;
 using ReactiveUI;
 using Refit;
 using System;
+using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
@@ -47,6 +48,26 @@ namespace CaptivatePrime {
 
             this.WhenAnyValue(x => x.ViewModel.ErrorHandling).Where(e => e).ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(e => ShowError(Strings.NoInternetConnection, Strings.InternetTryAgain, () => ViewModel.ErrorHandling = false));
+            // The download button's popups ask before the course is saved or removed; the flag is
+            // reset first, so that the button can raise the popup again.
+            this.WhenAnyValue(x => x.ViewModel.SaveCoursePopup).Where(e => e).ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(async e =>
+                {
+                    ViewModel.SaveCoursePopup = false;
+                    if (await DisplayAlert(Strings.Download, ViewModel.LearningObjectInfo?.Name, Strings.Download, Strings.Cancel))
+                    {
+                        Observable.Return(Unit.Default).InvokeCommand(ViewModel.SaveCourse);
+                    }
+                });
+            this.WhenAnyValue(x => x.ViewModel.RemoveCoursePopup).Where(e => e).ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(async e =>
+                {
+                    ViewModel.RemoveCoursePopup = false;
+                    if (await DisplayAlert(Strings.Remove, ViewModel.LearningObjectInfo?.Name, Strings.Remove, Strings.Cancel))
+                    {
+                        Observable.Return(Unit.Default).InvokeCommand(ViewModel.RemoveCourse);
+                    }
+                });
         }
 
         public CoursePageViewModel ViewModel

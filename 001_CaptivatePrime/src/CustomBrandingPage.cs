@@ -1,7 +1,8 @@
 /*
  * The base of the pages that carry the account's branded action bar (home, catalogue, my learning,
  * boards, the drawer menu). A page made for one of the tab-bar tabs marks that tab as selected in
- * the app's view model each time it appears.
+ * the app's view model each time it appears; on Android each appearance asks the page's renderer
+ * to set the action bar.
  */
 using Xamarin.Forms;
 
@@ -37,6 +38,11 @@ namespace CaptivatePrime
             if (appPage.HasValue && Application.Current?.BindingContext is AppViewModel app)
             {
                 app.SelectedPage = appPage;
+            }
+            if (Device.RuntimePlatform == Device.Android)
+            {
+                // The page's renderer sets the branded action bar as the page shows.
+                MessagingCenter.Send<string>("", "SetActionBar");
             }
         }
     }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using CaptivatePrime.EventTrackerService;
 using CaptivatePrime.Model;
 using CaptivatePrime.Services;
 using CaptivatePrime.SwipeCardView;

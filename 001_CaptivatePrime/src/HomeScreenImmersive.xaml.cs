@@ -55,16 +55,15 @@ namespace CaptivatePrime
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class HomeScreenImmersive : CustomBrandingPage, IViewFor<HomeScreenImmersiveViewModel>, IActivatable
     {
-        private void PlayVideo_Tapped(object sender, EventArgs e)
+        private async void PlayVideo_Tapped(object sender, EventArgs e)
         {
             var platform = DependencyService.Get<IPlatformServices>();
             if(ViewModel.SelectedMastHeadItem?.ContentMetaData[0].ContentType == "VIDEO" || ViewModel.SelectedMastHeadItem?.ContentMetaData[0].ContentType == "AUDIO")
             {
                 if (ViewModel.SelectedMastHeadItem?.ContentMetaData[0].VideoUrl == null)
                 {
-                    // Called without awaiting its result, so if it fills VideoUrl later, the URL
-                    // checks below can still see null and do nothing on this tap.
-                    Helper.Instance.GetVideosForMastheadAnnouncement(ViewModel.SelectedMastHeadItem);
+                    // The video's address is looked up before the checks below read it.
+                    await Helper.Instance.GetVideosForMastheadAnnouncement(ViewModel.SelectedMastHeadItem);
                 }
             }
 
@@ -2552,6 +2551,7 @@ namespace CaptivatePrime
             BindDataTemplateViewModels();
 
             base.OnAppearing();
+            Subscribe(ViewModel.ListenToCards());
             // The view model loads the widgets' data on every appearance, as the classic home does.
             ViewModel.Refresh();
             // The view model is sent on every appearance, not just the first.

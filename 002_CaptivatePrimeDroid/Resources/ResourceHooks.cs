@@ -1,11 +1,11 @@
 /*
- * Hands the app's resources to the Android stand-in, as an Android build would by packing them
- * into the app: the layouts and values (embedded in this assembly as res/layout/*.xml and
- * res/values/*.xml) and the ids of the generated Resource class. Set when this assembly loads:
- * LayoutInflater.LayoutLoader (layout id to its XML), LayoutInflater.IdResolver (id name to id),
- * Resources.ValueLoader (value id to its text) and Resources.IdentifierLoader (name and type to
- * id). The view classes that the layouts name are looked up by class name, as Android's
- * inflater does, and registered in LayoutInflater.ViewFactories.
+ * Hands the app's resources to the Android platform layer when this assembly loads: the layouts
+ * and values (embedded in this assembly as res/layout/*.xml and res/values/*.xml) and the ids of
+ * the generated Resource class. It sets LayoutInflater.LayoutLoader (layout id to its XML),
+ * LayoutInflater.IdResolver (id name to id), Resources.ValueLoader (value id to its text) and
+ * Resources.IdentifierLoader (name and type to id). The view classes that the layouts name are
+ * looked up by class name, as Android's inflater does, and registered in
+ * LayoutInflater.ViewFactories.
  */
 using System;
 using System.Collections.Generic;

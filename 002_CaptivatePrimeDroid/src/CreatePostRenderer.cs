@@ -267,8 +267,8 @@ namespace CaptivatePrime.Droid
                         // failure that path closes the screen.
                         PopulateSelectedBoard();
                         selectBoardLayout.Visibility = ViewStates.Gone;
-                        TogglePublishButton();
                     }
+                    TogglePublishButton();
 
                     post = viewModel.Post;
                     if (post != null)

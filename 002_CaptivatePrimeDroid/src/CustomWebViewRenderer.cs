@@ -833,7 +833,8 @@ namespace CaptivatePrime.Droid
                             {
                                 try
                                 {
-                                    byte[] data = File.ReadAllBytes(currentUrlStr.Substring("file://".Length-1));
+                                    // The local page's address keeps the online call's query; the file is read without it.
+                                    byte[] data = File.ReadAllBytes(currentUrlStr.Substring("file://".Length-1).Split('?')[0]);
                                     if (data != null)
                                     {
                                         return new WebResourceResponse(response.MimeType, "UTF-8", new MemoryStream(data));

@@ -154,6 +154,7 @@ namespace CaptivatePrime.Droid
                 fileUploadCancel.Click += CancelUpload;
 
                 SetLocalizationStrings();
+                ToggleSubmitButton();
 
             }
             catch (Exception)

@@ -297,6 +297,11 @@ namespace CaptivatePrime.Droid {
 
             ToolBar = this.FindViewById<AndroidX.AppCompat.Widget.Toolbar>(CaptivatePrime.Droid.Resource.Id.mainActivityToolbar);
             var currentpage = Xamarin.Forms.Application.Current.MainPage;
+            // After a sign-out the first page and the account list are pushed on the drawer's page.
+            if (currentpage is MasterDetailPage master)
+            {
+                currentpage = master.Detail;
+            }
             // The account list counts as current when it is the main page, the top of a navigation
             // page, or the top of the modal stack; once signed in, that view is disabled rather
             // than left on screen.

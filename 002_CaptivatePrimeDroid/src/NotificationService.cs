@@ -20,6 +20,7 @@ using Firebase.Iid;
 using CaptivatePrime.Droid;
 using Splat;
 
+[assembly: Dependency(typeof(CaptivatePrime.Droid.NotificationService))]
 namespace CaptivatePrime.Droid
 {
     public class NotificationService : INotificationService

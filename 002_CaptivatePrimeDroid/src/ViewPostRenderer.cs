@@ -161,6 +161,7 @@ namespace CaptivatePrime.Droid
 
             textComment.Visibility = ViewStates.Visible;
             richMediaLayout.Visibility = ViewStates.Gone;
+            OnTextChanged(null, EventArgs.Empty);
             AndroidUtils.LoadUserImage(userImage);
             if (viewModel != null && viewModel.ShowKeyboard)
             {

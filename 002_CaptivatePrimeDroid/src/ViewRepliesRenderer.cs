@@ -185,6 +185,7 @@ namespace CaptivatePrime.Droid
 
             textComment.Visibility = ViewStates.Visible;
             richMediaLayout.Visibility = ViewStates.Gone;
+            OnTextChanged(null, EventArgs.Empty);
 
             AndroidUtils.LoadUserImage(userImage);
 

@@ -116,14 +116,15 @@ namespace Android.App
             }
         }
 
+        /// <summary>A view of the window, else of the action bar's custom view, as Android looks in both.</summary>
         public T FindViewById<T>(int id) where T : View
         {
-            return Window.DecorView.FindViewById<T>(id);
+            return Window.DecorView.FindViewById<T>(id) ?? ActionBar?.CustomView?.FindViewById<T>(id);
         }
 
         public View FindViewById(int id)
         {
-            return Window.DecorView.FindViewById(id);
+            return Window.DecorView.FindViewById(id) ?? ActionBar?.CustomView?.FindViewById(id);
         }
 
         public virtual void Finish()
@@ -706,7 +707,8 @@ namespace Android.App
 
     /// <summary>
     /// Downloads files over HTTP in the background, each under an id; Query reports how far
-    /// each has come as a cursor with Android's column names.
+    /// each has come as a cursor with Android's column names. A server on this machine is trusted
+    /// with the certificate it made for itself, as a phone set up for it.
     /// </summary>
     public class DownloadManager : Java.Lang.Object
     {
@@ -717,7 +719,11 @@ namespace Android.App
         public const string ColumnLocalUri = "local_uri";
         public const string ColumnUri = "uri";
 
-        static readonly HttpClient http = new HttpClient();
+        static readonly HttpClient http = new HttpClient(new HttpClientHandler
+        {
+            ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) =>
+                errors == System.Net.Security.SslPolicyErrors.None || request.RequestUri.IsLoopback
+        });
         readonly Dictionary<long, Entry> entries = new Dictionary<long, Entry>();
         long lastId;
 

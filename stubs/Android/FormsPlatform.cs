@@ -1,8 +1,9 @@
 /*
  * Stand-in for Xamarin.Forms.Platform.Android: Forms.Init, the Forms activities with
  * LoadApplication, the renderer bases (which keep their element and native control and call
- * OnElementChanged when an element is set), ExportRendererAttribute and the colour conversion.
- * No renderer draws: the device shows the Xamarin.Forms pages themselves.
+ * OnElementChanged when an element is set; the web view's makes its Android web view and loads
+ * the element's address), ExportRendererAttribute and the colour conversion. No renderer draws:
+ * the device shows the Xamarin.Forms pages themselves.
  */
 using System;
 using System.ComponentModel;
@@ -201,6 +202,11 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
+    /// <summary>
+    /// A web view's renderer: given an element it makes the Android web view (unless the renderer
+    /// made one) and loads the element's address, and loads it again when the address changes, as
+    /// Forms does.
+    /// </summary>
     public class WebViewRenderer : ViewRenderer<WebView, global::Android.Webkit.WebView>
     {
         public WebViewRenderer()
@@ -209,6 +215,33 @@ namespace Xamarin.Forms.Platform.Android
 
         public WebViewRenderer(Context context) : base(context)
         {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
+        {
+            if (Control == null && e.NewElement != null)
+            {
+                var view = new global::Android.Webkit.WebView(Context);
+                view.SetWebViewClient(new global::Android.Webkit.WebViewClient());
+                SetNativeControl(view);
+            }
+            Load();
+        }
+
+        protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == WebView.SourceProperty.PropertyName)
+            {
+                Load();
+            }
+        }
+
+        void Load()
+        {
+            if (Control != null && Element?.Source is UrlWebViewSource source && !string.IsNullOrEmpty(source.Url))
+            {
+                Control.LoadUrl(source.Url);
+            }
         }
     }
 

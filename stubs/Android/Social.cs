@@ -1,7 +1,7 @@
 /*
  * Stand-in members of Mono.Android that the social board screens of the app call (boards, posts,
  * replies, sharing, the camera and recorder activities): the referrer of an activity, an action
- * bar's custom view given as a layout id, and removing an item from an ArrayAdapter.
+ * bar's custom view given as a layout id (inflated), and removing an item from an ArrayAdapter.
  */
 using System;
 
@@ -33,10 +33,11 @@ namespace Android.App
         /// <summary>The layout id given to SetCustomView(int), 0 when a view was given.</summary>
         public int CustomViewResId { get; private set; }
 
+        /// <summary>The layout is inflated into the bar's custom view, as Android does.</summary>
         public void SetCustomView(int resId)
         {
             CustomViewResId = resId;
-            CustomView = null;
+            CustomView = Android.Views.LayoutInflater.From(Application.Context).Inflate(resId, null);
         }
     }
 }

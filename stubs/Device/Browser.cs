@@ -4,6 +4,11 @@
  * address of another scheme (the app's own, with the sign-in code) is handed to the app as a VIEW
  * intent, and Navigated ends a load. A web address opened outside a view goes to the browser app,
  * which loads it the same way over the app. A page shows as its title, else its first text.
+ * A web view for which the Android head exports a renderer (the nearest one of its type, as Forms
+ * finds it) is drawn through that renderer, whose Android web view loads the page: its client may
+ * answer the first request itself (ShouldInterceptRequest) and is asked about each redirect
+ * (ShouldOverrideUrlLoading) and told of the page's end (OnPageFinished); the script interfaces
+ * that the renderer adds are the page's (Native).
  */
 using System;
 using System.Collections.Generic;
@@ -14,7 +19,11 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Android.Webkit;
 using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+using WebView = Xamarin.Forms.WebView;
 
 namespace Device
 {
@@ -26,6 +35,8 @@ namespace Device
         };
         readonly Phone phone;
         readonly ConditionalWeakTable<WebView, WebPage> pages = new ConditionalWeakTable<WebView, WebPage>();
+        readonly ConditionalWeakTable<Android.Webkit.WebView, WebView> natives = new ConditionalWeakTable<Android.Webkit.WebView, WebView>();
+        WebView attaching;
         int loading;
         int externalLoad;
         string externalUrl;
@@ -34,6 +45,7 @@ namespace Device
         public Browser(Phone phone)
         {
             this.phone = phone;
+            Android.Webkit.WebView.PageLoader = LoadNative;
         }
 
         /// <summary>True while a page loads.</summary>
@@ -49,6 +61,7 @@ namespace Device
             public string Text;
             public bool Loading;
             public int Load;
+            public Android.Webkit.WebView Native;
             public readonly List<string> History = new List<string>();
 
             public string Describe()
@@ -66,13 +79,18 @@ namespace Device
             }
             page = new WebPage();
             pages.Add(view, page);
-            view.PropertyChanged += (sender, e) =>
+            var renderer = Registrar.Registered.GetHandlerType(view.GetType());
+            if (renderer == null || !typeof(WebViewRenderer).IsAssignableFrom(renderer))
             {
-                if (e.PropertyName == WebView.SourceProperty.PropertyName)
+                renderer = null;
+                view.PropertyChanged += (sender, e) =>
                 {
-                    Show(view, page);
-                }
-            };
+                    if (e.PropertyName == WebView.SourceProperty.PropertyName)
+                    {
+                        Show(view, page);
+                    }
+                };
+            }
             var controller = (IWebViewController)view;
             controller.GoBackRequested += (sender, e) =>
             {
@@ -93,8 +111,49 @@ namespace Device
                     Load(view, page, url);
                 }
             };
-            Show(view, page);
+            if (renderer == null)
+            {
+                Show(view, page);
+                return page;
+            }
+            attaching = view;
+            try
+            {
+                ((IVisualElementRenderer)Activator.CreateInstance(renderer, Forms.Context)).SetElement(view);
+            }
+            catch (Exception e)
+            {
+                phone.Platform.Report(e);
+            }
+            finally
+            {
+                attaching = null;
+            }
             return page;
+        }
+
+        /// <summary>The Android web view that draws a web view, or null.</summary>
+        public Android.Webkit.WebView Native(WebView view)
+        {
+            return pages.TryGetValue(view, out var page) ? page.Native : null;
+        }
+
+        /// <summary>An Android web view's LoadUrl: the web view it draws loads the address through it.</summary>
+        void LoadNative(Android.Webkit.WebView native, string url)
+        {
+            if (!natives.TryGetValue(native, out var view))
+            {
+                if (attaching == null)
+                {
+                    return;
+                }
+                natives.Add(native, view = attaching);
+            }
+            if (pages.TryGetValue(view, out var page))
+            {
+                page.Native = native;
+                Load(view, page, url);
+            }
         }
 
         void Show(WebView view, WebPage page)
@@ -119,8 +178,10 @@ namespace Device
             var load = ++page.Load;
             page.Loading = true;
             var controller = (IWebViewController)view;
+            var native = page.Native;
             Run(async () =>
             {
+                var first = true;
                 var result = await Follow(url, next => phone.Platform.Run(() =>
                 {
                     if (load != page.Load)
@@ -129,8 +190,11 @@ namespace Device
                     }
                     var args = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = next }, next);
                     controller.SendNavigating(args);
-                    return !args.Cancel;
-                }));
+                    // Android asks the client about a redirect, not about the address it was told to load.
+                    var redirected = !first && native?.WebViewClient?.ShouldOverrideUrlLoading(native, new WebResourceRequest(next)) == true;
+                    first = false;
+                    return !args.Cancel && !redirected;
+                }), native);
                 phone.Platform.Run(() =>
                 {
                     if (load != page.Load)
@@ -144,6 +208,7 @@ namespace Device
                         page.Text = result.Value.Text;
                         page.History.Add(result.Value.Url);
                         controller.CanGoBack = page.History.Count > 1;
+                        native?.WebViewClient?.OnPageFinished(native, result.Value.Url);
                         controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, view.Source, result.Value.Url,
                             result.Value.Ok ? WebNavigationResult.Success : WebNavigationResult.Failure));
                     }
@@ -164,7 +229,7 @@ namespace Device
             });
             Run(async () =>
             {
-                var result = await Follow(url, next => load == Volatile.Read(ref externalLoad));
+                var result = await Follow(url, next => load == Volatile.Read(ref externalLoad), null);
                 phone.Platform.BeginInvokeOnMainThread(() =>
                 {
                     if (result != null && load == externalLoad && externalUrl != null)
@@ -210,15 +275,22 @@ namespace Device
 
         /// <summary>
         /// Loads an address step by step; null when a step was cancelled or the address went to the
-        /// app, else the final address, what the page shows and whether it loaded.
+        /// app, else the final address, what the page shows and whether it loaded. An Android web
+        /// view's client may answer the first request itself.
         /// </summary>
-        async Task<(string Url, string Text, bool Ok)?> Follow(string url, Func<string, bool> allow)
+        async Task<(string Url, string Text, bool Ok)?> Follow(string url, Func<string, bool> allow, Android.Webkit.WebView native)
         {
             for (var step = 0; step < 20; step++)
             {
                 if (!allow(url))
                 {
                     return null;
+                }
+                var answer = step == 0 ? native?.WebViewClient?.ShouldInterceptRequest(native, new WebResourceRequest(url)) : null;
+                if (answer != null)
+                {
+                    using var reader = new StreamReader(answer.Data ?? Stream.Null);
+                    return (url, Shown(answer.MimeType ?? "", await reader.ReadToEndAsync()), answer.StatusCode >= 200 && answer.StatusCode < 300);
                 }
                 if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
                 {
@@ -248,8 +320,7 @@ namespace Device
                         continue;
                     }
                     var body = await response.Content.ReadAsStringAsync();
-                    var type = response.Content.Headers.ContentType?.MediaType ?? "";
-                    var text = type.Contains("html") ? TextOf(body) : type.StartsWith("text/") || type.Contains("json") ? Screen.Clean(body) : "(" + type + ")";
+                    var text = Shown(response.Content.Headers.ContentType?.MediaType ?? "", body);
                     return (url, (response.IsSuccessStatusCode ? "" : code + " ") + text, response.IsSuccessStatusCode);
                 }
                 catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
@@ -258,6 +329,12 @@ namespace Device
                 }
             }
             return (url, "(too many redirects)", false);
+        }
+
+        /// <summary>What a page of the type shows: an HTML page's title or text, a text, else its type.</summary>
+        static string Shown(string type, string body)
+        {
+            return type.Contains("html") ? TextOf(body) : type.StartsWith("text/") || type.Contains("json") ? Screen.Clean(body) : "(" + type + ")";
         }
 
         /// <summary>An HTML page's title, else its first text.</summary>

@@ -3,9 +3,12 @@
  * type ([assembly: ExportRenderer(typeof(Page), typeof(Renderer))]), the phone makes that renderer
  * once per page as the page is pushed (with the app's activity as its context), gives it the page
  * (OnElementChanged) and shows the Android views it built instead of the page's Xamarin.Forms
- * views: texts, entries and search views to type into, views with click listeners to tap, and a
- * list's rows as its adapter makes them (a row is tapped as a whole when the list takes item
- * clicks); a loader shown keeps the screen busy.
+ * views: texts, entries and search views to type into (a tap on an entry with a click listener
+ * clicks it), views with click listeners to tap, and a list's rows as its adapter makes them (a
+ * row is tapped as a whole when the list takes item clicks); a loader shown keeps the screen busy.
+ * A renderer is found, as Forms finds it, for the page's type or a type it derives from. It also
+ * shows the action bar's custom view and the views of the app's other activities (players and
+ * viewers: what they play or show).
  */
 using System;
 using System.Collections.Generic;
@@ -25,6 +28,7 @@ namespace Device
     {
         static readonly ConditionalWeakTable<Page, IVisualElementRenderer> renderers = new ConditionalWeakTable<Page, IVisualElementRenderer>();
         static readonly ConditionalWeakTable<AbsListView, Rows> rows = new ConditionalWeakTable<AbsListView, Rows>();
+        static readonly List<WeakReference<IVisualElementRenderer>> made = new List<WeakReference<IVisualElementRenderer>>();
         static Dictionary<Type, Type> exported;
         static Dictionary<int, string> idNames;
         static bool loading;
@@ -36,11 +40,14 @@ namespace Device
             public List<AView> Views = new List<AView>();
         }
 
-        /// <summary>Shows the page through its renderer's views; false when no renderer of 002 draws it.</summary>
+        /// <summary>
+        /// Shows the page through its renderer's views; false when no renderer of 002 draws it, or
+        /// its renderer only decorates the page (adds no view of its own: Forms draws the page).
+        /// </summary>
         public static bool Render(Screen screen, Page page, ref bool busy)
         {
             var renderer = Renderer(page);
-            if (renderer == null)
+            if (renderer == null || !(renderer.View is ViewGroup drawn) || drawn.ChildCount == 0)
             {
                 return false;
             }
@@ -57,20 +64,56 @@ namespace Device
             app.ModalPushed += (s, e) => Renderer(e.Modal);
         }
 
-        /// <summary>The page's renderer, made (with the app's activity) and given the page once; null when 002 exports none.</summary>
+        /// <summary>
+        /// The page's renderer, made with the activity that loaded the app (Forms.Context is the
+        /// last context given to Forms.Init, which a background service may have given) and given
+        /// the page once; null when 002 exports none for its type or, as Forms looks, for a type it
+        /// derives from.
+        /// </summary>
         static IVisualElementRenderer Renderer(Page page)
         {
-            if (page == null || !Exported().TryGetValue(page.GetType(), out var type))
+            Type type = null;
+            for (var t = page?.GetType(); t != null && !Exported().TryGetValue(t, out type); t = t.BaseType)
+            {
+            }
+            if (type == null)
             {
                 return null;
             }
             if (!renderers.TryGetValue(page, out var renderer))
             {
-                renderer = (IVisualElementRenderer)Activator.CreateInstance(type, Forms.Context);
+                renderer = (IVisualElementRenderer)Activator.CreateInstance(type, (object)Phone.Current?.AppActivity ?? Forms.Context);
                 renderers.Add(page, renderer);
+                made.Add(new WeakReference<IVisualElementRenderer>(renderer));
                 renderer.SetElement(page);
             }
             return renderer;
+        }
+
+        /// <summary>
+        /// The app closes (its process ends on a phone): the renderers made for its pages hear no
+        /// more messages, though this process keeps running for the next start.
+        /// </summary>
+        public static void Forget()
+        {
+            var gone = new HashSet<object>(made.Select(w => w.TryGetTarget(out var r) ? r : null).Where(r => r != null));
+            made.Clear();
+            var center = MessagingCenter.Instance;
+            var subscriptions = center.GetType().GetField("_subscriptions", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(center) as System.Collections.IDictionary;
+            lock (subscriptions ?? new object())
+            {
+                foreach (System.Collections.IList list in subscriptions?.Values ?? new object[0])
+                {
+                    for (var i = list.Count - 1; i >= 0; i--)
+                    {
+                        var subscriber = list[i].GetType().GetProperty("Subscriber")?.GetValue(list[i]) as WeakReference;
+                        if (subscriber?.Target != null && gone.Contains(subscriber.Target))
+                        {
+                            list.RemoveAt(i);
+                        }
+                    }
+                }
+            }
         }
 
         /// <summary>The page renderers that 002 exports, by the page type they draw.</summary>
@@ -104,6 +147,33 @@ namespace Device
         }
 
         /// <summary>
+        /// The activity's action bar when it shows a custom view (the bar a renderer set): its
+        /// views on one line, those with click listeners numbered.
+        /// </summary>
+        public static void RenderBar(Screen screen, Android.App.Activity activity)
+        {
+            var bar = activity?.ActionBar;
+            if (bar == null || !bar.DisplayShowCustomEnabled || bar.CustomView == null)
+            {
+                return;
+            }
+            Exported();
+            var parts = new List<string>();
+            Walk(screen, bar.CustomView, parts);
+            if (parts.Count > 0)
+            {
+                screen.Line("bar: " + string.Join(" · ", parts));
+            }
+        }
+
+        /// <summary>An activity of the app that is not the Forms one (a player, a viewer): its views.</summary>
+        public static void RenderActivity(Screen screen, Android.App.Activity activity)
+        {
+            Exported();
+            Walk(screen, activity.Window.DecorView, null);
+        }
+
+        /// <summary>
         /// Writes a view and what it holds. A row (list row or clickable group) collects its parts
         /// in row and is written as one line by its caller.
         /// </summary>
@@ -131,7 +201,15 @@ namespace Device
             switch (view)
             {
                 case EditText edit:
-                    Put(screen.Number(() => edit.RequestFocus(), value => edit.Text = value) + " entry "
+                    Action tap = () =>
+                    {
+                        edit.RequestFocus();
+                        if (edit.HasOnClickListeners && edit.Enabled)
+                        {
+                            edit.PerformClick();
+                        }
+                    };
+                    Put(screen.Number(tap, value => edit.Text = value) + " entry "
                         + (string.IsNullOrEmpty(edit.Text) ? "(" + edit.Hint + ")" : "\"" + Screen.Clean(edit.Text) + "\"") + Disabled(edit));
                     return;
                 case SearchView search:
@@ -154,6 +232,12 @@ namespace Device
                     return;
                 case AbsListView list:
                     RenderList(screen, list, Put);
+                    return;
+                case VideoView video:
+                    Put((view.HasOnClickListeners ? screen.Number(() => view.PerformClick()) + " " : "") + "plays: " + video.VideoUri);
+                    return;
+                case Android.Webkit.WebView web:
+                    Put("shows: " + web.Url);
                     return;
                 case Android.Widget.ProgressBar _:
                     // A loader on screen: the page is still loading.

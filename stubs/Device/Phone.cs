@@ -65,6 +65,9 @@ namespace Device
 
         internal Dialogs Dialogs { get; }
 
+        /// <summary>The activity that loaded the Xamarin.Forms application.</summary>
+        internal Activity AppActivity => appActivity;
+
         internal Browser Browser { get; }
 
         /// <summary>The Xamarin.Forms application that an activity loaded.</summary>
@@ -212,8 +215,8 @@ namespace Device
         }
 
         /// <summary>
-        /// Runs one command line (tap N, type N TEXT, back, menu, sleep, resume, screen); false
-        /// for one it does not know.
+        /// Runs one command line (tap N, type N TEXT, back, menu, sleep, resume, screen, player
+        /// METHOD ARGS, ...); false for one it does not know.
         /// </summary>
         public bool Command(string line)
         {
@@ -253,6 +256,9 @@ namespace Device
                     return true;
                 case "pick" when parts.Length >= 2:
                     Pick(string.Join(" ", parts.Skip(1)));
+                    return true;
+                case "player" when parts.Length >= 2:
+                    Player(parts[1], parts.Length == 3 ? parts[2] : "");
                     return true;
                 case "screen":
                     return true;
@@ -354,6 +360,10 @@ namespace Device
                 notes.Add(text);
             }
         }
+
+        /// <summary>The app's other activity on top that shows views of its own (a player, a viewer), if any.</summary>
+        internal Activity NativeActivity => stack.LastOrDefault() is Activity top && top != appActivity && top.ContentView != null
+            && resumed.Contains(top) ? top : null;
 
         internal bool AtHome => atHome || (appActivity != null && !resumed.Contains(appActivity) && (stack.Count == 0 || !resumed.Contains(stack.Last())));
 
@@ -803,12 +813,14 @@ namespace Device
                 }
                 return true;
             });
+            NativeScreen.Forget();
             Dialogs.Dispose();
             Android.App.Application.ActivityStarter = null;
             Android.App.Application.ActivityForResultStarter = null;
             Android.App.Application.ActivityFinished = null;
             FormsApplicationActivity.Loaded = null;
             PhonePlatform.UriOpener = null;
+            Android.Webkit.WebView.PageLoader = null;
             Current = null;
         }
     }

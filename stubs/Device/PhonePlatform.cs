@@ -68,6 +68,9 @@ namespace Device
         void Loop()
         {
             SynchronizationContext.SetSynchronizationContext(new MainContext(this));
+            // Under a test runner ReactiveUI keeps its main-thread scheduler per thread: the main
+            // thread's own is the main thread too.
+            ReactiveUI.RxApp.MainThreadScheduler = new System.Reactive.Concurrency.SynchronizationContextScheduler(new MainContext(this), false);
             foreach (var action in queue.GetConsumingEnumerable())
             {
                 try

@@ -9,7 +9,7 @@ namespace Device
 {
     public static class Program
     {
-        const string Help = "commands: tap N | type N TEXT | back | menu | sleep | resume | scan FILE | push JSON | notifications | notification N | link URL | network on|off | screen | quit";
+        const string Help = "commands: tap N | type N TEXT | back | menu | sleep | resume | scan FILE | push JSON | notifications | notification N | link URL | network on|off | player METHOD ARGS | screen | quit";
 
         public static int Main(string[] args)
         {

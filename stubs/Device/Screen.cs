@@ -5,6 +5,9 @@
  * screen. Each thing that can be tapped or typed into gets a number, which the commands use.
  * Showing a page also raises its Appearing (and the one it replaced, Disappearing), as a phone does,
  * and a list row its ItemAppearing the first time the row is shown.
+ * The action bar's views follow the page unless the page hides the bar; another activity of the
+ * app on top (a player, a viewer) is shown instead of the page. A carousel's current item is the
+ * one at its position, or the one last tapped.
  */
 using System;
 using System.Collections;
@@ -127,6 +130,12 @@ namespace Device
                 Line("(the app is in the background: resume to return)");
                 return;
             }
+            if (phone.NativeActivity is Android.App.Activity native)
+            {
+                Line("=== " + native.GetType().Name + " ===");
+                NativeScreen.RenderActivity(this, native);
+                return;
+            }
             var chain = Chain(false);
             Appear(chain);
             var display = Chain(true);
@@ -183,6 +192,10 @@ namespace Device
                     Add(Number(() => ((IMenuItemController)current).Activate()) + " " + (item.Text ?? FileName(item.IconImageSource) ?? "(icon)"));
                 }
                 End();
+            }
+            if (NavigationPage.GetHasNavigationBar(page))
+            {
+                NativeScreen.RenderBar(this, phone.AppActivity);
             }
         }
 
@@ -309,7 +322,11 @@ namespace Device
             {
                 var view = (View)element;
                 // As Android does, a tap reaches every tap recognizer of the view.
-                var opened = Begin(Number(() => view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList().ForEach(t => t.SendTapped(view))));
+                var opened = Begin(Number(() =>
+                {
+                    InView(view);
+                    view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList().ForEach(t => t.SendTapped(view));
+                }));
                 var start = line.Length;
                 WalkInner(element);
                 if (line.Length == start)
@@ -588,6 +605,10 @@ namespace Device
                 }
                 return;
             }
+            if (view is CarouselView carousel)
+            {
+                ShowCurrent(carousel, source);
+            }
             var cache = rows.GetOrCreateValue(view);
             var kept = new Dictionary<object, View>();
             var count = 0;
@@ -627,6 +648,31 @@ namespace Device
             foreach (var pair in kept)
             {
                 cache[pair.Key] = pair.Value;
+            }
+        }
+
+        /// <summary>
+        /// A carousel shows one item at a time: its current item, the one at its position until
+        /// another is brought into view (as the platform's carousel sets it).
+        /// </summary>
+        static void ShowCurrent(CarouselView carousel, List<object> source)
+        {
+            if (source.Count > 0 && !source.Contains(carousel.CurrentItem))
+            {
+                Set(carousel, CarouselView.CurrentItemProperty, source[Math.Clamp(carousel.Position, 0, source.Count - 1)]);
+            }
+        }
+
+        /// <summary>A tap on a carousel's item swipes that item into view first.</summary>
+        static void InView(Element element)
+        {
+            for (; element?.Parent != null; element = element.Parent)
+            {
+                if (element.Parent is CarouselView carousel)
+                {
+                    Set(carousel, CarouselView.CurrentItemProperty, element.BindingContext);
+                    return;
+                }
             }
         }
 

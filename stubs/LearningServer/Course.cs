@@ -39,7 +39,7 @@ namespace LearningServer
                 state.Table("learningObjectInstanceEnrollment").Remove(enrollment);
                 return Results.NoContent();
             }));
-            app.MapGet("/public/player/{version}/index.html", (HttpContext c, string version) => SignIn.Locked(state, () => Launch(c, state, version)));
+            app.MapGet("/public/prime-player/{version}/index.html", (HttpContext c, string version) => SignIn.Locked(state, () => Launch(c, state, version)));
             app.MapGet("/primeapi/v2/learningObjects/{loId}/note", (HttpContext c, string loId) => SignIn.Locked(state, () =>
             {
                 var who = Web.Auth(c, state, out var error);
@@ -201,38 +201,17 @@ namespace LearningServer
             }
             var instance = state.Find("learningObjectInstance", LearningState.Str(enrollment["relationships"]?["loInstance"]));
             var modules = (instance?["relationships"]?["loResources"] as JsonArray ?? new JsonArray()).Select(LearningState.Str).ToList();
-            var grades = enrollment["relationships"]["loResourceGrades"] as JsonArray;
-            if (grades == null)
-            {
-                grades = new JsonArray();
-                enrollment["relationships"]["loResourceGrades"] = grades;
-            }
-            JsonObject GradeOf(string module) => grades.Select(g => state.Find("loResourceGrade", LearningState.Str(g)))
-                .FirstOrDefault(g => g != null && LearningState.Str(g["relationships"]?["loResource"]) == module);
+            var grades = JsonApi.Grades(state, enrollment);
+            JsonObject GradeOf(string module) => grades.FirstOrDefault(g => LearningState.Str(g["relationships"]?["loResource"]) == module);
             var moduleId = Web.Query(c, "module_id");
             if (moduleId == null || !modules.Contains(moduleId))
             {
                 moduleId = modules.FirstOrDefault(m => LearningState.Str(GradeOf(m)?["attributes"]?["dateCompleted"]) == null) ?? modules.FirstOrDefault();
             }
             var moduleName = LearningState.Str(state.Find("learningObjectResource", moduleId)?["attributes"]?["name"]);
-            if (moduleId != null && GradeOf(moduleId) == null)
+            if (moduleId != null)
             {
-                var gradeId = "grade:" + LearningState.Str(enrollment["id"]).Substring(4) + "_" + moduleId;
-                state.Table("loResourceGrade").Add(new JsonObject
-                {
-                    ["id"] = gradeId,
-                    ["attributes"] = new JsonObject
-                    {
-                        ["dateStarted"] = LearningState.Now(),
-                        ["dateCompleted"] = null,
-                        ["dateSuccess"] = null,
-                        ["hasPassed"] = false,
-                        ["progressPercent"] = 0,
-                        ["score"] = 0
-                    },
-                    ["relationships"] = new JsonObject { ["loResource"] = moduleId }
-                });
-                grades.Add(gradeId);
+                ((JsonObject)GradeOf(moduleId)["attributes"])["dateStarted"] ??= LearningState.Now();
             }
             var attributes = (JsonObject)enrollment["attributes"];
             if (LearningState.Str(attributes["state"]) == "ENROLLED") attributes["state"] = "STARTED";

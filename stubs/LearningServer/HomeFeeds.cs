@@ -1,11 +1,14 @@
 /*
  * The home screen's feeds (see Home.cs): the masthead announcements, the user's notifications
  * (unread announcements among them, each with its announcement), the recent posts of the boards,
- * the calendar of classroom sessions and the list of catalogues.
+ * the calendar of classroom sessions, the list of catalogues and the account's catalogue page that
+ * the immersive home reads.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Text.Json.Nodes;
 
 using Microsoft.AspNetCore.Builder;
@@ -53,6 +56,27 @@ namespace LearningServer
                     .Where(k => Web.Query(c, "omitDeprecated") != "true" || k["attributes"]?["status"]?.GetValue<bool>() != false);
                 return Web.Json(c, JsonApi.Page(c, state, "catalog", Sorted(catalogs, Web.Query(c, "sort")), Web.Query(c, "include"), who));
             });
+            app.MapGet("/public/accounts/{accountId}/catalogs", (HttpContext c, string accountId) => SignIn.Locked(state, () =>
+                Results.Text(CatalogPage(state, accountId), "text/html", Encoding.UTF8)));
+        }
+
+        /// <summary>
+        /// The account's catalogue page (its clientCatalogUrl): one table of class "box" per
+        /// listable catalogue, each cell a labelled value (dt, dd; a name as a list item).
+        /// </summary>
+        static string CatalogPage(LearningState state, string accountId)
+        {
+            string Cell(string label, string html) => "<td><div><dl><dt>" + label + "</dt><dd>" + html + "</dd></dl></div></td>";
+            var page = new StringBuilder("<html><body>");
+            foreach (var catalog in state.All("catalog").Where(k => LearningState.Str(k["account"]) == accountId && k["attributes"]?["isListable"]?.GetValue<bool>() != false))
+            {
+                page.Append("<table class=\"box\"><tbody><tr>")
+                    .Append(Cell("Catalog ID:", WebUtility.HtmlEncode(LearningState.Str(catalog["id"]))))
+                    .Append(Cell("Catalog Name:", "<ul><li>" + WebUtility.HtmlEncode(Attr(catalog, "name")) + "</li></ul>"))
+                    .Append(Cell("Description:", WebUtility.HtmlEncode(Attr(catalog, "description") ?? "")))
+                    .Append("</tr></tbody></table>");
+            }
+            return page.Append("</body></html>").ToString();
         }
 
         static IEnumerable<JsonObject> Resources(JsonObject document)

@@ -66,6 +66,48 @@ namespace LearningServer
         }
 
         /// <summary>
+        /// An enrolment's grades, one for each module of its instance in the instance's order (as
+        /// the app reads them): a module without one gets a grade of its own, not started, that is
+        /// kept.
+        /// </summary>
+        public static List<JsonObject> Grades(LearningState state, JsonObject enrollment)
+        {
+            var relationships = (JsonObject)enrollment["relationships"];
+            if (!(relationships["loResourceGrades"] is JsonArray ids))
+            {
+                relationships["loResourceGrades"] = ids = new JsonArray();
+            }
+            var kept = ids.Select(g => state.Find("loResourceGrade", LearningState.Str(g))).Where(g => g != null).ToList();
+            var instance = state.Find("learningObjectInstance", LearningState.Str(relationships["loInstance"]));
+            var grades = new List<JsonObject>();
+            foreach (var module in (instance?["relationships"]?["loResources"] as JsonArray ?? new JsonArray()).Select(LearningState.Str))
+            {
+                var grade = kept.FirstOrDefault(g => LearningState.Str(g["relationships"]?["loResource"]) == module);
+                if (grade == null)
+                {
+                    grade = new JsonObject
+                    {
+                        ["id"] = "grade:" + LearningState.Str(enrollment["id"]).Substring(4) + "_" + module,
+                        ["attributes"] = new JsonObject
+                        {
+                            ["dateStarted"] = null,
+                            ["dateCompleted"] = null,
+                            ["dateSuccess"] = null,
+                            ["hasPassed"] = false,
+                            ["progressPercent"] = 0,
+                            ["score"] = 0
+                        },
+                        ["relationships"] = new JsonObject { ["loResource"] = module }
+                    };
+                    state.Table("loResourceGrade").Add(grade);
+                    ids.Add(LearningState.Str(grade["id"]));
+                }
+                grades.Add(grade);
+            }
+            return grades;
+        }
+
+        /// <summary>
         /// The (type, id) pairs a relationship links to, and whether it is a list.
         /// </summary>
         static List<(string Type, string Id)> Links(LearningState state, string type, JsonObject record, string rel, Session who, out bool many)
@@ -76,6 +118,12 @@ namespace LearningServer
             {
                 var enrollment = who == null ? null : Enrollment(state, LearningState.Str(record["id"]), who.UserId);
                 if (enrollment != null) links.Add(("learningObjectInstanceEnrollment", LearningState.Str(enrollment["id"])));
+                return links;
+            }
+            if (type == "learningObjectInstanceEnrollment" && rel == "loResourceGrades")
+            {
+                many = true;
+                links.AddRange(Grades(state, record).Select(g => ("loResourceGrade", LearningState.Str(g["id"]))));
                 return links;
             }
             var node = record["relationships"]?[rel];
@@ -104,6 +152,7 @@ namespace LearningServer
                 if (JsonText.Contains(name) && attributes[name] is JsonObject inner) attributes[name] = inner.ToJsonString();
             }
             if (type == "learningObjectResource") Submission.Show(state, attributes, LearningState.Str(record["id"]), who);
+            if (type == "post" || type == "comment" || type == "reply") Social.ShowVote(attributes, record, who);
             var relationships = new JsonObject();
             foreach (var rel in RelationshipNames(type, record))
             {

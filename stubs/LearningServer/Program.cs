@@ -51,7 +51,11 @@ namespace LearningServer
             var state = new LearningState(dataFile ?? Path.Combine(AppContext.BaseDirectory, "data.json"));
             var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.ClearProviders();
-            builder.WebHost.UseKestrel(o => o.Listen(IPAddress.Loopback, port));
+            builder.WebHost.UseKestrel(o =>
+            {
+                o.Listen(IPAddress.Loopback, port);
+                o.Listen(IPAddress.Loopback, 0, secure => secure.UseHttps(Video.Certificate()));
+            });
             var app = builder.Build();
             app.Use((c, next) => Rewrite.Run(c, state, next));
             app.UseRouting();
@@ -68,13 +72,14 @@ namespace LearningServer
             Qr.Map(app, state);
             Home.Map(app, state);
             Course.Map(app, state);
+            Video.Map(app, state);
             app.MapFallback((HttpContext c) =>
             {
                 Console.Error.WriteLine("LearningServer: not served: " + c.Request.Method + " " + c.Request.Path + c.Request.QueryString);
                 return Web.Error(c, 404, "NOT_FOUND", "Not served: " + c.Request.Method + " " + c.Request.Path);
             });
             app.StartAsync().GetAwaiter().GetResult();
-            var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First(a => a.StartsWith("http:"));
             return new LearningServerHost(app, state, "http://127.0.0.1:" + new Uri(address).Port);
         }
 

@@ -1,7 +1,8 @@
 /*
  * The social boards beyond the home screen's post lists (HomeFeeds.cs answers /posts): one board,
  * a board's posts, one post, a post's comments, a comment's replies, and what the caller writes
- * there (a post on a board, a comment, a reply) votes and poll choices; what is written stays in memory.
+ * there (a post on a board, with a file it uploaded, a comment, a reply) votes and poll choices,
+ * each caller seeing their own vote and choice; what is written stays in memory.
  */
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,14 @@ namespace LearningServer
     static class Social
     {
         static readonly string[] PostJsonText = { "otherData", "pollStats" };
+
+        /// <summary>The kinds of media that the app draws, by the extensions of the files it uploads.</summary>
+        static readonly Dictionary<string, string> FileKinds = new Dictionary<string, string>
+        {
+            { "IMAGE", "jpg,jpeg,png,bmp,gif" },
+            { "VIDEO", "mp4,mpg,mpeg,m4v,mov,wmv,f4v,asf,3gp,3g2,avi,h264" },
+            { "AUDIO", "mp3,amr,m4a,wav,wma,aac" }
+        };
 
         public static void Map(WebApplication app, LearningState state)
         {
@@ -108,8 +117,7 @@ namespace LearningServer
                         ["dateCreated"] = now,
                         ["dateUpdated"] = now,
                         ["upVote"] = 0,
-                        ["downVote"] = 0,
-                        ["myVoteStatus"] = ""
+                        ["downVote"] = 0
                     };
                     if (type == "post")
                     {
@@ -120,6 +128,7 @@ namespace LearningServer
                         {
                             if (given[name] != null) attributes[name] = given[name].DeepClone();
                         }
+                        if (attributes["resource"] is JsonObject resource) Uploaded(resource);
                     }
                     else if (type == "comment")
                     {
@@ -154,6 +163,21 @@ namespace LearningServer
         }
 
         /// <summary>
+        /// A file that the app uploaded to the file store (contentType FILE, its address in data)
+        /// becomes the resource that the app draws by its kind: IMAGE, VIDEO, AUDIO or the
+        /// document's type (PDF, DOCX, ...), with that address as its sourceUrl.
+        /// </summary>
+        static void Uploaded(JsonObject resource)
+        {
+            var address = LearningState.Str(resource["data"]);
+            if (LearningState.Str(resource["contentType"]) != "FILE" || string.IsNullOrEmpty(address)) return;
+            var extension = System.IO.Path.GetExtension(address.Split('?')[0]).TrimStart('.').ToLowerInvariant();
+            var kind = FileKinds.FirstOrDefault(k => k.Value.Split(',').Contains(extension)).Key;
+            resource["contentType"] = kind ?? (extension.Length > 0 ? extension.ToUpperInvariant() : "FILE");
+            resource["sourceUrl"] = address;
+        }
+
+        /// <summary>
         /// action=up or down sets the caller's vote (POST) or takes it back (DELETE); the counts follow.
         /// </summary>
         static IResult Vote(HttpContext c, LearningState state, Session who, string type, JsonObject record)
@@ -173,7 +197,6 @@ namespace LearningServer
             {
                 votes.Remove(who.UserId);
             }
-            record["attributes"]["myVoteStatus"] = c.Request.Method == "POST" ? action.ToUpperInvariant() : "";
             return Web.Json(c, JsonApi.One(state, type, record, null, who));
         }
 
@@ -197,6 +220,17 @@ namespace LearningServer
             polls[who.UserId] = new JsonObject { ["optionId"] = option, ["dateCreated"] = LearningState.Now() };
             Tally(option.ToString(), +1);
             return Posts(c, state, who, JsonApi.One(state, "post", post, "createdBy,parent", who));
+        }
+
+        /// <summary>
+        /// The caller's own vote on a post, comment or reply, as the app reads it: UPVOTE or
+        /// DOWNVOTE, and no myVoteStatus when the caller has not voted.
+        /// </summary>
+        internal static void ShowVote(JsonObject attributes, JsonObject record, Session who)
+        {
+            attributes.Remove("myVoteStatus");
+            var mine = who == null ? null : LearningState.Str(record["votes"]?[who.UserId]);
+            if (mine != null) attributes["myVoteStatus"] = mine.ToUpperInvariant() + "VOTE";
         }
 
         static void Count(JsonObject record, string action, int by)
@@ -234,12 +268,13 @@ namespace LearningServer
         }
 
         /// <summary>
-        /// A document with posts, their poll options and counts given as text, as the app reads
-        /// them, and the caller's own poll choice.
+        /// A document with posts (its data or included), their poll options and counts given as
+        /// text, as the app reads them, and the caller's own poll choice.
         /// </summary>
-        static IResult Posts(HttpContext c, LearningState state, Session who, JsonObject document, int status = 200)
+        internal static IResult Posts(HttpContext c, LearningState state, Session who, JsonObject document, int status = 200)
         {
-            var data = document["data"] is JsonArray list ? list.OfType<JsonObject>() : new[] { document["data"] as JsonObject };
+            var data = (document["data"] is JsonArray list ? list.OfType<JsonObject>() : new[] { document["data"] as JsonObject })
+                .Concat((document["included"] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>());
             foreach (var resource in data.Where(r => r != null && LearningState.Str(r["type"]) == "post"))
             {
                 if (state.Find("post", Id(resource))?["polls"]?[who.UserId] is JsonObject mine) resource["attributes"]["myPoll"] = mine.DeepClone();

@@ -58,7 +58,7 @@ namespace LearningServer
                 Web.Text(c, state.SettingText("minSupportedVersion") ?? "0")));
             app.MapGet("/app/player", (HttpContext c) => SignIn.Locked(state, () => Web.Query(c, "s_qp_folder") == "true"
                 ? Web.Text(c, "{server}/public/player/player-" + (state.SettingText("playerVersion") ?? "1") + ".zip")
-                : Results.Redirect(Web.Server(c) + "/public/player/" + (state.SettingText("playerVersion") ?? "1") + "/index.html?app=mobile"
+                : Results.Redirect(Web.Server(c) + "/public/prime-player/" + (state.SettingText("playerVersion") ?? "1") + "/index.html?device=true"
                     + c.Request.QueryString.Value.Replace('?', '&'))));
             app.MapGet("/public/player/{file}", (HttpContext c, string file) => SignIn.Locked(state, () =>
             {
@@ -68,8 +68,9 @@ namespace LearningServer
         }
 
         /// <summary>
-        /// The player package: its start page and the two document viewers the app looks for,
-        /// each a small HTML page naming the player version.
+        /// The player package, laid out as the app reads it once unpacked: the player's start page
+        /// (prime-player, the page the server shows without a launch) and the two document viewers
+        /// (player/pdfjsplayer, player/pdfplayer), each a small HTML page naming the player version.
         /// </summary>
         static byte[] PlayerZip(LearningState state)
         {
@@ -77,11 +78,12 @@ namespace LearningServer
             using var memory = new MemoryStream();
             using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
             {
-                foreach (var name in new[] { "player/index.html", "player/pdfjsplayer/viewer.html", "player/pdfplayer/viewer.html" })
+                foreach (var name in new[] { "prime-player/index.html", "player/pdfjsplayer/viewer.html", "player/pdfplayer/viewer.html" })
                 {
                     using var writer = new StreamWriter(zip.CreateEntry(name).Open(), Encoding.UTF8);
                     writer.Write("<!DOCTYPE html><html><head><title>Player " + version + "</title></head><body data-player-version=\""
-                        + version + "\"><div id=\"player\">" + Path.GetFileName(name) + "</div></body></html>");
+                        + version + "\"><div id=\"player\">" + (name.StartsWith("prime-player/") ? "The player is ready." : Path.GetFileName(name))
+                        + "</div></body></html>");
                 }
             }
             return memory.ToArray();

@@ -5,7 +5,8 @@
  * announced as one Reset, which ShouldReset reports; smaller ones item by item. ItemsAdded and
  * ItemsRemoved report each item that an operation adds or removes (Clear is a reset and reports
  * none). With ChangeTrackingEnabled, a property change of an item is raised through ItemChanged
- * and, as a Replace of that item by itself, through Changed.
+ * and, as a Replace of that item by itself, through Changed. While SuppressChangeNotifications
+ * is held, changes raise nothing, and one Reset follows when it is disposed.
  */
 using System;
 using System.Collections;
@@ -29,6 +30,8 @@ namespace ReactiveUI
         private readonly Subject<IReactivePropertyChangedEventArgs<T>> itemChanged = new Subject<IReactivePropertyChangedEventArgs<T>>();
         private readonly Dictionary<object, int> tracked = new Dictionary<object, int>(ReferenceComparer.Instance);
         private bool changeTracking;
+        private int suppressed;
+        private bool changedWhileSuppressed;
 
         public ReactiveList()
         {
@@ -194,6 +197,20 @@ namespace ReactiveUI
             RaiseReset();
         }
 
+        /// <summary>Holds back the change notifications until disposed, then raises one Reset if anything changed.</summary>
+        public IDisposable SuppressChangeNotifications()
+        {
+            suppressed++;
+            return System.Reactive.Disposables.Disposable.Create(() =>
+            {
+                if (--suppressed == 0 && changedWhileSuppressed)
+                {
+                    changedWhileSuppressed = false;
+                    RaiseReset();
+                }
+            });
+        }
+
         public int IndexOf(T item) => items.IndexOf(item);
 
         public bool Contains(T item) => items.Contains(item);
@@ -250,6 +267,11 @@ namespace ReactiveUI
 
         private void Raise(NotifyCollectionChangedEventArgs e, bool countChanged)
         {
+            if (suppressed > 0)
+            {
+                changedWhileSuppressed = true;
+                return;
+            }
             CollectionChanged?.Invoke(this, e);
             if (countChanged)
             {

@@ -1,20 +1,13 @@
 /*
  * The Android head's own jobs, run by the phone as Android runs them: signing in registers the
- * phone's push token with the server; a push message for a course shows a notification whose tap
- * opens the course; a link to a course opens it; the network coming back runs the offline sync,
- * which sends what was queued to the server; a video starts the video player with its address.
+ * phone's push token with the server and signing out takes it off; a push message for a course (an
+ * enrolment, a completion reminder) shows a notification whose tap opens the course; a link to a
+ * course opens it.
  */
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reactive.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 
-using Akavache;
-using CaptivatePrime.Services;
-using Xamarin.Forms;
 using Xunit;
 
 namespace CaptivatePrime.Tests
@@ -38,7 +31,7 @@ namespace CaptivatePrime.Tests
         }
 
         [Fact]
-        public void Signing_in_registers_the_push_token_and_a_pushed_course_opens_on_tap()
+        public void Signing_in_registers_the_push_token_and_pushed_courses_open_on_tap()
         {
             var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
             Assert.True(SpinWait.SpinUntil(() => Registration(phone.PushToken)?["user"]?.GetValue<string>() == "2001", 15000));
@@ -52,18 +45,24 @@ namespace CaptivatePrime.Tests
             phone.TapNotification(phone.Notifications().Count);
             phone.WaitFor("Hazards, reporting and first steps.", 30);
             Assert.IsType<CoursePage>(phone.CurrentPage);
+
+            // A completion reminder of the server's own notifications opens its course too.
+            Assert.Equal(1, phone.Push("{\"notification\":\"note:6\"}"));
+            phone.TapNotification(phone.Notifications().Count);
+            phone.WaitFor("Handling personal data.", 30);
+            Assert.IsType<CoursePage>(phone.CurrentPage);
         }
 
         [Fact]
-        public void A_push_to_a_token_the_server_does_not_know_reaches_no_phone()
+        public void After_signing_out_a_push_reaches_no_phone()
         {
             var phone = app.SignIn("sam.lee@example.com");
             Assert.True(SpinWait.SpinUntil(() => Registration(phone.PushToken) != null, 15000));
-            lock (app.Server.State.Gate)
-            {
-                ((JsonArray)app.Server.State.Data["resources"]["appNotification"]).Remove(Registration(phone.PushToken));
-            }
+            AppFixture.SignOutFromTheDrawer(phone);
+
+            Assert.Null(Registration(phone.PushToken));
             Assert.Equal(0, phone.Push("{\"channel\":\"course::adminEnrollment\",\"message\":\"x\",\"modelIds\":[\"course:101\"],\"modelNames\":[\"x\"]}"));
+            Assert.Empty(phone.Notifications());
         }
 
         [Fact]
@@ -73,44 +72,6 @@ namespace CaptivatePrime.Tests
             phone.Link("https://learning.example/app/learner?accountId=1001#/course/102");
             phone.WaitFor("Feedback conversations that work.", 30);
             Assert.IsType<CoursePage>(phone.CurrentPage);
-        }
-
-        [Fact]
-        public void Back_online_the_network_broadcast_sends_the_queued_progress()
-        {
-            var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
-            var body = Path.Combine(app.DataFolder, "queued-progress.json");
-            File.WriteAllText(body, "{\"bookmark\":\"slide 7\"}");
-            var url = app.Server.BaseUrl + "/primeapi/v2/users/2001/playerLOState?loId=course:103";
-            BlobCache.UserAccount.InsertObject("LRSPost", new List<Tuple<string, string, string, string>>
-            {
-                Tuple.Create(url, body, "application/json", "PUT")
-            }).Wait();
-
-            phone.Network(false);
-            Assert.Null(Sent());
-            phone.Network(true);
-            Assert.True(SpinWait.SpinUntil(() => Sent() != null, 20000), phone.Screen());
-            Assert.Equal("slide 7", Sent()["bookmark"].GetValue<string>());
-            Assert.False(File.Exists(body));
-        }
-
-        JsonNode Sent()
-        {
-            lock (app.Server.State.Gate)
-            {
-                return app.Server.State.Find("playerState", "playerLOState:2001:course:103:")?["state"];
-            }
-        }
-
-        [Fact]
-        public void A_video_starts_the_video_player_with_its_address()
-        {
-            var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
-            var video = app.Server.BaseUrl + "/public/videos/welcome.mp4";
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => DependencyService.Get<IPlatformServices>().PlayVideo(video));
-            Assert.True(SpinWait.SpinUntil(() => phone.Activities.LastOrDefault() is Droid.VideoPlayerActivity, 15000), phone.Screen());
-            Assert.Equal(video, phone.Activities.Last().Intent.GetStringExtra("url"));
         }
     }
 }

@@ -49,16 +49,25 @@ namespace CaptivatePrime.Tests
         }
 
         /// <summary>
-        /// Signs in from a fresh start through the app's pages, picking the account when the address
-        /// has several; returns once the home screen shows. Unread announcements open over the home
-        /// by themselves, and closing them at once stops the home's loads: unless asked for, that
-        /// page counts as open already (the app's helper outlives a restart in this process).
+        /// Signs in from a fresh start through the app's pages (after opening the link, if given),
+        /// picking the account when the address has several; returns once the home screen shows.
+        /// Unread announcements open over the home by themselves, and closing them at once stops
+        /// the home's loads: unless asked for, that page counts as open already (the app's helper
+        /// outlives a restart in this process, so what it keeps of the home and the catalogue chosen
+        /// to browse start afresh here).
         /// </summary>
-        public Phone SignIn(string email, string account = null, bool announcements = false)
+        public Phone SignIn(string email, string account = null, bool announcements = false, string link = null)
         {
             SignOut();
             Utils.Helper.Instance.SetIsAnnouncementPageOpened(!announcements);
+            Utils.Helper.Instance.ClearHomePageCache();
+            Utils.Helper.Instance.AnnouncementsCountInSession(0);
+            Utils.Helper.Instance.SetBrowseByCatalogId("");
             var phone = Restart();
+            if (link != null)
+            {
+                phone.Link(link);
+            }
             phone.Type(1, email);
             if (account != null)
             {
@@ -80,6 +89,12 @@ namespace CaptivatePrime.Tests
             {
                 return;
             }
+            SignOutFromTheDrawer(phone);
+        }
+
+        /// <summary>Signs out through the drawer of the page on screen, as a user would.</summary>
+        public static void SignOutFromTheDrawer(Phone phone)
+        {
             phone.Menu();
             phone.Tap(Number(phone.Screen(), "Sign Out"));
             phone.Tap(Number(phone.Screen(), "Yes"));

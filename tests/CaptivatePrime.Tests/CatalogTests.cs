@@ -119,7 +119,7 @@ namespace CaptivatePrime.Tests
         {
             var phone = OpenCatalog();
             // The action bar's search icon (drawn by the Android renderer) opens the search page.
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(Helper.Instance.openSearchPage);
+            phone.Tap(AppFixture.Number(phone.WaitFor("(searchIcon)", 30), "(searchIcon)"));
             var screen = phone.WaitFor("=== Search ===");
             phone.Type(AppFixture.Number(screen, "entry"), "Effective");
             phone.Tap(Exact(phone.Screen(), "Search"));
@@ -137,7 +137,7 @@ namespace CaptivatePrime.Tests
             // The next time the search page opens, it offers the recent searches, newest first.
             phone.Tap(AppFixture.Number(phone.Screen(), "Back"));
             phone.WaitFor("=== Catalog ===");
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(Helper.Instance.openSearchPage);
+            phone.Tap(AppFixture.Number(phone.WaitFor("(searchIcon)", 30), "(searchIcon)"));
             screen = phone.WaitFor(Strings.RecentSearches);
             Assert.True(screen.IndexOf("xyzzy") < screen.IndexOf("Effective"), screen);
             Assert.Equal(new[] { "xyzzy", "Effective" }, Helper.Instance.GetRecentSearches());

@@ -1,7 +1,9 @@
 /*
  * My learning: the home's "Learning · All Courses" card opens the learner page, which lists the
- * user's enrolled courses and, on its other tab, the enrolled job aids.
+ * user's enrolled courses and, on its other tab, the enrolled job aids, a job aid added in the
+ * catalogue among them.
  */
+using System.Linq;
 using System.Text.RegularExpressions;
 
 using Xunit;
@@ -43,6 +45,39 @@ namespace CaptivatePrime.Tests
             screen = phone.WaitFor("Incident Report Checklist", 30);
             Assert.DoesNotContain("Workplace Safety Basics", screen);
             Assert.DoesNotContain("One-on-One Meeting Template", screen);
+        }
+
+        [Fact]
+        public void A_job_aid_added_in_the_catalogue_shows_on_the_job_aid_tab()
+        {
+            const string jobAid = "One-on-One Meeting Template";
+            app.SignOutThroughTheApp();
+            var phone = app.SignIn("sam.lee@example.com");
+            try
+            {
+                var home = phone.WaitFor("] Learning · All Courses", 30);
+                phone.Tap(int.Parse(Regex.Match(home, @"\[(\d+)\] Learning · All Courses").Groups[1].Value));
+                phone.Tap(AppFixture.Number(phone.WaitFor("] Job Aid", 30), "Job Aid"));
+                Assert.DoesNotContain(jobAid, phone.WaitFor("Showing all", 30));
+
+                phone.Tap(AppFixture.Number(phone.Screen(), "catalog_page_normal.png"));
+                var row = phone.WaitFor(jobAid, 30).Split('\n').First(l => l.Contains(jobAid));
+                phone.Tap(AppFixture.Number(row, "addJobAid.png"));
+                phone.WaitFor("removeJobAid.png", 30);
+
+                phone.Tap(AppFixture.Number(phone.Screen(), "learning_page_normal.png"));
+                phone.Tap(AppFixture.Number(phone.WaitFor("] Job Aid", 30), "Job Aid"));
+                phone.WaitFor(jobAid, 30);
+                Assert.IsType<LearnerPage>(phone.CurrentPage);
+            }
+            finally
+            {
+                lock (app.Server.State.Gate)
+                {
+                    var enrollments = app.Server.State.Data["resources"]["learningObjectInstanceEnrollment"].AsArray();
+                    enrollments.Remove(enrollments.FirstOrDefault(e => (string)e["user"] == "2002" && (string)e["relationships"]["learningObject"] == "jobAid:402"));
+                }
+            }
         }
     }
 }

@@ -1,21 +1,21 @@
 /*
- * Learning offline: a course downloaded from its page lands under the app's data folder and on the
- * downloads page with its size; with the network off it still opens from there; deleting the
- * downloads removes its files. Progress made in the player offline is queued and reaches the server
- * when the phone is back online, where the LoL check offers the download for update; a download
- * whose content the server lacks shows that it failed.
+ * Learning offline: a course saved from its page's button lands under the app's data folder (its
+ * video module and the player too) and on the downloads page with its size; with the network off
+ * it opens from there and its player plays from the phone's files while no request reaches the
+ * server. Progress that the player posts offline is queued and reaches the server when the phone is
+ * back online; the page's button then removes the course's files. A download whose content the
+ * server lacks shows that it failed.
  */
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reactive.Linq;
 using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 using System.Threading;
 
 using CaptivatePrime.Resources;
-using Plugin.Connectivity;
-using Xamarin.Forms;
 using Xunit;
 
 namespace CaptivatePrime.Tests
@@ -36,94 +36,58 @@ namespace CaptivatePrime.Tests
                 .Select(d => Path.Combine(d, loid)).FirstOrDefault(Directory.Exists);
         }
 
-        static void Run(Action action)
-        {
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(action);
-        }
-
         [Fact]
-        public void A_downloaded_course_opens_offline_from_the_downloads_page_and_its_removal_deletes_its_files()
+        public void A_course_saved_from_its_page_plays_offline_from_its_files_and_its_progress_reaches_the_server_back_online()
         {
             var phone = LearnerTests.OpenMyLearning(app);
             phone.Tap(AppFixture.Number(phone.Screen(), "Workplace Safety Basics"));
-            phone.WaitFor("Reporting an incident", 30);
-            var course = Assert.IsType<CoursePage>(phone.CurrentPage).ViewModel;
-            Run(() => course.SaveCourse.Execute().Subscribe());
-            Assert.True(SpinWait.SpinUntil(() => course.LearningObjectInfo.IsAvailableOffline || course.DownloadFailed, 60000), phone.Screen());
-            Assert.False(course.DownloadFailed);
+            phone.Tap(AppFixture.Number(phone.WaitFor("] " + Strings.Download, 30), Strings.Download));
+            phone.Tap(AppFixture.Number(phone.WaitFor("[alert] " + Strings.Download), Strings.Download));
+            phone.WaitFor("] " + Strings.Remove, 60);
             var folder = ModulesFolder("course:101");
-            Assert.NotNull(folder);
-            Assert.NotEmpty(Directory.GetFiles(folder, "*", SearchOption.AllDirectories));
+            Assert.True(File.Exists(Path.Combine(folder, "course:101_1_1", "res:1011", "vid1011.mp4")));
+            Assert.Single(Directory.GetFiles(app.DataFolder, "index.html", SearchOption.AllDirectories), f => f.EndsWith("/playerfordevice/prime-player/index.html"));
 
+            // Opened again online, the app learns where the player lives and offers the download for update.
+            phone = app.Restart();
+            phone.WaitFor("=== LoLPage ===", 30);
             phone.Back();
-            var screen = phone.WaitFor("=== LearnerPage ===", 30);
-            phone.Tap(AppFixture.Number(screen, "Downloads"));
-            screen = phone.WaitFor("Workplace Safety Basics", 30);
+            phone.Tap(int.Parse(Regex.Match(phone.WaitFor("] Learning · All Courses", 30), @"\[(\d+)\] Learning · All Courses").Groups[1].Value));
+            phone.Tap(AppFixture.Number(phone.WaitFor("=== LearnerPage ===", 30), "Downloads"));
+            var screen = phone.WaitFor("Workplace Safety Basics", 30);
             Assert.IsType<DownloadPage>(phone.CurrentPage);
             Assert.True(Regex.IsMatch(screen, @"\] Workplace Safety Basics · (0\.0*[1-9]|[1-9])[0-9.]* [KMG]?B\n"), screen);
 
-            ((ConnectivityImplementation)CrossConnectivity.Current).IsConnectedOverride = false;
+            phone.Network(false);
             try
             {
-                phone.Tap(AppFixture.Number(screen, "Workplace Safety Basics"));
-                phone.WaitFor("Reporting an incident", 30);
-                Assert.IsType<CoursePage>(phone.CurrentPage);
+                using (var requests = new ServerRequests())
+                {
+                    phone.Tap(AppFixture.Number(screen, "Workplace Safety Basics"));
+                    phone.Tap(AppFixture.Number(phone.WaitFor("Reporting an incident", 30), "Spotting hazards"));
+                    screen = phone.WaitFor("web: Player 3.5.0 <", 30);
+                    Assert.Contains("module_id=course%3A101_1_1", screen);
+                    var video = phone.Player("contentURLForModule", "course:101 course:101_1_1 res:1011");
+                    Assert.Equal(Path.Combine(folder, "course:101_1_1", "res:1011", "vid1011.mp4"), new Uri(video).LocalPath);
+                    var url = app.Server.BaseUrl + "/primeapi/v2/users/2001/playerLOState?loId=course:101&loResourceId=course:101_1_1";
+                    phone.Player("lrsPOSTData", url + " type=PUT|url=" + url + "|data={\"bookmark\":\"slide 4\"}|contentType=application/json");
+                    phone.Player("exit");
+                    phone.WaitFor("Reporting an incident", 30);
+                    Assert.IsType<CoursePage>(phone.CurrentPage);
+                    Assert.Empty(phone.Errors);
+                    Assert.Equal(0, requests.Count);
+                }
+                Assert.Null(Sent());
             }
             finally
             {
-                ((ConnectivityImplementation)CrossConnectivity.Current).IsConnectedOverride = null;
+                phone.Network(true);
             }
-
-            phone.Back();
-            screen = phone.WaitFor("Delete All Downloads", 30);
-            Assert.IsType<DownloadPage>(phone.CurrentPage);
-            phone.Tap(AppFixture.Number(screen, "Delete All Downloads"));
-            phone.Tap(AppFixture.Number(phone.WaitFor("Yes"), "Yes"));
-            Assert.True(SpinWait.SpinUntil(() => !Directory.Exists(folder), 30000), phone.Screen());
-        }
-
-        [Fact]
-        public void Progress_made_in_the_player_offline_reaches_the_server_back_online()
-        {
-            var phone = LearnerTests.OpenMyLearning(app);
-            phone.Tap(AppFixture.Number(phone.Screen(), "Workplace Safety Basics"));
-            var screen = phone.WaitFor("Reporting an incident", 30);
-            var course = Assert.IsType<CoursePage>(phone.CurrentPage).ViewModel;
-            Run(() => course.SaveCourse.Execute().Subscribe());
-            Assert.True(SpinWait.SpinUntil(() => course.LearningObjectInfo.IsAvailableOffline || course.DownloadFailed, 60000), phone.Screen());
-
-            phone.Network(false);
-            phone.Tap(AppFixture.Number(screen, "Spotting hazards"));
-            phone.WaitFor("Player: Workplace Safety Basics", 30);
-            var page = Assert.IsType<WebViewPage>(phone.CurrentPage);
-            // The player's script calls the bridge that the Android head's web view renderer adds.
-            object bridge = null;
-            Run(() =>
-            {
-                var renderer = new Droid.CustomWebViewRenderer(Forms.Context);
-                renderer.SetElement(page.FindByName<WebView>("webView"));
-                bridge = renderer.Control.JavascriptInterfaces["vueJSBridge"];
-            });
-            Assert.True(SpinWait.SpinUntil(() => bridge != null, 15000));
-            var url = app.Server.BaseUrl + "/primeapi/v2/users/2001/playerLOState?loId=course:101&loResourceId=course:101_1_1";
-            bridge.GetType().GetMethod("lrsPOSTData").Invoke(bridge, new object[] { url,
-                "type=PUT|url=" + url + "|data={\"bookmark\":\"slide 4\"}|contentType=application/json" });
-            phone.Back();
-            phone.WaitFor("Reporting an incident", 30);
-            Assert.Null(Sent());
-
-            phone.Network(true);
             Assert.True(SpinWait.SpinUntil(() => Sent() != null, 30000), phone.Screen());
             Assert.Equal("slide 4", Sent()["bookmark"].GetValue<string>());
 
-            // Back online the LoL check offers the downloaded course for update; unticked, it is deleted.
-            screen = phone.WaitFor("=== LoLPage ===", 30);
-            Assert.Contains("Workplace Safety Basics · Course", screen);
-            phone.Tap(AppFixture.Number(screen, "Workplace Safety Basics") + 1);
-            phone.Tap(AppFixture.Number(phone.Screen(), "Update Content"));
-            screen = phone.WaitFor("Update the selected content now?", 30);
-            phone.Tap(int.Parse(Regex.Match(screen, @"\[(\d+)\] Update\n").Groups[1].Value));
-            phone.Tap(AppFixture.Number(phone.WaitFor("Update Started", 30), "OK"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("] " + Strings.Remove, 30), Strings.Remove));
+            phone.Tap(AppFixture.Number(phone.WaitFor("[alert] " + Strings.Remove), Strings.Remove));
             Assert.True(SpinWait.SpinUntil(() => ModulesFolder("course:101") == null, 30000), phone.Screen());
         }
 
@@ -132,9 +96,7 @@ namespace CaptivatePrime.Tests
         {
             var phone = LearnerTests.OpenMyLearning(app);
             phone.Tap(AppFixture.Number(phone.Screen(), "Writing Clear Emails"));
-            phone.WaitFor("Core Content", 30);
-            var course = Assert.IsType<CoursePage>(phone.CurrentPage).ViewModel;
-            Assert.True(SpinWait.SpinUntil(() => course.ContentListItemSource?.Count > 0, 30000), phone.Screen());
+            var screen = phone.WaitFor("] " + Strings.Download, 30);
             JsonNode resource;
             string url;
             lock (app.Server.State.Gate)
@@ -146,10 +108,11 @@ namespace CaptivatePrime.Tests
             }
             try
             {
-                Assert.DoesNotContain(Strings.DownloadFailureMessage, phone.Screen());
-                Run(() => course.SaveCourse.Execute().Subscribe());
-                phone.WaitFor(Strings.DownloadFailureMessage, 60);
-                Assert.False(course.LearningObjectInfo.IsAvailableOffline);
+                Assert.DoesNotContain(Strings.DownloadFailureMessage, screen);
+                phone.Tap(AppFixture.Number(screen, Strings.Download));
+                phone.Tap(AppFixture.Number(phone.WaitFor("[alert] " + Strings.Download), Strings.Download));
+                screen = phone.WaitFor(Strings.DownloadFailureMessage, 60);
+                Assert.DoesNotContain("] " + Strings.Remove, screen);
             }
             finally
             {
@@ -165,6 +128,55 @@ namespace CaptivatePrime.Tests
             lock (app.Server.State.Gate)
             {
                 return app.Server.State.Find("playerState", "playerLOState:2001:course:101:course:101_1_1")?["state"];
+            }
+        }
+
+        /// <summary>Counts the requests that reach the server (its hosting's diagnostic events) while kept.</summary>
+        sealed class ServerRequests : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>, IDisposable
+        {
+            readonly List<IDisposable> subscriptions = new List<IDisposable>();
+            int count;
+
+            public ServerRequests()
+            {
+                subscriptions.Add(DiagnosticListener.AllListeners.Subscribe(this));
+            }
+
+            public int Count => Volatile.Read(ref count);
+
+            public void OnNext(DiagnosticListener listener)
+            {
+                if (listener.Name == "Microsoft.AspNetCore")
+                {
+                    lock (subscriptions)
+                    {
+                        subscriptions.Add(listener.Subscribe(this, name => name == "Microsoft.AspNetCore.Hosting.BeginRequest"));
+                    }
+                }
+            }
+
+            public void OnNext(KeyValuePair<string, object> value)
+            {
+                if (value.Key == "Microsoft.AspNetCore.Hosting.BeginRequest")
+                {
+                    Interlocked.Increment(ref count);
+                }
+            }
+
+            public void OnCompleted()
+            {
+            }
+
+            public void OnError(Exception error)
+            {
+            }
+
+            public void Dispose()
+            {
+                lock (subscriptions)
+                {
+                    subscriptions.ForEach(s => s.Dispose());
+                }
             }
         }
     }

@@ -2,8 +2,8 @@
  * Writing social posts through the screens that the Android head draws itself: a text post from a
  * board's create-post screen, which the board then shows first and the server keeps; an empty one,
  * which the screen does not let through; a picture from the camera, which goes up through the
- * signed upload and is kept by the server with the post; a text shared from another app, posted
- * on the board picked for it.
+ * signed upload, is kept by the server with the post and shown by the board as a picture; a text
+ * shared from another app, posted on the board picked for it.
  */
 using System;
 using System.IO;
@@ -78,15 +78,22 @@ namespace CaptivatePrime.Tests
             Assert.Contains("Post", screen);
             Assert.DoesNotMatch(new Regex(@"^\[\d+\] Post\r?$", RegexOptions.Multiline), screen);
             Assert.IsType<CreatePostPage>(phone.CurrentPage);
+
+            // From My boards' "+", with no board and no text yet, neither.
+            phone.Back();
+            phone.Back();
+            phone.Tap(AppFixture.Number(phone.WaitFor("(createNewPost)", 30), "(createNewPost)"));
+            screen = phone.WaitFor("(selectBoardLayout)", 30);
+            Assert.IsType<CreatePostPage>(phone.CurrentPage);
+            Assert.DoesNotMatch(new Regex(@"^\[\d+\] Post\r?$", RegexOptions.Multiline), screen);
             Assert.Equal(before, app.Server.State.All("post").Count());
         }
 
         [Fact]
         public void A_picture_from_the_camera_goes_up_with_the_post_and_the_server_keeps_it()
         {
-            var picture = Path.Combine(app.DataFolder, "extinguisher.jpg");
-            var bytes = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0, 16, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 0, 0, 1, 0, 1, 0, 0 }
-                .Concat(Enumerable.Range(0, 3000).Select(i => (byte)(i * 7))).Concat(new byte[] { 0xFF, 0xD9 }).ToArray();
+            var picture = Path.Combine(app.DataFolder, "extinguisher.png");
+            var bytes = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
             File.WriteAllBytes(picture, bytes);
             var phone = OpenBoard();
             phone.Tap(AppFixture.Number(phone.Screen(), "(createPost)"));
@@ -104,6 +111,11 @@ namespace CaptivatePrime.Tests
             var data = (string)post["attributes"]["resource"]["data"];
             var upload = app.Server.State.All("upload").Single(u => data.Contains((string)u["id"]));
             Assert.Equal(bytes, Convert.FromBase64String((string)upload["attributes"]["data"]));
+
+            // The board shows the post as its picture, which opens full screen.
+            var row = phone.WaitFor("(imagepost)", 30).Split('\n').First(l => l.Contains(text));
+            phone.Tap(AppFixture.Number(row, "(imagepost)"));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => phone.CurrentPage is FullScreenImage, 10000), phone.Screen());
         }
 
         [Fact]

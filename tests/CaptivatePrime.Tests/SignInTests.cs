@@ -1,7 +1,7 @@
 /*
  * Signing in and out through the phone: the first page, the account list of an address with two
  * accounts, the app's sign-in page and its redirect, the home page, a restart and the drawer's
- * sign-out; and the first page's refusals.
+ * sign-out; signing in again after a sign-out in the same run; and the first page's refusals.
  */
 using System.Threading;
 
@@ -37,11 +37,20 @@ namespace CaptivatePrime.Tests
             phone = app.Restart();
             Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen, 30000), phone.Screen());
             Assert.True(SpinWait.SpinUntil(() => Helper.Instance.GetUserName() == "Alex Morgan", 15000));
-            phone.Menu();
-            phone.Tap(AppFixture.Number(phone.Screen(), "Sign Out"));
-            phone.Tap(AppFixture.Number(phone.Screen(), "Yes"));
-            phone.WaitFor("=== FirstPage ===");
+            AppFixture.SignOutFromTheDrawer(phone);
             Assert.False(Authorize.Instance.isAuthorized());
+        }
+
+        [Fact]
+        public void Signing_out_and_in_again_in_one_run_reaches_the_home()
+        {
+            var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
+            AppFixture.SignOutFromTheDrawer(phone);
+
+            phone.Type(1, "alex.morgan@example.com");
+            phone.Tap(AppFixture.Number(phone.WaitFor("Northwind Europe"), "Northwind Learning"));
+            Assert.True(SpinWait.SpinUntil(() => phone.CurrentPage is HomeScreen, 30000), phone.Screen());
+            Assert.Equal("2001", Authorize.Instance.getUserID());
         }
 
         [Fact]

@@ -2,8 +2,10 @@
  * Social learning through the screens that the Android head draws itself (the device shows the
  * renderers' views): My boards lists the posts of the boards the user created, grouped under each
  * board, and a board opened from there shows its description and its posts; a post opened from a
- * board shows its comments and takes a new one, a comment's replies take a new reply; the board
- * picker of a new post finds the account's boards by name.
+ * board's row shows its comments and takes a new one, a comment's replies take a new reply, and
+ * neither sends an empty one; votes change a post's counts for everyone and are the voter's own;
+ * the social search finds a post by a word of its text; the board picker of a new post finds the
+ * account's boards by name.
  */
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -57,11 +59,14 @@ namespace CaptivatePrime.Tests
             var phone = MyBoards();
             phone.Tap(AppFixture.Number(phone.Screen(), "Safety Corner"));
             var screen = phone.WaitFor("Remember to keep fire exits clear!", 30);
-            phone.Tap(AppFixture.Number(Line(screen, "Remember to keep fire exits clear!"), "View Comments"));
+            // The row's comment box opens the post.
+            phone.Tap(AppFixture.Number(Line(screen, "Remember to keep fire exits clear!"), "entry (Add a comment)"));
 
             screen = phone.WaitFor("Also check the extinguishers.", 30);
             Assert.IsType<ViewPostPage>(phone.CurrentPage);
             Assert.Contains("Good reminder, thanks.", screen);
+            // No comment is typed yet: there is nothing to send.
+            Assert.DoesNotContain("(commentShare)", screen);
             phone.Type(AppFixture.Number(screen, "(Type a comment)"), "Exits are marked in green.");
             phone.Tap(AppFixture.Number(phone.Screen(), "(commentShare)"));
             screen = phone.WaitFor("· Exits are marked in green.", 30);
@@ -73,11 +78,63 @@ namespace CaptivatePrime.Tests
             screen = phone.WaitFor("Will do!", 30);
             Assert.IsType<ViewRepliesPage>(phone.CurrentPage);
             Assert.DoesNotContain("Also check the extinguishers.", screen);
+            Assert.DoesNotContain("(commentShare)", screen);
             phone.Type(AppFixture.Number(screen, "(Type a reply)"), "Done for floor two.");
             phone.Tap(AppFixture.Number(phone.Screen(), "(commentShare)"));
             phone.WaitFor("· Done for floor two.", 30);
             var reply = Record("reply", "Done for floor two.");
             Assert.Equal(Record("comment", "Good reminder, thanks.")["id"].ToString(), reply["relationships"]["parent"].ToString());
+        }
+
+        [Fact]
+        public void Votes_change_a_posts_counts_for_everyone_and_are_only_the_voters_own()
+        {
+            const string post = "Remember to keep fire exits clear!";
+            var phone = MyBoards();
+            var (up, down) = Votes(phone.Screen(), post);
+            phone.Tap(AppFixture.Number(Line(phone.Screen(), post), "(UpVote)"));
+            Assert.Equal((up + 1, down), Votes(phone.Screen(), post));
+            Assert.True(SpinWait.SpinUntil(() => MyVote("2002") == "up", 10000));
+            // A down-vote takes the up-vote back first.
+            phone.Tap(AppFixture.Number(Line(phone.Screen(), post), "(DownVote)"));
+            Assert.Equal((up, down + 1), Votes(phone.Screen(), post));
+            Assert.True(SpinWait.SpinUntil(() => MyVote("2002") == "down", 10000));
+
+            // Reloaded, the counts stay.
+            phone = app.Restart();
+            phone.Tap(AppFixture.Number(phone.WaitFor("Hi Sam", 30), "Profile"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("social_page_normal.png"), "social_page_normal.png"));
+            Assert.True(SpinWait.SpinUntil(() => phone.Screen().Contains(post) && Votes(phone.Screen(), post) == (up, down + 1), 30000), phone.Screen());
+
+            // Alex, the post's author, sees Sam's vote in the counts but not as theirs: a down-vote adds one.
+            AppFixture.SignOutFromTheDrawer(phone);
+            phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
+            phone.Menu();
+            phone.Tap(AppFixture.Number(phone.WaitFor("Notifications", 30), "Notifications"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("Sam Lee commented on your post.", 30), "Sam Lee commented on your post."));
+            var screen = phone.WaitFor("Also check the extinguishers.", 30);
+            Assert.IsType<ViewPostPage>(phone.CurrentPage);
+            Assert.Equal((up, down + 1), Votes(screen, post));
+            phone.Tap(AppFixture.Number(Line(screen, post), "(DownVote)"));
+            Assert.Equal((up, down + 2), Votes(phone.Screen(), post));
+            Assert.True(SpinWait.SpinUntil(() => MyVote("2001") == "down", 10000));
+        }
+
+        /// <summary>The up- and down-vote counts that the row of the post shows.</summary>
+        static (int, int) Votes(string screen, string post)
+        {
+            var counts = Regex.Match(Line(screen, post), @"\(UpVote\) · (\d+) · \[\d+\] \(DownVote\) · (\d+)");
+            Assert.True(counts.Success, screen);
+            return (int.Parse(counts.Groups[1].Value), int.Parse(counts.Groups[2].Value));
+        }
+
+        /// <summary>The user's vote on the fire exits post, as the server keeps it.</summary>
+        string MyVote(string user)
+        {
+            lock (app.Server.State.Gate)
+            {
+                return Record("post", "Remember to keep fire exits clear!")["votes"]?[user]?.ToString();
+            }
         }
 
         [Fact]
@@ -118,6 +175,21 @@ namespace CaptivatePrime.Tests
             phone.Type(AppFixture.Number(screen, "search "), "privacy");
             screen = phone.WaitFor("No boards found", 30);
             Assert.DoesNotContain("Privacy Questions", screen);
+        }
+
+        [Fact]
+        public void Post_search_finds_a_post_by_a_word_of_its_text()
+        {
+            var phone = MyBoards();
+            // My boards' search icon in the action bar opens the search page on its social side.
+            phone.Tap(AppFixture.Number(phone.WaitFor("(searchParent)", 30), "(searchParent)"));
+            phone.Type(AppFixture.Number(phone.WaitFor("=== Search ==="), "entry"), "EXITS");
+
+            var screen = phone.WaitFor("Remember to keep fire exits clear!", 30);
+            Assert.DoesNotContain("Which safety topic next?", screen);
+            phone.Tap(AppFixture.Number(screen, "Remember to keep fire exits clear!"));
+            phone.WaitFor("Also check the extinguishers.", 30);
+            Assert.IsType<ViewPostPage>(phone.CurrentPage);
         }
 
         /// <summary>Signs Sam in afresh and opens My boards from the profile.</summary>

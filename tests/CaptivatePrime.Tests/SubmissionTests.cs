@@ -1,8 +1,9 @@
 /*
  * A file submission for a module that asks for one: from the course page a learner opens the
  * classroom module's details, uploads a file picked on the phone through the upload screen that
- * the Android head draws, and submits it; the server keeps the file's bytes and the submission,
- * pending approval, on that module, which the module's details then show.
+ * the Android head draws (whose Submit takes no tap before), and submits it; the server keeps the
+ * file's bytes and the submission, pending approval, on that module, which the module's details
+ * then show.
  */
 using System;
 using System.IO;
@@ -41,6 +42,8 @@ namespace CaptivatePrime.Tests
                 phone.Tap(AppFixture.Number(screen, Strings.UploadFile));
                 screen = phone.WaitFor(Strings.ClassroomSubmissionLabel, 30);
                 Assert.IsType<FileUploadPage>(phone.CurrentPage);
+                // Nothing is picked yet: Submit takes no tap.
+                Assert.DoesNotMatch(@"\[\d+\] " + Strings.Submit, screen);
                 phone.Tap(AppFixture.Number(screen, "(menuAttachment)"));
                 phone.Pick(file);
                 screen = phone.WaitFor(".TXT FILE", 30);

@@ -197,6 +197,13 @@ namespace CaptivatePrime.Model
         /// Whether the home shows the learner's points (with the leaderboard).
         /// </summary>
         public bool showPointsOnHomePage { get; set; }
+
+        /// <summary>
+        /// The page that lists the account's catalogues, read by the immersive home's catalogue
+        /// strip.
+        /// </summary>
+        [DataMember]
+        public string clientCatalogUrl { get; set; }
     }
     
     /// <summary>

@@ -89,9 +89,6 @@ namespace CaptivatePrime.Model
             set
             {
                 this.RaiseAndSetIfChanged(ref _name, value);
-                // Runs on every set, even when the value is unchanged and RaiseAndSetIfChanged
-                // does nothing.
-                Helper.Instance.SetUserName(value);
             }
         }
 

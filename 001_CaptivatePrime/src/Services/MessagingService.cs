@@ -1,7 +1,7 @@
 /*
- * Stand-in for the messaging service of the Forms toolkit that the pages named: one shared
- * instance with which a page subscribes a callback to a named message (e.g.
- * MessageKeys.LanguageChange). The callbacks are kept per message name, in order of subscription.
+ * The pages' messaging service: one shared instance with which a page subscribes a callback to
+ * a named message (e.g. MessageKeys.LanguageChange). The callbacks are kept per message name, in
+ * order of subscription.
  */
 using System;
 using System.Collections.Generic;

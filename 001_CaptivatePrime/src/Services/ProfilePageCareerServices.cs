@@ -1,7 +1,6 @@
-/* Stand-in for the service layer that ProfilePage's PreInit/Init (code taken over from another
-   app's career-centre profile page) resolve through IoC: a plain type registry plus the service
-   contracts those calls name. Nothing in this app registers them yet, so IoC.Resolve throws and
-   the page's try/catch keeps its own view model. */
+/* The service layer that ProfilePage's PreInit/Init resolve through IoC: a plain type registry
+   plus the service contracts those calls name. Nothing in this app registers them, so
+   IoC.Resolve throws and the page's try/catch keeps its own view model. */
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

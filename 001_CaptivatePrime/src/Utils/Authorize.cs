@@ -191,13 +191,18 @@ namespace CaptivatePrime.Utils
         }
 
         /// <summary>
-        /// Revokes the user's tokens on the server; the local sign-in data is cleared on "UserSignOut".
+        /// Takes the phone off the server's push list, then revokes the user's tokens on the
+        /// server; the local sign-in data is cleared on "UserSignOut".
         /// </summary>
         public async Task signOutAsync(string accessToken, string refreshToken)
         {
+            // The revocation's client is made while the server is still known: unregistering
+            // forgets it. The push registration goes first, with the token that is then revoked.
+            var api = NonAuthApi();
+            DependencyService.Get<INotificationService>()?.Unregister();
             try
             {
-                await NonAuthApi().InvalidateToken(new Dictionary<string, object>
+                await api.InvalidateToken(new Dictionary<string, object>
                 {
                     { "access_token", accessToken },
                     { "refresh_token", refreshToken }

@@ -277,9 +277,11 @@ namespace CaptivatePrime.Utils
                     return;
                 }
                 Helper.Instance.SetShouldShowEffectivenessIndex(accountInfo.ShowEffectiveness);
-                // The account is read from memory first (getAccountInfoIfExists), so the one just
-                // fetched replaces what an earlier sign-in left there.
+                // The account is read from memory first (getAccountInfoIfExists, and the helper's
+                // stored account that pages and action bars read for the offline setting and the
+                // theme), so the one just fetched replaces what an earlier sign-in left there.
                 Helper.Instance.SetObjectInStore("accountInfo", accountInfo);
+                Helper.Instance.setStoredAccountInfo(accountInfo);
                 // Flushing saves the account to disk so that it is still there offline on the next
                 // start.
                 await DataStore.Instance.FlushObject("accountInfo", accountInfo);
@@ -458,7 +460,7 @@ namespace CaptivatePrime.Utils
             {
                 // With the cache, the stored or offline value is returned now, and the server
                 // result arrives later through the background task; the value returned can
-                // therefore be null or stale.
+                // therefore be stale.
                 if (useCache)
                 {
                     // The offline store is read only when memory holds nothing for this key, so an
@@ -466,6 +468,17 @@ namespace CaptivatePrime.Utils
                     if (!Helper.Instance.objectStore.ContainsKey(key))
                     {
                        await FetchFromOfflineStore<V>(key, true);
+                    }
+                    // With nothing kept yet the server's object is waited for and kept, as
+                    // GetObjectListAndUpdate does, so that no blank object is handed back.
+                    if (!Helper.Instance.objectStore.ContainsKey(key))
+                    {
+                        var first = await this.GetObjectFromServer<V>(key, fetchFunc, isPersistent);
+                        if (first != null)
+                        {
+                            Helper.Instance.CopyToObjectStore(key, first);
+                        }
+                        return Helper.Instance.GetObjectFromStore<V>(key);
                     }
                     // The server's object is copied into the stored one that is returned here, so
                     // what was bound to it shows the fresh values.
@@ -602,7 +615,8 @@ namespace CaptivatePrime.Utils
                 if (Helper.Instance.objectStore.ContainsKey(key) && useCache)
                 {
                     // Paging moved the stored page's next link on: the server's page gives it back,
-                    // and the stored page, which the lists hold, stays the one kept under the key.
+                    // and its items, announced as one reset that the lists on screen follow. The
+                    // stored page, which the lists hold, stays the one kept under the key.
                     var kept = Helper.Instance.GetObjectFromStore<PaginatedObject<V>>(key);
                     Helper.Instance.taskList.Add(Task.Run(async () =>
                     {
@@ -610,6 +624,16 @@ namespace CaptivatePrime.Utils
                         if (fresh != null && kept != null)
                         {
                             kept.Next = fresh.Next;
+                            // The lists that follow the stored page are on screen: its items change
+                            // on the main thread.
+                            Device.BeginInvokeOnMainThread(() =>
+                            {
+                                using (kept.Data.SuppressChangeNotifications())
+                                {
+                                    kept.Data.Clear();
+                                    kept.Data.AddRange(fresh.Data);
+                                }
+                            });
                             Helper.Instance.SetObjectInStore(key, kept);
                         }
                     }, tokenSource.Token));
@@ -2938,10 +2962,11 @@ namespace CaptivatePrime.Utils
 
         /// <summary>
         /// The server address of a path under the API; the immersive home keys its sections by it.
+        /// Once sign-out has forgotten the server, the path stands alone.
         /// </summary>
         public string GetAbsoluteUrl(string path)
         {
-            return Paths.getBLServerHostName().TrimEnd('/') + "/primeapi/v2/" + path.TrimStart('/');
+            return Paths.getBLServerHostName()?.TrimEnd('/') + "/primeapi/v2/" + path.TrimStart('/');
         }
 
         /// <summary>

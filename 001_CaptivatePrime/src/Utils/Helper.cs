@@ -2448,7 +2448,8 @@ namespace CaptivatePrime.Utils
       try
       {
         Uri uriResult = new Uri(playerPath);
-        platformServices.setContentServerHostname(uriResult.Scheme + "://" + uriResult.Host);
+        // The host keeps its port, as the fallback below does.
+        platformServices.setContentServerHostname(uriResult.GetLeftPart(UriPartial.Authority));
       }
       catch (Exception e)
       {
@@ -3054,8 +3055,9 @@ namespace CaptivatePrime.Utils
             // is cleared in the steps after it.
             var accToken = Authorize.Instance.GetAuthToken(true);
             var refToken = Authorize.Instance.GetAuthToken(false);
-            // Started here, not on a pool thread, so that its client is made while the server is
-            // still known: "UserSignOut" below forgets it.
+            // Started here, not on a pool thread, so that its client is made and the push
+            // registration removed while the server and the session are known: "UserSignOut"
+            // below forgets them.
             _ = Authorize.Instance.signOutAsync(accToken, refToken);
             // Listeners to "UserSignOut" are notified before the first page is pushed and the
             // stack is trimmed.
@@ -3099,6 +3101,8 @@ namespace CaptivatePrime.Utils
             hasUserInfo = false;
             // The layout is the account's, so it is read again for the next user.
             immersiveAlreadyChecked = false;
+            // The next user's home is the current tab, so its first appearance loads it.
+            IsHomeTabCurrentTab = true;
         }
 
         public void DisableAccountListView()
@@ -4686,6 +4690,31 @@ bool copySubDirs)
                 var full = await DataStore.Instance.GetObjectAndUpdate<LearningObject>(CreateKey(subId), () => FetchFunctions.GetSubLo(subId), !online);
                 await AddDependentCourses(full?.SubLOs != null ? full : sub, courses, seen);
             }
+        }
+
+        /// <summary>
+        /// After a 3000 ms delay, either a pending deep link is consumed and opened on the main
+        /// thread, or, when the app was not launched from a deep link, unread announcements are
+        /// checked. The launch flag is cleared in both cases.
+        /// </summary>
+        public void FollowDeepLinkAfterSignIn()
+        {
+            Task.Run(async () => {
+                await Task.Delay(3000);
+                if (IsAppOpenedFromDeepLink())
+                {
+                    SetIsAppOpenedFromDeepLink(false);
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        NavigateToDeepLink(GetDeepLinkUrl());
+                    });
+                }
+                else if (!IsAppOpenedFromDeepLink() && !isAppLaunchedFromDeepLink)
+                {
+                    await CheckForUnreadAnnouncements(false);
+                }
+                isAppLaunchedFromDeepLink = false;
+            });
         }
 
         /// <summary>

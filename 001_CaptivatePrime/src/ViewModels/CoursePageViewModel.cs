@@ -1309,7 +1309,7 @@ namespace CaptivatePrime.ViewModels
                     // The feedback prompt needs a session of at least a minute, the network, the
                     // util's own gate, a last-played module that is not classroom, virtual
                     // classroom or activity, and analytics permission.
-                    if ((difference.Minutes >= 1
+                    if ((difference.TotalMinutes >= 1
                         && IsOnline
                         && PlayerRatingFeedbackUtil.Instance.showAppfeedbackDialog()
                         && checkLastPlayedResourceTypeNotVCOrClassroom()) && isAnalyticsEnabled)

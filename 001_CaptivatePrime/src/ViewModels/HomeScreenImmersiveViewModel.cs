@@ -651,9 +651,10 @@ namespace CaptivatePrime.ViewModels
         public List<string> TabList { get { return _tabList; } set { this.RaiseAndSetIfChanged(ref _tabList, value); } }
 
         /// <summary>
-        /// The client's catalog page, read for the catalog tiles, and the view that shows it.
+        /// The client's catalog page (the account's), read for the catalog tiles, and the view
+        /// that shows it.
         /// </summary>
-        public string clientCatalogUrl { get; set; }
+        public string clientCatalogUrl => AccountInfo?.clientCatalogUrl;
         public WebView mycourses { get; } = new WebView();
 
         /// <summary>
@@ -944,7 +945,8 @@ namespace CaptivatePrime.ViewModels
             DateTime userInfotime = DateTime.Now;
             GetUserInfo = ReactiveCommand.CreateFromObservable(() => //IObservable runs in worker thread.
             {
-                var cacheIndex = webapi.GetAbsoluteUrl("me/getMyUserProfile/");
+                // Kept under the key that the rest of the app reads the signed-in user by.
+                var cacheIndex = Authorize.Instance.getUserID() + "_user";
                 Logger.WriteLine("CACHE_LOAD", "CATALOG", userInfotime.ToString(), (DateTime.Now - userInfotime).TotalSeconds.ToString());
                 return webapi.GetMeUserInfoAsync(null, cacheIndex);
             });
@@ -952,6 +954,7 @@ namespace CaptivatePrime.ViewModels
             {
                 if (homedata != null)
                 {
+                    UserObjInfo = homedata;
                     if (homedata.acl != null && homedata.acl.acl.ViewPointsLeader == false)
                     {
                         userId = homedata.id;
@@ -1164,6 +1167,7 @@ namespace CaptivatePrime.ViewModels
                 {
                     rec.pageInfo.take = Pagination.FIRST_PAGE;
                     Leaderboards = rec;
+                    CreateLeaderboardResetHandler(rec)(Unit.Default);
                     var currentUser = rec.items.Where(x => x.userId == userId).FirstOrDefault();
                     // The current user is added as a separate rank entry when they fall outside
                     // the top three, or when fewer than three leaderboard items are shown. In the
@@ -2104,6 +2108,9 @@ namespace CaptivatePrime.ViewModels
             Task.Run(async () => await DataStore.Instance.getFilterOptionsFromDB());
             InitImmersivePageState();
 
+            // As on the classic home, a link opened before sign-in is followed.
+            Helper.Instance.FollowDeepLinkAfterSignIn();
+
         }
         /// <summary>
         /// Builds a cache key from the prefix, the enrolled/started filter and the page number of
@@ -2423,8 +2430,9 @@ namespace CaptivatePrime.ViewModels
 
             LeaderboardItemSource.Clear();
             LeaderboardItemSource.AddRange(leaderboardList);
-            // The displayed top list is also stored in the shared cache for later refreshes.
-            Helper.Instance.SetLeaderboardData(LeaderboardItemSource);
+            // A copy of the displayed top list is stored in the shared cache for later refreshes,
+            // which clear the displayed list before they refill it from the cache.
+            Helper.Instance.SetLeaderboardData(new ReactiveList<Leaderboard>(leaderboardList));
             if(currentUserRank == -1)
             {
                 // The search continues from where the top-five loop stopped, so i is the user's
@@ -2443,7 +2451,7 @@ namespace CaptivatePrime.ViewModels
                         ShowRankSeparately = true;
                         UserRankEntry.Clear();
                         UserRankEntry.Add(item);
-                        Helper.Instance.SetUserRankEntry(UserRankEntry);
+                        Helper.Instance.SetUserRankEntry(new ReactiveList<Leaderboard>(UserRankEntry));
                         return;
                     }
                 }
@@ -5284,6 +5292,7 @@ namespace CaptivatePrime.ViewModels
             });
             this.WhenAnyValue(x => x.UserObjInfo).Where(u => u != null).Subscribe(u =>
             {
+                Helper.Instance.SetAvatarUrl(u);
                 loggedInUserName = u.Name;
                 loggedInUserRole = u.Profile;
                 UserImageUrl = string.IsNullOrEmpty(u.AvatarUrl) ? null : ImageSource.FromUri(new Uri(u.AvatarUrl));
@@ -5371,6 +5380,38 @@ namespace CaptivatePrime.ViewModels
                     recommendations.RecommendationAllData.AddRange(page);
                 }
             }
+        }
+
+        /// <summary>
+        /// While the page is shown, it answers what its cards send: a card opens its learning
+        /// object, a Start button its content, a catalogue tile the catalogue, a post card its
+        /// post and "Social" My boards.
+        /// </summary>
+        public IDisposable ListenToCards()
+        {
+            MessagingCenter.Subscribe<App, LearningObject>(this, App.OPEN_LO_DETAIL_PAGE, (_, lo) => PerformActionOnLearningCardTapped(lo));
+            MessagingCenter.Subscribe<App, Recommendation>(this, App.REVIEW_PAGE, (_, reco) =>
+            {
+                if (reco.listType == Content_List_Type.com_Recently_Visited)
+                {
+                    PerformActionOnRvCardTapped(reco.LO);
+                }
+                else
+                {
+                    PerformActionOnRecCardTapped(reco);
+                }
+            });
+            MessagingCenter.Subscribe<App, Catalog>(this, App.GO_TO_CATALOGDETAILS, (_, catalog) => PerformActionOncatalogCardview(catalog));
+            MessagingCenter.Subscribe<App, Post>(this, App.GO_TO_SOCIALPOST, (_, post) => performActionOnPostCardTap(post));
+            MessagingCenter.Subscribe<App>(this, App.GO_TO_SOCIALSCREEN, _ => PerformActionOnMyBoardsCardTapped());
+            return Disposable.Create(() =>
+            {
+                MessagingCenter.Unsubscribe<App, LearningObject>(this, App.OPEN_LO_DETAIL_PAGE);
+                MessagingCenter.Unsubscribe<App, Recommendation>(this, App.REVIEW_PAGE);
+                MessagingCenter.Unsubscribe<App, Catalog>(this, App.GO_TO_CATALOGDETAILS);
+                MessagingCenter.Unsubscribe<App, Post>(this, App.GO_TO_SOCIALPOST);
+                MessagingCenter.Unsubscribe<App>(this, App.GO_TO_SOCIALSCREEN);
+            });
         }
 
         /// <summary>

@@ -1692,25 +1692,7 @@ namespace CaptivatePrime.ViewModels
                 ErrorHandling = true;
             });
 
-            // After a 3000 ms delay, either a pending deep link is consumed and opened on the main
-            // thread, or, when the app was not launched from a deep link, unread announcements are
-            // checked. The launch flag is cleared in both cases.
-            Task.Run(async () => {
-                await Task.Delay(3000);
-                if (Helper.Instance.IsAppOpenedFromDeepLink())
-                {
-                    Helper.Instance.SetIsAppOpenedFromDeepLink(false);
-                    Device.BeginInvokeOnMainThread(() =>
-                    {
-                        Helper.Instance.NavigateToDeepLink(Helper.Instance.GetDeepLinkUrl());
-                    });
-                }
-                else if (!Helper.Instance.IsAppOpenedFromDeepLink() && !Helper.isAppLaunchedFromDeepLink)
-                {
-                    await Helper.Instance.CheckForUnreadAnnouncements(false);
-                }
-                Helper.isAppLaunchedFromDeepLink = false;
-            });
+            Helper.Instance.FollowDeepLinkAfterSignIn();
 
             InitCatalog();
         }

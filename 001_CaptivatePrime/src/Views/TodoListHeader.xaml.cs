@@ -5,7 +5,6 @@ namespace CaptivatePrime.Views
     using CaptivatePrime.ViewModels;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
-    using CaptivatePrime.Views.Skeleton;
     using FFImageLoading.Forms;
 
     [XamlCompilation(XamlCompilationOptions.Compile)]

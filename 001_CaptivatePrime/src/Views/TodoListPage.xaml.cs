@@ -6,18 +6,12 @@ using CaptivatePrime.Services;
 using CaptivatePrime.Model;
 using PanCardView;
 using Microsoft.AppCenter.Analytics;
-using CaptivatePrime.Views.Dashboard;
-using CaptivatePrime.Views.Assessment;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using System.Net.Http;
-using CaptivatePrime.Views.Annoucement;
-using CaptivatePrime.Views.Course;
 using DLToolkit.Forms.Controls;
 using FFImageLoading.Forms;
-using CaptivatePrime.Views.ILT;
-using CaptivatePrime.Views.Events;
 using static System.Net.Mime.MediaTypeNames;
-using static CaptivatePrime.Helpers.EnumHelper;
+using TabbedPage = Xamarin.Forms.TabbedPage;
 
 namespace CaptivatePrime.Views
 {
