@@ -85,7 +85,12 @@ namespace CaptivatePrime
                 }
                 ShowEmptyMessage?.Invoke(this, EventArgs.Empty);
             });
-            this.WhenAnyValue(e => e.ViewModel).Where(e => e != null).Subscribe(_ => RefreshPage());
+            // Loading a board tells My boards to reload when it shows again (a vote or a post made here).
+            this.WhenAnyValue(e => e.ViewModel).Where(e => e != null).Subscribe(_ =>
+            {
+                Helper.Instance.BoardPageLoaded = true;
+                RefreshPage();
+            });
         }
 
         public BoardViewModel ViewModel

@@ -641,8 +641,10 @@ namespace CaptivatePrime
             {
                 this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo.PointsEarned, v => v.PointsEarned.Text);
                 // Formats the greeting from the first name; it follows the user's Name, which the
-                // server's answer fills in after the cached user is shown.
+                // server's answer fills in after the cached user is shown. The title, the first
+                // name that the page was made with, follows it too.
                 this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo.Name, v => v.WelcomeLabel.Text, x => String.Format(AppResources.Hi, ViewModel.UserObjInfo?.FirstName)).DisposeWith(disposable);
+                this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo.Name, v => v.Title, x => (x ?? "").Trim().Split(' ')[0]).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.UserObjInfo.PointsEarned, v => v.PointsEarned.Text).DisposeWith(disposable);
                 this.OneWayBind(this.ViewModel, vm => vm.ListDoughnut, v => v.donutview.ItemsSource).DisposeWith(disposable);
                 this.Bind(this.ViewModel, vm => vm.DoughnutSelectedItem, v => v.donutview.SelectedItem);

@@ -26,6 +26,12 @@ namespace CaptivatePrime
 
         public Subject<Unit> CancelSubscrption { get; } = new Subject<Unit>();
 
+        public NavigationService()
+        {
+            // The pages kept belong to the signed-in session: a sign-out forgets them.
+            MessagingCenter.Subscribe<string>(this, "UserSignOut", _ => cachedPages.Clear());
+        }
+
         INavigation Navigation
         {
             get

@@ -46,6 +46,7 @@ namespace CaptivatePrime
                         if (DependencyService.Get<IPlatformServices>().CheckNetworkConnection())
                         {
                             Helper.Instance.CachePages();
+                            await Helper.Instance.FetchAndSetPlayerPath();
                         }
                     }
                 );

@@ -129,6 +129,9 @@ namespace CaptivatePrime.Droid
                         if (!httpWebRequest.Method.Equals("GET"))
                         {
                             httpWebRequest.ContentLength = data.Length;
+                            // Unbuffered, the request is sent as its stream opens, so without a
+                            // network it fails here and the outer catch keeps the queue.
+                            httpWebRequest.AllowWriteStreamBuffering = false;
 
 
                             Stream requestStream = httpWebRequest.GetRequestStream();

@@ -201,6 +201,19 @@ namespace CaptivatePrime.Droid
             _messageSubscribed = true;
 
         }
+
+        /// <summary>
+        /// A page that is gone (popped, or left behind at sign-out) no longer answers the
+        /// messages, as CustomBrandPageRenderer does for SetActionBar.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            MessagingCenter.Unsubscribe<string>(this, "ShowAnnOnHeader");
+            MessagingCenter.Unsubscribe<string>(this, "HideAnnFromHeader");
+            MessagingCenter.Unsubscribe<string>(this, "SetActionBar");
+            base.Dispose(disposing);
+        }
+
         /// <summary>
         /// Pull to refresh re-runs the first-page command for whichever tab is active; the Show
         /// handler then clears the spinner.

@@ -1,8 +1,8 @@
 /*
  * A page that the Android head draws itself: when 002 exports a page renderer for the page's own
  * type ([assembly: ExportRenderer(typeof(Page), typeof(Renderer))]), the phone makes that renderer
- * once per page as the page is pushed (with the app's activity as its context), gives it the page
- * (OnElementChanged) and shows the Android views it built instead of the page's Xamarin.Forms
+ * as the page is pushed (with the app's activity as its context), gives it the page
+ * (OnElementChanged), disposes it as the page leaves, and shows the Android views it built instead of the page's Xamarin.Forms
  * views: texts, entries and search views to type into (a tap on an entry with a click listener
  * clicks it), views with click listeners to tap, and a list's rows as its adapter makes them (a
  * row is tapped as a whole when the list takes item clicks); a loader shown keeps the screen busy.
@@ -57,11 +57,26 @@ namespace Device
             return true;
         }
 
-        /// <summary>Makes each page's renderer as the page is pushed, as Android does, so it hears the page's first events.</summary>
+        /// <summary>
+        /// Makes each page's renderer as the page is pushed, as Android does, so it hears the page's
+        /// first events, and disposes it as the page leaves (popped, removed or replaced): a page
+        /// shown again gets a new one.
+        /// </summary>
         public static void Watch(Xamarin.Forms.Application app)
         {
             app.DescendantAdded += (s, e) => Renderer(e.Element as Page);
             app.ModalPushed += (s, e) => Renderer(e.Modal);
+            app.DescendantRemoved += (s, e) => Dispose(e.Element as Page);
+            app.ModalPopped += (s, e) => Dispose(e.Modal);
+        }
+
+        static void Dispose(Page page)
+        {
+            if (page != null && renderers.TryGetValue(page, out var renderer))
+            {
+                renderers.Remove(page);
+                renderer.Dispose();
+            }
         }
 
         /// <summary>
@@ -243,6 +258,9 @@ namespace Device
                     // A loader on screen: the page is still loading.
                     loading = true;
                     return;
+                case AndroidX.SwipeRefreshLayout.Widget.SwipeRefreshLayout swipe:
+                    screen.Refreshable(swipe.PerformRefresh);
+                    break;
             }
             if (view.HasOnClickListeners && view.Enabled)
             {

@@ -176,6 +176,12 @@ namespace Device
             Do(BackPressed);
         }
 
+        /// <summary>Pulls down the refreshable list on screen (the first one shown), as a finger does.</summary>
+        public void Pull()
+        {
+            Do(() => (screen.Pull ?? throw new InvalidOperationException("No list on this screen refreshes when pulled."))());
+        }
+
         /// <summary>Opens or closes the drawer of the page's flyout.</summary>
         public void Menu()
         {
@@ -215,7 +221,7 @@ namespace Device
         }
 
         /// <summary>
-        /// Runs one command line (tap N, type N TEXT, back, menu, sleep, resume, screen, player
+        /// Runs one command line (tap N, type N TEXT, back, menu, pull, sleep, resume, screen, player
         /// METHOD ARGS, ...); false for one it does not know.
         /// </summary>
         public bool Command(string line)
@@ -238,6 +244,9 @@ namespace Device
                     return true;
                 case "menu":
                     Menu();
+                    return true;
+                case "pull":
+                    Pull();
                     return true;
                 case "sleep":
                     Sleep();

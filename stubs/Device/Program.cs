@@ -1,7 +1,7 @@
 /*
  * The phone as a console program: it starts the app, prints the screen, and then takes one
- * command a line from standard input (tap N, type N TEXT, back, menu, sleep, resume, screen,
- * quit), printing the screen after each.
+ * command a line from standard input (tap N, type N TEXT, back, menu, pull, sleep, resume,
+ * screen, quit), printing the screen after each.
  */
 using System;
 
@@ -9,7 +9,7 @@ namespace Device
 {
     public static class Program
     {
-        const string Help = "commands: tap N | type N TEXT | back | menu | sleep | resume | scan FILE | push JSON | notifications | notification N | link URL | network on|off | player METHOD ARGS | screen | quit";
+        const string Help = "commands: tap N | type N TEXT | back | menu | pull | sleep | resume | scan FILE | push JSON | notifications | notification N | link URL | network on|off | player METHOD ARGS | screen | quit";
 
         public static int Main(string[] args)
         {

@@ -52,6 +52,10 @@ namespace Device
         int lineStart;
         List<ScreenItem> building;
         bool busy;
+        Action pulling;
+
+        /// <summary>What pulling down the refreshable list on screen does (the first one shown); null when none is.</summary>
+        public Action Pull { get; private set; }
 
         public Screen(Phone phone)
         {
@@ -98,6 +102,7 @@ namespace Device
             line = null;
             busy = false;
             building = new List<ScreenItem>();
+            pulling = null;
             try
             {
                 RenderScreen();
@@ -111,6 +116,7 @@ namespace Device
                 Line(note);
             }
             items = building;
+            Pull = pulling;
             return (text.ToString().TrimEnd(), busy);
         }
 
@@ -252,6 +258,12 @@ namespace Device
         // ---- writing ----
 
         /// <summary>Numbers an item; returns its "[N]".</summary>
+        /// <summary>A list on screen that refreshes when pulled down: what the pull does.</summary>
+        public void Refreshable(Action refresh)
+        {
+            pulling ??= refresh;
+        }
+
         public string Number(Action tap, Action<string> type = null)
         {
             building.Add(new ScreenItem { Tap = tap, Type = type });
@@ -484,6 +496,15 @@ namespace Device
         void RenderList(ListView list)
         {
             var controller = (IListViewController)list;
+            if (list.IsPullToRefreshEnabled && controller.RefreshAllowed)
+            {
+                // As Android's list does when pulled: it shows that it refreshes and asks the page.
+                Refreshable(() =>
+                {
+                    Set(list, ListView.IsRefreshingProperty, true);
+                    controller.SendRefreshing();
+                });
+            }
             if (controller.HeaderElement != null)
             {
                 Walk(controller.HeaderElement);

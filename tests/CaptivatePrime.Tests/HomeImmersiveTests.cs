@@ -3,7 +3,8 @@
  * masthead announcements, my learning, the recommendations and the skills from the server's data,
  * and the tab buttons that the page's bindings show for that data; the header, the catalogue strip
  * and the leaderboard; its cards open their learning object, a catalogue tile the catalogue, its
- * video masthead the player, its "Social" button My boards and a post card its post. The action
+ * video masthead the player, a masthead's "Learn more" its link, its "Social" button My boards and
+ * a post card its post; back home, the catalogue and my learning are as they were. The action
  * bar's icons open search and the announcements on both layouts; a link opened while signed out
  * is followed after sign-in; signing out while the home's sections still load raises nothing.
  */
@@ -99,8 +100,13 @@ namespace CaptivatePrime.Tests
             phone.WaitFor("Privacy rules in daily work.", 30);
             Assert.IsType<CoursePage>(phone.CurrentPage);
 
-            // The recommended job aid is enrolled in and opens in the player.
+            // Back home, the catalogue strip is still filled and my learning lists each item once.
             phone.Back();
+            screen = phone.WaitFor("Europe Catalog", 30);
+            Assert.Single(Regex.Matches(screen, Regex.Escape("GDPR in Practice · Data Privacy | 0% complete")));
+            Assert.Contains("1 · Assigned", screen);
+
+            // The recommended job aid is enrolled in and opens in the player.
             screen = phone.WaitFor("1 of your peers is taking this", 30);
             try
             {
@@ -127,6 +133,11 @@ namespace CaptivatePrime.Tests
             phone.Tap(AppFixture.Number(phone.Screen(), "(bc-video-501)"));
             var screen = phone.WaitFor("=== VideoPlayerActivity ===", 30);
             Assert.Matches(@"plays: https://127\.0\.0\.1:\d+/public/videos/bc-video-501\.mp4", screen);
+            phone.Back();
+
+            // The image masthead's "Learn more" opens its link in the browser.
+            phone.Tap(AppFixture.Number(phone.WaitFor("Learn more"), "Learn more"));
+            Assert.Contains("/learner#/learningObject/course:151", phone.WaitFor("=== Browser ==="));
             phone.Back();
 
             screen = phone.WaitFor("Where do we log a data access request?", 30);

@@ -2,9 +2,10 @@
  * Learning offline: a course saved from its page's button lands under the app's data folder (its
  * video module and the player too) and on the downloads page with its size; with the network off
  * it opens from there and its player plays from the phone's files while no request reaches the
- * server. Progress that the player posts offline is queued and reaches the server when the phone is
- * back online; the page's button then removes the course's files. A download whose content the
- * server lacks shows that it failed.
+ * server, also in the run of the sign-in. Progress and a note that the player posts offline are
+ * queued and reach the server when the phone is back online, where the app offers the download for
+ * update and lists the note; the page's button then removes the course's files. A download whose
+ * content the server lacks shows that it failed.
  */
 using System;
 using System.Collections.Generic;
@@ -48,17 +49,16 @@ namespace CaptivatePrime.Tests
             Assert.True(File.Exists(Path.Combine(folder, "course:101_1_1", "res:1011", "vid1011.mp4")));
             Assert.Single(Directory.GetFiles(app.DataFolder, "index.html", SearchOption.AllDirectories), f => f.EndsWith("/playerfordevice/prime-player/index.html"));
 
-            // Opened again online, the app learns where the player lives and offers the download for update.
-            phone = app.Restart();
-            phone.WaitFor("=== LoLPage ===", 30);
+            // In the run of the sign-in, the downloads page lists it with its size.
             phone.Back();
-            phone.Tap(int.Parse(Regex.Match(phone.WaitFor("] Learning · All Courses", 30), @"\[(\d+)\] Learning · All Courses").Groups[1].Value));
             phone.Tap(AppFixture.Number(phone.WaitFor("=== LearnerPage ===", 30), "Downloads"));
             var screen = phone.WaitFor("Workplace Safety Basics", 30);
             Assert.IsType<DownloadPage>(phone.CurrentPage);
             Assert.True(Regex.IsMatch(screen, @"\] Workplace Safety Basics · (0\.0*[1-9]|[1-9])[0-9.]* [KMG]?B\n"), screen);
 
+            // Offline, the saved player plays it and keeps what it posts: progress, then a note.
             phone.Network(false);
+            var note = app.Server.BaseUrl + "/primeapi/v2/learningObjects/course:101/resources/course:101_1_1/note";
             try
             {
                 using (var requests = new ServerRequests())
@@ -71,6 +71,8 @@ namespace CaptivatePrime.Tests
                     Assert.Equal(Path.Combine(folder, "course:101_1_1", "res:1011", "vid1011.mp4"), new Uri(video).LocalPath);
                     var url = app.Server.BaseUrl + "/primeapi/v2/users/2001/playerLOState?loId=course:101&loResourceId=course:101_1_1";
                     phone.Player("lrsPOSTData", url + " type=PUT|url=" + url + "|data={\"bookmark\":\"slide 4\"}|contentType=application/json");
+                    phone.Player("lrsPOSTData", note + " type=POST|url=" + note
+                        + "|data={\"data\":{\"type\":\"note\",\"attributes\":{\"text\":\"Exits stay clear\",\"marker\":\"4\"}}}|contentType=application/json");
                     phone.Player("exit");
                     phone.WaitFor("Reporting an incident", 30);
                     Assert.IsType<CoursePage>(phone.CurrentPage);
@@ -83,8 +85,16 @@ namespace CaptivatePrime.Tests
             {
                 phone.Network(true);
             }
+            // Back online, both reach the server, the app offers the download for update (it now
+            // knows where the player lives) and the note is listed.
             Assert.True(SpinWait.SpinUntil(() => Sent() != null, 30000), phone.Screen());
             Assert.Equal("slide 4", Sent()["bookmark"].GetValue<string>());
+            Assert.True(SpinWait.SpinUntil(() => app.Server.State.All("note").Any(n => (string)n["attributes"]["text"] == "Exits stay clear"), 30000));
+            phone.WaitFor("=== LoLPage ===", 30);
+            phone.Back();
+            phone.Tap(AppFixture.Number(phone.WaitFor("] Notes", 30), "Notes"));
+            phone.WaitFor("Exits stay clear", 30);
+            phone.Back();
 
             phone.Tap(AppFixture.Number(phone.WaitFor("] " + Strings.Remove, 30), Strings.Remove));
             phone.Tap(AppFixture.Number(phone.WaitFor("[alert] " + Strings.Remove), Strings.Remove));

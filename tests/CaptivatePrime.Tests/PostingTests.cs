@@ -1,6 +1,7 @@
 /*
  * Writing social posts through the screens that the Android head draws itself: a text post from a
- * board's create-post screen, which the board then shows first and the server keeps; an empty one,
+ * board's create-post screen, which the board then shows first, the server keeps and My boards
+ * lists on return; an empty one,
  * which the screen does not let through; a picture from the camera, which goes up through the
  * signed upload, is kept by the server with the post and shown by the board as a picture; a text
  * shared from another app, posted on the board picked for it.
@@ -62,6 +63,11 @@ namespace CaptivatePrime.Tests
             Assert.True(screen.IndexOf(text) < screen.IndexOf("Which safety topic next?"), screen);
             var post = app.Server.State.All("post").Single(p => (string)p["attributes"]["text"] == text);
             Assert.Equal("DEFAULT", (string)post["attributes"]["postingType"]);
+
+            // Back on My boards, the board's new post is listed.
+            phone.Back();
+            phone.WaitFor(text, 30);
+            Assert.IsType<MyBoardsPage>(phone.CurrentPage);
         }
 
         [Fact]

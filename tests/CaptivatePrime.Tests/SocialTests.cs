@@ -4,8 +4,8 @@
  * board, and a board opened from there shows its description and its posts; a post opened from a
  * board's row shows its comments and takes a new one, a comment's replies take a new reply, and
  * neither sends an empty one; votes change a post's counts for everyone and are the voter's own;
- * the social search finds a post by a word of its text; the board picker of a new post finds the
- * account's boards by name.
+ * the social search finds a post by a word of its text, each search its own answer; the board
+ * picker of a new post finds the account's boards by name.
  */
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -187,6 +187,14 @@ namespace CaptivatePrime.Tests
 
             var screen = phone.WaitFor("Remember to keep fire exits clear!", 30);
             Assert.DoesNotContain("Which safety topic next?", screen);
+
+            // Each later search shows its own answer, not the one before.
+            phone.Type(AppFixture.Number(screen, "entry"), "topic");
+            Assert.DoesNotContain("Remember to keep fire exits clear!", phone.WaitFor("Which safety topic next?", 30));
+            phone.Type(AppFixture.Number(phone.Screen(), "entry"), "zzqx");
+            Assert.DoesNotContain("Which safety topic next?", phone.WaitFor("No posts found", 30));
+            phone.Type(AppFixture.Number(phone.Screen(), "entry"), "EXITS");
+            screen = phone.WaitFor("Remember to keep fire exits clear!", 30);
             phone.Tap(AppFixture.Number(screen, "Remember to keep fire exits clear!"));
             phone.WaitFor("Also check the extinguishers.", 30);
             Assert.IsType<ViewPostPage>(phone.CurrentPage);

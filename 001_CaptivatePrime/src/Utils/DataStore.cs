@@ -470,14 +470,16 @@ namespace CaptivatePrime.Utils
                        await FetchFromOfflineStore<V>(key, true);
                     }
                     // With nothing kept yet the server's object is waited for and kept, as
-                    // GetObjectListAndUpdate does, so that no blank object is handed back.
+                    // GetObjectListAndUpdate does; when the server gives nothing, nothing is
+                    // handed back.
                     if (!Helper.Instance.objectStore.ContainsKey(key))
                     {
                         var first = await this.GetObjectFromServer<V>(key, fetchFunc, isPersistent);
-                        if (first != null)
+                        if (first == null)
                         {
-                            Helper.Instance.CopyToObjectStore(key, first);
+                            return first;
                         }
+                        Helper.Instance.CopyToObjectStore(key, first);
                         return Helper.Instance.GetObjectFromStore<V>(key);
                     }
                     // The server's object is copied into the stored one that is returned here, so

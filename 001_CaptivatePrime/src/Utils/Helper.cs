@@ -2141,7 +2141,7 @@ namespace CaptivatePrime.Utils
     public void PushHomePage()
     {
       INavigationService navigationService = Locator.CurrentMutable.GetService<INavigationService>();
-      var firstPage = Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.LastOrDefault();
+      var firstPage = navigationService.GetCurrentPage();
       Page pageView;
       // The immersive and the regular home screen are cached under their own view model type
       // names.
@@ -2530,10 +2530,12 @@ namespace CaptivatePrime.Utils
 
     /// <summary>
     /// The home screen setters save in the background and set their flag right away, so the flag
-    /// can be true before the save is done. Save keys differ from the keys the getters are given.
+    /// can be true before the save is done. The catalogues are also kept in memory under
+    /// "CatalogList", the key the home reads them back by.
     /// </summary>
     public void SetCatalogData(ReactiveList<Catalog> data)
     {
+      SetObjectInStore("CatalogList", data);
       Task.Run(async () => await DataStore.Instance.SaveHomeScreenData<ReactiveList<Catalog>>("homescreen_catalog", data));
         hasCatalogList = true;
     }
@@ -3069,6 +3071,7 @@ namespace CaptivatePrime.Utils
             platformServices.setCurrentViewMode(VIEWMODE.GRIDVIEW);
 
             _accountInfo = null;
+            _userName = null;
 
             // Delete all the player feedback items in DB now that the user has signed out
             PlayerFeedbackDatabase.Instance.DeleteAllPlayerFeedbackAsync();
@@ -3120,7 +3123,7 @@ namespace CaptivatePrime.Utils
             Device.BeginInvokeOnMainThread(() => {
                 var navigationService = Locator.Current.GetService<INavigationService>();
                 
-                List<Page> PageNavigationList = Application.Current.MainPage.Navigation.NavigationStack.ToList();
+                List<Page> PageNavigationList = navigationService.GetNavStack();
                 if (PageNavigationList.Count > 0)
                 {
                     // The top page, normally the first page pushed during sign-out, is kept; every

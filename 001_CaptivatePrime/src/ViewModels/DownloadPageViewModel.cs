@@ -8,6 +8,7 @@ using Akavache;
 using CaptivatePrime.Model;
 using CaptivatePrime.Services;
 using CaptivatePrime.Services.Api;
+using CaptivatePrime.Utils;
 using ReactiveUI;
 using Splat;
 using Xamarin.Forms;
@@ -136,6 +137,14 @@ namespace CaptivatePrime.ViewModels
 
                             await CrossPlatformDownloader.Instance
                                   .DeleteLO(LOInfo.Id, LOInfo.LoType);
+                        }
+                        // The kept object that the course's page shows loses its download state,
+                        // as RemoveCourse clears it for one course.
+                        if (Helper.Instance.objectStore.TryGetValue(Helper.Instance.CreateKey(LOInfo.Id), out var kept) && kept is LearningObject keptLO)
+                        {
+                            keptLO.IsAvailableOffline = false;
+                            keptLO.DownloadProgress = null;
+                            keptLO.DownloadPercentageProgress = 0;
                         }
                     }
                     // The cache entry is dropped only after every item has been deleted, so an

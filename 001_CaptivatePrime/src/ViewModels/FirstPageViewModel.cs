@@ -217,6 +217,9 @@ namespace CaptivatePrime.ViewModels
                 if (DependencyService.Get<IPlatformServices>().CheckNetworkConnection())
                 {
                     Helper.Instance.CachePages();
+                    // The player's address, fetched at start only when signed in, maps a module
+                    // to the saved player in this session too.
+                    await Helper.Instance.FetchAndSetPlayerPath();
                 }
             });
         }

@@ -1289,6 +1289,9 @@ namespace CaptivatePrime.ViewModels
                     }
                     Device.BeginInvokeOnMainThread(() => //Original Item Source
                     {
+                        // Each load is the first page (the home loads it again on every
+                        // appearance), so it takes the place of what the list holds.
+                        RecentlyVisitedItemSource.Clear();
                         RecentlyVisitedItemSource.AddRange(items.items
                         .Where(x => x.contentSource == CaptivatePrime.Model.Content_Source.localcontent_lo)
                         .Select(x => { x.IsMandatory = true; return x; }).ToList());
@@ -5385,7 +5388,7 @@ namespace CaptivatePrime.ViewModels
         /// <summary>
         /// While the page is shown, it answers what its cards send: a card opens its learning
         /// object, a Start button its content, a catalogue tile the catalogue, a post card its
-        /// post and "Social" My boards.
+        /// post, "Social" My boards and a masthead's "learn more" its link, as the banner's tap.
         /// </summary>
         public IDisposable ListenToCards()
         {
@@ -5404,6 +5407,7 @@ namespace CaptivatePrime.ViewModels
             MessagingCenter.Subscribe<App, Catalog>(this, App.GO_TO_CATALOGDETAILS, (_, catalog) => PerformActionOncatalogCardview(catalog));
             MessagingCenter.Subscribe<App, Post>(this, App.GO_TO_SOCIALPOST, (_, post) => performActionOnPostCardTap(post));
             MessagingCenter.Subscribe<App>(this, App.GO_TO_SOCIALSCREEN, _ => PerformActionOnMyBoardsCardTapped());
+            MessagingCenter.Subscribe<App, string>(this, App.TAPPED_ON_MASTHEAD_ANNOUNCEMENT, (_, link) => HookDeepLink.TapHandler(link));
             return Disposable.Create(() =>
             {
                 MessagingCenter.Unsubscribe<App, LearningObject>(this, App.OPEN_LO_DETAIL_PAGE);
@@ -5411,6 +5415,7 @@ namespace CaptivatePrime.ViewModels
                 MessagingCenter.Unsubscribe<App, Catalog>(this, App.GO_TO_CATALOGDETAILS);
                 MessagingCenter.Unsubscribe<App, Post>(this, App.GO_TO_SOCIALPOST);
                 MessagingCenter.Unsubscribe<App>(this, App.GO_TO_SOCIALSCREEN);
+                MessagingCenter.Unsubscribe<App, string>(this, App.TAPPED_ON_MASTHEAD_ANNOUNCEMENT);
             });
         }
 

@@ -850,14 +850,15 @@ namespace CaptivatePrime.ViewModels
                 });
 
             // Runs a social search. The text and the shared token are bound into the fetch
-            // function, and the first page is stored under the key "SocialSearch_0". Only
-            // navigation cancellation ends this request; searchcancel does not.
+            // function, and the first page is stored under the key "SocialSearch_0", which every
+            // query shares, so it is not read back (no cache). Only navigation cancellation ends
+            // this request; searchcancel does not.
             GetMyPosts = ReactiveCommand.CreateFromObservable((string x) =>
             {
                 IsSocialLoading = true;
                 return Observable.StartAsync(() => DataStore.Instance
                 .GetPaginatedObjectAndUpdate<SocialSearchPostObject>(getMyPostsKey(fromLoadMore: false), string.Empty,
-                FuncExtensions.Partial<string, CancellationToken, Task<HttpResponseMessage>>(FetchFunctions.GetSearchResultsForSocial, x, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource))
+                FuncExtensions.Partial<string, CancellationToken, Task<HttpResponseMessage>>(FetchFunctions.GetSearchResultsForSocial, x, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource, null, false))
                 .TakeUntil(Observable.Merge(new[] { _navService.CancelSubscrption }));
             });
 
