@@ -4,8 +4,9 @@
  * it opens from there and its player plays from the phone's files while no request reaches the
  * server, also in the run of the sign-in. Progress and a note that the player posts offline are
  * queued and reach the server when the phone is back online, where the app offers the download for
- * update and lists the note; the page's button then removes the course's files. A download whose
- * content the server lacks shows that it failed.
+ * update and lists the note; the page's button then removes the course's files. The downloads page's
+ * Delete All removes every saved course, whose page then offers the download again. A download
+ * whose content the server lacks shows that it failed.
  */
 using System;
 using System.Collections.Generic;
@@ -37,14 +38,21 @@ namespace CaptivatePrime.Tests
                 .Select(d => Path.Combine(d, loid)).FirstOrDefault(Directory.Exists);
         }
 
-        [Fact]
-        public void A_course_saved_from_its_page_plays_offline_from_its_files_and_its_progress_reaches_the_server_back_online()
+        /// <summary>Opens the course from My learning and saves it with its page's button.</summary>
+        Device.Phone Save(string course)
         {
             var phone = LearnerTests.OpenMyLearning(app);
-            phone.Tap(AppFixture.Number(phone.Screen(), "Workplace Safety Basics"));
+            phone.Tap(AppFixture.Number(phone.Screen(), course));
             phone.Tap(AppFixture.Number(phone.WaitFor("] " + Strings.Download, 30), Strings.Download));
             phone.Tap(AppFixture.Number(phone.WaitFor("[alert] " + Strings.Download), Strings.Download));
             phone.WaitFor("] " + Strings.Remove, 60);
+            return phone;
+        }
+
+        [Fact]
+        public void A_course_saved_from_its_page_plays_offline_from_its_files_and_its_progress_reaches_the_server_back_online()
+        {
+            var phone = Save("Workplace Safety Basics");
             var folder = ModulesFolder("course:101");
             Assert.True(File.Exists(Path.Combine(folder, "course:101_1_1", "res:1011", "vid1011.mp4")));
             Assert.Single(Directory.GetFiles(app.DataFolder, "index.html", SearchOption.AllDirectories), f => f.EndsWith("/playerfordevice/prime-player/index.html"));
@@ -99,6 +107,22 @@ namespace CaptivatePrime.Tests
             phone.Tap(AppFixture.Number(phone.WaitFor("] " + Strings.Remove, 30), Strings.Remove));
             phone.Tap(AppFixture.Number(phone.WaitFor("[alert] " + Strings.Remove), Strings.Remove));
             Assert.True(SpinWait.SpinUntil(() => ModulesFolder("course:101") == null, 30000), phone.Screen());
+        }
+
+        [Fact]
+        public void Delete_all_downloads_removes_the_saved_courses_and_their_pages_offer_the_download_again()
+        {
+            var phone = Save("Writing Clear Emails");
+            Assert.NotNull(ModulesFolder("course:112"));
+
+            phone.Back();
+            phone.Tap(AppFixture.Number(phone.WaitFor("=== LearnerPage ===", 30), "Downloads"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("Writing Clear Emails", 30), Strings.DeleteContent));
+            phone.Tap(AppFixture.Number(phone.WaitFor("[alert]"), Strings.Yes));
+            Assert.True(SpinWait.SpinUntil(() => ModulesFolder("course:112") == null, 30000), phone.Screen());
+            phone.Back();
+            phone.Tap(AppFixture.Number(phone.WaitFor("=== LearnerPage ===", 30), "Writing Clear Emails"));
+            phone.WaitFor("] " + Strings.Download, 30);
         }
 
         [Fact]
