@@ -2,10 +2,11 @@
  * A page that the Android head draws itself: when 002 exports a page renderer for the page's own
  * type ([assembly: ExportRenderer(typeof(Page), typeof(Renderer))]), the phone makes that renderer
  * as the page is pushed (with the app's activity as its context), gives it the page
- * (OnElementChanged), disposes it as the page leaves, and shows the Android views it built instead of the page's Xamarin.Forms
- * views: texts, entries and search views to type into (a tap on an entry with a click listener
- * clicks it), views with click listeners to tap, and a list's rows as its adapter makes them (a
- * row is tapped as a whole when the list takes item clicks); a loader shown keeps the screen busy.
+ * (OnElementChanged), disposes it as the page leaves, and shows the Android views it built
+ * instead of the page's Xamarin.Forms views: texts, entries and search views to type into (a tap
+ * on an entry with a click listener clicks it), views with click listeners to tap, and a list's
+ * rows as its adapter makes them (a row is tapped as a whole when the list takes item clicks); a
+ * loader shown keeps the screen busy; a SwipeRefreshLayout is what `pull` pulls.
  * A renderer is found, as Forms finds it, for the page's type or a type it derives from. It also
  * shows the action bar's custom view and the views of the app's other activities (players and
  * viewers: what they play or show).

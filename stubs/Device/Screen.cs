@@ -257,13 +257,13 @@ namespace Device
 
         // ---- writing ----
 
-        /// <summary>Numbers an item; returns its "[N]".</summary>
         /// <summary>A list on screen that refreshes when pulled down: what the pull does.</summary>
         public void Refreshable(Action refresh)
         {
             pulling ??= refresh;
         }
 
+        /// <summary>Numbers an item; returns its "[N]".</summary>
         public string Number(Action tap, Action<string> type = null)
         {
             building.Add(new ScreenItem { Tap = tap, Type = type });
