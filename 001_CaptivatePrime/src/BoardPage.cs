@@ -85,7 +85,8 @@ namespace CaptivatePrime
                 }
                 ShowEmptyMessage?.Invoke(this, EventArgs.Empty);
             });
-            // Loading a board tells My boards to reload when it shows again (a vote or a post made here).
+            // Loading a board tells My boards to reload when it shows again, for a vote or a post
+            // made here.
             this.WhenAnyValue(e => e.ViewModel).Where(e => e != null).Subscribe(_ =>
             {
                 Helper.Instance.BoardPageLoaded = true;

@@ -1,10 +1,9 @@
 /*
  * Writing social posts through the screens that the Android head draws itself: a text post from a
  * board's create-post screen, which the board then shows first, the server keeps and My boards
- * lists on return; an empty one,
- * which the screen does not let through; a picture from the camera, which goes up through the
- * signed upload, is kept by the server with the post and shown by the board as a picture; a text
- * shared from another app, posted on the board picked for it.
+ * lists on return; an empty one, which the screen does not let through; a picture from the camera,
+ * which goes up through the signed upload, is kept by the server with the post and shown by the
+ * board as a picture; a text shared from another app, posted on the board picked for it.
  */
 using System;
 using System.IO;

@@ -477,7 +477,7 @@ namespace CaptivatePrime.Utils
                         var first = await this.GetObjectFromServer<V>(key, fetchFunc, isPersistent);
                         if (first == null)
                         {
-                            return first;
+                            return default(V);
                         }
                         Helper.Instance.CopyToObjectStore(key, first);
                         return Helper.Instance.GetObjectFromStore<V>(key);
