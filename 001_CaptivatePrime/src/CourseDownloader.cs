@@ -64,6 +64,7 @@ namespace CaptivatePrime
 			catch (Exception e)
 			{
 				observerlo.OnError(e);
+				return Disposable.Empty;
 			}
 
 			// A new cache is created for each download. Every addEntryToCache call writes into
@@ -93,6 +94,7 @@ namespace CaptivatePrime
 					  observerlo.OnError(e3333);
 					  //Deleting the course, if there is an exception during saving the downloaded course data
 					  await CrossPlatformDownloader.Instance.DeleteCourse(loid, lo.LoType);
+					  return;
 				  }
 				  observerlo.OnCompleted();
 				  // Duplicate removal runs only after the caller has been told the download is
@@ -585,7 +587,10 @@ namespace CaptivatePrime
 			{
 				try
 				{
-					OfflineCache[keyUrl] = response;
+					lock (OfflineCache)
+					{
+						OfflineCache[keyUrl] = response;
+					}
 				}
 				catch (Exception e) { }
 			}
