@@ -827,11 +827,11 @@ namespace CaptivatePrime
                 editor.FontSize = 16;
                 if (text != null && text.Length > maxLength) 
                 { 
-                    // Longer text is cut to its first maxLength - 1 characters. With maxLength at
-                    // 500, a 501-character entry becomes 499 characters. Writing editor.Text
+                    // Longer text is cut to its first maxLength characters. With maxLength at
+                    // 500, a 501-character entry becomes 500 characters. Writing editor.Text
                     // raises TextChanged again, and that second pass leaves the shorter text
                     // alone.
-                    text = text.Substring(0, maxLength - 1); 
+                    text = text.Substring(0, maxLength); 
                     editor.Text = text; 
                 }
             }
