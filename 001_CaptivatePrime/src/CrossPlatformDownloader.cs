@@ -76,6 +76,7 @@ namespace CaptivatePrime
       }
       // Holding the lock across the check and the insert means two callers for the same id get one
       // stream instead of starting two downloads.
+      IObservable<int> stream;
       lock (CurrentsDownloads)
       {
         if (CurrentsDownloads.ContainsKey(loid))
@@ -91,12 +92,13 @@ namespace CaptivatePrime
                       {
                         return new LearningObjectDownloader().DownloadLearningObject(loid, lotype,hasSupplemataryLos, observer);
                       }).DistinctUntilChanged().Publish().RefCount();
+        stream = CurrentsDownloads[loid];
       }
 
       // This first subscription starts the download through RefCount and keeps it running even if
       // the caller never subscribes; its error and completion handlers remove the entry, so a
       // later Download call can start afresh.
-      CurrentsDownloads[loid].Subscribe(x => { }, (Exception) =>
+      stream.Subscribe(x => { }, (Exception) =>
        {
          lock (CurrentsDownloads)
          {
@@ -110,7 +112,7 @@ namespace CaptivatePrime
          }
        });
 
-      return CurrentsDownloads[loid];
+      return stream;
     }
 
     /// <summary>
@@ -186,9 +188,12 @@ namespace CaptivatePrime
     /// </summary>
     public bool IsLODownloading(string loid)
     {
-      if (loid != null && CurrentsDownloads.ContainsKey(loid))
+      lock (CurrentsDownloads)
       {
-        return true;
+        if (loid != null && CurrentsDownloads.ContainsKey(loid))
+        {
+          return true;
+        }
       }
       return false;
     }
