@@ -198,7 +198,7 @@ namespace CaptivatePrime
             TileView.Source = (ViewModel.ToolBarColor == Color.White) ? "list_view.png" : "list_view_black.png";
             AnnouncementPageGrid.RowDefinitions[3].Height = new GridLength(50);
             AnnouncementPageGrid.RowDefinitions[4].Height = new GridLength(50);
-            UnreadLayout.BackgroundColor = Color.FromHex("##EBEBEB");
+            UnreadLayout.BackgroundColor = Color.FromHex("#EBEBEB");
             ViewModel.IsListVisible = !ViewModel.IsListVisible;
         }
 
