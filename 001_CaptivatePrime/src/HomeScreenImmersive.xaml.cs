@@ -184,8 +184,8 @@ namespace CaptivatePrime
             ViewModel.AdminWidgetSettingsModel = new AdminWidgetSettings();
             foreach (var devicewidget in widgets)
             {
-                // Each break leaves the inner loop after the first known widgetRef, so later
-                // widgets in the same device group are not read; unknown refs are skipped and the
+                // Each continue moves on to the next widget after a known widgetRef, so later
+                // widgets in the same device group are also read; unknown refs are skipped and the
                 // scan continues.
                 foreach (var widget in devicewidget)
                 {
@@ -195,37 +195,37 @@ namespace CaptivatePrime
                         if (widgetRef.Equals("com.adobe.captivateprime.lostrip.mylearning"))
                         {
                             ViewModel.AdminWidgetSettingsModel.HasMyLearning = true;
-                            break;
+                            continue;
                         }
                         else if (widgetRef.Equals("com.adobe.captivateprime.lostrip.myinterest"))
                         {
                             ViewModel.AdminWidgetSettingsModel.HasSkillReco = true;
-                            break;
+                            continue;
                         }
                         else if (widgetRef.Equals("com.adobe.captivateprime.lostrip.adminreco"))
                         {
                             ViewModel.AdminWidgetSettingsModel.HasAdminReco = true;
-                            break;
+                            continue;
                         }
                         else if (widgetRef.Equals("com.adobe.captivateprime.lostrip.trending"))
                         {
                             ViewModel.AdminWidgetSettingsModel.HasPeerReco = true;
-                            break;
+                            continue;
                         }
                         else if (widgetRef.Equals("com.adobe.captivateprime.masthead"))
                         {
                             ViewModel.AdminWidgetSettingsModel.HasMastHead = true;
-                            break;
+                            continue;
                         }
                         else if (widgetRef.Equals("com.adobe.captivateprime.calendar"))
                         {
                             ViewModel.AdminWidgetSettingsModel.HasCalendar = true;
-                            break;
+                            continue;
                         }
                         else if (widgetRef.Equals("com.adobe.captivateprime.leaderboard"))
                         {
                             ViewModel.AdminWidgetSettingsModel.HasLeaderBoard = true;
-                            break;
+                            continue;
                         }
                         else if (widgetRef.Equals("com.adobe.captivateprime.social"))
                         {
@@ -235,14 +235,14 @@ namespace CaptivatePrime
                             // left unchanged.
                             var account = DataStore.Instance.getAccountInfoIfExistsSync();
                             if (account == null)
-                                break;
+                                continue;
                             ViewModel.ShouldShowSocialWidget = account.EnableSocialLearning;
-                            break;
+                            continue;
                         }
                         else if (widgetRef.Equals("com.adobe.captivateprime.lostrip.browsecatalog"))
                         {
                             ViewModel.AdminWidgetSettingsModel.HasBrowseCatalog = true;
-                            break;
+                            continue;
                         }
                     }
                 }
