@@ -14,6 +14,7 @@ using System.Net.Http;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CaptivatePrime.Utils;
 using CaptivatePrime.Model;
@@ -71,11 +72,19 @@ namespace CaptivatePrime
         observerlo.OnError(exception);
       }, async () =>
       {
-        observerlo.OnCompleted();
         // Only programs and certifications store their own data and count here; for a course only
         // its dependent courses are handled.
-        if(!isCourse)
-          await saveLPCertData(lo);
+        try
+        {
+          if(!isCourse)
+            await saveLPCertData(lo);
+        }
+        catch (Exception e)
+        {
+          observerlo.OnError(e);
+          return;
+        }
+        observerlo.OnCompleted();
       });
 
       return Disposable.Empty;
@@ -109,13 +118,18 @@ namespace CaptivatePrime
         // this item now also uses it and deleting one item must not remove it.
         if (isCourseAlreadyDownloaded > 0)
         {
-          downloadedPercentage[course.Id] = 100;
-          courseDownloaded++;
-          // Integer division rounds down, so two courses at 100 and 33 report 66.
-          downloadobserver.OnNext((int)(downloadedPercentage.Sum(z => z.Value) / totalCourses));
+          int alreadyPercentage;
+          lock (downloadedPercentage)
+          {
+            downloadedPercentage[course.Id] = 100;
+            // Integer division rounds down, so two courses at 100 and 33 report 66.
+            alreadyPercentage = (int)(downloadedPercentage.Sum(z => z.Value) / totalCourses);
+          }
+          int downloadedSoFar = Interlocked.Increment(ref courseDownloaded);
+          downloadobserver.OnNext(alreadyPercentage);
           await DataStore.Instance.AddOrIncreaseDownoadCount(course.Id + "_downloaded");
 
-          if (courseDownloaded == totalCourses)
+          if (downloadedSoFar == totalCourses)
           {
             downloadobserver.OnNext(100);
             downloadobserver.OnCompleted();
@@ -154,8 +168,7 @@ namespace CaptivatePrime
             downloadobserver.OnNext(percentage);
             // courseDownloaded is shared with the already-downloaded branch above, so completion
             // is sent once every course has finished either way.
-            courseDownloaded++;
-            if (courseDownloaded == totalCourses)
+            if (Interlocked.Increment(ref courseDownloaded) == totalCourses)
             {
               downloadobserver.OnCompleted();
             }
