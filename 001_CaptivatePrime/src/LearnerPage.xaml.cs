@@ -186,13 +186,14 @@ namespace CaptivatePrime
 
                     var currentViewModel = (LearnerPageViewModel)this.BindingContext;
 
-                    currentViewModel.IsGridViewSelected = filtertype != Constants.FilterType.Genre; 
+                    currentViewModel.IsGridViewSelected = filtertype != Constants.FilterType.Genre && !(sender is Button && ((Button)sender).AutomationId.Equals("LP_ListView"));
                 });
             }
         }
 
         bool dimensionNotRestored = true;
         bool isDisposed;
+        bool activationRegistered;
 
         bool flickeringControl;
         public LearnerPage(BaseViewModel viewModel = null) : this()
@@ -262,9 +263,12 @@ namespace CaptivatePrime
             _ = LoadDataOnAppearingAsync();
 
             Set.Add(ViewModel.WhenAnyValue(m => m.FlowColumnCount).Where(m => m > 0).BindTo(this.tile, x => x.FlowColumnCount));
+            if (activationRegistered)
+                return;
+            activationRegistered = true;
             this.WhenActivated(async disposable =>
                 {
-                    lsSet.Clear();
+                    DisposeAll(lsSet);
                     lsSet.Add(ViewModel.JobAidsError.Subscribe(action =>
                     {
                         Device.BeginInvokeOnMainThread(async () =>
@@ -290,7 +294,7 @@ namespace CaptivatePrime
                                      RestoreTileImageDimensions();
                                  }));
 
-                    jlSet.Clear();
+                    DisposeAll(jlSet);
                     jlSet.Add(ViewModel.JobAidItemSource
                                 .ObserveCollectionChanges()
                                 .Subscribe(_ =>
@@ -306,6 +310,7 @@ namespace CaptivatePrime
                                     RestoreTileImageDimensions();
                                 }));
 
+                    DisposeAll(tlSet);
                     tlSet.Add(Observable.Merge(ViewModel.WhenAnyValue(x => x.TileColCount).Throttle(TimeSpan.FromSeconds(1))
                                                        .Skip(Device.RuntimePlatform == Device.Android ? 2 : 1)
                                                        .Select(_ => Unit.Default),
@@ -314,6 +319,7 @@ namespace CaptivatePrime
                                 .Subscribe(_ =>
                                     RestoreTileImageDimensions()));
 
+                    DisposeAll(jtSet);
                     jtSet.Add(Observable.Merge(ViewModel.WhenAnyValue(x => x.TileColCount).Throttle(TimeSpan.FromSeconds(1))
                                                            .Skip(Device.RuntimePlatform == Device.Android ? 2 : 1)
                                                            .Select(_ => Unit.Default),
@@ -375,6 +381,17 @@ namespace CaptivatePrime
                     }
 
 
+                    var _loginLookup = BlobCache.LocalMachine.GetAllKeys().Select(x => x.Contains(Constants.DownloadingVideoLookup)).Catch(Observable.Return(false));
+
+                    Set.Add(Observable.FromEventPattern(ev => ViewModel.VideoDownloaded += ev, ev => ViewModel.VideoDownloaded -= ev).SelectMany(_ => _loginLookup).Where(x => x).Subscribe(_ =>
+                    {
+                        list.BeginRefresh();
+                        list.EndRefresh();
+                        tile.BeginRefresh();
+                        tile.EndRefresh();
+                    }
+                    ));
+
                     if (!dimensionNotRestored)
                         return;
 
@@ -428,17 +445,6 @@ namespace CaptivatePrime
                         }
                     }
 
-                    var _loginLookup = BlobCache.LocalMachine.GetAllKeys().Select(x => x.Contains(Constants.DownloadingVideoLookup)).Catch(Observable.Return(false));
-
-                    Set.Add(Observable.FromEventPattern(ev => ViewModel.VideoDownloaded += ev, ev => ViewModel.VideoDownloaded -= ev).SelectMany(_ => _loginLookup).Where(x => x).Subscribe(_ =>
-                    {
-                        list.BeginRefresh();
-                        list.EndRefresh();
-                        tile.BeginRefresh();
-                        tile.EndRefresh();
-                    }
-                    ));
-
 
                 });
         }
@@ -452,12 +458,19 @@ namespace CaptivatePrime
 #endif
             if (Device.RuntimePlatform == Device.Android)
                 ViewModel.Flush();
-            FilterSet.Clear();
-            Set.Clear();
-            lsSet.Clear();
-            jlSet.Clear();
-            tlSet.Clear();
-            jtSet.Clear();
+            DisposeAll(FilterSet);
+            DisposeAll(Set);
+            DisposeAll(lsSet);
+            DisposeAll(jlSet);
+            DisposeAll(tlSet);
+            DisposeAll(jtSet);
+        }
+
+        private static void DisposeAll(ReactiveList<IDisposable> items)
+        {
+            foreach (var item in items.ToList())
+                item?.Dispose();
+            items.Clear();
         }
 
         void RestoreTileImageDimensions()
