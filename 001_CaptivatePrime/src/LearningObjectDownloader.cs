@@ -28,6 +28,7 @@ namespace CaptivatePrime
 
     public IDisposable DownloadLearningObject(string loid, LearningObjectType lotype, bool hasSupplemataryLos, IObserver<int> downloadobserver)
     {
+      IDisposable subscription;
 
       // For example, a course with hasSupplemataryLos true takes the else branch, and
       // LPCertDownloader is told that it is a course.
@@ -39,7 +40,7 @@ namespace CaptivatePrime
       }).DistinctUntilChanged();
 
 
-        LODownloadProgress.Subscribe(x =>
+        subscription = LODownloadProgress.Subscribe(x =>
          {
            downloadobserver.OnNext(x);
          }, exception =>
@@ -58,7 +59,7 @@ namespace CaptivatePrime
             // rather than sub-items and skip saving the item itself.
             return new LPCertDownloader().DownloadLPCert(loid, observer, lotype.Equals(LearningObjectType.course));
           }).DistinctUntilChanged();
-        LODownloadProgress.Subscribe(x =>
+        subscription = LODownloadProgress.Subscribe(x =>
          {
            downloadobserver.OnNext(x);
          }, exception =>
@@ -69,8 +70,8 @@ namespace CaptivatePrime
             downloadobserver.OnCompleted();
           });
       }
-      // Disposing the returned value does nothing, so the subscriptions made above keep running.
-      return Disposable.Empty;
+      // Disposing the returned value ends the subscription made above; the download goes on.
+      return subscription;
     }
   }
 }
