@@ -21,10 +21,10 @@ namespace CaptivatePrime.Model
 
         public Catalog()
         {
-            // No id gives light gray. Otherwise Name.ToString() throws if Name is null, so Name
-            // must be set before or together with Id.
+            // No id gives light gray. Otherwise a null Name is passed on as an empty string,
+            // so Name and Id may be set in any order.
             _tileColor = this.WhenAnyValue(x => x.ImageUrl, x => x.Name, x => x.Id)
-                .Select(x => x.Item3 == null ? Color.LightGray : Helper.Instance.GetRandomTileColor(x.Item1, x.Item2.ToString(), x.Item3)).ToProperty(this, x => x.TileColor);
+                .Select(x => x.Item3 == null ? Color.LightGray : Helper.Instance.GetRandomTileColor(x.Item1, x.Item2 ?? string.Empty, x.Item3)).ToProperty(this, x => x.TileColor);
         }
         [DataMember]
         [JsonProperty("name")]
