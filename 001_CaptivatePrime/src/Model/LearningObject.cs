@@ -264,9 +264,9 @@ namespace CaptivatePrime.Model
                 .Select(x => LOEnrollFailed ? "failed.png" : EnrolledLO == null ? "addIcon.png" : "tick.png")
                 .ToProperty(this, x => x.LOCardEnrollIcon);
 
-            // Total time is recomputed whenever the enrollment instance or the instance list
-            // changes.
-            this.WhenAnyValue(e => e.EnrolledLO.EnrolledLOInstance, e => e.LearningObjInstance).Subscribe(x =>
+            // Total time is recomputed whenever the enrollment instance, the instance list, the
+            // sub-items or the type changes.
+            this.WhenAnyValue(e => e.EnrolledLO.EnrolledLOInstance, e => e.LearningObjInstance, e => e.SubLOs, e => e.LoType).Subscribe(x =>
             {
                 // A non-course item takes the sum of its sub-items' times, with null sub-items
                 // counted as nothing. A course takes the time of the enrolled instance, then of
@@ -278,7 +278,7 @@ namespace CaptivatePrime.Model
                 else
                 {
                     LOTime = EnrolledLO?.EnrolledLOInstance?.InstanceTime ??
-                              LearningObjInstance?[0]?.InstanceTime ?? 0;
+                              LearningObjInstance?.FirstOrDefault()?.InstanceTime ?? 0;
                 }
             });
             // The job aid image follows the first resource of the first instance; any missing link
@@ -661,15 +661,17 @@ namespace CaptivatePrime.Model
                 this.RaiseAndSetIfChanged(ref _enrolledLO, value);
                 if (value != null) value.ResetEnabled = ModuleResetEnabled;
                 // Changes inside the enrollment are relayed as a change of EnrolledLO, tagged with
-                // the inner property name, so bindings on this item refresh. Each assignment adds
-                // a subscription to the new value.
-                value?.WhenAnyValue(e => e.PropChanged).Subscribe(e =>
+                // the inner property name, so bindings on this item refresh. Each assignment
+                // replaces the previous subscription with one to the new value.
+                _enrolledLOSubscription?.Dispose();
+                _enrolledLOSubscription = value?.WhenAnyValue(e => e.PropChanged).Subscribe(e =>
                 {
                     this.RaisePropertyChanged("EnrolledLO");
                     PropChanged = $@"EnrolledLO:{e}";
                 });
             }
         }
+        IDisposable _enrolledLOSubscription;
         readonly ObservableAsPropertyHelper<bool> _isEnrolled;
 
         public bool IsEnrolled
