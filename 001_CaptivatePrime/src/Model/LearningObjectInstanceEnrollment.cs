@@ -65,20 +65,24 @@ namespace CaptivatePrime.Model
 
         private LearningObjectInstance _enrolledLOInstance;
 
+        private IDisposable _enrolledLOInstanceSubscription;
+
         [DataMember]
         [JsApiRel("loInstance")]
         public LearningObjectInstance EnrolledLOInstance
         {
             get => _enrolledLOInstance;
             // Each assignment of a non-null instance adds a new subscription that relays the
-            // instance's PropChanged, prefixed, into this object's PropChanged; older
-            // subscriptions are not disposed here.
+            // instance's PropChanged, prefixed, into this object's PropChanged; the previous
+            // subscription is disposed first.
             set
             {
                 this.RaiseAndSetIfChanged(ref _enrolledLOInstance, value);
+                _enrolledLOInstanceSubscription?.Dispose();
+                _enrolledLOInstanceSubscription = null;
                 if (value != null)
                 {
-                    value.WhenAnyValue(e => e.PropChanged).Subscribe(e =>
+                    _enrolledLOInstanceSubscription = value.WhenAnyValue(e => e.PropChanged).Subscribe(e =>
                     {
                         this.PropChanged= "EnrolledLOInstance:"+ e;
                         
