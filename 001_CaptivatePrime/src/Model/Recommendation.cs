@@ -15,6 +15,8 @@ namespace CaptivatePrime.Model
 
         private LearningObject _lO;
 
+        private IDisposable _lOSubscription;
+
         [DataMember]
         public IList<string> Reason
         {
@@ -30,12 +32,13 @@ namespace CaptivatePrime.Model
             set
             {
                 this.RaiseAndSetIfChanged(ref _lO, value);
+                _lOSubscription?.Dispose();
+                _lOSubscription = null;
                 if (value != null)
                 {
                     // Forwards PropChanged on the learning object as a change of LO so bindings
-                    // refresh. The subscription is never disposed, so replacing LO keeps the old
-                    // one firing.
-                    value.WhenAnyValue(e => e.PropChanged).Subscribe(e => { this.RaisePropertyChanged("LO"); });
+                    // refresh. The subscription is disposed when LO is replaced.
+                    _lOSubscription = value.WhenAnyValue(e => e.PropChanged).Subscribe(e => { this.RaisePropertyChanged("LO"); });
                 }
             }
 
