@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Reactive.Linq;
 using System.Runtime.Serialization;
@@ -64,8 +65,8 @@ namespace CaptivatePrime.Model
                                 {
                                     double i;
                                     // If parsing fails, i stays 0, so unparsable text shows as 0
-                                    // progress. Parsing uses the current culture.
-                                    double.TryParse(x, out i);
+                                    // progress. Parsing uses the invariant culture.
+                                    double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out i);
                                     // Scales a percentage to the 0–1 range, e.g. "75" gives 0.75.
                                     // Values above 100 are not clamped.
                                     return i / 100;
