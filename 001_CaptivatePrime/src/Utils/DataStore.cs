@@ -51,7 +51,7 @@ namespace CaptivatePrime.Utils
             {
                 // The SQLite cache constructor throws on failure, which is ignored here, so
                 // construction always completes.
-                new SQLitePersistentBlobCache("lib.db");
+                new SQLitePersistentBlobCache("lib.db").Dispose();
             }
             catch (Exception)
             { }
@@ -354,14 +354,14 @@ namespace CaptivatePrime.Utils
                         {
                             if (item is LearningObject)
                             {
-                                (item as LearningObject).IsAvailableOffline = await DataStore.Instance.GetFromCache(item.Id+"_downloaded", "") == "true" ? true : false;
+                                (item as LearningObject).IsAvailableOffline = await DataStore.Instance.GetDownloadCount(item.Id + "_downloaded") > 0 ? true : false;
                             }
                             else if (item is Recommendation)
                             {
                                 LearningObject lo = (item as Recommendation).LO;
                                 // A recommendation's offline flag goes on its inner learning
-                                // object, but it is looked up by the recommendation's own id.
-                                lo.IsAvailableOffline = await DataStore.Instance.GetFromCache(item.Id + "_downloaded", "") == "true" ? true : false;
+                                // object, and it is looked up by that learning object's id.
+                                lo.IsAvailableOffline = await DataStore.Instance.GetDownloadCount(lo.Id + "_downloaded") > 0 ? true : false;
                             }
                         }
 

@@ -13,7 +13,7 @@ using SQLite;
 
 namespace Akavache.Sqlite3
 {
-    public class SQLitePersistentBlobCache : IBlobCache
+    public class SQLitePersistentBlobCache : IBlobCache, IDisposable
     {
         private sealed class CacheElement
         {
@@ -103,6 +103,14 @@ namespace Akavache.Sqlite3
                 connection.Execute("VACUUM");
                 return Unit.Default;
             });
+        }
+
+        public void Dispose()
+        {
+            lock (connection)
+            {
+                connection.Dispose();
+            }
         }
 
         private static bool IsExpired(CacheElement element)
