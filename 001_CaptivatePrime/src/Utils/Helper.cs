@@ -369,9 +369,12 @@ namespace CaptivatePrime.Utils
                     skillString += skill.Name + ", ";
                 }
 
-                // This strips the trailing ", " after the last skill. If the list is empty, it
-                // instead cuts the last two characters off the terminology label.
-                skillString = skillString.Substring(0, skillString.Length - 2);
+                // This strips the trailing ", " after the last skill. An empty list leaves the
+                // terminology label as it is.
+                if (skills.Count > 0)
+                {
+                    skillString = skillString.Substring(0, skillString.Length - 2);
+                }
             }
             return skillString;
         }
@@ -604,15 +607,14 @@ namespace CaptivatePrime.Utils
             // This counts resources whose module type differs from the first one's. Zero means
             // every resource shares one module type; a null list also lands here, because the
             // null-conditional chain yields null and null is not 0.
-            if (LOResources?.Select(x => x?.ModuleType).Where(y => y != LOResources?[0]?.ModuleType).Count() == 0)
+            if (LOResources?.Count > 0 && LOResources.Select(x => x?.ModuleType).Where(y => y != LOResources?[0]?.ModuleType).Count() == 0)
             {
-                // If the first resource or its module type is null, the Equals calls below throw a
-                // NullReferenceException.
+                // If the first resource or its module type is null, it is labelled self-paced.
                 var tlo = LOResources[0]?.ModuleType;
 
                 // Any uniform module type other than these three is labelled self-paced; these
                 // three are passed to the terminology lookup under their own names.
-                if (!tlo.Equals("Activity") && !tlo.Equals("Classroom") && !tlo.Equals("Virtual Classroom"))
+                if (tlo != "Activity" && tlo != "Classroom" && tlo != "Virtual Classroom")
                 {
                     return Instance.GetTerminology(Strings.SelfPaced);
                 }
@@ -1041,7 +1043,10 @@ namespace CaptivatePrime.Utils
         public void InvalidateStore()
         {
             objectStore.Clear();
-            tempObjectStore.Clear();
+            lock (tempObjectStore)
+            {
+                tempObjectStore.Clear();
+            }
             singularNames.Clear();
             pluralNames.Clear();
         }
