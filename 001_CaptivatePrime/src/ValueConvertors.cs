@@ -287,9 +287,9 @@ namespace CaptivatePrime
                     string dueDate;
                     try
                     {
-                        // Dates are parsed with the binding culture; if the completion date fails
+                        // Dates are parsed with the invariant culture; if the completion date fails
                         // to parse, the raw due date string is shown in its place.
-                        var date = DateTime.ParseExact(lo.EnrolledLO.DateCompleted, "MM/dd/yyyy HH:mm:ss", culture);
+                        var date = DateTime.ParseExact(lo.EnrolledLO.DateCompleted, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                         dueDate = date.ToString("MMM dd, yyyy", culture);
                     }
                     catch (Exception)
@@ -313,9 +313,8 @@ namespace CaptivatePrime
                     string dueDate;
                     try
                     {
-                        var date = DateTime.ParseExact(lo.DueDate, "MM/dd/yyyy HH:mm:ss", culture);
-                        // Only the ENROLLED branch converts the due date to local time; the other
-                        // branches format it as it was parsed.
+                        var date = DateTime.ParseExact(lo.DueDate, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                        // The due date is converted to local time before it is formatted.
                         var dt = date.ToLocalTime();
                         dueDate = dt.ToString("MMM dd, yyyy", culture);
                     }
@@ -346,8 +345,8 @@ namespace CaptivatePrime
                     String dueDate = null;
                     try
                     {
-                        var date = DateTime.ParseExact(lo.DueDate, "MM/dd/yyyy HH:mm:ss", culture);
-                        dueDate = date.ToString("MMM dd, yyyy", culture);
+                        var date = DateTime.ParseExact(lo.DueDate, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                        dueDate = date.ToLocalTime().ToString("MMM dd, yyyy", culture);
                     }
                     catch (Exception)
                     {
@@ -375,8 +374,8 @@ namespace CaptivatePrime
                     String dueDate = null;
                     try
                     {
-                        var date = DateTime.ParseExact(lo.DueDate, "MM/dd/yyyy HH:mm:ss", culture);
-                        dueDate = date.ToString("MMM dd, yyyy", culture);
+                        var date = DateTime.ParseExact(lo.DueDate, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                        dueDate = date.ToLocalTime().ToString("MMM dd, yyyy", culture);
                     }
                     catch (Exception)
                     {
@@ -456,10 +455,10 @@ namespace CaptivatePrime
             // exactly 60 seconds gives "1min ".
             result = timeSpan.Seconds == 0 ? result : (timeSpan.Seconds.ToString() + "s");
             result = timeSpan.Minutes == 0 ? result : (timeSpan.Minutes.ToString() + "min " + result);
-            result = timeSpan.Hours == 0 ? result : (timeSpan.Hours.ToString() + "h " + result);
-            // Whole days are turned into hours and put in front, so 90000 seconds (1 day, 1 hour)
-            // gives "24h 1h ", while 3725 seconds gives "1h 2min 5s".
-            result = timeSpan.Days == 0 ? result : (timeSpan.Days * 24).ToString() + "h " + result;
+            result = (timeSpan.Hours == 0 || timeSpan.Days != 0) ? result : (timeSpan.Hours.ToString() + "h " + result);
+            // Whole days are turned into hours and added to the hour part, so 90000 seconds (1 day,
+            // 1 hour) gives "25h ", while 3725 seconds gives "1h 2min 5s".
+            result = timeSpan.Days == 0 ? result : (timeSpan.Days * 24 + timeSpan.Hours).ToString() + "h " + result;
 
             return result;
         }
