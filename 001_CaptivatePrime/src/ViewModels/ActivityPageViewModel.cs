@@ -68,7 +68,7 @@ namespace CaptivatePrime.ViewModels
                 if (x.IsSubLoOrderEnforced)
                 {
                     // IndexOf returns -1 when LOResource is not in the enrolled list.
-                    var index = LearningObjectInfo.EnrolledLO.EnrolledLOInstance.LOResources.IndexOf(LOResource);
+                    var index = LearningObjectInfo.EnrolledLO?.EnrolledLOInstance?.LOResources?.IndexOf(LOResource) ?? -1;
                     UploadFileTextEnabled = ArePrevModulesCompleted(index);
                 }
                 UploadFileEnabled = LearningObjectInfo.IsEnrolled && LOResource.SubmissionEnabled;
