@@ -338,7 +338,10 @@ namespace CaptivatePrime.ViewModels
             this.WhenAnyValue(x => x.LoSelectedItem).Where(x => LoSelectedItem != null && x.LoType!= Model.LearningObjectType.jobAid).Subscribe(async x =>
             {
                 if (!shouldOpen(x.Id))
+                {
+                    LoSelectedItem = null;
                     return;
+                }
 
                 if (x.IsEnhancedLP)
 				{
@@ -366,11 +369,9 @@ namespace CaptivatePrime.ViewModels
             {
                 try
                 {
-                    EnrollJobAid.InvokeCommand(Observable.Return(y));
-
-                    EnrollJobAid.Subscribe(p => {
+                    EnrollJobAid.Execute(y).ObserveOn(RxApp.MainThreadScheduler).Subscribe(p => {
                         y.EnrolledLO = p;
-                    });
+                    }, ex => { });
 					LoSelectedItem = null;
                 }
                 catch (Exception)
@@ -398,10 +399,10 @@ namespace CaptivatePrime.ViewModels
             	
 			// Runs for every selection, alongside the handlers above, to record the tapped
 			// object's type.
-			this.WhenAnyValue(x => x.LoSelectedItem).Where(x => LoSelectedItem != null).Subscribe(y =>
+			this.WhenAnyValue(x => x.LoSelectedItem).Where(x => x != null).Subscribe(y =>
 			{
 				Dictionary<string, string> dic= new Dictionary<string, string>
-				{{ "LOType", LoSelectedItem.LoType.ToString() }};
+				{{ "LOType", y.LoType.ToString() }};
 
 				_platfromServices.trackState1("LOPageVisited", dic);
 
@@ -411,7 +412,7 @@ namespace CaptivatePrime.ViewModels
 			// from the wrapped LO.
 			this.WhenAnyValue(x => x.RecSelectedItem).Where(x => RecSelectedItem != null && x.LO.LoType != Model.LearningObjectType.jobAid).Subscribe(async x =>
             {
-                if (!shouldOpen(x.Id))
+                if (!shouldOpen(x.LO.Id))
                     return;
 
                 if (x.LO.IsEnhancedLP)
@@ -572,6 +573,7 @@ namespace CaptivatePrime.ViewModels
             });
 
             // Null results are dropped here, so no blank state is set for them.
+            SwitchToRecommendationTab.Where(x => x == null).Subscribe(x => IsLoading = false);
             SwitchToRecommendationTab.Where(x => x!=null).Subscribe(x =>
             {
                 IsListVisible = true;
@@ -989,11 +991,15 @@ namespace CaptivatePrime.ViewModels
                 _navService.PushCachedModalAsync(typeof(CatalogFilterPageViewModel), "CatalogCatalogFilter");
             });
 
-            // Load and enrollment failures from these four commands set ErrorHandling and clear
-            // the spinner.
+            // Load, next-page and enrollment failures from these commands set ErrorHandling and
+            // clear the spinner.
             Observable.Merge(new IObservable<Exception>[] {
                 SwitchToCatalogTab.ThrownExceptions,
                 SwitchToRecommendationTab.ThrownExceptions,
+                FetchMoreData.ThrownExceptions,
+                FetchMoreTiles.ThrownExceptions,
+                FetchMoreReco.ThrownExceptions,
+                FetchMoreRecoTiles.ThrownExceptions,
                 EnrollJobAid.ThrownExceptions,
                 UnenrollJobAid.ThrownExceptions
             }).Subscribe(ex =>
@@ -1414,12 +1420,12 @@ namespace CaptivatePrime.ViewModels
                 // On Android the platform service reports failure through its return value.
                 // Elsewhere, a malformed location throws from the Uri constructor and is caught.
                 if (Device.RuntimePlatform == "Android")
-                    IllFormedUrl = !_platfromServices.OpenUrl(y.EnrolledLO.EnrolledLOInstance.LOResources[0].ModuleResource.Location);
+                    IllFormedUrl = !_platfromServices.OpenUrl(ji_final.EnrolledLOInstance.LOResources[0].ModuleResource.Location);
                 else
                 {
                     try
                     {
-                        Device.OpenUri(new Uri(y.EnrolledLO.EnrolledLOInstance.LOResources[0].ModuleResource.Location));
+                        Device.OpenUri(new Uri(ji_final.EnrolledLOInstance.LOResources[0].ModuleResource.Location));
                     }
                     catch (Exception)
                     {
