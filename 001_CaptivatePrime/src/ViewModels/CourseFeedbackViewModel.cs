@@ -225,7 +225,6 @@ namespace CaptivatePrime.ViewModels
                 }
                 // All per-attempt state is reset on each load. QuestionId and ProgressOffset are
                 // static, so they are shared by every instance of this view model.
-                IsLoading = true;
                 reorderedQuestions = new List<Questions>();
                 feedback = new Dictionary<string, object>();
                 quesDetails = new Dictionary<int, Dictionary<string, object>>();
@@ -249,10 +248,16 @@ namespace CaptivatePrime.ViewModels
                 // reorderedQuestions is assigned a new list just above, so it is never null here.
                 // An empty question list yields a count of 0, not the fallback of 1.
                 int totalCount = reorderedQuestions==null?1:reorderedQuestions.Count;
+                if (totalCount == 0)
+                {
+                    ErrorHandling = true;
+                    return;
+                }
+                IsLoading = true;
                 // Integer division happens before the cast, so 100 / totalCount is truncated
                 // first. With 3 questions this gives 33 / 100 = 0.33 per step; with more than 100
-                // questions it gives 0. With no questions, totalCount is 0 and the division
-                // throws.
+                // questions it gives 0. An empty question list is reported as an error above,
+                // before the division.
                 ProgressOffset = ((double)(offset / totalCount)) / offset;
                 ProgressValue = ProgressOffset;
                 ShowQuestionPage();
