@@ -139,6 +139,7 @@ namespace CaptivatePrime.ViewModels
                     // A failing filter leaves the list null, and the selection handler then
                     // ignores every pick.
                     InstanceListItemSource = null;
+                    ErrorHandling = true;
                 }
 
                 // Set last, so a pick made while loading is ignored until this value exists.
