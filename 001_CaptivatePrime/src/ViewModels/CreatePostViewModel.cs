@@ -91,6 +91,9 @@ namespace CaptivatePrime.ViewModels
                 (System.Reactive.Unit async) =>
                      PaginatedLO != null && PaginatedLO.Next != null ?
                      Observable.StartAsync(() => DataStore.Instance.getNextData(PaginatedLO, GetKey(), Helper.Instance.TokenSource)).TakeUntil(Observable.Merge(_navService.CancelSubscrption)) : Observable.Empty<ReactiveList<SocialSearchObject>>());
+            FetchMoreData.ThrownExceptions.Subscribe(ex =>
+            {
+            });
             FetchMoreData.Subscribe(
                 async x =>
                 {
