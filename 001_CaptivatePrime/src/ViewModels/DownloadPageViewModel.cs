@@ -264,9 +264,11 @@ namespace CaptivatePrime.ViewModels
 
 
             // With this subscription, an error sets ErrorHandling and does not surface as an
-            // unhandled exception. IsLoading then stays true, because only the success path below
-            // clears it.
-            GetDownloadList.ThrownExceptions.Subscribe(ex => ErrorHandling = true);
+            // unhandled exception. IsLoading is cleared here as well as on the success path below.
+            GetDownloadList.ThrownExceptions.Subscribe(ex => {
+                ErrorHandling = true;
+                IsLoading = false;
+            });
 
             // TotalSize is added to here and never reset first, so running this again counts sizes
             // twice.
