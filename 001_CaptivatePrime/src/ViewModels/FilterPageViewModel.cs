@@ -3,6 +3,7 @@ using System.Net.Http;
 using Newtonsoft.Json;
 using System.Reactive;
 using System.Reactive.Linq;
+using System.Reactive.Disposables;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms;
@@ -26,6 +27,7 @@ namespace CaptivatePrime.ViewModels
         /// _is loading
         /// </summary>
         private readonly ObservableAsPropertyHelper<bool> _isLoading;
+        private readonly SerialDisposable _skillListSubscription = new SerialDisposable(), _tagListSubscription = new SerialDisposable();
         /// <summary>
         /// Gets a value indicating whether this instance is loading.
         /// </summary>
@@ -254,9 +256,8 @@ namespace CaptivatePrime.ViewModels
                     // are stored in SkillsResponse and TagsResponse and turned into list rows with
                     // the current selections ticked.
                     Observable.Return(Unit.Default).InvokeCommand(GetSkillList);
-                    // A new subscription is added each time this command runs, so later fetches
-                    // are handled once per earlier open.
-                    GetSkillList.Where(x => x != null).Subscribe(x =>
+                    // Each open replaces the previous subscription, so a fetch is handled once.
+                    _skillListSubscription.Disposable = GetSkillList.Where(x => x != null).Subscribe(x =>
                     {
                         SkillsResponse = x;
                         if (x.Names != null)
@@ -266,7 +267,7 @@ namespace CaptivatePrime.ViewModels
                     });
 
                     Observable.Return(Unit.Default).InvokeCommand(GetTagList);
-                    GetTagList.Subscribe(y =>
+                    _tagListSubscription.Disposable = GetTagList.Subscribe(y =>
                     {
                         TagsResponse = y;
                         if (y.Names != null)
@@ -325,9 +326,8 @@ namespace CaptivatePrime.ViewModels
                 ErrorHandling = true;
             });
 
-            // IsLoading follows whichever fetch last reported a change, so it can read false while
-            // the other fetch is still running.
-            Observable.Merge(GetSkillList.IsExecuting, GetTagList.IsExecuting).ToProperty(this, x => x.IsLoading, out _isLoading);
+            // IsLoading is true while either fetch is still running.
+            Observable.CombineLatest(GetSkillList.IsExecuting, GetTagList.IsExecuting, (a, b) => a || b).ToProperty(this, x => x.IsLoading, out _isLoading);
         }
 
         /// <summary>
@@ -446,13 +446,13 @@ namespace CaptivatePrime.ViewModels
 
             SkillStates.All(item =>
             {
-                // Names are added as given, with no URL encoding.
-                filterParameter += "&filter.skillName=" + item;
+                // Names are URL encoded.
+                filterParameter += "&filter.skillName=" + Uri.EscapeDataString(item);
                 return true;
             });
             TagStates.All(item =>
             {
-                filterParameter += "&filter.tagName=" + item;
+                filterParameter += "&filter.tagName=" + Uri.EscapeDataString(item);
                 return true;
             });
             return filterParameter;
