@@ -1210,6 +1210,9 @@ namespace CaptivatePrime.ViewModels
             // Each empty-state property is the inverse of its visibility flag. For example,
             // SetCountListStatus setting IsListVisibleForPendingList to false makes
             // IsEmptyStateForPendingList true.
+            this.WhenAnyValue(x => x.IsListVisible, (x) => !x)
+                .ToProperty(this, x => x.IsEmptyState, out isEmptyState);
+
             this.WhenAnyValue(x => x.IsListVisibleForPendingList, (x) => !x)
                 .ToProperty(this, x => x.IsEmptyStateForPendingList, out isEmptyStateForPendingList);
 
@@ -1240,10 +1243,10 @@ namespace CaptivatePrime.ViewModels
                     Helper.Instance.NavigateToPage(x.Id);
                 });
 
-            // Covers every type except job aids and placeholders. Enhanced learning programs only
+            // Covers every type except courses, job aids and placeholders. Enhanced learning programs only
             // show an alert and are not opened.
             LoSelectedItemSeq
-                .Where(x => x.Id != null && x.LoType != LearningObjectType.jobAid && x.LoType != LearningObjectType.none)
+                .Where(x => x.Id != null && x.LoType != LearningObjectType.course && x.LoType != LearningObjectType.jobAid && x.LoType != LearningObjectType.none)
                 .Subscribe(async x =>
                 {
                     if (!shouldOpen(x.Id))
@@ -1684,9 +1687,9 @@ namespace CaptivatePrime.ViewModels
 				});
 
 
-            // Only GetUserInfo errors are handled here. They stop the loading indicator and raise
+            // Errors from the load commands are handled here. They stop the loading indicator and raise
             // ErrorHandling.
-            Observable.Merge(GetUserInfo.ThrownExceptions).Subscribe(ex =>
+            Observable.Merge(GetUserInfo.ThrownExceptions, GetPendingLOList.ThrownExceptions, GetPendingLOCount.ThrownExceptions, GetRecentBadge.ThrownExceptions, GetRecentSkill.ThrownExceptions, GetDueLOs.ThrownExceptions, FetchMoreData.ThrownExceptions).Subscribe(ex =>
             {
                 IsLoading = false;
                 ErrorHandling = true;
