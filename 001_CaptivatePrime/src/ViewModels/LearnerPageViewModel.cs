@@ -497,10 +497,10 @@ namespace CaptivatePrime.ViewModels
                     (x, y, z) => x && y && !z)
                 .ToProperty(this, x => x.IsRightListVisible);
             
-            // The filter reads the property's current value rather than the emitted one, so a
-            // value passes only while a selection is still set; every subscription below that acts
-            // on an item clears LoSelectedItem afterwards so the same item can be tapped again.
-            var listItemSelected = this.WhenAnyValue(x => x.LoSelectedItem).Where(x => LoSelectedItem != null);
+            // The filter drops the null emitted when a selection is cleared; every subscription
+            // below that acts on an item clears LoSelectedItem afterwards so the same item can be
+            // tapped again.
+            var listItemSelected = this.WhenAnyValue(x => x.LoSelectedItem).Where(x => x != null);
            
                 
             // Enrolled courses open their page once shouldOpen allows it; DisableView is set
@@ -1082,31 +1082,22 @@ namespace CaptivatePrime.ViewModels
                 return null;
             }); 
             
-            // Starts the unenroll and reacts to its emission by clearing the item's enrollment and
-            // removing it from JobAidItemSource; the second subscription disposes itself after its
-            // first emission.
+            // Starts the unenroll and reacts to its own result by clearing the item's enrollment
+            // and removing it from JobAidItemSource; a failure reaches ThrownExceptions.
             JobAidAddRemove = ReactiveCommand.Create((LearningObject JobAidParam) =>
             {
-                Observable.Return(JobAidParam).InvokeCommand(UnenrollJobAid);
-                    UnenrollJobAid.Subscribe(p =>
+                    UnenrollJobAid.Execute(JobAidParam).ObserveOn(RxApp.MainThreadScheduler).Subscribe(p =>
                     {
                         JobAidParam.EnrolledLO = null;
                         JobAidItemSource.Remove(JobAidParam);
-                    });
-                    IDisposable disposable = null;
-                    disposable = UnenrollJobAid.Subscribe(p =>
-                    {
-                        JobAidParam.EnrolledLO = null;
-                        JobAidItemSource.Remove(JobAidParam);
-                        disposable?.Dispose();
-                    });
+                    }, ex => { });
             });
 
             // Clears the cached first job aid page, stores the item in JobAidParam for the popup,
             // then asks to remove it if an offline copy exists or to save it if not.
             JobAidDownload = ReactiveCommand.CreateFromTask(async (LearningObject JobAidParam) =>
             {
-                await DataStore.Instance.removeMyJobAidFromCache(getKey("myjobaids", false));
+                await DataStore.Instance.removeMyJobAidFromCache(getJobAidKey("myjobaids", false));
                 this.JobAidParam = JobAidParam;
                 if (JobAidParam.IsAvailableOffline)
                 {
@@ -1261,6 +1252,9 @@ namespace CaptivatePrime.ViewModels
             // is handled separately above.
             FilterCommand.ThrownExceptions.Merge(SwitchToLearnerTab.ThrownExceptions).Merge(SwitchToJobAidsTab.ThrownExceptions)
                 .Merge(GetUserInfo.ThrownExceptions).Merge(FetchMoreData.ThrownExceptions)
+                .Merge(FetchMoreTiles.ThrownExceptions).Merge(FetchMoreJobAids.ThrownExceptions)
+                .Merge(FetchMoreJobAidTiles.ThrownExceptions).Merge(GetPendingLOCount.ThrownExceptions)
+                .Merge(RemoveJobAid.ThrownExceptions)
                 .Merge(UnenrollJobAid.ThrownExceptions)
                 .Subscribe(ex =>
                 {
@@ -1399,10 +1393,17 @@ namespace CaptivatePrime.ViewModels
         /// </summary>
         public override async void Refresh()
         {
-            await Task.Run(() =>
+            try
             {
-                Observable.Return(Unit.Default).InvokeCommand(GetPendingLOCount);
-            }, Helper.Instance.TokenSource.Token);
+                await Task.Run(() =>
+                {
+                    Observable.Return(Unit.Default).InvokeCommand(GetPendingLOCount);
+                }, Helper.Instance.TokenSource.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
             _ = Task.Run(() =>
             {
                 if(LearningBarVisible)
