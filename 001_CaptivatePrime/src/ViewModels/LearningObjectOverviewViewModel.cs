@@ -24,6 +24,7 @@ namespace CaptivatePrime.ViewModels
     public class LearningObjectOverviewViewModel : BaseViewModel
     {
         LearningObject _learningObject;
+        IDisposable _learningObjectSubscription;
 
         /// <summary>
         /// Gets or sets the learning object shown on the page.
@@ -38,12 +39,14 @@ namespace CaptivatePrime.ViewModels
             set
             {
                 // Every non-null assignment subscribes to the object's PropChanged and re-raises
-                // LearningObjectInfo, so bindings to nested members refresh. Each new object adds
-                // its own subscription.
+                // LearningObjectInfo, so bindings to nested members refresh. Each new object replaces
+                // the previous subscription.
                 this.RaiseAndSetIfChanged(ref _learningObject, value);
+                _learningObjectSubscription?.Dispose();
+                _learningObjectSubscription = null;
                 if (value != null)
                 {
-                    value.WhenAnyValue(e => e.PropChanged)
+                    _learningObjectSubscription = value.WhenAnyValue(e => e.PropChanged)
                          .Subscribe(e => this.RaisePropertyChanged(nameof(LearningObjectInfo)));
                 }
             }
@@ -444,6 +447,7 @@ namespace CaptivatePrime.ViewModels
         private bool _saveCoursePopup;
         private bool _removeCoursePopup;
         private bool _needToRefresh;
+        private IDisposable _enrollSubscription;
 
         /// <summary>
         /// isPartOfLO is taken as the navigation service passes it to every cached page; an
@@ -835,10 +839,11 @@ namespace CaptivatePrime.ViewModels
                         catch (Exception) { }
 
 
-                        // The subscription is added after the invoke, and one more is added on
-                        // every Enroll tap, so each result reaches every handler added so far.
+                        // The subscription is added after the invoke and replaces the one from any
+                        // earlier Enroll tap, so each result reaches a single handler.
+                        _enrollSubscription?.Dispose();
                         Observable.Return(Unit.Default).InvokeCommand(this.EnrollCommand);
-                        this.EnrollCommand.Subscribe(async p =>
+                        _enrollSubscription = this.EnrollCommand.Subscribe(async p =>
                         {
                             // Setting the enrollment makes the button text recompute through the
                             // observable above.
@@ -1036,10 +1041,10 @@ namespace CaptivatePrime.ViewModels
         {
             if (_needToRefresh)
             {
+                _needToRefresh = false;
                 IsLoading = true;
                 // Waits 3 seconds before reloading.
                 await Task.Delay(3000);
-                _needToRefresh = false;
                 Observable.Return(true).InvokeCommand(GetSubLOs);
                 
                 IsLoading = false;
