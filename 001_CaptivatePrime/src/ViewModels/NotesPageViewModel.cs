@@ -21,6 +21,7 @@ namespace CaptivatePrime.ViewModels
         ReactiveList<Notes> _notesListItemSource;
         bool _showNotesList;
         Notes _notesSelectedItem;
+        IDisposable _notesListChangedSubscription;
         public ReactiveCommand<Unit, ReactiveList<Notes>> GetNotes { get; protected set; }
         public ReactiveCommand<Unit, Unit> BackButton { get; protected set; }
 
@@ -92,15 +93,18 @@ namespace CaptivatePrime.ViewModels
                 // Setting an equal reference raises nothing and attaches no new subscription.
                 this.RaiseAndSetIfChanged(ref _notesListItemSource, value);
 
+                _notesListChangedSubscription?.Dispose();
+                _notesListChangedSubscription = null;
+
                 if (value != null)
                 {
                     // With change tracking on, edits inside the list also surface as property
                     // changes on this view model.
                     value.ChangeTrackingEnabled = true;
 
-                    // Each new list gets its own subscription that is never disposed, so replaced
-                    // lists keep raising this property.
-                    value.Changed.Subscribe(e =>
+                    // Each new list gets its own subscription; the previous list's subscription
+                    // is disposed when the list is replaced.
+                    _notesListChangedSubscription = value.Changed.Subscribe(e =>
                     {
                         this.RaisePropertyChanged(nameof(NotesListItemSource));
                     });
