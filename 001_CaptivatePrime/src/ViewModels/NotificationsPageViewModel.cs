@@ -335,7 +335,7 @@ namespace CaptivatePrime.ViewModels
                 return Observable.Empty<ReactiveList<PushNotificationData>>();
             });
 
-            GetMoreNotifications.ThrownExceptions.Subscribe(ex => { ErrorHandling = true; });
+            GetMoreNotifications.ThrownExceptions.Subscribe(ex => { IsLoading = false; _lastNotifId = ""; ErrorHandling = true; });
 
             GetMoreNotifications.Subscribe(x =>
             {
@@ -349,6 +349,13 @@ namespace CaptivatePrime.ViewModels
                     alreadyAdded = true;
                     AddNotifications(x);
                     IsLoading = false;
+                }
+                else
+                {
+                    // A failed fetch comes back as an empty page: the loader stops and the last
+                    // row may ask again.
+                    IsLoading = false;
+                    _lastNotifId = "";
                 }
                 // The reset subscription is disposed after its first use; if data was already
                 // added it only waits for cancellation.
