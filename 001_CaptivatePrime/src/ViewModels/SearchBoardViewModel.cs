@@ -184,7 +184,12 @@ namespace CaptivatePrime.ViewModels
 
             //Exceptions thrown from commands will invoke this observable
             Observable.Merge(GetSearchResults.ThrownExceptions)
-                .Subscribe(ex => { });
+                .Subscribe(ex =>
+                {
+                    PaginatedLO = null;
+                    SearchResult.Clear();
+                    ShowSearchResult = true;
+                });
 
 
 			FetchMoreData = ReactiveCommand.CreateFromObservable((Unit async) =>
@@ -195,6 +200,9 @@ namespace CaptivatePrime.ViewModels
                     return DataStore.Instance.getNextData<SocialSearchObject>(PaginatedLO, GetKey(), Helper.Instance.TokenSource, true);
                 }).TakeUntil(Observable.Merge(_navService.CancelSubscrption)) : Observable.Empty<ReactiveList<SocialSearchObject>>();
             });
+
+            // A failed or cancelled page load leaves the loaded results as they are.
+            FetchMoreData.ThrownExceptions.Subscribe(ex => { });
 
             FetchMoreData.Subscribe(async x =>
            {
