@@ -398,8 +398,8 @@ namespace CaptivatePrime.ViewModels
                     else
                     {
                         // The view is disabled and the loader shown for the whole navigation.
-                        // _isNavigating is cleared only after NavigateToPage completes, and on an
-                        // exception only ErrorHandling and IsLoading are reset.
+                        // _isNavigating is cleared after NavigateToPage completes, and an exception
+                        // also clears it and enables the view again.
                         DisableView = true;
                         _isNavigating = true;
                         IsLoading = true;
@@ -415,6 +415,8 @@ namespace CaptivatePrime.ViewModels
                 {
                     ErrorHandling = true;
                     IsLoading = false;
+                    _isNavigating = false;
+                    DisableView = false;
                 }
             });
 
@@ -436,11 +438,10 @@ namespace CaptivatePrime.ViewModels
                     // search on success.
                     if (lo.EnrolledLO == null)
                     {
-                        Observable.Return(lo.Id).InvokeCommand(EnrollJobAid);
-                        EnrollJobAid.Subscribe(p =>
+                        EnrollJobAid.Execute(lo.Id).ObserveOn(RxApp.MainThreadScheduler).Subscribe(p =>
                         {
                             lo.EnrolledLO = p;
-                        });
+                        }, ex => { });
                     }
                     else
                     {
@@ -449,7 +450,7 @@ namespace CaptivatePrime.ViewModels
                         platfromServices.trackState1("LOPageVisited", dic);
                         JobAidNavigation(lo);
                     }
-                    if (lo.EnrolledLO.EnrolledLOInstance.LOResources[0].ModuleResource.ContentType != "OTHER")
+                    if (lo.EnrolledLO != null && lo.EnrolledLO.EnrolledLOInstance.LOResources[0].ModuleResource.ContentType != "OTHER")
                     {
                         Task.Run(() => { Observable.Return(SearchText).InvokeCommand(GetSearchResults); }, Helper.Instance.TokenSource.Token);
                     }
@@ -836,10 +837,11 @@ namespace CaptivatePrime.ViewModels
                 _navService.PushCachedModalAsync(typeof(CatalogFilterPageViewModel), "SearchCatalogFilter");
             });
 
-            // A failure in a formal search or in either job-aid command switches the page to its
-            // error state and stops the loader.
+            // A failure in a formal search, a formal load-more or either job-aid command switches
+            // the page to its error state and stops the loader.
             Observable.Merge(
                 GetSearchResults.ThrownExceptions,
+                FetchMoreData.ThrownExceptions,
                 EnrollJobAid.ThrownExceptions,
                 UnenrollJobAid.ThrownExceptions
                 )
@@ -925,6 +927,20 @@ namespace CaptivatePrime.ViewModels
                 return Observable.StartAsync(() => DataStore.Instance.getNextData<SocialSearchPostObject>(MyPostsPaginatedLO, getMyPostsKey(), Helper.Instance.TokenSource, true))
                                  .TakeUntil(Observable.Merge(new[] { _navService.CancelSubscrption }));
             });
+
+            // A failure in a social search or load-more shows the error state. A cancelled request
+            // is ignored, since a newer search has replaced it.
+            Observable.Merge(
+                GetMyPosts.ThrownExceptions,
+                FetchMoreMyPosts.ThrownExceptions
+                )
+                .Subscribe(ex =>
+                {
+                    if (ex is OperationCanceledException)
+                        return;
+                    RemoveSocialLoader = true;
+                    ErrorHandling = true;
+                });
 
             // An empty page shows the end-of-results message. Otherwise a new combined list is
             // assigned, which raises a property change for the whole collection.
@@ -1177,9 +1193,15 @@ namespace CaptivatePrime.ViewModels
             // _showFormalSearch decides the API: a formal catalogue search or a social posts
             // search.
             if (_showFormalSearch)
+            {
+                prevFormalSearch = x;
                 Task.Run(() => { Observable.Return(x).InvokeCommand(GetSearchResults); }, Helper.Instance.TokenSource.Token);
+            }
             else
+            {
+                prevSocialSearch = x;
                 Task.Run(() => { Observable.Return(x).InvokeCommand(GetMyPosts); }, Helper.Instance.TokenSource.Token);
+            }
         }
 
         /// <summary>
