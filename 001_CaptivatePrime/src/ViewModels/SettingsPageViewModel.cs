@@ -57,6 +57,7 @@ namespace CaptivatePrime.ViewModels
 												  };
 												  var dict2 = new Dictionary<string, Object>();
 												  dict2.Add("data", dict1);
+												  Observable.Return(dict2).InvokeCommand(UpdateSettings);
 											  });
 
 			// Same rule as the content picker, applied to the interface locale.
@@ -71,6 +72,7 @@ namespace CaptivatePrime.ViewModels
 												  };
 												  var dict2 = new Dictionary<string, Object>();
 												  dict2.Add("data", dict1);
+												  Observable.Return(dict2).InvokeCommand(UpdateSettings);
 											  });
 
 			// The account data is cached under the user id plus "_user"; the last two arguments
@@ -98,11 +100,11 @@ namespace CaptivatePrime.ViewModels
 										// reset the picker's selection.
 										if (ContentPickerItemSource == null)
 											ContentPickerItemSource = tempContentSource;
-										else if (!ContentPickerItemSource.SequenceEqual(tempContentSource))
+										else if (tempContentSource == null || !ContentPickerItemSource.SequenceEqual(tempContentSource))
 											ContentPickerItemSource = tempContentSource;
 										if (UIPickerItemSource == null)
 											UIPickerItemSource = tempUISource;
-										else if (!UIPickerItemSource.SequenceEqual(tempUISource))
+										else if (tempUISource == null || !UIPickerItemSource.SequenceEqual(tempUISource))
 											UIPickerItemSource = tempUISource;
                                         // User data is loaded only after account data has arrived,
                                         // because the GetUserInfo handler looks up indices in
@@ -118,8 +120,8 @@ namespace CaptivatePrime.ViewModels
                 ContentSelectedIndex = UISelectedIndex = -1;
 				// IndexOf(null) yields -1 when the user's locale is not in the account list,
 				// leaving the picker empty.
-				ContentSelectedIndex = _localAccountInfo.ContentLocales.IndexOf(_localAccountInfo.ContentLocales.Where(l => l.Locale == z.ContentLocale).FirstOrDefault());
-				UISelectedIndex = _localAccountInfo.UILocales.IndexOf(_localAccountInfo.UILocales.Where(l => l.Locale == z.UILocale).FirstOrDefault());
+				ContentSelectedIndex = _localAccountInfo.ContentLocales?.IndexOf(_localAccountInfo.ContentLocales.Where(l => l.Locale == z.ContentLocale).FirstOrDefault()) ?? -1;
+				UISelectedIndex = _localAccountInfo.UILocales?.IndexOf(_localAccountInfo.UILocales.Where(l => l.Locale == z.UILocale).FirstOrDefault()) ?? -1;
 			});
 
 			// Failures of any of the three commands only set ErrorHandling; no retry is attempted.
