@@ -144,6 +144,9 @@ namespace CaptivatePrime.ViewModels
 			Observable.Merge(GetSearchResults.ThrownExceptions)
 							 .Subscribe(ex =>
 							 {
+								 PaginatedLO = null;
+								 SearchResult.Clear();
+								 ShowSearchResult = true;
 							 });
 
 			// Returns nothing when there is no current page or no next link, so scrolling past the
