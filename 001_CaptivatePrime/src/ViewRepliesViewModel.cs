@@ -124,10 +124,11 @@ namespace CaptivatePrime
 
             GetCommentReplies.Subscribe(x =>
             {
-                // A null result or an empty first page clears the list without replacing
-                // PaginatedLO, so Next can still point to an earlier page.
+                // A null result or an empty first page clears the list and replaces
+                // PaginatedLO, so Next cannot point to an earlier page.
                 if (x == null || x.Data.IsEmpty)
                 {
+                    this.PaginatedLO = x;
                     ListItemSource.Clear();
                     ShowEmptyMessage = true;
                     return;
