@@ -73,6 +73,7 @@ namespace CaptivatePrime.Droid
             bool flag = true;
             long downloadId = _downloadManager.Enqueue(request);
             var platformService = Xamarin.Forms.DependencyService.Get<Services.IPlatformServices>();
+            ICursor cursor = null;
 
             try
             {
@@ -82,7 +83,7 @@ namespace CaptivatePrime.Droid
                     int per;
                     DownloadManager.Query query = new DownloadManager.Query();
                     query.SetFilterById(downloadId);
-                    ICursor cursor = _downloadManager.InvokeQuery(query);
+                    cursor = _downloadManager.InvokeQuery(query);
 
                     if (cursor.MoveToFirst())
                     {
@@ -121,12 +122,15 @@ namespace CaptivatePrime.Droid
                                     catch (Exception ex)
                                     {
                                         // Retry saving zip file with SharpZipLib
+                                        FileStream zipFile = null;
+                                        ICSharpCode.SharpZipLib.Zip.ZipInputStream zipInput = null;
+                                        FileStream outputFile = null;
                                         try
                                         {
                                             ICSharpCode.SharpZipLib.Zip.ZipEntry zipEntry = new ICSharpCode.SharpZipLib.Zip.ZipEntry(Path.GetFileNameWithoutExtension(filelocation));
 
-                                            FileStream zipFile = new FileStream(filelocation, FileMode.Open, FileAccess.Read);
-                                            ICSharpCode.SharpZipLib.Zip.ZipInputStream zipInput = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(zipFile);
+                                            zipFile = new FileStream(filelocation, FileMode.Open, FileAccess.Read);
+                                            zipInput = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(zipFile);
 
                                             zipEntry = zipInput.GetNextEntry();
                                             while (zipEntry != null && zipEntry.CanDecompress)
@@ -150,7 +154,7 @@ namespace CaptivatePrime.Droid
 
                                                 if (zipEntry.IsFile)
                                                 {
-                                                    FileStream outputFile = new FileStream(targetFile, FileMode.Create, FileAccess.Write);
+                                                    outputFile = new FileStream(targetFile, FileMode.Create, FileAccess.Write);
 
                                                     int size;
                                                     byte[] data = new byte[4096];
@@ -179,9 +183,18 @@ namespace CaptivatePrime.Droid
                                         }
                                         catch (Exception ex1)
                                         {
-
+                                            outputFile?.Close();
+                                            zipInput?.Close();
+                                            zipFile?.Close();
+                                            flag = false;
+                                            observer.OnError(ex1);
                                         }
                                     }
+                                }
+                                else
+                                {
+                                    flag = false;
+                                    observer.OnError(new Exception());
                                 }
 
 
@@ -200,6 +213,7 @@ namespace CaptivatePrime.Droid
             }
             catch (Exception e)
             {
+                cursor?.Close();
                 observer.OnError(e);
             }
             return Disposable.Empty;
