@@ -167,7 +167,7 @@ namespace CaptivatePrime.Droid
                         }
                         // Extraction runs only on success. CompleteHandler is invoked even on
                         // error, so callers must check e.Error themselves. The temporary zip file
-                        // stays on disk after extraction.
+                        // is deleted after extraction.
                         if (e.Error == null)
                         {
                             using (Stream zipStream = System.IO.File.Open(downloc, FileMode.Open))
@@ -175,9 +175,14 @@ namespace CaptivatePrime.Droid
                                 Helper.Instance.UnzipFromStream(location, zipStream);
                             }
                         }
+                        if (System.IO.File.Exists(downloc))
+                        {
+                            System.IO.File.Delete(downloc);
+                        }
                         // CompleteHandler is invoked with no null check, so a null handler throws
                         // here only when the zip path is used.
                         CompleteHandler.Invoke(sender, e);
+                        wc.Dispose();
                     });
 
                     Client.DownloadFileCompleted += completeDelegate;
@@ -420,10 +425,12 @@ namespace CaptivatePrime.Droid
                         if (!request.Method.Equals("GET"))
                         {
                             request.ContentLength = byteArr.Length;                            
-                            Stream stream = request.GetRequestStream();
-                            stream.Write(byteArr, 0, byteArr.Length);
-                            stream.Flush();
-                            stream.Close();
+                            using (Stream stream = request.GetRequestStream())
+                            {
+                                stream.Write(byteArr, 0, byteArr.Length);
+                                stream.Flush();
+                                stream.Close();
+                            }
                         }
 
                         try
@@ -689,9 +696,9 @@ namespace CaptivatePrime.Droid
                         {
 
                             // A .nomedia file keeps the media scanner from indexing course media
-                            // into the gallery. The stream returned by File.Create is not disposed
-                            // here.
-                            System.IO.File.Create(noMediaFilePath);
+                            // into the gallery. The stream returned by File.Create is disposed
+                            // right away.
+                            System.IO.File.Create(noMediaFilePath).Dispose();
                             System.IO.File.SetAttributes(noMediaFilePath, FileAttributes.Hidden);
                         }
                     }
@@ -829,13 +836,17 @@ namespace CaptivatePrime.Droid
             {
                 // GetValues throws when the header is missing, and the catch then keeps the
                 // fallback path.
-                var urls = (await new HttpClient(handler).GetAsync((url)))?.Headers?.GetValues("Location");
+                using (var client = new HttpClient(handler))
+                using (var response = await client.GetAsync((url)))
+                {
+                var urls = response?.Headers?.GetValues("Location");
 
                 if (urls != null && urls.Count() != 0)
                 {
                     playerpath = urls.ElementAt(0);
                     Helper.Instance.ParseAndSetContentServer(playerpath);
                     playerpath += "&";
+                }
                 }
             }
             catch (System.Exception e)
