@@ -503,7 +503,7 @@ namespace CaptivatePrime.Droid
             {
                 //try upvote
                 //if already down voted, we need to down vote it first 
-                if (post.MyVoteStatus != null)
+                if (post.MyVoteStatus != null && post.MyVoteStatus.Equals(DOWNVOTE))
                 {
                     await OnDownvoteClick(view, post);
                 }
@@ -607,7 +607,7 @@ namespace CaptivatePrime.Droid
             if (string.IsNullOrEmpty(post.MyVoteStatus) || (post.MyVoteStatus != null && post.MyVoteStatus.Equals(UPVOTE)))
             {
                 //if already up voted, we need to undo it first 
-                if (post.MyVoteStatus != null)
+                if (post.MyVoteStatus != null && post.MyVoteStatus.Equals(UPVOTE))
                 {
                     await OnUpvoteClick(view, post);
                 }
@@ -1141,9 +1141,9 @@ namespace CaptivatePrime.Droid
                 mediaMetadataRetriever?.Dispose();
             }
 
-            if (Instance.TotalMemory > 2)
+            if (Instance.TotalMemory > 2 && imageBitmap != null)
             {
-                // If GetFrameAtTime returned null, this Put throws, because LruCache rejects null
+                // A null frame from GetFrameAtTime is not put, because LruCache rejects null
                 // values.
                 Instance.ImageBitmapCache.Put(videoPath, imageBitmap);
             }
