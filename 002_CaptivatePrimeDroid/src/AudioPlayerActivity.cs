@@ -42,13 +42,16 @@ namespace CaptivatePrime.Droid
 
             mediaPlayer.SetMediaController(mediaController);
 
-            // Each tap shows the exit button and schedules its own hide after three seconds, so
-            // rapid taps stack timers and the earliest one can hide the button early.
+            // Each tap shows the exit button and schedules its own hide after three seconds; only
+            // the timer from the latest tap hides the button.
+            int taps = 0;
             mediaPlayer.Click += (sender, ev) =>
             {
                 exitFullScreen.Visibility = ViewStates.Visible;
+                int tap = ++taps;
                 Xamarin.Forms.Device.StartTimer(TimeSpan.FromSeconds(3), () => {
-                    exitFullScreen.Visibility = ViewStates.Gone;
+                    if (tap == taps)
+                        exitFullScreen.Visibility = ViewStates.Gone;
                     // Returning false makes the timer fire only once.
                     return false;
                 });
