@@ -181,6 +181,10 @@ namespace CaptivatePrime.Droid
                         UpdateCapturedMediaFile(AndroidUtils.CAPTURED_IMAGE, capturedFile);
                     }
                 }
+                else
+                {
+                    UpdateCapturedMediaFile(null, null);
+                }
             }
             else if (requestCode == 1 && resultCode == Result.Ok)
             {
@@ -228,6 +232,10 @@ namespace CaptivatePrime.Droid
                             UpdateCapturedMediaFile(null, null);
                         }
                     }
+                }
+                else
+                {
+                    UpdateCapturedMediaFile(null, null);
                 }
             }
             else if (resultCode == Result.Canceled)
