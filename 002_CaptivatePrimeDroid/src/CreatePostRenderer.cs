@@ -297,6 +297,9 @@ namespace CaptivatePrime.Droid
             }
             catch (System.Exception ex)
             {
+                System.Diagnostics.Debug.WriteLine(ex);
+                AndroidUtils.DisplayToast(Strings.NetworkError);
+                _navService.PopModalAsync();
 
             }
         }
@@ -304,6 +307,10 @@ namespace CaptivatePrime.Droid
         protected override void OnLayout(bool changed, int l, int t, int r, int b)
         {
             base.OnLayout(changed, l, t, r, b);
+            if (view == null)
+            {
+                return;
+            }
             // The inflated view is not laid out by Xamarin.Forms, so it is measured and placed to
             // fill this renderer's full bounds. For example, with l=0 and r=1080 it gets an exact
             // width of 1080.
@@ -405,10 +412,14 @@ namespace CaptivatePrime.Droid
             {
                 editPostFile = post.Resource.Data;
                 // The file name is cut from SourceUrl between the last '/' and the last '?'. For
-                // example, ".../abc/report.pdf?x=1" gives "report.pdf". The URL must contain a '?'
-                // after the last '/', or Substring gets a negative length and throws.
+                // example, ".../abc/report.pdf?x=1" gives "report.pdf". Without a '?' after the
+                // last '/', the name runs to the end of the URL.
                 int firstIndexOfSlash = post.Resource.SourceUrl.LastIndexOf('/');
                 int secondIndexOfSlash = post.Resource.SourceUrl.LastIndexOf('?');
+                if (secondIndexOfSlash <= firstIndexOfSlash)
+                {
+                    secondIndexOfSlash = post.Resource.SourceUrl.Length;
+                }
                 var filename = post.Resource.SourceUrl.Substring(firstIndexOfSlash + 1,
                     secondIndexOfSlash - firstIndexOfSlash - 1);
                 fileName.Text = filename;
@@ -515,16 +526,19 @@ namespace CaptivatePrime.Droid
                     return false;
                 });
 
-                // This handler is added on every tap, so repeated taps stack several Completion
-                // handlers on the same video view.
-                cameraVideo.Completion += (a, b) =>
-                {
-                    cameraControl.Visibility = ViewStates.Visible;
-                    cameraControl.SetImageResource(Resource.Drawable.play);
-                    this.cameraControlShouldHide = false;
-                    posttype = "Video";
-                };
+                // The handler is detached before it is attached, so repeated taps keep a single
+                // Completion handler on the video view.
+                cameraVideo.Completion -= CameraVideo_Completion;
+                cameraVideo.Completion += CameraVideo_Completion;
             }
+        }
+
+        private void CameraVideo_Completion(object sender, EventArgs e)
+        {
+            cameraControl.Visibility = ViewStates.Visible;
+            cameraControl.SetImageResource(Resource.Drawable.play);
+            this.cameraControlShouldHide = false;
+            posttype = "Video";
         }
 
         private void UploadCancelClick(object sender, EventArgs e)
@@ -824,6 +838,10 @@ namespace CaptivatePrime.Droid
             }
             catch (System.Exception ex)
             {
+                System.Diagnostics.Debug.WriteLine(ex);
+                fileUploadLayout.Visibility = ViewStates.Gone;
+                AndroidUtils.DisplayToast(Strings.NetworkError);
+                DisposeAttachedObjects();
             }
         }
 
@@ -861,6 +879,7 @@ namespace CaptivatePrime.Droid
                     {
                         AndroidUtils.DisplayToast(Strings.NetworkError);
                     }
+                    Helper.Instance.RemoveKeyFromStore(AndroidUtils.CAPTURED_IMAGE);
                     ToggleMenuOption(MenuItems.Text);
                     return;
                 }
@@ -901,6 +920,7 @@ namespace CaptivatePrime.Droid
                     {
                         AndroidUtils.DisplayToast(Strings.NetworkError);
                     }
+                    Helper.Instance.RemoveKeyFromStore(AndroidUtils.CAPTURED_VIDEO);
                     ToggleMenuOption(MenuItems.Text);
                     return;
                 }
@@ -1559,6 +1579,7 @@ namespace CaptivatePrime.Droid
             }
             catch (System.Exception ex)
             {
+                fileUploadLayout.Visibility = ViewStates.Gone;
                 this.EnableMenuOptions();
                 return null;
             }
