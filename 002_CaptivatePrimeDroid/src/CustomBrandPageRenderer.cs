@@ -60,7 +60,7 @@ namespace CaptivatePrime.Droid
         {
             base.OnElementChanged(e);
 
-            pagename = e.NewElement.ToString();
+            pagename = e.NewElement?.ToString() ?? "";
 
             MainActivity activity = this.Context as MainActivity;
             // Falls back to the static activity when the renderer context is not the main
@@ -125,8 +125,8 @@ namespace CaptivatePrime.Droid
         }
 
         /// <summary>
-        /// Only SetActionBar is unsubscribed; the announcement subscriptions stay registered
-        /// against this renderer.
+        /// SetActionBar and the announcement subscriptions are all unsubscribed from this
+        /// renderer.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -136,6 +136,8 @@ namespace CaptivatePrime.Droid
                 // it continues after the base dispose runs.
                 SetCustomActionBar();
                 MessagingCenter.Unsubscribe<string>(this, "SetActionBar");
+                MessagingCenter.Unsubscribe<string>(this, "ShowAnnOnHeader");
+                MessagingCenter.Unsubscribe<string>(this, "HideAnnFromHeader");
             }
             catch (Exception ex)
             {
@@ -196,8 +198,14 @@ namespace CaptivatePrime.Droid
             {
                 if (DependencyService.Get<IPlatformServices>()?.CheckNetworkConnection() ?? false)
                 {
-                    accountInfo = await DataStore.Instance.GetObjectAndUpdate<AccountInfo>("accountInfo", () => FetchFunctions.GetAccountInfo(), false);
-                    await DataStore.Instance.FlushObject<AccountInfo>("accountInfo", accountInfo);
+                    try
+                    {
+                        accountInfo = await DataStore.Instance.GetObjectAndUpdate<AccountInfo>("accountInfo", () => FetchFunctions.GetAccountInfo(), false);
+                        await DataStore.Instance.FlushObject<AccountInfo>("accountInfo", accountInfo);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
 
