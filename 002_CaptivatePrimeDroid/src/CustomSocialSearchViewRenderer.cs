@@ -202,7 +202,7 @@ namespace CaptivatePrime.Droid
             {
                 if (posts[i].Parent != null)
                 {
-                    if (i == 0)
+                    if (arrangedPosts.Count == 0)
                     {
                         var tmpboardheader = new Post();
                         tmpboardheader.Parent = posts[i].Parent;
@@ -215,10 +215,10 @@ namespace CaptivatePrime.Droid
                         // A board change closes the previous run with its footer, then opens the
                         // new run with its header. For example, boards A, A, B give: header A, A,
                         // A, footer A, header B, B, footer B.
-                        if (posts[i].Parent.Id != posts[i - 1].Parent.Id)
+                        if (posts[i].Parent.Id != arrangedPosts[arrangedPosts.Count - 1].Parent.Id)
                         {
                             var tmpboardheader = new Post();
-                            tmpboardheader.Parent = posts[i - 1].Parent;
+                            tmpboardheader.Parent = arrangedPosts[arrangedPosts.Count - 1].Parent;
                             tmpboardheader.Text = BOARD_FOOTER;
                             arrangedPosts.Add(tmpboardheader);
 
@@ -236,12 +236,12 @@ namespace CaptivatePrime.Droid
                 }
             }
 
-            // Closes the last run. The footer takes the Parent of the last input post.
+            // Closes the last run. The footer takes the Parent of the last arranged post.
             if (arrangedPosts.Count > 0)
             {
                 var tmpboardheader = new Post();
                 tmpboardheader.Text = BOARD_FOOTER;
-                tmpboardheader.Parent = posts[i - 1].Parent;
+                tmpboardheader.Parent = arrangedPosts[arrangedPosts.Count - 1].Parent;
                 arrangedPosts.Add(tmpboardheader);
             }
         }
@@ -255,7 +255,7 @@ namespace CaptivatePrime.Droid
 		{
             private readonly ListView super;
 
-            public new IntPtr Handle { get; private set; }
+            public new IntPtr Handle { get { return base.Handle; } private set { } }
 
             public BoardsScrollListener() { }
 
@@ -268,7 +268,7 @@ namespace CaptivatePrime.Droid
                 this.super = super;
             }
 
-            public new void Dispose() { }
+            public new void Dispose() { base.Dispose(); }
 
             public void OnScroll(AbsListView view, int firstVisibleItem, int visibleItemCount, int totalItemCount)
             {
