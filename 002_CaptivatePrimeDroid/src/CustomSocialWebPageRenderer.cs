@@ -132,10 +132,11 @@ namespace CaptivatePrime.Droid
         /// </summary>
         protected override async void Dispose(bool disposing)
         {
+            MainActivity context = this.Context as MainActivity;
+            SocialWebContentPage socialPage = this.Element as SocialWebContentPage;
+            base.Dispose(disposing);
             try
             {
-                MainActivity context = this.Context as MainActivity;
-
                 if (context == null)
                 {
                     context = MainActivity.sContext as MainActivity;
@@ -155,7 +156,7 @@ namespace CaptivatePrime.Droid
                     return;
                 }
 
-                AccountInfo accountInfo = (this.Element as SocialWebContentPage).accountInfo;
+                AccountInfo accountInfo = socialPage.accountInfo;
                 if (accountInfo == null)
                 {
                     accountInfo = Helper.Instance.getStoredAccountInfo();
@@ -172,6 +173,11 @@ namespace CaptivatePrime.Droid
                         accountInfo = await Utils.DataStore.Instance.GetObjectAndUpdate<Model.AccountInfo>("accountInfo", FetchFunctions.GetAccountInfo);
                         await DataStore.Instance.FlushObject<AccountInfo>("accountInfo", accountInfo);
                     }
+                }
+
+                if (context.IsFinishing || context.IsDestroyed)
+                {
+                    return;
                 }
 
                 // Switches back to the standard layout before looking up title and logo, because
@@ -196,12 +202,20 @@ namespace CaptivatePrime.Droid
                         title.Text = accountInfo.Name;
                         title.SetTextColor(SetTitleColor(accountInfo.ThemeData));
                         Bitmap bitmap = await AndroidUtils.GetImageBitmap(accountInfo.LogoUrl, true);
+                        if (context.IsFinishing || context.IsDestroyed)
+                        {
+                            return;
+                        }
                         logo.SetImageBitmap(bitmap);
                     }
                     else if (accountInfo.LogoStyling == LogoStylingType.LOGO_ONLY)
                     {
                         title.Visibility = ViewStates.Gone;
                         Bitmap bitmap = await AndroidUtils.GetImageBitmap(accountInfo.LogoUrl, true);
+                        if (context.IsFinishing || context.IsDestroyed)
+                        {
+                            return;
+                        }
                         logo.SetImageBitmap(bitmap);
                     }
                     else if (accountInfo.LogoStyling == LogoStylingType.NAME_ONLY)
@@ -248,8 +262,6 @@ namespace CaptivatePrime.Droid
             {
 
             }
-            // Runs after awaits, so it may execute later than the caller of Dispose expects.
-            base.Dispose(disposing);
         }
 
         protected override void OnVisibilityChanged(Android.Views.View changedView, [Android.Runtime.GeneratedEnum] ViewStates visibility)
