@@ -585,16 +585,17 @@ namespace CaptivatePrime.Droid
                             if (await DependencyService.Get<IPlatformServices>().ShowAlertWithReturnStatus(Strings.RedirectUrlAlertTitle, Strings.RedirectUrlAlertMessage, Strings.Yes, Strings.No))
                             {
                                 var actualRedirectUrl = request.Url.ToString().Split("&redirectURL=")[1];
-                                DependencyService.Get<IPlatformServices>().OpenUrl(request.Url.ToString());
+                                DependencyService.Get<IPlatformServices>().OpenUrl(actualRedirectUrl);
                             }
                         });
 					});
+                    return true;
                 }
 
                 if (Authorize.Instance.isAuthorized() && pageLoaded && !request.Url.ToString().StartsWith("file://"))
                 {
                     DependencyService.Get<IPlatformServices>().OpenUrl(request.Url.ToString());
-                    return false;
+                    return true;
                 }
                 else
                 {
@@ -805,6 +806,7 @@ namespace CaptivatePrime.Droid
                         catch (Exception ex)
                         {
                             //unable to save to disk...
+                            return new WebResourceResponse("application/json", "UTF-8", new MemoryStream(Encoding.UTF8.GetBytes(body)));
                         }
 
                         var dataFilename = fileName;
