@@ -48,8 +48,7 @@ namespace CaptivatePrime.Droid
         }
 
         /// <summary>
-        /// The completer is set right away with success, so WorkManager treats the work as done
-        /// before the upload task finishes; the later Set calls from the task then have no effect.
+        /// The completer is set by the upload task once it finishes, with success or failure.
         /// </summary>
         public Java.Lang.Object AttachCompleter(CallbackToFutureAdapter.Completer p0)
         {
@@ -68,13 +67,16 @@ namespace CaptivatePrime.Droid
                 }
                 catch (Exception)
                 {
+                    // A failed pass ends at once, so that the next one is not dropped, and deep
+                    // links are re-enabled all the same.
                     success = false;
+                    DependencyService.Get<IPlatformServices>().EnableDeepLink();
                     return p0.Set(ListenableWorker.Result.InvokeFailure());
                 }
 
             });
 
-            return p0.Set(ListenableWorker.Result.InvokeSuccess());
+            return new Java.Lang.String("DataSyncService");
         }
 
         public override void OnStopped()
@@ -89,7 +91,7 @@ namespace CaptivatePrime.Droid
 
         /// <summary>
         /// Each queued tuple is (url, file path of the body, content type, HTTP method). Returns 0
-        /// in every case.
+        /// when the pass completes; a failure is thrown to the caller.
         /// </summary>
         public async Task<int> DelayActionAsync(int delay)
         {
@@ -134,11 +136,12 @@ namespace CaptivatePrime.Droid
                             httpWebRequest.AllowWriteStreamBuffering = false;
 
 
-                            Stream requestStream = httpWebRequest.GetRequestStream();
-
-                            requestStream.Write(data, 0, data.Length);
-                            requestStream.Flush();
-                            requestStream.Close();
+                            using (Stream requestStream = httpWebRequest.GetRequestStream())
+                            {
+                                requestStream.Write(data, 0, data.Length);
+                                requestStream.Flush();
+                                requestStream.Close();
+                            }
                         }
 
                         try
@@ -147,9 +150,9 @@ namespace CaptivatePrime.Droid
                             {
                                 String responseString = "";
 
-                                // Throws if the server sends no or an unknown charset; the inner
-                                // catch then drops the response but the file is still deleted.
-                                Encoding encoding = Encoding.GetEncoding(response.CharacterSet);
+                                // Falls back to UTF-8 if the server sends no charset; an unknown
+                                // charset still throws.
+                                Encoding encoding = string.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet);
                                 using (Stream streamResponse = response.GetResponseStream())
                                 using (StreamReader streamReader = new StreamReader(streamResponse, encoding))
                                 {
@@ -170,15 +173,15 @@ namespace CaptivatePrime.Droid
                                 }
                             }
                         }
-                        catch (Exception e)
+                        catch (WebException e) when (e.Response != null)
                         {
-
+                            // The server answered and refused the record, which it would refuse
+                            // again: it is dropped. Without an answer the failure is thrown.
                         }
 
 
 
-                        // The file is removed whether or not the request succeeded, so a failed
-                        // upload is not retried.
+                        // The file is removed once the server has answered.
                         File.Delete(resourcePath);
                     }
 
@@ -189,7 +192,7 @@ namespace CaptivatePrime.Droid
             }
             catch (Exception e)
             {
-
+                throw;
             }
 
 
