@@ -305,7 +305,9 @@ namespace CaptivatePrime.Droid
                     return;
                 }
 
-                // Submit stays disabled until this upload returns a non-null result.
+                // Submit stays disabled until this upload returns a non-null result. A fresh token
+                // source lets a cancel of this upload be told apart from an earlier one.
+                Helper.Instance.RefreshUploadCancellationTokenSource();
                 AWSPostData = await UploadFileToS3(mediaFile.Name, mediaFile.Path);
 
                 if (AWSPostData == null)
@@ -324,7 +326,15 @@ namespace CaptivatePrime.Droid
                         AndroidUtils.DisplayToast(Strings.NetworkError);
                     }
 
+                    Helper.Instance.RemoveKeyFromStore(AndroidUtils.CAPTURED_IMAGE);
                     DisposeAttachedObjects();
+                    return;
+                }
+
+                if (mediaFile == null)
+                {
+                    AWSPostData = null;
+                    Helper.Instance.RemoveKeyFromStore(AndroidUtils.CAPTURED_IMAGE);
                     return;
                 }
 
@@ -337,7 +347,7 @@ namespace CaptivatePrime.Droid
                                                     .Retry(3, 200)
                                                     .Into(cameraImage);
 
-                // The key is removed only after success, so a later CaptureMedia does not pick up
+                // The key is removed after success as well, so a later CaptureMedia does not pick up
                 // the same photo again.
                 Helper.Instance.RemoveKeyFromStore(AndroidUtils.CAPTURED_IMAGE);
                 ToggleSubmitButton();
@@ -496,6 +506,8 @@ namespace CaptivatePrime.Droid
             }
             catch (Exception)
             {
+                AndroidUtils.DisplayToast(Strings.NetworkError);
+                DisposeAttachedObjects();
             }
         }
 
