@@ -72,14 +72,17 @@ namespace CaptivatePrime.Droid
                     // The case-insensitive prefix test matches both http and https addresses.
                     if (imagePath.StartsWith("http", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // GetImageBitmap returns a task. The first Result waits for the
-                        // long-running StartNew task and the second waits for the bitmap itself,
-                        // so the calling thread waits until the download finishes.
-                        Bitmap imageBitmap = Task.Factory.StartNew(() => AndroidUtils.GetImageBitmap(imagePath, false), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).Result.Result;
-
-                        Device.BeginInvokeOnMainThread(() =>
+                        // GetImageBitmap returns a task. It is awaited on a background thread and
+                        // the bitmap is set on the main thread once it arrives, so the calling
+                        // thread does not wait for the download.
+                        Task.Run(async () =>
                         {
-                            image.SetImageBitmap(imageBitmap);
+                            Bitmap imageBitmap = await AndroidUtils.GetImageBitmap(imagePath, false);
+
+                            Device.BeginInvokeOnMainThread(() =>
+                            {
+                                image.SetImageBitmap(imageBitmap);
+                            });
                         });
                           
                     }
