@@ -35,6 +35,8 @@ namespace CaptivatePrime.Droid
         protected override void OnLayout(bool changed, int l, int t, int r, int b)
         {
             base.OnLayout(changed, l, t, r, b);
+            if (view == null)
+                return;
             int msw = MeasureSpec.MakeMeasureSpec(r - l, MeasureSpecMode.Exactly);
             int msh = MeasureSpec.MakeMeasureSpec(b - t, MeasureSpecMode.Exactly);
 
@@ -86,8 +88,9 @@ namespace CaptivatePrime.Droid
                     videoItem.SetOnErrorListener(new MyOnErrorListener());
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Android.Util.Log.Error("FullScreenVideoRenderer", ex.ToString());
             }
         }
 

@@ -27,6 +27,12 @@ namespace Android.Util
             Console.Error.WriteLine("D/" + tag + ": " + msg);
             return 0;
         }
+
+        public static int Error(string tag, string msg)
+        {
+            Console.Error.WriteLine("E/" + tag + ": " + msg);
+            return 0;
+        }
     }
 
     /// <summary>Keeps up to MaxSize entries (by SizeOf), dropping the least recently used.</summary>
