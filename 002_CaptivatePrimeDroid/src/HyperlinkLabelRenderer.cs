@@ -34,10 +34,7 @@ namespace CaptivatePrime.Droid
                 var element = (HyperlinkLabel)Element;
                 if (element == null)
                 {
-                    if (Element.Text == null || Element.Text.Equals(""))
-                    {
-                        return;
-                    }
+                    return;
                 }
                 TextView view = Control;
                 view.SetTextColor(element.TextColor.ToAndroid());
@@ -166,7 +163,10 @@ namespace CaptivatePrime.Droid
                 options.InPurgeable = true;
                 options.InInputShareable = true;
                 // The image is downloaded synchronously on whatever thread parses the HTML.
-                drawable = new Android.Graphics.Drawables.BitmapDrawable(BitmapFactory.DecodeStream(new Java.Net.URL(source).OpenStream(), null, options));
+                using (var stream = new Java.Net.URL(source).OpenStream())
+                {
+                    drawable = new Android.Graphics.Drawables.BitmapDrawable(BitmapFactory.DecodeStream(stream, null, options));
+                }
             }
             catch (Exception e)
             {
@@ -198,11 +198,11 @@ namespace CaptivatePrime.Droid
         IPlatformServices platfromServices = DependencyService.Get<IPlatformServices>();
         private static CustomLinkMovementMethod linkMovementMethod = new CustomLinkMovementMethod();
         /// <summary>
-        /// Returns the one shared instance and keeps the last context passed in.
+        /// Returns the one shared instance and keeps the application context of the last context passed in.
         /// </summary>
         public static IMovementMethod getInstance(Context c)
         {
-            movementContext = c;
+            movementContext = c?.ApplicationContext;
             return linkMovementMethod;
         }
         /// <summary>
@@ -212,9 +212,10 @@ namespace CaptivatePrime.Droid
         public override bool OnTouchEvent(TextView widget, ISpannable buffer, MotionEvent e)
         {
             var action = e.Action;
-            // Reads the text of the last label set, not of the touched widget, so with several
-            // labels the link can come from another one.
-            string htmlContent = HyperlinkLabelRenderer.htmlContent;
+            // Reads the text of the label that owns the touched widget; the shared text of the
+            // last label set is used only when no owning renderer is found.
+            var renderer = widget.Parent as HyperlinkLabelRenderer;
+            string htmlContent = renderer != null ? (renderer.Element?.Text ?? string.Empty) : HyperlinkLabelRenderer.htmlContent;
             if ((action == MotionEventActions.Move) && platfromServices.StripHTMLAndCheckVisible(htmlContent))
             {
                 String url = FindFirstHref(htmlContent);
