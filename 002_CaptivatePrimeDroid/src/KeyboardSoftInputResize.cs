@@ -20,14 +20,20 @@ namespace CaptivatePrime.Droid
 		private FrameLayout.LayoutParams frameLayoutParams;
 		private FrameLayout.LayoutParams absoluteParams;
 		private Int32 defaultHeight;
+		private static KeyboardSoftInputResize current;
 
 		/// <summary>
-		/// The instance stays alive only through its GlobalLayout handler; with resize false it
-		/// resets the height and detaches at once.
+		/// Each call detaches the handler of the previous instance; with resize false the new
+		/// instance resets the height and detaches at once.
 		/// </summary>
 		public static void ResizeLayout(Activity activity, bool resize)
 		{
-			new KeyboardSoftInputResize(activity,resize);
+			if (current != null && current.mChildOfContent.ViewTreeObserver.IsAlive)
+			{
+				current.mChildOfContent.ViewTreeObserver.GlobalLayout -= current.ResizeChildOfContent;
+			}
+			var instance = new KeyboardSoftInputResize(activity,resize);
+			current = resize ? instance : null;
 		}
 
 		private KeyboardSoftInputResize(Activity activity, bool resize)

@@ -437,6 +437,9 @@ namespace Android.Views
 
     public class ViewTreeObserver : Java.Lang.Object
     {
+        /// <summary>Each view keeps one observer for its life, so none is ever replaced.</summary>
+        public bool IsAlive { get; } = true;
+
         public event EventHandler GlobalLayout;
 
         /// <summary>Tells the listeners that a layout pass ended.</summary>
