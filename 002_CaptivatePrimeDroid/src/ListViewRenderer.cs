@@ -13,10 +13,9 @@ namespace CaptivatePrime.Droid
 
         }
         /// <summary>
-        /// The context is not passed to the base constructor, so the parameterless base constructor
-        /// runs.
+        /// The context is passed to the base constructor.
         /// </summary>
-        public ListViewRenderer(Context context)
+        public ListViewRenderer(Context context) : base(context)
         {
             
         }
