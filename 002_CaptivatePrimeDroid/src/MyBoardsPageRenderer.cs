@@ -259,6 +259,10 @@ namespace CaptivatePrime.Droid
                 listitemSource.AddRange(viewModel.MyPostsItemSource);
                 await Helper.Instance.GetIframelyForPosts(listitemSource);
                 await Helper.Instance.GetVideosFromVideoID(listitemSource);
+                if (myboards.Enabled)
+                {
+                    return;
+                }
                 ArragePosts(listitemSource);
                 // Ten or fewer source posts is treated as a first page and replaces the adapter
                 // contents; more than that is treated as a page appended after a scroll fetch. The
@@ -324,6 +328,10 @@ namespace CaptivatePrime.Droid
                 listitemSource.AddRange(viewModel.AllPostsItemSource);
                 await Helper.Instance.GetIframelyForPosts(listitemSource);
                 await Helper.Instance.GetVideosFromVideoID(listitemSource);
+                if (allboards.Enabled)
+                {
+                    return;
+                }
                 ArragePosts(listitemSource);
                 if (listitemSource.Count <= 10)
                 {
@@ -571,8 +579,14 @@ namespace CaptivatePrime.Droid
                 // default colours and icons.
                 if (DependencyService.Get<IPlatformServices>()?.CheckNetworkConnection() ?? false)
                 {
-                    result = await DataStore.Instance.GetObjectAndUpdate<AccountInfo>("accountInfo", FetchFunctions.GetAccountInfo, false);
-                    await DataStore.Instance.FlushObject("accountInfo", result);
+                    try
+                    {
+                        result = await DataStore.Instance.GetObjectAndUpdate<AccountInfo>("accountInfo", FetchFunctions.GetAccountInfo, false);
+                        await DataStore.Instance.FlushObject("accountInfo", result);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
 
@@ -590,15 +604,27 @@ namespace CaptivatePrime.Droid
                 {
                     titleTextView.Text = result.Name;
                     titleTextView.SetTextColor(SetTitleColor(result.ThemeData));
-                    var bm2 = await AndroidUtils.GetImageBitmap(result.LogoUrl, true);
-                    logo.SetImageBitmap(bm2);
+                    try
+                    {
+                        var bm2 = await AndroidUtils.GetImageBitmap(result.LogoUrl, true);
+                        logo.SetImageBitmap(bm2);
+                    }
+                    catch (Exception)
+                    {
+                    }
 
                 }
                 else if (result.LogoStyling.Equals(LogoStylingType.LOGO_ONLY))
                 {
                     titleTextView.Visibility = ViewStates.Gone;
-                    var bm2 = await AndroidUtils.GetImageBitmap(result.LogoUrl, true);
-                    logo.SetImageBitmap(bm2);
+                    try
+                    {
+                        var bm2 = await AndroidUtils.GetImageBitmap(result.LogoUrl, true);
+                        logo.SetImageBitmap(bm2);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
                 else if (result.LogoStyling.Equals(LogoStylingType.NAME_ONLY))
                 {
