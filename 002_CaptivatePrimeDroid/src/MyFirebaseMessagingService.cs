@@ -27,7 +27,10 @@ namespace CaptivatePrime.Droid
         {
         
 
-            string payload = message.Data["message"];
+            if (!message.Data.TryGetValue("message", out string payload))
+            {
+                return;
+            }
 
             string notificationMessage = Parse(payload);
 
