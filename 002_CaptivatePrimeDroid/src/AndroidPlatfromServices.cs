@@ -99,12 +99,14 @@ namespace CaptivatePrime.Droid
         private void OnNetworkStatusChanged(object sender, EventArgs e)
         {
             // Read the cached value before CheckNetworkConnection overwrites it. The event fires
-            // only when the state actually flips, not on every broadcast.
+            // when the state flips, and on every broadcast that ends connected: the check comes
+            // five seconds after the broadcast, off the main thread, so a shorter loss or another
+            // caller's check may hide the flip.
             var wasConnected = IsConnected;
 
             var isConnected = CheckNetworkConnection();
 
-            if (wasConnected != isConnected && NetworkStatusChanged != null)
+            if ((wasConnected != isConnected || isConnected) && NetworkStatusChanged != null)
             {
                 NetworkStatusChanged(this, EventArgs.Empty);
             }

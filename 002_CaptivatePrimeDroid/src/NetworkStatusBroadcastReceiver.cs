@@ -18,16 +18,20 @@ namespace CaptivatePrime.Droid
         public override void OnReceive(Context context, Intent intent)
         {
 
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
             // Sleep added to compensate for the delay in detecting internet connectivity after Android callback
             Thread.Sleep(5000);
 
             // Raise event if anyone's listening
-            if (ConnectionStatusChanged != null)
+            var handler = ConnectionStatusChanged;
+            if (handler != null)
             {
-                // Raised on the broadcast thread after the five second wait, so handlers that
+                // Raised on a thread-pool thread after the five second wait, so handlers that
                 // touch UI must marshal to the main thread.
-                ConnectionStatusChanged(this, EventArgs.Empty);
+                handler(this, EventArgs.Empty);
             }
+            });
         }
     }
 }
