@@ -588,6 +588,10 @@ public class PostCreationHelper
                     catch(Exception ex)
                     {
                         Debug.WriteLine(ex.StackTrace);
+                        Device.BeginInvokeOnMainThread(() =>
+                        {
+                            spinner.Visibility = ViewStates.Gone;
+                        });
                     }
                 });
             }
@@ -851,11 +855,9 @@ public class PostCreationHelper
                 relativeLt.Click += (a, b) =>
                 {
                     // Once the submitted label is showing, the options are locked. The tap is
-                    // undone rather than ignored, because a RadioButton's own click has already
-                    // toggled its state.
+                    // ignored, because a tap on the row does not toggle the button's state.
                     if (submitted.Visibility == ViewStates.Visible)
                     {
-                        radiobtn.Checked = false;
                         return;
                     }
                     // The buttons sit in separate row layouts instead of a RadioGroup, so
