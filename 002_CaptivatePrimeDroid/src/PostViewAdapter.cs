@@ -123,11 +123,15 @@ namespace CaptivatePrime.Droid
                 }
                 else
                 {
-                    // With no text and no creator, view keeps convertView, which may be null when
-                    // UpdateVoting and ViewPostComments run.
+                    // With no text and no creator, an empty view is returned and the vote and
+                    // comment controls are skipped.
                     if(post.Text != null || post.CreatedBy != null)
                     {
                         view = PostCreationHelper.CreateTextPost(null, this.context1, parent, post, position, AndroidUtils.POST);
+                    }
+                    else
+                    {
+                        return new View(this.context1);
                     }
                 }
             }
