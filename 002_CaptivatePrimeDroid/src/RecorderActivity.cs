@@ -178,6 +178,12 @@ namespace CaptivatePrime.Droid
             }
         }
 
+        private void AbandonRecording()
+        {
+            NotifyNoDataSelected();
+            Finish();
+        }
+
         private void RecorderCloseClick(object sender, EventArgs e)
         {
             NotifyNoDataSelected();
@@ -261,6 +267,7 @@ namespace CaptivatePrime.Droid
                 }
                 catch (Exception ex)
                 {
+                    AbandonRecording();
                 }
             }
             else if (currentState == RecorderStates.Recording)
@@ -287,9 +294,11 @@ namespace CaptivatePrime.Droid
                 }
                 catch (Java.Lang.Exception ex)
                 {
+                    AbandonRecording();
                 }
                 catch (Exception ex)
                 {
+                    AbandonRecording();
                 }
             }
             else if (currentState == RecorderStates.Recorded)
@@ -313,6 +322,9 @@ namespace CaptivatePrime.Droid
                 }
                 catch (Exception ex)
                 {
+                    timer.Stop();
+                    recorderControl.SetImageResource(Resource.Drawable.ic_play);
+                    recorderLabel.Text = Strings.RecorderPlay;
                 }
             }
         }
@@ -343,7 +355,7 @@ namespace CaptivatePrime.Droid
                     recordingLength++;
                     recorderTimer.Text = TimeSpan.FromSeconds(recordingLength).ToString(@"hh\:mm\:ss");
                 }
-                else if (currentState == RecorderStates.Recorded)
+                else if (currentState == RecorderStates.Recorded && mediaPlayer != null)
                 {
                     string currntRecordTimeTxt = "";
                     // CurrentPosition is in milliseconds while recordingLength is in seconds.
