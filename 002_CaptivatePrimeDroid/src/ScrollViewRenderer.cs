@@ -12,10 +12,9 @@ namespace CaptivatePrime.Droid
 
         }
         /// <summary>
-        /// The context is not passed to the base constructor, so the parameterless base constructor
-        /// runs.
+        /// The context is passed to the base constructor.
         /// </summary>
-        public ScrollViewRenderer(Context context) 
+        public ScrollViewRenderer(Context context) : base(context)
         {
             
         }

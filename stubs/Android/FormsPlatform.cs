@@ -250,6 +250,10 @@ namespace Xamarin.Forms.Platform.Android
         public ScrollViewRenderer()
         {
         }
+
+        public ScrollViewRenderer(Context context) : base(context)
+        {
+        }
     }
 
     public class ProgressBarRenderer : ViewRenderer<ProgressBar, global::Android.Widget.ProgressBar>
