@@ -138,7 +138,8 @@ namespace CaptivatePrime.Droid
             }
             catch (Exception exception)
             {
-
+                System.Diagnostics.Debug.WriteLine(exception);
+                return;
             }
 
             // These lookups run after the try block, so they use whatever view the inflate
@@ -356,10 +357,9 @@ namespace CaptivatePrime.Droid
             {
                 if (posts[i].Parent != null)
                 {
-                    // Only index 0 opens the first board. If post 0 has no Parent, the next post
-                    // with one gets no header, and the comparison with posts[i - 1].Parent then
-                    // throws.
-                    if (i == 0)
+                    // The first post with a Parent opens the first board; each later post is
+                    // compared with the last post that was added.
+                    if (arrangedPosts.Count == 0)
                     {
                         Post headerpost = new Post();
                         headerpost.Parent = posts[i].Parent;
@@ -367,10 +367,10 @@ namespace CaptivatePrime.Droid
                         arrangedPosts.Add(headerpost);
                         arrangedPosts.Add(posts[i]);
                     }
-                    else if (posts[i].Parent.Id != posts[i - 1].Parent.Id)
+                    else if (posts[i].Parent.Id != arrangedPosts[arrangedPosts.Count - 1].Parent.Id)
                     {
                         Post footerpost = new Post();
-                        footerpost.Parent = posts[i - 1].Parent;
+                        footerpost.Parent = arrangedPosts[arrangedPosts.Count - 1].Parent;
                         footerpost.Text = BOARD_FOOTER;
                         arrangedPosts.Add(footerpost);
 
@@ -387,13 +387,12 @@ namespace CaptivatePrime.Droid
                 }
             }
 
-            // The final footer takes its board from the last input post, not the last post that
-            // was added.
+            // The final footer takes its board from the last post that was added.
             if (arrangedPosts.Count > 0)
             {
                 Post footerpost = new Post();
                 footerpost.Text = BOARD_FOOTER;
-                footerpost.Parent = posts[i - 1].Parent;
+                footerpost.Parent = arrangedPosts[arrangedPosts.Count - 1].Parent;
                 arrangedPosts.Add(footerpost);
             }
         }
@@ -436,6 +435,17 @@ namespace CaptivatePrime.Droid
             {
                 _searchView.QueryTextChange -= searchView_QueryTextChange;
                 _searchView.QueryTextSubmit -= searchView_QueryTextSubmit;
+            }
+
+            if (disposing && Element is SearchPage page)
+            {
+                page.ShowMyPosts -= ShowMyPosts;
+                page.ShowSocialSearchLoader -= ShowSocialSearchLoader;
+                page.HideSocialSearchLoader -= HideSocialSearchLoader;
+                page.ShowEmptyMessage -= ShowEmptyMessage;
+                page.UpdateSearchBar -= UpdateSearchBar;
+                page.HideSocialSearchResults -= HideSocialSearchResults;
+                page.ShowSocialSearchResults -= ShowSocialSearchResults;
             }
 
             base.Dispose(disposing);
