@@ -54,7 +54,7 @@ namespace CaptivatePrime.Droid
                 else
                 {
                     //For Common Media types
-                    if (Referrer.Host.Equals("com.google.android.inputmethod.latin") || (Intent.Package != null && Intent.Package.Equals("com.adobe.captivateprime")))
+                    if ("com.google.android.inputmethod.latin".Equals(Referrer?.Host) || (Intent.Package != null && Intent.Package.Equals("com.adobe.captivateprime")))
                     {
                         if (_navService != null)
                         {
@@ -78,10 +78,21 @@ namespace CaptivatePrime.Droid
                     // The display name from the provider is needed to keep the original extension
                     // on the temp copy and for the supported-type check below.
                     ICursor cursor = this.ContentResolver.Query(clipDataItem.Uri, null, null, null, null);
-                    int nameIndex = cursor.GetColumnIndex("_display_name");
-                    cursor.MoveToFirst();
-                    intentFileName = cursor.GetString(nameIndex);
-                    cursor.Close();
+                    if (cursor != null)
+                    {
+                        try
+                        {
+                            int nameIndex = cursor.GetColumnIndex("_display_name");
+                            if (nameIndex >= 0 && cursor.MoveToFirst())
+                            {
+                                intentFileName = cursor.GetString(nameIndex);
+                            }
+                        }
+                        finally
+                        {
+                            cursor.Close();
+                        }
+                    }
 
 
                     // The temp file keeps the shared file's extension; a name with no extension
