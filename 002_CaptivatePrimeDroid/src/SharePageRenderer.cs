@@ -98,7 +98,7 @@ namespace CaptivatePrime.Droid
             sourceSansPro = Typeface.CreateFromAsset(Context.Assets, "SourceSansPro-Regular.ttf");
         }
 
-        protected override void OnElementChanged(Xamarin.Forms.Platform.Android.ElementChangedEventArgs<Page> e)
+        protected override async void OnElementChanged(Xamarin.Forms.Platform.Android.ElementChangedEventArgs<Page> e)
         {
             base.OnElementChanged(e);
             if (e.OldElement != null || Element == null)
@@ -163,11 +163,20 @@ namespace CaptivatePrime.Droid
                 (Element as SharePage).UpdateSelectedBoard += UpdateSelectedBoard;
 
                 SetLocalizationStrings();
-                LoadUserData();
-                InitShareExtension();
+                Task userDataTask = LoadUserData();
+                await InitShareExtension();
+                try
+                {
+                    await userDataTask;
+                }
+                catch (Exception)
+                {
+                    // user info is optional for posting; keep the page usable
+                }
             } catch (Exception E)
             {
-
+                AndroidUtils.DisplayToast(Strings.NetworkError);
+                ExitShareExtension();
             }
         }
 
@@ -197,7 +206,15 @@ namespace CaptivatePrime.Droid
                     {
                         this.posttype = "Url";
                         postLayout.Visibility = ViewStates.Visible;
-                        await DisplayPostUrl(url);
+                        // A failed link preview leaves the text to share without it.
+                        try
+                        {
+                            await DisplayPostUrl(url);
+                        }
+                        catch (Exception)
+                        {
+                            postLayout.Visibility = ViewStates.Gone;
+                        }
                     }
                 }
             }
