@@ -33,7 +33,7 @@ namespace CaptivatePrime.Droid
 
                 Control.Settings.AllowUniversalAccessFromFileURLs = false;
               
-                var x = new Android.Webkit.WebView(Context);
+                var x = Control;
                 CookieManager.Instance.SetAcceptThirdPartyCookies(x, true);
 
                 WebSettings webSettings = x.Settings;
