@@ -143,8 +143,13 @@ namespace CaptivatePrime.Droid
                 
                 RadioGroup radioGroup = (RadioGroup)view.FindViewById(Resource.Id.radioGroup);
                 // Clearing before subscribing means the following Checked = true fires the
-                // handler, so every shown row starts counted as an update.
+                // handler, so every shown row not already marked for delete starts counted as an update.
+                bool deleting = deleteCourseIDs.Contains(id);
                 radioGroup.ClearCheck();
+                if (deleting)
+                {
+                    ((RadioButton)view.FindViewById(Resource.Id.deleteOption)).Checked = true;
+                }
                 radioGroup.CheckedChange += delegate (object s, RadioGroup.CheckedChangeEventArgs e) 
                 {
                     int checkedId = e.CheckedId;
@@ -158,7 +163,10 @@ namespace CaptivatePrime.Droid
                         this.addToDeleteArray(type, id);
                     }
                 };
-                ((RadioButton)view.FindViewById(Resource.Id.updateOption)).Checked = true;
+                if (!deleting)
+                {
+                    ((RadioButton)view.FindViewById(Resource.Id.updateOption)).Checked = true;
+                }
 
             }
             catch (Java.Lang.Exception e)
