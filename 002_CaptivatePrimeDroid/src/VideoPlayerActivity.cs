@@ -69,6 +69,12 @@ namespace CaptivatePrime.Droid
             fullScreenLayout.Click += FullScreenLayout_Click;
             fullScreen.Click += ExitFullScreen;
             fullScreen.Visibility = ViewStates.Gone;
+            if (Resources.Configuration.Orientation == Android.Content.Res.Orientation.Landscape)
+            {
+                mediaController.SetPadding(0, 0, 0, 0);
+                ((ViewGroup.MarginLayoutParams)innerLayout.LayoutParameters).RightMargin = (int)(50 * Resources.DisplayMetrics.Density);
+                innerLayout.RequestLayout();
+            }
         }
         /// <summary>
         /// Because orientation changes are declared as handled, the layout is adjusted here instead
