@@ -692,6 +692,7 @@ namespace CaptivatePrime.Droid
                 if (uploadKey == null)
                 {
                     AndroidUtils.DisplayToast(CaptivatePrime.Resources.Strings.NoInternetConnection);
+                    commentShare.Enabled = commentShareEnabled;
                     if (commentShareEnabled) {
                         commentShare.SetImageResource(Resource.Drawable.CommentEnableButton);
                     }
@@ -864,6 +865,9 @@ namespace CaptivatePrime.Droid
             }
             catch (Exception ex)
             {
+                AndroidUtils.DisplayToast(CaptivatePrime.Resources.Strings.InternetTryAgain);
+                commentShare.SetImageResource(Resource.Drawable.CommentEnableButton);
+                commentShare.Enabled = true;
             }
         }
 
@@ -915,7 +919,7 @@ namespace CaptivatePrime.Droid
                 text = System.Text.RegularExpressions.Regex.Replace(textComment.Text, @"\s+", "");
             }
 
-            if (!string.IsNullOrEmpty(text) || !string.IsNullOrEmpty(richMediaComment.Text))
+            if (!string.IsNullOrEmpty(text) || !string.IsNullOrEmpty(richMediaComment.Text) || !string.IsNullOrEmpty(uploadedFile))
             {
                 // The share button stays disabled during an upload, whatever text is entered.
                 if (!isFileUploadInProgress)
@@ -942,7 +946,7 @@ namespace CaptivatePrime.Droid
         {
             private readonly ListView super;
 
-            public new IntPtr Handle { get; private set; }
+            public new IntPtr Handle => base.Handle;
 
             public CommentsScrollListener() : base()
             {
