@@ -691,6 +691,8 @@ namespace CaptivatePrime.Droid
                         {
                             fallbackStream = Application.Context.ContentResolver.OpenInputStream(Android.Net.Uri.Parse(attachedFile.FilePath));
                         }
+                        try
+                        {
                         commentType = Helper.Instance.GetMediaPostType(Path.GetExtension(attachedFile.FileName));
 
                         // A new upload token source is made for each attachment upload, so
@@ -713,7 +715,11 @@ namespace CaptivatePrime.Droid
                         }, cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
                         EnableMenuOptions();
-                        if (fallbackStream != null) fallbackStream.Close();
+                        }
+                        finally
+                        {
+                            if (fallbackStream != null) fallbackStream.Close();
+                        }
                     }
                 }
                 else
@@ -949,11 +955,15 @@ namespace CaptivatePrime.Droid
                 catch (Exception)
                 {
                     AndroidUtils.DisplayToast(Strings.InternetTryAgain);
+                    commentShare.SetImageResource(Resource.Drawable.try_it_active);
+                    commentShare.Enabled = true;
                 }
             }
             catch (Exception)
             {
-
+                AndroidUtils.DisplayToast(Strings.InternetTryAgain);
+                commentShare.SetImageResource(Resource.Drawable.try_it_active);
+                commentShare.Enabled = true;
             }
 
         }
