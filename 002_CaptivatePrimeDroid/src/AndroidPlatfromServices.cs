@@ -441,10 +441,9 @@ namespace CaptivatePrime.Droid
                             {
                                 string responseString = "";
 
-                                // Use the charset the server declares. An empty or unknown charset
-                                // makes GetEncoding throw, and the inner catch then skips caching
-                                // for that entry.
-                                Encoding enc = Encoding.GetEncoding(response.CharacterSet);
+                                // Use the charset the server declares, or UTF-8 when it declares
+                                // none; an unknown charset still throws.
+                                Encoding enc = string.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet);
 
                                 using (Stream responseStream = response.GetResponseStream())
                                 using (var readStream = new StreamReader(responseStream, enc))
@@ -466,12 +465,14 @@ namespace CaptivatePrime.Droid
                                 }
                             }
                         }
-                        catch (System.Exception e)
+                        catch (WebException e) when (e.Response != null)
                         {
+                            // The server answered and refused the record, which it would refuse
+                            // again: it is dropped. Without an answer the failure reaches the outer
+                            // catch, and the file and the queue are kept.
                         }
 
-                        // The data file is deleted even when the request failed, so a failed entry
-                        // is not retried.
+                        // The data file is deleted once the server has answered.
                         if (dataFilePresent)
                         {
                             System.IO.File.Delete(dataFilePath);
@@ -481,7 +482,7 @@ namespace CaptivatePrime.Droid
                 }
 
                 // The whole queue is cleared after one pass, including entries that were skipped
-                // or failed. An exception partway through skips this clear.
+                // or refused. An exception partway through skips this clear.
                 DataStore.Instance.ClearLRSPost();
             }
             catch (System.Exception e)
