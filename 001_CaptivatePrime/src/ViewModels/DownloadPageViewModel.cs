@@ -197,7 +197,12 @@ namespace CaptivatePrime.ViewModels
 
                 var list = new List<LearningObject>();
 
-                foreach (var i in Downloads)
+                List<KeyValuePair<string, IObservable<int>>> snapshot;
+                lock (Downloads)
+                {
+                    snapshot = Downloads.ToList();
+                }
+                foreach (var i in snapshot)
                 {
                     var id = i.Key;
 
