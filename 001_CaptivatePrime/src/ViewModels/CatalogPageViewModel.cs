@@ -384,7 +384,10 @@ namespace CaptivatePrime.ViewModels
             this.WhenAnyValue(x => x.LoSelectedItem).Where(x => LoSelectedItem != null && x.LoType == Model.LearningObjectType.jobAid && x.EnrolledLO != null).Subscribe(async y =>
             {
                 if (!shouldOpen(y.Id))
+                {
+                    LoSelectedItem = null;
                     return;
+                }
 
                 try
                 {
@@ -413,7 +416,10 @@ namespace CaptivatePrime.ViewModels
 			this.WhenAnyValue(x => x.RecSelectedItem).Where(x => RecSelectedItem != null && x.LO.LoType != Model.LearningObjectType.jobAid).Subscribe(async x =>
             {
                 if (!shouldOpen(x.LO.Id))
+                {
+                    RecSelectedItem = null;
                     return;
+                }
 
                 if (x.LO.IsEnhancedLP)
 				{
@@ -875,37 +881,28 @@ namespace CaptivatePrime.ViewModels
                 return null;
             });
 
-            // Toggles a job aid's enrollment. Each branch subscribes to the command's next result
-            // and disposes that subscription after the first value, making it one-shot. It then
-            // records the item in JobAidParam and raises JobAidAddedRemoved.
+            // Toggles a job aid's enrollment. Each branch runs the command for this item and, on
+            // its result, records the item in JobAidParam and raises JobAidAddedRemoved.
             JobAidAddRemove = ReactiveCommand.Create<Model.LearningObject>((JobAidParam) => {
                 if (JobAidParam.EnrolledLO == null)
                 {
-                    EnrollJobAid.InvokeCommand(Observable.Return(JobAidParam));
-                
-                    IDisposable disposable = null;
-                    disposable = EnrollJobAid.Subscribe(p =>
+                    EnrollJobAid.Execute(JobAidParam).ObserveOn(RxApp.MainThreadScheduler).Subscribe(p =>
                     {
                         JobAidParam.EnrolledLO = p;
                         // this. selects the property, because the lambda parameter has the same
                         // name.
                         this.JobAidParam = JobAidParam;
                         JobAidAddedRemoved = true;
-                        if (disposable != null) { disposable.Dispose(); }
-                    });
+                    }, ex => { });
                 }
                 else
                 {
-                    UnenrollJobAid.InvokeCommand(Observable.Return(JobAidParam));
-                
-                    IDisposable disposable = null;
-                    disposable = UnenrollJobAid.Subscribe(p =>
+                    UnenrollJobAid.Execute(JobAidParam).ObserveOn(RxApp.MainThreadScheduler).Subscribe(p =>
                     {
                         JobAidParam.EnrolledLO = null;
                         this.JobAidParam = JobAidParam;
                         JobAidAddedRemoved = true;
-                        if (disposable != null) { disposable.Dispose(); }
-                    }); 
+                    }, ex => { });
                 }
              });
 
