@@ -139,10 +139,11 @@ namespace CaptivatePrime
 
             GetPostComments.Subscribe(x =>
             {
-                // A null result or an empty first page clears the list and returns before
-                // PaginatedLO is set, so a PaginatedLO from an earlier load stays in place.
+                // A null result or an empty first page clears the list and replaces
+                // PaginatedLO, so Next cannot point to an earlier page.
                 if (x == null || x.Data.IsEmpty)
                 {
+                    this.PaginatedLO = x;
                     this.ListItemSource.Clear();
                     ShowEmptyMessage = true;
                     return;

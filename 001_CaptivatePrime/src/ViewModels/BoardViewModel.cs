@@ -76,6 +76,7 @@ namespace CaptivatePrime.ViewModels
                 // board header with the empty message.
                 if (x == null || x.Data == null || x.Data.IsEmpty)
                 {
+                    PaginatedLO = x;
                     ListItemSource.Clear();
                     ShowEmptyMessage = true;
                     return;
@@ -97,6 +98,9 @@ namespace CaptivatePrime.ViewModels
                 return Observable.StartAsync(() => DataStore.Instance.getNextData<Post>(PaginatedLO, getKey(true), Helper.Instance.TokenSource, true)).TakeUntil(_navService.CancelSubscrption);
             });
 
+            FetchMoreData.ThrownExceptions.Subscribe(ex =>
+            {
+            });
             FetchMoreData.Subscribe(x =>
             {
                 if (x == null || x.IsEmpty)

@@ -232,6 +232,7 @@ namespace CaptivatePrime.ViewModels
 				// not reset ShowMyPosts, so a list shown earlier stays visible.
 				if(x==null||x.Data.IsEmpty)
 				{					
+					MyPostsPaginatedLO=x;
 					MyPostsItemSource.Clear();
 					ShowEmptyMessage=true;
 				}
@@ -255,6 +256,7 @@ namespace CaptivatePrime.ViewModels
 
 			GetAllPosts.Subscribe((x) => {
 				if(x==null||x.Data.IsEmpty){					
+					AllPostsPaginatedLO=x;
 					AllPostsItemSource.Clear();
 					ShowEmptyMessage=true;
 				}
@@ -276,6 +278,9 @@ namespace CaptivatePrime.ViewModels
 					Observable.Empty<ReactiveList<Post>>();
 			}
 			);
+			FetchMoreMyPosts.ThrownExceptions.Subscribe(ex =>
+			{
+			});
 			FetchMoreMyPosts.Subscribe(async (x) => {
 
 				// An empty next page shows the empty message even though earlier pages stay in the
@@ -301,6 +306,9 @@ namespace CaptivatePrime.ViewModels
 					Observable.Empty<ReactiveList<Post>>();
 			}
 			);
+			FetchMoreAllPosts.ThrownExceptions.Subscribe(ex =>
+			{
+			});
 			FetchMoreAllPosts.Subscribe(async (x) => {
 
 				if(x==null||x.IsEmpty)

@@ -165,6 +165,9 @@ namespace CaptivatePrime.ViewModels
 
 			});
 
+			FetchMoreData.ThrownExceptions.Subscribe(ex =>
+			{
+			});
 			FetchMoreData.Subscribe(async x => {
 				if (x != null)
 				{
