@@ -1824,9 +1824,12 @@ namespace CaptivatePrime.ViewModels
                                 title += item.name + ", ";
                             }
                             // Trims the trailing ", " left after the last skill. For example,
-                            // skills A and B give "<prefix>A, B". An empty skill list trims two
-                            // characters from the prefix itself.
-                            title = title.Substring(0, title.Length - 2);
+                            // skills A and B give "<prefix>A, B". An empty skill list leaves the
+                            // prefix as it is.
+                            if (results.includedData.references.skills.Count > 0)
+                            {
+                                title = title.Substring(0, title.Length - 2);
+                            }
                             recommendationBasedOnSkillTitle = title;
                         }
                         // Records the admin-configured page size, so paging continues in steps of
@@ -1929,6 +1932,9 @@ namespace CaptivatePrime.ViewModels
                 }
             });
 
+            FetchMoreData.ThrownExceptions.Subscribe(ex =>
+            {
+            });
             FetchMoreData.Subscribe((items) =>
             {
                 if (items != null)
@@ -1973,6 +1979,9 @@ namespace CaptivatePrime.ViewModels
                 }
             });
 
+            FetchMoreReco.ThrownExceptions.Subscribe(ex =>
+            {
+            });
             FetchMoreReco.Subscribe(items =>
                                         {
                                             if (items != null)
@@ -2018,6 +2027,9 @@ namespace CaptivatePrime.ViewModels
                                    return webapi.GetRankEntries(paging, Leaderboards);
                                });
 
+            FetchMoreRanks.ThrownExceptions.Subscribe(ex =>
+            {
+            });
             FetchMoreRanks.Subscribe(items =>
                                           {
                                               if (items != null)
@@ -2055,6 +2067,9 @@ namespace CaptivatePrime.ViewModels
                 return webapi.GetRankEntries(paging, Leaderboards);
             });
 
+            FetchMoreRanksNew.ThrownExceptions.Subscribe(ex =>
+            {
+            });
             FetchMoreRanksNew.Subscribe(items =>
             {
                 if (items != null)
