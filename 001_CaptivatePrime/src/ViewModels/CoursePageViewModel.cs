@@ -1151,7 +1151,7 @@ namespace CaptivatePrime.ViewModels
                         // enrollment go ahead.
                         if (LearningObjectInfo.LearningObjInstance?[loIindex].EnrollmentDeadline != null)
                         {
-                            DateTime date = DateTime.Parse(LearningObjectInfo.LearningObjInstance?[loIindex].EnrollmentDeadline);
+                            DateTime date = DateTime.Parse(LearningObjectInfo.LearningObjInstance?[loIindex].EnrollmentDeadline, System.Globalization.CultureInfo.InvariantCulture);
 
                             if (date.ToLocalTime() < DateTime.Now)
                             {
@@ -1163,10 +1163,7 @@ namespace CaptivatePrime.ViewModels
                     catch (Exception)
                     {
                     }
-                    // The command runs asynchronously, so the handler subscribed on the next line
-                    // still receives this result.
-                    Observable.Return(System.Reactive.Unit.Default).InvokeCommand(EnrollCommand);
-                    EnrollCommand.Subscribe(enrolledHandler);
+                    EnrollCommand.Execute().ObserveOn(RxApp.MainThreadScheduler).Subscribe(enrolledHandler, ex => { });
                 }
                 else if (ContentButtonText == Strings.StartButton || ContentButtonText == Strings.ContinueButton || ContentButtonText == Strings.RevisitButton)
                 {

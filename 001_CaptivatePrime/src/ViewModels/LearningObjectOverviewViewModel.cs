@@ -828,7 +828,7 @@ namespace CaptivatePrime.ViewModels
                             // swallowed and enrollment goes ahead.
                             if (LearningObjectInfo.LearningObjInstance?[loiIndex].EnrollmentDeadline != null)
                             {
-                                var enrollmentDeadline = DateTime.Parse(LearningObjectInfo.LearningObjInstance?[loiIndex].EnrollmentDeadline);
+                                var enrollmentDeadline = DateTime.Parse(LearningObjectInfo.LearningObjInstance?[loiIndex].EnrollmentDeadline, System.Globalization.CultureInfo.InvariantCulture);
                                 if (enrollmentDeadline.ToLocalTime() < DateTime.Now)
                                 {
                                     ErrorHandlingEnrollment = true;
