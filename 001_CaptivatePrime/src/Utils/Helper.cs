@@ -2674,9 +2674,9 @@ namespace CaptivatePrime.Utils
                 DateTime storedDate = new DateTime();
                 if (stored != null)
                 {
-                    storedDate = DateTime.Parse(stored);
+                    storedDate = DateTime.Parse(stored, CultureInfo.InvariantCulture);
                 }
-                DateTime fetchedDate = DateTime.Parse(fetched);
+                DateTime fetchedDate = DateTime.Parse(fetched, CultureInfo.InvariantCulture);
                 // The cache is refreshed unless this is a LoL check that found newer server
                 // content; in that case the stale download is kept so it can be listed for update
                 // instead of overwritten silently.
@@ -2749,9 +2749,9 @@ namespace CaptivatePrime.Utils
                 DateTime storedDate = new DateTime();
                 if (stored != null)
                 {
-                    storedDate = DateTime.Parse(stored);
+                    storedDate = DateTime.Parse(stored, CultureInfo.InvariantCulture);
                 }
-                DateTime fetchedDate = DateTime.Parse(fetched);
+                DateTime fetchedDate = DateTime.Parse(fetched, CultureInfo.InvariantCulture);
                 // Same rule as for courses: with candidateForLOL set, a newer server date leaves
                 // the cached learning program or certification untouched.
                 if (!candidateForLOL || stored == null || !(fetchedDate > storedDate))
@@ -4152,11 +4152,12 @@ namespace CaptivatePrime.Utils
         {
             try
             {
-                HttpClient client = new HttpClient()
+                using (HttpClient client = new HttpClient()
                 {
                     BaseAddress = new Uri(Paths.getBLServerHostName()),
                     DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/vnd.api+json") } }
-                };
+                })
+                {
 
                 client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", Authorize.Instance.getAuthForHeader(false));
 
@@ -4164,7 +4165,8 @@ namespace CaptivatePrime.Utils
                 var userLocale = Helper.Instance.GetPreferredLanguage();
                 var url = ANNOUNCEMENT_INFO.Replace("{userId}", userId).Replace("{userLocale}", userLocale);
                 // .Result blocks the calling thread until the response arrives.
-                HttpResponseMessage response = client.GetAsync(url).Result;
+                using (HttpResponseMessage response = client.GetAsync(url).Result)
+                {
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -4174,6 +4176,8 @@ namespace CaptivatePrime.Utils
                     var paginatedAnnouncements = await jsonApiConverter.ConvertPaginatedObject<PushNotificationData>(response, "announcements_0", Helper.Instance.TokenSource);
                     Helper.Instance.SetObjectInStore("announcements_0", paginatedAnnouncements);
                     return notifications;
+                }
+                }
                 }
 
             }
@@ -4360,17 +4364,21 @@ bool copySubDirs)
             {
                 var convertService = Locator.Current.GetService<IJsonApiConverter>();
 
-                var client = new HttpClient { BaseAddress = new Uri(Paths.getBLServerHostName()), DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/vnd.api+json") } } };
+                using (var client = new HttpClient { BaseAddress = new Uri(Paths.getBLServerHostName()), DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/vnd.api+json") } } })
+                {
                 client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", Authorize.Instance.getAuthForHeader(false));
 
                 var userId = Authorize.Instance.getUserID();
                 var userLocale = Helper.Instance.GetPreferredLanguage();
                 var url = ANNOUNCEMENT_INFO.Replace("{userId}", userId).Replace("{userLocale}", userLocale);
-                var response = client.GetAsync(url).Result;
+                using (var response = client.GetAsync(url).Result)
+                {
                 // This returns null on any exception. A non-success response is passed to the
                 // converter without a status check.
                 var pageItem = await convertService.ConvertPaginatedObject<PushNotificationData>(response, "announcements_0", Helper.Instance.TokenSource);
                 return pageItem;
+                }
+                }
             }
             catch (Exception ex)
             {
