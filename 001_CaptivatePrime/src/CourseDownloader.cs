@@ -542,10 +542,12 @@ namespace CaptivatePrime
                 AccountThemeUrl = AccountThemeUrl.Substring(0, queryIndex);
             }
             var metaDataTasks = new List<Task<string>>{
-                DataStore.Instance.SaveAsCache(AccountThemeUrl, () =>
+                DataStore.Instance.SaveAsCache(AccountThemeUrl, async () =>
                 {
-                    HttpClient client = new HttpClient();
-                    return client.GetAsync(AccountThemeUrl);
+                    using (HttpClient client = new HttpClient())
+                    {
+                        return await client.GetAsync(AccountThemeUrl);
+                    }
                 }, false)
 
             };
