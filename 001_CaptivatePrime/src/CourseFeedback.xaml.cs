@@ -773,9 +773,9 @@ namespace CaptivatePrime
         }
         void UpdateCharacterLimit(object sender, TextChangedEventArgs e)
         {
-            // Remaining characters out of 255; null text counts as 0, e.g. 10 characters gives
-            // "255/245".
-            characterLimit.Text = "255/" + (255 - (editor.Text?.Length ?? 0));
+            // Remaining characters out of maxLength; null text counts as 0, e.g. 10 characters
+            // gives "500/490".
+            characterLimit.Text = maxLength + "/" + (maxLength - (editor.Text?.Length ?? 0));
         }
 
         protected override void OnAppearing()
