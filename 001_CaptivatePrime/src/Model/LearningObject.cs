@@ -605,7 +605,7 @@ namespace CaptivatePrime.Model
                 // A learner's own enrolled instance takes precedence over the first listed
                 // instance; with neither, or with no deadline on the chosen one, the due date is
                 // empty.
-                var instance = EnrolledLO?.EnrolledLOInstance ?? LearningObjInstance?[0];
+                var instance = EnrolledLO?.EnrolledLOInstance ?? LearningObjInstance?.FirstOrDefault();
                 if (instance?.CompletionDeadline == null) return string.Empty;
                 // The LO has an allowed deadline and the user has enrolled
                 if (EnrolledLO != null)
