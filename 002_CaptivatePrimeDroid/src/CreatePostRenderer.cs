@@ -116,6 +116,7 @@ namespace CaptivatePrime.Droid
         RelativeLayout cameraMediaLayout;
         TextView cameraClose;
         bool cameraControlShouldHide = false;
+        int cameraControlTaps = 0;
         /// <summary>
         /// Value returned by the upload call for the current attachment. It is null until an upload
         /// succeeds and is reset to null whenever attachments are disposed.
@@ -516,10 +517,11 @@ namespace CaptivatePrime.Droid
                 }
 
                 // After 3 seconds the play/pause control is hidden, but only if the video was
-                // started and not paused again in the meantime.
+                // started and not paused again in the meantime, and only by the latest tap's timer.
+                int tap = ++cameraControlTaps;
                 Device.StartTimer(TimeSpan.FromSeconds(3), () =>
                 {
-                    if (cameraControlShouldHide)
+                    if (cameraControlShouldHide && tap == cameraControlTaps)
                     {
                         cameraControl.Visibility = ViewStates.Gone;
                     }
@@ -967,6 +969,7 @@ namespace CaptivatePrime.Droid
                     {
                         AndroidUtils.DisplayToast(Strings.NetworkError);
                     }
+                    Helper.Instance.RemoveKeyFromStore(AndroidUtils.CAPTURED_AUDIO);
                     ToggleMenuOption(MenuItems.Text);
                     fileUploadLayout.Visibility = ViewStates.Gone;
                     return;

@@ -22,6 +22,7 @@ namespace CaptivatePrime.Droid
         RelativeLayout fullScreenLayout;
         RelativeLayout innerLayout;
         MediaController mediaController;
+        int taps = 0;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
@@ -105,14 +106,16 @@ namespace CaptivatePrime.Droid
 
         /// <summary>
         /// A tap on the layout shows the close button for 3 seconds; returning false makes the
-        /// timer fire once.
+        /// timer fire once, and only the timer from the latest tap hides the button.
         /// </summary>
         void FullScreenLayout_Click(object sender, EventArgs e)
         {
             fullScreen.Visibility = ViewStates.Visible;
+            int tap = ++taps;
             Xamarin.Forms.Device.StartTimer(TimeSpan.FromSeconds(3), () =>
             {
-                fullScreen.Visibility = ViewStates.Gone;
+                if (tap == taps)
+                    fullScreen.Visibility = ViewStates.Gone;
                 return false;
             });
         }
