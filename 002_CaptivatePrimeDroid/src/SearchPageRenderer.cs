@@ -580,7 +580,7 @@ namespace CaptivatePrime.Droid
         {
 
             readonly ListView super;
-            public IntPtr Handle { get; private set; }
+            public new IntPtr Handle { get { return base.Handle; } private set { } }
 
             public SearchPostScrollListener()
             {
@@ -598,9 +598,9 @@ namespace CaptivatePrime.Droid
             {
                 this.super = super;
             }
-            public void Dispose()
+            public new void Dispose()
             {
-
+                base.Dispose();
             }
 
             public void OnScroll(AbsListView view, int firstVisibleItem, int visibleItemCount, int totalItemCount)
