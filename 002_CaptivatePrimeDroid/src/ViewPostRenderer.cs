@@ -632,12 +632,14 @@ namespace CaptivatePrime.Droid
                         //Stream returned by `attachedFile.GetStream()` may not seek, so a fallback stream is opened from the file's URI
                         Stream fallbackStream = null;
                         // The fallback stream comes from the content resolver and is passed
-                        // alongside the original. It is closed after the upload, but only in this
-                        // branch.
+                        // alongside the original. It is closed after the upload, also when the
+                        // upload fails.
                         if (stream.CanSeek == false)
                         {
                             fallbackStream = Android.App.Application.Context.ContentResolver.OpenInputStream(Android.Net.Uri.Parse(attachedFile.FilePath));
                         }
+                        try
+                        {
                         // A fresh cancellation source is created for each attachment upload, so
                         // RemoveMedia can cancel only the current one.
                         Helper.Instance.RefreshUploadCancellationTokenSource();
@@ -651,7 +653,11 @@ namespace CaptivatePrime.Droid
                             { }, AndroidUtils.Instance.GetMaxUploadPayloadSize(), fallbackStream);
                         }, token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                         EnableMenuOptions();
-                        fallbackStream?.Close();
+                        }
+                        finally
+                        {
+                            fallbackStream?.Close();
+                        }
                     }
                 }
                 else
@@ -826,7 +832,7 @@ namespace CaptivatePrime.Droid
                 try {
                     
                     // A non-success status throws into the inner catch. The inputs are then kept,
-                    // and the share button stays disabled.
+                    // and the share button is enabled again.
                     response.EnsureSuccessStatusCode();
                     if (editComment == null)
                     {
@@ -861,6 +867,8 @@ namespace CaptivatePrime.Droid
                 catch (Exception ex)
                 {
                     AndroidUtils.DisplayToast(CaptivatePrime.Resources.Strings.InternetTryAgain);
+                    commentShare.SetImageResource(Resource.Drawable.CommentEnableButton);
+                    commentShare.Enabled = true;
                 }
             }
             catch (Exception ex)
@@ -919,7 +927,7 @@ namespace CaptivatePrime.Droid
                 text = System.Text.RegularExpressions.Regex.Replace(textComment.Text, @"\s+", "");
             }
 
-            if (!string.IsNullOrEmpty(text) || !string.IsNullOrEmpty(richMediaComment.Text) || !string.IsNullOrEmpty(uploadedFile))
+            if (!string.IsNullOrEmpty(text) || !string.IsNullOrEmpty(richMediaComment.Text) || !string.IsNullOrEmpty(uploadedFile) || !string.IsNullOrEmpty(editCommentFile))
             {
                 // The share button stays disabled during an upload, whatever text is entered.
                 if (!isFileUploadInProgress)
@@ -968,6 +976,7 @@ namespace CaptivatePrime.Droid
 
             public new void Dispose()
             {
+                base.Dispose();
             }
 
             public void OnScroll(AbsListView view, int firstVisibleItem, int visibleItemCount, int totalItemCount)
