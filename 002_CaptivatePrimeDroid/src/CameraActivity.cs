@@ -151,10 +151,22 @@ namespace CaptivatePrime.Droid
                     if (uri != null)
                     {
                         ICursor cursor = this.ContentResolver.Query(uri, null, null, null, null);
-                        int nameIndex = cursor.GetColumnIndex(IOpenableColumns.DisplayName);
-                        cursor.MoveToFirst();
-                        var imageFileName = cursor.GetString(nameIndex);
-                        cursor.Close();
+                        string imageFileName = null;
+                        if (cursor != null)
+                        {
+                            try
+                            {
+                                int nameIndex = cursor.GetColumnIndex(IOpenableColumns.DisplayName);
+                                if (nameIndex >= 0 && cursor.MoveToFirst())
+                                {
+                                    imageFileName = cursor.GetString(nameIndex);
+                                }
+                            }
+                            finally
+                            {
+                                cursor.Close();
+                            }
+                        }
 
                         //Handle scenarios where user has displayed unsupported file in Gallery. Although app filters out the same.
                         if (!Helper.Instance.IsMediaSupported(System.IO.Path.GetExtension(imageFileName)))
@@ -199,10 +211,22 @@ namespace CaptivatePrime.Droid
                     if (uri != null)
                     {
                         ICursor cursor = this.ContentResolver.Query(uri, null, null, null, null);
-                        int nameIndex = cursor.GetColumnIndex(IOpenableColumns.DisplayName);
-                        cursor.MoveToFirst();
-                        var videoFileName = cursor.GetString(nameIndex);
-                        cursor.Close();
+                        string videoFileName = null;
+                        if (cursor != null)
+                        {
+                            try
+                            {
+                                int nameIndex = cursor.GetColumnIndex(IOpenableColumns.DisplayName);
+                                if (nameIndex >= 0 && cursor.MoveToFirst())
+                                {
+                                    videoFileName = cursor.GetString(nameIndex);
+                                }
+                            }
+                            finally
+                            {
+                                cursor.Close();
+                            }
+                        }
 
                         //Handle scenarios where user has displayed unsupported file in Gallery. Although app filters out the same.
                         if (!Helper.Instance.IsMediaSupported(System.IO.Path.GetExtension(videoFileName)))
