@@ -108,6 +108,8 @@ namespace CaptivatePrime.Droid
         protected override void OnLayout(bool changed, int l, int t, int r, int b)
         {
             base.OnLayout(changed, l, t, r, b);
+            if (view == null)
+                return;
             int msw = MeasureSpec.MakeMeasureSpec(r - l, MeasureSpecMode.Exactly);
             int msh = MeasureSpec.MakeMeasureSpec(b - t, MeasureSpecMode.Exactly);
 
