@@ -90,9 +90,9 @@ namespace CaptivatePrime
         public static readonly TimeSpan InitializationTimeout = TimeSpan.FromSeconds(10);
 
         /// <summary>
-        /// How long a page's cached choices are kept; the callers add it as days.
+        /// How long, in days, a page's cached choices are kept.
         /// </summary>
-        public const double CacheValiditySeconds = 30;
+        public const double CacheValidityDays = 30;
 
         /// <summary>
         /// Part of the cache keys of videos that are being downloaded.

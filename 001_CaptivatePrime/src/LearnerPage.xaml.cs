@@ -550,7 +550,7 @@ namespace CaptivatePrime
                     if (ViewModel.PageFilterItemsHardCopy != null && ViewModel.PageFilterItemsHardCopy.Count > 0)
                         BlobCache.LocalMachine.InvalidateObject<List<FilterItem>>(GetLearnerFilterBlobCacheKey());
                     BlobCache.LocalMachine.InsertObject(GetLearnerFilterBlobCacheKey(), ViewModel.PageFilterItemsHardCopy != null ? ViewModel.PageFilterItemsHardCopy : new List<FilterItem>(),
-                                DateTimeOffset.Now.AddDays(Constants.CacheValiditySeconds));
+                                DateTimeOffset.Now.AddDays(Constants.CacheValidityDays));
 
                     if (ViewModel.PageFilterItemsHardCopy != null)
                         ViewModel.PageFilterItemsHardCopy.Clear();
@@ -566,10 +566,10 @@ namespace CaptivatePrime
                 obj.LastScrolledItem = tile.InitialFlowControlBindingContext as LearningObject;
 
                 BlobCache.LocalMachine.InvalidateObject<Learning>(GetLearnerLastOpenedCatalogParentBlobCacheKey());
-                BlobCache.LocalMachine.InsertObject<Learning>(GetLearnerLastOpenedCatalogParentBlobCacheKey(), obj, DateTimeOffset.Now.AddDays(Constants.CacheValiditySeconds));
+                BlobCache.LocalMachine.InsertObject<Learning>(GetLearnerLastOpenedCatalogParentBlobCacheKey(), obj, DateTimeOffset.Now.AddDays(Constants.CacheValidityDays));
 
                 BlobCache.LocalMachine.InvalidateObject<string>(GetLearnerViewTypeBlobCacheKey());
-                BlobCache.LocalMachine.InsertObject<string>(GetLearnerViewTypeBlobCacheKey(), ViewModel.IsGridViewSelected ? Constants.Type.Tile.ToString().ToLower() : Constants.Type.List.ToString().ToLower(), DateTimeOffset.Now.AddDays(Constants.CacheValiditySeconds));
+                BlobCache.LocalMachine.InsertObject<string>(GetLearnerViewTypeBlobCacheKey(), ViewModel.IsGridViewSelected ? Constants.Type.Tile.ToString().ToLower() : Constants.Type.List.ToString().ToLower(), DateTimeOffset.Now.AddDays(Constants.CacheValidityDays));
             }
             catch (Exception exc) { }
 
