@@ -2,7 +2,7 @@
  * The catalogue on the classic layout: reached from the home's Catalog card, it lists the
  * account's learning page by page; the filter page narrows it to a type or a skill and sorts it
  * by name, and keeps its choices for the next time it opens; the search page finds learning by a
- * word of its name, keeps recent searches and says when nothing matches.
+ * word of its name, keeps recent searches, says when nothing matches and adds a job aid found.
  */
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -143,6 +143,33 @@ namespace CaptivatePrime.Tests
             Assert.Equal(new[] { "xyzzy", "Effective" }, Helper.Instance.GetRecentSearches());
             phone.Tap(AppFixture.Number(screen, "Effective"));
             phone.WaitFor("Effective Remote Collaboration");
+
+            // A job aid found that the learner lacks is added by a tap, with no error shown.
+            phone.Type(AppFixture.Number(phone.Screen(), "entry"), "One-on-One");
+            phone.Tap(Exact(phone.Screen(), "Search"));
+            phone.Tap(AppFixture.Number(phone.WaitFor("One-on-One Meeting Template"), "One-on-One Meeting Template"));
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => AlexsJobAid() != null, 30000), phone.Screen());
+                Thread.Sleep(2000);
+                Assert.DoesNotContain(Strings.NoInternetConnection, phone.Screen());
+            }
+            finally
+            {
+                lock (app.Server.State.Gate)
+                {
+                    app.Server.State.Data["resources"]["learningObjectInstanceEnrollment"].AsArray().Remove(AlexsJobAid());
+                }
+            }
+        }
+
+        System.Text.Json.Nodes.JsonNode AlexsJobAid()
+        {
+            lock (app.Server.State.Gate)
+            {
+                return app.Server.State.All("learningObjectInstanceEnrollment")
+                    .FirstOrDefault(e => (string)e["user"] == "2001" && (string)e["relationships"]["learningObject"] == "jobAid:402");
+            }
         }
     }
 }

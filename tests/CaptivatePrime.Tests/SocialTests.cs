@@ -2,10 +2,11 @@
  * Social learning through the screens that the Android head draws itself (the device shows the
  * renderers' views): My boards lists the posts of the boards the user created, grouped under each
  * board, and a board opened from there shows its description and its posts; a post opened from a
- * board's row shows its comments and takes a new one, a comment's replies take a new reply, and
- * neither sends an empty one; votes change a post's counts for everyone and are the voter's own;
- * the social search finds a post by a word of its text, each search its own answer; the board
- * picker of a new post finds the account's boards by name.
+ * board's row shows its comments and takes a new one (offline it says so and keeps it to send
+ * again), a comment's replies take a new reply, and neither sends an empty one; votes change a
+ * post's counts for everyone and are the voter's own; the social search finds a post by a word
+ * of its text, each search its own answer; the board picker of a new post finds the account's
+ * boards by name.
  */
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -68,7 +69,18 @@ namespace CaptivatePrime.Tests
             // No comment is typed yet: there is nothing to send.
             Assert.DoesNotContain("(commentShare)", screen);
             phone.Type(AppFixture.Number(screen, "(Type a comment)"), "Exits are marked in green.");
-            phone.Tap(AppFixture.Number(phone.Screen(), "(commentShare)"));
+            // Offline it is not sent: the phone says so and the comment can be sent again.
+            phone.Network(false);
+            try
+            {
+                phone.Tap(AppFixture.Number(phone.Screen(), "(commentShare)"));
+                phone.WaitFor(Strings.InternetTryAgain, 30);
+            }
+            finally
+            {
+                phone.Network(true);
+            }
+            phone.Tap(AppFixture.Number(phone.WaitFor("(commentShare)", 30), "(commentShare)"));
             screen = phone.WaitFor("· Exits are marked in green.", 30);
             var post = Record("post", "Remember to keep fire exits clear!");
             var comment = Record("comment", "Exits are marked in green.");
