@@ -75,7 +75,7 @@ namespace CaptivatePrime
 
         List<Page> GetNavStack();
 
-        List<Page> GetModelStack();
+        List<Page> GetModalStack();
 
         MasterDetailPage getMasterController();
 

@@ -209,7 +209,7 @@ namespace CaptivatePrime
             return Navigation.NavigationStack.ToList();
         }
 
-        public List<Page> GetModelStack()
+        public List<Page> GetModalStack()
         {
             return Navigation.ModalStack.ToList();
         }

@@ -13,11 +13,11 @@ namespace CaptivatePrime.Droid
     {
         public void Store(string userId, string providerName, IDictionary<string, string> data)
         {
-            // Runs synchronously despite the name; the save finishes before this returns.
-            StoreAsync(userId, providerName, data);
+            // Runs synchronously; the save finishes before this returns.
+            Save(userId, providerName, data);
         }
 
-        void StoreAsync(string userId, string providerName, IDictionary<string, string> data)
+        void Save(string userId, string providerName, IDictionary<string, string> data)
         {
             // Deletes this user's existing accounts for the provider before saving, so each user
             // keeps at most one entry per provider.

@@ -120,11 +120,11 @@ namespace CaptivatePrime.Droid
             ActivityManager activityManager = (ActivityManager)Application.Context.GetSystemService(Context.ActivityService);
             ActivityManager.MemoryInfo memoryInfo = new ActivityManager.MemoryInfo();
             activityManager.GetMemoryInfo(memoryInfo);
-            long totalMemMB = memoryInfo.TotalMem;
-            // MemoryInfo.TotalMem is in bytes despite the variable name; dividing by 1024^3 and
-            // rounding up gives whole GB, e.g. 3.6 GB of RAM becomes 4. Later checks compare this
-            // value against 2 to decide whether to cache or shrink bitmaps.
-            TotalMemory = (int)Math.Ceiling((double)(totalMemMB * 1.0 / (1024 * 1024 * 1024)));
+            long totalMemBytes = memoryInfo.TotalMem;
+            // MemoryInfo.TotalMem is in bytes; dividing by 1024^3 and rounding up gives whole GB,
+            // e.g. 3.6 GB of RAM becomes 4. Later checks compare this value against 2 to decide
+            // whether to cache or shrink bitmaps.
+            TotalMemory = (int)Math.Ceiling(totalMemBytes * 1.0 / (1024 * 1024 * 1024));
 
             // AndroidX LruCache with the default SizeOf counts entries, not bytes, so this holds
             // at most 50 bitmaps whatever their pixel size.

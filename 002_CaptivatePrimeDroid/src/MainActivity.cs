@@ -326,12 +326,12 @@ namespace CaptivatePrime.Droid {
             List<Page> stack = navService.GetNavStack();
             if (stack == null)
                 return;
-            List<Page> modelausgefährt = navService.GetModelStack();
-            if (modelausgefährt == null)
+            List<Page> modalStack = navService.GetModalStack();
+            if (modalStack == null)
                 return;
             // Back closes the top modal before anything else, and clears the announcement-opened
             // flag so it does not outlive the closed page.
-            if (modelausgefährt.Count >= 1) {
+            if (modalStack.Count >= 1) {
                 if (Helper.Instance.IsAnnouncementPageOpened()) {
                     Helper.Instance.SetIsAnnouncementPageOpened(false);
                 }
@@ -532,7 +532,7 @@ namespace CaptivatePrime.Droid {
                 AndroidUtils.DisplayToast(OperationFailed);
                     INavigationService navService = Locator.Current.GetService<INavigationService>();
                     var stack = navService.GetNavStack();
-                    if (navService.GetModelStack().Count >= 1)
+                    if (navService.GetModalStack().Count >= 1)
                     {
                         navService.PopModalAsync();
                     }
