@@ -114,16 +114,16 @@ namespace CaptivatePrime
                   .Subscribe(x => resetSearchButton.IsVisible = searchbar.Text?.Length > 0)
                   .DisposeWith(disposable);
                 this.WhenAnyValue(x => x.ViewModel.SortText)
-                  .Subscribe(x => clearSortButton.IsVisible = !cboSort.SelectedItem.Equals((object)txtAll))
+                  .Subscribe(x => clearSortButton.IsVisible = !cboSort.SelectedItem.Equals(txtAll))
                   .DisposeWith(disposable);
                 this.WhenAnyValue(x => x.ViewModel.FilterText)
-                  .Subscribe(x => clearFilterButton.IsVisible = !cboFilter.SelectedItem.Equals((object)txtAll))
+                  .Subscribe(x => clearFilterButton.IsVisible = !cboFilter.SelectedItem.Equals(txtAll))
                   .DisposeWith(disposable);
                 // The red dot shows when either combo box is off its default or search text is
                 // present; this compares against the literal "ALL" while the clear buttons compare
                 // against txtAll.
                 this.WhenAnyValue(x => x.ViewModel.FilterText, x => x.ViewModel.SortText, (SV, SS) =>
-                (!cboFilter.SelectedItem.Equals((object)"ALL") || !cboSort.SelectedItem.Equals((object)"ALL") || searchbar.Text?.Length > 0))
+                (!cboFilter.SelectedItem.Equals("ALL") || !cboSort.SelectedItem.Equals("ALL") || searchbar.Text?.Length > 0))
                 .Subscribe(x => searchFilterButton_red_dot.IsVisible = x)
                 .DisposeWith(disposable);
 

@@ -2160,7 +2160,7 @@ namespace CaptivatePrime.Utils
         pageView = new HomeScreen(true);
         SetCachedPages(typeof(HomeScreenViewModel).ToString(), (IViewFor)pageView);
       }
-      navigationService.InsertPageBefore(pageView as Page, firstPage as Page);
+      navigationService.InsertPageBefore(pageView, firstPage);
       navigationService.PopAsync(false);
     }
     /// <summary>

@@ -1106,7 +1106,7 @@ namespace CaptivatePrime.ViewModels
                                 // is 1h 13m 20s, which shows "1h 13m.", and 1h 13m 40s would show
                                 // "1h 14m.". A wait under one minute shows "1m.", and whole days
                                 // or hours with 0 minutes end with ".".
-                                int seconds = (int)((float)(t.Seconds) < 30 ? 0 : 1);
+                                int seconds = t.Seconds < 30 ? 0 : 1;
                                 string timeRemainingString = ((days > 0) ? days.ToString() + "d " : "") +
                                                              ((hours > 0) ? hours.ToString() + "h " : "") +
                                                              ((minutes > 0) ? (minutes + seconds).ToString() + "m." : ((days > 0) || (hours > 0) ? "." : "1m."));
@@ -1281,7 +1281,7 @@ namespace CaptivatePrime.ViewModels
             if (downloadProgress != null)
             {
                 downloadProgress.Subscribe(x=> {
-                    this.LearningObjectInfo.DownloadPercentageProgress = (double)(x / 100.0); }, (exception) => {
+                    this.LearningObjectInfo.DownloadPercentageProgress = x / 100.0; }, (exception) => {
                         this.DownloadFailed = true;
                         this.LearningObjectInfo.DownloadProgress = null;
                     }, ()=> {
