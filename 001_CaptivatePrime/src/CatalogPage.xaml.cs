@@ -360,8 +360,6 @@ namespace CaptivatePrime
 
         private readonly CompositeDisposable compositeDisposable = new CompositeDisposable();
 
-        private CatalogPageViewModel LearnerViewModel => ViewModel;
-
         object IViewFor.ViewModel
         {
             get { return ViewModel; }
@@ -715,24 +713,24 @@ namespace CaptivatePrime
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
-            catalogList.ItemsSource = LearnerViewModel?.ListItemSource;
+            catalogList.ItemsSource = ViewModel?.ListItemSource;
 
-            recommList.ItemsSource = LearnerViewModel?.RecListItemSource;
+            recommList.ItemsSource = ViewModel?.RecListItemSource;
 
             // The page's selector, with its learning-object and job-aid templates.
             catalogList.ItemTemplate = (DataTemplate)Resources["LearnerPageDataTemplateSelector"];
             catalogList.HasUnevenRows = true;
 
-            // Unlike the neighbouring lines, this dereferences LearnerViewModel without a null
+            // Unlike the neighbouring lines, this dereferences ViewModel without a null
             // check, so a null view model throws here.
-            catalogTile.FlowColumnCount = LearnerViewModel.TileColCount;
-            catalogTile.FlowItemsSource = LearnerViewModel?.ListItemSource;
+            catalogTile.FlowColumnCount = ViewModel.TileColCount;
+            catalogTile.FlowItemsSource = ViewModel?.ListItemSource;
 
-            recommTile.FlowColumnCount = LearnerViewModel.TileColCount;
-            recommTile.FlowItemsSource = LearnerViewModel?.RecListItemSource;
+            recommTile.FlowColumnCount = ViewModel.TileColCount;
+            recommTile.FlowItemsSource = ViewModel?.RecListItemSource;
             // Replays the last layout choice through the click handler so the button images,
             // styles, visibility and catalog type all match the stored PreviousButtonType.
-            if (LearnerViewModel.PreviousButtonType == CatalogType.TILE)
+            if (ViewModel.PreviousButtonType == CatalogType.TILE)
                 OnViewTypeClicked(GridView, null);
             else
                 OnViewTypeClicked(ListView, null);
@@ -746,42 +744,42 @@ namespace CaptivatePrime
         {
             base.OnAppearing();
 
-            LearnerViewModel?.AppearingCommand.Execute(null);
+            ViewModel?.AppearingCommand.Execute(null);
             ViewModel.ResetFilterState();
 
             // An index of 0 or less means there is no position to restore; -1 is the value written
             // when the page disappears.
-            if (LearnerViewModel != null && LearnerViewModel.IndexToAutoScroll > 0)
+            if (ViewModel != null && ViewModel.IndexToAutoScroll > 0)
             {
                 // Scrolls whichever catalog view is currently shown, so OnViewTypeClicked must
                 // already have set visibility. The index must be below the item count or the
                 // indexer throws.
                 if (this.catalogList.IsVisible)
                 {
-                    this.catalogList.ScrollTo(LearnerViewModel.ListItemSource[LearnerViewModel.IndexToAutoScroll],
+                    this.catalogList.ScrollTo(ViewModel.ListItemSource[ViewModel.IndexToAutoScroll],
                                               ScrollToPosition.MakeVisible,
                                               false);
                 }
                 else
                 {
-                    this.catalogTile.ScrollTo(LearnerViewModel.ListItemSource[LearnerViewModel.IndexToAutoScroll],
+                    this.catalogTile.ScrollTo(ViewModel.ListItemSource[ViewModel.IndexToAutoScroll],
                                               ScrollToPosition.MakeVisible,
                                               false);
                 }
             }
 
             // Same restore for the recommendation tab, using its own index and item source.
-            if (LearnerViewModel != null && LearnerViewModel.IndexToAutoScrollRecommendation > 0)
+            if (ViewModel != null && ViewModel.IndexToAutoScrollRecommendation > 0)
             {
                 if (this.recommList.IsVisible)
                 {
-                    this.recommList.ScrollTo(LearnerViewModel.RecListItemSource[LearnerViewModel.IndexToAutoScrollRecommendation],
+                    this.recommList.ScrollTo(ViewModel.RecListItemSource[ViewModel.IndexToAutoScrollRecommendation],
                                              ScrollToPosition.MakeVisible,
                                              false);
                 }
                 else
                 {
-                    this.recommTile.ScrollTo(LearnerViewModel.RecListItemSource[LearnerViewModel.IndexToAutoScrollRecommendation],
+                    this.recommTile.ScrollTo(ViewModel.RecListItemSource[ViewModel.IndexToAutoScrollRecommendation],
                                              ScrollToPosition.MakeVisible,
                                              false);
                 }
@@ -791,13 +789,13 @@ namespace CaptivatePrime
         protected override void OnDisappearing()
         {
             // Stores which tab was active so the choice can be restored when the page comes back.
-            if (LearnerViewModel != null)
-                LearnerViewModel.PreviousSelectedTabType = LearnerViewModel.IsCatalogTabActive;
+            if (ViewModel != null)
+                ViewModel.PreviousSelectedTabType = ViewModel.IsCatalogTabActive;
 
             // On platforms other than iOS, the catalog scroll position is dropped on leaving, so
             // OnAppearing skips the catalog restore. The recommendation index is left as it is.
-            if (LearnerViewModel != null && !Device.RuntimePlatform.Equals(Device.iOS, StringComparison.InvariantCultureIgnoreCase))
-                LearnerViewModel.IndexToAutoScroll = -1;
+            if (ViewModel != null && !Device.RuntimePlatform.Equals(Device.iOS, StringComparison.InvariantCultureIgnoreCase))
+                ViewModel.IndexToAutoScroll = -1;
 
             base.OnDisappearing();
         }
@@ -881,19 +879,19 @@ namespace CaptivatePrime
                 }).DisposeWith(this.compositeDisposable);
 
             this.gridclick.SetBinding(Button.CommandProperty, "GridClickCommand");
-            this.gridclick.BindingContext = LearnerViewModel;
+            this.gridclick.BindingContext = ViewModel;
 
             this.gridclick1.SetBinding(Button.CommandProperty, "GridClickCommand");
-            this.gridclick1.BindingContext = LearnerViewModel;
+            this.gridclick1.BindingContext = ViewModel;
 
             this.listclick.SetBinding(Button.CommandProperty, "ListClickCommand");
-            this.listclick.BindingContext = LearnerViewModel;
+            this.listclick.BindingContext = ViewModel;
 
             this.listclick1.SetBinding(Button.CommandProperty, "ListClickCommand");
-            this.listclick1.BindingContext = LearnerViewModel;
+            this.listclick1.BindingContext = ViewModel;
 
             this.filterButton.SetBinding(Button.CommandProperty, "FilterCommand");
-            this.filterButton.BindingContext = LearnerViewModel;
+            this.filterButton.BindingContext = ViewModel;
 
             this.WhenAnyValue(x => x.ViewModel.BlankStateMessage)
                 .Where(x => x != null)

@@ -246,21 +246,21 @@ namespace CaptivatePrime.ViewModels
                     list.AddRange(items);
                 }
 
-                PaginatedObject<LearningObject> MyOfflineLearning2 = null;
+                PaginatedObject<LearningObject> MyOfflineJobAids = null;
                 try
                 {
-                    var MyOfflineObservable2 = BlobCache
+                    var MyOfflineJobAidObservable = BlobCache
                                                .UserAccount
                                                .GetObject<PaginatedObject<LearningObject>>("MyOfflineJobAid")
                                                .FirstOrDefaultAsync();
-                    MyOfflineLearning2 = await MyOfflineObservable2;
+                    MyOfflineJobAids = await MyOfflineJobAidObservable;
                 }
                 catch (Exception)
                 {
                 }
-                if (MyOfflineLearning2 != null)
+                if (MyOfflineJobAids != null)
                 {
-                    var items = MyOfflineLearning2.Data;
+                    var items = MyOfflineJobAids.Data;
                     items.All(item => { item.IsAvailableOffline = true; return true; });
                     list.AddRange(items);
                 }

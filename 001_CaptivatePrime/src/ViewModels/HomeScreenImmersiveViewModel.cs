@@ -603,7 +603,7 @@ namespace CaptivatePrime.ViewModels
 
         #endregion
 
-        #region Members the pieces share
+        #region Members shared across the page
         /// <summary>
         /// Kept across page instances: where the skills carousel was scrolled to, so the page can
         /// return there, and whether the user filtered the recommendation rows.
@@ -613,13 +613,11 @@ namespace CaptivatePrime.ViewModels
         public static double yScrollPositionOfSkillsCarousel;
 
         /// <summary>
-        /// Other names the pieces use for this view model, its data layer and its shared helpers.
+        /// Short names for the data layer, the shared helpers and the account.
         /// </summary>
-        HomeScreenImmersiveViewModel fmw => this;
-        DataStore webapi => DataStore.Instance;
+        DataStore dataStore => DataStore.Instance;
         Helper Helper => Helper.Instance;
         AccountInfo AccountInfo => DataStore.Instance.getAccountInfoIfExistsSync();
-        public ReactiveList<LearningObject> RecentlyViewedItemSource => RecentlyVisitedItemSource;
 
         bool _leaderboardVisible;
         public bool LeaderboardVisible { get { return _leaderboardVisible; } set { this.RaiseAndSetIfChanged(ref _leaderboardVisible, value); } }
@@ -948,7 +946,7 @@ namespace CaptivatePrime.ViewModels
                 // Kept under the key that the rest of the app reads the signed-in user by.
                 var cacheIndex = Authorize.Instance.getUserID() + "_user";
                 Logger.WriteLine("CACHE_LOAD", "CATALOG", userInfotime.ToString(), (DateTime.Now - userInfotime).TotalSeconds.ToString());
-                return webapi.GetMeUserInfoAsync(null, cacheIndex);
+                return dataStore.GetMeUserInfoAsync(null, cacheIndex);
             });
             GetUserInfo.Subscribe(async homedata =>
             {
@@ -964,7 +962,7 @@ namespace CaptivatePrime.ViewModels
                             await Task.Delay(500);
                             try
                             {
-                                var recs = await webapi.GetLeaderboardAsync(new Pagination(PaginationType.leaderboard, Pagination.FIRST_PAGE));
+                                var recs = await dataStore.GetLeaderboardAsync(new Pagination(PaginationType.leaderboard, Pagination.FIRST_PAGE));
                                 if (recs?.items?.Count > 0)
                                 {
                                     // Overwrites the page size with the first-page constant, so
@@ -979,12 +977,12 @@ namespace CaptivatePrime.ViewModels
                                     if (currentUser?.currentRank > 0)
                                     {
                                         LeaderboardTabWidget leaderboardWidget = new LeaderboardTabWidget();
-                                        leaderboardWidget = await webapi.GetLeaderboardConfigAsync(PaginationType.LeaderboardWidgetsettings);
+                                        leaderboardWidget = await dataStore.GetLeaderboardConfigAsync(PaginationType.LeaderboardWidgetsettings);
                                         if (!leaderboardWidget.useAdvancedPolicy)
                                         {
                                             if (!string.IsNullOrEmpty(leaderboardWidget.loRestriction))
                                             {
-                                                var reccentries = await webapi.GetLeaderboardAsync(new Pagination(PaginationType.leaderboardentries, Pagination.FIRST_PAGE, leaderboardWidget.loRestriction));
+                                                var reccentries = await dataStore.GetLeaderboardAsync(new Pagination(PaginationType.leaderboardentries, Pagination.FIRST_PAGE, leaderboardWidget.loRestriction));
                                                 if (reccentries?.items.Count > 0)
                                                 {
                                                     // When restricted entries exist, the number already
@@ -1037,7 +1035,7 @@ namespace CaptivatePrime.ViewModels
                                 if (leaderboardOptions.showLeaderboard && AccountInfo?.showPointsOnHomePage == true)
                                 {
                                     LeaderboardTabWidget leaderboardWidget = new LeaderboardTabWidget();
-                                    leaderboardWidget = await webapi.GetLeaderboardConfigAsync(PaginationType.LeaderboardWidgetsettings);
+                                    leaderboardWidget = await dataStore.GetLeaderboardConfigAsync(PaginationType.LeaderboardWidgetsettings);
                                     GetPoints.Execute(null);
                                 }
                                 else if (leaderboardOptions.showLeaderboard)
@@ -1060,9 +1058,9 @@ namespace CaptivatePrime.ViewModels
             GetSocialPosts = ReactiveCommand.CreateFromObservable<PaginatedObject<Post>>(() => //IObservable runs in worker thread.
             {
                 logger.Info("CatalogViewModel." + "GetSocialPosts Executed");
-                var cacheIndex = webapi.GetAbsoluteUrl("feed?sort=-dateCreated&page%5Blimit%5D=10&page%5Boffset%5D=0&filter.targetTypes=course%2CchannelWithCustomField&include=author%2CcheckLike%2CvisibilityGroups.group");
+                var cacheIndex = dataStore.GetAbsoluteUrl("feed?sort=-dateCreated&page%5Blimit%5D=10&page%5Boffset%5D=0&filter.targetTypes=course%2CchannelWithCustomField&include=author%2CcheckLike%2CvisibilityGroups.group");
                 Logger.WriteLine("CACHE_LOAD", "SOCIAL", socialtime.ToString(), (DateTime.Now - socialtime).TotalSeconds.ToString());
-                return webapi.GetPostsAsync(null, cacheIndex);
+                return dataStore.GetPostsAsync(null, cacheIndex);
             });
 
             GetSocialPosts.Subscribe(posts =>
@@ -1105,9 +1103,9 @@ namespace CaptivatePrime.ViewModels
             GetCalendarEvents = ReactiveCommand.CreateFromObservable<PaginatedObject<UserCalendar>>(() => //IObservable runs in worker thread.
             {
                 logger.Info("CatalogViewModel." + "GetCalendarEvents Executed");
-                var cacheIndex = webapi.GetAbsoluteUrl("learner/calendarEvents?page%5Boffset%5D=0&filter.fromDate=" + DateTime.UtcNow.Year + "-" + DateTime.UtcNow.Month + "&filter.toDate=" + DateTime.UtcNow.Year + "-" + DateTime.UtcNow.Month + "&showCanceled=false");
+                var cacheIndex = dataStore.GetAbsoluteUrl("learner/calendarEvents?page%5Boffset%5D=0&filter.fromDate=" + DateTime.UtcNow.Year + "-" + DateTime.UtcNow.Month + "&filter.toDate=" + DateTime.UtcNow.Year + "-" + DateTime.UtcNow.Month + "&showCanceled=false");
                 Logger.WriteLine("CACHE_LOAD", "CALENDAR", calendarTime.ToString(), (DateTime.Now - calendarTime).TotalSeconds.ToString());
-                return webapi.GetCalendarEventsAsync(null, cacheIndex);
+                return dataStore.GetCalendarEventsAsync(null, cacheIndex);
             });
 
             GetCalendarEvents.Subscribe(events =>
@@ -1155,9 +1153,9 @@ namespace CaptivatePrime.ViewModels
             {
                 alreadyCountedUsers = 0;
                 var orderby = Pagination.FIRST_PAGE;
-                var url = webapi.GetAbsoluteUrl("leaderboard?filter.leaderboardTypes=points&filter.users=all&page%5Blimit%5D=20&page%5Boffset%5D=0");
+                var url = dataStore.GetAbsoluteUrl("leaderboard?filter.leaderboardTypes=points&filter.users=all&page%5Blimit%5D=20&page%5Boffset%5D=0");
                 Logger.WriteLine("CACHE_LOAD", "LEADERBOARD", leaderboardtime.ToString(), (DateTime.Now - leaderboardtime).TotalSeconds.ToString());
-                return webapi.GetLeaderboardAsync(new Pagination(PaginationType.leaderboard, Pagination.FIRST_PAGE), starttime: leaderboardtime, Absurl: url);
+                return dataStore.GetLeaderboardAsync(new Pagination(PaginationType.leaderboard, Pagination.FIRST_PAGE), starttime: leaderboardtime, Absurl: url);
             });
 
 
@@ -1198,9 +1196,9 @@ namespace CaptivatePrime.ViewModels
             GetMastheadAnnouncements = ReactiveCommand.CreateFromObservable(() =>
             {
                 logger.Info("MastheadAnnouncements." + "GetMastheadAnnouncements Executed");
-                var cacheIndex = webapi.GetAbsoluteUrl("learner/activity?sort=-dateCreated&filter.deleted=false&filter.verbs=AnnouncementMasthead&include=sourceObject,target");
+                var cacheIndex = dataStore.GetAbsoluteUrl("learner/activity?sort=-dateCreated&filter.deleted=false&filter.verbs=AnnouncementMasthead&include=sourceObject,target");
                 Logger.WriteLine("CACHE_LOAD", "MASTHEAD", mastheadTime.ToString(), (DateTime.Now - mastheadTime).TotalSeconds.ToString());
-                return webapi.GetMastheadAnnouncementsAsync(null, cacheIndex);
+                return dataStore.GetMastheadAnnouncementsAsync(null, cacheIndex);
             });
 
             // Subscribe to get results when executed  
@@ -1746,7 +1744,7 @@ namespace CaptivatePrime.ViewModels
                     if (recommendation?.pathwayPlan?.learningPaths != null && recommendation?.pathwayPlan?.learningPaths?.Count > 0)
                     {
                         string key = System.Guid.NewGuid().ToString("N");
-                        var pathway = await webapi.EnrollObject(recommendation.pathwayPlan).ConfigureAwait(false);
+                        var pathway = await dataStore.EnrollObject(recommendation.pathwayPlan).ConfigureAwait(false);
                         if (pathway != null)
                         {
                             Device.BeginInvokeOnMainThread(() =>
@@ -1759,7 +1757,7 @@ namespace CaptivatePrime.ViewModels
                     {
                         // For pathway list types the pathway id is enrolled, so pathwayPlan must
                         // not be null there. Otherwise the learning object id is used.
-                        if (await webapi.EnrollCatalogLO(llist: new List<string>() { (recommendation.listType == Content_List_Type.PathwayList.ToString() || recommendation.listType == "CustomPathway" ? recommendation.pathwayPlan.id : recommendation.learningObject.id) }, isCat: false, solo: (recommendation.listType == Content_List_Type.PathwayList.ToString() || recommendation.listType == "CustomPathway" ? recommendation.pathwayPlan.id : recommendation.learningObject.id)).ConfigureAwait(false))
+                        if (await dataStore.EnrollCatalogLO(llist: new List<string>() { (recommendation.listType == Content_List_Type.PathwayList.ToString() || recommendation.listType == "CustomPathway" ? recommendation.pathwayPlan.id : recommendation.learningObject.id) }, isCat: false, solo: (recommendation.listType == Content_List_Type.PathwayList.ToString() || recommendation.listType == "CustomPathway" ? recommendation.pathwayPlan.id : recommendation.learningObject.id)).ConfigureAwait(false))
                         {
                             Device.BeginInvokeOnMainThread(() =>
                             {
@@ -1805,9 +1803,9 @@ namespace CaptivatePrime.ViewModels
                 StartTime = DateTime.Now;
                 GridToken = index;
                 logger.Info("HomeScreenImmersiveViewModel." + "GetHomeRecommendations Executed");
-                var cacheIndex = webapi.GetAbsoluteUrl("recommended/learningObjects?filter.recommendationType=Skill&page%5Blimit%5D=" + _adminWidgetSettings.SkillsItem + "&page%5Boffset%5D=0");
+                var cacheIndex = dataStore.GetAbsoluteUrl("recommended/learningObjects?filter.recommendationType=Skill&page%5Blimit%5D=" + _adminWidgetSettings.SkillsItem + "&page%5Boffset%5D=0");
                 Logger.WriteLine("CACHE_LOAD", "RECO_SKILL", recoskilltime.ToString(), (DateTime.Now - recoskilltime).TotalSeconds.ToString());
-                return webapi.GetHomeRecommendationsAsync(new CaptivatePrime.Services.Pagination(Services.PaginationType.home) { stringToken = "&page%5Boffset%5D=" }, cacheIndex);
+                return dataStore.GetHomeRecommendationsAsync(new CaptivatePrime.Services.Pagination(Services.PaginationType.home) { stringToken = "&page%5Boffset%5D=" }, cacheIndex);
             });
 
             GetHomeRecommendations.Subscribe((results) =>
@@ -1851,9 +1849,9 @@ namespace CaptivatePrime.ViewModels
             {
                 StartTime = DateTime.Now;
                 logger.Info("HomeScreenImmersiveViewModel." + "GetHomePeerRecommendations Executed");
-                var cacheIndex = webapi.GetAbsoluteUrl("recommended/learningObjects?filter.recommendationType=Popular&page%5Blimit%5D=" + _adminWidgetSettings.PopularItem + "&page%5Boffset%5D=0");
+                var cacheIndex = dataStore.GetAbsoluteUrl("recommended/learningObjects?filter.recommendationType=Popular&page%5Blimit%5D=" + _adminWidgetSettings.PopularItem + "&page%5Boffset%5D=0");
                 Logger.WriteLine("CACHE_LOAD", "RECO_PEER", recopeertime.ToString(), (DateTime.Now - recopeertime).TotalSeconds.ToString());
-                return webapi.GetHomePeerRecommendationsAsync(new CaptivatePrime.Services.Pagination(Services.PaginationType.home) { stringToken = "&page%5Boffset%5D=" }, cacheIndex);
+                return dataStore.GetHomePeerRecommendationsAsync(new CaptivatePrime.Services.Pagination(Services.PaginationType.home) { stringToken = "&page%5Boffset%5D=" }, cacheIndex);
             });
 
             GetHomePeerRecommendations.Subscribe((results) =>
@@ -1888,9 +1886,9 @@ namespace CaptivatePrime.ViewModels
             {
                 StartTime = DateTime.Now;
                 logger.Info("HomeScreenImmersiveViewModel." + "GetHomeAdminRecommendations Executed");
-                var cacheIndex = webapi.GetAbsoluteUrl("recommended/learningObjects?filter.recommendationType=Admin&page%5Blimit%5D=" + _adminWidgetSettings.ForYouItem + "&page%5Boffset%5D=0");
+                var cacheIndex = dataStore.GetAbsoluteUrl("recommended/learningObjects?filter.recommendationType=Admin&page%5Blimit%5D=" + _adminWidgetSettings.ForYouItem + "&page%5Boffset%5D=0");
                 Logger.WriteLine("CACHE_LOAD", "RECO_ADMIN", recoadmintime.ToString(), (DateTime.Now - recoadmintime).TotalSeconds.ToString());
-                return webapi.GetHomeAdminRecommendationsAsync(new CaptivatePrime.Services.Pagination(Services.PaginationType.home) { stringToken = "&page%5Boffset%5D=" }, cacheIndex);
+                return dataStore.GetHomeAdminRecommendationsAsync(new CaptivatePrime.Services.Pagination(Services.PaginationType.home) { stringToken = "&page%5Boffset%5D=" }, cacheIndex);
             });
 
             GetHomeAdminRecommendations.Subscribe((results) =>
@@ -1921,14 +1919,14 @@ namespace CaptivatePrime.ViewModels
                 if (RecentlyVisitedItemSource.Count == 0)
                 {
                     CaptivatePrime.Services.Pagination paging = new CaptivatePrime.Services.Pagination(Services.PaginationType.lo) { stringToken = "&page%5Boffset%5D=" };
-                    return webapi.GetHomeErollmentsLoAsync(paging, learningObject);
+                    return dataStore.GetHomeErollmentsLoAsync(paging, learningObject);
                 }
                 else
                 {
 
                     CaptivatePrime.Services.Pagination paging = new CaptivatePrime.Services.Pagination(Services.PaginationType.lo) { stringToken = "&page%5Boffset%5D=" + RecentlyVisitedItemSource.Count };
 
-                    return webapi.GetHomeErollmentsLoAsync(paging, learningObject);
+                    return dataStore.GetHomeErollmentsLoAsync(paging, learningObject);
                 }
             });
 
@@ -1969,7 +1967,7 @@ namespace CaptivatePrime.ViewModels
                 {
                     CanLoadMore = false;
                     CaptivatePrime.Services.Pagination paging = new CaptivatePrime.Services.Pagination(PaginationType.Global_Reco) { stringToken = "&page%5Boffset%5D=" };
-                    return webapi.GetMoreRecosFromAdminAsync(paging, getRecommendationKey("null"));
+                    return dataStore.GetMoreRecosFromAdminAsync(paging, getRecommendationKey("null"));
 
                 }
                 else
@@ -2024,7 +2022,7 @@ namespace CaptivatePrime.ViewModels
                                    if (Leaderboards.pageInfo.transactionCount - alreadyCountedUsers < Pagination.FIRST_PAGE)
                                        paging.take = (Leaderboards.pageInfo.transactionCount - alreadyCountedUsers);
 
-                                   return webapi.GetRankEntries(paging, Leaderboards);
+                                   return dataStore.GetRankEntries(paging, Leaderboards);
                                });
 
             FetchMoreRanks.ThrownExceptions.Subscribe(ex =>
@@ -2064,7 +2062,7 @@ namespace CaptivatePrime.ViewModels
                 if (Leaderboards.pageInfo.transactionCount - alreadyCountedUsers < Pagination.FIRST_PAGE)
                     paging.take = (Leaderboards.pageInfo.transactionCount - alreadyCountedUsers);
 
-                return webapi.GetRankEntries(paging, Leaderboards);
+                return dataStore.GetRankEntries(paging, Leaderboards);
             });
 
             FetchMoreRanksNew.ThrownExceptions.Subscribe(ex =>
@@ -2089,8 +2087,8 @@ namespace CaptivatePrime.ViewModels
             GetPendingLOCount = ReactiveCommand.CreateFromObservable<ReactiveList<Count>>(() => //IObservable runs in worker thread.
             {
                 logger.Info("HomeScreenImmersiveViewModel." + "GetPendingLOCount Executed");
-                var cacheId = webapi.GetAbsoluteUrl("me/learningObjects/pending/count?fields%5Bcounts%5D=mandatoryPast&filter.mandatory=true&filter.learnerState=pending,enrolled,registered,invited,started");
-                return webapi.GetLearningObjectCountsAsync(cacheId);
+                var cacheId = dataStore.GetAbsoluteUrl("me/learningObjects/pending/count?fields%5Bcounts%5D=mandatoryPast&filter.mandatory=true&filter.learnerState=pending,enrolled,registered,invited,started");
+                return dataStore.GetLearningObjectCountsAsync(cacheId);
             });
 
             AccountInfo _accountInfo = DataStore.Instance.getAccountInfoIfExistsSync();
@@ -4734,28 +4732,28 @@ namespace CaptivatePrime.ViewModels
                     // The lock guards the shared collection while it is merged. Contains skips
                     // items already present, so a repeated catalog fetch adds no duplicates, as
                     // judged by Catalog's equality.
-                    lock (fmw.CatalogItemSource)
+                    lock (this.CatalogItemSource)
                     {
                         foreach (Catalog item in temp)
 						{
-							if (!fmw.CatalogItemSource.Contains(item))
-								fmw.CatalogItemSource.Add(item);
+							if (!this.CatalogItemSource.Contains(item))
+								this.CatalogItemSource.Add(item);
 						}
                     }
 					Helper.Instance.SetCatalogData(x);
 					// The pending catalog subscription is disposed once the first data has been
 					// applied.
-					fmw.catalogdisp?.Dispose();
+					this.catalogdisp?.Dispose();
 
 					// The empty flag is derived from the merged list, not from x. If nothing new
 					// arrives but items remain from before, the flag stays false.
-					if (fmw.CatalogItemSource.Count == 0)
+					if (this.CatalogItemSource.Count == 0)
 					{
-						fmw.BrowseByCatalogEmptyList = true;
+						this.BrowseByCatalogEmptyList = true;
 					}
 					else
 					{
-						fmw.BrowseByCatalogEmptyList = false;
+						this.BrowseByCatalogEmptyList = false;
 					}
 				}
 			}, x => x.Id != null && x.LoType == LearningObjectType.course, false, true);
@@ -4770,7 +4768,7 @@ namespace CaptivatePrime.ViewModels
 
 			// The cache key is built from the "myReco_" prefix plus the category, so each
 			// recommendation type is cached apart.
-			var key = fmw.getRecommendationKey("myReco_" + "skill_based");
+			var key = this.getRecommendationKey("myReco_" + "skill_based");
 			var category = "skill_based";
             RecoSkillDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate<Recommendation>(key, category, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, category, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource ,null,true,3).Subscribe(async x =>
             {
@@ -4781,23 +4779,23 @@ namespace CaptivatePrime.ViewModels
                     // On the first fill, the items are appended directly. After that, the list is
                     // cleared and rebuilt from the new data. A delivery with no items changes
                     // neither the list, the empty flag nor the stored data.
-                    if(fmw.RecoItemSource.Count==0 && x.Data.Count>0)
+                    if(this.RecoItemSource.Count==0 && x.Data.Count>0)
                     {
-                        fmw.RecoItemSource.AddRange(x.Data);
-                        fmw.RecoInterestEmptyList=false;
+                        this.RecoItemSource.AddRange(x.Data);
+                        this.RecoInterestEmptyList=false;
                         Helper.Instance.SetRecoSkillData(x);
                     }
                     else if(x.Data.Count>0)
                     {
-                        fmw.RecoItemSource.Clear();
-                        Helper.Instance.PopulateUpdatedData(temp, fmw.RecoItemSource);
-                        fmw.RecoInterestEmptyList=false;
+                        this.RecoItemSource.Clear();
+                        Helper.Instance.PopulateUpdatedData(temp, this.RecoItemSource);
+                        this.RecoInterestEmptyList=false;
                         Helper.Instance.SetRecoSkillData(x);
                     }
 
                     // The loader subscription is disposed after the first delivery, even when that
                     // delivery had no items.
-                    fmw.recSkilllodisp?.Dispose();
+                    this.recSkilllodisp?.Dispose();
                 }
             }, x => (x != null)
               , x => (x == null));
@@ -4810,7 +4808,7 @@ namespace CaptivatePrime.ViewModels
 
 			CheckCategoryToUpdateAndRefetch();
 
-			var key = fmw.getRecommendationKey("myReco_" + "peer_based");
+			var key = this.getRecommendationKey("myReco_" + "peer_based");
 			var category = "peer_based";
             RecoPeerDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate<Recommendation>(key, category, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, category, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource,null,true,3).Subscribe(async x =>
             {
@@ -4818,21 +4816,21 @@ namespace CaptivatePrime.ViewModels
                 {
                     alreadyReset = true;
                     var temp = x.Data.ToList();
-                   if(fmw.RecoPeerItemSource.Count==0 && x.Data.Count>0)
+                   if(this.RecoPeerItemSource.Count==0 && x.Data.Count>0)
                    {
-                        fmw.RecoPeerItemSource.AddRange(x.Data);
-                        fmw.RecoPeerEmptyList=false;
+                        this.RecoPeerItemSource.AddRange(x.Data);
+                        this.RecoPeerEmptyList=false;
                         Helper.Instance.SetRecoPeerData(x);
                    }
                    else if(x.Data.Count >0)
                    {
-                        fmw.RecoPeerItemSource.Clear();
-                        Helper.Instance.PopulateUpdatedData(temp,fmw.RecoPeerItemSource);
-                        fmw.RecoPeerEmptyList=false;
+                        this.RecoPeerItemSource.Clear();
+                        Helper.Instance.PopulateUpdatedData(temp,this.RecoPeerItemSource);
+                        this.RecoPeerEmptyList=false;
                        Helper.Instance.SetRecoPeerData(x);
                    }
 
-                    fmw.recPeerlodisp?.Dispose();
+                    this.recPeerlodisp?.Dispose();
                 }
             }, x => (x != null)
               , x => (x == null));
@@ -4844,7 +4842,7 @@ namespace CaptivatePrime.ViewModels
 
 			CheckCategoryToUpdateAndRefetch();
 
-			var key = fmw.getRecommendationKey("myReco_" + "admin_generated");
+			var key = this.getRecommendationKey("myReco_" + "admin_generated");
 			var category = "admin_generated";
             RecoAdminDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate<Recommendation>(key, category, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, category, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource,false,true,3).Subscribe(async x =>
             {
@@ -4852,21 +4850,21 @@ namespace CaptivatePrime.ViewModels
                 {
                     alreadyReset = true;
                     var temp = x.Data.ToList();
-                    if(fmw.RecoAdminItemSource.Count==0 && x.Data.Count>0)
+                    if(this.RecoAdminItemSource.Count==0 && x.Data.Count>0)
                     {
-                        fmw.RecoAdminItemSource.AddRange(x.Data);
-                        fmw.RecoAdminEmptyList = false;
+                        this.RecoAdminItemSource.AddRange(x.Data);
+                        this.RecoAdminEmptyList = false;
                         Helper.Instance.SetRecoAdminData(x);
                     }
                     else if(x.Data.Count >0)
                     {
-                        fmw.RecoAdminItemSource.Clear();
-                        Helper.Instance.PopulateUpdatedData(temp, fmw.RecoAdminItemSource);
-                        fmw.RecoAdminEmptyList = false;
+                        this.RecoAdminItemSource.Clear();
+                        Helper.Instance.PopulateUpdatedData(temp, this.RecoAdminItemSource);
+                        this.RecoAdminEmptyList = false;
                         Helper.Instance.SetRecoAdminData(x);
                     }
 
-                    fmw.recAdminlodisp?.Dispose();
+                    this.recAdminlodisp?.Dispose();
                 }
             }, x => (x != null), x => (x == null));
         }
@@ -4878,10 +4876,10 @@ namespace CaptivatePrime.ViewModels
             // Do runs this side effect once per subscriber for each emitted value. The
             // alreadyReset flag limits the loading and refreshing updates to the first value, and
             // records which category was fetched last.
-            fmw.RecoDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate<Recommendation>(fmw.getRecommendationKey("myReco_" + fmw.catView), fmw.catView, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, fmw.catView, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource, null, false, 3).Do(x => {
+            this.RecoDataSource = DataStore.Instance.GetPaginatedObjectAndUpdate<Recommendation>(this.getRecommendationKey("myReco_" + this.catView), this.catView, FuncExtensions.Partial(FetchFunctions.GetHomeRecommendations, this.catView, Helper.Instance.TokenSource.Token), Helper.Instance.TokenSource, null, false, 3).Do(x => {
                 if (!alreadyReset)
                 {
-                    if (!(fmw.RecommendationSource is null) && fmw.RecommendationSource.Count == 0)
+                    if (!(this.RecommendationSource is null) && this.RecommendationSource.Count == 0)
                     {
                         IsRecommendationLoading = true;
                     }
@@ -4890,70 +4888,70 @@ namespace CaptivatePrime.ViewModels
                         IsRecommendationLoading = false;
                     }
                     IsRefreshing = false;
-                    fmw.lastFetchedRecoCategory = fmw.catView;
+                    this.lastFetchedRecoCategory = this.catView;
                     alreadyReset = true;
                 }
             });
 
 
-            fmw.RecoDataSource.Subscribe(x =>
+            this.RecoDataSource.Subscribe(x =>
 			{
                 IsRefreshing = false;
-				fmw.isRecoFilterLoading = true;
+				this.isRecoFilterLoading = true;
 
 				// The recommendation container must exist at index 0 before its source list is
 				// filled. It is inserted only if it is missing.
 				if (!ItemSource.Where(y => y is RecommendationContainer).Any())
 				{
-					fmw.Insert(0, new RecommendationContainer());
+					this.Insert(0, new RecommendationContainer());
 				}
 
 				// Null data empties the list. A non-null but empty page returns early and leaves
 				// the current items and empty flags as they were.
-				if (x?.Data == null) { fmw.RecommendationSource.Clear(); return; }
+				if (x?.Data == null) { this.RecommendationSource.Clear(); return; }
 				if (x.Data.Count == 0)	return;
 
 				// Items without an LO id, and job aids and none-typed objects, are dropped before
 				// they are shown and before the empty flags are set.
 				var recoitems = x.Data.Where(y => y.LO?.Id != null && y.LO.LoType != LearningObjectType.jobAid && y.LO.LoType != LearningObjectType.none);
 
-				fmw.RecommendationSource.Clear();
+				this.RecommendationSource.Clear();
 				// A category not listed here updates no empty flag, but its items are still shown.
-				switch (fmw.catView)
+				switch (this.catView)
 				{
 					case "popular":
-						if (!recoitems.Any()) {fmw.PopularRecommendationEmptyList = true;}
-						else fmw.PopularRecommendationEmptyList = false;
+						if (!recoitems.Any()) {this.PopularRecommendationEmptyList = true;}
+						else this.PopularRecommendationEmptyList = false;
 						break;
 					case "admin_generated":
-						if (!recoitems.Any()) {fmw.AdminRecommendationEmptyList = true;}
-						else fmw.AdminRecommendationEmptyList = false;
+						if (!recoitems.Any()) {this.AdminRecommendationEmptyList = true;}
+						else this.AdminRecommendationEmptyList = false;
 						break;
 					case "peer_based":
-						if (!recoitems.Any()) {fmw.PeerRecommendationEmptyList = true;}
-						else fmw.PeerRecommendationEmptyList = false;
+						if (!recoitems.Any()) {this.PeerRecommendationEmptyList = true;}
+						else this.PeerRecommendationEmptyList = false;
 						break;
 					case "skill_based":
-						if (!recoitems.Any()) {fmw.InterestRecommendationEmptyList = true;}
-						else fmw.InterestRecommendationEmptyList = false;
+						if (!recoitems.Any()) {this.InterestRecommendationEmptyList = true;}
+						else this.InterestRecommendationEmptyList = false;
 						break;
 				}
 
-				fmw.RecommendationSource.AddRange(recoitems);
-				Helper.Instance.SetCategoryData(fmw.catView, x);
+				this.RecommendationSource.AddRange(recoitems);
+				Helper.Instance.SetCategoryData(this.catView, x);
 
 				// The trailing loading placeholder is removed once, and only if it is still the
 				// last item.
-				if (fmw.testCancelLoad)
+				if (this.testCancelLoad)
 				{
-					fmw.testCancelLoad = false;
+					this.testCancelLoad = false;
 					if (ItemSource.Last() is LoadingPlaceholder)
 						ItemSource.Remove(ItemSource.Last());
 				}
 
-				fmw.lodisp?.Dispose();
+				this.lodisp?.Dispose();
 				// The field is set to null after disposal, so a later ?.Dispose() is a no-op.
-				fmw.lodisp = null;
+				this.lodisp = null;
 			});
 		}
 
@@ -4971,53 +4969,53 @@ namespace CaptivatePrime.ViewModels
 					// Merges new bookmarks into a list capped at maxRecords. For instance, with a
 					// cap of 5 and a full list, temp[0] goes on top and the last entry is dropped,
 					// so the count stays 5.
-					if (fmw.RecentlyViewedItemSource.Count > 0)
+					if (this.RecentlyVisitedItemSource.Count > 0)
 					{
-						if (fmw.RecentlyViewedItemSource.Count == fmw.maxRecords)
+						if (this.RecentlyVisitedItemSource.Count == this.maxRecords)
 						{
-							fmw.RecentlyViewedItemSource.Insert(0, temp[0]);
-							fmw.RecentlyViewedItemSource.RemoveAt(fmw.RecentlyViewedItemSource.Count - 1);
+							this.RecentlyVisitedItemSource.Insert(0, temp[0]);
+							this.RecentlyVisitedItemSource.RemoveAt(this.RecentlyVisitedItemSource.Count - 1);
 						}
-						else if (fmw.RecentlyViewedItemSource.Count < fmw.maxRecords)
+						else if (this.RecentlyVisitedItemSource.Count < this.maxRecords)
 						{
 							// Appends from temp, starting at the current count, until either temp
 							// or the cap runs out. With 3 shown, a cap of 5 and temp holding 10,
 							// temp[3] and temp[4] are added.
-							var updatedListCount = fmw.RecentlyViewedItemSource.Count;
-							for (int i = updatedListCount; i < fmw.maxRecords; i++)
+							var updatedListCount = this.RecentlyVisitedItemSource.Count;
+							for (int i = updatedListCount; i < this.maxRecords; i++)
 							{
-								if (i == temp.Count || i >= fmw.maxRecords) { break; };
-								fmw.RecentlyViewedItemSource.Add(temp[i]);
+								if (i == temp.Count || i >= this.maxRecords) { break; };
+								this.RecentlyVisitedItemSource.Add(temp[i]);
 							}
 							// When temp itself is at the cap, the last shown entry is swapped for
 							// temp[0] at the top, so the count does not grow past the cap.
-							if (temp.Count == fmw.maxRecords)
+							if (temp.Count == this.maxRecords)
 							{
-								fmw.RecentlyViewedItemSource.RemoveAt(fmw.RecentlyViewedItemSource.Count - 1);
-								fmw.RecentlyViewedItemSource.Insert(0, temp[0]);
+								this.RecentlyVisitedItemSource.RemoveAt(this.RecentlyVisitedItemSource.Count - 1);
+								this.RecentlyVisitedItemSource.Insert(0, temp[0]);
 							}
 						}
 					}
 
 					// An empty list is filled with all of temp, without the cap being applied.
-					if (fmw.RecentlyViewedItemSource.Count == 0)
+					if (this.RecentlyVisitedItemSource.Count == 0)
 					{
 						foreach (var item in temp)
 						{
-							fmw.RecentlyViewedItemSource.Add(item);
+							this.RecentlyVisitedItemSource.Add(item);
 						}
 					}
 
 					Helper.Instance.SetRecentlyViewedData(x);
-					fmw.recviewlodisp?.Dispose();
+					this.recviewlodisp?.Dispose();
 
-					if (fmw.RecentlyViewedItemSource.Count == 0)
+					if (this.RecentlyVisitedItemSource.Count == 0)
 					{
-						fmw.RecentlyViewedEmptyList = true;
+						this.RecentlyViewedEmptyList = true;
 					}
 					else
 					{
-						fmw.RecentlyViewedEmptyList = false;
+						this.RecentlyViewedEmptyList = false;
 					}
 				}
 			}, x => (x != null && x.LoType != LearningObjectType.jobAid && x.LoType != LearningObjectType.none && x.LoType != LearningObjectType.sp));
