@@ -842,14 +842,14 @@ namespace CaptivatePrime.Droid
                 using (var client = new HttpClient(handler))
                 using (var response = await client.GetAsync((url)))
                 {
-                var urls = response?.Headers?.GetValues("Location");
+                    var urls = response?.Headers?.GetValues("Location");
 
-                if (urls != null && urls.Count() != 0)
-                {
-                    playerpath = urls.ElementAt(0);
-                    Helper.Instance.ParseAndSetContentServer(playerpath);
-                    playerpath += "&";
-                }
+                    if (urls != null && urls.Count() != 0)
+                    {
+                        playerpath = urls.ElementAt(0);
+                        Helper.Instance.ParseAndSetContentServer(playerpath);
+                        playerpath += "&";
+                    }
                 }
             }
             catch (System.Exception e)

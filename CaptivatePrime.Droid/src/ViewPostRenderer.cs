@@ -640,19 +640,19 @@ namespace CaptivatePrime.Droid
                         }
                         try
                         {
-                        // A fresh cancellation source is created for each attachment upload, so
-                        // RemoveMedia can cancel only the current one.
-                        Helper.Instance.RefreshUploadCancellationTokenSource();
-                        DisableMenuOptions();
-                        // StartNew with an async delegate yields a Task of Task. The double await
-                        // unwraps it to the upload key. LongRunning keeps the upload off the
-                        // regular pool threads.
-                        uploadKey = await await Task.Factory.StartNew(() =>
-                        {
-                            return SignedUpload.Instance.UploadFileToS3(attachedFile.FileName, stream, Helper.Instance.UploadCancellationTokenSource, (bytesSent, totalBytesToSend, progressPercent) =>
-                            { }, AndroidUtils.Instance.GetMaxUploadPayloadSize(), fallbackStream);
-                        }, token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-                        EnableMenuOptions();
+                            // A fresh cancellation source is created for each attachment upload, so
+                            // RemoveMedia can cancel only the current one.
+                            Helper.Instance.RefreshUploadCancellationTokenSource();
+                            DisableMenuOptions();
+                            // StartNew with an async delegate yields a Task of Task. The double await
+                            // unwraps it to the upload key. LongRunning keeps the upload off the
+                            // regular pool threads.
+                            uploadKey = await await Task.Factory.StartNew(() =>
+                            {
+                                return SignedUpload.Instance.UploadFileToS3(attachedFile.FileName, stream, Helper.Instance.UploadCancellationTokenSource, (bytesSent, totalBytesToSend, progressPercent) =>
+                                { }, AndroidUtils.Instance.GetMaxUploadPayloadSize(), fallbackStream);
+                            }, token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                            EnableMenuOptions();
                         }
                         finally
                         {

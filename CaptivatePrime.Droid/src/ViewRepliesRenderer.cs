@@ -693,28 +693,28 @@ namespace CaptivatePrime.Droid
                         }
                         try
                         {
-                        commentType = Helper.Instance.GetMediaPostType(Path.GetExtension(attachedFile.FileName));
+                            commentType = Helper.Instance.GetMediaPostType(Path.GetExtension(attachedFile.FileName));
 
-                        // A new upload token source is made for each attachment upload, so
-                        // RemoveMedia cancels only the current upload.
-                        Helper.Instance.RefreshUploadCancellationTokenSource();
-                        DisableMenuOptions();
-                        // StartNew with an async lambda returns a Task of a Task, so a double
-                        // await is needed to get the uploaded string. LongRunning keeps the upload
-                        // off the shared pool threads.
-                        uploadedFile = await await Task.Factory.StartNew(() =>
-                        {
-                            return SignedUpload.Instance.UploadFileToS3(attachedFile.FileName, stream, Helper.Instance.UploadCancellationTokenSource,
-                            (bytesSent, totalBytesToSend, progressPercent) =>
+                            // A new upload token source is made for each attachment upload, so
+                            // RemoveMedia cancels only the current upload.
+                            Helper.Instance.RefreshUploadCancellationTokenSource();
+                            DisableMenuOptions();
+                            // StartNew with an async lambda returns a Task of a Task, so a double
+                            // await is needed to get the uploaded string. LongRunning keeps the upload
+                            // off the shared pool threads.
+                            uploadedFile = await await Task.Factory.StartNew(() =>
                             {
+                                return SignedUpload.Instance.UploadFileToS3(attachedFile.FileName, stream, Helper.Instance.UploadCancellationTokenSource,
+                                (bytesSent, totalBytesToSend, progressPercent) =>
+                                {
 
-                            },
-                            AndroidUtils.Instance.GetMaxUploadPayloadSize()
-                    , fallbackStream);
+                                },
+                                AndroidUtils.Instance.GetMaxUploadPayloadSize()
+                        , fallbackStream);
 
-                        }, cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                            }, cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
-                        EnableMenuOptions();
+                            EnableMenuOptions();
                         }
                         finally
                         {

@@ -4159,25 +4159,25 @@ namespace CaptivatePrime.Utils
                 })
                 {
 
-                client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", Authorize.Instance.getAuthForHeader(false));
+                    client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", Authorize.Instance.getAuthForHeader(false));
 
-                var userId = Authorize.Instance.getUserID();
-                var userLocale = Helper.Instance.GetPreferredLanguage();
-                var url = ANNOUNCEMENT_INFO.Replace("{userId}", userId).Replace("{userLocale}", userLocale);
-                // .Result blocks the calling thread until the response arrives.
-                using (HttpResponseMessage response = client.GetAsync(url).Result)
-                {
+                    var userId = Authorize.Instance.getUserID();
+                    var userLocale = Helper.Instance.GetPreferredLanguage();
+                    var url = ANNOUNCEMENT_INFO.Replace("{userId}", userId).Replace("{userLocale}", userLocale);
+                    // .Result blocks the calling thread until the response arrives.
+                    using (HttpResponseMessage response = client.GetAsync(url).Result)
+                    {
 
-                if (response.IsSuccessStatusCode)
-                {
-                    var notifications = response.Content.ReadAsStringAsync().Result;
-                    // Besides returning the raw text, this converts the same response and stores
-                    // the page under "announcements_0".
-                    var paginatedAnnouncements = await jsonApiConverter.ConvertPaginatedObject<PushNotificationData>(response, "announcements_0", Helper.Instance.TokenSource);
-                    Helper.Instance.SetObjectInStore("announcements_0", paginatedAnnouncements);
-                    return notifications;
-                }
-                }
+                        if (response.IsSuccessStatusCode)
+                        {
+                            var notifications = response.Content.ReadAsStringAsync().Result;
+                            // Besides returning the raw text, this converts the same response and stores
+                            // the page under "announcements_0".
+                            var paginatedAnnouncements = await jsonApiConverter.ConvertPaginatedObject<PushNotificationData>(response, "announcements_0", Helper.Instance.TokenSource);
+                            Helper.Instance.SetObjectInStore("announcements_0", paginatedAnnouncements);
+                            return notifications;
+                        }
+                    }
                 }
 
             }
@@ -4366,18 +4366,18 @@ bool copySubDirs)
 
                 using (var client = new HttpClient { BaseAddress = new Uri(Paths.getBLServerHostName()), DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/vnd.api+json") } } })
                 {
-                client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", Authorize.Instance.getAuthForHeader(false));
+                    client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", Authorize.Instance.getAuthForHeader(false));
 
-                var userId = Authorize.Instance.getUserID();
-                var userLocale = Helper.Instance.GetPreferredLanguage();
-                var url = ANNOUNCEMENT_INFO.Replace("{userId}", userId).Replace("{userLocale}", userLocale);
-                using (var response = client.GetAsync(url).Result)
-                {
-                // This returns null on any exception. A non-success response is passed to the
-                // converter without a status check.
-                var pageItem = await convertService.ConvertPaginatedObject<PushNotificationData>(response, "announcements_0", Helper.Instance.TokenSource);
-                return pageItem;
-                }
+                    var userId = Authorize.Instance.getUserID();
+                    var userLocale = Helper.Instance.GetPreferredLanguage();
+                    var url = ANNOUNCEMENT_INFO.Replace("{userId}", userId).Replace("{userLocale}", userLocale);
+                    using (var response = client.GetAsync(url).Result)
+                    {
+                        // This returns null on any exception. A non-success response is passed to the
+                        // converter without a status check.
+                        var pageItem = await convertService.ConvertPaginatedObject<PushNotificationData>(response, "announcements_0", Helper.Instance.TokenSource);
+                        return pageItem;
+                    }
                 }
             }
             catch (Exception ex)
