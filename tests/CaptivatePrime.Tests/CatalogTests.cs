@@ -5,6 +5,7 @@
  * word of its name, keeps recent searches, says when nothing matches and adds a job aid found.
  */
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -163,7 +164,7 @@ namespace CaptivatePrime.Tests
             }
         }
 
-        System.Text.Json.Nodes.JsonNode AlexsJobAid()
+        JsonNode AlexsJobAid()
         {
             lock (app.Server.State.Gate)
             {
