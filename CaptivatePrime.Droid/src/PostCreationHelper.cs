@@ -436,15 +436,22 @@ public class PostCreationHelper
                 var url = result;
                 JToken json;
                 // A preview cached under the URL is reused. Otherwise the fetch runs on the pool
-                // and this thread blocks on .Result until it finishes, and any failure comes out
-                // as an AggregateException from this method.
+                // and this thread blocks on .Result until it finishes. A failed fetch gives an
+                // empty preview, which shows the "visit page" card.
                 if (Helper.Instance.objectStore.ContainsKey(url))
                 {
                     json = (JToken)Helper.Instance.objectStore[url];
                 }
                 else
                 {
-                    json = Task.Run(async () => { return await DataStore.Instance.GetIframelyData(url, new Func<string, Task<HttpResponseMessage>>(FetchFunctions.GetIframelyData).Partial(url)); }).Result;
+                    try
+                    {
+                        json = Task.Run(async () => { return await DataStore.Instance.GetIframelyData(url, new Func<string, Task<HttpResponseMessage>>(FetchFunctions.GetIframelyData).Partial(url)); }).Result;
+                    }
+                    catch (Exception)
+                    {
+                        json = new JObject();
+                    }
                 }
 
 

@@ -34,7 +34,7 @@ namespace CaptivatePrime
 
         public string channels;
 
-        private ReactiveList<PushNotificationData> _notificationsList;
+        private ReactiveList<PushNotificationData> _notificationsList = new ReactiveList<PushNotificationData>();
 
         private PushNotificationData current;
 

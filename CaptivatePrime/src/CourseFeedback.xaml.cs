@@ -768,8 +768,8 @@ namespace CaptivatePrime
             // whole number, so it stops there. Math.Round uses banker's rounding, e.g. 2.5 becomes
             // 2.
             slider1.Value = Convert.ToDouble(Math.Round(e.NewValue, 0));
-            // Floor of the raw value, e.g. 2.7 shows "2" briefly, then "3" on the re-raised event.
-            sliderLabel.Text = Math.Floor(e.NewValue).ToString();
+            // The label shows the same rounded value, e.g. 2.7 shows "3".
+            sliderLabel.Text = Math.Round(e.NewValue, 0).ToString();
         }
         void UpdateCharacterLimit(object sender, TextChangedEventArgs e)
         {

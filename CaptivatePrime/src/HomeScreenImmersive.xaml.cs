@@ -1324,11 +1324,9 @@ namespace CaptivatePrime
         {
             HomeScreenSkillFlowListView.ItemTemplate = new DataTemplate(() => 
             {
+                // The container inherits the row's context, so "Item.*" paths resolve against
+                // the row item.
                 var container = new StackLayout();
-
-                // Setting a context here stops this container and its children from inheriting the
-                // cell's context, so "Item.*" paths resolve against this new object.
-                container.BindingContext = new EnrolledLOViewModel();
 
                 var cont =new AbsoluteLayout();
                 var loTileImage = new CachedImage
@@ -2580,9 +2578,9 @@ namespace CaptivatePrime
                 if (HomeScreenImmersiveViewModel.xScrollPositionOfSkillsCarousel != default(double))
                 { //If user was in Recommendations section which he had scrolled to already.
                     // Only a non-zero X offset triggers the restore; a saved position with X of
-                    // zero and any Y is never restored. The one-tick delay queues the scroll after
-                    // this call returns, so it runs once the page has appeared.
-                    Subscribe(Observable.Return(Unit.Default).Delay(TimeSpan.FromTicks(1)).Subscribe(_ =>
+                    // zero and any Y is never restored. The one-tick delay queues the scroll on the
+                    // main thread after this call returns, so it runs once the page has appeared.
+                    Subscribe(Observable.Return(Unit.Default).Delay(TimeSpan.FromTicks(1), RxApp.MainThreadScheduler).Subscribe(_ =>
                     {
                         ContentPageOuter.ScrollToAsync(HomeScreenImmersiveViewModel.xScrollPositionOfSkillsCarousel, HomeScreenImmersiveViewModel.yScrollPositionOfSkillsCarousel, false);
                         //setting zero to avoid scrolling to recommendations page when user navigates back to Home after visiting Detailed LO page.

@@ -614,20 +614,20 @@ namespace CaptivatePrime
                 this.filterButton.SetBinding (TappedImageControl.TextParameterProperty, LearningLang.Filter);
 
                 // Assigning a new FlowColumnTemplate rebuilds the cells from LoadDataTemplate.
-                _ = this.WhenAnyObservable (x => x.ViewModel.PerformDataTemplateLoad)
+                this.WhenAnyObservable (x => x.ViewModel.PerformDataTemplateLoad)
                     .ObserveOn (RxApp.MainThreadScheduler)
                     .Subscribe ((_) => {
                         list.FlowColumnTemplate = this.LoadDataTemplate ();
-                    });
+                    }).DisposeWith (d);
 
-                _ = this.WhenAnyObservable (x => x.ViewModel.DataTemplateReload)
+                this.WhenAnyObservable (x => x.ViewModel.DataTemplateReload)
                     .ObserveOn (RxApp.MainThreadScheduler)
                     .Subscribe ((_) => {
                         list.FlowColumnTemplate = this.LoadDataTemplate ();
                         // After a reload, RefreshRelevantItem is also called so existing rows pick
                         // up the new template.
                         list.RefreshRelevantItem ();
-                    });
+                    }).DisposeWith (d);
 
                 MessageBus.Current.Listen<AppAction> ()
                           .ObserveOn (RxApp.MainThreadScheduler)
@@ -1185,26 +1185,31 @@ namespace CaptivatePrime
                     // only the collection view's refresh binding applies.
                     if (Device.RuntimePlatform != "UWP")
                     {
-                        this.BindCommand(ViewModel, vm => vm.RefreshCommand, v => v.RefreshView);
+                        this.BindCommand(ViewModel, vm => vm.RefreshCommand, v => v.RefreshView)
+                            .DisposeWith(disposable);
                         this.OneWayBind(ViewModel, vm => vm.IsRefreshing, v => v.RefreshView.IsRefreshing)
                             .DisposeWith(disposable);
                     }
 
                     // Both the list and the small refresh view share RefreshCommand and
                     // IsRefreshing, so they always show the same refresh state.
-                    this.BindCommand(ViewModel, vm => vm.FetchMoreJobAids, v => v.jobAidCollectionView);
+                    this.BindCommand(ViewModel, vm => vm.FetchMoreJobAids, v => v.jobAidCollectionView)
+                        .DisposeWith(disposable);
                     this.OneWayBind(ViewModel, vm => vm.ListViewVisible, v => v.jobAidCollectionView.IsVisible)
                         .DisposeWith(disposable);
                    
                     this.OneWayBind(ViewModel, vm => vm.TileColCount,
-                        v => v.jobAidCollectionView.Columns);
+                        v => v.jobAidCollectionView.Columns).DisposeWith(disposable);
                     this.OneWayBind(ViewModel, vm => vm.JobAidItemSource,
-                        v => v.jobAidCollectionView.ItemsSource);
-                    this.OneWayBind(ViewModel, vm => vm.RefreshCommand, v => v.jobAidCollectionView.RefreshCommandJobAidList);
+                        v => v.jobAidCollectionView.ItemsSource).DisposeWith(disposable);
+                    this.OneWayBind(ViewModel, vm => vm.RefreshCommand, v => v.jobAidCollectionView.RefreshCommandJobAidList)
+                        .DisposeWith(disposable);
                     this.OneWayBind(ViewModel, vm => vm.IsRefreshing, v => v.jobAidCollectionView.IsRefreshingJobAidList)
                                 .DisposeWith(disposable);
-                    this.OneWayBind(ViewModel, vm => vm.ItemTappedCommand, v => v.jobAidCollectionView.ItemTap);
-                    this.OneWayBind(ViewModel, vm => vm.FetchMoreJobAidTiles, v => v.jobAidCollectionView.ItemAppear);
+                    this.OneWayBind(ViewModel, vm => vm.ItemTappedCommand, v => v.jobAidCollectionView.ItemTap)
+                        .DisposeWith(disposable);
+                    this.OneWayBind(ViewModel, vm => vm.FetchMoreJobAidTiles, v => v.jobAidCollectionView.ItemAppear)
+                        .DisposeWith(disposable);
                 });
         }
 

@@ -867,7 +867,7 @@ namespace CaptivatePrime.Utils
                     var responseJson = await jsonApiConverter.ExtractJsonContent(response);
                     // An invalid user state signs the user out before the security error is
                     // raised, so callers see the exception after the session is already cleared.
-                    if (responseJson.SelectToken("$.code").ToString().Equals("USER_STATE_INVALID"))
+                    if (responseJson.SelectToken("$.code")?.ToString() == "USER_STATE_INVALID")
                     {
                         Helper.Instance.Signout();
                     }
@@ -1248,11 +1248,11 @@ namespace CaptivatePrime.Utils
 
                 if(myJobAidList != null)
                 {
-                    // Only entries whose Key equals loid are kept. The three branches below depend
-                    // on how many matched.
-                    List<LearningObject> newJobAidsToUpdate = myJobAidList.Data.Where((arg) => arg.Key == loid).ToList();
+                    // The entries whose Key is not loid are kept. The three branches below depend
+                    // on how many remain.
+                    List<LearningObject> newJobAidsToUpdate = myJobAidList.Data.Where((arg) => arg.Key != loid).ToList();
                     int updatedJobAidsCount = newJobAidsToUpdate.Count;
-                    // When every entry matches loid, the list would come out unchanged, so nothing
+                    // When no entry matches loid, the list would come out unchanged, so nothing
                     // is written.
                     if (myJobAidList.Data.ToList().Count == updatedJobAidsCount)
                     {
@@ -1260,7 +1260,7 @@ namespace CaptivatePrime.Utils
                     }
                     else
                     {
-                        // When no entry matches, the key is dropped from both the in-memory store
+                        // When every entry matches, the key is dropped from both the in-memory store
                         // and the Akavache cache, rather than storing an empty list.
                         if(updatedJobAidsCount == 0)
                         {
@@ -1268,7 +1268,7 @@ namespace CaptivatePrime.Utils
                             await Akavache.BlobCache.UserAccount.Invalidate(userJobAidKey);
                             return await Task.Run(() => { return Unit.Default; });
                         }
-                        // Otherwise the stored list is replaced by the matching entries only and
+                        // Otherwise the stored list is replaced by the remaining entries and
                         // written back under the same key.
                         myJobAidList.Data = new ReactiveList<LearningObject>(newJobAidsToUpdate);
                         await FlushObject(userJobAidKey, myJobAidList);
@@ -2099,9 +2099,10 @@ namespace CaptivatePrime.Utils
                     try
                     {
                         JObject noteInDatastore = JObject.Parse(courseData[noteKey]);
+                        // The note is found by id in the collection, as in RemoveNoteFromCourseData.
                         // Only the text attribute is copied from the request body; the other
                         // fields of the cached note stay as they are.
-                        noteInDatastore["data"]["attributes"]["text"] = JObject.Parse(data)["data"]["attributes"]["text"];
+                        noteInDatastore["data"].SelectToken("$.[?(@.id == '" + currentNoteId + "')]")["attributes"]["text"] = JObject.Parse(data)["data"]["attributes"]["text"];
                         courseData[noteKey] = JsonConvert.SerializeObject(noteInDatastore);
                     }
                     catch (Exception) { }

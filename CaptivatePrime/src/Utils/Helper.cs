@@ -1346,10 +1346,10 @@ namespace CaptivatePrime.Utils
         }
         public void NavigateToHomePage()
         {
-            Device.BeginInvokeOnMainThread(() => {
-                // Blocks the main thread on the async check; the result is cached once account
-                // info has been read.
-                if (CheckIfImmersiveAsync().GetAwaiter().GetResult())
+            Device.BeginInvokeOnMainThread(async () => {
+                // Awaits the check on the main thread without blocking it; the result is cached
+                // once account info has been read.
+                if (await CheckIfImmersiveAsync())
                 {
                     Application.Current.MainPage = new BrandingNavigationPage(new HomeScreenImmersive(true));
                 }
@@ -2226,7 +2226,9 @@ namespace CaptivatePrime.Utils
         CultureInfo.DefaultThreadCurrentUICulture = cultureInfo;
         DependencyService.Get<ILocalize>().SetLocale(cultureInfo);
         securedDataProvider.StoreRecord(EXTENSION_LOCALE, cultureInfo?.Name);
-      }, (ex)=> {
+      });
+      // A failed fetch comes out of the command's ThrownExceptions, not its results.
+      SetUserLocale.ThrownExceptions.Subscribe((ex)=> {
         CultureInfo cultureInfo = DependencyService.Get<ILocalize>().GetCurrentCultureInfo();
         Strings.Culture = cultureInfo;
         DependencyService.Get<ILocalize>().SetLocale(cultureInfo);
@@ -3666,10 +3668,10 @@ namespace CaptivatePrime.Utils
         public bool IsUrlPost(string text)
         {
 
-            // The detection call runs before the empty check, and its result is not used. The
-            // returned value depends only on whether text is null or empty.
-            platformServices.DetectFirstPostUrl(text);
-            if (string.IsNullOrEmpty(text))
+            // A post counts as a URL post when the detector finds a link in its text; null or
+            // empty text has none.
+            string url = platformServices.DetectFirstPostUrl(text);
+            if (string.IsNullOrEmpty(url))
             {
                 return false;
             }
@@ -4398,7 +4400,7 @@ bool copySubDirs)
                 // This blocks on the async fetch, so it should not be called from the UI thread.
                 paginatedAnnouncements = fetchLatestAnnouncements().Result;
                 if(paginatedAnnouncements != null && paginatedAnnouncements.Data != null)
-                notificationData = paginatedAnnouncements.Data.FirstOrDefault(p => p.Id == notificationData.Id);
+                notificationData = paginatedAnnouncements.Data.FirstOrDefault(p => p.Id == notificationData?.Id);
             }
             return notificationData;
         }

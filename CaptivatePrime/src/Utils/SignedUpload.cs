@@ -94,7 +94,15 @@ namespace CaptivatePrime.Utils{
                     long bytesCount = nextPayloadSize - filePosition;
                     // The buffer is reused for every part, and the bytes past bytesCount keep data
                     // from earlier parts. PutPart cuts the buffer down to count before hashing it.
-                    await stream.ReadAsync(buffer, 0, (int)bytesCount);
+                    // A read may return fewer bytes than asked, so it repeats until the part is full.
+                    int read = 0;
+                    while(read < bytesCount) {
+                        int got = await stream.ReadAsync(buffer, read, (int)bytesCount - read);
+                        if(got == 0) {
+                            break;
+                        }
+                        read += got;
+                    }
                     dt = DateTime.UtcNow;
                     // Part numbers start at 1. CompleteUpload lists the etags in the same order
                     // and numbers them the same way.

@@ -997,11 +997,10 @@ namespace CaptivatePrime.ViewModels
                                     }
                                     else
                                     {
-                                        // Leaderboards is set to null on the line just before, so
-                                        // the following check reads items from a null object
-                                        // whenever currentUser is not null.
+                                        // The count is read from the fetched page, since
+                                        // Leaderboards is cleared just before.
                                         Leaderboards = null;
-                                        if (currentUser != null && Leaderboards.items.Count < 3)
+                                        if (currentUser != null && recs.items.Count < 3)
                                         {
                                             currentUser.currentRank = 1;
                                             _userRankEntry.Add(RankEntry(currentUser));
@@ -3542,8 +3541,7 @@ namespace CaptivatePrime.ViewModels
             bool alreadyAdded = false;
             IDisposable fetchmore = null;
 
-            // x is dereferenced below without a null check, so a null page would throw at
-            // ShouldReset.
+            // A null page adds nothing and waits for no ShouldReset.
             if (x != null && !x.IsEmpty)
             {
                 // Marks the page as added so the ShouldReset handler cannot append the same items
@@ -3552,7 +3550,7 @@ namespace CaptivatePrime.ViewModels
                 RecoItemSource.AddRange(x);
                 IsLoading = false;
             }
-            fetchmore = x.ShouldReset
+            fetchmore = x?.ShouldReset
                 .TakeUntil(_navService.CancelSubscrption)
                 .Subscribe(async z =>
                 {
@@ -3606,7 +3604,7 @@ namespace CaptivatePrime.ViewModels
                 IsLoading = false;
 
             }
-            fetchmore = x.ShouldReset
+            fetchmore = x?.ShouldReset
                 .TakeUntil(_navService.CancelSubscrption)
                 .Subscribe(async z =>
                 {
@@ -3652,7 +3650,7 @@ namespace CaptivatePrime.ViewModels
                 IsLoading = false;
 
             }
-            fetchmore = x.ShouldReset
+            fetchmore = x?.ShouldReset
                 .TakeUntil(_navService.CancelSubscrption)
                 .Subscribe(async z =>
                 {
