@@ -1260,8 +1260,8 @@ namespace CaptivatePrime.Utils
                     }
                     else
                     {
-                        // When every entry matches, the key is dropped from both the in-memory store
-                        // and the Akavache cache, rather than storing an empty list.
+                        // When every entry matches, the key is dropped from both the in-memory
+                        // store and the Akavache cache, rather than storing an empty list.
                         if(updatedJobAidsCount == 0)
                         {
                             Helper.Instance.RemoveKeyFromStore(userJobAidKey);

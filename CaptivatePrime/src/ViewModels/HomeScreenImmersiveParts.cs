@@ -139,14 +139,6 @@ namespace CaptivatePrime.ViewModels
     }
 
     /// <summary>
-    /// The context of a skill card built in code; Item is the learning shown.
-    /// </summary>
-    public class EnrolledLOViewModel
-    {
-        public object Item { get; set; }
-    }
-
-    /// <summary>
     /// The context of a recommendation card's frame built in code.
     /// </summary>
     public class RecodsViewModel
