@@ -550,11 +550,10 @@ namespace CaptivatePrime.Droid
                 }
                 else
                 {
-                    // RequestPermissions does not wait for the user. The fixed 3-second sleep
-                    // blocks the calling thread, and then only fine location is checked again, so
-                    // a slow answer reads as denied.
+                    // RequestPermissions does not wait for the user, and the calling thread is not
+                    // blocked, so the dialog can be answered. Only fine location is checked again
+                    // at once; a grant counts from the next check.
                     ActivityCompat.RequestPermissions(_context, permissionsLocation, 2);
-                    System.Threading.Thread.Sleep(3000);
                     return checkPermissions(Android.Manifest.Permission.AccessFineLocation, 2);
                 }
             }

@@ -50,13 +50,13 @@ namespace CaptivatePrime.Droid
 		Activity activity;
 
 		/// <summary>
-		/// Static so the scroll listener can reach them; a second board page overwrites the first
-		/// one's values.
+		/// This page's own values; its scroll listener reaches them through the renderer, so a
+		/// second board page keeps its own.
 		/// </summary>
-		public static ViewModels.BoardViewModel viewModel;
-		public static ProgressBar loader;
-		public static int prevItemCount = 0;
-		public static int prevCount = 0;
+		public ViewModels.BoardViewModel viewModel;
+		public ProgressBar loader;
+		public int prevItemCount = 0;
+		public int prevCount = 0;
 
 		ListView postlist;
 		BoardsScrollListener boardsScrollListener;
@@ -96,7 +96,7 @@ namespace CaptivatePrime.Droid
             {}
 
 			postlist = view.FindViewById<ListView>(Resource.Id.postlist);
-			boardsScrollListener = new BoardsScrollListener();
+			boardsScrollListener = new BoardsScrollListener(this);
 			view.FindViewById<ImageView>(Resource.Id.createPost).Click += CreateNewPost_Click;
         }
 
@@ -132,7 +132,7 @@ namespace CaptivatePrime.Droid
 				skills.Text = Helper.Instance.PopulateSkills(board?.Skills);
 				description.Text = board?.Description;
 				// Hides the description only when it is present and empty.
-				if (board?.Description.Length == 0)
+				if (board?.Description?.Length == 0)
 				{
 					description.Visibility = ViewStates.Gone;
 				}
@@ -361,6 +361,13 @@ namespace CaptivatePrime.Droid
 
 		private class BoardsScrollListener : Java.Lang.Object, Android.Widget.AbsListView.IOnScrollListener
 		{
+			readonly BoardPageRenderer renderer;
+
+			public BoardsScrollListener(BoardPageRenderer renderer)
+			{
+				this.renderer = renderer;
+			}
+
 			public void OnScroll(Android.Widget.AbsListView view, int firstVisibleItem, int visibleItemCount, int totalItemCount)
 			{
 				var lastItem = firstVisibleItem + visibleItemCount;
@@ -370,15 +377,15 @@ namespace CaptivatePrime.Droid
 				// Loads more only at the list end, with no load running, not for a count already
 				// asked, and when the count is a nonzero multiple of 10; a short page means no
 				// more posts.
-				if ((lastItem == totalItemCount) && (BoardPageRenderer.loader.Visibility == ViewStates.Gone) && (BoardPageRenderer.prevItemCount != totalItemCount)
-					&& (BoardPageRenderer.viewModel.ListItemSource.Count % 10 == 0) && (BoardPageRenderer.viewModel.ListItemSource.Count != 0))
+				if ((lastItem == totalItemCount) && (renderer.loader.Visibility == ViewStates.Gone) && (renderer.prevItemCount != totalItemCount)
+					&& (renderer.viewModel.ListItemSource.Count % 10 == 0) && (renderer.viewModel.ListItemSource.Count != 0))
 				{
-					BoardPageRenderer.prevItemCount = totalItemCount;
-					BoardPageRenderer.loader.Visibility = ViewStates.Visible;
+					renderer.prevItemCount = totalItemCount;
+					renderer.loader.Visibility = ViewStates.Visible;
 #pragma warning disable 4014
 					Task.Run(() =>
 					{
-						Observable.Return(Unit.Default).InvokeCommand(BoardPageRenderer.viewModel.FetchMoreData);
+						Observable.Return(Unit.Default).InvokeCommand(renderer.viewModel.FetchMoreData);
 					}, Helper.Instance.TokenSource.Token);
 #pragma warning restore 4014
 				}

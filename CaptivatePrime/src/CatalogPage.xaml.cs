@@ -1469,9 +1469,8 @@ namespace CaptivatePrime
 
         async void ImageTapped(object sender, System.EventArgs e)
         {
-            // This builds fresh content from the item template rather than reading the tapped
-            // tile, so the object passed on is not tied to sender.
-            var selectedObject = ((DataTemplate)this.CatergoryFlowList.ItemTemplate).CreateContent();
+            // The tapped tile is passed on; the command takes the catalog item from its context.
+            var selectedObject = sender;
             await this.ViewModel.CatalogItemSelected.Execute(selectedObject);
         }
 
@@ -1650,12 +1649,13 @@ namespace CaptivatePrime
             this.WhenActivated(disposable =>
             {
                 // The first list is set only when recommendations already exist; an empty list
-                // waits for the change subscription below.
+                // waits for the change subscription below. The learning paths follow the view
+                // model's list whenever it is set.
                 if (ViewModel.Recommendations.Any())
                 {
                     RecommendationsView.ItemsSource = ViewModel.Recommendations.Where(rm => rm.Decision == Decision.Accepted || rm.Decision == Decision.Pending);
-                    LearningPathsView.ItemsSource = ViewModel.LearningPaths;
                 }
+                this.OneWayBind(ViewModel, vm => vm.LearningPaths, v => v.LearningPathsView.ItemsSource).DisposeWith(disposable);
 
                 this.WhenAnyValue(x => x.TabBar.SelectedIndex)
                 .Subscribe(i =>
@@ -1736,11 +1736,13 @@ namespace CaptivatePrime
         // Methods
         public static void SetImage(Recommendation rm, System.IO.Stream stream)
         {
-            // The lambda returns the same stream on every call, so the image can be read only as
-            // often as that stream can be read from its current position.
+            // The stream is read once into memory, and each load gets its own stream over those
+            // bytes, so the image shows however often it is loaded.
+            var bytes = new System.IO.MemoryStream();
+            stream.CopyTo(bytes);
             ImageSource imageSource = ImageSource.FromStream(() =>
             {
-                return stream;
+                return new System.IO.MemoryStream(bytes.ToArray());
             });
             if (rm != null)
             {

@@ -648,10 +648,10 @@ namespace CaptivatePrime
 
                 // The image and the video are shown only for the first content entry, and only
                 // when it is not null and its flag is exactly true.
-                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value, v => v.BannerData.IsVisible, data => data != null && data.ContentMetaData != null && data.ContentMetaData[0] != null && (data.ContentMetaData[0].IsImageVisible == true))
+                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value, v => v.BannerData.IsVisible, data => data != null && data.ContentMetaData?.FirstOrDefault() != null && (data.ContentMetaData[0].IsImageVisible == true))
                     .DisposeWith(disposable);
 
-                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value, v => v.PageVideo.IsVisible, data => data != null && data.ContentMetaData != null && data.ContentMetaData[0] != null && (data.ContentMetaData[0].IsVideoVisible == true))
+                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value, v => v.PageVideo.IsVisible, data => data != null && data.ContentMetaData?.FirstOrDefault() != null && (data.ContentMetaData[0].IsVideoVisible == true))
                     .DisposeWith(disposable);
 
                 this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value.ContentMetaData[0].ThumbnailUrl, v => v.PageVideo.Source, url => (ImageSource) url)
@@ -686,7 +686,7 @@ namespace CaptivatePrime
                 {
                     if (ViewModel.MastheadAnnouncementData.Value.HasActionUrl == true)
                     {
-                        if(ViewModel.MastheadAnnouncementData.Value.ContentMetaData[0].IsImageVisible == true)
+                        if(ViewModel.MastheadAnnouncementData.Value.ContentMetaData?.FirstOrDefault()?.IsImageVisible == true)
                         {
                             BannerData.GestureRecognizers.Clear();
                             // A result of 1 from TapHandler puts the tap on the banner itself, and
@@ -1408,14 +1408,10 @@ namespace CaptivatePrime
                                         .Bind(IsVisibleProperty,"Item.LO",converter:IsNotNullConverter,converterParameter: "EnrollCardIconVisible")
                                         .Invoke(i=>
                                         {
-                                            // The parameter here is the BindingContext read once
-                                            // when the icon is created, before the cell is bound
-                                            // to an item. It is not a binding, so it does not
-                                            // update when the cell's context changes.
-                                            var enrollTap = new TapGestureRecognizer
-                                            {
-                                                CommandParameter = i.BindingContext
-                                            };
+                                            // The parameter is bound to the icon's context, so it
+                                            // follows the row item the cell is bound to.
+                                            var enrollTap = new TapGestureRecognizer();
+                                            enrollTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
                                             // The command comes from the list's own BindingContext
                                             // through RecoInterestList_rc, not from the card. A
                                             // command on the list view model can then serve every
@@ -1552,12 +1548,6 @@ namespace CaptivatePrime
                     Margin = new Thickness(16, 0, 0, 0),
                 };
                 
-                // This view model replaces the frame's inherited context, so bindings inside the
-                // frame no longer see the context of the outer container.
-                frame.BindingContext = new
-
-                    RecodsViewModel();
-
               // The outer 16 margin plus the frame's own 16 margin indent each card by 32 from the
               // previous one. The card itself is 317 wide.
               StackLayout contentContainer = new StackLayout
@@ -1566,10 +1556,7 @@ namespace CaptivatePrime
                        WidthRequest=317,
                        Children = { frame }
                    };
-                   // The card's BindingContext is bound to the list element itself, not to the row
-                   // item. Relative paths below this point resolve against the list.
-                   contentContainer.SetBinding(StackLayout.BindingContextProperty, new Binding(".",
-                          source: RecoInterestList_rc));
+                   // The card inherits the row item as its BindingContext.
                    var openTap = new TapGestureRecognizer();
                    // Tapping anywhere on the card that isn't a button or the enrol icon runs
                    // OpenRec. The item itself is passed as the parameter.
@@ -2699,9 +2686,9 @@ namespace CaptivatePrime
             {
                 if (HomeScreenImmersiveViewModel.xScrollPositionOfSkillsCarousel != default(double))
                 { //If user was in Recommendations section which he had scrolled to already.
-                    // Same restore as in OnAppearing; whichever of the two runs first clears the
-                    // saved offsets, so the other does nothing.
-                    Subscribe(Observable.Return(Unit.Default).Delay(TimeSpan.FromTicks(1)).Subscribe(_ =>
+                    // Same restore as in OnAppearing, on the main thread; whichever of the two runs
+                    // first clears the saved offsets, so the other does nothing.
+                    Subscribe(Observable.Return(Unit.Default).Delay(TimeSpan.FromTicks(1), RxApp.MainThreadScheduler).Subscribe(_ =>
                     {
                         ContentPageOuter.ScrollToAsync(HomeScreenImmersiveViewModel.xScrollPositionOfSkillsCarousel, HomeScreenImmersiveViewModel.yScrollPositionOfSkillsCarousel, false);
                         //setting zero to avoid scrolling to recommendations page when user navigates back to Home after visiting Detailed LO page.

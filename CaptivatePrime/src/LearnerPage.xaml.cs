@@ -611,7 +611,7 @@ namespace CaptivatePrime
                 this.EmptyTitle.Text = this.ViewModel.BlankStateMessage;
                 // iOS gets a separate filter icon asset.
                 this.filterButton.Source = Device.RuntimePlatform == Device.iOS ? "filter_dark.svg" : "filter.svg";
-                this.filterButton.SetBinding (TappedImageControl.TextParameterProperty, LearningLang.Filter);
+                this.filterButton.SetValue (TappedImageControl.TextParameterProperty, LearningLang.Filter);
 
                 // Assigning a new FlowColumnTemplate rebuilds the cells from LoadDataTemplate.
                 this.WhenAnyObservable (x => x.ViewModel.PerformDataTemplateLoad)

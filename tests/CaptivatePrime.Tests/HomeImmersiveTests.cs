@@ -6,9 +6,11 @@
  * video masthead the player, a masthead's "Learn more" its link, its "Social" button My boards and
  * a post card its post; back home, the catalogue and my learning are as they were. The action
  * bar's icons open search and the announcements on both layouts; a link opened while signed out
- * is followed after sign-in; signing out while the home's sections still load raises nothing.
+ * is followed after sign-in; signing out while the home's sections still load raises nothing, nor
+ * does a masthead announcement without content.
  */
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -196,6 +198,31 @@ namespace CaptivatePrime.Tests
             AppFixture.SignOutFromTheDrawer(phone);
             Thread.Sleep(10000);
             Assert.Empty(phone.Errors);
+        }
+
+        [Fact]
+        public void A_masthead_announcement_without_content_raises_nothing()
+        {
+            var attributes = app.Server.State.Find("announcement", "ann:3")["attributes"];
+            var content = attributes["contentMetaData"];
+            lock (app.Server.State.Gate)
+            {
+                attributes["contentMetaData"] = new JsonArray();
+            }
+            try
+            {
+                var phone = Home();
+                Assert.Contains("Willkommen", ((HomeScreenImmersive)phone.CurrentPage).ViewModel.MastheadAnnouncementData.Value.plainTextBody);
+                Thread.Sleep(3000);
+                Assert.Empty(phone.Errors);
+            }
+            finally
+            {
+                lock (app.Server.State.Gate)
+                {
+                    attributes["contentMetaData"] = content;
+                }
+            }
         }
     }
 }

@@ -3,12 +3,15 @@
  * board's create-post screen, which the board then shows first, the server keeps and My boards
  * lists on return; an empty one, which the screen does not let through; a picture from the camera,
  * which goes up through the signed upload, is kept by the server with the post and shown by the
- * board as a picture; a text shared from another app, posted on the board picked for it.
+ * board as a picture; a text shared from another app, posted on the board picked for it. A board
+ * page left for another board's page and back refreshes its own posts when pulled, and a board
+ * without a description that takes no posts offers no create-post button.
  */
 using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 using Xunit;
 
@@ -67,6 +70,64 @@ namespace CaptivatePrime.Tests
             phone.Back();
             phone.WaitFor(text, 30);
             Assert.IsType<MyBoardsPage>(phone.CurrentPage);
+        }
+
+        [Fact]
+        public void Back_from_a_second_board_page_a_pull_refreshes_the_first()
+        {
+            var phone = OpenBoard();
+            var pushed = "{\"channel\":\"social::postLive\",\"message\":\"A post is live on {{name1}}.\","
+                + "\"modelIds\":[\"post:3\",\"board:2\"],\"modelNames\":[\"x\",\"Managers' Lounge\"],\"modelTypes\":[\"post\",\"board\"]}";
+            Assert.True(SpinWait.SpinUntil(() => phone.Push(pushed) == 1, 15000));
+            phone.TapNotification(phone.Notifications().Count);
+            phone.WaitFor("How do you run your first one-on-one?", 30);
+            phone.Back();
+            phone.WaitFor("Which safety topic next?", 30);
+
+            var attributes = app.Server.State.All("post").Single(p => (string)p["attributes"]["text"] == "Which safety topic next?")["attributes"];
+            var text = "Which safety topic next? " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            lock (app.Server.State.Gate)
+            {
+                attributes["text"] = text;
+            }
+            try
+            {
+                phone.Pull();
+                phone.WaitFor(text, 30);
+                Assert.IsType<BoardPage>(phone.CurrentPage);
+            }
+            finally
+            {
+                lock (app.Server.State.Gate)
+                {
+                    attributes["text"] = "Which safety topic next?";
+                }
+            }
+        }
+
+        [Fact]
+        public void A_board_without_a_description_that_takes_no_posts_offers_no_create_post()
+        {
+            var attributes = app.Server.State.Find("board", "board:1")["attributes"];
+            var description = (string)attributes["description"];
+            lock (app.Server.State.Gate)
+            {
+                attributes["description"] = null;
+                attributes["postingAllowed"] = false;
+            }
+            try
+            {
+                var phone = OpenBoard();
+                Assert.True(SpinWait.SpinUntil(() => !phone.Screen().Contains("(createPost)"), 10000), phone.Screen());
+            }
+            finally
+            {
+                lock (app.Server.State.Gate)
+                {
+                    attributes["description"] = description;
+                    attributes["postingAllowed"] = true;
+                }
+            }
         }
 
         [Fact]

@@ -1386,9 +1386,9 @@ namespace CaptivatePrime.Utils
                 }
                 else
                 {
-                    // For an existing list, the item is not added to Data. It is copied into the
-                    // object store under its own Key, and the list is flushed as it was found.
-                    Helper.Instance.CopyToObjectStore(loObject.Key, loObject);
+                    // For an existing list, the item is copied into the object store under its own
+                    // Key and that stored copy is added to Data before the list is flushed.
+                    pulledObject.Data.Add(Helper.Instance.CopyToObjectStore(loObject.Key, loObject));
                 }
                 await FlushObject(userAssignmentKey, pulledObject);
             }
@@ -1402,11 +1402,13 @@ namespace CaptivatePrime.Utils
             }
             catch (Exception)
             {
-                // Any other failure replaces the stored list with a list that holds only this
-                // item. Entries that were there before are not carried over.
-                pulledObject = new PaginatedObject<LearningObject>();
-                pulledObject.Data = myLearningList;
-                pulledObject.Next = null;
+                // Any other failure writes the list already read again, with what it holds. When
+                // no list could be read the failure is passed on, so the stored entries are not
+                // overwritten.
+                if (pulledObject == null)
+                {
+                    throw;
+                }
                 Helper.Instance.SetObjectInStore(userAssignmentKey, pulledObject);
                 await FlushObject(userAssignmentKey, pulledObject);
             }
@@ -1787,12 +1789,12 @@ namespace CaptivatePrime.Utils
 
         public async Task<string> GetStringResponse(Func<Task<HttpResponseMessage>> fetchFunc)
         {
-            // The body is read whatever the HTTP status is, so an error page is returned and
-            // cached like any other content. If fetchFunc itself faults, fetchTask.Result rethrows
-            // the failure wrapped in an AggregateException.
+            // An error status throws, so an error page is neither returned nor cached as content.
+            // If fetchFunc itself faults, fetchTask.Result rethrows the failure wrapped in an
+            // AggregateException.
             return await fetchFunc.Invoke().ContinueWith(fetchTask =>
               {
-                  return fetchTask.Result.Content.ReadAsStringAsync();
+                  return fetchTask.Result.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
               }).Unwrap();
         }
 

@@ -137,11 +137,4 @@ namespace CaptivatePrime.ViewModels
         public string HomePageReportedLabel => Strings.HomePageReportedLabel;
         public string UnreadMessagesLabel => Strings.Unread;
     }
-
-    /// <summary>
-    /// The context of a recommendation card's frame built in code.
-    /// </summary>
-    public class RecodsViewModel
-    {
-    }
 }

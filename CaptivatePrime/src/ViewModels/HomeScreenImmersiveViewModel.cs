@@ -1999,21 +1999,18 @@ namespace CaptivatePrime.ViewModels
             FetchMoreRanks = ReactiveCommand.CreateFromObservable((Unit _) =>
                                {
 
-                                   // Returns null rather than an observable when every transaction
-                                   // is already counted. The command then has nothing to subscribe
-                                   // to, so this path depends on how ReactiveCommand treats a null
-                                   // observable. Leaderboards must be set before this runs, or the
-                                   // property access throws.
+                                   // Returns an empty observable when every transaction is already
+                                   // counted, so the command ends with no items. Leaderboards must
+                                   // be set before this runs, or the property access throws.
                                    if ((Leaderboards.pageInfo.transactionCount - alreadyCountedUsers) == 0)
-                                       return null;
+                                       return Observable.Empty<ReactiveUI.ReactiveList<UserInfo>>();
 
                                    CanLoadMore = false;
 #pragma warning disable CS0618 // Type or member is obsolete
-                                   // The string is built from left to right, so "+ 1" is appended
-                                   // as text and not added to the count. For example, a count of 4
-                                   // gives "&page%5Boffset%5D=41". When GetData returns null, the
-                                   // count is empty and the token ends in "=1".
-                                   CaptivatePrime.Services.Pagination paging = new CaptivatePrime.Services.Pagination(PaginationType.Global_Reco) { stringToken = "&page%5Boffset%5D=" + App.Database.GetData(userId)?.Count + 1 };
+                                   // The offset is the stored count plus one. For example, a count
+                                   // of 4 gives "&page%5Boffset%5D=5". When GetData returns null,
+                                   // the count is taken as zero and the token ends in "=1".
+                                   CaptivatePrime.Services.Pagination paging = new CaptivatePrime.Services.Pagination(PaginationType.Global_Reco) { stringToken = "&page%5Boffset%5D=" + ((App.Database.GetData(userId)?.Count ?? 0) + 1) };
 #pragma warning restore CS0618 // Type or member is obsolete
                                    // Shrinks the page to the number of entries still left once
                                    // fewer than a full first page remain. For example, 27
@@ -2050,13 +2047,12 @@ namespace CaptivatePrime.ViewModels
             FetchMoreRanksNew = ReactiveCommand.CreateFromObservable((Unit _) =>
             {
                 if ((Leaderboards.pageInfo.transactionCount - alreadyCountedUsers) == 0)
-                    return null;
+                    return Observable.Empty<ReactiveUI.ReactiveList<UserInfo>>();
 
                 CanLoadMore = false;
 #pragma warning disable CS0618 // Type or member is obsolete
-                // As in FetchMoreRanks, "+ 1" is appended as text after the count, not added to
-                // it.
-                CaptivatePrime.Services.Pagination paging = new CaptivatePrime.Services.Pagination(PaginationType.Global_Reco) { stringToken = "&page%5Boffset%5D=" + App.Database.GetData(userId)?.Count + 1 };
+                // As in FetchMoreRanks, the offset is the stored count plus one.
+                CaptivatePrime.Services.Pagination paging = new CaptivatePrime.Services.Pagination(PaginationType.Global_Reco) { stringToken = "&page%5Boffset%5D=" + ((App.Database.GetData(userId)?.Count ?? 0) + 1) };
 #pragma warning restore CS0618 // Type or member is obsolete
                 if (Leaderboards.pageInfo.transactionCount - alreadyCountedUsers < Pagination.FIRST_PAGE)
                     paging.take = (Leaderboards.pageInfo.transactionCount - alreadyCountedUsers);

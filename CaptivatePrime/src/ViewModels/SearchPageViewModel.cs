@@ -544,13 +544,14 @@ namespace CaptivatePrime.ViewModels
             addObserverToSearchStream();
 
             //Search when after smalltextstream and largetextstream are returned
-            Observable.Merge(recentstream, smallTextstream, largeTextstream, SearchButton).DistinctUntilChanged()
+            Observable.Merge(recentstream, smallTextstream, largeTextstream, SearchButton, this.WhenAnyValue(x => x.SearchText).Skip(1).Where(y => y == "").Select(_ => (string)null)).DistinctUntilChanged()
                       .Subscribe((x) =>
                       {
                           // DistinctUntilChanged on the merged sources makes the same text from
-                          // two sources search only once. The equality check skips values that no
-                          // longer match the box, such as a throttled value overtaken by further
-                          // typing.
+                          // two sources search only once. A box cleared to "" goes in as null, so
+                          // the same text typed or searched again after it searches again. The
+                          // equality check skips values that no longer match the box, such as a
+                          // throttled value overtaken by further typing, and the null itself.
                           if (x == SearchText)
                           {
                               localStream = this.WhenAnyValue(y => y.SearchText).Where(y => y != x);
