@@ -1738,11 +1738,11 @@ namespace CaptivatePrime
         {
             // The stream is read once into memory, and each load gets its own stream over those
             // bytes, so the image shows however often it is loaded.
-            var bytes = new System.IO.MemoryStream();
-            stream.CopyTo(bytes);
+            var memStream = new System.IO.MemoryStream();
+            stream.CopyTo(memStream);
             ImageSource imageSource = ImageSource.FromStream(() =>
             {
-                return new System.IO.MemoryStream(bytes.ToArray());
+                return new System.IO.MemoryStream(memStream.ToArray());
             });
             if (rm != null)
             {
