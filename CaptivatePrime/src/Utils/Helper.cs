@@ -2170,8 +2170,13 @@ namespace CaptivatePrime.Utils
     public void CachePages()
     {
       INavigationService navigationService = Locator.CurrentMutable.GetService<INavigationService>();
-      SetCachedPages(typeof(LearnerPageViewModel).ToString(),navigationService.InstantiateView(new LearnerPageViewModel()));
-      SetCachedPages(typeof(CatalogPageViewModel).ToString(), navigationService.InstantiateView(new CatalogPageViewModel()));
+      // The views are built on the main thread, where their bindings apply; built on a pool
+      // thread, a binding could parent a view there while the constructor still adds to it.
+      Device.BeginInvokeOnMainThread(() =>
+      {
+        SetCachedPages(typeof(LearnerPageViewModel).ToString(),navigationService.InstantiateView(new LearnerPageViewModel()));
+        SetCachedPages(typeof(CatalogPageViewModel).ToString(), navigationService.InstantiateView(new CatalogPageViewModel()));
+      });
       FetchDataFromServer();
 
     }
