@@ -648,10 +648,10 @@ namespace CaptivatePrime
 
                 // The image and the video are shown only for the first content entry, and only
                 // when it is not null and its flag is exactly true.
-                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value, v => v.BannerData.IsVisible, data => data != null && data.ContentMetaData?.FirstOrDefault() != null && (data.ContentMetaData[0].IsImageVisible == true))
+                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value, v => v.BannerData.IsVisible, data => data?.ContentMetaData?.FirstOrDefault()?.IsImageVisible == true)
                     .DisposeWith(disposable);
 
-                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value, v => v.PageVideo.IsVisible, data => data != null && data.ContentMetaData?.FirstOrDefault() != null && (data.ContentMetaData[0].IsVideoVisible == true))
+                this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value, v => v.PageVideo.IsVisible, data => data?.ContentMetaData?.FirstOrDefault()?.IsVideoVisible == true)
                     .DisposeWith(disposable);
 
                 this.OneWayBind(ViewModel, vm => vm.MastheadAnnouncementData.Value.ContentMetaData[0].ThumbnailUrl, v => v.PageVideo.Source, url => (ImageSource) url)
