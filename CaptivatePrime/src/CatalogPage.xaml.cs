@@ -749,11 +749,11 @@ namespace CaptivatePrime
 
             // An index of 0 or less means there is no position to restore; -1 is the value written
             // when the page disappears.
-            if (ViewModel != null && ViewModel.IndexToAutoScroll > 0)
+            if (ViewModel != null && ViewModel.IndexToAutoScroll > 0 && ViewModel.IndexToAutoScroll < ViewModel.ListItemSource.Count)
             {
                 // Scrolls whichever catalog view is currently shown, so OnViewTypeClicked must
-                // already have set visibility. The index must be below the item count or the
-                // indexer throws.
+                // already have set visibility. A list that has shrunk below the index is not
+                // scrolled.
                 if (this.catalogList.IsVisible)
                 {
                     this.catalogList.ScrollTo(ViewModel.ListItemSource[ViewModel.IndexToAutoScroll],
@@ -769,7 +769,7 @@ namespace CaptivatePrime
             }
 
             // Same restore for the recommendation tab, using its own index and item source.
-            if (ViewModel != null && ViewModel.IndexToAutoScrollRecommendation > 0)
+            if (ViewModel != null && ViewModel.IndexToAutoScrollRecommendation > 0 && ViewModel.IndexToAutoScrollRecommendation < ViewModel.RecListItemSource.Count)
             {
                 if (this.recommList.IsVisible)
                 {

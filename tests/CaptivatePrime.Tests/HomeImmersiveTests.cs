@@ -7,12 +7,18 @@
  * a post card its post; back home, the catalogue and my learning are as they were. The action
  * bar's icons open search and the announcements on both layouts; a link opened while signed out
  * is followed after sign-in; signing out while the home's sections still load raises nothing, nor
- * does a masthead announcement without content.
+ * does a masthead announcement without content; a catalogue table without cells loses no other
+ * catalogue.
  */
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 
 using Device;
 using Xamarin.Forms;
@@ -222,6 +228,57 @@ namespace CaptivatePrime.Tests
                 {
                     attributes["contentMetaData"] = content;
                 }
+            }
+        }
+
+        [Fact]
+        public void A_catalogue_table_without_cells_loses_no_other_catalogue()
+        {
+            var attributes = app.Server.State.Find("account", "1002")["attributes"];
+            var url = attributes["clientCatalogUrl"];
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            // The account's page as the server writes it, with an empty table before its own.
+            var page = new HttpListener();
+            page.Prefixes.Add("http://localhost:" + port + "/");
+            page.Start();
+            // Serves until the page is closed.
+            Task.Run(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = page.GetContext();
+                        var html = new HttpClient().GetStringAsync(app.Server.BaseUrl + "/public/accounts/1002/catalogs").Result;
+                        var body = Encoding.UTF8.GetBytes(html.Replace("<body>", "<body><table class=\"box\"></table>"));
+                        context.Response.ContentType = "text/html";
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (System.Exception)
+                {
+                    // The page is closed.
+                }
+            });
+            lock (app.Server.State.Gate)
+            {
+                attributes["clientCatalogUrl"] = "http://localhost:" + port + "/";
+            }
+            try
+            {
+                Home();
+            }
+            finally
+            {
+                lock (app.Server.State.Gate)
+                {
+                    attributes["clientCatalogUrl"] = url;
+                }
+                page.Close();
             }
         }
     }

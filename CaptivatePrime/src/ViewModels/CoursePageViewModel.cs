@@ -1062,9 +1062,9 @@ namespace CaptivatePrime.ViewModels
                 if (Module.MultipleAttemptEnabled)
                 {
                     // Attempts remain if they are unlimited, or if fewer have finished than the
-                    // maximum.
+                    // maximum. With no attempt info yet, none has finished.
                     if (Module.MultipleAttempt.InfiniteAttempts ||
-                        Module.LearnerAttemptInfo.AttemptsFinishedCount < Module.MultipleAttempt.MaxAttemptCount)
+                        (Module.LearnerAttemptInfo?.AttemptsFinishedCount ?? 0) < Module.MultipleAttempt.MaxAttemptCount)
                     {
                         // A completed, passed module is locked when the settings stop attempts on
                         // success.

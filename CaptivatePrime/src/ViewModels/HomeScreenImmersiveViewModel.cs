@@ -1608,9 +1608,9 @@ namespace CaptivatePrime.ViewModels
                             Catalog current_catalog = new Catalog() { image = "ic_pathwayplans.png", name = Resources.Strings.NoCatalogsFound };
                             string catalog_type = "path";
                             var ResultDataTable = node?.SelectNodes("tbody/tr/td");
-                            // SelectNodes returns null when a table has no matching cells, so this
-                            // loop can throw. The catch below then logs it as a download failure.
-                            foreach (var sub_node in ResultDataTable)
+                            // SelectNodes returns null when a table has no matching cells; such a
+                            // table keeps the placeholder card.
+                            foreach (var sub_node in ResultDataTable ?? Enumerable.Empty<HtmlNode>())
                             {
                                 var key_node = sub_node?.SelectSingleNode("div/dl/dt");
                                 string key = key_node?.InnerText;
@@ -1961,7 +1961,11 @@ namespace CaptivatePrime.ViewModels
             {
                 // With no items yet for this list type, it fetches the first page of admin
                 // recommendations from offset zero. Otherwise it continues from the current item
-                // count of that list.
+                // count of that list. No item (the page before was empty) fetches nothing.
+                if (value == null)
+                {
+                    return Observable.Empty<ReactiveList<Recommendation>>();
+                }
                 if (GetCount(value.listType) == 0)
                 {
                     CanLoadMore = false;
@@ -3860,11 +3864,11 @@ namespace CaptivatePrime.ViewModels
                             {
                                 var api = Locator.Current.GetService<IPrimeApiService<IAuthPrimeApi>>();
                                 var convertService = Locator.Current.GetService<IJsonApiConverter>();
-                                var result = await api.UserInitiated.GetMinimalLearningObject(RVParam.Id, Authorize.Instance.getAuthForHeader());
                                 try
                                 {
-                                    // A failed status throws here, which leads to the fallback of
-                                    // opening the item's details page.
+                                    var result = await api.UserInitiated.GetMinimalLearningObject(RVParam.Id, Authorize.Instance.getAuthForHeader());
+                                    // A failed call or status throws here, which leads to the
+                                    // fallback of opening the item's details page.
                                     result.EnsureSuccessStatusCode();
                                     var res = await convertService.Convert<LearningObject>(result, null);
                                     var loResult = res as LearningObject;
@@ -3931,9 +3935,9 @@ namespace CaptivatePrime.ViewModels
                     {
                         var api = Locator.Current.GetService<IPrimeApiService<IAuthPrimeApi>>();
                         var convertService = Locator.Current.GetService<IJsonApiConverter>();
-                        var result = await api.UserInitiated.GetMinimalLearningObject(RVParam.Id, Authorize.Instance.getAuthForHeader());
                         try
                         {
+                            var result = await api.UserInitiated.GetMinimalLearningObject(RVParam.Id, Authorize.Instance.getAuthForHeader());
                             result.EnsureSuccessStatusCode();
                             var res = await convertService.Convert<LearningObject>(result, null);
                             var loResult = res as LearningObject;
