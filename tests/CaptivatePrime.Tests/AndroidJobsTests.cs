@@ -1,9 +1,10 @@
 /*
  * The Android head's own jobs, run by the phone as Android runs them: signing in registers the
  * phone's push token with the server and signing out takes it off; a push message for a course (an
- * enrolment, a completion reminder) shows a notification whose tap opens the course; a link to a
- * course opens it.
+ * enrolment, a completion reminder) shows a notification whose tap opens the course, and raises
+ * nothing when tapped with the network off; a link to a course opens it.
  */
+using System;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -51,6 +52,29 @@ namespace CaptivatePrime.Tests
             phone.TapNotification(phone.Notifications().Count);
             phone.WaitFor("Handling personal data.", 30);
             Assert.IsType<CoursePage>(phone.CurrentPage);
+        }
+
+        [Fact]
+        public void A_pushed_course_tapped_with_the_network_off_raises_nothing()
+        {
+            var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
+            Assert.True(SpinWait.SpinUntil(() => Registration(phone.PushToken) != null, 15000));
+            Assert.Equal(1, phone.Push("{\"channel\":\"course::adminEnrollment\",\"message\":\"You have been enrolled in {{name0}}.\","
+                + "\"modelIds\":[\"course:101\"],\"modelNames\":[\"Workplace Safety Basics\"],\"modelTypes\":[\"learningObject\"]}"));
+            phone.Network(false);
+            try
+            {
+                phone.TapNotification(phone.Notifications().Count);
+                Thread.Sleep(3000);
+                // A failure in a task that nothing awaits is raised when the task is collected.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.Empty(phone.Errors);
+            }
+            finally
+            {
+                phone.Network(true);
+            }
         }
 
         [Fact]

@@ -1474,9 +1474,10 @@ namespace CaptivatePrime.Utils
                     IPrimeApiService<IAuthPrimeApi> primeApiService = Splat.Locator.Current.GetService<IPrimeApiService<IAuthPrimeApi>>();
                     IJsonApiConverter convertService = Splat.Locator.Current.GetService<IJsonApiConverter>();
 
-                    var getMinimalLOMessage = await primeApiService.UserInitiated.GetMinimalLearningObject(loid, Authorize.Instance.getAuthForHeader());
+                    HttpResponseMessage getMinimalLOMessage = null;
                     try
                     {
+                        getMinimalLOMessage = await primeApiService.UserInitiated.GetMinimalLearningObject(loid, Authorize.Instance.getAuthForHeader());
                         getMinimalLOMessage.EnsureSuccessStatusCode();
                         LearningObject Fetchedlo = await convertService.Convert<LearningObject>(getMinimalLOMessage);
                         loResult = Fetchedlo;
