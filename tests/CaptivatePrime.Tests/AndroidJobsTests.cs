@@ -16,6 +16,10 @@ namespace CaptivatePrime.Tests
     [Collection("app")]
     public class AndroidJobsTests
     {
+        /// <summary>The server's push for Alex's enrolment in Workplace Safety Basics.</summary>
+        const string Enrolment = "{\"channel\":\"course::adminEnrollment\",\"message\":\"You have been enrolled in {{name0}}.\","
+            + "\"modelIds\":[\"course:101\"],\"modelNames\":[\"Workplace Safety Basics\"],\"modelTypes\":[\"learningObject\"]}";
+
         readonly AppFixture app;
 
         public AndroidJobsTests(AppFixture app)
@@ -38,8 +42,7 @@ namespace CaptivatePrime.Tests
             Assert.True(SpinWait.SpinUntil(() => Registration(phone.PushToken)?["user"]?.GetValue<string>() == "2001", 15000));
             Assert.Equal("GCM", Registration(phone.PushToken)["attributes"]["platform"].GetValue<string>());
 
-            var delivered = phone.Push("{\"channel\":\"course::adminEnrollment\",\"message\":\"You have been enrolled in {{name0}}.\","
-                + "\"modelIds\":[\"course:101\"],\"modelNames\":[\"Workplace Safety Basics\"],\"modelTypes\":[\"learningObject\"]}");
+            var delivered = phone.Push(Enrolment);
             Assert.Equal(1, delivered);
             Assert.Equal("You have been enrolled in Workplace Safety Basics.", phone.Notifications().Last());
 
@@ -59,8 +62,7 @@ namespace CaptivatePrime.Tests
         {
             var phone = app.SignIn("alex.morgan@example.com", "Northwind Learning");
             Assert.True(SpinWait.SpinUntil(() => Registration(phone.PushToken) != null, 15000));
-            Assert.Equal(1, phone.Push("{\"channel\":\"course::adminEnrollment\",\"message\":\"You have been enrolled in {{name0}}.\","
-                + "\"modelIds\":[\"course:101\"],\"modelNames\":[\"Workplace Safety Basics\"],\"modelTypes\":[\"learningObject\"]}"));
+            Assert.Equal(1, phone.Push(Enrolment));
             phone.Network(false);
             try
             {

@@ -12,7 +12,6 @@
  */
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -252,7 +251,7 @@ namespace CaptivatePrime.Tests
                     while (true)
                     {
                         var context = page.GetContext();
-                        var html = new HttpClient().GetStringAsync(app.Server.BaseUrl + "/public/accounts/1002/catalogs").Result;
+                        var html = app.Browser.GetStringAsync(app.Server.BaseUrl + "/public/accounts/1002/catalogs").Result;
                         var body = Encoding.UTF8.GetBytes(html.Replace("<body>", "<body><table class=\"box\"></table>"));
                         context.Response.ContentType = "text/html";
                         context.Response.OutputStream.Write(body, 0, body.Length);
